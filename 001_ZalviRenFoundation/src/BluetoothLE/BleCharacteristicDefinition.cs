@@ -1,0 +1,3 @@
+namespace ZalviRen.Foundation.BluetoothLE
+{
+}

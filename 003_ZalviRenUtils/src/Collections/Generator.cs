@@ -1,0 +1,7 @@
+namespace ZalviRen.Utils.Collections
+{
+    /// <summary>
+    /// Takes no input and returns a new TOut on each call.
+    /// </summary>
+    public delegate TOut Generator<TOut>();
+}

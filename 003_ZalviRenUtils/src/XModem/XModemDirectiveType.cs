@@ -1,0 +1,15 @@
+namespace ZalviRen.Utils.XModem
+{
+    /// <summary>
+    /// Continue is zero, so an unset directive reads as Continue.
+    /// </summary>
+    [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1008: Enums should have zero value")]
+    public enum XModemDirectiveType
+    {
+        Continue,
+        Abort,
+        DoNothing,
+        Finished,
+        ReceiverCancelled
+    }
+}

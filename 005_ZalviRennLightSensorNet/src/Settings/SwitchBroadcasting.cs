@@ -1,0 +1,10 @@
+using ZalviRen.Utils.DataAnnotations;
+
+namespace ZalviRen.nLight.SensorNet.Settings
+{
+    public enum SwitchBroadcasting
+    {
+        Enabled = 2,
+        Disabled = 1
+    }
+}

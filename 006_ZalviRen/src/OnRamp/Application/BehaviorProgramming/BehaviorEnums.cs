@@ -1,0 +1,30 @@
+namespace ZalviRen.OnRamp.Application.BehaviorProgramming
+{
+    /// <summary>
+    /// Categories of behaviour that can be programmed for a device.
+    /// </summary>
+    public enum BehaviorType
+    {
+        Microphonics,
+        DimmingAdjustments,
+        DaylightHarvesting,
+        OccupancyVacancy,
+        WallPodDimmingAdjustments,
+        OnBy
+    }
+
+    public enum OccupancyVacancyOnBy
+    {
+        Occupancy,
+        Switch
+    }
+
+    /// <summary>
+    /// Whether daylight response may raise output as well as lower it.
+    /// </summary>
+    public enum PhotocellMode
+    {
+        NegativeAndPositive,
+        NegativeOnly
+    }
+}

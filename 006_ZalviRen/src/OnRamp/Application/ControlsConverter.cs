@@ -1,0 +1,37 @@
+using System;
+
+using ZalviRen.OnRamp.Application.Interfaces;
+
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+using ZalviRen.nLight;
+
+namespace ZalviRen.OnRamp.Application
+{
+    /// <summary>
+    /// Matches PresetsModel too, so it also turns that type into an empty object.
+    /// </summary>
+    public class ControlsConverter : JsonConverter
+    {
+        // can-convert
+
+        public override bool CanConvert(Type objectType)
+        {
+            return (typeof(PresetsModel) == objectType);
+        }
+
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        {
+            // Throws if the serializer ever asks it to read a PresetsModel.
+            throw new NotSupportedException(); // shouldn't be used
+        }
+
+        // write json
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+        {
+            serializer.Serialize(writer,new{});
+        }
+
+    }
+}

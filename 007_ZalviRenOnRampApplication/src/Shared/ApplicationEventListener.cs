@@ -1,0 +1,84 @@
+using ZalviRen.OnRamp.Application.Shared.Utils;
+using System;
+using System.Diagnostics;
+
+namespace ZalviRen.OnRamp.Application.Shared
+{
+    /// <summary>
+    /// Forwards every trace write to the console, and also appends to the daily event log file any
+    /// string message that starts with "Log:".
+    /// </summary>
+    public class ApplicationEventListener : TraceListener
+    {
+        private LogFile applicationLogFile { get; set; } = new LogFile();
+        /// <summary>
+        /// Only messages carrying the "Log:" prefix reach the log file; the prefix is removed
+        /// before writing, wherever it occurs in the message.
+        /// </summary>
+        public override async void Write(string message)
+        {
+            Console.Write(message);
+            if (message.StartsWith("Log:"))
+                await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""));
+        }
+        /// <summary>
+        /// Writes the category in front of the message on the console, and passes it on to the log
+        /// file as its own field.
+        /// </summary>
+        public override async void WriteLine(string message, string category)
+        {
+            Console.Write(category + "| ");
+            Console.WriteLine(message);
+            if (message.StartsWith("Log:"))
+                await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""),category);
+        }
+        public override void Fail(string message)
+        {
+            Console.WriteLine(message);
+        }
+        public override void Fail(string message, string detailMessage)
+        {
+            Console.WriteLine(message);
+            Console.WriteLine(detailMessage);
+        }
+        /// <summary>
+        /// Object overloads go to the console only and never reach the log file, even when the
+        /// object's text starts with "Log:".
+        /// </summary>
+        public override void Write(object o)
+        {
+            Console.WriteLine(o);
+        }
+        public override void Write(object o, string category)
+        {
+            Console.Write(category + "| ");
+            Console.WriteLine(o);
+        }
+        public override async void Write(string message, string category)
+        {
+            Console.Write(category + "| ");
+            Console.Write(message);
+            if (message.StartsWith("Log:"))
+                await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""),category);
+        }
+        protected override void WriteIndent()
+        {
+            base.WriteIndent();
+        }
+        public override void WriteLine(object o)
+        {
+            Console.WriteLine(o);
+        }
+        public override void WriteLine(object o, string category)
+        {
+            Console.Write(category + "| ");
+            Console.WriteLine(o);
+        }
+        public override async void WriteLine(string message)
+        {
+            Console.WriteLine(message);
+            if (message.StartsWith("Log:"))
+                await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""));
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using ZalviRen.Redbox.Application.Conversions;
+using ZalviRen.Redbox.Application.Enums;
+using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Redbox.Application.Models.ApplicationTypes;
+using ZalviRen.Redbox.Application.Reports.WRC;
+using ZalviRen.WRC.Core;
+using ZalviRen.WRC.Core.Addresses;
+
+namespace ZalviRen.Redbox.Application.Controllers.WRC
+{
+    public class SessionController : BaseController
+    {
+        private static readonly ILog Log = LogProvider.For<SessionController>();
+
+        public SessionController(App app) : base(app)
+        {
+        }
+
+        public void Start()
+        {
+            // Tells the screen a session has started; no device or mesh call is made here, so the
+            // reply is sent at once.
+            Respond("session:started");
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using ZalviRen.Redbox.Application.Interfaces;
+using ZalviRen.Redbox.Application.Logging;
+
+namespace ZalviRen.Redbox.Application.Controllers.WRC
+{
+    /// <summary>
+    /// Marker controller with no members.
+    /// </summary>
+    public class UtilityController : IController
+    {
+    }
+}

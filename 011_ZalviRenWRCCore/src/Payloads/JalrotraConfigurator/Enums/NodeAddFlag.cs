@@ -1,0 +1,13 @@
+using System;
+
+namespace ZalviRen.WRC.Core.Payloads.JalrotraConfigurator.Enums
+{
+	/// <summary>
+	/// Only bit 0 is defined.
+	/// </summary>
+	[Flags]
+	public enum NodeAddFlag
+	{
+		IsSmartphone	= (1 << 0)
+	}
+}

@@ -60,7 +60,7 @@ namespace ZalviRen.WRC.Core
         /// <returns></returns>
         /// <exception cref="System.ArgumentException">The offset and length cannot exceed the length of the payload</exception>
         /// <exception cref="System.ArgumentException">The length must be between 1 and 4</exception>
-        protected int GetInt32(int offset, int length)
+        protected int GetInt32(int offset, int length = 1)
         {
             // Checked before the length rule, so an oversized length past the end reports the
             // range error first.

@@ -10,17 +10,38 @@ namespace ZalviRen.WRC.Core
         Complete = 0x03
     }
 
+    /// <summary>
+    /// Which application key a Config AppKey Add carries: the configuration key sits at app key
+    /// index 0 and the control key at index 1.
+    /// </summary>
+    public enum ApplicationKeyType
+    {
+        Configuration = 0,
+        Control = 1,
+        controlAppKey = Control
+    }
+
     public enum JalrotraConfigGATTState
     {
         Inactive = 0x00,
-        Active
+        Active,
+        Limited
 	}
 
+	/// <summary>
+	/// Daylight and Light name the photocell broadcast, OccupiedUnoccupied the occupancy one and
+	/// GroupOnOff the switch one.
+	/// </summary>
 	public enum BroadcastType
 	{
 		Occupancy = 0x00,
 		Photocell,
-		Switch
+		Switch,
+		Default,
+		Daylight = Photocell,
+		Light = Photocell,
+		OccupiedUnoccupied = Occupancy,
+		GroupOnOff = Switch
 	}
 
 	public enum DeviceProperty
@@ -40,7 +61,58 @@ namespace ZalviRen.WRC.Core
 		TurnOffAfter,
 		TurnOnLevel,
 		ZeroTenHighEndTrim,
-		ZeroTenLowEndTrim
+		ZeroTenLowEndTrim,
+		DaylightThresholdHigh,
+		DaylightThresholdLow,
+		ExerciseLightingOutputTimer,
+		ExerciseLightingTimeCycle,
+		HasMicrophone,
+		HoldButtonTimeout,
+		InputsOutputsRelationship,
+		IsAllJunctionsEnabled,
+		IsAmbientLightEnabled,
+		IsDaylightEnabled,
+		IsDetectionEnabled,
+		IsImInUseBlinkBroadcastEnabled,
+		IsTimerEnabled,
+		IsUnoccupancyCheckEnabled,
+		JoinOccupancyGroup,
+		JoinVacancyGroup,
+		LuxHighEnd,
+		LuxInternal,
+		LuxLowEnd,
+		LuxMode,
+		LuxRampDown,
+		LuxRampUp,
+		LuxSensorMode,
+		OccupancyDaylightImpactHigh,
+		OccupancyDaylightImpactLow,
+		OccupancyOverrideDisable,
+		OccupancyStandbyToUnoccupiedDelay,
+		OccupancyTimeout,
+		OccupancyUnoccupiedToStandbyDelay,
+		RestorePreviousStateTimeout,
+		SmoothRampTimer,
+		TrackingHasMicrophone,
+		TrackingJoinOccupancyGroup,
+		TrackingJoinVacancyGroup,
+		TrackingOff,
+		UnoccupiedTimeout,
+		/// <summary>
+		/// Names the behavior code uses for the settings above.
+		/// </summary>
+		AmbientSetpoint = PhotocellSetpoint,
+		ButtonInputAdaptation = SwitchDimmingAdjustment,
+		HighEndTrim = DigitalHighEndTrim,
+		IndividualOccpancyOffLevel = OffLevel,
+		IndividualOccpancyOnLevel = TurnOnLevel,
+		IndividualOccupancySense = OnBy,
+		LowEndTrim = DigitalLowEndTrim,
+		OccupancyDimmingLevel = DimToLevel,
+		OccupancyPirSensitivity = PIRSensitivity,
+		OccupancyTimeoutDuration = DimAfter,
+		OccupancyTimeoutEnabled = TurnOffAfter,
+		TrackingMode = PhotocellTrackingMode
 	}
 
 	/// <summary>
@@ -156,6 +228,20 @@ namespace ZalviRen.WRC.Core
 		JalrotraLC                            = 0x3460003,
 		JalrotraOccupancy                     = 0x3460004,
 		JalrotraMicrophone                    = 0x3460005,
+		TrackingCommon                        = 0x3460006,
+		/// <summary>
+		/// Names by role: the output element tracks switches with its lightness server and
+		/// sensors with its LC server, a switch publishes with its on/off and level clients.
+		/// </summary>
+		LC                                    = JalrotraLC,
+		Microphone                            = JalrotraMicrophone,
+		Occupancy                             = JalrotraOccupancy,
+		Sensor                                = SensorServer,
+		SensorSigServerModelId                = SensorServer,
+		SwitchLevel                           = GenericLevelClient,
+		SwitchOnOff                           = GenericOnOffClient,
+		TrackingSensor                        = LightLCServer,
+		TrackingSwitch                        = LightLightnessServer,
 		/// <summary>
 		/// Invalid and Unknown are sentinels placed outside every defined model range.
 		/// </summary>
@@ -206,7 +292,9 @@ namespace ZalviRen.WRC.Core
             RequestProxyToken = 18,
             RelinquishProxyToken,
 			TriggerKeyRefresh,
-			DeprovisionNetwork
+			DeprovisionNetwork,
+			ConfiguratorFlagsSetAck = ConfiguratorFlagsSet,
+			ConfiguratorFlagsSetUnAck = ConfiguratorFlagsSetUnacknowledged
 		}
 
 		public enum JalrotraLC
@@ -307,7 +395,9 @@ namespace ZalviRen.WRC.Core
 	public enum PhotocellTrackingMode
 	{
 		Inhibit = 0,
-		ADC
+		ADC,
+		Group,
+		Photoeye = ADC
 	}
 
 	public enum ProxyConfigurationOpcode : byte
@@ -315,7 +405,8 @@ namespace ZalviRen.WRC.Core
         SetFilterType                   = 0x00,
         AddAddressesToFilter            = 0x01,
         RemoveAddressesToFilter         = 0x02,
-        FilterStatus                    = 0x03
+        FilterStatus                    = 0x03,
+        RemoveAddressesFromFilter       = RemoveAddressesToFilter
     }
 
 	public enum RegistrationConfirmedState

@@ -57,7 +57,10 @@ namespace ZalviRen.WRC.Core
             /// <summary>
             /// The provisioning failed
             /// </summary>
-            Failed
+            Failed,
+
+            PROVISIONING_COMPLETE = Complete,
+            PROVISIONING_FAILED = Failed
         }
 
         /// <summary>

@@ -53,7 +53,8 @@ namespace ZalviRen.WRC.Core
             /// <summary>
             ///     FIPS P-256 Elliptic Curve
             /// </summary>
-            Fips_P_256
+            Fips_P_256,
+            FipsP256EllipticCurve = Fips_P_256
         }
 
         /// <summary>
@@ -68,7 +69,8 @@ namespace ZalviRen.WRC.Core
             /// <summary>
             /// The out of band public key
             /// </summary>
-            OobPublicKey
+            OobPublicKey,
+            NoPublicKeyInformationIsAvailable = NoOobPublicKey
         }
 
         /// <summary>
@@ -91,7 +93,8 @@ namespace ZalviRen.WRC.Core
             /// <summary>
             /// The input out of band authentication
             /// </summary>
-            InputOobAuthentication
+            InputOobAuthentication,
+            NoOobIsUsed = NoOobAuthentication
         }
 
         /// <summary>
@@ -118,7 +121,11 @@ namespace ZalviRen.WRC.Core
             /// <summary>
             /// Output Alphanumeric
             /// </summary>
-            OutputAlphanumeric
+            OutputAlphanumeric,
+            /// <summary>
+            /// Without OOB authentication the action field is sent as 0
+            /// </summary>
+            NoOobActionIsUsed = 0
         }
 
         /// <summary>
@@ -161,7 +168,8 @@ namespace ZalviRen.WRC.Core
             /// <summary>
             /// The eight
             /// </summary>
-            Eight
+            Eight,
+            NoOobSizeIsUsed = NoOobSize
         }
 
         /// <summary>

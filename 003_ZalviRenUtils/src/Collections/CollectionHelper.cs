@@ -210,11 +210,11 @@ namespace ZalviRen.Utils.Collections
             }
         }
         
-		public static List<T> FindAll<T>( IEnumerable<T> enumerable, Predicate<T> match ){
+		public static List<T> FindAll<T>( this IEnumerable<T> enumerable, Predicate<T> match ){
             return FindAll( enumerable, new List<T>(), match );
         }
 
-		public static K FindAll<T, K>( IEnumerable<T> enumerable, K output, Predicate<T> match )
+		public static K FindAll<T, K>( this IEnumerable<T> enumerable, K output, Predicate<T> match )
             where K : ICollection<T>
         {
             foreach(T item in enumerable){
@@ -241,7 +241,7 @@ namespace ZalviRen.Utils.Collections
 
         /// <summary>Returns the first index i which <paramref name="match"/> while <paramref name="list"/>[i]
         /// to return <c>true</c>.</summary>
-        public static int FindIndex<T>( IList<T> list, Predicate<T> match ){
+        public static int FindIndex<T>( this IList<T> list, Predicate<T> match ){
             return FindIndex( list, 0, match );
         }
 
@@ -379,7 +379,7 @@ namespace ZalviRen.Utils.Collections
         
         /// <returns>Returns the first element that matches the predicate, returning <c>default(<typeparamref name="T"/>)</c>
         /// if no elements match.</returns>
-        public static T Find<T>( IEnumerable<T> enumerable, Predicate<T> match ){
+        public static T Find<T>( this IEnumerable<T> enumerable, Predicate<T> match ){
             foreach(T item in enumerable){
                 if(match( item )){
                     return item;
@@ -406,7 +406,7 @@ namespace ZalviRen.Utils.Collections
 
         /// <returns>True if and only if given a collection and a match predicate, returns
         /// <c>true</c> if an only if the predicate matches at least one element.</returns>
-        public static bool Exists<T>( IEnumerable<T> enumerable, Predicate<T> match ){
+        public static bool Exists<T>( this IEnumerable<T> enumerable, Predicate<T> match ){
             foreach(T item in enumerable){
                 if(match( item )){
                     return true;
@@ -569,14 +569,14 @@ namespace ZalviRen.Utils.Collections
 
         /// <returns>Returns a <see cref="Dictionary{TKey, TValue}"/> by using the <paramref name="converter"/> to convert
         /// each <typeparamref name="T"/> to its key <typeparamref name="K"/>, with the element itself as the value.</returns>
-        public static Dictionary<K,T> ToStrictDictionary<T, K>( IEnumerable<T> enumerable, Func<T,K> converter ){
+        public static Dictionary<K,T> ToStrictDictionary<T, K>( this IEnumerable<T> enumerable, Func<T,K> converter ){
             return ToStrictDictionary( enumerable, converter, delegate( T a ){ return a; } );
         }
 
         /// <returns>Returns a <see cref="Dictionary{TKey, TValue}"/> by using the <paramref name="keyConverter"/> to convert
         /// <typeparamref name="T"/> to <typeparamref name="K"/>, and <paramref name="valueConverter"/> to convert <typeparamref name="T"/>
         /// to <typeparamref name="V"/>.</returns>
-        public static Dictionary<K,V> ToStrictDictionary<T, K, V>( IEnumerable<T> enumerable, Func<T,K> keyConverter, Func<T,V> valueConverter ){
+        public static Dictionary<K,V> ToStrictDictionary<T, K, V>( this IEnumerable<T> enumerable, Func<T,K> keyConverter, Func<T,V> valueConverter ){
             Dictionary<K,V> dict = new Dictionary<K,V>();
             foreach(T item in enumerable){
                 // Dictionary.Add throws ArgumentException on a repeated key and
@@ -703,7 +703,7 @@ namespace ZalviRen.Utils.Collections
         /// <param name="totalLength">The number of elements to copy. If -1, this value defaults to the full length of the array.</param>
         /// <typeparam name="T">The type of the array to split into pieces. In practice, this is
         /// usually <see cref="byte"/>.</typeparam>
-        public static IEnumerable<T[]> Chunk<T>( T[] data, int maxChunkLength = -1, int initialOffset = 0, int totalLength = -1 ){
+        public static IEnumerable<T[]> Chunk<T>( this T[] data, int maxChunkLength = -1, int initialOffset = 0, int totalLength = -1 ){
             if(maxChunkLength == -1){
                 maxChunkLength = data.Length;
             }
@@ -880,7 +880,7 @@ namespace ZalviRen.Utils.Collections
 
         /// <summary>Returns a sorted copy of the given <paramref name="items"/> using the given <paramref name="key"/> converter
         /// to convert <typeparamref name="T"/> to the object to actually sort by.</summary>
-        public static IList<T> Sorted<T, K>( IEnumerable<T> items, Func<T,K> key, bool reverse = false ){
+        public static IList<T> Sorted<T, K>( this IEnumerable<T> items, Func<T,K> key, bool reverse = false ){
             // Sorts a copy, so items is left untouched.
             List<T> list = new List<T>(items);
             Sort( list, key, reverse );

@@ -5,7 +5,7 @@ namespace ZalviRen.Utils.Logging
     /// <summary>
     /// Simple interface that represent a logger.
     /// </summary>
-    interface ILog
+    public interface ILog
     {
         /// <summary>
         /// Log a message the specified log level.

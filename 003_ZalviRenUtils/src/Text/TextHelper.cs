@@ -11,7 +11,7 @@ namespace ZalviRen.Utils.Text
         /// even one char is too big. Searches from the end, so its cost grows with the square of
         /// the length. It can split a surrogate pair.
         /// </summary>
-        public static int GetUtf8CharCount(string str, int maxUtf8ByteLength)
+        public static int GetUtf8CharCount(this string str, int maxUtf8ByteLength)
         {
             for (var i = str.Length; i > 0; i--)
             {
@@ -23,7 +23,7 @@ namespace ZalviRen.Utils.Text
             return 0;
         }
 
-        public static string LowercaseFirst(string s)
+        public static string LowercaseFirst(this string s)
         {
             if (string.IsNullOrEmpty(s))
             {
@@ -38,7 +38,7 @@ namespace ZalviRen.Utils.Text
 		/// Only printable ASCII, 32 to 126, passes; tab and newline fail, and an empty string
 		/// passes.
 		/// </summary>
-		public static bool IsCleanAscii(string s)
+		public static bool IsCleanAscii(this string s)
 		{
 			foreach (var c in s)
 			{

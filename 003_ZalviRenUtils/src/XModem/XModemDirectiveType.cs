@@ -10,6 +10,11 @@ namespace ZalviRen.Utils.XModem
         Abort,
         DoNothing,
         Finished,
-        ReceiverCancelled
+        ReceiverCancelled,
+
+        // Names used by newer callers for the same directives.
+        Cancel = ReceiverCancelled,
+        Complete = Finished,
+        InternalError = Abort
     }
 }

@@ -125,7 +125,9 @@ namespace ZalviRen.WRC.Core.Helpers
         public enum MacSize
         {
             ThirtyTwoBits = 32,
-            SixtyFourBits = 64
+            SixtyFourBits = 64,
+            FourBytes = ThirtyTwoBits,
+            EightBytes = SixtyFourBits
         }
 
         //

@@ -26,7 +26,8 @@ namespace ZalviRen.WRC.Core.Helpers
             NetworkPdu = 0b00,
             MeshBeacon = 0b01,
             ProxyConfiguration = 0b10,
-            ProvisioningPdu = 0b11
+            ProvisioningPdu = 0b11,
+            DecisionMade = ProvisioningPdu
         }
 
         public enum PayloadSegmentStatus : byte

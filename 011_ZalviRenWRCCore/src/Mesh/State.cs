@@ -127,6 +127,14 @@ namespace ZalviRen.WRC.Core.Mesh
         /// This entry comes after TotalLuminousEnergy, at 0x0071, rather than in alphabetical
         /// order, so that existing ids are preserved.
         /// </summary>
-        DesiredAmbientTemperature = 0x0071
+        DesiredAmbientTemperature = 0x0071,
+        /// <summary>
+        /// Sensor states the application checks in a sensor element's descriptors; they follow
+        /// the ids above in order.
+        /// </summary>
+        Illuminance = 0x0072,
+        Occupancy = 0x0073,
+        SensorMicrophoneValidState = 0x0074,
+        SensorOccupancyState = Occupancy
     }
 }

@@ -84,7 +84,7 @@ namespace ZalviRen.WRC.Core.Nodes
             {
                 // The index check stops the lookahead from running past the last element; only the
                 // switch's index is added, not the sensor's that follows it.
-                if (((type == ElementType.Sensor) && value.IsOutputTrackingSwitch && ((i + 1) < count) && Elements[i + 1].IsOutputTrackingSensor) ||
+                if (((type == ElementType.Output) && value.IsOutputTrackingSwitch && ((i + 1) < count) && Elements[i + 1].IsOutputTrackingSensor) ||
                     ((type == ElementType.Sensor) && value.IsGenericSensor) ||
                     ((type == ElementType.Switch) && value.IsSwitch))
                 {

@@ -6,6 +6,7 @@ namespace ZalviRen.WRC.Core.Nodes.Enums
     public enum FilterType : byte
     {
         WhiteListFilter             = 0x00,
-        BlackListFilter             = 0x01
+        BlackListFilter             = 0x01,
+        InclusionList               = WhiteListFilter
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 
 using ZalviRen.Utils.Bits;
-using ZalviRen.WRC.Core.Devices.DeviceCodes;
+using static ZalviRen.WRC.Core.Devices.DeviceCodes;
 using ZalviRen.WRC.Core.Payloads.JalrotraNode.Enums;
 
 namespace ZalviRen.WRC.Core.Payloads.JalrotraNode

@@ -1,4 +1,3 @@
-using ZalviRen.WRC.Core.Devices.DeviceCodes;
 using ZalviRen.WRC.Core.Payloads.JalrotraNode.Enums;
 
 namespace ZalviRen.WRC.Core.Payloads.JalrotraNode

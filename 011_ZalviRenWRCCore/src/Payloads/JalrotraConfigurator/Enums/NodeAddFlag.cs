@@ -8,6 +8,7 @@ namespace ZalviRen.WRC.Core.Payloads.JalrotraConfigurator.Enums
 	[Flags]
 	public enum NodeAddFlag
 	{
+		None			= 0,
 		IsSmartphone	= (1 << 0)
 	}
 }

@@ -9,7 +9,7 @@ using Android.OS;
 using ZalviRen.Foundation.Android.BluetoothLE.Args;
 using Android.App;
 using Android.Content;
-using ZalviRen.Foundation.Android.Logging;
+using ZalviRen.Utils.Logging;
 using Android.Bluetooth.LE;
 using ZalviRen.Utils.Threading;
 using System.Timers;
@@ -198,6 +198,12 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
         /// </summary>
         public bool IsScanning => _scanCancellationTokenSource != null;
 
+        /// <summary>
+        /// Gets the devices found by scans, one per id; a device's Rssi and ScanResponse follow its
+        /// latest advertisement.
+        /// </summary>
+        public System.Collections.ObjectModel.ObservableCollection<BleDeviceBase> Devices { get; } = new System.Collections.ObjectModel.ObservableCollection<BleDeviceBase>();
+
 
         #endregion
 
@@ -321,11 +327,12 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
         public void NotifyDeviceScanned(BluetoothDevice bleDevice, int rssi, byte[] scanRecord)
         {
             var deviceId = AndroidBleDevice.GetIdFromAddress(bleDevice.Address);
+            AndroidBleDevice dev = null;
 
             if (_discoveredIds.ContainsKey(deviceId) == false)
             {
 
-                AndroidBleDevice dev = new AndroidBleDevice(bleDevice, null, this);
+                dev = new AndroidBleDevice(bleDevice, null, this);
 
                 _discoveredIds.TryAdd(dev.Id, 0x00);
                 DeviceDiscovered(this, dev);
@@ -337,6 +344,7 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
             {
                 List<BleAdvertisementValue> values = BleAdvertisementValue.ParseScanRecord(scanRecord).ToList();
                 BleAdvertisementPackage package = new BleAdvertisementPackage(deviceId, values, rssi);
+                UpdateDevices(deviceId, bleDevice, dev, values, rssi);
 
                 DeviceScanned(this, package);
 
@@ -348,6 +356,32 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
                 Log.Error(e.ToString());
             }
         }
+
+        /// <summary>
+        /// The listed device with this id takes the advertisement (values first, then the RSSI,
+        /// whose PropertyChanged tells listeners to read them); a device not yet listed is added
+        /// with them: the one just discovered, else a new one.
+        /// </summary>
+        private void UpdateDevices(Guid deviceId, BluetoothDevice bleDevice, AndroidBleDevice discoveredDevice, List<BleAdvertisementValue> values, int rssi)
+        {
+            lock (Devices)
+            {
+                var device = Devices.FirstOrDefault(d => d.Id == deviceId) as AndroidBleDevice;
+                var isNew = device == null;
+                if (isNew)
+                {
+                    device = discoveredDevice ?? new AndroidBleDevice(bleDevice, null, this);
+                }
+
+                device.SetScanResponse(values);
+                device.Rssi = rssi;
+                if (isNew)
+                {
+                    Devices.Add(device);
+                }
+            }
+        }
+
         #region Callbacks
 
         public override void OnConnectionStateChange(BluetoothGatt gatt, GattStatus status, ProfileState newState)

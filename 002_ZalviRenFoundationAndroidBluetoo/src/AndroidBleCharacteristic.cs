@@ -1,6 +1,5 @@
 using Android.Bluetooth;
 using ZalviRen.Foundation.BluetoothLE;
-using ZalviRen.Foundation.BluetoothLE.Args;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -63,7 +62,7 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
 
         public override BleCharacteristicProperties Properties
         {
-            get { return _nativeCharacteristic.Properties; }
+            get { return (BleCharacteristicProperties)_nativeCharacteristic.Properties; }
         }
 
 

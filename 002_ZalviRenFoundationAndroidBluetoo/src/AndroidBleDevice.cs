@@ -49,14 +49,14 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
 
         public virtual void Dispose(bool disposing)
         {
-            // Adapter is checked for null, but Gatt is not, so disposing before any connection
-            // assumes Gatt was given in the constructor.
+            // Gatt is null until the first connection, so a device that never connected has none
+            // to dispose.
             if (disposing && (Adapter != null))
             {
                 Adapter.DeviceConnected -= DeviceConnectedHandler;
                 Adapter.DeviceDisconnected -= DeviceDisconnectedHandler;
                 Adapter.CharacteristicValueUpdated -= NotifyCharacteristicValueUpdated;
-                Gatt.Dispose();
+                Gatt?.Dispose();
             }
         }
 
@@ -124,7 +124,7 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
 
             // autoConnect is false, so this is a direct connect over the LE transport, with the
             // adapter as the callback.
-            Gatt = _nativeDevice.ConnectGatt(Application.Context, false, Adapter, BluetoothTransports.Le);
+            Gatt = _nativeDevice.ConnectGatt(global::Android.App.Application.Context, false, Adapter, BluetoothTransports.Le);
 
             // Clears the cached service table through the hidden "refresh" method, so discovery
             // reads fresh services.
@@ -223,6 +223,14 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
             {
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Takes the values of the device's latest advertisement.
+        /// </summary>
+        internal void SetScanResponse(IList<BleAdvertisementValue> values)
+        {
+            ScanResponse = values;
         }
 
         public static Guid GetIdFromAddress(string address)

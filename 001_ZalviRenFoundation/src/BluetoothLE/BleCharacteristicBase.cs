@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalviRen.Foundation.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Utils.Collections;
 using ZalviRen.Utils.Threading;
 
@@ -49,10 +49,10 @@ namespace ZalviRen.Foundation.BluetoothLE
 
 		/// <summary>
 		/// Properties is a flag set, so several of these checks can be true at once, for example
-		/// Read and Notify together.
+		/// Read and Notify together. Write and WriteWithoutResponse each make it writable.
 		/// </summary>
 		public bool CanRead => (Properties & BleCharacteristicProperties.Read) != 0;
-		public bool CanWrite => (Properties & BleCharacteristicProperties.Write) != 0;
+		public bool CanWrite => (Properties & (BleCharacteristicProperties.Write | BleCharacteristicProperties.WriteWithoutResponse)) != 0;
 		public bool CanNotify => (Properties & BleCharacteristicProperties.Notify) != 0;
 		public bool CanIndicate => (Properties & BleCharacteristicProperties.Indicate) != 0;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalviRen.Foundation.Logging;
+using ZalviRen.Utils.Logging;
 
 namespace ZalviRen.Foundation.BluetoothLE
 {

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.ComponentModel;
-using ZalviRen.Foundation.Logging;
+using ZalviRen.Utils.Logging;
 
 namespace ZalviRen.Foundation.BluetoothLE
 {

@@ -44,4 +44,25 @@ namespace ZalviRen.Foundation.BluetoothLE
 		}
 	}
 
+	public static class BleDeviceExtensions
+	{
+		/// <summary>
+		/// Returns the device's service with this id, discovering it first when the device does
+		/// not know it yet; null if the device has no such service.
+		/// </summary>
+		public static async Task<IBleService> GetServiceAsync(this BleDeviceBase device, Guid id)
+		{
+			if (device.Services.All(s => s.Id != id))
+			{
+				var discovered = await device.DiscoverServicesAsync(new[] { id }).ConfigureAwait(false);
+				foreach (var service in discovered.Where(d => device.Services.All(s => s.Id != d.Id)))
+				{
+					device.Services.Add(service);
+				}
+			}
+
+			return device.Services.FirstOrDefault(s => s.Id == id);
+		}
+	}
+
 }

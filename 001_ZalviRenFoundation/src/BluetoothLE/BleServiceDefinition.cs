@@ -34,6 +34,17 @@ namespace ZalviRen.Foundation.BluetoothLE
         }
 
         /// <summary>
+        /// Initializes a new instance with one required characteristic per entry: id and the
+        /// properties it must offer.
+        /// </summary>
+        /// <param name="id">Identifier.</param>
+        /// <param name="characteristics">Characteristic ids and their properties.</param>
+        public BleServiceDefinition(Guid id, Dictionary<Guid, BleCharacteristicProperties> characteristics)
+            : this(id, characteristics.Select(c => new BleCharacteristicDefinition(c.Key, c.Value)).ToList())
+        {
+        }
+
+        /// <summary>
         /// Gets the characteristic ids with the specified properties
         /// </summary>
         /// <returns>The characteristic ids with.</returns>

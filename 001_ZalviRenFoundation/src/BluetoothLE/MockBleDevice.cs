@@ -119,5 +119,13 @@ namespace ZalviRen.Foundation.BluetoothLE
 			_name = name;
 		}
 
+		/// <summary>
+		/// Sets the advertisement data this device was last seen with.
+		/// </summary>
+		public void SetScanResponse(IList<BleAdvertisementValue> scanResponse)
+		{
+			ScanResponse = scanResponse;
+		}
+
 	}
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Utils.Threading;
 
 namespace ZalviRen.Foundation.BluetoothLE

@@ -1,0 +1,12 @@
+// Stand-in for the Android API (Android.Webkit.CacheModes), not Android: WebView cache modes.
+namespace Android.Webkit
+{
+    public enum CacheModes
+    {
+        Default = -1,
+        Normal = 0,
+        CacheElseNetwork = 1,
+        NoCache = 2,
+        CacheOnly = 3
+    }
+}

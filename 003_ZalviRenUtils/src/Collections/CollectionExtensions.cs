@@ -25,5 +25,13 @@ namespace ZalviRen.Utils.Collections
         {
             return CollectionHelper.FoldLeft(seed, collection, fold);
         }
+
+        /// <summary>
+        /// <see cref="CollectionHelper.Max{T}(T[])"/> as an extension on an array.
+        /// </summary>
+        public static T Max<T>(this T[] items)
+        {
+            return CollectionHelper.Max(items);
+        }
     }
 }

@@ -138,14 +138,14 @@ namespace ZalviRen.Utils.Collections
         
         /// <summary>Converts all items in collection to a <see cref="List{T}"/>. To be used with
         /// <see cref="Enumerable"/> because its <see cref="IEnumerable{T}.ConvertAll{T}"/> doesn't work.</summary>
-        public static List<K> ConvertAll<T, K>( IEnumerable<T> collection, Func<T, K> converter ){
+        public static List<K> ConvertAll<T, K>( this IEnumerable<T> collection, Func<T, K> converter ){
             // The filter accepts every item.
             return ConvertAll( collection, converter, delegate( T _ ){ return true; } );
         }
 
         /// <summary>Converts all items in collection to a <see cref="List{T}"/>. To be used with
         /// <see cref="Enumerable"/> because its <see cref="IEnumerable{T}.ConvertAll{T}"/> doesn't work.</summary>
-        public static List<K> ConvertAll<T, K>( IEnumerable<T> collection, Func<T, K> converter, Predicate<T> filter ){
+        public static List<K> ConvertAll<T, K>( this IEnumerable<T> collection, Func<T, K> converter, Predicate<T> filter ){
             return ConvertAll( collection, new List<K>(), converter, filter );
         }
 
@@ -299,7 +299,7 @@ namespace ZalviRen.Utils.Collections
         
         /// <summary>Determines the first index within <c>list</c> which <c>item == list[index]</c>.
         /// If no item matches, -1 will be returned.</summary>
-        public static int IndexOf<T>( IList<T> list, T item ){
+        public static int IndexOf<T>( this IList<T> list, T item ){
             return IndexOf( list, item, 0 );
         }
 
@@ -312,7 +312,7 @@ namespace ZalviRen.Utils.Collections
 
         /// <summary>Determines the first index within <c>list</c>, in the range [<paramref name="index"/>..<paramref name="count"/>], which 
         /// <c>item == list[index]</c>. If no item matches, -1 will be returned.</summary>
-        public static int IndexOf<T>( IList<T> list, T item, int index, int count ){
+        public static int IndexOf<T>( this IList<T> list, T item, int index, int count ){
             return IndexOf( list, item, ListRange( index, count, false ) );
         }
 
@@ -854,7 +854,7 @@ namespace ZalviRen.Utils.Collections
 
         /// <summary>Sorts the given <paramref name="collection"/> using the given <paramref name="key"/> converter, which
         /// allows to sort by a member of the element <typeparamref name="T"/>.</summary>
-        public static void Sort<T, K>( List<T> collection, Func<T,K> key, bool reverse = false ){
+        public static void Sort<T, K>( this List<T> collection, Func<T,K> key, bool reverse = false ){
             if(!reverse){
                 // List.Sort is not stable, so elements with equal keys may change order. The key
                 // is computed on every comparison, not once per element.

@@ -241,6 +241,105 @@ namespace ZalviRen.nLight.SensorNet.Capabilities
 
         [Capability("Has external inputs (generic system inputs)", 0)]
         HasExternalInputs = 0x4A,
+
+        /// <summary>
+        /// Identifiers of later firmware, numbered on from 0x4B.
+        /// </summary>
+        [Capability("AIR local channel mask is volatile", 0)]
+        AirLocalChannelMaskVolatile = 0x4B,
+
+        [Capability("AIR local settings are volatile", 0)]
+        AirLocalVolatile = 0x4C,
+
+        [Capability("Broadcast poll limit", 1)]
+        BroadcastPollLimit = 0x4D,
+
+        [Capability("Button count", 1)]
+        ButtonCount = 0x4E,
+
+        [Capability("Dumb hybrid", 0)]
+        DumbHybrid = 0x4F,
+
+        [Capability("Enable feedback", 0)]
+        EnableFeedback = 0x50,
+
+        [Capability("Gateway mode", 0)]
+        GatewayMode = 0x51,
+
+        [Capability("Graphic wallpod mode host", 0)]
+        GraphicWallpodModeHost = 0x52,
+
+        [Capability("Graphic wallpod mode receiver", 0)]
+        GraphicWallpodModeReceiver = 0x53,
+
+        [Capability("Group", 0)]
+        Group = 0x54,
+
+        [Capability("Local AIR settings", 0)]
+        LocalAirSettings = 0x55,
+
+        [Capability("Local AIR settings version 2", 0)]
+        LocalAirSettingsV2 = 0x56,
+
+        [Capability("Migration group member", 0)]
+        MigrationGroupMember = 0x57,
+
+        [Capability("nLight version", 1)]
+        NlightVersion = 0x58,
+
+        [Capability("Occupancy engine", 0)]
+        OccupancyEngine = 0x59,
+
+        [Capability("Dimming output", 0)]
+        OutDimming = 0x5A,
+
+        [Capability("Switched relay output", 0)]
+        OutProductSwitchedRelay = 0x5B,
+
+        [Capability("Photo eye module", 0)]
+        PhotoEyeModule = 0x5C,
+
+        [Capability("Pole noise floor value", 1)]
+        PoleNoiseFloorValue = 0x5D,
+
+        [Capability("Pole noise floor value 2", 1)]
+        PoleNoiseFloorValue2 = 0x5E,
+
+        [Capability("Repeater", 0)]
+        Repeater = 0x5F,
+
+        [Capability("Reports network mode", 0)]
+        ReportNetworkMode = 0x60,
+
+        [Capability("Scene station DX", 0)]
+        ScenestationSdx = 0x61,
+
+        [Capability("Sensed motion", 0)]
+        SensedMotion = 0x62,
+
+        [Capability("Switch API version", 1)]
+        SwitchApiVersion = 0x63,
+
+        [Capability("Supports touchless wake version 2", 0)]
+        TouchlessWakeV2 = 0x64,
+
+        [Capability("Tracker poll count", 1)]
+        TrackerPollCount = 0x65,
+
+        [Capability("Uplink backbone", 0)]
+        UplinkBackbone = 0x66,
+
+        [Capability("0-10V latch", 0)]
+        ZeroTenVLatch = 0x67,
+
+        [Capability("0-10V unlatch", 0)]
+        ZeroTenVUnLatch = 0x68,
+
+        [Capability("nLight AIR repeating", 0)]
+        nLaRepeating = 0x69,
+
+        [Capability("Outgoing message support", 0)]
+        OutgoingMessageSupport = 0x6A,
         
         /// <summary>
         /// Values from 0xFF00 up sit apart from the sequential block; 0xFF06 is not used.
@@ -273,6 +372,66 @@ namespace ZalviRen.nLight.SensorNet.Capabilities
         SupportsSuperChannels = 0xFF09,
 
         [Capability("Supports Relay And Dimmer", 0)]
-        SupportsRelayAndDimmer = 0xFF0A
+        SupportsRelayAndDimmer = 0xFF0A,
+
+        [Capability("Is Device", 0)]
+        IsDevice = 0xFF0B,
+
+        /// <summary>
+        /// Names other versions use for the identifiers above.
+        /// </summary>
+        [Capability("Occupancy Sensor", 0)]
+        Occupancy = HasOccupancySensor,
+
+        [Capability("Daylighting Sensor", 0)]
+        Photocell = HasPhotocell,
+
+        [Capability("Dimming", 0)]
+        Dimming = IsDimmable,
+
+        [Capability("Relay", 0)]
+        Relay = HasRelay,
+
+        [Capability("Switch", 0)]
+        Switch = IsSwitch,
+
+        [Capability("Switch", 0)]
+        KeypadSupport = IsSwitch,
+
+        [Capability("Has Sleep Mode", 0)]
+        SleepMode = HasSleepMode,
+
+        [Capability("Bridge", 0)]
+        Bridge = IsBridge,
+
+        [Capability("Global Broadcast Pole Count", 1)]
+        BroadcastingPoleCount = BroadcastPoleCount,
+
+        [Capability("NLight AIR API Version", 1)]
+        NlaApiVersion = NLightAirApiVersion,
+
+        [Capability("Supported Triggers Version", 1)]
+        TriggerVersion = SupportedTriggersVersion,
+
+        [Capability("Supported Effects Version", 1)]
+        EffectVersion = SupportedEffectsVersion,
+
+        [Capability("Has Microphone", 0)]
+        Microphonics = HasMicrophone,
+
+        [Capability("Downstream device support", 1)]
+        DownstreamDevice = HasDownstreamDevice,
+
+        [Capability("Supports VLC Indoor Positioning Commands", 0)]
+        IpsClusters = SupportsIps,
+
+        [Capability("Supports NLight AIR Repeater", 0)]
+        PwmRepeater = SupportsNLightAirRepeater,
+
+        [Capability("Device is intended for outdoor use", 0)]
+        OutdoorRadioLinkPlug = IsOutdoor,
+
+        [Capability("Has Combined Photocell and Literal Output", 0)]
+        PcdLZero1_0v = HasCombinedPhotocellAndLiteralOutput
     }
 }

@@ -15,6 +15,27 @@ namespace ZalviRen.nLight.SensorNet.Capabilities
 		{
 		}
 
+		/// <summary>
+		/// A one-byte value such as a pole count.
+		/// </summary>
+		public CapabilityValue(CapabilityType type, byte value)
+			: this(new CapabilityField(type), new[] { value })
+		{
+		}
+
+		/// <summary>
+		/// A flag capability, which has no value bytes.
+		/// </summary>
+		public CapabilityValue(CapabilityType type)
+			: this(new CapabilityField(type))
+		{
+		}
+
+		public CapabilityValue(CapabilityField field)
+			: this(field, new byte[0])
+		{
+		}
+
 		public CapabilityValue(CapabilityField field, byte[] value)
 		{
 			Field = field;

@@ -31,7 +31,7 @@ namespace ZalviRen.nLight.SensorNet.Channels
 			get { return _signals; }
 		}
 
-		public static string ChannelsToString(int mask)
+		public static string ChannelsToString(this int mask)
 		{
 			var sb = new StringBuilder();
 			ChannelsToString(mask, sb);

@@ -13,6 +13,15 @@ namespace ZalviRen.nLight.SensorNet.Channels
         /// </summary>
         Switch = 0x01,    // I
         Occupancy = 0x02, // II
-        Photocell = 0x03  // III
+        Photocell = 0x03, // III
+        StateRequest = 0x04,  // IV
+        SwitchEvent = 0x05,   // V
+        DALIOccupancy = 0x06, // VI
+        DALI2 = 0x07,         // VII
+
+        /// <summary>
+        /// The name other versions give the photocell signal.
+        /// </summary>
+        Daylight = Photocell
     }
 }

@@ -7,7 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using ZalviRen.nLight.Firmware;
 using ZalviRen.nLight.Ids;
-using ZalviRen.nLight.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.nLight.SensorNet.Devices;
 using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.AirEcy;
@@ -841,7 +841,7 @@ namespace ZalviRen.nLight.SensorNet.Comm
         {
             var subject = SensorNetSubject.FlasherCommissioningCurtsy;
             var dest = AccessPointId == DeviceId.RedboxConnectedId ? AccessPointId : DeviceId.BroadcastID;
-            var pkt = new SensorNetPacket(dest, AccessPointId, subject, payload: null);
+            var pkt = new SensorNetPacket(dest, AccessPointId, subject, payload: (ImmutableBinaryChunk)null);
 
 
             await SendRequestAsync(pkt, SensorNetRequestOptions.DontWaitForResponse).ConfigureAwait(false);
@@ -854,7 +854,7 @@ namespace ZalviRen.nLight.SensorNet.Comm
         {
             var subject = SensorNetSubject.FlasherCommissioningCurtsy;
             var dest = destId;
-            var pkt = new SensorNetPacket(dest, AccessPointId, subject, payload: null);
+            var pkt = new SensorNetPacket(dest, AccessPointId, subject, payload: (ImmutableBinaryChunk)null);
             await SendRequestAsync(pkt, SensorNetRequestOptions.DontWaitForResponse).ConfigureAwait(false);
         }
 
@@ -2267,10 +2267,12 @@ namespace ZalviRen.nLight.SensorNet.Comm
         /// <summary>
         /// When resetting, the method sends the reset and then polls status until metadata is
         /// pending. It then reads entries until nothing is pending. Without a reset, an access
-        /// point with nothing pending returns an empty list.
+        /// point with nothing pending returns an empty list. With useCache the access point's
+        /// metadata is read as it stands, without a reset.
         /// </summary>
-        public virtual async Task<IList<MetadataPayload>> ReadZoneMetadataAsync(bool resetMetadata = true)
+        public virtual async Task<IList<MetadataPayload>> ReadZoneMetadataAsync(bool resetMetadata = true, bool useCache = false)
         {
+            resetMetadata = resetMetadata && !useCache;
             // send reset metadata
             if (resetMetadata)
             {
@@ -2634,11 +2636,15 @@ namespace ZalviRen.nLight.SensorNet.Comm
         /// line per pole.
         /// </summary>
         public virtual async Task<GfxWallPodFile> ReadGFXWallSettingsAsync(bool isGFX, DeviceId deviceId, int poleCount,
-            bool returnDefaultOnFail = false)
+            bool returnDefaultOnFail = false, bool setDefaultIfNecessary = false)
         {
             _responseFile.Clear();
             var destinationId = deviceId;
             var response = await FileOperations(destinationId, 0, GfxCommand.FileOpenForRead, true);
+            // With setDefaultIfNecessary a device without a readable file gets the default line
+            // of every pole instead of an error.
+            if (response.IsNack && setDefaultIfNecessary)
+                return GetWallPodList(isGFX, GfxWallPodFile.FromBytes(new byte[2], isGFX), poleCount);
             if (response.IsNack)
                 throw new SensorNetCommException($"Failed to open the file: {VirtualDeviceFile}");
             response = await FileOperations(destinationId, 0, GfxCommand.FileSize, true);

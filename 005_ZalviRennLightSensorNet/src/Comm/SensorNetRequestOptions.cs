@@ -15,6 +15,21 @@ namespace ZalviRen.nLight.SensorNet.Comm
         AllowMismatchedIds = 0x04,
         FiveSecondTimeout = 0x08,
         SixtySecondTimeout = 0x10,
-        TenSecondTimeout = 0x20
+        TenSecondTimeout = 0x20,
+        AllowRepeat = 0x40,
+        UniqueResponse = 0x80,
+        AcceptAckAsFinalResponse = 0x100,
+        KeepOpenOnAddressNack = 0x200,
+        ScanCompletedForJotAddition = 0x400,
+        WaitForValidPacket = 0x800,
+        AttemptOnce = 0x1000,
+
+        /// <summary>
+        /// Names other versions use: not waiting for (or reading) the reply, and the default
+        /// five-second reply timeout.
+        /// </summary>
+        IgnoreResponse = DontWaitForResponse,
+        DontReadResponse = DontWaitForResponse,
+        DefaultPacketTimeout = FiveSecondTimeout
     }
 }

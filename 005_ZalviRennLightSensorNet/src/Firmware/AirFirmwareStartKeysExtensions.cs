@@ -1,4 +1,3 @@
-using ZalviRen.nLight.SensorNet.Payloads;
 
 namespace ZalviRen.nLight.SensorNet.Firmware
 {

@@ -10,6 +10,14 @@ namespace ZalviRen.nLight.SensorNet.Health
     {
         None = 0,
         Standard = 1,
-        Gfx = 1 << 1
+        Gfx = 1 << 1,
+        /// <summary>
+        /// Fields of a production device's report, the standard fields.
+        /// </summary>
+        Production = Standard,
+        /// <summary>
+        /// Fields of a pilot device's report (under 2 bytes, so none of the standard fields).
+        /// </summary>
+        Pilot = 1 << 2
     }
 }

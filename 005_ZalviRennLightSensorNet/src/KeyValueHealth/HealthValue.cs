@@ -1,5 +1,4 @@
 using System;
-using ZalviRen.nLight.SensorNet.Core;
 
 namespace ZalviRen.nLight.SensorNet.KeyValueHealth
 {

@@ -44,13 +44,13 @@ namespace ZalviRen.nLight.SensorNet.Packets
 		/// <summary>
 		///     Returns true if the <see cref="SensorNetSubject" /> represents an ACK of any kind.
 		/// </summary>
-		public static bool IsAck(SensorNetSubject subject)
+		public static bool IsAck(this SensorNetSubject subject)
 		{
 			SensorNetSubject requestSubj;
 			return (subject == SensorNetSubject.Ack) || IsSpecialAck(subject, out requestSubj);
 		}
 
-		public static bool HasSpecialAck(SensorNetSubject requestSubj, out SensorNetSubject ack)
+		public static bool HasSpecialAck(this SensorNetSubject requestSubj, out SensorNetSubject ack)
 		{
 			ack = GetAck(requestSubj);
 
@@ -62,7 +62,7 @@ namespace ZalviRen.nLight.SensorNet.Packets
 		/// A reverse lookup through the map. It returns the first request whose special ack
 		/// matches. On a miss, requestSubj is set to GlobalBroadcast only as a placeholder.
 		/// </summary>
-		public static bool IsSpecialAck(SensorNetSubject ack, out SensorNetSubject requestSubj)
+		public static bool IsSpecialAck(this SensorNetSubject ack, out SensorNetSubject requestSubj)
 		{
 			if (ack != SensorNetSubject.Ack)
 			{

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using ZalviRen.nLight.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Utils.Bits;
 
 namespace ZalviRen.nLight.SensorNet.Packets

@@ -9,6 +9,8 @@ namespace ZalviRen.nLight.SensorNet.Settings
     {
         Step = 1,
         Min = 10,
-        Max = 120
+        Max = 120,
+        Ten = Min,
+        OneHundredTwenty = Max
     }
 }

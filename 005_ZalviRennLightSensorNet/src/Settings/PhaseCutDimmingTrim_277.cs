@@ -9,6 +9,8 @@ namespace ZalviRen.nLight.SensorNet.Settings
     {
         Step = 1,
         Min = 10,
-        Max = 277
+        Max = 277,
+        Ten = Min,
+        TwoHundredSeventySeven = Max
     }
 }

@@ -22,6 +22,8 @@ namespace ZalviRen.nLight.SensorNet.Settings
         SixHours = 12,
         NineHours = 13,
         TwelveHours = 14,
-        Never = 15
+        Never = 15,
+        NoExpiration = Never,
+        PermanentScene = Never
     }
 }

@@ -19,6 +19,12 @@ namespace ZalviRen.nLight.SensorNet.Settings
         AduraGroup = 0x0020,
         Array = 0x0040,
         BitArray = Array | BitMask,
-        Color = 0x0080
+        Color = 0x0080,
+        /// <summary>
+        /// The value is signed and ranges over Start..Stop; with MultipleOfStep it must also be
+        /// a multiple of Step.
+        /// </summary>
+        Signed = 0x0100,
+        MultipleOfStep = 0x0200
     }
 }

@@ -124,5 +124,14 @@ namespace ZalviRen.nLight.SensorNet.Settings
         /// All setting protection related grouped into the protection category
         /// </summary>
         ProtectionCategory = 0x00400000,
+
+        /// <summary>
+        /// Names of other versions for the flags above. StandardAndMasterSetting is the
+        /// scene-eligible mask: any of its bits makes a field scene-eligible.
+        /// </summary>
+        Master = MasterSetting,
+        Global = GlobalSetting,
+        HasDefaultSetting = HasDefaultOption,
+        StandardAndMasterSetting = SceneEligible,
     }
 }

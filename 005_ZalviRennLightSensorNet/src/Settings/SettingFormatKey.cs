@@ -4,7 +4,6 @@ using System.Linq;
 using ZalviRen.Utils;
 using ZalviRen.Utils.Collections;
 using ZalviRen.nLight.SensorNet.Capabilities;
-using ZalviRen.nLight.SensorNet.Messages.Switch;
 using ZalviRen.nLight.SensorNet.Status;
 using ZalviRen.nLight.SensorNet.Packets;
 

@@ -6,7 +6,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
     /// </summary>
     public class SettingOption
     {
-        public SettingOption(int binaryValue, string text, string description)
+        public SettingOption(int binaryValue, string text, string description = null)
         {
             BinaryValue = binaryValue;
             Text = text;
@@ -17,7 +17,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
         /// Marks the option as a range value even when rangeValue is 0. Value then returns
         /// RangeValue, while BinaryValue still keeps the encoded value.
         /// </summary>
-        public SettingOption(int binaryValue, string text, int rangeValue, string description)
+        public SettingOption(int binaryValue, string text, int rangeValue, string description = null)
         : this(binaryValue, text, description)
         {
             RangeValue = rangeValue;

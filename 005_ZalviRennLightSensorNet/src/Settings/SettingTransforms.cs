@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using ZalviRen.nLight.SensorNet.Settings;
-using ZalviRen.nLight.SensorNet.Tracking;
-using ZalviRen.nLight.SensorNet.Tracking.LowVoltage;
 using ZalviRen.Utils.Collections;
 
 namespace ZalviRen.nLight.SensorNet.Settings {

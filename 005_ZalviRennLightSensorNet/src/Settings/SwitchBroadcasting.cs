@@ -5,6 +5,8 @@ namespace ZalviRen.nLight.SensorNet.Settings
     public enum SwitchBroadcasting
     {
         Enabled = 2,
-        Disabled = 1
+        Disabled = 1,
+        BroadcastingEnabled = Enabled,
+        BroadcastingDisabled = Disabled
     }
 }

@@ -25,6 +25,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
         OneHourFifteenMin = 23,
         OneHourThirtyMin = 24,
         OneHourFortyFiveMin = 25,
-        TwoHours = 26
+        TwoHours = 26,
+        Time5Minutes = FiveMin
     }
 }

@@ -10,6 +10,11 @@ namespace ZalviRen.nLight.SensorNet.Status
     {
         None = 0,
         Debug = 0x0001,
-        DisplayAsPole2 = 0x0002
+        DisplayAsPole2 = 0x0002,
+        DebugField = Debug,
+        /// <summary>
+        /// Relay (jumper input) status fields, which are shown as pole 2.
+        /// </summary>
+        IsRelayStatus = DisplayAsPole2
     }
 }

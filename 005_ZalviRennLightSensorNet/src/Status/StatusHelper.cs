@@ -460,6 +460,7 @@ namespace ZalviRen.nLight.SensorNet.Status
                 new StatusField(StatusIdentifier.BTStatus,StatusType.BLEPacketACK,               "Packet received, DEST address OK",                         0, 3, 1, StatusDataType.Bool, StatusFieldFlags.None),
                 new StatusField(StatusIdentifier.BTStatus,StatusType.BLEPacketNACK,              "Packet recevied, DEST address unknown, or discovery in progress",0, 4, 1, StatusDataType.Bool, StatusFieldFlags.None),
                 new StatusField(StatusIdentifier.BTStatus,StatusType.BLEMasterAuthenticated,     "Connected BLE master is authenticated",                    0, 5, 1, StatusDataType.Bool, StatusFieldFlags.None),
+                new StatusField(StatusIdentifier.BTStatus,StatusType.LastPacketStatus,           "Last packet status (1 ACK, 2 NACK)",                       0, 3, 2, StatusDataType.UInt, StatusFieldFlags.None),
                 
                 new StatusField(StatusIdentifier.VLPStatus,StatusType.NA,                        "VLP command was received",                                 0, 0, 1, StatusDataType.Bool, StatusFieldFlags.Debug),
                 new StatusField(StatusIdentifier.VLPStatus,StatusType.NA,                        "VLP locked",                                               0, 1, 1, StatusDataType.Bool, StatusFieldFlags.Debug),

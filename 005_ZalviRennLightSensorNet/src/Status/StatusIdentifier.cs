@@ -36,6 +36,8 @@ namespace ZalviRen.nLight.SensorNet.Status
         PowerSense = 0x18,
         HomeDepot = 0x19,
         HomeDepotSender = 0x1A,
+        DrataVia = HomeDepot,
+        DrataViaSender = HomeDepotSender,
         VoltageData = 0x1B,
         PsenseBits = 0x1C,
         DimOutputInfo = 0x1D,
@@ -82,5 +84,11 @@ namespace ZalviRen.nLight.SensorNet.Status
         OccupancyNoTimer = 0x3D,
         OccupancySensor = 0x3E,
         OccupancyTrackingNoTimer = 0x3F,
+        BinaryInput = 0x40,
+        CustomStatus1 = 0x41,
+        ExternalSensorOnline = 0x42,
+        InputVoltage = 0x43,
+        PhotocellInstallationStatus = 0x44,
+        VertexOnline = 0x45,
     };
 }

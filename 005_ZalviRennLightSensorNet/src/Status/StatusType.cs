@@ -90,6 +90,9 @@ namespace ZalviRen.nLight.SensorNet.Status
         HomeDepotIdNumber = 55,
         HomeDepotSensedPower = 56,
         HomeDepotState = 57,
+        DrataViaIdNumber = HomeDepotIdNumber,
+        DrataViaSensedPower = HomeDepotSensedPower,
+        DrataViaState = HomeDepotState,
         HopLayer = 58,        
         Inhibit_count = 59,
         InputVoltageError = 60,
@@ -200,5 +203,25 @@ namespace ZalviRen.nLight.SensorNet.Status
         VoltageSenseDataBits = 157,        
         VoltageTooLow = 158,
         WifiRssi = 159,
+        LastPacketStatus = 160,
+        UsurpIsBusy = 161,
+        BluetoothSignalRssi = 162,
+        ActivateCommissioningMode = 163,
+        DimLevel = 164,
+        DimmingPole = 165,
+        Float = 166,
+        OnOff = 167,
+        SwitchState = 168,
+
+        /// <summary>
+        /// Names other versions use for the values above.
+        /// </summary>
+        IsDiscovering = DiscoveryInProgress,
+        HasPassedSelfTest = SelfTestOK,
+        IsBluetoothClientConnected = BLEMasterConnected,
+        IsBluetoothClientAuthenticated = BLEMasterAuthenticated,
+        LastRequestAck = BLEPacketACK,
+        OutputDimmingLevel = DimmingOutput,
+        LightLevel = MeasuredLight,
     }
 }

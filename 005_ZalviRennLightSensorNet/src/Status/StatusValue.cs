@@ -7,7 +7,7 @@ using System.Linq;
 
 using System.Reflection;
 
-using ZalviRen.nLight.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Utils;
 using ZalviRen.Utils.Bits;
 using ZalviRen.Utils.Collections;
@@ -635,7 +635,7 @@ namespace ZalviRen.nLight.SensorNet.Status
             }
         }
 
-        static readonly Logging.ILog Log = Logging.LogProvider.For<StatusValueCollection>();
+        static readonly ILog Log = LogProvider.For<StatusValueCollection>();
 
         public void Parse(string statusHex, bool checkForDuplicates = false)
         {

@@ -112,6 +112,9 @@ namespace ZalviRen.nLight.SensorNet.TriggerEffect
 				case EffectType.SceneButtonPressedV2:
 					bindings.Add(new EffectConfigBinding(EffectConfiguration.PresetSceneIndex, 0));
 					break;
+				case EffectType.PresetSceneDeviceControlled:
+					bindings.Add(new EffectConfigBinding(EffectConfiguration.ParameterMapRecallValue, 0));
+					break;
 			}
 
 			return bindings;

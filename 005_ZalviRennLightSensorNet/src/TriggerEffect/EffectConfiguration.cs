@@ -43,5 +43,7 @@ namespace ZalviRen.nLight.SensorNet.TriggerEffect
         SettingsString = 0x0D,
         [EffectConfig(1)]
         PresetSceneIndex = 0x0E,
+        [EffectConfig(1)]
+        ParameterMapRecallValue = 0x0F,
     }
 }

@@ -33,6 +33,21 @@ namespace ZalviRen.nLight.SensorNet.TriggerEffect
         /// This is a separate code from SceneButtonPressed (0x13). Both values stay defined side by
         /// side.
         /// </summary>
-        SceneButtonPressedV2 = 0x14
+        SceneButtonPressedV2 = 0x14,
+        PresetSceneActive = 0x15,
+        PresetSceneDeviceControlled = 0x16,
+        SwitchControlEnableDisable2 = 0x17,
+        GenericSoundLoop = 0x18,
+        PlayTrackWhenOccupied = 0x19,
+
+        /// <summary>
+        /// Names other versions use: the wall pod (room) effect and the scene button (zone)
+        /// effects.
+        /// </summary>
+        CombinedWallPod = CombinedWallPodEffect,
+        RoomEffect = CombinedWallPodEffect,
+        ScenePressed = SceneButtonPressed,
+        ScenePressedV2 = SceneButtonPressedV2,
+        ZoneEffect = SceneButtonPressedV2
     };
 }

@@ -1,5 +1,5 @@
 using ZalviRen.nLight.SensorNet.Packets;
-using ZalviRen.nLight.SensorNet.Packets.KeyValueParser;
+using static ZalviRen.nLight.SensorNet.Packets.KeyValueParser;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
 using System;
 using System.Collections.Generic;

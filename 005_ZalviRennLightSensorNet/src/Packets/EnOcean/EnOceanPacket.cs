@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ZalviRen.nLight.Ids;
-using ZalviRen.nLight.Ids.Enums;
 
 namespace ZalviRen.nLight.SensorNet.Packets.EnOcean
 {

@@ -2,16 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZalviRen.nLight.SensorNet.Capabilities;
-using ZalviRen.nLight.SensorNet.Common;
-using ZalviRen.nLight.SensorNet.Control;
 using ZalviRen.nLight.SensorNet.Settings;
-using ZalviRen.nLight.Sensors;
-using ZalviRen.nLight.Sensors.Processors;
 using ZalviRen.Utils.Bits;
 using ZalviRen.Utils.Collections;
-using ZalviRen.Utils.State;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
-using ZalviRen.nLight.SensorNet.Api;
 
 namespace ZalviRen.nLight.SensorNet.Packets.Metadata {
 	public class CapabilitiesPayload : ImmutableBinaryChunk {
@@ -195,7 +189,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Metadata {
 
 				// Capabilities that used to be inferred w/ independent strategies are
 				// hard-coded for various pre-IDKD firmwares.
-				List<CapabilityField> legacyCapabilitiesFromSetting = currentSettings.SettingFormatKey.LegacyCapabilities;
+				var legacyCapabilitiesFromSetting = currentSettings.SettingFormatKey.LegacyCapabilities;
 				foreach(var legacyCapability in legacyCapabilitiesFromSetting) {
 					values.Add(new CapabilityValue(legacyCapability));
 				}

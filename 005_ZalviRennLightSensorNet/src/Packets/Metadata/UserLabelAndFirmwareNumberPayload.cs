@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZalviRen.nLight.SensorNet.Firmwares;
 using ZalviRen.Utils.Collections;
 
 namespace ZalviRen.nLight.SensorNet.Packets.Metadata {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
-using ZalviRen.nLight.Exceptions;
 using ZalviRen.nLight.Ids;
 using ZalviRen.Utils.Bits;
 

@@ -32,7 +32,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Redbox
         }
 
         [CLSCompliant(false)]
-        public static GroupTableRequestPayload FromValues(ushort offset, byte requestedLength, byte[] data)
+        public static GroupTableRequestPayload FromValues(ushort offset, byte requestedLength, byte[] data = null)
         {
             // Only the requested length is limited to 30; the length of data is not checked.
             if (requestedLength > MaxChunkLength)

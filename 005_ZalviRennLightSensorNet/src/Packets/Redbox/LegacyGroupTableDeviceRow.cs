@@ -2,7 +2,6 @@ namespace ZalviRen.nLight.SensorNet.Packets.Redbox
 {
     using System;
     using ZalviRen.nLight.Ids;
-    using ZalviRen.nLight.SensorNet.Crypto.Extensions;
     using ZalviRen.Utils.Iteration;
 
     /// <summary>

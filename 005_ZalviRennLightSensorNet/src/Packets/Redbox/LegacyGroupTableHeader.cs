@@ -3,7 +3,6 @@ namespace ZalviRen.nLight.SensorNet.Packets.Redbox
     using System;
     using ZalviRen.nLight.Ids;
     using ZalviRen.Utils.Iteration;
-    using ZalviRen.nLight.SensorNet.Crypto.Extensions;
 
     /// <summary>
     /// A 21-byte header row made of row index 0, a 2-byte coordinator alias, 14 zero bytes, a

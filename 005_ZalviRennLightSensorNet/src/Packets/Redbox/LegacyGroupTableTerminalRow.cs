@@ -3,7 +3,6 @@ namespace ZalviRen.nLight.SensorNet.Packets.Redbox
     using System;
     using ZalviRen.nLight.SensorNet.Redbox;
     using ZalviRen.Utils.Iteration;
-    using ZalviRen.nLight.SensorNet.Crypto.Extensions;
 
     /// <summary>
     /// A 21-byte terminal row made of the index, a 2-byte CRC, a 3-byte timestamp, 13 reserved zero

@@ -23,7 +23,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Redbox
         }
 
         public RedboxPacket(DeviceId destinationID, DeviceId sourceID, RedboxSubject subject, byte[] payload) :
-            this(destinationID: destinationID, sourceID: sourceID, subject: subject, payload: new SimpleBinaryChunk(payload))
+            this(destinationId: destinationID, sourceId: sourceID, extSubject: subject, payload: new SimpleBinaryChunk(payload))
         {
 
         }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ZalviRen.nLight.Ids;
-using ZalviRen.nLight.SensorNet.Vlc;
 
 namespace ZalviRen.nLight.SensorNet.Packets.Repeater
 {

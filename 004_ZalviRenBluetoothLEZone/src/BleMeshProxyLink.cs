@@ -6,7 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone.Comm;
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.Utils.Bits;
 using ZalviRen.Utils.Collections.Async;
@@ -405,7 +405,7 @@ namespace ZalviRen.BluetoothLE.Zone
                         {
                             //Increment SequenceNumber for every Network Pdu sent
                             if (attempt > 0)
-                                networkPdu.IncrementSequenceNumber(ref _sequenceNumber);
+                                networkPdu.IncrementSequenceNumber(out _sequenceNumber);
 
                             await SendNetworkPduAsync(networkPdu, pduType).ConfigureAwait(false);
                             Log.Debug($"   SendRequestAsync: Is last segment #{networkPdu.TransportPdu.CurrentSegment == networkPdu.TransportPdu.TotalSegments}");

@@ -8,7 +8,7 @@ namespace ZalviRen.BluetoothLE.Zone
 	/// <summary>
 	/// Represents Halo Zone BT status.
 	/// </summary>
-	public class BtStatus
+	public class BtStatus : IBtStatusCharacteristic
 	{
 		private StatusValueCollection _statusValues;
 
@@ -61,6 +61,23 @@ namespace ZalviRen.BluetoothLE.Zone
 			}
 
 			return new BtStatus(statusValues, lastSubject);
+		}
+
+		/// <summary>
+		/// Parses the specified rawData into this instance, as the links read a status
+		/// notification.
+		/// </summary>
+		/// <param name="rawData">Raw data.</param>
+		/// <exception cref="ArgumentException">The data is not in the status format.</exception>
+		void IBtStatusCharacteristic.Parse(byte[] rawData)
+		{
+			var parsed = Parse(rawData);
+
+			if (parsed == null)
+				throw new ArgumentException("Status characteristic is not in the status format");
+
+			LastSubject = parsed.LastSubject;
+			_statusValues = parsed._statusValues;
 		}
 
 		private bool GetBool(StatusType statusType)

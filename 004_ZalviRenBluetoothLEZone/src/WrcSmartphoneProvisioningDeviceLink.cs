@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone.Comm;
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.BluetoothLE.Zone.Security;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.Utils.Bits;
@@ -15,7 +15,7 @@ namespace ZalviRen.BluetoothLE.Zone
     /// </summary>
     public class WrcSmartphoneProvisioningDeviceLink : BleMeshProxyLink
     {
-        private static readonly Logging.ILog Log = Logging.LogProvider.For<WrcSmartphoneProvisioningDeviceLink>();
+        private static readonly ILog Log = LogProvider.For<WrcSmartphoneProvisioningDeviceLink>();
 
         /// <summary>
         /// The key exchange service characteristic attributes

@@ -1,7 +1,9 @@
 using ZalviRen.nLight;
+using ZalviRen.nLight.Ids;
 using ZalviRen.nLight.SensorNet.Capabilities;
 using ZalviRen.nLight.SensorNet.Channels;
 using ZalviRen.nLight.SensorNet.Packets.Metadata;
+using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.nLight.SensorNet.Scenes;
 using ZalviRen.nLight.SensorNet.Settings;
@@ -27,7 +29,7 @@ namespace ZalviRen.BluetoothLE.Zone
 		/// class.
 		/// </summary>
 		/// <param name="deviceId">The device identifier.</param>
-		public ZoneDevice(string deviceId)
+		public ZoneDevice(DeviceId deviceId)
 		{
 			DeviceId = deviceId;
 		}
@@ -35,7 +37,7 @@ namespace ZalviRen.BluetoothLE.Zone
 		/// <summary>
 		/// Gets the device identifier (BLE specific).
 		/// </summary>
-		public string DeviceId { get; private set; }
+		public DeviceId DeviceId { get; private set; }
 
 		/// <summary>
 		/// Gets or sets the user label and firmware number.
@@ -129,7 +131,22 @@ namespace ZalviRen.BluetoothLE.Zone
 		/// <summary>
 		/// Gets or sets the global settings payloads.
 		/// </summary>
-		public List<GlobalSettingsPayload> GlobalSettings { get; set; } = new List<GlobalSettingsPayload>();
+		public List<WideBitmaskChannelPayload> GlobalSettings { get; set; } = new List<WideBitmaskChannelPayload>();
+
+		/// <summary>
+		/// Gets or sets the air local settings payloads, one per pole.
+		/// </summary>
+		public List<WideBitmaskChannelPayload> AirLocalSettings { get; set; } = new List<WideBitmaskChannelPayload>();
+
+		/// <summary>
+		/// Gets or sets the firmware version payload.
+		/// </summary>
+		public VersionValuePayload VersionValuePayload { get; set; }
+
+		/// <summary>
+		/// Gets or sets the manufacture block payload.
+		/// </summary>
+		public ManufacturingBlockPayload ManufactureBlockPayload { get; set; }
 
 		/// <summary>
 		/// Gets or sets the wallpod button modes.
@@ -299,6 +316,31 @@ namespace ZalviRen.BluetoothLE.Zone
                 return DefaultSettingsPayload.HasButtonActionValue ||
                        HasCapability(CapabilityType.ButtonCount);
             }
+		}
+
+		/// <summary>
+		/// Gets a value indicating whether this instance reports a UTS API version, which selects
+		/// the graphic wallpod file layout.
+		/// </summary>
+		public bool HasUtsApiVersion
+		{
+			get { return HasCapability(CapabilityType.UtsApiVersion); }
+		}
+
+		/// <summary>
+		/// Gets a value indicating whether this instance can be curtsied (identified).
+		/// </summary>
+		public bool CanCurtsy
+		{
+			get { return HasCapability(CapabilityType.SupportsCurtsy); }
+		}
+
+		/// <summary>
+		/// Gets a value indicating whether this instance is a dimming photocell.
+		/// </summary>
+		public bool IsDimmablePhotocell
+		{
+			get { return IsDimmable && HasPhotocell; }
 		}
 
 		/// <summary>

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 
 using ZalviRen.Foundation.BluetoothLE;
-using ZalviRen.Utils.EventArguments;
+using ZalviRen.nLight.Ids;
 using ZalviRen.Utils.Bits;
 
 
@@ -21,19 +21,28 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
     [Flags]
     public enum AccessPointFlags : short
     {
+        None = 0x00,
         ZoneError = 0x01,
+        ErrorOccurred = ZoneError,
+        Abnormal = ZoneError,
+        HasErrors = ZoneError,
         Discovering = 0x02,
-        CustomPin = 0x04
+        Discovery = Discovering,
+        IsInDiscoveryState = Discovering,
+        CustomPin = 0x04,
+        PinSet = CustomPin,
+        PinIsSet = CustomPin,
+        AccessPointPinIsSet = CustomPin
     }
 
     public class AccessPointZoneData
     {
         public DateTime LastUpdated { get; private set; }
 
-        public int FormatVersion { get; private set; }
+        public ScanResponseFormat FormatVersion { get; protected set; }
         public int DeviceCount { get; private set; }
         public double SecondsSinceLastSwExert { get; private set; }
-        public string SerialId { get; private set; }
+        public DeviceId SerialId { get; private set; }
         public AccessPointFlags AccessPointFlags { get; private set; }
         public string RoomLabel { get; private set; }
 
@@ -41,14 +50,22 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         {            
             LastUpdated = lastUpdated;
 
-            FormatVersion = formatVersion;
+            FormatVersion = (ScanResponseFormat)formatVersion;
 
             DeviceCount = deviceCount;
             SecondsSinceLastSwExert = secondsSinceExert;
-            SerialId = serialId;
+            SerialId = new DeviceId(serialId);
             AccessPointFlags = accessPointFlags;
             RoomLabel = roomLabel;
 
+        }
+
+        /// <summary>
+        /// Base of the format-specific scan responses; the counts and flags keep their defaults.
+        /// </summary>
+        protected AccessPointZoneData(DateTime lastUpdated, string serialId, ScanResponseFormat formatVersion)
+            : this(lastUpdated, (int)formatVersion, serialId: serialId)
+        {
         }
 
         public static AccessPointZoneData Parse(BleDeviceBase device)

@@ -4,20 +4,19 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
 using ZalviRen.Foundation.BluetoothLE;
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 using System.Text;
 using ZalviRen.BluetoothLE.Zone.Security;
 using ZalviRen.Utils.Bits;
 using ZalviRen.Utils.Validation;
 using ZalviRen.Utils.Collections;
 using ZalviRen.Utils.Collections.Async;
-using ZalviRen.Utils.Security;
-using ZalviRen.Utils.Security.Encription;
 using static ZalviRen.WRC.Core.Helpers.SegmentationAlgorithm;
 using ZalviRen.WRC.Core.Helpers;
 using ZalviRen.Utils;
 using ZalviRen.WRC.Core;
 using static ZalviRen.WRC.Core.ProvisioningStartPdu;
+using static ZalviRen.WRC.Core.ImmutableProvisioningPdu;
 
 namespace ZalviRen.BluetoothLE.Zone.Comm
 {

@@ -1,4 +1,5 @@
 using System;
+using ZalviRen.nLight.Ids;
 
 namespace ZalviRen.BluetoothLE.Zone.Comm
 {
@@ -8,14 +9,14 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
     //
     public class DeviceDiscoveryEventArgs : EventArgs
     {
-        public string DestinationID { get; set; }
+        public DeviceId DestinationID { get; set; }
         public string ModelName { get; set; }
         public string DeviceLabel { get; set; }
 
         /// <summary>
         /// Label and model default to empty strings, which Message treats the same as null.
         /// </summary>
-        public DeviceDiscoveryEventArgs(string destinationID, string deviceLabel = "", string modelName = "")
+        public DeviceDiscoveryEventArgs(DeviceId destinationID, string deviceLabel = "", string modelName = "")
         {
             DestinationID = destinationID;
             ModelName = modelName;
@@ -32,7 +33,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             {
                 if (String.IsNullOrEmpty(DeviceLabel) && String.IsNullOrEmpty(ModelName))
                 {
-                    return DestinationID;
+                    return DestinationID.ToString();
                 }
                 else if (String.IsNullOrEmpty(ModelName) && !String.IsNullOrEmpty(DeviceLabel))
                 {

@@ -5,12 +5,10 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 
 using ZalviRen.Foundation.BluetoothLE;
-using ZalviRen.Utils.Components;
 using ZalviRen.Utils.Logging;
 using ZalviRen.Utils.Bits;
 using ZalviRen.Utils.Collections.Async;
 
-using ZalviRen.nLight.Bluetooth.Common;
 using ZalviRen.nLight.SensorNet.Comm;
 using ZalviRen.nLight.SensorNet.Packets;
 using System.Collections.Concurrent;

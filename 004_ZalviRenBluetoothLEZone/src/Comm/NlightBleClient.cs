@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Foundation;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.nLight.Ids;
@@ -12,7 +12,6 @@ using ZalviRen.nLight.SensorNet.Capabilities;
 using ZalviRen.nLight.SensorNet.Comm;
 using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.Metadata;
-using ZalviRen.nLight.SensorNet.Packets.NlightNativePackets.Helpers;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.nLight.SensorNet.Scenes;
 using ZalviRen.nLight.SensorNet.Status;
@@ -108,7 +107,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             // communicate; a signal sent before ExpectEvent is set up would not reach this await.
             AuthenticationFuture = new AutoResettingFuture<object>();
             Task<object> expectEventTask = AuthenticationFuture.ExpectEvent();
-            await BtLink.Connect(maxAttempts: 3).ConfigureAwait(false);
+            await BtLink.Connect(connectionAttempts: 3).ConfigureAwait(false);
             // Resolves with the PostConnectAsync payload from OnCommunicationStateChanged; null
             // means authentication failed.
             var securityHandshakePayload = await expectEventTask.ConfigureAwait(false);

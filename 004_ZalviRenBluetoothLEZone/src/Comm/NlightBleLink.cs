@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.nLight.SensorNet.Comm;
 using ZalviRen.nLight.SensorNet.Packets;
@@ -53,7 +53,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         
         protected virtual void OnStatusNotify(byte[] rawData)
         {
-            BtStatus status = new BtStatus();
+            IBtStatusCharacteristic status = new BtStatus();
 
             try
             {

@@ -5,30 +5,24 @@ using System.Threading;
 using System.Threading.Tasks;
 using ZalviRen.nLight.SensorNet.Comm;
 using ZalviRen.Utils.Threading;
-using ZalviRen.nLight.Data;
 using ZalviRen.nLight.Ids;
-using ZalviRen.nLight.SensorNet.Addressing;
 using ZalviRen.nLight.SensorNet.Capabilities;
-using ZalviRen.nLight.SensorNet.CustomObjects;
 using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Redbox;
 using ZalviRen.Foundation;
-using ZalviRen.nLight.SensorNet.Airlocal;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.Utils.Bits;
 using ZalviRen.nLight.SensorNet;
 using System.Runtime.InteropServices;
-using ZalviRen.nLight.Communications;
-using ZalviRen.nLight.Data.UpgradePackage;
 using ZalviRen.nLight.SensorNet.Packets.Metadata;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
-using ZalviRen.nLight.SensorNet.Packets.Settings.Redbox;
 using ZalviRen.nLight.SensorNet.TriggerEffect;
 using ZalviRen.Utils.XModem;
 using LegacyGroupTable = ZalviRen.nLight.SensorNet.Redbox.LegacyGroupTable;
 using ZalviRen.Foundation.BluetoothLE;
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.nLight.SensorNet.KeyValueHealth;
+using ZalviRen.nLight.SensorNet.Settings;
 
 namespace ZalviRen.BluetoothLE.Zone.Comm
 {
@@ -376,7 +370,8 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         {
             ProvisionedLowPowerDevices = 0,
             UnprovisionedLowPowerDevices = 1,
-            BLEDevices = 2
+            BLEDevices = 2,
+            LocalGroup = 3
         }
 
         public virtual async Task SetAllowNetworkingAsync(bool allowNetworking)
@@ -454,7 +449,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
                 cancelToken.ThrowIfCancellationRequested();
 
                 // Wait 10 seconds for a response, resend packet if we didn't receive a response in the time-frame
-                var resp = await BtLink.WaitForXModemPacket(timeout: 10000).ConfigureAwait(false);
+                var resp = await BtLink.WaitForXModemPacket(timeoutMs: 10000).ConfigureAwait(false);
                 if (resp != null)
                 {
                     sequentialTimeoutCount = 0;
@@ -675,6 +670,108 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             var wakeupPacket = new RedboxPacket(AccessPointId, AccessPointId, RedboxSubject.WakeupLowPowerDevices, new byte[] { (byte)mode });
             var response = await SendRequestAsync(wakeupPacket, SensorNetRequestOptions.AllowRepeat).ConfigureAwait(false);
             return !response.IsNack;
+        }
+
+        /// <summary>
+        /// Restores the factory settings of a device, RF settings included.
+        /// </summary>
+        public virtual Task FactoryResetAsync(DeviceId deviceId)
+        {
+            return RestoreFactorySettingsAsync(deviceId);
+        }
+
+        /// <summary>
+        /// Restores the factory settings of a device, trying up to three times when the device
+        /// does not answer. Returns false when every attempt went unanswered.
+        /// </summary>
+        public virtual async Task<bool> RestoreFactorySettingsWithRetriesAsync(DeviceId deviceId)
+        {
+            const int maxAttempts = 3;
+            for (var attempt = 1; attempt <= maxAttempts; attempt++)
+            {
+                try
+                {
+                    await RestoreFactorySettingsAsync(deviceId).ConfigureAwait(false);
+                    return true;
+                }
+                catch (NoPacketResponseReceivedException)
+                {
+                    Log.Info($"No answer to factory reset of {deviceId} (attempt {attempt}/{maxAttempts})");
+                }
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Pings a device with the default ping requirements, allowing one failure.
+        /// </summary>
+        public virtual Task<PingResults> GetPingResults(DeviceId deviceId)
+        {
+            return Ping(deviceId, 1, null);
+        }
+
+        /// <summary>
+        /// Writes one changed value into the device's master settings. Returns false when the
+        /// device does not answer or has no such setting.
+        /// </summary>
+        public virtual async Task<bool> UpdateMasterSetting(DeviceId deviceId, SettingValue value)
+        {
+            try
+            {
+                var settings = ReplaceSettingValue(await ReadMasterSettingsAsync(deviceId).ConfigureAwait(false), value);
+                if (settings == null)
+                {
+                    return false;
+                }
+
+                await WriteMasterSettingsAsync(deviceId, settings).ConfigureAwait(false);
+                return true;
+            }
+            catch (NoPacketResponseReceivedException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Writes one changed value into the device's default settings. Returns false when the
+        /// device does not answer or has no such setting.
+        /// </summary>
+        public virtual async Task<bool> UpdateDefaultSetting(DeviceId deviceId, SettingValue value)
+        {
+            try
+            {
+                var settings = ReplaceSettingValue(await ReadDefaultSettingsAsync(deviceId).ConfigureAwait(false), value);
+                if (settings == null)
+                {
+                    return false;
+                }
+
+                await WriteDefaultSettingsAsync(deviceId, settings).ConfigureAwait(false);
+                return true;
+            }
+            catch (NoPacketResponseReceivedException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Returns the payload with the setting of the same encoding and pole replaced by the given
+        /// value, or null when the payload has no such setting.
+        /// </summary>
+        private static SettingsPayload ReplaceSettingValue(SettingsPayload payload, SettingValue value)
+        {
+            var values = payload.GetValues();
+            var index = values.FindIndex(v => v.Encoding == value.Encoding && v.PoleNumber == value.PoleNumber);
+            if (index < 0)
+            {
+                return null;
+            }
+
+            values[index] = value;
+            return SettingsPayload.FromValues(payload.Namespace, payload.SettingFormatKey, values);
         }
 
         public override async Task<ZoneDevice> DiscoverDeviceAsync(DeviceId deviceId)

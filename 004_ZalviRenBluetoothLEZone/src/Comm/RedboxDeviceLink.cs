@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.BluetoothLE.Zone.Security;
 using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.Utils.Bits;

@@ -1,5 +1,5 @@
 using System;
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 using System.Threading;
 using System.Threading.Tasks;
 using ZalviRen.Foundation.BluetoothLE;

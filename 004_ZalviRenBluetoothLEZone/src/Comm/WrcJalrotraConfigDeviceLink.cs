@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using ZalviRen.BluetoothLE.Zone.Security;
 using ZalviRen.Foundation.BluetoothLE;
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Utils.Bits;
 
 namespace ZalviRen.BluetoothLE.Zone.Comm

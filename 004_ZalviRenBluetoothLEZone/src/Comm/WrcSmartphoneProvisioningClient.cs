@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone.Comm.ClientApis;
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.Utils.Bits;
 using ZalviRen.Utils.Threading;
@@ -87,7 +87,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
 
         private WrcSmartphoneProvisioningDeviceLink SmartphoneInitBleAdapter(BleDeviceBase device, int sequenceNumber)
         {
-            return new WrcSmartphoneProvisioningDeviceLink(device, NetworkKey, ApplicationConfigurationKey, ApplicationControlKey, DeviceKey, IvIndex, sequenceNumber);
+            return new WrcSmartphoneProvisioningDeviceLink(device, IvIndex, NetworkKey, ApplicationConfigurationKey, ApplicationControlKey, DeviceKey, sequenceNumber);
         }
 
         public async Task GenerateConfigurationDevice(byte[] configurationPasscode)

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Utils.Bits;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -14,7 +14,7 @@ namespace ZalviRen.BluetoothLE.Zone.Security
     public class Aes128CtrEngine
     {
 
-        private static readonly Logging.ILog Log = Logging.LogProvider.For<Aes128CtrEngine>();
+        private static readonly ILog Log = LogProvider.For<Aes128CtrEngine>();
 
         private IBufferedCipher Cipher;
 

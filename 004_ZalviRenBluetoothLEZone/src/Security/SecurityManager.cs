@@ -1,4 +1,4 @@
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.Utils.Bits;
 using Org.BouncyCastle.Crypto.Digests;
@@ -22,7 +22,7 @@ namespace ZalviRen.BluetoothLE.Zone.Security
         /// <summary>
         /// Logger instance.
         /// </summary>
-        private static readonly Logging.ILog Log = Logging.LogProvider.For<SecurityManager>();
+        private static readonly ILog Log = LogProvider.For<SecurityManager>();
 
         /// <summary>
         /// Gets the encoding crypto stream.

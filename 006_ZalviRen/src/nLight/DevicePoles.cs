@@ -12,7 +12,7 @@ namespace ZalviRen.nLight
         /// PolesCount always starts at 0 and Devices empty; ChannelNumber is left at its default of
         /// 0.
         /// </summary>
-        public DevicePoles(int devicePoleID, int dimmingValue, bool isSceneTest = false, bool isSelected = false)
+        public DevicePoles(int devicePoleID, int dimmingValue = 100, bool isSceneTest = false, bool isSelected = false)
         {
             this.IsSceneTest = isSceneTest;
             this.DevicePoleID = devicePoleID;

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.Utils.Validation;
 using ZalviRen.WRC.Core;
-using ZalviRen.BluetoothLE.Zone.Logging;
+using ZalviRen.Utils.Logging;
 
 namespace ZalviRen.BluetoothLE.Zone.Comm.ClientApis
 {

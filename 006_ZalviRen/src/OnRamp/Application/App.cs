@@ -117,7 +117,7 @@ namespace ZalviRen.OnRamp.Application
                     Converters = new List<JsonConverter>
                     {
                         new AccessPointDeviceConverter(),
-                        new BehaviorGroupConverter(), new EnumConverter(),
+                        new BehaviorGroupConverter(), new Converters.EnumConverter(),
                         new RequestContextConverter(this), new ZoneDeviceConverter(),
                         new PresetsConverter(),
                         new ControlsConverter()

@@ -1,7 +1,6 @@
 using ZalviRen.BluetoothLE.Zone.Comm;
 
 using ZalviRen.nLight;
-using ZalviRen.nLight.SensorNet.Commands;
 using ZalviRen.nLight.SensorNet.Settings;
 
 namespace ZalviRen.OnRamp.Application

@@ -10,12 +10,15 @@ namespace ZalviRen.OnRamp.Application.BehaviorProgramming
         DaylightHarvesting,
         OccupancyVacancy,
         WallPodDimmingAdjustments,
-        OnBy
+        OnBy,
+        Occupancy = OccupancyVacancy,
+        Dimming = DimmingAdjustments
     }
 
     public enum OccupancyVacancyOnBy
     {
         Occupancy,
+        OccupancySensor = Occupancy,
         Switch
     }
 

@@ -23,7 +23,7 @@ namespace ZalviRen.OnRamp.Application.BehaviorProgramming
             {
                 // Add throws on a duplicate DeviceId, so each device id must be unique among the
                 // supported devices.
-                behaviorGroups.Add(supportedNioDevice.DeviceId, supportedNioDevice);
+                behaviorGroups.Add(supportedNioDevice.DeviceId.ToString(), supportedNioDevice);
             }
 
             //initialize the list of lists
@@ -315,7 +315,7 @@ namespace ZalviRen.OnRamp.Application.BehaviorProgramming
         {
             // The device was already added by EnsurePoleInGroup, so for dimmable devices this
             // check always passes here.
-            if (device.IsDimmable && behaviorGroup.Poles.ContainsKey(device.DeviceId))
+            if (device.IsDimmable && behaviorGroup.Poles.ContainsKey(device.DeviceId.ToString()))
             {
                 int value;
                 // Throws if the payload lacks a ChannelTimeoutMode or ChannelDimmingLevel setting.
@@ -633,7 +633,7 @@ namespace ZalviRen.OnRamp.Application.BehaviorProgramming
             var behaviorTrackerDict = new Dictionary<string, List<int>>();
             foreach (var device in devicesInZone)
             {
-                behaviorTrackerDict.Add(device.DeviceId, GetChanels(device));
+                behaviorTrackerDict.Add(device.DeviceId.ToString(), GetChanels(device));
             }
 
             return behaviorTrackerDict;

@@ -129,7 +129,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                                 // The channel is treated as deleted when any deleted-device entry
                                 // matches this device, and tracking is then suppressed for all of
                                 // its overlays in this group.
-                                isChannelDeleted = bh.DeletedDevices.Any(item => item.Key == device.DeviceId);
+                                isChannelDeleted = bh.DeletedDevices.Any(item => item.Key == device.DeviceId.ToString());
                             }
 
                             if ((!device.IsSceneSelector))
@@ -175,7 +175,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                                     // Records whether the broadcasting photocell device is
                                     // dimmable, so that fixtures tracking it apply daylight
                                     // harvesting only and are not switched by occupancy.
-                                    isDimmablePhotocell = devicesPresentInZone.FirstOrDefault(p => p.DeviceId == behaviorValues.BroadcastId && p.IsDimmable) != null;
+                                    isDimmablePhotocell = devicesPresentInZone.FirstOrDefault(p => p.DeviceId.ToString() == behaviorValues.BroadcastId && p.IsDimmable) != null;
                                 }
 
                                 OverlayBehavior(device, poleIndices, behaviorType, behaviorValues, i, isChannelDeleted, isDimmablePhotocell);
@@ -203,10 +203,10 @@ namespace ZalviRen.OnRamp.Application.Controllers
                         {
                             wallPodType = GfxWallPodType.Unused;
                         }
-                        device.GfxWallPodFileInfo.WallPods[gfxWallPodLine.WallPodIndex] = GfxWallPodLine.FromValues(gfxWallPodLine.FormatVersion, gfxWallPodLine.WallPodIndex, wallPodType, gfxWallPodLine.GetLabel(), 0);
+                        device.GfxWallPodFileInfo.WallPods[gfxWallPodLine.WallPodIndex] = GfxWallPodLine.FromValues(device.HasUtsApiVersion, gfxWallPodLine.FormatVersion, gfxWallPodLine.WallPodIndex, wallPodType, gfxWallPodLine.GetLabel(), 0);
                     }
                 }
-                device.MasterSettingsPayload = CompositeMasterSettings(device.DeviceId, device.MasterSettingsPayload, switchSettings, poleIndices, false);
+                device.MasterSettingsPayload = CompositeMasterSettings(device.DeviceId.ToString(), device.MasterSettingsPayload, switchSettings, poleIndices, false);
                 device.DefaultSettingsPayload = CompositeSettings(device.DefaultSettingsPayload, switchSettings, poleIndices);
             }
 
@@ -216,7 +216,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
             void OverlayBehavior(ZoneDevice device, List<int> poleIndices, BehaviorType behaviorType, BehaviorValues behaviorValues, int channelNumber, bool isDisableTracking, bool isDimmablePhotocell)
             {
                 var behaviorSettings = GetBehaviorSettings(behaviorType, behaviorValues, device, channelNumber, isDisableTracking, isDimmablePhotocell);
-                device.MasterSettingsPayload = CompositeMasterSettings(device.DeviceId, device.MasterSettingsPayload, behaviorSettings, poleIndices, isDisableTracking);
+                device.MasterSettingsPayload = CompositeMasterSettings(device.DeviceId.ToString(), device.MasterSettingsPayload, behaviorSettings, poleIndices, isDisableTracking);
                 device.DefaultSettingsPayload = CompositeSettings(device.DefaultSettingsPayload, behaviorSettings, poleIndices);
             }
 
@@ -249,13 +249,13 @@ namespace ZalviRen.OnRamp.Application.Controllers
                         // from OnOccupied and Override values rather than from the LED mode.
                         if (device.IsSceneSelectorSdx && poleNumber == device.PoleCount - 1)
                         {
-                            if (originalValue.Encoding == SettingType.OnOccupied || originalValue.Encoding == SettingType.Override)
+                            if (originalValue.Type == SettingType.OnOccupied || originalValue.Type == SettingType.Override)
                             {
                                 OverlaySwitch(device, new List<int> {poleNumber}, channelNumber);
                                 continue;
                             }
                         }
-                        if (originalValue.Encoding == SettingType.LedSdxMode || originalValue.Encoding == SettingType.LedSdx2Mode)
+                        if (originalValue.Type == SettingType.LedSdxMode || originalValue.Type == SettingType.LedSdx2Mode)
                         {
                             // Only poles whose LED mode is already 2 are treated as switches here;
                             // WallPodModeSettings handles the other modes.
@@ -264,7 +264,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                                 var switchSettings = GetSwitchSettings(channelNumber);
                                 var poleList = new List<int> { poleNumber };
 
-                                device.MasterSettingsPayload = CompositeMasterSettings(device.DeviceId, device.MasterSettingsPayload, switchSettings, poleList, false);
+                                device.MasterSettingsPayload = CompositeMasterSettings(device.DeviceId.ToString(), device.MasterSettingsPayload, switchSettings, poleList, false);
                                 device.DefaultSettingsPayload = CompositeSettings(device.DefaultSettingsPayload, switchSettings, poleNumber);
                             }
                         }
@@ -409,7 +409,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
 
                             if (device.CapabilitiesPayload != null && device.DefaultSettingsPayload != null)
                             {
-                                if (device.DeviceId == receptacle)
+                                if (device.DeviceId.ToString() == receptacle)
                                 {
                                     behaviorSettingsPlan[SettingType.DH_channel_override_subarea_zero] = 2; //2 = Subarea 0
                                     behaviorSettingsPlan[SettingType.DH_broadcast_position] = channelNumber;
@@ -445,7 +445,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                         }
                         else
                         {
-                            if (device.DeviceId == receptacle)
+                            if (device.DeviceId.ToString() == receptacle)
                             {
                                 behaviorSettingsPlan[SettingType.DH_channel_override_subarea_zero] = 1; //1 = subarea 1
                             }
@@ -515,7 +515,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                             if (gfxWallPodLine != null)
                             {
                                 device.GfxWallPodFileInfo.WallPods[gfxWallPodLine.WallPodIndex] =
-                                    GfxWallPodLine.FromValues(gfxWallPodLine.FormatVersion, gfxWallPodLine.WallPodIndex,
+                                    GfxWallPodLine.FromValues(device.HasUtsApiVersion, gfxWallPodLine.FormatVersion, gfxWallPodLine.WallPodIndex,
                                         GfxWallPodType.DimmingPanel,
                                         gfxWallPodLine.GetLabel(), 0);
                             }
@@ -708,7 +708,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
         private async Task<bool> ReadDeviceSettingsAsync(ZoneDevice device)
         {
             var accessPointClient = App.LastUsedClient;
-            var deviceId = device.DeviceId;
+            var deviceId = device.DeviceId.ToString();
             try
             {
                 device.DefaultSettingsPayload =
@@ -732,12 +732,12 @@ namespace ZalviRen.OnRamp.Application.Controllers
             {
                 if (await accessPointClient.WriteGFXWallpodSettingsAsync(device.DeviceId, device.GfxWallPodFileInfo).ConfigureAwait(false) == false)
                 {
-                    failedDevices.Add(device.DeviceId);
+                    failedDevices.Add(device.DeviceId.ToString());
                 }
             }
             catch (NoPacketResponseReceivedException)
             {
-                failedDevices.Add(device.DeviceId);
+                failedDevices.Add(device.DeviceId.ToString());
             }
             return failedDevices;
         }
@@ -817,7 +817,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                         {
                             continue;
                         }
-                        if (originalValue.Encoding == SettingType.LedSdxMode || originalValue.Encoding == SettingType.LedSdx2Mode)
+                        if (originalValue.Type == SettingType.LedSdxMode || originalValue.Type == SettingType.LedSdx2Mode)
                         {
                             // Only LED mode values that are not already 2 are rewritten. Indexing
                             // newValues by the value's Type throws if the plan has no such key.
@@ -863,15 +863,15 @@ namespace ZalviRen.OnRamp.Application.Controllers
                         wallPodModeSetting = GetWallPodModeSettings(true);
                     }
 
-                    var device = devicesPresent.FirstOrDefault(x => x.DeviceId == deviceKey);
+                    var device = devicesPresent.FirstOrDefault(x => x.DeviceId.ToString() == deviceKey);
                     if (device != null && (device.IsSceneSelector || device.IsNio1S))
                     {
                         if (WallPodModeSettings(ref device, device.DefaultSettingsPayload,
                             wallPodModeSetting, pole))
                         {
-                            if (!settingGroup.ContainsKey(device.DeviceId))
+                            if (!settingGroup.ContainsKey(device.DeviceId.ToString()))
                             {
-                                settingGroup.Add(device.DeviceId, device);
+                                settingGroup.Add(device.DeviceId.ToString(), device);
                             }
                         }
                     }
@@ -914,7 +914,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
             foreach (var poleDevice in aDict)
             {
                 var device = poleDevice.Value;
-                if (poles.ContainsKey(device.DeviceId) && device.IsDimmable == true)
+                if (poles.ContainsKey(device.DeviceId.ToString()) && device.IsDimmable == true)
                     device.DefaultSettingsPayload = DimSettings(device.DefaultSettingsPayload, settings);
             }
         }
@@ -991,14 +991,14 @@ namespace ZalviRen.OnRamp.Application.Controllers
             {
                 // Devices that succeeded on an earlier attempt are left out, so a retry only
                 // covers the rest.
-                if (!(previouslySuccessfulDevices.Contains(device.DeviceId)))
+                if (!(previouslySuccessfulDevices.Contains(device.DeviceId.ToString())))
                 {
                     if (device.IsSupported)
                     {
                         //removing NIO-BTs for now, they will not be supported to get behaviors (except enablement).
                         if (!device.IsNioBt && !device.IsNps80)
                         {
-                            zoneDevices.Add(device.DeviceId, device);
+                            zoneDevices.Add(device.DeviceId.ToString(), device);
                         }
                     }
                 }

@@ -57,7 +57,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                 {
                     // device is null when a behavior refers to a device not in the zone; the null
                     // access then throws and the empty catch skips that device.
-                    var device = this.devicesInZone.FirstOrDefault(dev => dev.DeviceId == poleItem.Key);
+                    var device = this.devicesInZone.FirstOrDefault(dev => dev.DeviceId.ToString() == poleItem.Key);
                     try
                     {
                         //Get supported channels list based on output, photocell, announciator
@@ -71,7 +71,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                                 controlPoleItem.ChannelNumber = groupNumber + 1;
 
                                 //Get the latest dim value for the device
-                                var poleDimmingValue = this.deviceDimmingValue.FirstOrDefault(p => p.DeviceID == device.DeviceId && p.PoleNumber == pole + 1);
+                                var poleDimmingValue = this.deviceDimmingValue.FirstOrDefault(p => p.DeviceID == device.DeviceId.ToString() && p.PoleNumber == pole + 1);
                                 // Poles with no status entry, including devices removed by the
                                 // filter in GetDeviceData, are left out of the group.
                                 if (poleDimmingValue != null)
@@ -215,7 +215,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                             // Integer division happens before Math.Abs, so the Abs has no effect
                             // on positive input.
                             poleDimValue = (poleDimValue < 5 && poleDimValue >= 0) ? 1 : (int)(Math.Abs(poleDimValue / 5) * 5);
-                            deviceDimmingValue.Add(new DimmingDeviceInfo(device.DeviceId, dimmingPole.PoleNumber, poleDimValue, state, dimmable));
+                            deviceDimmingValue.Add(new DimmingDeviceInfo(device.DeviceId.ToString(), dimmingPole.PoleNumber, poleDimValue, state, dimmable));
                             device.DimmingValue.Add(dimmingPole.PoleNumber, poleDimValue);
                         }
                     }
@@ -267,7 +267,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
             {
                 foreach (Device Zdevice in controlPoleItem.Devices)
                 {
-                    var device = devicesList.FirstOrDefault(dvc => dvc.DeviceId == Zdevice.DeviceID);
+                    var device = devicesList.FirstOrDefault(dvc => dvc.DeviceId.ToString() == Zdevice.DeviceID);
                     try
                     {
                         OnOffUpDown onOff = OnOffUpDown.TripleTap;

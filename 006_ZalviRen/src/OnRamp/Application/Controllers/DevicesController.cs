@@ -34,7 +34,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                 var devices = await App.LastUsedClient.GetZoneDevicesAsync(true, false).ConfigureAwait(false);
                 // First throws if the device id is not in the zone, and that exception is not
                 // caught here.
-                ZoneDevice zoneDevice = devices.First(d => d.DeviceId == deviceId);
+                ZoneDevice zoneDevice = devices.First(d => d.DeviceId.ToString() == deviceId);
 
                 // Dimmable devices with a photocell are skipped; GetLabels marks them as unable to
                 // identify for the same reason.
@@ -109,7 +109,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
 
                 var deviceItem = new DeviceLabel
                 {
-                    DeviceId = device.DeviceId,
+                    DeviceId = device.DeviceId.ToString(),
                     IsIdentitySupport = device.HasOutput && (!device.HasPhotocell || !device.IsDimmable),
                     Label = device.UserLabel
                 }; modelExist.Devices.Add(deviceItem);

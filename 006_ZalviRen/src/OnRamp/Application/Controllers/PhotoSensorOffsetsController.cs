@@ -58,14 +58,14 @@ namespace ZalviRen.OnRamp.Application.Controllers
 							foreach (var deviceItem in behavior.Poles) {//fixtures
 								// The sensor itself, photocell devices and devices without outputs
 								// are excluded, so only plain output fixtures are listed.
-								var device = ZoneDevices.FirstOrDefault(p => p.DeviceId != deviceBehavior.Key && !p.HasPhotocell && p.HasOutput && p.DeviceId == deviceItem.Key);
+								var device = ZoneDevices.FirstOrDefault(p => p.DeviceId.ToString() != deviceBehavior.Key && !p.HasPhotocell && p.HasOutput && p.DeviceId.ToString() == deviceItem.Key);
 								// A fixture reached through several behaviours is listed only
 								// once, with all of its poles.
-								if (device != null && !poList.Exists(p => p.DeviceId == device.DeviceId)) {
+								if (device != null && !poList.Exists(p => p.DeviceId == device.DeviceId.ToString())) {
 									for (var poleIndex = 0; poleIndex < device.PoleCount; poleIndex++) {
 										PhotosensorOffset po = new PhotosensorOffset
 										{
-											DeviceId = device.DeviceId,
+											DeviceId = device.DeviceId.ToString(),
 											DisplayName = device.ModelName + " " + device.DeviceId,
 											DeviceModelName = device.ModelName
 										};
@@ -131,12 +131,12 @@ namespace ZalviRen.OnRamp.Application.Controllers
 
 			foreach (var offsetItem in offsetChanges)
 			{
-				var device = devicesList.FirstOrDefault(dvc => { return dvc.DeviceId == offsetItem.DeviceId; });
+				var device = devicesList.FirstOrDefault(dvc => { return dvc.DeviceId.ToString() == offsetItem.DeviceId; });
 				var settings = SettingsHelper.GetDualZoneSettings(GetBinaryOffset(offsetItem.DimValue, device.DefaultSettingsPayload.GetValues().FirstOrDefault(p => p.Type == SettingType.LightLevel)));
 
 				// Devices that already succeeded in an earlier attempt are skipped and do not
 				// advance progress.
-				if (previouslySuccessfulDevices != null && !previouslySuccessfulDevices.Contains(device.DeviceId))
+				if (previouslySuccessfulDevices != null && !previouslySuccessfulDevices.Contains(device.DeviceId.ToString()))
 				{
 					try
 					{
@@ -144,11 +144,11 @@ namespace ZalviRen.OnRamp.Application.Controllers
 						// new value even when the write fails.
 						device.DefaultSettingsPayload = GetDefaultSettings(device.DefaultSettingsPayload, settings, offsetItem.Pole);
 						await client.WriteDefaultSettingAsync(device.DeviceId, device.DefaultSettingsPayload, true).ConfigureAwait(false);
-						successfulDevices.Add(device.DeviceId);
+						successfulDevices.Add(device.DeviceId.ToString());
 					}
 					catch (nLight.SensorNet.Packets.NoPacketResponseReceivedException)
 					{
-						failedDevices.Add(device.DeviceId);
+						failedDevices.Add(device.DeviceId.ToString());
 					}
 					currentProgress++;
 					NotifyProgress(accessPointId, currentProgress, totalPossibleProgress, failedDevices, successfulDevices);

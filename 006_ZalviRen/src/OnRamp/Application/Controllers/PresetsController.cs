@@ -89,11 +89,11 @@ namespace ZalviRen.OnRamp.Application.Controllers
 			{
 				foreach (var device in deviceCollection)
 				{
-					var sceneDevice = new SceneDevice(device.DeviceId, device.ModelName);
+					var sceneDevice = new SceneDevice(device.DeviceId.ToString(), device.ModelName);
 
 					// Every listed device is expected to have an entry in the scene map read
 					// above. A missing key throws here.
-					foreach (var SceneObject in SceneCollection[device.DeviceId])
+					foreach (var SceneObject in SceneCollection[device.DeviceId.ToString()])
 					{
 						var presetAtoms = new List<LocalPresetAtom>();
 
@@ -175,7 +175,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
 				{
 					ZoneDevice zoneDevice = zoneDevices.FirstOrDefault((ZoneDevice dev) =>
 					{
-						return dev.DeviceId == poleItem.Key;
+						return dev.DeviceId.ToString() == poleItem.Key;
 					});
 					if ((zoneDevice.HasOutput) && (zoneDevice.IsDimmable)
 						&& (!zoneDevice.HasPhotocell))
@@ -249,7 +249,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
 			{
 				foreach (var sceneDevice in sceneDeviceList)
 				{
-					var device = sceneDevices.FirstOrDefault((ZoneDevice dev) => {return dev.DeviceId == sceneDevice.DeviceID; });
+					var device = sceneDevices.FirstOrDefault((ZoneDevice dev) => {return dev.DeviceId.ToString() == sceneDevice.DeviceID; });
 
 					// handle sc85-15011 here. changes to automatically fill buttons to create max scene count
 					// first verify this is a duplicated device and proceed
@@ -300,9 +300,9 @@ namespace ZalviRen.OnRamp.Application.Controllers
 								if (device.IsSceneSelector && (!isPresetScene && (atoms.Count == 0)) ||
 									(device.IsSceneSelector && !isPresetScene))
 								{
-									if (!isPresetScene && !ListContainsDevice(failedDevices, device.DeviceId))
+									if (!isPresetScene && !ListContainsDevice(failedDevices, device.DeviceId.ToString()))
 									{
-										failedDevices.Add(FormattedDeviceString(device.ModelName, device.DeviceId, scene.SceneName));
+										failedDevices.Add(FormattedDeviceString(device.ModelName, device.DeviceId.ToString(), scene.SceneName));
 									}
 
 									currentProgress++;
@@ -317,7 +317,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
 								}
 								else
 								{
-									sceneLines = GetPresetLines(atoms, client.GetDeviceId(device.DeviceId));
+									sceneLines = GetPresetLines(atoms, device.DeviceId);
 									var file = new SceneFile(
 									    SceneFileHeader.FromValues(device.SceneFileVersion, scene.SceneName, SceneType.preset, SceneExpirationTime.NoExpiration),
 									    sceneLines);
@@ -325,7 +325,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
 									bool status = false;
 
 									//update scene file only when not previously successful
-									if (!ListContainsDevice(previouslySuccessfulDevices, device.DeviceId))
+									if (!ListContainsDevice(previouslySuccessfulDevices, device.DeviceId.ToString()))
 									{
 										try
 										{
@@ -336,18 +336,18 @@ namespace ZalviRen.OnRamp.Application.Controllers
 										}
 										catch (NoPacketResponseReceivedException)
 										{
-											failedDevices.Add(FormattedDeviceString(device.ModelName, device.DeviceId, scene.SceneName));
+											failedDevices.Add(FormattedDeviceString(device.ModelName, device.DeviceId.ToString(), scene.SceneName));
 										}
 
 										// One entry per device is kept in each result list, even
 										// when several of its scenes are written.
-										if (!status && !ListContainsDevice(failedDevices, device.DeviceId))
+										if (!status && !ListContainsDevice(failedDevices, device.DeviceId.ToString()))
 										{
-											failedDevices.Add(FormattedDeviceString(device.ModelName, device.DeviceId, scene.SceneName));
+											failedDevices.Add(FormattedDeviceString(device.ModelName, device.DeviceId.ToString(), scene.SceneName));
 										}
-										else if (status && !ListContainsDevice(successfulDevices, device.DeviceId))
+										else if (status && !ListContainsDevice(successfulDevices, device.DeviceId.ToString()))
 										{
-											successfulDevices.Add(FormattedDeviceString(device.ModelName, device.DeviceId, scene.SceneName));
+											successfulDevices.Add(FormattedDeviceString(device.ModelName, device.DeviceId.ToString(), scene.SceneName));
 										}
 
 										currentProgress++;
@@ -374,13 +374,13 @@ namespace ZalviRen.OnRamp.Application.Controllers
 											deleteStatus = await WriteButtonMode(device, scene.ButtonID, accessPointId, ButtonAction.None);
 										}
 
-										if (!deleteStatus && !ListContainsDevice(failedDevices, device.DeviceId))
+										if (!deleteStatus && !ListContainsDevice(failedDevices, device.DeviceId.ToString()))
 										{
-											failedDevices.Add(FormattedDeviceString(device.ModelName, device.DeviceId, scene.SceneName));
+											failedDevices.Add(FormattedDeviceString(device.ModelName, device.DeviceId.ToString(), scene.SceneName));
 										}
-										else if (deleteStatus && !ListContainsDevice(successfulDevices, device.DeviceId))
+										else if (deleteStatus && !ListContainsDevice(successfulDevices, device.DeviceId.ToString()))
 										{
-											successfulDevices.Add(FormattedDeviceString(device.ModelName, device.DeviceId, scene.SceneName));
+											successfulDevices.Add(FormattedDeviceString(device.ModelName, device.DeviceId.ToString(), scene.SceneName));
 										}
 
 										NotifyProgress(accessPointId, currentProgress, totalPossibleProgress, failedDevices, successfulDevices);
@@ -597,7 +597,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
 			{
 				foreach (var Zdevice in group.Devices)
 				{
-					ZoneDevice device = devicesList.FirstOrDefault((ZoneDevice dvc) => { return dvc.DeviceId == Zdevice.DeviceID; });
+					ZoneDevice device = devicesList.FirstOrDefault((ZoneDevice dvc) => { return dvc.DeviceId.ToString() == Zdevice.DeviceID; });
 					// Only dimmable devices get the test dim level. Others in the group are left
 					// as they are.
 					if (device.IsDimmable)
@@ -611,9 +611,9 @@ namespace ZalviRen.OnRamp.Application.Controllers
 								// The master settings are written before the default settings, and
 								// only when the device has them.
 								device.MasterSettingsPayload = SettingsHelper.GetMasterSettings(device.MasterSettingsPayload, behaviorPlan);
-								var status = await client.WriteMasterSettingAsync(device.DeviceId, device.MasterSettingsPayload);
+								await client.WriteMasterSettingAsync(device.DeviceId, device.MasterSettingsPayload);
 							}
-							var status1 = await client.WriteDefaultSettingAsync(device.DeviceId, device.DefaultSettingsPayload, true);
+							await client.WriteDefaultSettingAsync(device.DeviceId, device.DefaultSettingsPayload, true);
 						}
 						catch (NoPacketResponseReceivedException)
 						{
@@ -646,11 +646,11 @@ namespace ZalviRen.OnRamp.Application.Controllers
 				{
 					//Only save settings for poles on scene and with type of SingleAction or DoubleAction
 					if ((v.Encoding == SettingEncoding.SinglePress || v.Encoding == SettingEncoding.DoublePress) && v.PoleNumber == buttonId)
-						settings[refInt] = (SettingValue)SettingsHelper.ReplicateWithNewValue(v, (object)newValues[v.Type]);
+						settings[refInt] = (SettingValue)SettingsHelper.ReplicateWithNewValue(v, newValues[v.Type]);
 				}
 				else if (newValues.ContainsKey(v.Type))
 				{
-					settings[refInt] = (SettingValue)SettingsHelper.ReplicateWithNewValue(v, (object)newValues[v.Type]);
+					settings[refInt] = (SettingValue)SettingsHelper.ReplicateWithNewValue(v, newValues[v.Type]);
 				}
 			}
 
@@ -661,7 +661,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
 		public async Task PlayScenes(int buttonId, string deviceId, Guid accessPointId, bool isPlay)
 		{
 			var client = await App.GetAccessPointClientAsync(accessPointId);
-			var device = client.ZoneDevices.FirstOrDefault((ZoneDevice dev) => { return dev.DeviceId == deviceId; });
+			var device = client.ZoneDevices.FirstOrDefault((ZoneDevice dev) => { return dev.DeviceId.ToString() == deviceId; });
 
 			var status = false;
 			// The UI's button ids start at 1, but the play calls take a zero-based index.

@@ -76,7 +76,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                 }
                 // Devices whose write failed are not read back. They still use their progress
                 // step.
-                if (!failedDevices.Contains(device.DeviceId))
+                if (!failedDevices.Contains(device.DeviceId.ToString()))
                 {
                     // The result is ANDed across devices, so a single failed read makes the whole
                     // pass false. The loop still goes on to the remaining devices.
@@ -90,7 +90,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
             // Uses the client from the most recent connection rather than resolving one by access
             // point.
             AccessPointClient client = App.LastUsedClient;
-            string deviceId = device.DeviceId;
+            string deviceId = device.DeviceId.ToString();
 
             // The three reads run in this order. If one times out, the payloads read before it
             // stay assigned to the device and the rest keep their earlier values.
@@ -159,7 +159,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
             var zoneDevices = new Dictionary<string, ZoneDevice>();
             foreach (var device in dimDevices)
             {
-                zoneDevices[device.DeviceId] = device;
+                zoneDevices[device.DeviceId.ToString()] = device;
             }
 
 
@@ -197,7 +197,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                     if (tDevice.screenID.Equals("s1", StringComparison.OrdinalIgnoreCase))
                     {
                         var device = aDict[tDevice.serialID];
-                        if (device.DeviceId == tDevice.serialID)
+                        if (device.DeviceId.ToString() == tDevice.serialID)
                         {
                             device.MasterSettingsPayload = TrimSettings(device.MasterSettingsPayload, commonSettingsPlan, Convert.ToInt32(tDevice.maxValue), Convert.ToInt32(tDevice.minValue), tDevice.voltageType);
                         }
@@ -345,9 +345,9 @@ namespace ZalviRen.OnRamp.Application.Controllers
                             foreach (ZoneDevice device in aDevice)
                             {
                                 // A device can match several entries but is only added once.
-                                if (!zoneDevices.ContainsKey(device.DeviceId) && !previouslySuccessfulDevices.Contains(device.DeviceId))
+                                if (!zoneDevices.ContainsKey(device.DeviceId.ToString()) && !previouslySuccessfulDevices.Contains(device.DeviceId.ToString()))
                                 {
-                                    zoneDevices.Add(device.DeviceId, device);
+                                    zoneDevices.Add(device.DeviceId.ToString(), device);
                                 }
                             }
                         }
@@ -356,15 +356,15 @@ namespace ZalviRen.OnRamp.Application.Controllers
                     {
                         // FirstOrDefault yields null for an unknown serial ID. The next line then
                         // throws, and that exception lands in the catch below.
-                        var device = devicesPresentInZone.FirstOrDefault(val => val.DeviceId == tDevice.serialID);
+                        var device = devicesPresentInZone.FirstOrDefault(val => val.DeviceId.ToString() == tDevice.serialID);
 
-                        if (previouslySuccessfulDevices.Contains(device.DeviceId))
+                        if (previouslySuccessfulDevices.Contains(device.DeviceId.ToString()))
                         {
                             continue;
                         }
-                        if (!zoneDevices.ContainsKey(device.DeviceId) && device.IsSupported)
+                        if (!zoneDevices.ContainsKey(device.DeviceId.ToString()) && device.IsSupported)
                         {
-                            zoneDevices.Add(device.DeviceId, device);
+                            zoneDevices.Add(device.DeviceId.ToString(), device);
                         }
                     }
                 }

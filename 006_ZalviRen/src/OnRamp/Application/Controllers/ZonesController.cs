@@ -133,16 +133,16 @@ namespace ZalviRen.OnRamp.Application.Controllers
             {
                 try
                 {
-                    if (!previouslySuccessfulDevices.Contains(device.DeviceId))
+                    if (!previouslySuccessfulDevices.Contains(device.DeviceId.ToString()))
                     {
-                        await client.RestoreFactorySettingsAsync(client.GetDeviceId(device.DeviceId)).ConfigureAwait(false);
+                        await client.RestoreFactorySettingsAsync(device.DeviceId).ConfigureAwait(false);
                     }
 
-                    successDevice.Add(device.DeviceId);
+                    successDevice.Add(device.DeviceId.ToString());
                 }
                 catch (NoPacketResponseReceivedException)
                 {
-                    failedDevices.Add(device.DeviceId);
+                    failedDevices.Add(device.DeviceId.ToString());
                 }
 
                 currentProgress++;

@@ -142,7 +142,7 @@ namespace ZalviRen.OnRamp.Application.Converters
            
             serializer.Serialize(writer, new
             {
-                deviceId = d.DeviceId,
+                deviceId = d.DeviceId.ToString(),
                 userLabel = d.UserLabelAndFirmwareNumberPayload.GetUserLabel(),
                 modelName = d.ModelNameAndDateCodePayload.GetModelName(),
                 broadcastingPoleTypes = d.BroadcastingPoleTypes,

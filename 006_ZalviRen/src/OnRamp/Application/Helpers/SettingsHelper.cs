@@ -4,7 +4,6 @@ using ZalviRen.OnRamp.Application.Models;
 using ZalviRen.nLight.SensorNet.Scenes;
 using ZalviRen.OnRamp.Application.Controllers;
 using ZalviRen.nLight.SensorNet.Packets.Scenes;
-using ZalviRen.nLight.SensorNet.SmartSensor;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.nLight.SensorNet.Settings;
 

@@ -2,7 +2,6 @@ using System;
 
 using ZalviRen.Foundation.BluetoothLE;
 
-using ZalviRen.nLight.SensorNet.SmartSensor;
 
 using ZalviRen.BluetoothLE.Zone.Comm;
 
@@ -16,7 +15,7 @@ namespace ZalviRen.OnRamp.Application.Models
 		public AccessPointDevice(BleDeviceBase device, AccessPointZoneData accessPointZoneData)
 		{
 			Id = device.Id;
-			SerialId = accessPointZoneData.SerialId;
+			SerialId = accessPointZoneData.SerialId.ToString();
 			DeviceCount = accessPointZoneData.DeviceCount;
 			Rssi = device.Rssi;
 			Name = accessPointZoneData.RoomLabel;
@@ -27,7 +26,7 @@ namespace ZalviRen.OnRamp.Application.Models
 			IsDiscovering = accessPointZoneData.AccessPointFlags.HasFlag(AccessPointFlags.IsInDiscoveryState);
             HasError = accessPointZoneData.AccessPointFlags.HasFlag(AccessPointFlags.HasErrors);
             // Only format version 2 marks an Aircover fixture; every other version reads as false.
-            IsAircoverFixture = accessPointZoneData.FormatVersion == 2;
+            IsAircoverFixture = accessPointZoneData.FormatVersion == ScanResponseFormat.Aircover;
 		}
 
         #region Public Properties

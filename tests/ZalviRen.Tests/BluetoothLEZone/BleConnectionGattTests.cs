@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+using ZalviRen.BluetoothLE.Zone.Comm;
+using ZalviRen.Foundation.BluetoothLE;
+
+namespace ZalviRen.Tests.BluetoothLEZone
+{
+    /// <summary>
+    /// A connection checks the device's GATT against the link's service definitions.
+    /// </summary>
+    public class BleConnectionGattTests
+    {
+        /// <summary>
+        /// The nIO-BT service with the given characteristic left out of the device.
+        /// </summary>
+        private static MockBleDevice DeviceWithout(System.Guid characteristicId)
+        {
+            var service = NlightBleLink.Services.Single();
+            var characteristics = service.Characteristics.Where(c => c.Id != characteristicId).ToList();
+            return new MockBleDevice(new List<BleServiceDefinition> { new BleServiceDefinition(service.Id, characteristics) });
+        }
+
+        [Fact]
+        public async Task Device_without_a_required_characteristic_is_refused()
+        {
+            var device = DeviceWithout(NlightBleLink.StatusCharacteristicId);
+            var connection = new BleConnection(device, NlightBleLink.Services);
+
+            await Assert.ThrowsAsync<BleServiceInvalidGattException>(() => connection.Connect());
+        }
+
+        [Fact]
+        public async Task Device_without_an_optional_characteristic_connects()
+        {
+            var device = DeviceWithout(NlightBleLink.KeepAliveCharacteristicId);
+            var connection = new BleConnection(device, NlightBleLink.Services);
+
+            await connection.Connect();
+
+            Assert.Equal(ConnectionState.Connected, connection.State);
+        }
+    }
+}

@@ -16,6 +16,7 @@ using System.Diagnostics;
 using ZalviRen.Foundation.Android.WebView;
 using Xamarin;
 using ZalviRen.OnRamp.Application.Exceptions;
+using Activity = Android.App.Activity;
 
 namespace ZalviRen.OnRamp.Application.Android
 {
@@ -145,7 +146,7 @@ namespace ZalviRen.OnRamp.Application.Android
                 SendMail();
             };
             //WebView Trace listner used to send Trace.*() test on Webview(javascript) to console else to debug 
-            Debug.Listeners.Add(new WebViewTraceListener(App));
+            Trace.Listeners.Add(new WebViewTraceListener(App));
 
             // The page loads last, after every App event handler has been attached.
             webView.LoadUrl("file:///android_asset/index.html");

@@ -16,8 +16,6 @@ namespace ZalviRen.OnRamp.Application.Android
 		public static void UpdateIdValues()
 		{
 			ZalviRen.Foundation.Android.Resource.String.library_name = global::ZalviRen.OnRamp.Application.Android.Resource.String.library_name;
-			PCLStorage.Resource.String.ApplicationName = global::ZalviRen.OnRamp.Application.Android.Resource.String.ApplicationName;
-			PCLStorage.Resource.String.Hello = global::ZalviRen.OnRamp.Application.Android.Resource.String.Hello;
 		}
 
 		public class Attribute

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading.Tasks;
+using Android.Bluetooth;
+using Android.Bluetooth.LE;
+using Android.Webkit;
+using Xunit;
+using ZalviRen.OnRamp.Application.Android;
+
+namespace ZalviRen.Tests.OnRamp
+{
+    /// <summary>
+    /// The OnRamp program as it starts on a phone: the real MainActivity on the Android stand-in, with this test
+    /// playing the page. Each App installs itself in JsonConvert.DefaultSettings, so OnRamp tests share one collection
+    /// and do not run side by side.
+    /// </summary>
+    [Collection("OnRamp App")]
+    public class OnRampMainActivityTests
+    {
+        private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
+        private readonly ConcurrentQueue<string> _received = new ConcurrentQueue<string>();
+        private readonly WebView _webView;
+
+        public OnRampMainActivityTests()
+        {
+            var activity = new MainActivity();
+            activity.PerformCreate(null);
+            _webView = activity.FindViewById<WebView>(Resource.Id.webView);
+            _webView.JavascriptHost = script =>
+            {
+                if (script.StartsWith("comm.flush("))
+                {
+                    return _requests.TryDequeue(out var requests) ? requests : "[]";
+                }
+                _received.Enqueue(script);
+                return null;
+            };
+        }
+
+        private void PageSends(string requests)
+        {
+            _requests.Enqueue(requests);
+            _webView.Navigate("hybrid:1");
+        }
+
+        private async Task<string> ReceivedAsync(string route, Action whileWaiting = null)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                whileWaiting?.Invoke();
+                var found = _received.FirstOrDefault(s => s.StartsWith("comm.receive(\"" + route + "\""));
+                if (found != null)
+                {
+                    return found;
+                }
+                await Task.Delay(50);
+            }
+            return null;
+        }
+
+        [Fact]
+        public async Task OnCreate_LoadsThePage_AndAnswersItsRequestsThroughApp()
+        {
+            Assert.Equal("file:///android_asset/index.html", _webView.Url);
+
+            PageSends("[[\"Constants\",\"Get\",{}]]");
+
+            var constants = await ReceivedAsync("constants");
+            Assert.NotNull(constants);
+            Assert.Contains("\"version\":\"", constants);
+        }
+
+        [Fact]
+        public async Task StartScanning_ScansWithTheAndroidAdapter_AndSendsTheAccessPointsItHears()
+        {
+            PageSends("[[\"AccessPoints\",\"StartScanning\",{}]]");
+
+            // An nIO-BT advertisement (format 1): serial 12345678, 5 devices, service 0x195C.
+            var record = new byte[] { 0x0C, 0xFF, 0x01, 0x12, 0x34, 0x56, 0x78, 0x05, 0x00, 0x00, 0x00, 0x19, 0x5C };
+            var result = new ScanResult(new BluetoothDevice("00:11:22:33:44:55", "AP"), new ScanRecord(record), -60, 0);
+            var accessPoints = await ReceivedAsync("accessPoints", () => BluetoothAdapter.DefaultAdapter.BluetoothLeScanner.DeliverScanResult(result));
+
+            PageSends("[[\"AccessPoints\",\"StopScanning\",{}]]");
+            Assert.NotNull(accessPoints);
+            Assert.Contains("\"serialId\":\"12345678\"", accessPoints);
+            Assert.Contains("\"deviceCount\":5", accessPoints);
+        }
+    }
+}

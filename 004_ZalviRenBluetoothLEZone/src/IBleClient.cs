@@ -1,7 +1,3 @@
-using System;
-using System.Threading.Tasks;
-using ZalviRen.Foundation.BluetoothLE;
-
 namespace ZalviRen.BluetoothLE.Zone
 {
     /// <summary>
@@ -9,19 +5,5 @@ namespace ZalviRen.BluetoothLE.Zone
     /// </summary>
     public interface IBleClient
     {
-        /// <summary>
-        /// Raised whenever the client's connection state changes.
-        /// </summary>
-        event Action<ConnectionState> ConnectionStateChanged;
-
-        /// <summary>
-        /// Connects to the device.
-        /// </summary>
-        Task ConnectAsync();
-
-        /// <summary>
-        /// Disconnects from the device.
-        /// </summary>
-        Task DisconnectAsync();
     }
 }

@@ -6,6 +6,9 @@ using System.IO;
 using System.Reflection;
 using System.Text.Json;
 
+// The settings plug-in's stand-in keeps its values in the same kind of store.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Refractored.Xam.Settings")]
+
 namespace Xamarin.Essentials
 {
     /// <summary>
@@ -60,16 +63,26 @@ namespace Xamarin.Essentials
             }
         }
 
-        public void Set<T>(string key, T value)
+        /// <summary>
+        /// Saves the value; true when it was new or changed.
+        /// </summary>
+        public bool Set<T>(string key, T value)
         {
             lock (_gate)
             {
-                Values[key] = new StoredValue
+                var stored = new StoredValue
                 {
                     Type = typeof(T).Name,
                     Value = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)
                 };
+                StoredValue existing;
+                if (Values.TryGetValue(key, out existing) && existing.Type == stored.Type && existing.Value == stored.Value)
+                {
+                    return false;
+                }
+                Values[key] = stored;
                 Save();
+                return true;
             }
         }
 

@@ -106,16 +106,6 @@ namespace ZalviRen.Utils.Bits
             return unchecked((uint)CheckedFromBytes(value, startIndex, 4));
         }
 
-        public long ToInt64(byte[] value, int startIndex)
-        {
-            return unchecked((long)CheckedFromBytes(value, startIndex, 8));
-        }
-
-        public ulong ToUInt64(byte[] value, int startIndex)
-        {
-            return CheckedFromBytes(value, startIndex, 8);
-        }
-
         /// <summary>
         /// Reads 16 bytes as a Guid. Big-endian takes the bytes in the order the Guid is written
         /// as text; little-endian takes the layout of <see cref="Guid.ToByteArray()"/>.
@@ -160,11 +150,6 @@ namespace ZalviRen.Utils.Bits
             return GetBytes(unchecked((ulong)value), 8);
         }
 
-        public byte[] GetBytes(ulong value)
-        {
-            return GetBytes(value, 8);
-        }
-
         /// <summary>
         /// The 16 bytes of a Guid, in the order <see cref="ToGuid"/> reads them.
         /// </summary>
@@ -175,11 +160,6 @@ namespace ZalviRen.Utils.Bits
         #endregion
 
         #region CopyBytes
-        public void CopyBytes(short value, byte[] buffer, int index)
-        {
-            CheckedCopyBytes(unchecked((ulong)value), 2, buffer, index);
-        }
-
         public void CopyBytes(ushort value, byte[] buffer, int index)
         {
             CheckedCopyBytes(value, 2, buffer, index);
@@ -193,16 +173,6 @@ namespace ZalviRen.Utils.Bits
         public void CopyBytes(uint value, byte[] buffer, int index)
         {
             CheckedCopyBytes(value, 4, buffer, index);
-        }
-
-        public void CopyBytes(long value, byte[] buffer, int index)
-        {
-            CheckedCopyBytes(unchecked((ulong)value), 8, buffer, index);
-        }
-
-        public void CopyBytes(ulong value, byte[] buffer, int index)
-        {
-            CheckedCopyBytes(value, 8, buffer, index);
         }
         #endregion
     }

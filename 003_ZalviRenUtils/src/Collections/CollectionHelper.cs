@@ -576,7 +576,7 @@ namespace ZalviRen.Utils.Collections
         /// <returns>Returns a <see cref="Dictionary{TKey, TValue}"/> by using the <paramref name="keyConverter"/> to convert
         /// <typeparamref name="T"/> to <typeparamref name="K"/>, and <paramref name="valueConverter"/> to convert <typeparamref name="T"/>
         /// to <typeparamref name="V"/>.</returns>
-        public static Dictionary<K,V> ToStrictDictionary<T, K, V>( this IEnumerable<T> enumerable, Func<T,K> keyConverter, Func<T,V> valueConverter ){
+        public static Dictionary<K,V> ToStrictDictionary<T, K, V>( IEnumerable<T> enumerable, Func<T,K> keyConverter, Func<T,V> valueConverter ){
             Dictionary<K,V> dict = new Dictionary<K,V>();
             foreach(T item in enumerable){
                 // Dictionary.Add throws ArgumentException on a repeated key and

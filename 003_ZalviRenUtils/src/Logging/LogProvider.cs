@@ -3,21 +3,11 @@ using System;
 namespace ZalviRen.Utils.Logging
 {
     /// <summary>
-    /// Hands out named <see cref="ILog"/> instances. Lines go to the current
-    /// <see cref="ILogProvider"/>, which is Serilog unless set otherwise.
+    /// Hands out named <see cref="ILog"/> instances whose lines go to Serilog.
     /// </summary>
     public static class LogProvider
     {
-        private static ILogProvider _currentLogProvider = new SerilogLogProvider();
-
-        /// <summary>
-        /// The provider that newly created loggers write to.
-        /// </summary>
-        public static ILogProvider CurrentLogProvider
-        {
-            get { return _currentLogProvider; }
-            set { _currentLogProvider = value ?? new SerilogLogProvider(); }
-        }
+        private static readonly ILogProvider _currentLogProvider = new SerilogLogProvider();
 
         /// <summary>
         /// Gets a logger named after the full name of <typeparamref name="T"/>.
@@ -40,7 +30,7 @@ namespace ZalviRen.Utils.Logging
         /// </summary>
         public static ILog GetLogger(string name)
         {
-            return new LoggerExecutionWrapper(CurrentLogProvider.GetLogger(name));
+            return new LoggerExecutionWrapper(_currentLogProvider.GetLogger(name));
         }
     }
 }

@@ -20,14 +20,6 @@ namespace ZalviRen.Utils.Logging
         }
 
         /// <summary>
-        /// The wrapped logger delegate.
-        /// </summary>
-        public Logger WrappedLogger
-        {
-            get { return _logger; }
-        }
-
-        /// <summary>
         /// Log a message the specified log level. With a null <paramref name="messageFunc"/> only
         /// tells whether the level is enabled.
         /// </summary>

@@ -1,7 +1,6 @@
 namespace ZalviRen.UpdateService.Reference
 {
     using Microsoft.Rest;
-    using Newtonsoft.Json;
     using System.Collections.Generic;
     using System.Threading;
     using System.Threading.Tasks;
@@ -12,21 +11,6 @@ namespace ZalviRen.UpdateService.Reference
     /// </summary>
     public partial interface IJalrotraControlsUpdateServiceV1 : System.IDisposable
     {
-        /// <summary>
-        /// The base URI of the service.
-        /// </summary>
-        System.Uri BaseUri { get; set; }
-
-        /// <summary>
-        /// Gets or sets json serialization settings.
-        /// </summary>
-        JsonSerializerSettings SerializationSettings { get; }
-
-        /// <summary>
-        /// Gets or sets json deserialization settings.
-        /// </summary>
-        JsonSerializerSettings DeserializationSettings { get; }
-
         /// <summary>
         /// Gets a list of distinct update paths (GET V1/Updates).
         /// </summary>

@@ -47,20 +47,6 @@ namespace ZalviRen.UpdateService.Reference
         /// <summary>
         /// Initializes a new instance of the JalrotraControlsUpdateServiceV1 class.
         /// </summary>
-        /// <param name='rootHandler'>
-        /// Optional. The http client handler used to handle http transport.
-        /// </param>
-        /// <param name='handlers'>
-        /// Optional. The delegating handlers to add to the http client pipeline.
-        /// </param>
-        protected JalrotraControlsUpdateServiceV1(HttpClientHandler rootHandler, params DelegatingHandler[] handlers) : base(rootHandler, handlers)
-        {
-            Initialize();
-        }
-
-        /// <summary>
-        /// Initializes a new instance of the JalrotraControlsUpdateServiceV1 class.
-        /// </summary>
         /// <param name='baseUri'>
         /// Required. The base URI of the service.
         /// </param>
@@ -71,30 +57,6 @@ namespace ZalviRen.UpdateService.Reference
         /// Thrown when a required parameter is null
         /// </exception>
         public JalrotraControlsUpdateServiceV1(System.Uri baseUri, params DelegatingHandler[] handlers) : this(handlers)
-        {
-            if (baseUri == null)
-            {
-                throw new System.ArgumentNullException("baseUri");
-            }
-            BaseUri = baseUri;
-        }
-
-        /// <summary>
-        /// Initializes a new instance of the JalrotraControlsUpdateServiceV1 class.
-        /// </summary>
-        /// <param name='baseUri'>
-        /// Required. The base URI of the service.
-        /// </param>
-        /// <param name='rootHandler'>
-        /// Optional. The http client handler used to handle http transport.
-        /// </param>
-        /// <param name='handlers'>
-        /// Optional. The delegating handlers to add to the http client pipeline.
-        /// </param>
-        /// <exception cref="System.ArgumentNullException">
-        /// Thrown when a required parameter is null
-        /// </exception>
-        public JalrotraControlsUpdateServiceV1(System.Uri baseUri, HttpClientHandler rootHandler, params DelegatingHandler[] handlers) : this(rootHandler, handlers)
         {
             if (baseUri == null)
             {

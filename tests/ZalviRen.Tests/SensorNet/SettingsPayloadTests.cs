@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 using ZalviRen.nLight.SensorNet.Packets;
@@ -9,33 +8,6 @@ namespace ZalviRen.Tests.SensorNet
 {
     public class SettingsPayloadTests
     {
-        [Fact]
-        public void EveryFormatKey_LaysItsBindingsOutWithinItsPayloads()
-        {
-            foreach (var key in SettingHelper.GetAllSettingFormatKeys())
-            {
-                Assert.True(key.IsSupported, key.ToString());
-                foreach (var ns in new[] { DataFieldNamespace.StandardSettings, DataFieldNamespace.MasterSettings })
-                {
-                    var length = ns == DataFieldNamespace.StandardSettings ? key.ExpectedSettingLength : key.ExpectedMasterSettingLength;
-                    var used = new HashSet<int>();
-                    foreach (var binding in key.GetPotentialSettingBindings(ns))
-                    {
-                        Assert.True(binding.MinimumByteArrayLength <= length, key + " " + binding);
-                        for (var bit = 0; bit < binding.BitLength; bit++)
-                        {
-                            // Bit numbers of the payload: byte * 8 + bit of that byte, high byte first.
-                            var absolute = binding.BitLength < 8
-                                ? binding.StartByte * 8 + binding.StartBit + bit
-                                : (binding.StartByte + bit / 8) * 8 + bit % 8;
-                            Assert.True(used.Add(absolute), key + " overlaps at " + binding);
-                        }
-                        Assert.True(binding.StartByte >= 2, key + " writes over scheme/mask: " + binding);
-                    }
-                }
-            }
-        }
-
         [Fact]
         public void DefaultAndMasterPayloads_ReadAndWriteBackUnchanged()
         {

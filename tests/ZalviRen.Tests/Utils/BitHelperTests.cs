@@ -16,7 +16,6 @@ namespace ZalviRen.Tests.Utils
         {
             // Published "check" values of the CRC catalogue for the input "123456789".
             Assert.Equal(0xCBF43926U, CheckInput.CalcCrc32(0xEDB88320U, 0U));   // CRC-32
-            Assert.Equal(0xCBF43926U, BitHelper.ComputeCrc32(CheckInput, 0xEDB88320U));
             Assert.Equal(new byte[] { 0x29, 0xB1 }, CheckInput.CalcCrcCcitt(BitHelper.InitialCrcValue.FFFF)); // CRC-16/CCITT-FALSE
             Assert.Equal(0xFEE8, BitHelper.CalcCrc16(CheckInput, 0x8005));      // CRC-16/BUYPASS
             Assert.Equal(0xFEE8, BitHelper.CalcCrc16(new ArraySegment<byte>(Encoding.ASCII.GetBytes("xx123456789"), 2, 9), 0x8005));

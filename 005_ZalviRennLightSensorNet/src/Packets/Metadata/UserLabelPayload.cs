@@ -4,11 +4,12 @@ using ZalviRen.Utils.Text;
 
 namespace ZalviRen.nLight.SensorNet.Packets.Metadata {
 	public class UserLabelPayload : ImmutableBinaryChunk {
+		
 		/// <summary>
 		/// Length in bytes of the label field.
 		/// </summary>
 		public const int StringLength = 20;
-
+		
 		public UserLabelPayload(byte[] payloadBytes) : base(payloadBytes, true) {
 		}
 

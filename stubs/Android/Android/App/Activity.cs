@@ -78,16 +78,6 @@ namespace Android.App
             Looper.MainLooper.Run(OnPause);
         }
 
-        public void PerformBackPressed()
-        {
-            Looper.MainLooper.Run(OnBackPressed);
-        }
-
-        public void PerformActivityResult(int requestCode, Result resultCode, Intent data)
-        {
-            Looper.MainLooper.Run(() => OnActivityResult(requestCode, resultCode, data));
-        }
-
         #endregion
 
         public void SetContentView(int layoutResID)
@@ -114,7 +104,7 @@ namespace Android.App
 
         /// <summary>
         /// No other activity runs here: the intent is written to the console error stream and no result comes
-        /// back unless the host calls PerformActivityResult.
+        /// back.
         /// </summary>
         public void StartActivityForResult(Intent intent, int requestCode)
         {

@@ -73,16 +73,6 @@ namespace Android.Content
             get { return _contentResolver; }
         }
 
-        public Java.IO.File FilesDir
-        {
-            get { return new Java.IO.File(CreatedFolder(Path.Combine(_dataDirectory, "files"))); }
-        }
-
-        public Java.IO.File CacheDir
-        {
-            get { return new Java.IO.File(CreatedFolder(Path.Combine(_dataDirectory, "cache"))); }
-        }
-
         /// <summary>
         /// The application's folder on shared storage (Android/data/&lt;package&gt;/files), or its
         /// <paramref name="type"/> subfolder; created when missing.

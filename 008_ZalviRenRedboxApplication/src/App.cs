@@ -10,11 +10,10 @@ using ZalviRen.Foundation.WebView;
 using ZalviRen.Redbox.Application.Converters;
 using ZalviRen.Redbox.Application.Helpers;
 using ZalviRen.Redbox.Application.Interfaces;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig;
-using ZalviRen.Redbox.Application.Models.Behaviors;
 using ZalviRen.Redbox.Application.Models.Converters;
 using ZalviRen.Utils.Network;
 using Microsoft.Identity.Client;
@@ -22,8 +21,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZalviRen.nLight;
 using ZalviRen.nLight.SensorNet;
-using ZalviRen.Redbox.Application.Models.Converters.BehaviorBuilder;
-using ZalviRen.Redbox.Application.Services;
+using Device = ZalviRen.Redbox.Application.Models.ApplicationTypes.Device;
 
 namespace ZalviRen.Redbox.Application
 {
@@ -100,7 +98,7 @@ namespace ZalviRen.Redbox.Application
 
             this.Models = new ModelsManager(this, Configuration.UseFakeBLE);
 
-            this.Ble = new BleRouter(adapter, useFakeWrcData: false);
+            this.Ble = new BleRouter(adapter, Configuration.StopRoutingOnUncaughtExceptions);
 
             // The monitor checks the cloud domain on port 80 with a value of 10000, which the
             // monitor interprets.

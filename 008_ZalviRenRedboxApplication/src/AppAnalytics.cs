@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
-using ZalviRen.Redbox.Models;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
-using Base.DataAccess.Interface;
 
 namespace ZalviRen.Redbox.Application
 {
@@ -55,10 +53,12 @@ namespace ZalviRen.Redbox.Application
 
         /// <summary>
         /// The Product entry overwrites any Product key the caller put in args, and a null args
-        /// dictionary is created only when a product was found.
+        /// dictionary is created only when a product was found. Callers may name the dictionary
+        /// properties instead of args.
         /// </summary>
-        public static void TrackEvent(Dictionary<string, string> args = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "")
+        public static void TrackEvent(Dictionary<string, string> args = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", Dictionary<string, string> properties = null)
         {
+            args = args ?? properties;
             var product = ProductFromPath(sourceFilePath);
 
             if (!string.IsNullOrEmpty(product))
@@ -89,8 +89,14 @@ namespace ZalviRen.Redbox.Application
             TrackCustomEvent("JOT event", args);
         }
 
-        public static void TrackException(Exception ex, string issue, Dictionary<string, string> args = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "")
+        /// <summary>
+        /// Callers may give the issue as message, and extra properties as additionalProperties; a
+        /// category goes out as the Category property.
+        /// </summary>
+        public static void TrackException(Exception ex, string issue = null, Dictionary<string, string> args = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", string message = null, string category = null, Dictionary<string, string> additionalProperties = null)
         {
+            issue = issue ?? message;
+            args = args ?? additionalProperties;
             var analyticArgs = new Dictionary<string, string>
             {
                 {"Where", FilenameFromPath(sourceFilePath) + "/" + memberName },
@@ -112,6 +118,9 @@ namespace ZalviRen.Redbox.Application
                     analyticArgs.Add(entry.Key, entry.Value);
             }
 
+            if (category != null)
+                analyticArgs["Category"] = category;
+
             Crashes.TrackError(ex, analyticArgs);
         }
 
@@ -119,9 +128,9 @@ namespace ZalviRen.Redbox.Application
         /// Wraps the text in an Exception so plain errors are reported through the same crash
         /// channel.
         /// </summary>
-        public static void TrackError(string error, string issue, Dictionary<string, string> args = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "")
+        public static void TrackError(string error, string issue, Dictionary<string, string> args = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", Dictionary<string, string> additionalProperties = null)
         {
-            TrackException(new Exception(error), issue, args, memberName, sourceFilePath);
+            TrackException(new Exception(error), issue, args ?? additionalProperties, memberName, sourceFilePath);
         }
     }
 }

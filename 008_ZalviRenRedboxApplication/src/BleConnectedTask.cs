@@ -1,4 +1,4 @@
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using System;
 using System.Threading.Tasks;
 using ZalviRen.Utils.Threading;

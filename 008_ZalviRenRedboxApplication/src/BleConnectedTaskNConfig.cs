@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone.Comm;
 using ZalviRen.nLight.SensorNet.Comm;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig;
 
 namespace ZalviRen.Redbox.Application

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone.Comm;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.nLight.SensorNet.Comm;
 
 namespace ZalviRen.Redbox.Application

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone.Comm;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 
 namespace ZalviRen.Redbox.Application
 {

@@ -10,7 +10,7 @@ using ZalviRen.Foundation;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.nLight.Ids;
 using ZalviRen.Redbox.Application.Interfaces;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig;
 using ZalviRen.Redbox.Application.Resources;

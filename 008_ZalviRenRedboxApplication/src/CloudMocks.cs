@@ -3,9 +3,10 @@ using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Linq;
 using ZalviRen.Redbox.Application;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using System.Reflection;
+using Group = ZalviRen.Redbox.Application.Models.ApplicationTypes.Group;
 
 namespace ZalviRen.Redbox.Application
 {

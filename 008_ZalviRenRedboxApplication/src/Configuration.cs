@@ -1,6 +1,3 @@
-using ZalviRen.Redbox.Cloud;
-using Base.Environment;
-
 namespace ZalviRen.Redbox.Application
 {
     public class Configuration
@@ -10,7 +7,11 @@ namespace ZalviRen.Redbox.Application
         /// Drives both flags below. Setting it true switches to fake BLE and turns cloud use off
         /// together.
         /// </summary>
+#if SIMULATOR
+        private static readonly bool UseSimulator = true;
+#else
         private static readonly bool UseSimulator = false;
+#endif
 
         public static readonly bool UseFakeBLE = UseSimulator;
         public static readonly bool UseCloud = !UseSimulator;

@@ -1,5 +1,5 @@
 using Microsoft.AppCenter.Analytics;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

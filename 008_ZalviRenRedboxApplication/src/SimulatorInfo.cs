@@ -1,5 +1,5 @@
 using System;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using System.Linq;
 using Newtonsoft.Json;
 using System.IO;

@@ -4,8 +4,6 @@ using System.Linq;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.nLight.Ids;
 using ZalviRen.nLight.SensorNet.Capabilities;
-using ZalviRen.nLight.SensorNet.Configurator;
-using ZalviRen.nLight.SensorNet.Messages;
 using ZalviRen.Redbox.Simulator;
 using Device = ZalviRen.Redbox.Application.Models.ApplicationTypes.Device;
 using Site = ZalviRen.Redbox.Application.Models.ApplicationTypes.Site;

@@ -1,5 +1,4 @@
 using ZalviRen.Utils.Bits;
-using ZalviRen.Utils.Iteration;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using Newtonsoft.Json;
 using System;
@@ -7,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using Microsoft.AppCenter.Analytics;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 
 namespace ZalviRen.Redbox.Application
 {
@@ -136,7 +135,7 @@ namespace ZalviRen.Redbox.Application
 
         /// <summary>
         /// Builds a package with one random token of each kind and a new GUID site id, for tests;
-        /// TokenCrypto stays null.
+        /// each token is the package's default one.
         /// </summary>
         public static SiteTokensPackage Random()
         {
@@ -147,6 +146,7 @@ namespace ZalviRen.Redbox.Application
             var auth = new AuthToken
             {
                 CreatedTimestampUtc = DateTime.UtcNow.Ticks,
+                TokenCrypto = CommonDefaultKey,
                 TokenHex = BitHelper.BytesToHex(authBytes)
             };
 
@@ -155,6 +155,7 @@ namespace ZalviRen.Redbox.Application
             var ble = new BleRekeyToken
             {
                 CreatedTimestampUtc = DateTime.UtcNow.Ticks,
+                TokenCrypto = CommonDefaultKey,
                 TokenHex = BitHelper.BytesToHex(bleBytes)
             };
 
@@ -163,6 +164,7 @@ namespace ZalviRen.Redbox.Application
             var rf = new RfRekeyToken
             {
                 CreatedTimestampUtc = DateTime.UtcNow.Ticks,
+                TokenCrypto = CommonDefaultKey,
                 TokenHex = BitHelper.BytesToHex(rfBytes)
             };
 

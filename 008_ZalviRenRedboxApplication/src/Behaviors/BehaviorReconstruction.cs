@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using ZalviRen.Redbox.Application.Behaviors.TriggerEffect;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.nLight.SensorNet.Channels;
 using ZalviRen.nLight.SensorNet.Settings;

@@ -4,8 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.nLight.SensorNet.Settings;
-using ZalviRen.Redbox.Application.Behaviors.Definitions;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using Device = ZalviRen.Redbox.Application.Models.ApplicationTypes.Device;
 
@@ -355,7 +354,7 @@ namespace ZalviRen.Redbox.Application.Behaviors
                         int channelIndex = getChannelIndexFunc.Invoke();
                         AugmentOverlaysWithBroadcastOccupancyBehavior(controllerAndOutputBehavior, settingsOverlays, devices, channelIndex);
                     }
-                    else if (behaviorType == BehaviorType.BroadcastDaylight)
+                    else if (behaviorType == BehaviorType.BroadcastDaylighting)
                     {
                         int channelIndex = getChannelIndexFunc.Invoke();
                         AugmentOverlaysWithBroadcastDaylightBehavior(controllerAndOutputBehavior, settingsOverlays, devices, channelIndex);

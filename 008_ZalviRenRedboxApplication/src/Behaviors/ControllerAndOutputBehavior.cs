@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZalviRen.Redbox.Application.Definitions;
 using Newtonsoft.Json;
 
 #endregion

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
+using ZalviRen.Utils.Logging;
 
 #endregion
 
@@ -205,7 +206,7 @@ namespace ZalviRen.Redbox.Application.Behaviors
 
         #region Logging
 
-        private static readonly Logging.ILog Log = Logging.LogProvider.For<IndividuallyControlledBehavior>();
+        private static readonly ILog Log = LogProvider.For<IndividuallyControlledBehavior>();
 
         #endregion
     }

@@ -51,6 +51,15 @@ namespace ZalviRen.Redbox.Application.Behaviors
                     (int) occupancyPirSensitivity
                 };
             }
+
+            /// <summary>
+            /// The preset broadcaster: vacancy after 7.5 minutes, with the PIR sensitivity left as
+            /// the device has it.
+            /// </summary>
+            public static List<int> GetValuesFromSettings(MicrophonicsOptions _microphonics = MicrophonicsOptions.Default)
+            {
+                return GetValuesFromSettings(TimeDelayNLight.SevenMinThirtySec, _microphonics, Behaviors.OccupancyPirSensitivity.NotSupported);
+            }
         }
 
         public static class Tracker
@@ -73,8 +82,12 @@ namespace ZalviRen.Redbox.Application.Behaviors
                 }
             }
 
-            public static List<int> GetValuesFromSettings(OccupancyVacancyOnBy activationMethod, int occupiedLevel,
-                int dimLevel, TimeDelayNLight offTimeout, MaintainDimLevel maintainDimOpenOffice, FadeTime fadeOffTime,
+            /// <summary>
+            /// Left out, the values are the presets' tracker: on by occupancy to 100, no dim level,
+            /// off 2.5 minutes after vacancy, device defaults for open office and fade.
+            /// </summary>
+            public static List<int> GetValuesFromSettings(OccupancyVacancyOnBy activationMethod = OccupancyVacancyOnBy.Occupancy, int occupiedLevel = 100,
+                int dimLevel = 0, TimeDelayNLight offTimeout = TimeDelayNLight.TwoMinThirtySec, MaintainDimLevel maintainDimOpenOffice = MaintainDimLevel.Default, FadeTime fadeOffTime = FadeTime.Default,
                 bool neverTurnOff = false)
             {
                 // Levels are percentages, accepted from 0 to 100 inclusive.

@@ -1,5 +1,5 @@
 using ZalviRen.Foundation;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -152,7 +152,7 @@ namespace ZalviRen.Redbox.Application.Controllers
             RespondWithError("Reset complete", Resources.AppResources.FirmwareCacheReset);
         }
         
-        private static readonly Logging.ILog Log = Logging.LogProvider.For<BaseController>();
+        private static readonly ILog Log = LogProvider.For<BaseController>();
         public class DiagnosticReportException : Exception
         {
             public DiagnosticReportException(string message) : base(message) { }

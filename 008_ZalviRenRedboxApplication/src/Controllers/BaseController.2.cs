@@ -12,7 +12,7 @@ namespace ZalviRen.Redbox.Application.Controllers
     using ZalviRen.nLight.SensorNet.Status;
     using ZalviRen.nLight.SensorNet.TriggerEffect;
     using ZalviRen.Redbox.Application.Controllers.Common;
-    using ZalviRen.Redbox.Application.Logging;
+    using ZalviRen.Utils.Logging;
     using ZalviRen.Redbox.Application.Models.ApplicationTypes;
     using ZalviRen.Redbox.Application.Models.ViewModels;
     using System;
@@ -70,7 +70,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                     try
                     {
                         var group = Models.Groups.ById(device.GroupCloudId);
-                        if (device.nLaApiVersion >= nLight.Versions.nLaApiVersion.API_NLA_CROSS_GATEWAY_SUPPORT && group.IsNetworked)
+                        if ((int)device.nLaApiVersion >= (int)nLight.Versions.nLaApiVersion.API_NLA_CROSS_GATEWAY_SUPPORT && group.IsNetworked)
                         {
                             var ed = Models.EdgeDevices.ById(group.EdgeDeviceKey);
                             bool pingSuccessful = false;
@@ -181,7 +181,7 @@ namespace ZalviRen.Redbox.Application.Controllers
 
                     // Firmware older than the alpha API is still reported and persisted, only
                     // flagged.
-                    if (discoveredDevice.nLaApiVersion < nLight.Versions.nLaApiVersion.API_NLA_ALPHA)
+                    if ((int)discoveredDevice.nLaApiVersion < (int)nLight.Versions.nLaApiVersion.API_NLA_ALPHA)
                     {
                         flags |= ErrorReasons.IncompatibleFirmware;
                         Log.Error("Device: " + curCloudId + ", has incompatible firmware");
@@ -254,10 +254,10 @@ namespace ZalviRen.Redbox.Application.Controllers
         /// the device's network address.
         /// </summary>
         protected async Task<Device> DiscoverGroupDeviceAsync(RedboxBleClient client, Device device,
-          Func<RedboxBleClient, Device, DeviceId, Task<Device>> discoverGroupDeviceTasks, bool isConnectedDevice = false)
+          Func<RedboxBleClient, Device, DeviceId, Task<Device>> discoverGroupDeviceTasks, bool isBleConnectedDevice = false)
         {
             DeviceId id;
-            if (isConnectedDevice)
+            if (isBleConnectedDevice)
             {
                 id = DeviceId.RedboxConnectedId;
             }
@@ -367,7 +367,7 @@ namespace ZalviRen.Redbox.Application.Controllers
 
                 // nLaApiVersion comes from the payloads read above, so these version checks must
                 // follow those reads.
-                if (device.nLaApiVersion >= nLight.Versions.nLaApiVersion.API_NLA_ALPHA)
+                if ((int)device.nLaApiVersion >= (int)nLight.Versions.nLaApiVersion.API_NLA_ALPHA)
                 {
                     if (device.TriggerEffectCapacity > 0)
                     {
@@ -387,7 +387,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                     }
                 }
 
-                if (device.nLaApiVersion >= nLight.Versions.nLaApiVersion.API_NLA_CROSS_GATEWAY_SUPPORT && device.SupportsScenePhase1)
+                if ((int)device.nLaApiVersion >= (int)nLight.Versions.nLaApiVersion.API_NLA_CROSS_GATEWAY_SUPPORT && device.SupportsScenePhase1)
                 {
                     try
                     {
@@ -419,14 +419,14 @@ namespace ZalviRen.Redbox.Application.Controllers
                 await DiscoverSettingsUsingPayloadsCrc(client, device, deviceId, crcPayload).ConfigureAwait(false);
             }
 
-            if (device.nLaApiVersion >= ZalviRen.nLight.Versions.nLaApiVersion.API_NLA_ALPHA)
+            if ((int)device.nLaApiVersion >= (int)ZalviRen.nLight.Versions.nLaApiVersion.API_NLA_ALPHA)
             {
                 var userLabelAndFirmwareNumber = await client.ReadUserLabelAndFirmwareNumberAsync(deviceId).ConfigureAwait(false);
                 device.Label = userLabelAndFirmwareNumber.GetUserLabel();
                 device.FirmwareProductNumber = userLabelAndFirmwareNumber.GetFirmwareMetadata();
             }
 
-            if (device.nLaApiVersion >= nLight.Versions.nLaApiVersion.API_NLA_CROSS_GATEWAY_SUPPORT)
+            if ((int)device.nLaApiVersion >= (int)nLight.Versions.nLaApiVersion.API_NLA_CROSS_GATEWAY_SUPPORT)
             {
                 // A line powered device not on a network is given the default address.
                 if (device.IsLinePowered && !device.IsNetworked)
@@ -472,7 +472,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                     device.MasterSettingsPayload = await client.ReadMasterSettingsAsync(deviceId).ConfigureAwait(false);
                 }
 
-                if (device.nLaApiVersion >= nLight.Versions.nLaApiVersion.API_NLA_ALPHA)
+                if ((int)device.nLaApiVersion >= (int)nLight.Versions.nLaApiVersion.API_NLA_ALPHA)
                 {
                     if (device.TriggerEffectCapacity > 0)
                     {
@@ -490,7 +490,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                     }
                 }
 
-                if (device.nLaApiVersion >= nLight.Versions.nLaApiVersion.API_NLA_CROSS_GATEWAY_SUPPORT && device.SupportsScenePhase1)
+                if ((int)device.nLaApiVersion >= (int)nLight.Versions.nLaApiVersion.API_NLA_CROSS_GATEWAY_SUPPORT && device.SupportsScenePhase1)
                 {
                     try
                     {

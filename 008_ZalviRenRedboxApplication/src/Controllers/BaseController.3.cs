@@ -11,21 +11,15 @@ namespace ZalviRen.Redbox.Application.Controllers
     using ZalviRen.Redbox.Application.Controllers.Common;
     using ZalviRen.Redbox.Application.Models;
     using ZalviRen.BluetoothLE.Zone.Comm;
-    using ZalviRen.BluetoothLE.Zone.Crypto;
-    using ZalviRen.BluetoothLE.Zone.Entities;
     using ZalviRen.Foundation.BluetoothLE;
     using ZalviRen.nLight.Ids;
-    using ZalviRen.Redbox.Application.ApplicationModels;
     using ZalviRen.Redbox.Application.Enums;
-    using ZalviRen.Redbox.Application.Extensions;
-    using ZalviRen.Redbox.Application.Visitors;
     using ZalviRen.nLight.SensorNet.Capabilities;
     using ZalviRen.nLight.SensorNet.Packets.Metadata;
-    using Logging;
+    using ZalviRen.Utils.Logging;
     using ZalviRen.nLight.SensorNet.Packets.Redbox;
     using ZalviRen.nLight.SensorNet.Packets.Settings;
     using ZalviRen.nLight.SensorNet.Redbox;
-    using ZalviRen.nLight.SensorNet.Security;
     using ZalviRen.Redbox.Application.Models.ApplicationTypes;
     using ZalviRen.Utils.Threading;
     using ZalviRen.nLight.SensorNet.TriggerEffect;
@@ -368,11 +362,17 @@ namespace ZalviRen.Redbox.Application.Controllers
         /// </param>
         /// <param name="groupMonitorAddress">An optional network address of the group monitor if the search is directed to a specific group monitor.</param>
         /// <param name="scanTimeout">An optional timeout, in milliseconds, after which the search is canceled; -1 for none.</param>
+        /// <param name="firstSearchDelay">True to wait FirstSearchDelaySeconds before searching, for a group master that has just restarted.</param>
         /// <returns>
         /// The <see cref="RedboxDevice"/>.
         /// </returns>
-        protected async Task<RedboxDevice> WaitForGroupMaster(string groupKey, bool silently = false, NetworkAddress groupMonitorAddress = null, bool thenConnectToAnyDevice = false, string intent = null, int scanTimeout = -1)
+        protected async Task<RedboxDevice> WaitForGroupMaster(string groupKey, bool silently = false, NetworkAddress groupMonitorAddress = null, bool thenConnectToAnyDevice = false, string intent = null, int scanTimeout = -1, bool firstSearchDelay = false)
         {
+            if (firstSearchDelay)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(FirstSearchDelaySeconds)).ConfigureAwait(false);
+            }
+
             // ById is used without a null check, so groupKey must name a group already known to
             // the models.
             GroupId groupId = this.Models.Groups.ById(groupKey).GroupId;
@@ -472,10 +472,17 @@ namespace ZalviRen.Redbox.Application.Controllers
         /// <param name="onFailure">
         /// The method to invoke in the event of a failure to complete the task.
         /// </param>
+        /// <param name="silently">
+        /// True to search without the push updates to the UI; scanTimeout then bounds the search
+        /// (-1 for none).
+        /// </param>
+        /// <param name="validateBleKey">
+        /// False to skip the BLE key check of the connection.
+        /// </param>
         /// <returns>
         /// Returns a task.
         /// </returns>
-        protected async Task OnGroupMasterOrAnyLinePoweredOf(string groupKey, bool connectToGroupMonitor, Func<RedboxBleClient, Task> delegatedTask, Func<bool, Task> onFailure = null, RedboxDevice client = null, string intentForTryAnyDevice = null)
+        protected async Task OnGroupMasterOrAnyLinePoweredOf(string groupKey, bool connectToGroupMonitor, Func<RedboxBleClient, Task> delegatedTask, Func<bool, Task> onFailure = null, RedboxDevice client = null, string intentForTryAnyDevice = null, bool silently = false, int scanTimeout = -1, bool validateBleKey = true)
         {
             RedboxDevice device = null;
             // A device passed in by the caller skips the scan entirely and is connected to
@@ -487,11 +494,11 @@ namespace ZalviRen.Redbox.Application.Controllers
                     // When the master is not found, the "far from" notification carries
                     // thenConnectToAnyDevice and the intent, so the view can offer to fall back to
                     // any device of the group.
-                    device = await this.WaitForGroupMaster(groupKey, thenConnectToAnyDevice: true, intent: intentForTryAnyDevice).ConfigureAwait(false);
+                    device = await this.WaitForGroupMaster(groupKey, silently, thenConnectToAnyDevice: true, intent: intentForTryAnyDevice, scanTimeout: scanTimeout).ConfigureAwait(false);
                 }
                 else
                 {
-                    device = await this.WaitForGroupedLinePoweredDevice(groupKey).ConfigureAwait(false);
+                    device = await this.WaitForGroupedLinePoweredDevice(groupKey, silently, scanTimeout).ConfigureAwait(false);
                 }
 
                 // When no device is found, onFailure receives true, the same value given for a
@@ -516,10 +523,13 @@ namespace ZalviRen.Redbox.Application.Controllers
                     device,
                     async bleClient =>
                         {
-                            // The BLE key is validated before any delegated work, so the task
-                            // never runs on a connection that has not passed the group's key
-                            // check.
-                            await this.ValidateBleKey(bleClient, groupKey).ConfigureAwait(false);
+                            // Unless the caller skips it, the BLE key is validated before any
+                            // delegated work, so the task never runs on a connection that has not
+                            // passed the group's key check.
+                            if (validateBleKey)
+                            {
+                                await this.ValidateBleKey(bleClient, groupKey).ConfigureAwait(false);
+                            }
                             await delegatedTask(bleClient).ConfigureAwait(false);
                         },
                     taskCancelled => onFailure == null ? TaskTools.NoOp() : onFailure(taskCancelled))
@@ -531,30 +541,30 @@ namespace ZalviRen.Redbox.Application.Controllers
         /// the connection is closed automatically.  In the event of a failure to complete the requested task, an 
         /// optional failure handler can be passed.
         /// </summary>
-        /// <param name="delegatedTask">
+        /// <param name="doWork">
         /// The function performing the task on the group master.
         /// </param>
         /// <param name="groupKey">
         /// The unique key of the group matching the group master device.
         /// </param>
-        /// <param name="onFailure">
+        /// <param name="onError">
         /// The method to invoke in the event of a failure to complete the task.
         /// </param>
         /// <returns>
         /// Returns a task.
         /// </returns>
-        protected async Task OnGroupMasterOf(string groupKey, Func<RedboxBleClient, Task> delegatedTask, Func<bool, Task> onFailure = null)
+        protected async Task OnGroupMasterOf(string groupKey, Func<RedboxBleClient, Task> doWork, Func<bool, Task> onError = null)
         {
             // Prepare to connect to the group master.
             var device = await this.WaitForGroupMaster(groupKey).ConfigureAwait(false);
 
             // When no master is found, for example after a user cancel or a scan timeout,
-            // onFailure receives true and no connection is made.
+            // onError receives true and no connection is made.
             if (device == null)
             {
-                if (onFailure != null)
+                if (onError != null)
                 {
-                    await onFailure.Invoke(true).ConfigureAwait(false);
+                    await onError.Invoke(true).ConfigureAwait(false);
                 }
 
                 return;
@@ -568,9 +578,9 @@ namespace ZalviRen.Redbox.Application.Controllers
                             // never runs on a connection that has not passed the group's key
                             // check.
                             await this.ValidateBleKey(bleClient, groupKey).ConfigureAwait(false);
-                            await delegatedTask(bleClient).ConfigureAwait(false);
+                            await doWork(bleClient).ConfigureAwait(false);
                         },
-                    taskCancelled => onFailure == null ? TaskTools.NoOp() : onFailure(taskCancelled))
+                    taskCancelled => onError == null ? TaskTools.NoOp() : onError(taskCancelled))
                 .ConfigureAwait(false);
         }
 
@@ -664,10 +674,10 @@ namespace ZalviRen.Redbox.Application.Controllers
         /// <param name="devices">
         /// The <see cref="IEnumerable{Device}"/> devices.
         /// </param>
-        /// <param name="delegatedTask">
+        /// <param name="doWork">
         /// The task to execute on each of the battery devices.
         /// </param>
-        /// <param name="onFailure">
+        /// <param name="onError">
         /// The handler to call when failure occurs.
         /// </param>
         /// <returns>
@@ -676,8 +686,8 @@ namespace ZalviRen.Redbox.Application.Controllers
         protected async Task<bool> ForEachBatteryDeviceIn(
             BatteryDeviceType batteryDeviceType,
             IEnumerable<Device> devices,
-            Func<Device, RedboxBleClient, Task<bool>> delegatedTask,
-            Func<Device, bool, Task> onFailure = null)
+            Func<Device, RedboxBleClient, Task<bool>> doWork,
+            Func<Device, bool, Task> onError = null)
         {
             // immediately return true because there are no devices to do any work on
             if (!devices.Any())
@@ -743,12 +753,12 @@ namespace ZalviRen.Redbox.Application.Controllers
                    },
                    taskCanceled =>
                    {
-                       if (onFailure != null)
+                       if (onError != null)
                        {
                            // The failure handler is called with a null device because the failure
                            // is for the whole group. Its returned task is not awaited, and the
                            // method goes on to the wake step anyway.
-                           onFailure(null, taskCanceled);
+                           onError(null, taskCanceled);
                        }
                        Log.Error($"{DateTime.Now} An error occurred while sending Maintenance Mode");
                        return TaskTools.NoOp();
@@ -767,8 +777,8 @@ namespace ZalviRen.Redbox.Application.Controllers
                 groupId,
                 batteryDeviceType,
                 targetDevices,
-                delegatedTask,
-                onFailure).ConfigureAwait(false);
+                doWork,
+                onError).ConfigureAwait(false);
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using ZalviRen.Redbox.Application.Behaviors;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
-using ZalviRen.Redbox.Application.Models.Search;
 
 using System;
 using System.Collections.Generic;
@@ -19,10 +18,8 @@ using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.AirEcy;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
-using ZalviRen.Redbox.Application.Models.Groups.CreateNewBlending;
 using ZalviRen.Redbox.Application.Resources;
 using ZalviRen.Utils.Threading;
-using ZalviRen.WRC.Core.Aggregation;
 using Newtonsoft.Json.Linq;
 
 namespace ZalviRen.Redbox.Application.Controllers
@@ -324,9 +321,16 @@ namespace ZalviRen.Redbox.Application.Controllers
       /// <param name="onFailedToConnect">The action to take if the connection fails to be established.</param>
       /// <param name="onConnectTask">The Task to run immediately after successfully connecting to the AP.</param>
       /// <param name="activeStateKeepAlive">The long-running Task that keeps the BLE connection alive.</param>
+      /// <param name="onConnectAction">The action to take as soon as the connection is established, before onConnectTask.</param>
+      /// <param name="onAfterConnectAction">Another name for onConnectTask.</param>
+      /// <param name="keepAliveLoop">Another name for activeStateKeepAlive.</param>
       /// <returns>Task.</returns>
-      protected async Task ConnectToActiveState(string groupKey, Action onFailedToConnect = null, Func<Task<bool>> onConnectTask = null, Func<CancellationToken, Task> activeStateKeepAlive = null)
+      protected async Task ConnectToActiveState(string groupKey, Action onFailedToConnect = null, Func<Task<bool>> onConnectTask = null, Func<CancellationToken, Task> activeStateKeepAlive = null,
+         Action onConnectAction = null, Func<Task<bool>> onAfterConnectAction = null, Func<CancellationToken, Task> keepAliveLoop = null)
       {
+         onConnectTask = onConnectTask ?? onAfterConnectAction;
+         activeStateKeepAlive = activeStateKeepAlive ?? keepAliveLoop;
+
          // A second call while a link is already open does nothing. The callbacks passed in are
          // ignored in that case.
          if (IsClientInActiveState)
@@ -366,6 +370,8 @@ namespace ZalviRen.Redbox.Application.Controllers
             }
             else
             {
+               onConnectAction?.Invoke();
+
                if (onConnectTask != null)
                {
                   try
@@ -591,21 +597,21 @@ namespace ZalviRen.Redbox.Application.Controllers
       /// <summary>
       /// A missing reply is logged as a warning and not thrown, so callers continue either way.
       /// </summary>
-      protected async Task TrySetEdgeDeviceLegacyMode(RedboxBleClient client, DeviceId edgeDeviceId, bool enabled)
+      protected async Task TrySetEdgeDeviceLegacyMode(RedboxBleClient client, DeviceId edgeDeviceId, bool legacyEnabled)
       {
          try
          {
-            await client.SetEdgeDeviceLegacyMode(edgeDeviceId, enabled).ConfigureAwait(false);
+            await client.SetEdgeDeviceLegacyMode(edgeDeviceId, legacyEnabled).ConfigureAwait(false);
          }
          catch (NoPacketResponseReceivedException e)
          {
             AppAnalytics.TrackException(e, "Failed to set edge device legacy mode",
                new Dictionary<string, string>
                {
-                  {"mode", enabled.ToString()},
+                  {"mode", legacyEnabled.ToString()},
                   {"edgeDeviceId", edgeDeviceId.ToString()}
                });
-            Log.Warn($"Failed to {(enabled ? "enable" : "disable")} edge device legacy mode: {e}");
+            Log.Warn($"Failed to {(legacyEnabled ? "enable" : "disable")} edge device legacy mode: {e}");
          }
       }
 

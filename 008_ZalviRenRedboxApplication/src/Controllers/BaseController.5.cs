@@ -9,12 +9,11 @@ using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.Redbox.Application.Behaviors;
 using ZalviRen.Redbox.Application.Controllers.Common;
 using ZalviRen.Redbox.Application.Enums;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;
 using ZalviRen.Redbox.Application.Resources;
-using ZalviRen.Redbox.Cloud;
 using ZalviRen.Utils.Bits;
 using ZalviRen.Utils.Threading;
 using System;
@@ -25,10 +24,8 @@ using System.Threading.Tasks;
 
 namespace ZalviRen.Redbox.Application.Controllers
 {
-    public abstract class BaseController : CommonBaseController
+    public abstract partial class BaseController : CommonBaseController
     {
-        private static readonly ILog Log;
-
         protected void FormatFirmwareVersions(Dictionary<VersionType, NumericVersion> firmwareVersions, List<KeyValuePair<string, string>> deviceInfo, int numberOfSections = 3)
         {
             string appStr, bleStr, extStr;
@@ -204,7 +201,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                     var overlay = settingsOverlays[deviceKey];
                     var device = Models.Devices.ById(deviceKey);
 
-                    BLogit.Info($"Saving settings to device {deviceKey}");
+                    Log.Info($"Saving settings to device {deviceKey}");
 
                     try
                     {
@@ -218,7 +215,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                             {
                                 string message = string.Format(AppResources.DeviceNotSaved, "update master setting", deviceKey);
                                 RespondWithError(message);
-                                BLogit.Error(message);
+                                Log.Error(message);
                             }
                         }
 
@@ -229,7 +226,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                             {
                                 string message = string.Format(AppResources.DeviceNotSaved, "update default setting", deviceKey);
                                 RespondWithError(message);
-                                BLogit.Error(message);
+                                Log.Error(message);
                             }
                         }
 
@@ -247,7 +244,7 @@ namespace ZalviRen.Redbox.Application.Controllers
 
                         foreach (var settingValue in matchingEncodings)
                         {
-                            BLogit.Error($"Device {device.CloudId} is missing master encoding {settingValue.Encoding}");
+                            Log.Error($"Device {device.CloudId} is missing master encoding {settingValue.Encoding}");
                         }
 
                         endSettings = oldDefaultSettings[deviceKey].GetValues().Count() > overlay.DefaultSettingsPayload.GetValues().Count() ? oldDefaultSettings[deviceKey] : overlay.DefaultSettingsPayload;
@@ -256,7 +253,7 @@ namespace ZalviRen.Redbox.Application.Controllers
 
                         foreach (var settingValue in matchingEenncodings)
                         {
-                            BLogit.Error($"Device {device.CloudId} is missing default encoding {settingValue.Encoding}");
+                            Log.Error($"Device {device.CloudId} is missing default encoding {settingValue.Encoding}");
                         }
                     }
                     catch (Exception)

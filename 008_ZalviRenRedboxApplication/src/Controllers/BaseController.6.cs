@@ -1,6 +1,5 @@
 using ZalviRen.BluetoothLE.Zone;
 using ZalviRen.BluetoothLE.Zone.Comm;
-using ZalviRen.Foundation.Azure;
 using ZalviRen.nLight.Ids;
 using ZalviRen.nLight.SensorNet.Comm;
 using ZalviRen.nLight.SensorNet.Packets;
@@ -8,17 +7,12 @@ using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Status;
 using ZalviRen.Redbox.Application.Enums;
 using ZalviRen.Redbox.Application.Interfaces;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;
 using ZalviRen.Redbox.Application.Resources;
-using ZalviRen.Redbox.Application.Types;
-using ZalviRen.Redbox.Application.Utils;
 using ZalviRen.Utils.Threading;
-using Conditions;
-using Microsoft.AppCenter.Analytics;
-using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -65,18 +59,18 @@ namespace ZalviRen.Redbox.Application.Controllers
 
 				// The group master is excluded because discovery here covers only the other line
 				// powered members; new devices are skipped until they are part of the group.
-				var linePoweredDevices = Models.Devices.Where(d => d.GroupCloudId == groupKey && d.IsLinePowered && !d.IsNewDevice && !d.IsGroupMaster).ToArray(); // ToArray captures a copy of the enumerable's current state
-				var batteryPoweredSensors =  Models.SensorsByActiveGroup.Where(d =>
+				var linePoweredDevices = Models.Devices.Where(d => d.GroupCloudId == groupKey && d.IsLinePowered && d.IsCommissioned && !d.IsGroupMaster).ToArray(); // ToArray captures a copy of the enumerable's current state
+				var batteryPoweredSensors =  Models.Devices.Where(d =>
 					d.GroupCloudId == groupKey &&
 					(d.HasOccupancySensor || d.HasPhotocell) &&
 					!d.IsLinePowered &&
-					!d.IsNewDevice).ToArray();
+					d.IsCommissioned).ToArray();
 
 				// Do not include battery devices if they are not online.
 				// Otherwise the client returns InvalidState
 				// and stops discovery entirely.
 				if (batteryPoweredSensors.Any()
-					&& (Ble.Client.User.BluetoothState == BluetoothState.PoweredOn))
+					&& !Ble.IsDisconnected)
 				{
 					includeBatteryDevices = true;
 				}
@@ -112,7 +106,7 @@ namespace ZalviRen.Redbox.Application.Controllers
 						// The task is registered after it has started, so the UI can only cancel
 						// it once "groups:discoverStarted" has been sent with this id.
 						Guid cancelId = App.RegisterCancellableTask(discoverLinePoweredTask, cancelSource);
-						Respond("groups:discoverStarted", new bg<string, Guid>(groupKey, cancelId));
+						Respond("groups:discoverStarted", new { groupKey, cancellationId = cancelId });
 					}
 					else
 					{
@@ -135,9 +129,9 @@ namespace ZalviRen.Redbox.Application.Controllers
 					// The group is looked up again rather than reusing group, so the firmware
 					// state is read after discovery has run.
 					Group group_master = Models.Groups.First(g => g.CloudId == groupKey);
-					// Any firmware update state other than Unset is reset to stable once discovery
+					// Any firmware update state other than Stable is reset to stable once discovery
 					// completes, and the watchdog for the group is dropped.
-					if (group_master.FirmwareUpdateState != Enums.EFwUpdateState.Unset)
+					if (group_master.FirmwareUpdateState != FirmwareUpdateVerificationState.Stable)
 					{
 						group_master.SetFirmwareUpdateStatusStable();
 						await Models.Groups.UpdateAsync(group_master, false).ConfigureAwait(false);
@@ -170,7 +164,11 @@ namespace ZalviRen.Redbox.Application.Controllers
 			}, responseTimeOutSecs: RESPONSE_TIMEOUT_SECONDS * 2);
 		}
 
-		protected async Task WakeupLowPowerDevicesIfNecessary(RedboxBleClient client, List<string> deviceKeys = null, NetworkAddress gcAddress = null)
+		/// <summary>
+		/// Wakes the low power sensors of deviceKeys (all when null), at most count of them when a
+		/// count is given, through the device at gcAddress or else the group master.
+		/// </summary>
+		protected async Task WakeupLowPowerDevicesIfNecessary(RedboxBleClient client, List<string> deviceKeys = null, NetworkAddress gcAddress = null, int? count = null)
 		{
 			string sensorItemText = "Touchless Wake ";
 			List<Device> allDevices = Models.Devices.ToList();
@@ -180,6 +178,10 @@ namespace ZalviRen.Redbox.Application.Controllers
 			if (deviceKeys != null)
 			{
 				sensors = sensors.Where(d => { return deviceKeys.Contains(d.CloudId); }).ToList();
+			}
+			if (count.HasValue)
+			{
+				sensors = sensors.Take(count.Value).ToList();
 			}
 
 			if (sensors.Count > 0)
@@ -248,7 +250,7 @@ namespace ZalviRen.Redbox.Application.Controllers
 		{
 			Action notifyUI = () =>
 			{
-				Respond("sensor:batteryWakeup", new br<int, int, int, Guid>(activeAddresses.Count, inactiveAddresses.Count, manualAddresses.Count, cancellationId));
+				Respond("sensor:batteryWakeup", new { activeCount = activeAddresses.Count, inactiveCount = inactiveAddresses.Count, manualCount = manualAddresses.Count, cancellationId });
 			};
 
 			// The loop ends only when every sensor has answered, or on cancel or error; there is

@@ -11,7 +11,7 @@ using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.Redbox.Application.Behaviors;
 using ZalviRen.Redbox.Application.Controllers.Common;
 using ZalviRen.Redbox.Application.Interfaces;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;

@@ -1,14 +1,11 @@
 using ZalviRen.BluetoothLE.Zone.Comm;
-using ZalviRen.nLight.Core.DeviceInterfaces;
 using ZalviRen.nLight.Ids;
-using ZalviRen.nLight.Messaging.DeviceMessaging.InformationModel;
-using ZalviRen.nLight.SensorNet.Action;
-using ZalviRen.nLight.SensorNet.ModbusPackets.Redbox;
 using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Redbox;
 using ZalviRen.Redbox.Application.Controllers.Common;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Redbox.Application.Enums;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;
@@ -17,6 +14,7 @@ using ZalviRen.Utils.Bits;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace ZalviRen.Redbox.Application.Controllers
@@ -24,6 +22,24 @@ namespace ZalviRen.Redbox.Application.Controllers
     public abstract partial class BaseController : CommonBaseController
     {
         protected const int DelayPerRepeater = 2;
+
+        /// <summary>
+        /// Seconds a Bluetooth command sequence run by RespondToPendingBluetoothCommands gets to
+        /// finish before it counts as failed.
+        /// </summary>
+        protected const int RESPONSE_TIMEOUT_SECONDS = 60;
+
+        /// <summary>
+        /// Milliseconds a quick discovery searches, silently, for a device of the group before it
+        /// gives up; the same limit the active-state connection uses.
+        /// </summary>
+        private const int QuickDiscoverScanTimeout = 20000;
+
+        /// <summary>
+        /// Seconds WaitForGroupMaster waits before its first search when asked to, so a device that
+        /// has just restarted is not matched by its advertisement from before the restart.
+        /// </summary>
+        private const int FirstSearchDelaySeconds = 5;
 
         #region Threads
         private Task _activeModeKeepAliveTask;
@@ -52,13 +68,13 @@ namespace ZalviRen.Redbox.Application.Controllers
 
         /// <summary>
         /// This is false when there is no active client, when the client is not an
-        /// NlightRedboxBleClient, or when it has no link.
+        /// NlightBleClient over a RedboxDeviceLink, or when it has no link.
         /// </summary>
         protected bool IsClientInActiveState
         {
             get
             {
-                var btLink = (ActiveStateClient as NlightRedboxBleClient)?.BtLink;
+                var btLink = (ActiveStateClient as NlightBleClient<RedboxDeviceLink>)?.BtLink;
                 return btLink != null ? btLink.IsCommunicating : false;
             }
         }
@@ -300,20 +316,52 @@ namespace ZalviRen.Redbox.Application.Controllers
         }
 
         /// <summary>
-        /// Checks for devices that are powered by battery in a group and discovers them if they are present.
+        /// Discovers the group through its group master once any line powered device of it is
+        /// commissioned, otherwise through any of its line powered devices, as the active state
+        /// connection chooses.
         /// </summary>
-        protected Task DiscoverGroup(string groupKey, bool connectToGroupMonitor, bool isCancelable = false, bool includeBatteryDevices = true, string intentForTryAnyDevice = null)
+        protected Task DiscoverGroup(string groupKey)
+        {
+            var connectToGroupMonitor = Models.Devices.ToList().Any(d => d.IsLinePowered && d.IsCommissioned);
+            return DiscoverGroup(groupKey, connectToGroupMonitor);
+        }
+
+        /// <summary>
+        /// Checks for devices that are powered by battery in a group and discovers them if they are present.
+        /// tryDone lets the view cancel the search (the discovery is then done early); isDiagnosticRun
+        /// also wakes and discovers the battery devices.
+        /// </summary>
+        protected Task DiscoverGroup(string groupKey, bool connectToGroupMonitor, bool tryDone = false, bool isDiagnosticRun = true, string intentForTryAnyDevice = null)
         {
             // This overload uses the default per-device discovery and gives no notify callback, no
             // chosen coordinator and no external client.
-            return DiscoverGroup(groupKey, connectToGroupMonitor, async (fClient, fDevice, fDeviceId) => { return await DiscoverGroupDeviceAsync(fClient, fDevice, fDeviceId); }, null, isCancelable, includeBatteryDevices, null, intentForTryAnyDevice);
+            return DiscoverGroup(groupKey, connectToGroupMonitor, async (fClient, fDevice, fDeviceId) => { return await DiscoverGroupDeviceAsync(fClient, fDevice, fDeviceId); }, null, tryDone, isDiagnosticRun, null, intentForTryAnyDevice);
         }
 
+        /// <summary>
+        /// Discovers the group through its group master with the given per-device discovery.
+        /// Battery devices are discovered only with attemptBatteryDiscovery; fWakeUpLowPowerDevices
+        /// false leaves the sensors to be woken by hand, and refreshDeviceNetkey brings a device
+        /// that answered with a non-site BLE key back to the site key before the discovery.
+        /// </summary>
+        protected Task<bool> DiscoverGroup(string groupKey,
+            Func<RedboxBleClient, Device, DeviceId, Task<Device>> fDiscoverDevice,
+            bool fWakeUpLowPowerDevices = true, bool attemptBatteryDiscovery = true, bool refreshDeviceNetkey = true)
+        {
+            return DiscoverGroup(groupKey, true, fDiscoverDevice, null, false, attemptBatteryDiscovery,
+                wakeUpLowPowerDevices: fWakeUpLowPowerDevices, validateBleKey: refreshDeviceNetkey);
+        }
+
+        /// <summary>
+        /// A quickDiscover searches for a device of the group silently and for at most
+        /// QuickDiscoverScanTimeout, so it never waits on the user to come near the group.
+        /// </summary>
         protected async Task<bool> DiscoverGroup(string groupKey,
             bool connectToGroupMonitor,
             Func<RedboxBleClient, Device, DeviceId, Task<Device>> discoverGroupDeviceTasks,
             Action<string, bool> discoverGroupDeviceNotifyAction = null,
-            bool isCancelable = false, bool includeBatteryDevices = true, RedboxDevice gc = null, string intentForTryAnyDevice = null, bool respondWithBehaviors = true, RedboxBleClient externalClient = null)
+            bool isCancelable = false, bool includeBatteryDevices = true, RedboxDevice gc = null, string intentForTryAnyDevice = null, bool respondWithBehaviors = true, RedboxBleClient externalClient = null,
+            bool quickDiscover = false, bool wakeUpLowPowerDevices = true, bool validateBleKey = true)
         {
             // If we have line powered devices then discover them.
             var devicesInGroup = Models.Devices;
@@ -347,7 +395,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                     groupRfChannel = await GetRFChannel(fClient, linePoweredDevices[0]).ConfigureAwait(false);
 
                     // Discover the low power sensors
-                    var sensorResult = await WakeAndDiscoverSensors(groupKey, discoverGroupDeviceTasks, fClient, batteryPoweredSensors, groupRfChannel).ConfigureAwait(false);
+                    var sensorResult = await WakeAndDiscoverSensors(groupKey, discoverGroupDeviceTasks, fClient, batteryPoweredSensors, groupRfChannel, wakeUpLowPowerDevices).ConfigureAwait(false);
 
                     if (discoverGroupDeviceNotifyAction != null)
                         discoverGroupDeviceNotifyAction(groupKey, sensorResult);
@@ -365,7 +413,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                     success = stableNetwork;
 
                     return Task.FromResult(0);
-                }, gc, intentForTryAnyDevice).ConfigureAwait(false);
+                }, gc, intentForTryAnyDevice, quickDiscover, quickDiscover ? QuickDiscoverScanTimeout : -1, validateBleKey).ConfigureAwait(false);
 
                 if (canceled)
                 {
@@ -439,7 +487,7 @@ namespace ZalviRen.Redbox.Application.Controllers
         /// <param name="groupKey">Group global ID (string GUID).</param>
         /// <param name="client"></param>
         /// <returns></returns>
-        private async Task<bool> WakeAndDiscoverSensors(string groupKey, Func<RedboxBleClient, Device, DeviceId, Task<Device>> discoverGroupDeviceTasks, RedboxBleClient client, IEnumerable<Device> batteryPoweredSensors, int groupRfChannel)
+        private async Task<bool> WakeAndDiscoverSensors(string groupKey, Func<RedboxBleClient, Device, DeviceId, Task<Device>> discoverGroupDeviceTasks, RedboxBleClient client, IEnumerable<Device> batteryPoweredSensors, int groupRfChannel, bool wakeUpLowPowerDevices = true)
         {
             // A failed wake-up still lets each sensor be tried, but the overall result is false.
             bool success = true;
@@ -447,8 +495,11 @@ namespace ZalviRen.Redbox.Application.Controllers
             // Waking up using source discovery packets on a group requires waking up the devices individually.
             try
             {
-                // Wakes up low power devices if needed.
-                await WakeupLowPowerDevicesIfNecessary(client).ConfigureAwait(false);
+                // Wakes up low power devices if needed, unless the caller leaves them to be woken by hand.
+                if (wakeUpLowPowerDevices)
+                {
+                    await WakeupLowPowerDevicesIfNecessary(client).ConfigureAwait(false);
+                }
             }
             catch (Exception ex)
             {
@@ -465,6 +516,104 @@ namespace ZalviRen.Redbox.Application.Controllers
             }
 
             return success;
+        }
+
+        /// <summary>
+        /// Reads the RF channel of the unit the client is connected to, which is the channel of its
+        /// group. Devices before API version 4 have no RF settings to read, and 0 (unknown) is
+        /// returned, so the stored channels are kept.
+        /// </summary>
+        protected async Task<int> GetRFChannel(RedboxBleClient client, Device device)
+        {
+            if (device.nLaApiVersion < AirApiVersion.Version4)
+            {
+                return 0;
+            }
+
+            var rfSettingsPayload = await client.ReadRfSettingsAsync(DeviceId.RedboxConnectedId).ConfigureAwait(false);
+            return (int)rfSettingsPayload.Channel;
+        }
+
+        /// <summary>
+        /// Leaves active state: stops the keep-alive loop, closes the dedicated link and clears the
+        /// active client, so the next ConnectToActiveState opens a new one.
+        /// </summary>
+        protected async Task DisconnectFromActiveState()
+        {
+            try
+            {
+                _activeModeCancellationTokenSource?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+
+            if (IsClientInActiveState)
+            {
+                await ActiveStateClient.DisconnectAsync().ConfigureAwait(false);
+            }
+
+            ActiveStateClient = null;
+        }
+
+        /// <summary>
+        /// Runs a sequence of Bluetooth commands on the active state client and returns its result.
+        /// The client is marked busy while it runs, so sequences never interleave; when another one
+        /// holds it, waitIfBusy waits for it, otherwise false is returned at once. A missing link, an
+        /// error or no result within responseTimeOutSecs calls onFailure(false), a cancel
+        /// onFailure(true), and false is returned.
+        /// </summary>
+        protected async Task<bool> RespondToPendingBluetoothCommands(bool waitIfBusy, string commandName,
+            Func<RedboxBleClient, Task<bool>> commands, Func<bool, Task> onFailure,
+            int responseTimeOutSecs = RESPONSE_TIMEOUT_SECONDS)
+        {
+            while (IsActiveStateClientBusy)
+            {
+                if (!waitIfBusy)
+                {
+                    Log.Info($"{commandName}: skipped, the active state client is busy");
+                    return false;
+                }
+
+                await Task.Delay(100).ConfigureAwait(false);
+            }
+
+            if (!IsClientInActiveState)
+            {
+                Log.Error($"{commandName}: no active state connection");
+                await onFailure(false).ConfigureAwait(false);
+                return false;
+            }
+
+            IsActiveStateClientBusy = true;
+            try
+            {
+                var commandsTask = commands(ActiveStateClient);
+                var finished = await Task.WhenAny(commandsTask, Task.Delay(TimeSpan.FromSeconds(responseTimeOutSecs))).ConfigureAwait(false);
+                if (finished != commandsTask)
+                {
+                    Log.Error($"{commandName}: no result within {responseTimeOutSecs} s");
+                    await onFailure(false).ConfigureAwait(false);
+                    return false;
+                }
+
+                return await commandsTask.ConfigureAwait(false);
+            }
+            catch (TaskCanceledException)
+            {
+                await onFailure(true).ConfigureAwait(false);
+                return false;
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"{commandName} failed: {ex}");
+                await onFailure(false).ConfigureAwait(false);
+                return false;
+            }
+            finally
+            {
+                IsActiveStateClientBusy = false;
+            }
         }
 
         private async Task<bool> DiscoverBatteryDevice(RedboxBleClient client, Device device, BatteryDeviceType batteryDeviceType, string groupKey, int groupRfChannel, Func<RedboxBleClient, Device, DeviceId, Task<Device>> discoverGroupDeviceTasks, bool isBleConnectedDevice = false)

@@ -7,29 +7,22 @@ using ZalviRen.BluetoothLE.Zone.Comm;
 using ZalviRen.nLight.Ids;
 using ZalviRen.nLight.SensorNet.Capabilities;
 using ZalviRen.nLight.SensorNet.Comm;
-using ZalviRen.nLight.SensorNet.Device;
 using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.AirEcy;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
-using ZalviRen.nLight.SensorNet.Packets.Redbox.Settings;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
-using ZalviRen.nLight.SensorNet.Packets.Settings.Common;
-using ZalviRen.nLight.SensorNet.Packets.Settings.nLightAir;
 using ZalviRen.nLight.SensorNet.TriggerEffect;
 using ZalviRen.Redbox.Application.Behaviors;
-using ZalviRen.Redbox.Application.Behaviors.Experiments;
 using ZalviRen.Redbox.Application.Behaviors.TriggerEffect;
-using ZalviRen.Redbox.Application.Behaviors.Utilities;
-using ZalviRen.Redbox.Application.Common;
 using ZalviRen.Redbox.Application.Helpers;
-using ZalviRen.Redbox.Application.Jobs;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;
 using ZalviRen.Redbox.Application.Resources;
 using ZalviRen.Utils.Threading;
 using Device = ZalviRen.Redbox.Application.Models.ApplicationTypes.Device;
+using nLaApiVersion = ZalviRen.Redbox.Application.Enums.AirApiVersion;
 
 namespace ZalviRen.Redbox.Application.Controllers
 {

@@ -5,9 +5,8 @@ using Newtonsoft.Json;
 
 using ZalviRen.Redbox.Application.Behaviors;
 using ZalviRen.Redbox.Application.Messages;
-using ZalviRen.Redbox.Application.Messages.Payloads;
 using ZalviRen.Redbox.Application.Models;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.nLight.Ids;
 
 namespace ZalviRen.Redbox.Application.Controllers

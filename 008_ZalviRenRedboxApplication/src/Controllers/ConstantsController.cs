@@ -15,7 +15,6 @@ using ZalviRen.nLight.SensorNet.Comm;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.nLight.SensorNet.TriggerEffect;
-using ZalviRen.Redbox.Application.Models.ViewModels.WRC;
 using static System.Int32;
 using ZalviRen.Utils.Text;
 

@@ -10,9 +10,9 @@ using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Utils.Threading;
 using ZalviRen.Redbox.Application.Messages;
-using ZalviRen.Redbox.Application.Messages.Payloads;
 using System.Collections.Generic;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
+using NLaVersion = ZalviRen.Redbox.Application.Enums.AirApiVersion;
 
 namespace ZalviRen.Redbox.Application.Controllers
 {

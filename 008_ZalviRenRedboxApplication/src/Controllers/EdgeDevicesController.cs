@@ -9,7 +9,7 @@ using ZalviRen.nLight.SensorNet.Packets.AirEcy;
 using ZalviRen.nLight.SensorNet.Packets.Metadata;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.Redbox.Application.Helpers;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;
 using ZalviRen.Redbox.Application.Resources;

@@ -13,7 +13,7 @@ using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.Metadata;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.Redbox.Application.Interfaces;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;

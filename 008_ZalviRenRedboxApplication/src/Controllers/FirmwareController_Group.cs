@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone.Comm;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;
@@ -21,6 +21,7 @@ using ZalviRen.Utils.XModem;
 
 using Device = ZalviRen.Redbox.Application.Models.ApplicationTypes.Device;
 using Group = ZalviRen.Redbox.Application.Models.ApplicationTypes.Group;
+using ApiVersionType = ZalviRen.Redbox.Application.Enums.AirApiVersion;
 
 namespace ZalviRen.Redbox.Application.Controllers
 {

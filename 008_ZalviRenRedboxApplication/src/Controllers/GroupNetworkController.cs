@@ -5,7 +5,7 @@ using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.AirEcy;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Redbox;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;

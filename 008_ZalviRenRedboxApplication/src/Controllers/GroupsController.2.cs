@@ -6,19 +6,15 @@ using ZalviRen.nLight.SensorNet;
 using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
-using ZalviRen.nLight.SensorNet.Packets.Status;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.nLight.SensorNet.TriggerEffect;
 using ZalviRen.Redbox.Application.Behaviors;
 using ZalviRen.Redbox.Application.Interfaces;
-using ZalviRen.Redbox.Application.Logging;
-using ZalviRen.Redbox.Application.Messages;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Resources;
 using ZalviRen.Utils.Threading;
-using Redbox.Application.Models.Json;
-using Redbox.Application.Models.scenes;
 using RfChannel = ZalviRen.nLight.SensorNet.Packets.Redbox.RfChannel;
 using System;
 using System.Collections.Generic;
@@ -189,7 +185,7 @@ namespace ZalviRen.Redbox.Application.Controllers
 									hasAddFailed = true;
 								}
 							}
-							else if (groupDevice.nLaApiVersion >= 4)
+							else if ((int)groupDevice.nLaApiVersion >= 4)
 							{
 								try
 								{
@@ -231,7 +227,7 @@ namespace ZalviRen.Redbox.Application.Controllers
 						// Devices with an API version below 4 are reset on disconnect whether or
 						// not the add succeeded. This also covers the paths where the
 						// compatibility check failed.
-						bool flag18 = groupDevice.nLaApiVersion < 4;
+						bool flag18 = (int)groupDevice.nLaApiVersion < 4;
 						if (flag18)
 						{
 							await client.ResetOnDisconnect().ConfigureAwait(false);
@@ -449,7 +445,7 @@ namespace ZalviRen.Redbox.Application.Controllers
 				where d is RedboxDevice
 				select d).FirstOrDefault((IBleDevice dev) => dev.Id == accessPointId) as RedboxDevice).IsNewer = true;
 				device.IsNewer = true;
-				this.Respond("accessPoints:deviceIsNewer", new bd<Guid>(accessPointId));
+				this.Respond("accessPoints:deviceIsNewer", new { accessPointId });
 			}
 			return result;
 		}

@@ -6,14 +6,11 @@ using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.Redbox.Application.Enums;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;
-using ZalviRen.Redbox.Application.Properties;
 using ZalviRen.Redbox.Application.Resources;
-using ZalviRen.Redbox.Application.Stores.ServiceTypes;
-using ZalviRen.Redbox.Application.Utility;
 using ZalviRen.Utils;
 using Newtonsoft.Json;
 using System;
@@ -167,7 +164,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                 else
                 {
                     // Device is not nearby, notify caller
-                    Respond("device:notFound", new Cd<string>(device.CloudId));
+                    Respond("device:notFound", new { deviceId = device.CloudId });
                     RespondAccessPointsFree();
                     return;
                 }
@@ -189,7 +186,7 @@ namespace ZalviRen.Redbox.Application.Controllers
             {
                 if(decommissionResult == SingleDecommissionResult.Failed)
                 {
-                    Respond("device:notFound", new Cd<string>(device.CloudId));
+                    Respond("device:notFound", new { deviceId = device.CloudId });
                 }
                 else if(decommissionResult == SingleDecommissionResult.CannotDecommissionGm)
                 {

@@ -13,14 +13,10 @@ using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;
 using ZalviRen.Utils;
 using ZalviRen.Utils.Threading;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.nLight.SensorNet.Capabilities;
 using ZalviRen.Utils.Collections;
 using ZalviRen.Utils.Bits;
-using CycleTimeMode = ZalviRen.nLight.SensorNet.Packets.Redbox.CycleTimeMode;
-using GroupType = ZalviRen.nLight.Ids.GroupType;
-using Redbox.Shared.Settings.Groups.Enums;
-using Redbox.Shared.Settings.Models.Settings;
 
 namespace ZalviRen.Redbox.Application.Controllers
 {

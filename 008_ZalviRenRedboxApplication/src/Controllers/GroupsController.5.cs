@@ -11,7 +11,7 @@ using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Redbox;
 using ZalviRen.nLight.SensorNet.Status;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;
@@ -98,7 +98,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                 // The group is known to have at least one device here because of the empty check
                 // above, so FirstOrDefault yields a device. That first device's API version picks
                 // the table format for the whole group.
-                if (deviceTable.FirstOrDefault().nLaApiVersion <= 1)
+                if ((int)deviceTable.FirstOrDefault().nLaApiVersion <= 1)
                 {
                     var legacyGroupTable = await this.ReadLegacyGroupTable(groupKey).ConfigureAwait(false);
                     successTable = await this.BuildDecommissioningLegacyTable(groupKey, legacyGroupTable).ConfigureAwait(false);
@@ -466,7 +466,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                         Device currentDevice = linePoweredDevices[devicesCompleted];
                         // The report is keyed by device id string. Two devices with the same
                         // network address would make Add throw and end the run.
-                        report.Add(currentDevice.NetworkAddress.ToDeviceId(),
+                        report.Add(currentDevice.NetworkAddress.ToDeviceId().ToString(),
                             await client.GetPingResults(currentDevice.NetworkAddress.ToDeviceId()));
 
                         // Progress is reported as completed out of total. For example, after the

@@ -1,20 +1,12 @@
-using ZalviRen.nLight.Coordinator;
 using ZalviRen.nLight.Devices;
 using ZalviRen.nLight.Ids;
 using ZalviRen.nLight.SensorNet.Comm;
-using ZalviRen.nLight.SensorNet.FirmwareUpdate;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
-using ZalviRen.Redbox.Application.Constants;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
-using ZalviRen.Redbox.Application.Models.Collections;
 using ZalviRen.Redbox.Application.Models.EntityTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;
-using ZalviRen.Redbox.Application.Reporting;
-using ZalviRen.Redbox.Application.Tools;
-using ZalviRen.Redbox.Application.Utility;
-using ZalviRen.Redbox.ViewModel;
 using ZalviRen.Utils.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -23,6 +15,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone.Comm;
+using Device = ZalviRen.Redbox.Application.Models.ApplicationTypes.Device;
 
 namespace ZalviRen.Redbox.Application.Controllers
 {

@@ -1,15 +1,8 @@
 using ZalviRen.BluetoothLE.Zone.Comm;
-using ZalviRen.nLight.Packet.Dimming.Model;
-using ZalviRen.nLight.Packet.Groups.Data.Model;
-using ZalviRen.Redbox.Application.Constants;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
-using ZalviRen.Redbox.Application.Models.Bindings;
-using ZalviRen.Redbox.Application.Models.DataRows;
-using ZalviRen.Redbox.Application.Models.Exceptions;
 using ZalviRen.Redbox.Application.Models.ViewModels;
 using ZalviRen.Redbox.Application.Resources;
-using ZalviRen.Redbox.Shared.Models.Enumerations;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,7 @@ using System;
 using ZalviRen.BluetoothLE.Zone.Comm;
 using ZalviRen.nLight.SensorNet.Redbox;
 using ZalviRen.Redbox.Application.Interfaces;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;

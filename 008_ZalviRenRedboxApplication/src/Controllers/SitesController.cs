@@ -6,7 +6,7 @@ using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Redbox;
 using ZalviRen.Redbox.Application.Interfaces;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;
@@ -251,8 +251,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                 {
                     NetworkAddress deviceAddress = group.LastFirmwareCloneDevice;
                     AppAnalytics.TrackError("Group Clone device conflict",
-                            $"GM address {deviceAddress}", new Dictionary<string, string> { { "groupKey", group.CloudId } })
-                        .ConfigureAwait(false);
+                            $"GM address {deviceAddress}", new Dictionary<string, string> { { "groupKey", group.CloudId } });
                     Log.Debug($"Group Clone GM {deviceAddress} conflict! Unlocking group {group.CloudId}");
 
                     group.SetFirmwareUpdateStatusStable();

@@ -75,7 +75,7 @@ namespace ZalviRen.Redbox.Application.Converters
                         settings.Add(featureValues[x].GetValueInt32());
                     }
 
-                    var actions = allVals.ButtonActionsWithDisable();
+                    var actions = SettingsHelpers.ButtonActionsWithDisable(allVals);
                     foreach (var action in actions)
                     {
                         settings.Add((int)action.Value);

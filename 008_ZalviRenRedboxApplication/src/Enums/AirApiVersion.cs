@@ -31,6 +31,22 @@ namespace ZalviRen.Redbox.Application.Enums
         SupportsRModit3 = 6,
         SupportsIntragroupRepeating = 7,
         SupportsExtFileDistribution = 8,
-        SupportsSwitchChannelMapping = 9
+        SupportsSwitchChannelMapping = 9,
+
+        /// <summary>
+        /// No API version capability was read; it sorts below every release.
+        /// </summary>
+        NotSet = 0,
+
+        /// <summary>
+        /// Names other versions' callers use for the same values.
+        /// </summary>
+        V1 = Release1,
+        V2 = Release2,
+        V4 = SupportsNetworking,
+        V8 = SupportsExtFileDistribution,
+        Version2 = Release2,
+        Version4 = SupportsNetworking,
+        Firmware_Redbox_LP = SupportsBatterySensors
     }
 }

@@ -4,11 +4,11 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone.Comm;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using Newtonsoft.Json;
 using Xamarin.Essentials;
 using ZalviRen.Utils.Bits;
-using App = ZalviRen.Redbox.Application.Models.App;
+using App = ZalviRen.Redbox.Application.App;
 
 namespace ZalviRen.Redbox.Application.Helpers
 {

@@ -8,10 +8,10 @@ namespace ZalviRen.Redbox.Application.Mocks
     public class MockApp : App
     {
         /// <summary>
-        /// No handler is passed, and the BLE adapter is a mock, so nothing here touches real
+        /// No web view is passed, and the BLE adapter is a mock, so nothing here touches real
         /// hardware.
         /// </summary>
-        public MockApp() : base(new MockApplicationInfo(), new Configuration(), handler: null, bleAdapter: new MockBleAdapter())
+        public MockApp() : base(new MockApplicationInfo(), new Configuration(), webview: null, adapter: new MockBleAdapter())
         {
 
         }

@@ -1,7 +1,7 @@
 using ZalviRen.BluetoothLE.Zone;
 using ZalviRen.BluetoothLE.Zone.Comm;
 using ZalviRen.Foundation.BluetoothLE;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using System;
 using System.Collections.Generic;
 using ZalviRen.Redbox.Application.Interfaces;

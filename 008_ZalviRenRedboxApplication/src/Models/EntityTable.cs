@@ -6,7 +6,7 @@ using System.Linq.Expressions;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using Microsoft.WindowsAzure.MobileServices;
 using Microsoft.WindowsAzure.MobileServices.Sync;
@@ -242,9 +242,18 @@ namespace ZalviRen.Redbox.Application.Models
         /// <param name="requireCloud">Require that the cloud is reached</param>
         /// <param name="refreshCache">Refresh the local cache after pulling</param>
         /// <param name="partialSync">Pull only with the partial sync query</param>
+        /// <param name="force">Callers' name for refreshCache</param>
+        /// <param name="pushTokenRequests">Callers' name for requireCloud</param>
+        /// <param name="purgeOutdatedEvents">Callers' name for refreshCache</param>
+        /// <param name="ignoreInvalidSites">Callers' name for partialSync</param>
         /// <returns></returns>
-        public async Task SyncAsync(bool requireCloud = false, bool refreshCache = true, bool partialSync = true)
+        public async Task SyncAsync(bool requireCloud = false, bool refreshCache = true, bool partialSync = true, bool? force = null,
+            bool? pushTokenRequests = null, bool? purgeOutdatedEvents = null, bool? ignoreInvalidSites = null)
         {                   
+            requireCloud = pushTokenRequests ?? requireCloud;
+            refreshCache = force ?? purgeOutdatedEvents ?? refreshCache;
+            partialSync = ignoreInvalidSites ?? partialSync;
+
             if (MockOnly)
             {
                 IsSynced = true;
@@ -625,6 +634,11 @@ namespace ZalviRen.Redbox.Application.Models
         }
         public async Task RefreshCache()
         {
+            // A mocked table has no local store; its cache is the mocked data.
+            if (MockOnly)
+            {
+                return;
+            }
             // Reads from the local store, not the cloud, filtered by PrimaryQuery; with the
             // default predicate the cache becomes empty and every cached item is reported deleted.
             IMobileServiceTableQuery<ET> query = Table.Where(PrimaryQuery);

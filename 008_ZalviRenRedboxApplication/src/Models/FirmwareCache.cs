@@ -4,7 +4,7 @@ using System.Linq;
 
 using Newtonsoft.Json;
 
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 
 namespace ZalviRen.Redbox.Application.Models
 {

@@ -8,9 +8,8 @@ using ZalviRen.nLight;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using System.Linq.Expressions;
 using ZalviRen.Redbox.Application.Helpers;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Utils;
-using ZalviRen.Utils.Iteration;
 using Xamarin.Essentials;
 using ZalviRen.UpdateService.Reference;
 using ZalviRen.UpdateService.SharedModels;
@@ -131,7 +130,7 @@ namespace ZalviRen.Redbox.Application.Models
                                                                                                  l.Namespace ==
                                                                                                  RedboxFirmwareNamespace &&
                                                                                                  l.Scope ==
-                                                                                                 UpdateScope.Production)
+                                                                                                 UpdateScope.File)
                                                                                        .ToList();
 
                 var filesToBeDownloaded = new Dictionary<string, UpdateItem>();
@@ -145,7 +144,7 @@ namespace ZalviRen.Redbox.Application.Models
                                                      l.Namespace ==
                                                      RedboxFirmwareNamespace &&
                                                      l.Scope ==
-                                                     UpdateScope.Production)
+                                                     UpdateScope.File)
                                           .Select(l => new UpdateItemEx(l))
                                           .ToList();
                     ApplyFirmwareFilter(fullList, filter,
@@ -319,7 +318,7 @@ namespace ZalviRen.Redbox.Application.Models
                 var fullList = allData.Where(l =>
                                                  l.Channel == wrcChannel &&
                                                  l.Namespace == WrcFirmwareNamespace &&
-                                                 l.Scope == UpdateScope.Production)
+                                                 l.Scope == UpdateScope.File)
                                       .Select(l => new UpdateItemEx(l))
                                       .ToList();
                 Log.Info($"Found {fullList.Count} firmware files.");

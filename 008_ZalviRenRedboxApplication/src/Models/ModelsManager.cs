@@ -1,9 +1,8 @@
 using ZalviRen.BluetoothLE.Zone.Comm;
 using ZalviRen.nLight.Ids;
-using ZalviRen.Redbox.Application.Configuration;
 using ZalviRen.Redbox.Application.Enums;
 using ZalviRen.Redbox.Application.Interfaces;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig;
 using ZalviRen.Redbox.Application.Models.EntityTypes;
@@ -94,10 +93,10 @@ namespace ZalviRen.Redbox.Application.Models
         {
             // Mocks are used when forced, which the parameterless constructor always does, or when
             // cloud use is switched off in configuration.
-            var mocks = forceMocks || !Configuration.Configuration.UseCloud;
+            var mocks = forceMocks || !Configuration.UseCloud;
             if (!mocks)
             {
-                var settings = Configuration.Configuration.CloudSettings;
+                var settings = Configuration.CloudSettings;
                 // A failure here is only logged, so Client stays null and the manager later acts
                 // as mock-only, yet WebApi is still built as AzureApi over that null Client.
                 try
@@ -171,7 +170,7 @@ namespace ZalviRen.Redbox.Application.Models
             }
             try
             {
-                var store = new MobileServiceSQLiteStore(Configuration.Configuration.CloudSettings.DatabaseFilename);
+                var store = new MobileServiceSQLiteStore(Configuration.CloudSettings.DatabaseFilename);
                 // Every table must be defined on the store before InitializeAsync, because the
                 // sync context fixes its schema at that point.
                 NLightAirInitAsync(store);
@@ -270,7 +269,7 @@ namespace ZalviRen.Redbox.Application.Models
                     // This runs on every tick, whatever branch ran above. Client must be non-null
                     // here, so the worker is meant only for cloud mode.
                     var pendingOperations = Client.SyncContext.PendingOperations;
-                    App.Respond("sync:updated", new ek<long>(Client.SyncContext.PendingOperations));
+                    App.Respond("sync:updated", new { pendingOperations });
                     Log.Info($"Pending sync operations: {pendingOperations}");
                 }, SyncTimingConstants.SyncPeriodMs
                 );
@@ -361,7 +360,7 @@ namespace ZalviRen.Redbox.Application.Models
         public async Task CLSSelectSiteAsync(string siteId, Action<string> onStatusChanged)
         {
             onStatusChanged("Authenticating User...");
-            var settings = Configuration.Configuration.CloudSettings;
+            var settings = Configuration.CloudSettings;
             await WebApi.Authenticate(settings.ADScopes, settings.ADAuthority, "B2C_1_SignIn", CurrentADUserUuid).ConfigureAwait(false);
 
             CurrentSiteId = siteId;

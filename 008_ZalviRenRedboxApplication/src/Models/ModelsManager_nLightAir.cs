@@ -1,5 +1,6 @@
 using ZalviRen.nLight.Ids;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Redbox.Application.Enums;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.EntityTypes;
 using ZalviRen.Redbox.Application.Models.WebApiTypes;
@@ -11,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ZalviRen.Redbox.Application.Configuration;
 
 namespace ZalviRen.Redbox.Application.Models
 {
@@ -21,7 +21,7 @@ namespace ZalviRen.Redbox.Application.Models
 
         private void nLightAirMocksSetup()
         {
-            Configuration.Configuration.Mocks.Initialize();
+            Configuration.Mocks.Initialize();
             // Empty mock lists stand in until a user session loads the fake data.
             SiteAssignments.Mock(new List<ApplicationTypes.SiteAssignment>());
             Sites.Mock(new List<ApplicationTypes.Site>());
@@ -117,7 +117,7 @@ namespace ZalviRen.Redbox.Application.Models
         {
             if (_mockOnly)
             {
-                var mocks = Configuration.Configuration.Mocks;
+                var mocks = Configuration.Mocks;
                 SiteAssignments.Mock(mocks.FakeSiteAssignments);
                 Sites.Mock(mocks.FakeSites);
             }
@@ -160,7 +160,7 @@ namespace ZalviRen.Redbox.Application.Models
             onStatusChanged("Authenticating User...");
             if (_mockOnly)
             {
-                var mocks = Configuration.Configuration.Mocks;
+                var mocks = Configuration.Mocks;
 
                 SimulatorSiteSelected(siteId);
 
@@ -170,7 +170,7 @@ namespace ZalviRen.Redbox.Application.Models
                 Devices.Mock(mocks.FakeDevices.Where(d => d.SiteCloudId == siteId && d.NetworkAddress != NetworkAddress.RedboxDefaultId));
                 EdgeDevices.Mock(mocks.FakeEdgeDevices.Where(ed => ed.SiteCloudId == siteId));
             }
-            var settings = Configuration.Configuration.CloudSettings;
+            var settings = Configuration.CloudSettings;
             await WebApi.Authenticate(settings.ADScopes, settings.ADAuthority, "B2C_1_SignIn", CurrentADUserUuid).ConfigureAwait(false);
 
             CurrentSiteId = siteId;
@@ -241,9 +241,9 @@ namespace ZalviRen.Redbox.Application.Models
 
                             // Without the cloud, the fake assignments are remocked so the refilled
                             // bank shows after the sync.
-                            if (!Configuration.Configuration.UseCloud)
+                            if (!Configuration.UseCloud)
                             {
-                                SiteAssignments.Mock(Configuration.Configuration.Mocks.FakeSiteAssignments);
+                                SiteAssignments.Mock(Configuration.Mocks.FakeSiteAssignments);
                             }
 
                             await SiteAssignments.SyncAsync(true, true, true).ConfigureAwait(false);
@@ -279,9 +279,9 @@ namespace ZalviRen.Redbox.Application.Models
                             Log.Info($"Allocating new device IDs (attempt {attempts})");
                             await WebApi.RequestMoreNetworkAddresses(siteId, CurrentUserMobileDeviceId).ConfigureAwait(false);
 
-                            if (!Configuration.Configuration.UseCloud)
+                            if (!Configuration.UseCloud)
                             {
-                                SiteAssignments.Mock(Configuration.Configuration.Mocks.FakeSiteAssignments);
+                                SiteAssignments.Mock(Configuration.Mocks.FakeSiteAssignments);
                             }
 
                             await SiteAssignments.SyncAsync(true, true, true).ConfigureAwait(false);

@@ -6,7 +6,7 @@ using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.Redbox.Application.Interfaces;
 using System.Linq;
 using ZalviRen.nLight;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using System.Text.RegularExpressions;
 
 namespace ZalviRen.Redbox.Application.Models

@@ -6,7 +6,7 @@ using ZalviRen.Redbox.Application.Interfaces;
 using ZalviRen.Redbox.Application.Models.ViewModels;
 using ZalviRen.Redbox.Application.Behaviors;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using System.Threading.Tasks;
 
 namespace ZalviRen.Redbox.Application.Models

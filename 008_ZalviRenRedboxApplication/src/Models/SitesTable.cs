@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using ZalviRen.Redbox.Application.Models.EntityTypes;
 using Microsoft.WindowsAzure.MobileServices;
 using Microsoft.WindowsAzure.MobileServices.Sync;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 
 namespace ZalviRen.Redbox.Application.Models
 {

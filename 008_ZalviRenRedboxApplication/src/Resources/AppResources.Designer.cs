@@ -1022,5 +1022,23 @@ namespace ZalviRen.Redbox.Application.Resources {
                 return ResourceManager.GetString("_", resourceCulture);
             }
         }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Device {1} was not saved: could not {0}..
+        /// </summary>
+        public static string DeviceNotSaved {
+            get {
+                return ResourceManager.GetString("DeviceNotSaved", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Upgrade a group from a previous version.
+        /// </summary>
+        public static string DiscoverIntentGroupsUpgradePrevNlaGroup {
+            get {
+                return ResourceManager.GetString("DiscoverIntentGroupsUpgradePrevNlaGroup", resourceCulture);
+            }
+        }
     }
 }

@@ -1,8 +1,6 @@
 using ZalviRen.nLight.Ids;
-using ZalviRen.nLight.Linking.Handlers;
 using System;
 using System.Collections.Generic;
-using ZalviRen.nLight.Control.Ids;
 using ZalviRen.nLight;
 
 namespace ZalviRen.Redbox.Application.Behaviors.NConfig

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using ZalviRen.nLight.Ids;
 using ZalviRen.nLight.SensorNet;
-using ZalviRen.nLight.SensorNet.EnergyMeter;
-using ZalviRen.nLight.SensorNet.ScenePhase2;
 using ZalviRen.nLight.SensorNet.Settings;
 
 namespace ZalviRen.Redbox.Application.Behaviors.NConfig

@@ -2,7 +2,7 @@ namespace ZalviRen.Redbox.Application.Behaviors.NConfig
 {
     using ZalviRen.BluetoothLE.Zone;
     using ZalviRen.BluetoothLE.Zone.Helpers;
-    using ZalviRen.Redbox.Application.Logging;
+    using ZalviRen.Utils.Logging;
     using ZalviRen.nLight.Ids;
     using ZalviRen.nLight.SensorNet.Packets.Settings;
     using ZalviRen.nLight.SensorNet.Scenes;
@@ -622,8 +622,8 @@ namespace ZalviRen.Redbox.Application.Behaviors.NConfig
                     //Internal Logic updated for sceneselector_sdx
                     if (device.IsSceneSelectorSdx && p == device.PoleCount - 1)
                     {
-                        if (val.Encoding == SettingType.WS_BA3ButtonAssignment_Enumerated ||
-                        val.Encoding == SettingType.WS_ButtonAssignment_Enumerated)
+                        if (val.Type == SettingType.WS_BA3ButtonAssignment_Enumerated ||
+                        val.Type == SettingType.WS_ButtonAssignment_Enumerated)
                         {
                             OverlaySwitch(device, new List<int> { p }, channelNumber, false);
                             // continue skips only this pole's AC_ButtonsAssignment check for the
@@ -634,7 +634,7 @@ namespace ZalviRen.Redbox.Application.Behaviors.NConfig
                     // An AC_ButtonsAssignment of 2 on this pole also gets switch settings, so a
                     // pole can be composited more than once. Repeats are idempotent because
                     // tracking uses a bit OR.
-                    if (val.Encoding == SettingType.AC_ButtonsAssignment_Enumerated &&
+                    if (val.Type == SettingType.AC_ButtonsAssignment_Enumerated &&
                         val.PoleNumber == p + 1 && val.GetValueInt32() == 2)
                     {
                         ComposeDefaultAndMasterSettings(p + 1);

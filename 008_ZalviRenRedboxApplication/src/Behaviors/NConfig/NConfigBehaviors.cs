@@ -3,7 +3,7 @@ using ZalviRen.nLight.Ids;
 using ZalviRen.nLight.SensorNet.Devices;
 using ZalviRen.nLight.SensorNet.Scenes;
 using ZalviRen.nLight.SensorNet.Settings;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Utils.Bits;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,7 @@ using ZalviRen.BluetoothLE.Zone;
 using ZalviRen.nLight.Ids;
 using ZalviRen.nLight.SensorNet.Scenes;
 using ZalviRen.nLight.SensorNet.Settings;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 
 namespace ZalviRen.Redbox.Application.Behaviors.NConfig
 {

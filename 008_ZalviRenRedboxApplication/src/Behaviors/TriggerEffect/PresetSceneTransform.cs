@@ -1,5 +1,5 @@
 using ZalviRen.nLight.SensorNet.TriggerEffect;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.nLight.Ids;
-using ZalviRen.nLight.SensorNet.Common;
 using ZalviRen.nLight.SensorNet.TriggerEffect;
 
 namespace ZalviRen.Redbox.Application.Behaviors.TriggerEffect

@@ -1,4 +1,4 @@
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.WRC.Core;
 using ZalviRen.WRC.Core.Addresses;

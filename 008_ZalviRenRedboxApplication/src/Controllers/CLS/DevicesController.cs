@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 
 namespace ZalviRen.Redbox.Application.Controllers.CLS

@@ -5,10 +5,11 @@ using System.Threading.Tasks;
 
 using ZalviRen.BluetoothLE.Zone.ScanResponse.Enums;
 using ZalviRen.nLight.Ids;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes.CLS;
+using ZalviRen.Redbox.Application.Enums;
 
 namespace ZalviRen.Redbox.Application.Controllers.CLS
 {
@@ -61,7 +62,7 @@ namespace ZalviRen.Redbox.Application.Controllers.CLS
 
       Models.ApplicationTypes.Group group = new Models.ApplicationTypes.Group
       {
-        Name = Models.ApplicationTypes.Group.ClipName(name),
+        Name = Group.ClipName(name),
         SiteCloudId = siteKey,
         GroupId = GroupId.Default,
         GroupTableCrc = string.Empty,

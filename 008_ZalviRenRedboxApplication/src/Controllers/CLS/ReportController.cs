@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
 using ZalviRen.Redbox.Application.Helpers;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using Microsoft.WindowsAzure.MobileServices;
 

@@ -1,8 +1,6 @@
-using ZalviRen.Redbox.Application.Common.LocalStore.Azure;
-using ZalviRen.Redbox.Application.Configuration;
 using ZalviRen.Redbox.Application.Exceptions;
 using ZalviRen.Redbox.Application.Helpers;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Controllers.Common;
 using ZalviRen.Utils.Network;
@@ -15,7 +13,6 @@ using System.Threading.Tasks;
 using Microsoft.Identity.Client;
 using Microsoft.WindowsAzure.MobileServices;
 using Newtonsoft.Json;
-using CloudSettings = ZalviRen.Redbox.Application.Configuration.CloudSettings;
 using ZalviRen.Redbox.Application.Models.WebApiTypes;
 using ZalviRen.Redbox.Application.Resources;
 
@@ -70,12 +67,12 @@ namespace ZalviRen.Redbox.Application.Controllers.CLS
 				versions = await Models.WebApi.GetVersionInfo().ConfigureAwait(false);
 				// A newer cloud database version blocks login outright; an application version gap
 				// only suggests an upgrade later.
-				if (versions.LatestDatabaseVersion > CloudSettings.CurrentDatabaseVersion)
+				if (versions.LatestDatabaseVersion > Configuration.CloudSettings.CurrentDatabaseVersion)
 				{
 					Respond("session:needsUpgrade", new
 					{
 						required = true,
-						deviceVersion = CloudSettings.CurrentDatabaseVersion.ToString(),
+						deviceVersion = Configuration.CloudSettings.CurrentDatabaseVersion.ToString(),
 						latestVersion = versions.LatestDatabaseVersion.ToString(),
 					});
 
@@ -87,7 +84,7 @@ namespace ZalviRen.Redbox.Application.Controllers.CLS
 				//--------------------------------------------------------
 				// Look up MSAL settings
 				//--------------------------------------------------------
-				var cloudSettings = CloudSettings;
+				var cloudSettings = Configuration.CloudSettings;
 
 				// Subscribed only for the authentication phase and always removed in the finally
 				// below, so repeated logins don't stack handlers.
@@ -143,7 +140,7 @@ namespace ZalviRen.Redbox.Application.Controllers.CLS
 				{
 					try
 					{
-						var cloudSettings = CloudSettings;
+						var cloudSettings = Configuration.CloudSettings;
 						await PublicClientApplicationBuilder.Create(cloudSettings.ADClientId)
 							.WithRedirectUri("msal" + cloudSettings.ADClientId + "://auth")
 							.WithB2CAuthority(cloudSettings.ADAuthority + "/B2C_1_PwdReset")

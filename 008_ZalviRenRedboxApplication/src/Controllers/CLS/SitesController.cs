@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using Microsoft.WindowsAzure.MobileServices;
+using ZalviRen.Utils.Logging;
 
 #pragma warning disable CS4014 // Call is not awaited - App Center Analytics
 
@@ -16,10 +17,10 @@ namespace ZalviRen.Redbox.Application.Controllers.CLS
     /// </summary>
     public class SitesController : BaseController
     {
-        private static readonly Logging.ILog Log = Logging.LogProvider.For<SitesController>();
+        private static readonly ILog Log = LogProvider.For<SitesController>();
 
         /// <inheritdoc />
-        public SitesController(Classes.App app) : base(app)
+        public SitesController(App app) : base(app)
         {
         }
 

@@ -2,19 +2,11 @@ using System;
 using System.Linq;
 using System.Threading;
 using ZalviRen.Foundation;
-using ZalviRen.Redbox.Application.DataLayer.Helpers;
 using ZalviRen.Redbox.Application.Interfaces;
 using ZalviRen.Redbox.Application.Models;
-using ZalviRen.Redbox.Application.Models.ApplicationTypes.Common;
-using ZalviRen.Redbox.DataLayer.Helpers;
-using ZalviRen.Redbox.Application.DataLayer.Models;
-using ZalviRen.Redbox.Application.DataLayer.Mappers;
-using ZalviRen.Redbox.DataLayer.Models;
 using ZalviRen.Utils.Threading;
 using ZalviRen.Redbox.Application.Models.ViewModels;
-using ZalviRen.Redbox.Application.Enums.Common;
 using Newtonsoft.Json;
-using Microsoft.AppCenter.Analytics;
 using ZalviRen.Redbox.Application.Controllers.NCONFIG;
 
 namespace ZalviRen.Redbox.Application.Controllers.Common

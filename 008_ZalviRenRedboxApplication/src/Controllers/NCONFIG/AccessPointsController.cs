@@ -1,19 +1,13 @@
 using ZalviRen.Redbox.Application.Enums.NConfig;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
-using ZalviRen.Redbox.Application.Models.ApplicationTypes.Proximity;
-using ZalviRen.Utils.ObjectModel;
-using ZalviRen.Utils.Reflection;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
-using ZalviRen.BluetoothLE.Zone.Foundation.Detection;
-using ZalviRen.nLight.Commands;
 using ZalviRen.nLight.Ids;
 using ZalviRen.Redbox.Application.Enums;
 using ZalviRen.Redbox.Application.Models;
 using System.Threading;
-using ZalviRen.BluetoothLE.Zone.Foundation.Exceptions;
 
 namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
 {

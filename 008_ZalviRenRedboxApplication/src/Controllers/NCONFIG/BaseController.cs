@@ -1,16 +1,11 @@
 using ZalviRen.Redbox.Application.Controllers.Common;
-using ZalviRen.Redbox.Application.Logging;
-using ZalviRen.Redbox.Application.Models.Administration;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZalviRen.nLight.Commands.Transponders.Configuration;
 using ZalviRen.nLight.Ids;
 using ZalviRen.Redbox.Application.Enums.NConfig;
-using ZalviRen.Redbox.Application.Enums.NLight;
-using ZalviRen.Redbox.Application.Reports.NConfig;
-using ZalviRen.Redbox.Application.Services.AccessPoint;
 
 namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
 {

@@ -9,12 +9,10 @@ using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.Redbox.Application.Behaviors;
 using ZalviRen.Redbox.Application.Behaviors.NConfig;
-using ZalviRen.Redbox.Application.Helpers.Decorators;
 using ZalviRen.BluetoothLE.Zone;
 using ZalviRen.BluetoothLE.Zone.Comm;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig;
-using ZalviRen.Redbox.Application.Models.SocketModels;
 using ZalviRen.Redbox.Application.Models.ViewModels;
 using ZalviRen.Redbox.Application.Models.ViewModels.nConfig;
 using ZalviRen.Utils.Threading;
@@ -211,11 +209,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                     Dictionary<DeviceId, List<int>> trackingChannels = NConfigBehaviors.GetTrackingChannels(supportedDevices);
 
                     Respond("behaviors:updated",
-                        new am<
-                                string,
-                                List<Behavior>,
-                                Dictionary<DeviceId, List<int>>
-                            >(nConfigDevice.SerialId.ToString(), behaviors, trackingChannels));
+                        new { serialId = nConfigDevice.SerialId.ToString(), behaviors, trackingChannels });
 
                 }, taskCancelled =>
                 {
@@ -458,11 +452,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                         vm.Finish(NConfigProgressKeys.ReadDeviceSettings, ProgressState.Succeeded, NConfigErrorKeys.NoErrors, 0, null);
 
                         Respond("behaviors:updated",
-                            new am<
-                                    string,
-                                    List<Behavior>,
-                                    Dictionary<DeviceId, List<int>>
-                                >(nConfigDevice.SerialId.ToString(), behaviors, trackingChannels));
+                            new { serialId = nConfigDevice.SerialId.ToString(), behaviors, trackingChannels });
                     }
                     catch (ZalviRen.nLight.SensorNet.Packets.NoPacketResponseReceivedException ex)
                     {

@@ -1,6 +1,6 @@
 using ZalviRen.Redbox.Application.Behaviors;
 using ZalviRen.Redbox.Application.Behaviors.NConfig;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 
 namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
 {

@@ -1,7 +1,7 @@
 using ZalviRen.BluetoothLE.Zone.Comm;
 using ZalviRen.BluetoothLE.Zone.Type;
 using ZalviRen.Redbox.Application.Enums.NConfig;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig;
 using ZalviRen.Utils.Threading;
 using Conditions;

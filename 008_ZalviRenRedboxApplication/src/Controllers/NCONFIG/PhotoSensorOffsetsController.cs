@@ -7,7 +7,7 @@ using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.Redbox.Application.Behaviors.NConfig;
 using ZalviRen.Redbox.Application.Helpers;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig;
 using ZalviRen.Utils.Threading;
 using Conditions;

@@ -10,14 +10,13 @@ using System.Collections.ObjectModel;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.Redbox.Application.Enums.NConfig;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ViewModels;
 using ZalviRen.Redbox.Application.Models.ViewModels.nConfig;
 using ZalviRen.BluetoothLE.Zone;
 using ZalviRen.nLight.SensorNet.Status;
 using ZalviRen.Redbox.Application.Behaviors.NConfig;
 using ZalviRen.Utils.Threading;
-using UuidUtil = ZalviRen.nLight.Ids.UuidUtil;
 
 namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
 {

@@ -1,5 +1,5 @@
 using ZalviRen.BluetoothLE.Zone.Comm;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Utils.Threading;
 using System;
 using System.Collections.Generic;

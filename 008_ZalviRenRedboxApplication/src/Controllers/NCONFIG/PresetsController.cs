@@ -10,7 +10,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
     using global::ZalviRen.nLight.SensorNet.Settings;
     using global::ZalviRen.Redbox.Application.Behaviors.NConfig;
     using global::ZalviRen.Redbox.Application.Helpers;
-    using global::ZalviRen.Redbox.Application.Logging;
+    using global::ZalviRen.Utils.Logging;
     using global::ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig;
     using global::ZalviRen.Utils.Threading;
     using global::Conditions;
@@ -560,7 +560,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
             {
                 // Settings are matched by their encoding, against either the ButtonAction
                 // parameter type or the ButtonRole setting type.
-                var defaultSettings = device.DefaultSettingsPayload.GetValues().FindAll(sv => (int)sv.Encoding == ((int)ParameterType.ButtonAction) || (int)sv.Encoding == (int)TypeOfSetting.ButtonRole);
+                var defaultSettings = device.DefaultSettingsPayload.GetValues().FindAll(sv => (int)sv.Encoding == ((int)SettingType.ButtonAction) || (int)sv.Encoding == (int)SettingType.ButtonRole);
 
                 foreach (var buttonItem in defaultSettings)
                 {
@@ -602,7 +602,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
         {
             return new SettingsPlan
             {
-                [TypeOfSetting.ButtonAction] = (int)action
+                [SettingType.ButtonAction] = (int)action
             };
         }
 
@@ -688,7 +688,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                 // the indexer fails.
                 if (buttonId > 0)
                 {
-                    if (((int)value.Encoding == ((int)ParameterType.ButtonAction) || (int)value.Encoding == (int)TypeOfSetting.ButtonRole)
+                    if (((int)value.Encoding == ((int)SettingType.ButtonAction) || (int)value.Encoding == (int)SettingType.ButtonRole)
                         && value.PoleNumber == buttonId)
                     {
                         values[i] = (SettingValue)value.ReplicateWithNewValue(newValues[value.Type]);

@@ -11,13 +11,14 @@ using ZalviRen.nLight.SensorNet.Packets.Metadata;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.Redbox.Application.Enums.NConfig;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig;
 using ZalviRen.Redbox.Application.Models.ViewModels;
 using ZalviRen.Redbox.Application.Models.ViewModels.nConfig;
 using ZalviRen.Utils.Threading;
 using ImmutableBinaryId = ZalviRen.nLight.Ids.ImmutableBinaryId;
+using SettingsPlan = ZalviRen.Redbox.Application.Behaviors.NConfig.SettingsPlan;
 using NConfigDevice = ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig.NConfigDevice;
 using TrimLevelDevices = ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig.TrimLevelDevices;
 
@@ -92,17 +93,6 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                     App.Respond("devices:updated",
                         new { nConfigDevice.SerialId, Devices = Ldevices });
                 }, taskCancelled: (taskCancelled) => { return TaskTools.NoOp(); }).ConfigureAwait(false);
-            }
-        }
-
-        private class SettingsPlan : Dictionary<SettingType, int>
-        {
-            public SettingsPlan() : base()
-            {
-            }
-
-            public SettingsPlan(Dictionary<SettingType, int> settingsPlan) : base(settingsPlan)
-            {
             }
         }
 

@@ -9,7 +9,7 @@ using ZalviRen.BluetoothLE.Zone.Comm.ClientApis;
 using ZalviRen.Redbox.Application.Behaviors;
 using ZalviRen.Redbox.Application.Behaviors.WRC;
 using ZalviRen.Redbox.Application.Controllers.Common;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.EntityTypes;
@@ -25,6 +25,9 @@ using ZalviRen.WRC.Core.Payloads.JalrotraConfigurator.Enums;
 using ZalviRen.WRC.Core.Payloads.JalrotraNode;
 using Newtonsoft.Json;
 using Xamarin.Essentials;
+using BehaviorReconstruction = ZalviRen.Redbox.Application.Behaviors.WRC.BehaviorReconstruction;
+using WrcDevice = ZalviRen.Redbox.Application.Models.ApplicationTypes.WrcDevice;
+using WrcGroup = ZalviRen.Redbox.Application.Models.ApplicationTypes.WrcGroup;
 
 namespace ZalviRen.Redbox.Application.Controllers.WRC
 {
@@ -34,6 +37,7 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
         {
             FailedToDiscoverNetwork = -4,
             FailedToVerifyPasscode = -3,
+            PasscodeMismatch = FailedToVerifyPasscode,
             FailedToParsePasscode = -2,
             FailedToConnect = -1,
             Succeeded = 0,
@@ -265,6 +269,16 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
             await Ble.WithWrcProxyConnectionTo(discoveredId, networkKey, applicationConfigurationKey,
                  applicationControlKey, deviceKey, ivIndex, sequenceNumber, DelegatedTask, taskCancelled =>
                 onFailure == null ? TaskTools.NoOp() : onFailure.Invoke(taskCancelled), waitForDisconnect).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// OnWrcConfigurator with the work named client and the failure handler named complete,
+        /// without waiting for the link to drop.
+        /// </summary>
+        protected Task OnWrcConfigurator(WrcGroup group, Func<BleMeshProxyClient, UnicastAddress, Task> client,
+                                         Func<bool, Task> complete)
+        {
+            return OnWrcConfigurator(group, client, complete, false);
         }
 
         /// <summary>

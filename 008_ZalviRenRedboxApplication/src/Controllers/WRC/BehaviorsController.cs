@@ -6,14 +6,15 @@ using ZalviRen.BluetoothLE.Zone.Comm;
 using ZalviRen.BluetoothLE.Zone.Comm.ClientApis;
 using ZalviRen.Redbox.Application.Behaviors;
 using ZalviRen.Redbox.Application.Behaviors.WRC;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
-using ZalviRen.Redbox.Application.Utils;
 using ZalviRen.Utils.Bits;
 using ZalviRen.Utils.Threading;
 using ZalviRen.WRC.Core;
 using ZalviRen.WRC.Core.Addresses;
 using ZalviRen.WRC.Core.Nodes;
+using BehaviorTransform = ZalviRen.Redbox.Application.Behaviors.WRC.BehaviorTransform;
+using SettingsOverlay = ZalviRen.Redbox.Application.Behaviors.WRC.SettingsOverlay;
 
 namespace ZalviRen.Redbox.Application.Controllers.WRC
 {

@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone.Comm.ClientApis;
-using ZalviRen.BluetoothLE.Zone.Comm.Methods.Config;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.WRC.Core;
 using ZalviRen.WRC.Core.Addresses;
 using ZalviRen.Utils.Threading;
 using ZalviRen.WRC.Core.Base;
-using ZalviRen.Redbox.Application.Utility;
 
 namespace ZalviRen.Redbox.Application.Controllers.WRC
 {

@@ -7,7 +7,7 @@ using ZalviRen.BluetoothLE.Zone.Comm;
 using ZalviRen.BluetoothLE.Zone.Comm.ClientApis;
 using ZalviRen.nLight;
 using ZalviRen.Redbox.Application.Interfaces;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Utils.XModem;
 using ZalviRen.Utils.Network;
 using ZalviRen.Utils.Threading;

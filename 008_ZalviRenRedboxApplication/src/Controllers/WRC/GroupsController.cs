@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone;
 using ZalviRen.BluetoothLE.Zone.Comm;
 using ZalviRen.BluetoothLE.Zone.Comm.ClientApis;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.WebApiTypes;
 using ZalviRen.Utils.Bits;

@@ -1,8 +1,6 @@
-using ZalviRen.Redbox.Application.Conversions;
 using ZalviRen.Redbox.Application.Enums;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
-using ZalviRen.Redbox.Application.Reports.WRC;
 using ZalviRen.WRC.Core;
 using ZalviRen.WRC.Core.Addresses;
 

@@ -1,5 +1,5 @@
 using ZalviRen.Redbox.Application.Interfaces;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 
 namespace ZalviRen.Redbox.Application.Controllers.WRC
 {

@@ -7,6 +7,8 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
     /// </summary>
     public enum WrcFirmwareStatus
     {
+        OtaFinishFailed = -9, // The firmware was sent, but the device did not finish or apply the update.
+        OtaStartFailed = -8, // The device could not be put into its firmware update mode.
         CancelledByUser = -7, //An OTA firmware update was cancelled using the stop firmware update button
         NoInternetConnection = -6, //An OTA firmware update could not be checked or staged because the WRC2 lost internet connectivity.
         NoFilesAvailable = -5, // An OTA firmware update could not be staged as there are no published firmware files available for the device.
@@ -16,6 +18,8 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
         Failed = -1, // A general failure occurred during the firmware update process.
         Succeeded = 0, // All operations related to firmware update successfully completed.
         InProgress = 1, // An OTA firmware update is still pending and more actions must occur before the process is complete.
+        OtaInProgress = InProgress,
+        TaskCanceled = CancelledByUser,
         OtaPending = 2 // A default value that should not be seen during an OTA firmware update.
     }
 }

@@ -10,7 +10,9 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
         FailedToParsePasscode = -3,
         ConfiguratorConnectionFailure = -2,
         Failed = -1,
+        Error = Failed,
         Succeeded = 0,
+        Success = Succeeded,
         InProgress = 1
     }
 }

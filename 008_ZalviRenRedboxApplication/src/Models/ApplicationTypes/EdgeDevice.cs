@@ -4,7 +4,7 @@ using ZalviRen.nLight.SensorNet;
 using ZalviRen.nLight.SensorNet.Capabilities;
 using ZalviRen.nLight.SensorNet.Packets.Metadata;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.EntityTypes;
 using ZalviRen.Utils.Bits;
 

@@ -4,7 +4,7 @@ using System.Dynamic;
 using System.Linq;
 using ZalviRen.nLight.Ids;
 using ZalviRen.Redbox.Application.Interfaces;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.EntityTypes;
 using ZalviRen.Utils.Bits;
 using Newtonsoft.Json;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.Redbox.Application.Behaviors;
 using ZalviRen.Redbox.Application.Enums;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using Newtonsoft.Json;
 using System.Dynamic;
 

@@ -6,13 +6,12 @@ using ZalviRen.Redbox.Application.Models.EntityTypes;
 using ZalviRen.Utils.Bits;
 using ZalviRen.WRC.Core;
 using ZalviRen.WRC.Core.Addresses;
-using ZalviRen.WRC.Core.Devices.DeviceCodes;
+using static ZalviRen.WRC.Core.Devices.DeviceCodes;
 using ZalviRen.WRC.Core.Models.Mesh;
 using ZalviRen.WRC.Core.Mesh;
 using ZalviRen.WRC.Core.Nodes;
 using ZalviRen.WRC.Core.Nodes.Enums;
 using ZalviRen.WRC.Core.Payloads.JalrotraNode;
-using ZalviRen.WRC.Core.Utilities;
 
 namespace ZalviRen.Redbox.Application.Models.ApplicationTypes
 {
@@ -186,7 +185,7 @@ namespace ZalviRen.Redbox.Application.Models.ApplicationTypes
                                              Enumerable
                                                  .Intersect(ElementIndicesWithState(State.Occupancy),
                                                      _elementIndicesByType[ElementType.Sensor]).Min()]
-                                         .VendorModelIds.Contains(SigModels.JalrotraLightingMicrophonicSensorServer);
+                                         .VendorModelIds.Contains(ModelId.JalrotraMicrophone);
         public bool HasPhotocell => IsSensor && Enumerable.Intersect(ElementIndicesWithState(State.Illuminance), _elementIndicesByType[ElementType.Sensor]).Count() > 0;
         public bool IsBatteryPowered => NodeHasFeature(Feature.LowPower);
         public bool IsProxy => NodeHasFeature(Feature.Proxy);

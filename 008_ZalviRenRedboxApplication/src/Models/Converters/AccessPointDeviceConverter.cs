@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using ZalviRen.BluetoothLE.Zone.Comm;
 using ZalviRen.Redbox.Application.Behaviors;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Zone = ZalviRen.Redbox.Application.Behaviors.Zone;

@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using ZalviRen.Redbox.Application.Behaviors;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ViewModels;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

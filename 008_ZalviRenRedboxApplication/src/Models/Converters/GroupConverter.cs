@@ -3,7 +3,7 @@ using System.Dynamic;
 using System.Reflection;
 
 using ZalviRen.nLight.Ids;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.Messages;
 

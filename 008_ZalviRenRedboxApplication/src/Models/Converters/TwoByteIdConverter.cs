@@ -28,5 +28,14 @@ namespace ZalviRen.Redbox.Application.Models.Converters
             return FromString(str);
         }
 
+        public override
+        void
+        WriteJson(JsonWriter     writer
+                 , object         value
+                 , JsonSerializer serializer)
+        {
+            // Written back in the same string form ReadJson reads.
+            writer.WriteValue(value.ToString());
+        }
     }
 }

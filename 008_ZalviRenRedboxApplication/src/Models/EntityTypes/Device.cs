@@ -1,6 +1,6 @@
 using System;
 using ZalviRen.BluetoothLE.Zone.Comm;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.nLight.Ids;
 using ZalviRen.nLight.SensorNet;
 using ZalviRen.nLight.SensorNet.Packets;
@@ -163,7 +163,7 @@ namespace ZalviRen.Redbox.Application.Models.EntityTypes
                 ProductType = ProductType,
                 GroupCoordinates = GridCoordinates.FromString(GroupCoordinates),
                 Capabilities = (RedboxDeviceCapabilities) (pModel >> 16),
-                ScanResponseFlags = (RedboxDeviceFlags) (pModel & 0xFF),
+                ScanResponseFlags = (RedboxDeviceFlags) (pModel & 0xFFFF),
                 FirmwareVersionPayload = fVer,
                 FirmwareProductNumber = fNumber,
                 ModelNameAndDateCodePayload = mNameDatePayload,

@@ -2,7 +2,7 @@ using ZalviRen.nLight.Ids;
 using ZalviRen.nLight.SensorNet.Packets.Metadata;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.Utils.Bits;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using Newtonsoft.Json;
 
 namespace ZalviRen.Redbox.Application.Models.EntityTypes

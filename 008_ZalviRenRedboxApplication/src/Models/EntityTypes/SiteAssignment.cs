@@ -1,7 +1,5 @@
 using ZalviRen.nLight.Ids;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
-using ZalviRen.Redbox.Services;
-using ZalviRen.Redbox.Services.Migrations.NLightAppLibrary;
 using ZalviRen.Utils.Bits;
 using Newtonsoft.Json;
 using System;

@@ -1,12 +1,11 @@
 using ZalviRen.Redbox.Application.Behaviors.WRC;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.WRC.Core;
 using ZalviRen.WRC.Core.Addresses;
-using ZalviRen.WRC.Core.Devices.DeviceCodes;
+using static ZalviRen.WRC.Core.Devices.DeviceCodes;
 using ZalviRen.WRC.Core.Models.Mesh;
 using ZalviRen.WRC.Core.Mesh;
-using ZalviRen.WRC.Core.Models.JalrotraNode;
 using ZalviRen.WRC.Core.Nodes;
 using ZalviRen.WRC.Core.Payloads.JalrotraNode;
 using Newtonsoft.Json;

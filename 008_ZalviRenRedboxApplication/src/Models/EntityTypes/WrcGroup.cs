@@ -1,5 +1,5 @@
 using System;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Utils.Bits;
 using ZalviRen.WRC.Core.Addresses;

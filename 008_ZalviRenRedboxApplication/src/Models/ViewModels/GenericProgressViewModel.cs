@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using ZalviRen.Redbox.Application.Models.Services;
 using ZalviRen.Redbox.Application.Models.ViewModels.nConfig;
 using ZalviRen.nLight.Ids;
 using Newtonsoft.Json;

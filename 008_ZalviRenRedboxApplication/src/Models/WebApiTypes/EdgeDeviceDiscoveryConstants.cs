@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using Newtonsoft.Json;
 
 namespace ZalviRen.Redbox.Application.Models.WebApiTypes

@@ -1,4 +1,4 @@
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using Newtonsoft.Json;
 
 namespace ZalviRen.Redbox.Application.Models.WebApiTypes

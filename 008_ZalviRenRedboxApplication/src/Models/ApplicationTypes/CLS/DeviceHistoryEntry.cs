@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZalviRen.BluetoothLE.Zone.ScanResponse.Enums;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -2,7 +2,7 @@ using ZalviRen.BluetoothLE.Zone.Comm;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.nLight.Ids;
 using ZalviRen.Redbox.Application.Interfaces;
-using ZalviRen.Redbox.Application.Logging;
+using ZalviRen.Utils.Logging;
 using System;
 
 namespace ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig

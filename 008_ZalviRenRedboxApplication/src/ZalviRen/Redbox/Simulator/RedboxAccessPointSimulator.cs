@@ -268,7 +268,7 @@ namespace ZalviRen.Redbox.Simulator
             RespondToRequest(request);
 
             //RESET_DEVICE
-            if (request.Subject == 199 && request.Payload[0] == 0x11)
+            if (request.Subject == SensorNetSubject.RedboxPackets && request.Payload[0] == 0x11)
             {
                 (ResponseChar.Device as MockBleDevice).FakeDisconnection();
                 // Subject 199 with payload byte 0x11 is a device reset: the link drops and

@@ -1,13 +1,13 @@
-using ZalviRen.Brarito.Application.Controllers.Common;
-using ZalviRen.Brarito.Application.Enums;
-using ZalviRen.Brarito.Application.Models.ApplicationTypes;
-using ZalviRen.Brarito.Application.Models.ApplicationTypes.CLS;
+using ZalviRen.Redbox.Application.Controllers.Common;
+using ZalviRen.Redbox.Application.Enums;
+using ZalviRen.Redbox.Application.Models.ApplicationTypes;
+using ZalviRen.Redbox.Application.Models.ApplicationTypes.CLS;
 
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace ZalviRen.Brarito.Application.Controllers.CLS
+namespace ZalviRen.Redbox.Application.Controllers.CLS
 {
     public abstract class BaseController : CommonBaseController
     {

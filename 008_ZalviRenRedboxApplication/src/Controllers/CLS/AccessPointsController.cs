@@ -1,10 +1,10 @@
-using ZalviRen.Brarito.Application.Logging;
+using ZalviRen.Utils.Logging;
 
 using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace ZalviRen.Brarito.Application.Controllers.CLS
+namespace ZalviRen.Redbox.Application.Controllers.CLS
 {
     public class AccessPointsController : BaseController
     {

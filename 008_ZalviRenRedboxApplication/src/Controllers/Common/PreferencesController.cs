@@ -7,11 +7,10 @@ using Newtonsoft.Json;
 
 using Xamarin.Essentials;
 
-using ZalviRen.Brarito.Application.Helpers;
-using ZalviRen.Brarito.Application.Logging;
-using ZalviRen.Brarito.Application.Models.ApplicationTypes;
+using ZalviRen.Redbox.Application.Helpers;
+using ZalviRen.Utils.Logging;
 
-namespace ZalviRen.Brarito.Application.Controllers.Common
+namespace ZalviRen.Redbox.Application.Controllers.Common
 {
     public class PreferencesController : CommonBaseController
     {

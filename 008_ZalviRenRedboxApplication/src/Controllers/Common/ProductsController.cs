@@ -1,6 +1,6 @@
-using ZalviRen.Brarito.Application.Enums;
+using ZalviRen.Redbox.Application.Enums;
 
-namespace ZalviRen.Brarito.Application.Controllers.Common
+namespace ZalviRen.Redbox.Application.Controllers.Common
 {
     public class ProductsController : CommonBaseController
     {

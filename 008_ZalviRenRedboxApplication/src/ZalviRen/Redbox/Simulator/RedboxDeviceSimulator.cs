@@ -1,0 +1,502 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using ZalviRen.nLight.Ids;
+using ZalviRen.nLight.SensorNet;
+using ZalviRen.nLight.SensorNet.Packets;
+using ZalviRen.nLight.SensorNet.Packets.Metadata;
+using ZalviRen.nLight.SensorNet.Packets.Redbox;
+using ZalviRen.nLight.SensorNet.Packets.Settings;
+using ZalviRen.nLight.SensorNet.Redbox;
+using ZalviRen.nLight.SensorNet.Settings;
+using ZalviRen.nLight.SensorNet.Status;
+using ZalviRen.Redbox.Application;
+using ZalviRen.Redbox.Application.Models.ApplicationTypes;
+
+namespace ZalviRen.Redbox.Simulator
+{
+    /// <summary>
+    /// A simulated nLight AIR device on the network of a simulated access point. It answers the
+    /// SensorNet and Redbox requests the app sends from the state of the mocked Device it was made
+    /// from, and keeps what the app writes: label, settings, RF settings and group table.
+    /// Requests it has no rule for get the base's plain acknowledgement.
+    /// </summary>
+    public class RedboxDeviceSimulator : RedboxDeviceSimulatorBase
+    {
+        #region Events
+        public delegate void OnAssociatedAccessPointUpdateEventHandler(RedboxDeviceSimulator device);
+        public delegate void OnDeviceWakeEventHandler(DeviceId deviceId);
+
+        /// <summary>
+        /// Raised when the address, group or group master role changes, so the access point that
+        /// advertises this device rebuilds its scan response.
+        /// </summary>
+        public event OnAssociatedAccessPointUpdateEventHandler AssociatedAccessPointUpdated = (device) => { };
+
+        /// <summary>
+        /// Raised for each battery device of the group table when the app wakes low-power devices
+        /// through this device.
+        /// </summary>
+        public event OnDeviceWakeEventHandler DeviceAwoken = (deviceId) => { };
+
+        /// <summary>
+        /// Raised when the app asks this device to clone its group table to the group.
+        /// </summary>
+        public event EventHandler<GroupCloneEventArgs> GroupCloned = (sender, e) => { };
+        #endregion
+
+        #region Constants
+        /// <summary>
+        /// Signal strength, in dBm, that every simulated link reports in both directions.
+        /// </summary>
+        private const byte SimulatedRssi = unchecked((byte)-45);
+
+        /// <summary>
+        /// Largest request size the simulated device reports for GetMtuSize.
+        /// </summary>
+        private const ushort SimulatedMtuSize = 244;
+
+        private const int GroupTableRowSize = 4;
+
+        /// <summary>
+        /// Format version byte that starts a status reply.
+        /// </summary>
+        private const byte StatusFormatVersion = 1;
+
+        /// <summary>
+        /// The value GetOption reports when networking is allowed.
+        /// </summary>
+        private const byte NetworkingEnabled = 1;
+        #endregion
+
+        #region Fields
+        private readonly Device _device;
+        private string _label;
+        private SettingsPayload _defaultSettings;
+        private SettingsPayload _masterSettings;
+        private SettingsPayload _activeSettings;
+        private List<WideBitmaskChannelPayload> _airLocalSettings;
+        private RfChannel _rfChannel;
+        private PanId _panId = new PanId("0000");
+        private sbyte _txPower;
+        private List<byte[]> _groupTableDeviceRows = new List<byte[]>();
+        #endregion
+
+        #region Construction
+        /// <summary>
+        /// An empty group id is the group of a device that belongs to no group.
+        /// </summary>
+        public RedboxDeviceSimulator(Device device, string groupId)
+        {
+            _device = device;
+            _label = device.Label;
+            _defaultSettings = device.DefaultSettingsPayload;
+            _masterSettings = device.MasterSettingsPayload;
+            _activeSettings = device.ActiveSettingsPayload ?? device.DefaultSettingsPayload;
+            _airLocalSettings = device.AirLocalSettings?.ToList() ?? new List<WideBitmaskChannelPayload>();
+            _rfChannel = Enum.IsDefined(typeof(RfChannel), (byte)device.RFChannel) ? (RfChannel)device.RFChannel : RfChannel.Channel1;
+
+            Address = device.NetworkAddress ?? NetworkAddress.RedboxDefaultId;
+            GroupId = new GroupId(string.IsNullOrEmpty(groupId) ? "0000" : groupId);
+            IsCommissioned = device.IsCommissioned && Address != NetworkAddress.RedboxDefaultId;
+            IsGroupMaster = device.IsGroupMaster;
+
+            if (IsCommissioned)
+            {
+                _groupTableDeviceRows = BuildGroupTableOfMockedGroup();
+                IsGroupMaster = IsGroupMaster || IsFirstDeviceOfGroupTable();
+            }
+
+            AddResponseRules();
+        }
+        #endregion
+
+        #region Properties
+        public string CloudId => _device.CloudId;
+
+        public NetworkAddress Address { get; private set; }
+
+        public GroupId GroupId { get; private set; }
+
+        public CapabilitiesPayload Capabilities => _device.CapabilitiesPayload;
+
+        public bool IsCommissioned { get; private set; }
+
+        public bool IsGroupMaster { get; private set; }
+
+        /// <summary>
+        /// The group table as the device stores it: 4-byte rows, header first and terminal row
+        /// last. Set by the access point when another device of the group clones its table here.
+        /// </summary>
+        public List<byte[]> GroupTableDeviceRows
+        {
+            get { return _groupTableDeviceRows; }
+            set
+            {
+                _groupTableDeviceRows = value ?? new List<byte[]>();
+                UpdateGroupMasterFromGroupTable();
+            }
+        }
+        #endregion
+
+        #region Methods
+        /// <summary>
+        /// The device as the app models it, with the address, label, role and settings it has now.
+        /// </summary>
+        public Device ToDevice()
+        {
+            return new Device
+            {
+                CloudId = _device.CloudId,
+                SiteCloudId = _device.SiteCloudId,
+                GroupCloudId = _device.GroupCloudId,
+                ProductType = _device.ProductType,
+                Capabilities = _device.Capabilities,
+                ScanResponseFlags = _device.ScanResponseFlags,
+                IsGroupMaster = IsGroupMaster,
+                NetworkAddress = Address,
+                IsCommissioned = IsCommissioned,
+                RFChannel = (int)_rfChannel,
+                Label = _label,
+                MacId = _device.MacId,
+                ModelNameAndDateCodePayload = _device.ModelNameAndDateCodePayload,
+                ManufactureBlockPayload = _device.ManufactureBlockPayload,
+                FirmwareVersionPayload = _device.FirmwareVersionPayload,
+                FirmwareProductNumber = _device.FirmwareProductNumber,
+                CapabilitiesPayload = _device.CapabilitiesPayload,
+                DefaultSettingsPayload = _defaultSettings,
+                MasterSettingsPayload = _masterSettings,
+                ActiveSettingsPayload = _activeSettings,
+                AirLocalSettings = _airLocalSettings.ToList()
+            };
+        }
+
+        private void AddResponseRules()
+        {
+            // SensorNet reads are answered under the request's own subject with the data alone;
+            // the client takes any non-ACK reply from the addressed device as the response.
+            AddSensorNetRule(SensorNetSubject.ReadModelNameAndDateCode, p => Respond(p, _device.ModelNameAndDateCodePayload?.GetBytes()));
+            AddSensorNetRule(SensorNetSubject.ReadUserLabelAndFirmwareNumber, p => Respond(p, ReadUserLabelAndFirmwareNumber()));
+            AddSensorNetRule(SensorNetSubject.BlockRead, p => Respond(p, Capabilities == null ? null : new byte[] { 0 }.Concat(Capabilities.GetBytes()).ToArray()));
+            AddSensorNetRule(SensorNetSubject.ReadDefaultSettings, p => Respond(p, _defaultSettings?.GetBytes()));
+            AddSensorNetRule(SensorNetSubject.ReadActiveSettings, p => Respond(p, _activeSettings?.GetBytes()));
+            AddSensorNetRule(SensorNetSubject.ReadMasterSettings, p => Respond(p, _masterSettings?.GetBytes()));
+            AddSensorNetRule(SensorNetSubject.ReadAirLocalSettings, ReadAirLocalSettings);
+            AddSensorNetRule(SensorNetSubject.FirmwareVersion, p => Respond(p, _device.FirmwareVersionPayload?.GetBytes()));
+            AddSensorNetRule(SensorNetSubject.ReadDeviceVersion, p => Respond(p, _device.FirmwareVersionPayload?.GetBytes()));
+            // The status reply holds only the System block, all zero: nothing pending, no errors.
+            AddSensorNetRule(SensorNetSubject.ReadStatus, p => Respond(p, new byte[] { StatusFormatVersion, (byte)StatusIdentifier.System }
+                .Concat(new byte[StatusHelper.GetDataLength(StatusIdentifier.System)]).ToArray()));
+            // The extended ping is answered with status 0 from the first hop, with no daughters.
+            AddSensorNetRule(SensorNetSubject.PingExtended, p => ResponseHelper.AckWithPayload(p, new byte[] { 0, 1, 0, (byte)NetworkPingFlags() }));
+
+            AddSensorNetRule(SensorNetSubject.WriteLabel, WriteLabel);
+            AddSensorNetRule(SensorNetSubject.WriteDefaultSettings, p => WriteSettings(p, ref _defaultSettings, DataFieldNamespace.DefaultSettings));
+            AddSensorNetRule(SensorNetSubject.WriteSettingsApplyNow, p => WriteSettings(p, ref _defaultSettings, DataFieldNamespace.DefaultSettings));
+            AddSensorNetRule(SensorNetSubject.WriteMasterSettings, p => WriteSettings(p, ref _masterSettings, DataFieldNamespace.MasterSettings));
+            AddSensorNetRule(SensorNetSubject.WriteActiveSettings, p => WriteSettings(p, ref _activeSettings, DataFieldNamespace.DefaultSettings));
+            AddSensorNetRule(SensorNetSubject.WriteNLightAirLocalSettings, WriteAirLocalSettings);
+
+            // Redbox replies are ACKs that echo the Redbox subject and the extended subject before
+            // the data.
+            AddRedboxRule(RedboxSubject.ReadManufacturingBlock, p => AckWith(p, _device.ManufactureBlockPayload?.GetBytes().Skip(2).ToArray()));
+            // No CRC block is kept, so the app reads every section in full.
+            AddRedboxRule(RedboxSubject.GetPayloadsCrc, ResponseHelper.Nack);
+            AddRedboxRule(RedboxSubject.GetMtuSize, p => ResponseHelper.AckWithPayload(p, new byte[] { (byte)(SimulatedMtuSize >> 8), (byte)(SimulatedMtuSize & 0xFF) }));
+            AddRedboxRule(RedboxSubject.GetOption, p => ResponseHelper.AckWithPayload(p, new byte[] { NetworkingEnabled }));
+            AddRedboxRule(RedboxSubject.ReadBleMacAddress, p => ResponseHelper.AckWithPayload(p, BleMacAddress()));
+            AddRedboxRule(RedboxSubject.Ping, p => ResponseHelper.AckWithPayload(p, new byte[] { SimulatedRssi, SimulatedRssi }));
+            AddRedboxRule(RedboxSubject.RemotePing, p => ResponseHelper.AckWithPayload(p, p.Payload.Skip(1).Take(2).Concat(new byte[] { SimulatedRssi, SimulatedRssi }).ToArray()));
+            AddRedboxRule(RedboxSubject.GetSetting, p => ResponseHelper.AckWithPayload(p, RfSettingsPayload.FromValues(Address, _rfChannel, _panId, GroupId, _txPower).GetBytes()));
+            AddRedboxRule(RedboxSubject.SetSetting, WriteRfSettings);
+            AddRedboxRule(RedboxSubject.SetRfChannel, SetRfChannel);
+            AddRedboxRule(RedboxSubject.ChannelDiscovery, p => ResponseHelper.AckWithPayload(p, new byte[] { (byte)_rfChannel }));
+            AddRedboxRule(RedboxSubject.ClearTable, ClearGroupTable);
+            AddRedboxRule(RedboxSubject.WriteGroupTableChunk, WriteGroupTableChunk);
+            AddRedboxRule(RedboxSubject.ReadGroupTableChunk, ReadGroupTableChunk);
+            AddRedboxRule(RedboxSubject.CheckIntegrity, CheckGroupTableIntegrity);
+            AddRedboxRule(RedboxSubject.CloneGroupTable, CloneGroupTable);
+            AddRedboxRule(RedboxSubject.RequestCloneStatus, RequestCloneStatus);
+            AddRedboxRule(RedboxSubject.WakeupLowPowerDevices, WakeupLowPowerDevices);
+        }
+
+        private void AddSensorNetRule(SensorNetSubject subject, Func<SensorNetPacket, byte[]> response)
+        {
+            _responseRules.AddRule(new ResponseRule(p => p.Subject == subject, response));
+        }
+
+        private void AddRedboxRule(RedboxSubject subject, Func<SensorNetPacket, byte[]> response)
+        {
+            _responseRules.AddRule(new ResponseRule(p => p.Subject == SensorNetSubject.RedboxPackets && p.Payload.Length > 0 && p.Payload[0] == (byte)subject, response));
+        }
+
+        /// <summary>
+        /// Data the device does not hold is refused with a NACK.
+        /// </summary>
+        private static byte[] Respond(SensorNetPacket request, byte[] data)
+        {
+            return data == null ? ResponseHelper.Nack(request) : ResponseHelper.Response(request, request.Subject, data);
+        }
+
+        private static byte[] AckWith(SensorNetPacket request, byte[] data)
+        {
+            return data == null ? ResponseHelper.Nack(request) : ResponseHelper.AckWithPayload(request, data);
+        }
+
+        private byte[] ReadUserLabelAndFirmwareNumber()
+        {
+            if (_device.FirmwareProductNumber == null)
+            {
+                return null;
+            }
+            return UserLabelAndFirmwareNumberPayload.FromValues(_label ?? string.Empty, _device.FirmwareProductNumber).GetBytes();
+        }
+
+        /// <summary>
+        /// The request names the 0-based pole; the reply echoes it ahead of that pole's settings.
+        /// </summary>
+        private byte[] ReadAirLocalSettings(SensorNetPacket request)
+        {
+            var pole = request.Payload.Length > 0 ? request.Payload[0] : (byte)0;
+            var settings = _airLocalSettings.FirstOrDefault(s => s.PoleNumber == pole + 1);
+            return Respond(request, settings == null ? null : new[] { pole }.Concat(settings.GetBytes()).ToArray());
+        }
+
+        private byte[] WriteLabel(SensorNetPacket request)
+        {
+            _label = Encoding.UTF8.GetString(request.Payload.GetBytes()).TrimEnd('\0');
+            return ResponseHelper.Ack(request);
+        }
+
+        private static byte[] WriteSettings(SensorNetPacket request, ref SettingsPayload settings, DataFieldNamespace dataFieldNamespace)
+        {
+            settings = new SettingsPayload(dataFieldNamespace, request.Payload.GetBytes());
+            return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// A written pole replaces the one with the same pole number.
+        /// </summary>
+        private byte[] WriteAirLocalSettings(SensorNetPacket request)
+        {
+            var settings = new WideBitmaskChannelPayload(GlobalPoleFlags.CanTrackAndBroadcast, request.Payload.GetBytes());
+            _airLocalSettings.RemoveAll(s => s.PoleNumber == settings.PoleNumber);
+            _airLocalSettings.Add(settings);
+            return ResponseHelper.Ack(request);
+        }
+
+        private NetworkPingPayload.DeviceFlags NetworkPingFlags()
+        {
+            return IsGroupMaster ? NetworkPingPayload.DeviceFlags.GmConnected : 0;
+        }
+
+        /// <summary>
+        /// Six bytes: the first four bytes of the cloud id, then the two bytes of the MAC id when it
+        /// is a 4-digit hex id.
+        /// </summary>
+        private byte[] BleMacAddress()
+        {
+            var idBytes = Guid.TryParse(CloudId, out var cloudGuid) ? cloudGuid.ToByteArray() : new byte[16];
+            var macId = _device.MacId;
+            var tail = !string.IsNullOrEmpty(macId) && macId.Length == 4 && macId.All(Uri.IsHexDigit)
+                ? new[] { Convert.ToByte(macId.Substring(0, 2), 16), Convert.ToByte(macId.Substring(2, 2), 16) }
+                : idBytes.Skip(4).Take(2).ToArray();
+            return idBytes.Take(4).Concat(tail).ToArray();
+        }
+
+        /// <summary>
+        /// Takes the address, channel, PAN id and group the app writes. A device given an address
+        /// other than the default counts as commissioned.
+        /// </summary>
+        private byte[] WriteRfSettings(SensorNetPacket request)
+        {
+            var settings = new RfSettingsPayload(request.Payload.GetBytes().Skip(1).ToArray());
+            var changed = settings.NetworkAddress != Address || settings.GroupId != GroupId;
+
+            Address = settings.NetworkAddress;
+            GroupId = settings.GroupId;
+            _rfChannel = settings.Channel;
+            _panId = settings.PanId;
+            _txPower = (sbyte)settings.TxPower;
+            IsCommissioned = Address != NetworkAddress.RedboxDefaultId;
+
+            if (changed)
+            {
+                AssociatedAccessPointUpdated(this);
+            }
+            return ResponseHelper.Ack(request);
+        }
+
+        private byte[] SetRfChannel(SensorNetPacket request)
+        {
+            if (request.Payload.Length > 1)
+            {
+                _rfChannel = (RfChannel)request.Payload[1];
+            }
+            return ResponseHelper.Ack(request);
+        }
+
+        private byte[] ClearGroupTable(SensorNetPacket request)
+        {
+            GroupTableDeviceRows = new List<byte[]>();
+            return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// The chunk carries a 2-byte offset, a 1-byte length and the data to place at that
+        /// offset; the acknowledgement echoes the offset, which the app checks.
+        /// </summary>
+        private byte[] WriteGroupTableChunk(SensorNetPacket request)
+        {
+            var payload = request.Payload.GetBytes().Skip(1).ToArray();
+            var offset = (payload[0] << 8) | payload[1];
+            var data = payload.Skip(GroupTableRequestPayload.HeaderLength).Take(payload[2]).ToArray();
+
+            var table = GroupTableBytes();
+            if (table.Count < offset + data.Length)
+            {
+                table.AddRange(new byte[offset + data.Length - table.Count]);
+            }
+            for (var i = 0; i < data.Length; i++)
+            {
+                table[offset + i] = data[i];
+            }
+
+            GroupTableDeviceRows = SplitIntoRows(table);
+            return ResponseHelper.AckWithPayload(request, new[] { payload[0], payload[1] });
+        }
+
+        /// <summary>
+        /// Replies with the requested offset, the length actually read and that part of the table;
+        /// a read past the end returns fewer bytes, which ends the app's read loop.
+        /// </summary>
+        private byte[] ReadGroupTableChunk(SensorNetPacket request)
+        {
+            var payload = request.Payload.GetBytes().Skip(1).ToArray();
+            var offset = (payload[0] << 8) | payload[1];
+            var requestedLength = payload[2];
+
+            var table = GroupTableBytes();
+            var data = table.Skip(offset).Take(requestedLength).ToArray();
+            var reply = new[] { payload[0], payload[1], (byte)data.Length }.Concat(data).ToArray();
+            return ResponseHelper.AckWithPayload(request, reply);
+        }
+
+        /// <summary>
+        /// ACKs when the given 2-byte CRC is the one in the stored table's terminal row.
+        /// </summary>
+        private byte[] CheckGroupTableIntegrity(SensorNetPacket request)
+        {
+            var crc = request.Payload.GetBytes().Skip(1).ToArray();
+            var terminalRow = _groupTableDeviceRows.LastOrDefault();
+            var matches = terminalRow != null && GroupTable.IsTerminalRow(terminalRow)
+                          && new GroupTableTerminalRow(terminalRow).Crc.SequenceEqual(crc);
+            return matches ? ResponseHelper.Ack(request) : ResponseHelper.Nack(request);
+        }
+
+        private byte[] CloneGroupTable(SensorNetPacket request)
+        {
+            if (_groupTableDeviceRows.Count == 0)
+            {
+                return ResponseHelper.Nack(request);
+            }
+            GroupCloned(this, new GroupCloneEventArgs(_groupTableDeviceRows, GroupId.ToString()));
+            return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// A clone finishes at once, so the status is never in progress; every other device row of
+        /// the table counts as cloned.
+        /// </summary>
+        private byte[] RequestCloneStatus(SensorNetPacket request)
+        {
+            var clonedCount = Math.Max(GroupTableDevices().Count() - 1, 0);
+            return ResponseHelper.AckWithPayload(request, new byte[] { 0, (byte)clonedCount, 0 });
+        }
+
+        private byte[] WakeupLowPowerDevices(SensorNetPacket request)
+        {
+            foreach (var row in GroupTableDevices().Where(r => r.IsBatteryOperated))
+            {
+                DeviceAwoken(row.NetworkAddress.ToDeviceId());
+            }
+            return ResponseHelper.Ack(request);
+        }
+
+        private List<byte> GroupTableBytes()
+        {
+            return _groupTableDeviceRows.SelectMany(r => r).ToList();
+        }
+
+        private static List<byte[]> SplitIntoRows(List<byte> table)
+        {
+            var rows = new List<byte[]>();
+            for (var i = 0; i < table.Count; i += GroupTableRowSize)
+            {
+                rows.Add(table.Skip(i).Take(GroupTableRowSize).ToArray());
+            }
+            return rows;
+        }
+
+        /// <summary>
+        /// The device rows of the stored table: every full row between the header and the terminal
+        /// row.
+        /// </summary>
+        private IEnumerable<GroupTableDeviceRow> GroupTableDevices()
+        {
+            return _groupTableDeviceRows
+                .Skip(1)
+                .Where(r => r.Length == GroupTableRowSize && !GroupTable.IsTerminalRow(r))
+                .Select(r => new GroupTableDeviceRow(r));
+        }
+
+        /// <summary>
+        /// The group coordinator is the first device row of the table.
+        /// </summary>
+        private bool IsFirstDeviceOfGroupTable()
+        {
+            var first = GroupTableDevices().FirstOrDefault();
+            return first != null && first.NetworkAddress == Address;
+        }
+
+        private void UpdateGroupMasterFromGroupTable()
+        {
+            var isGroupMaster = IsFirstDeviceOfGroupTable();
+            if (isGroupMaster != IsGroupMaster)
+            {
+                IsGroupMaster = isGroupMaster;
+                AssociatedAccessPointUpdated(this);
+            }
+        }
+
+        /// <summary>
+        /// A commissioned mocked device starts with the table of its mocked group: its commissioned
+        /// devices, with the group's coordinator first when it is one of them.
+        /// </summary>
+        private List<byte[]> BuildGroupTableOfMockedGroup()
+        {
+            var mocks = Configuration.Mocks;
+            var members = (mocks.FakeDevices ?? new List<Device>())
+                .Where(d => d.GroupCloudId == _device.GroupCloudId && d.IsCommissioned
+                            && d.NetworkAddress != null && d.NetworkAddress != NetworkAddress.RedboxDefaultId)
+                .ToList();
+            if (members.Count == 0)
+            {
+                return new List<byte[]>();
+            }
+
+            var table = new GroupTable(members.Select(d => GroupTableDeviceRow.FromValues(d.NetworkAddress, !d.IsLinePowered)).ToList());
+            var group = mocks.FakeGroups?.FirstOrDefault(g => g.CloudId == _device.GroupCloudId);
+            var coordinator = members.FirstOrDefault(d => d.NetworkAddress == group?.CoordinatorAlias)
+                              ?? members.FirstOrDefault(d => d.IsLinePowered);
+            if (coordinator != null)
+            {
+                table.SetGroupCoordinator(coordinator.NetworkAddress);
+            }
+
+            return table.GetPayloads().Select(row => row.GetBytes()).ToList();
+        }
+        #endregion
+    }
+}

@@ -17,7 +17,7 @@ using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.Foundation.Android.BluetoothLE;
 using Android.Support.V4.Content;
 using ZalviRen.Redbox.Application.Android.Helper;
-using ZalviRen.Redbox.Application.Shared;
+using ZalviRen.Brarito.Application.Shared;
 using Java.IO;
 using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
@@ -34,6 +34,7 @@ using ApplicationInfo = ZalviRen.Foundation.Android.ApplicationInfo;
 using Environment = System.Environment;
 using ProgressBar = Android.Widget.ProgressBar;
 using StringComparison = System.StringComparison;
+using Activity = Android.App.Activity;
 
 namespace ZalviRen.Redbox.Application.Android
 {
@@ -184,7 +185,7 @@ namespace ZalviRen.Redbox.Application.Android
             App.ShareFileBinaryAction += ShareFileBinary;
             App.DisplayNativeAlertAction += DisplayAlert;
             // This listener is added after App exists because it keeps a reference to App.
-            Debug.Listeners.Add( new WebViewTraceListener( App ) );
+            Trace.Listeners.Add( new WebViewTraceListener( App ) );
             
             // The page is loaded last, after every App event handler is attached, so the page
             // cannot call into handlers that are not set yet.

@@ -1,0 +1,91 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Content;
+using Android.OS;
+using Android.Webkit;
+using Xunit;
+using ZalviRen.Redbox.Application.Android;
+
+namespace ZalviRen.Tests.RedboxAndroid
+{
+    /// <summary>
+    /// The Redbox program's start (MainActivity) on the Android stand-in, with the test playing the
+    /// web page.
+    /// </summary>
+    public class MainActivityTests
+    {
+        private static MainActivity CreateActivity(params string[] deniedPermissions)
+        {
+            var context = new Context(Path.Combine(Path.GetTempPath(), "redbox-android-tests", Guid.NewGuid().ToString("N")));
+            foreach (var permission in deniedPermissions)
+            {
+                context.DeniedPermissions.Add(permission);
+            }
+            global::Android.App.Application.Context = context;
+            return new MainActivity();
+        }
+
+        [Fact]
+        public void OnCreate_LoadsThePage_AndARequestFromThePageIsAnsweredThroughTheWebView()
+        {
+            var activity = CreateActivity();
+            activity.PerformCreate(null);
+            Looper.MainLooper.WaitForIdle();
+
+            var webView = activity.FindViewById<WebView>(Resource.Id.webView1);
+            Assert.Equal("file:///android_asset/index.html", webView.Url);
+
+            var answer = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            webView.JavascriptHost = script =>
+            {
+                if (script.StartsWith("comm.flush(", StringComparison.Ordinal))
+                {
+                    return "[[\"WRC.Session\",\"Start\",{}]]";
+                }
+                if (script.StartsWith("comm.receive(\"wrc.session:", StringComparison.Ordinal))
+                {
+                    answer.TrySetResult(script);
+                }
+                return null;
+            };
+
+            Assert.True(webView.Navigate("hybrid:1"));
+
+            Assert.True(answer.Task.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal("comm.receive(\"wrc.session:started\", null)", answer.Task.Result);
+        }
+
+        [Fact]
+        public void OnCreate_WithLocationDenied_ShowsTheAlertInsteadOfInit_AndOkClosesTheActivity()
+        {
+            AlertDialog shown = null;
+            Action<AlertDialog> onShown = dialog =>
+            {
+                if (dialog.Title == "BLE Permission Denied")
+                {
+                    shown = dialog;
+                }
+            };
+            AlertDialog.Shown += onShown;
+            try
+            {
+                var activity = CreateActivity(global::Android.Manifest.Permission.AccessFineLocation);
+                activity.PerformCreate(null);
+                Looper.MainLooper.WaitForIdle();
+
+                Assert.NotNull(shown);
+                Assert.Null(activity.FindViewById<WebView>(Resource.Id.webView1).Url);
+                Assert.False(activity.IsFinishing);
+
+                shown.Click(DialogButtonType.Neutral);
+                Assert.True(activity.IsFinishing);
+            }
+            finally
+            {
+                AlertDialog.Shown -= onShown;
+            }
+        }
+    }
+}

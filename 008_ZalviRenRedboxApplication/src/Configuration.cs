@@ -27,8 +27,9 @@ namespace ZalviRen.Redbox.Application
         /// <summary>
         /// Reads constants declared further down. They are const, so they are resolved at compile
         /// time and field order does not matter.
+        /// In simulator mode the cloud's domain points at this machine, so nothing reaches outside.
         /// </summary>
-        public static readonly CloudSettings CloudSettings = new CloudSettings("cloud.example", databasePath, PROD_clientId, PROD_policyUri, _currentDatabaseVersion, PROD_scope);
+        public static readonly CloudSettings CloudSettings = new CloudSettings(UseSimulator ? "localhost" : "cloud.example", databasePath, PROD_clientId, PROD_policyUri, _currentDatabaseVersion, PROD_scope);
 
         public static readonly EnvFlags EnvironmentFlag = EnvFlags.Prod;
         public static readonly string EnvironmentName = "PROD";

@@ -211,7 +211,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                             // A failed write is reported to the front end and logged, but the loop
                             // keeps going. Later settings are still attempted, and nothing is
                             // rolled back.
-                            if (!await client.UpdateMasterSetting(device.DeviceId, changedValue).ConfigureAwait(false))
+                            if (!await client.UpdateMasterSetting(device.NetworkAddress.ToDeviceId(), changedValue).ConfigureAwait(false))
                             {
                                 string message = string.Format(AppResources.DeviceNotSaved, "update master setting", deviceKey);
                                 RespondWithError(message);
@@ -222,7 +222,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                         // update default settings
                         foreach (var changedValue in overlay.GetChangedValuesFor(device.DefaultSettingsPayload))
                         {
-                            if (!await client.UpdateDefaultSetting(device.DeviceId, changedValue).ConfigureAwait(false))
+                            if (!await client.UpdateDefaultSetting(device.NetworkAddress.ToDeviceId(), changedValue).ConfigureAwait(false))
                             {
                                 string message = string.Format(AppResources.DeviceNotSaved, "update default setting", deviceKey);
                                 RespondWithError(message);

@@ -618,6 +618,15 @@ namespace ZalviRen.Redbox.Application
         }
 
 		/// <summary>
+		/// Sends a message without a value back to the UI
+		/// </summary>
+		/// <param name="responseRoute"></param>
+		public void Respond(string responseRoute)
+		{
+			this.Respond(responseRoute, null);
+		}
+
+		/// <summary>
 		/// Sends a message back to the UI
 		/// </summary>
 		/// <param name="responseRoute"></param>

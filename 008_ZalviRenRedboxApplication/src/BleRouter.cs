@@ -1109,6 +1109,75 @@ namespace ZalviRen.Redbox.Application
             }
         }
 
+        /// <summary>
+        /// The form of the nConfig connection work that names the PIN, the work and the error
+        /// action; it queues the same work as the pinCode form with its defaults.
+        /// </summary>
+        public Task WithConnectionToNConfig(Guid accessPointId, string pin, Func<NioBtClient, NConfigDevice, Task> action, Func<bool, Task> errorAction)
+        {
+            return WithConnectionToNConfig(accessPointId, pin, action, errorAction, false, false);
+        }
+
+        /// <summary>
+        /// nConfig connection work with the connection options by name. deferDisconnect keeps the
+        /// connection open once the work is done; useLongPair gives the scan for the access point
+        /// the long scan window; requireUpdate waits for a fresh scan response of the access point
+        /// even while a connection is up; showSummary logs the outcome and duration of the work.
+        /// </summary>
+        public async Task WithConnectionToNConfig(Guid accessPointId, string pinCode, Func<NioBtClient, NConfigDevice, Task> connectedTask, Func<bool, Task> taskCancelled, bool deferDisconnect = false, bool useLongPair = false, bool requireUpdate = false, bool showSummary = false)
+        {
+            var failed = false;
+            var started = DateTime.UtcNow;
+            var ncfgtask = new BleConnectedTaskNConfig(accessPointId, pinCode, connectedTask, cancelled =>
+            {
+                failed = true;
+                return taskCancelled(cancelled);
+            });
+
+            ncfgtask.DisconnectWhenComplete = !deferDisconnect;
+
+            if (useLongPair)
+            {
+                connectionCancellationTokenSource = new CancellationTokenSource(LongScanTimeout);
+            }
+            else if (connectionCancellationTokenSource.IsCancellationRequested)
+            {
+                connectionCancellationTokenSource = new CancellationTokenSource(NConfigScanDelayTimeout);
+            }
+
+            if (requireUpdate || CurrentConnectionState != ConnectionState.Connected)
+            {
+                try
+                {
+                    _currenDevice = await WaitForScanResponseNConfigDevice(
+                        device => device.Id == accessPointId,
+                        token: connectionCancellationTokenSource.Token,
+                        scanTimeout: useLongPair ? LongScanTimeout : ShortScanTimeout).ConfigureAwait(false);
+
+                    connectionCancellationTokenSource.Cancel();
+                }
+                catch (Exception)
+                {
+                    await ncfgtask.Fail().ConfigureAwait(false);
+                    failed = true;
+                }
+            }
+
+            if (!failed)
+            {
+                ncfgtask.CurrentDevice = _currenDevice;
+
+                _routingQueue.Enqueue(ncfgtask);
+
+                await ncfgtask.WaitToComplete().ConfigureAwait(false);
+            }
+
+            if (showSummary)
+            {
+                Log.Info($"##BLE Router: nConfig work on {accessPointId} {(failed ? "failed" : "completed")} after {(DateTime.UtcNow - started).TotalMilliseconds:0} ms.");
+            }
+        }
+
         // nConfig connection work
         //
         // Does not add a secondary scanning parameter for find connection, since its a
@@ -2524,7 +2593,9 @@ namespace ZalviRen.Redbox.Application
 
         // This will call the router with the already found device
         // The device must not have moved...
-        public async Task<WrcJalrotraConfigClient> GetWrcJalrotraConfigBleClientAsync(Guid id, byte[] configurationPasscode, bool autoConnect = true)
+        // With askToBond false only a client that already exists is returned; no new connection
+        // (and so no bonding with the device) is started.
+        public async Task<WrcJalrotraConfigClient> GetWrcJalrotraConfigBleClientAsync(Guid id, byte[] passcode, bool askToBond = true)
         {
             // Work with a connected client if we have one
             if (ConnectionFuture != null)
@@ -2544,7 +2615,7 @@ namespace ZalviRen.Redbox.Application
                 clientFound = WrcJalrotraConfigClients.TryGetValue(id, out client);
             }
 
-            if (!clientFound & autoConnect)
+            if (!clientFound & askToBond)
             {
                 try
                 {
@@ -2552,7 +2623,7 @@ namespace ZalviRen.Redbox.Application
 
                     var probableConnectTokenSource = new CancellationTokenSource(AllowedConnectionAttemptTimeout);
                     await WaitForAccessPointAvailability(id, probableConnectTokenSource.Token).ConfigureAwait(false);
-                    client = InstantiateWrcJalrotraConfigBleClient(id, configurationPasscode);
+                    client = InstantiateWrcJalrotraConfigBleClient(id, passcode);
                 }
                 catch (KeyNotFoundException) { }
                 catch (TaskCanceledException)
@@ -2576,11 +2647,11 @@ namespace ZalviRen.Redbox.Application
             }
 
             // Otherwise, connect to the client and return it
-            if (autoConnect)
+            if (askToBond)
             {
                 try
                 {
-                    var wrcClient = await ConnectWrcJalrotraConfigBleClientAsync(id, client, configurationPasscode).ConfigureAwait(false);
+                    var wrcClient = await ConnectWrcJalrotraConfigBleClientAsync(id, client, passcode).ConfigureAwait(false);
                     ConnectionFuture = null;
                     return wrcClient;
                 }

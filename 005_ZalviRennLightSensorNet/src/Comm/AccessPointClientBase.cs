@@ -728,12 +728,12 @@ namespace ZalviRen.nLight.SensorNet.Comm
         }
 
         /// <summary>
-        /// When applyNow is set, a different subject is used so the device applies the defaults
-        /// immediately.
+        /// When withDefaults is set, a different subject is used so the device applies the
+        /// defaults immediately.
         /// </summary>
-        public virtual Task WriteDefaultSettingsAsync(DeviceId deviceId, SettingsPayload settings, bool applyNow = false)
+        public virtual Task WriteDefaultSettingsAsync(DeviceId deviceId, SettingsPayload settings, bool withDefaults = false)
         {
-            var sns = applyNow ? SensorNetSubject.WriteSettingsApplyNow : SensorNetSubject.WriteDefaultSettings;
+            var sns = withDefaults ? SensorNetSubject.WriteSettingsApplyNow : SensorNetSubject.WriteDefaultSettings;
             return WriteSettingsChange(deviceId, sns, settings);
         }
 
@@ -759,17 +759,18 @@ namespace ZalviRen.nLight.SensorNet.Comm
         }
 
         /// <summary>
-        /// Payload layout: [0] when RF settings are kept; [0, 1] to also reset RF; [0, 1, delay]
-        /// when a positive delay is given. Example: delaySeconds 300 is sent as 255, the one-byte
-        /// maximum. With keepRfSettings set, the delay is ignored.
+        /// Payload layout: [except] when RF settings are kept; [except, 1] to also reset RF;
+        /// [except, 1, delay] when a positive delay is given, where except is 1 when the local
+        /// sensors keep their settings and 0 otherwise. Example: delaySeconds 300 is sent as 255,
+        /// the one-byte maximum. With keepRfSettings set, the delay is ignored.
         /// </summary>
-        public virtual Task RestoreFactorySettingsAsync(DeviceId deviceId, bool keepRfSettings = false, int delaySeconds = -1)
+        public virtual Task RestoreFactorySettingsAsync(DeviceId deviceId, bool keepRfSettings = false, int delaySeconds = -1, bool exceptLocalSensors = false)
         {
             // Using List and accessing it as an ordered collection as well.
             // Maintaining the order of keepRfSettings and delaySeconds is VERY Important.
             var payloadList = new List<byte>()
             {
-                (byte)0
+                (byte)(exceptLocalSensors ? 1 : 0)
             };
             if (!keepRfSettings)
             {
@@ -1674,7 +1675,7 @@ namespace ZalviRen.nLight.SensorNet.Comm
             return null;
         }
 
-        public virtual async Task<PingResults> Ping(DeviceId deviceId, int allowedFailures, List<Tuple<int, int>> pingRequirements)
+        public virtual async Task<PingResults> Ping(DeviceId deviceId, int allowedFailures = PingPayload.AllowedFailures, List<Tuple<int, int>> pingRequirements = null)
         {
             var packet = new RedboxPacket(deviceId, AccessPointId, RedboxSubject.Ping);
             return await ValidatePing(packet, allowedFailures, pingRequirements).ConfigureAwait(false);

@@ -29,6 +29,10 @@ namespace ZalviRen.nLight.SensorNet.Settings
         AutoSetPoint = 14,
         BlinkWarning = 15,
         ButtonAction = 16,
+        /// <summary>
+        /// The name another version gives the button action setting.
+        /// </summary>
+        ButtonRole = ButtonAction,
         ButtonEnabled = 17,
         CloudDetection = 18,
         ColorNumber = 19,

@@ -1,4 +1,6 @@
 using ZalviRen.nLight.SensorNet.Channels;
+using ZalviRen.nLight.SensorNet.Packets;
+using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.nLight.SensorNet.Settings;
 using System;
 using System.Collections;
@@ -13,6 +15,52 @@ namespace ZalviRen.Redbox.Application.Behaviors
 	/// </summary>
 	public class SettingsOverlay : Dictionary<SettingEncoding, Dictionary<int, RawSettingValue>>
 	{
+		/// <summary>
+		/// The master payload as requested by this overlay, set by the last GetChangedValuesFor call
+		/// on a master-namespace payload.
+		/// </summary>
+		public SettingsPayload MasterSettingsPayload { get; private set; }
+
+		/// <summary>
+		/// The default payload as requested by this overlay, set by the last GetChangedValuesFor call
+		/// on a standard (default) settings payload.
+		/// </summary>
+		public SettingsPayload DefaultSettingsPayload { get; private set; }
+
+		/// <summary>
+		/// Returns the overlay values that differ from the payload's values of the same encoding and
+		/// pole; encodings or poles the payload does not hold are left out. The payload with the
+		/// overlay applied is kept as MasterSettingsPayload or DefaultSettingsPayload by its namespace.
+		/// </summary>
+		public IEnumerable<SettingValue> GetChangedValuesFor(SettingsPayload payload)
+		{
+			var changedValues = new List<SettingValue>();
+			var values = payload.GetValues();
+			for (int i = 0; i < values.Count; i++)
+			{
+				var value = values[i];
+				if (TryGetValue(value.Encoding, out var poles)
+					&& poles.TryGetValue(value.PoleNumber, out var overlayValue)
+					&& !overlayValue.Equals(value.RawSettingValue))
+				{
+					values[i] = new SimpleSettingValue(value.Encoding, value.PoleNumber, overlayValue);
+					changedValues.Add(values[i]);
+				}
+			}
+
+			var requested = SettingsPayload.FromValues(payload.Namespace, payload.SettingFormatKey, values);
+			if (payload.Namespace == DataFieldNamespace.MasterSettings)
+			{
+				MasterSettingsPayload = requested;
+			}
+			else
+			{
+				DefaultSettingsPayload = requested;
+			}
+
+			return changedValues;
+		}
+
 		public void SetPoleValue(SettingEncoding encoding, int poleNumber, RawSettingValue settingValue)
 		{
 			if (!ContainsKey(encoding))

@@ -37,7 +37,7 @@ namespace ZalviRen.Redbox.Application.Controllers
         /// </summary>
         public static Dictionary<string, int> EnumToLowerCamelDictionaryWithInts<T>()
         {
-            return Enum.GetValues(typeof(T)).Cast<T>().ToDictionary(t => t.ToString().LowercaseFirst(), t => Convert.ToInt32(t));
+            return Enum.GetNames(typeof(T)).ToDictionary(n => n.LowercaseFirst(), n => Convert.ToInt32(Enum.Parse(typeof(T), n)));
         }
         /// <summary>
         /// Both key and value are the lowered name, for enums the screens compare by name rather

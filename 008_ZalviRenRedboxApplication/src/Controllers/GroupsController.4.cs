@@ -343,7 +343,7 @@ namespace ZalviRen.Redbox.Application.Controllers
 
 			// Each battery device type is handled in its own pass, with only the devices of that
 			// type.
-			foreach (var batteryDeviceType in (BatteryDeviceType[])Enum.GetValues(typeof(BatteryDeviceType)))
+			foreach (var batteryDeviceType in ((BatteryDeviceType[])Enum.GetValues(typeof(BatteryDeviceType))).Distinct())
 			{
 				var deviceFilter = DeviceFilterFromType(batteryDeviceType);
 				var targetDevices = successTable.BatteryDevices.Where(deviceFilter);

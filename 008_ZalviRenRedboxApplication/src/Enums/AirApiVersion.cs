@@ -44,9 +44,18 @@ namespace ZalviRen.Redbox.Application.Enums
         V1 = Release1,
         V2 = Release2,
         V4 = SupportsNetworking,
+        V7 = SupportsIntragroupRepeating,
         V8 = SupportsExtFileDistribution,
         Version2 = Release2,
         Version4 = SupportsNetworking,
-        Firmware_Redbox_LP = SupportsBatterySensors
+        Firmware_Redbox_LP = SupportsBatterySensors,
+        /// <summary>
+        /// From Release 2 (MVP) on, the group monitor id is known and firmware takes the 2.x path.
+        /// </summary>
+        LaApiMvpApiVersion = Release2,
+        /// <summary>
+        /// From this version on, devices repeat within the group during firmware updates.
+        /// </summary>
+        LaApiOtaRepeaterApiVersion = SupportsIntragroupRepeating
     }
 }

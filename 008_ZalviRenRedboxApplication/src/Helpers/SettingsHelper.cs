@@ -54,7 +54,7 @@ namespace ZalviRen.Redbox.Application.Helpers
         /// <summary>
         /// Keeps the encoding and pole number and replaces only the value.
         /// </summary>
-        public static SimpleSettingValue ReplicateWithNewValue(SettingValue settingValue, int newValue)
+        public static SimpleSettingValue ReplicateWithNewValue(this SettingValue settingValue, int newValue)
         {
             return new SimpleSettingValue(settingValue.Encoding, settingValue.PoleNumber, newValue);
         }

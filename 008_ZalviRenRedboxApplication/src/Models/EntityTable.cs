@@ -456,9 +456,13 @@ namespace ZalviRen.Redbox.Application.Models
         /// </summary>
         /// <param name="localItem">Item in local memory</param>
         /// <param name="andSync">Sync local and cloud</param>
+        /// <param name="save">Other versions' name for andSync</param>
+        /// <param name="shouldValidate">Other versions' name for andSync: check the item against the cloud</param>
+        /// <param name="overwriteLocalChanges">On a version conflict the server copy replaces the local item; when false the local item is kept</param>
         /// <returns></returns>
-        public async Task UpdateAsync(AT localItem, bool andSync = false)
+        public async Task UpdateAsync(AT localItem, bool andSync = false, bool save = false, bool shouldValidate = false, bool overwriteLocalChanges = true)
         {
+            andSync = andSync || save || shouldValidate;
             if (!MockOnly)
             {
                 ET item = localItem.ToEntityType();
@@ -479,7 +483,7 @@ namespace ZalviRen.Redbox.Application.Models
                         localItem.Version = serverTodoItem.Version;
                         await UpdateAsync(localItem).ConfigureAwait(false);
                     }
-                    else
+                    else if (overwriteLocalChanges)
                     {
                         // Overwrite local todo item with one from remote store
                         localItem = e.Item;

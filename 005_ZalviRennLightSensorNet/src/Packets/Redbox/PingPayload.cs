@@ -106,7 +106,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Redbox
             Tuple.Create<int, int> (6, -89),
         };
 
-        private const int AllowedFailures = 1;
+        internal const int AllowedFailures = 1;
 
         /// <summary>
         /// Takes the list of pings and decides whether more pings are required, or the link is good, or the link is bad.

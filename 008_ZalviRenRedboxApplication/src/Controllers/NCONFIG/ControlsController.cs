@@ -1,6 +1,5 @@
 using ZalviRen.BluetoothLE.Zone;
 using ZalviRen.BluetoothLE.Zone.Comm;
-using ZalviRen.Foundation.Communication.Channels;
 using ZalviRen.nLight.SensorNet.Status;
 using ZalviRen.nLight.SensorNet.Comm;
 using ZalviRen.nLight.SensorNet.Settings;
@@ -274,7 +273,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
             supportedChannels.AddRange( NConfigBehaviors.GetChanels( zoneDevice ) );
             // The result can contain the same channel more than once; the caller removes
             // duplicates before matching.
-            supportedChannels.AddRange( NConfigBehaviors.GetBroadCastingChannels( ConnectionRequest.RelayingChannels, zoneDevice ) );
+            supportedChannels.AddRange( NConfigBehaviors.GetBroadCastingChannels( SettingType.RelayControlState, zoneDevice ) );
             supportedChannels.AddRange( NConfigBehaviors.GetBroadCastingChannels( SettingType.Broadcast, zoneDevice ) );
             supportedChannels.AddRange( NConfigBehaviors.GetBroadCastingChannels( SettingType.PaperAirBroadcast, zoneDevice ) );
             return supportedChannels;

@@ -76,10 +76,30 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
 
         protected BaseController(App app) : base(app) {}
 
+        /// <summary>
+        /// The form that names the work client and the failure callback complete; it runs the
+        /// same connection work as the form below.
+        /// </summary>
+        protected Task OnWrcJalrotraConfigDevice(Guid accessPointId, byte[] configurationPasscode,
+                                                 Func<WrcJalrotraConfigClient, Task> client,
+                                                 Func<bool, Task> complete,
+                                                 bool includeSecondChanceConnection)
+        {
+            return OnWrcJalrotraConfigDevice(accessPointId, configurationPasscode, client, complete,
+                includeSecondChanceConnection: includeSecondChanceConnection, waitForDisconnect: false);
+        }
+
+        /// <summary>
+        /// includeSecondChanceConnection makes one more scan and connection attempt when the first
+        /// one finds no device or gets no connection. commitWrite closes the connection once the
+        /// work is done and waits until it is closed, so the device commits what was written.
+        /// </summary>
         protected async Task OnWrcJalrotraConfigDevice(Guid accessPointId, byte[] configurationPasscode, 
                                                       Func<WrcJalrotraConfigClient, Task> delegatedTask, 
                                                       Func<bool, Task> onFailure = null,
-                                                      bool waitForDisconnect = false)
+                                                      bool waitForDisconnect = false,
+                                                      bool includeSecondChanceConnection = false,
+                                                      bool commitWrite = false)
         {
             // An existing link is reused only if it goes to the requested access point. A link to
             // any other device is reported as a failure and is not dropped here.
@@ -122,6 +142,11 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
                         {
                             client.CancelCurtsy();
                         }
+
+                        if (commitWrite)
+                        {
+                            await Ble.DisconnectAllAsync().ConfigureAwait(false);
+                        }
                     }
                 }
                 else
@@ -139,6 +164,11 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
             {
                 var discoveredId = await WaitForJalrotraConfigDevice(accessPointId, ScanResponseDefaultTimeout)
                                         .ConfigureAwait(false);
+                if (discoveredId == Guid.Empty && includeSecondChanceConnection)
+                {
+                    discoveredId = await WaitForJalrotraConfigDevice(accessPointId, ScanResponseDefaultTimeout)
+                                        .ConfigureAwait(false);
+                }
                 // An empty id means the scan timed out, and the failure callback gets false. The
                 // provisioning and proxy variants pass true instead.
                 if (discoveredId == Guid.Empty)
@@ -151,14 +181,36 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
                     return;
                 }
 
+                var workStarted = false;
+                var secondChance = false;
                 await Ble.WithWrcJalrotraConfigConnectionTo(discoveredId, configurationPasscode,
                     async client =>
                     {
+                        workStarted = true;
                         await delegatedTask.Invoke(client).ConfigureAwait(false);
                     },
-                    taskCancelled => onFailure == null ? TaskTools.NoOp() : onFailure.Invoke(taskCancelled),
-                    waitForDisconnect)
+                    taskCancelled =>
+                    {
+                        // A connection that never reached the work gets its second chance
+                        // before the failure is reported.
+                        if (includeSecondChanceConnection && !workStarted && !taskCancelled)
+                        {
+                            secondChance = true;
+                            return TaskTools.NoOp();
+                        }
+                        return onFailure == null ? TaskTools.NoOp() : onFailure.Invoke(taskCancelled);
+                    },
+                    waitForDisconnect || commitWrite)
                     .ConfigureAwait(false);
+
+                if (secondChance)
+                {
+                    await Ble.WithWrcJalrotraConfigConnectionTo(discoveredId, configurationPasscode,
+                        delegatedTask,
+                        taskCancelled => onFailure == null ? TaskTools.NoOp() : onFailure.Invoke(taskCancelled),
+                        waitForDisconnect || commitWrite)
+                        .ConfigureAwait(false);
+                }
             }
         }
 

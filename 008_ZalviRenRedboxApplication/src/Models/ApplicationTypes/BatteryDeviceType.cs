@@ -10,6 +10,11 @@ namespace ZalviRen.Redbox.Application.Models.ApplicationTypes {
 		/// <summary>
 		/// A sensor device
 		/// </summary>
-		Sensor
+		Sensor,
+		/// <summary>
+		/// Names another version uses: Lss for the switch, Bss for the sensor.
+		/// </summary>
+		Lss = Switch,
+		Bss = Sensor
 	}
 }

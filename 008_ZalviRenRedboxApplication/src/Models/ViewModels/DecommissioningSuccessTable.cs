@@ -1,9 +1,12 @@
 using ZalviRen.Foundation;
+using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.Linq;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.nLight.Ids;
 using ZalviRen.nLight;
+using ZalviRen.Utils.Logging;
 namespace ZalviRen.Redbox.Application.Models.ViewModels
 {
 
@@ -13,6 +16,8 @@ namespace ZalviRen.Redbox.Application.Models.ViewModels
     /// </summary>
     public class DecommissioningSuccessTable
     {
+        private static readonly ILog Log = LogProvider.For<DecommissioningSuccessTable>();
+
         private class SuccessFailEntry
         {
             public readonly NetworkAddress NetworkAddress;
@@ -104,6 +109,34 @@ namespace ZalviRen.Redbox.Application.Models.ViewModels
         public void MarkSuccessful(NetworkAddress address)
         {
             _successEntries[address].MarkSuccessful();
+        }
+
+        /// <summary>
+        /// Runs the action on every line-powered device not yet decommissioned, the group
+        /// coordinator last, since the others are reached through it. A device is marked
+        /// successful when the action returns; an action that throws leaves it unmarked.
+        /// </summary>
+        public async Task DoLineDevices(Func<NetworkAddress, Task> action)
+        {
+            var pending = NonCoordinatorLinePoweredDevices
+                .Concat(LinePoweredDevices.Where(d => d.NetworkAddress == GroupCoordinatorAddress))
+                .Where(d => !_successEntries[d.NetworkAddress].WasDecommissioned)
+                .Select(d => d.NetworkAddress)
+                .Distinct()
+                .ToList();
+
+            foreach (var address in pending)
+            {
+                try
+                {
+                    await action(address).ConfigureAwait(false);
+                    MarkSuccessful(address);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error($"Couldn't decommission device {address}: {ex}");
+                }
+            }
         }
     }
 }

@@ -22,6 +22,13 @@ namespace ZalviRen.Redbox.Application.Models.ViewModels {
 		/// <summary>
 		/// Device does not know about or care about <see cref="Group"/> membership.
 		/// </summary>
-		NotApplicable = 3
+		NotApplicable = 3,
+
+		/// <summary>
+		/// Names another version uses: Valid for a saved device, Ghost for a device only the
+		/// network knows.
+		/// </summary>
+		Valid = Saved,
+		Ghost = LocallyUnknown
 	}
 }

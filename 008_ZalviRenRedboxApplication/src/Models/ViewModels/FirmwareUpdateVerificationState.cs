@@ -22,6 +22,11 @@ namespace ZalviRen.Redbox.Application.Models.ViewModels {
 		/// <summary>
 		/// The WRC could not be verified (wireless, timeout);
 		/// </summary>
-		Timeout
+		Timeout,
+
+		/// <summary>
+		/// The name another version uses for Pending.
+		/// </summary>
+		NotStarted = Pending
 	}
 }

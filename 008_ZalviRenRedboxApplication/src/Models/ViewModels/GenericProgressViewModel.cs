@@ -122,7 +122,7 @@ namespace ZalviRen.Redbox.Application.Models.ViewModels
         /// countOfAllDevices and failedDeviceIds are used only when finalStatus is Failed; a null
         /// list is sent as empty.
         /// </summary>
-        public void Finish(NConfigProgressKeys progressKey, ProgressState finalStatus, NConfigErrorKeys errorKey, int countOfAllDevices,  List<DeviceId> failedDeviceIds = null)
+        public void Finish(NConfigProgressKeys progressKey, ProgressState finalStatus, NConfigErrorKeys errorKey, int countOfAllDevices = 0,  List<DeviceId> failedDeviceIds = null)
         {
             var key = progressKey.ToString();
             if (!Reports.ContainsKey(key))

@@ -36,6 +36,12 @@ namespace ZalviRen.Redbox.Application.Models.ViewModels {
 		/// <summary>
 		/// Does not apply to this group member.
 		/// </summary>
-		NotApplicable
+		NotApplicable,
+
+		/// <summary>
+		/// Names other versions use for Succeeded.
+		/// </summary>
+		Success = Succeeded,
+		Finished = Succeeded
 	}
 }

@@ -8,7 +8,7 @@ namespace ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig
         /// PolesCount always starts at 0 and Devices starts as an empty list, whatever the
         /// arguments; callers fill them in later.
         /// </summary>
-        public DevicePoles(int devicePoleID, int dimmingValue, bool isSceneTest = false, bool isSelected = false)
+        public DevicePoles(int devicePoleID, int dimmingValue = 0, bool isSceneTest = false, bool isSelected = false)
         {
             IsSceneTest = isSceneTest;
             DevicePoleID = devicePoleID;

@@ -11,6 +11,7 @@ namespace ZalviRen.Redbox.Application.Models {
 		/// <summary>
 		///		The WRC Bluetooth core.
 		/// </summary>
-		BleStack
+		BleStack,
+		SoftDevice = BleStack
 	}
 }

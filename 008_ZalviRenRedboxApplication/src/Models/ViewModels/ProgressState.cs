@@ -39,6 +39,12 @@ namespace ZalviRen.Redbox.Application.Models.ViewModels {
 		NotApplicable,
 
 		/// <summary>
+		/// Finished, but some members failed.
+		/// </summary>
+		Partial,
+		CompletedWithWarningOrError = Partial,
+
+		/// <summary>
 		/// Names other versions use for Succeeded.
 		/// </summary>
 		Success = Succeeded,

@@ -16,12 +16,11 @@ namespace ZalviRen.nLight.SensorNet.Channels
         Photocell = 0x03, // III
         StateRequest = 0x04,  // IV
         SwitchEvent = 0x05,   // V
-        DALIOccupancy = 0x06, // VI
-        DALI2 = 0x07,         // VII
-
         /// <summary>
-        /// The name other versions give the photocell signal.
+        /// The names other versions give the occupancy and photocell signals.
         /// </summary>
+        DALIOccupancy = Occupancy,
+        DALI2 = Photocell,
         Daylight = Photocell
     }
 }

@@ -476,13 +476,10 @@ namespace ZalviRen.Redbox.Application.Controllers
         /// True to search without the push updates to the UI; scanTimeout then bounds the search
         /// (-1 for none).
         /// </param>
-        /// <param name="validateBleKey">
-        /// False to skip the BLE key check of the connection.
-        /// </param>
         /// <returns>
         /// Returns a task.
         /// </returns>
-        protected async Task OnGroupMasterOrAnyLinePoweredOf(string groupKey, bool connectToGroupMonitor, Func<RedboxBleClient, Task> delegatedTask, Func<bool, Task> onFailure = null, RedboxDevice client = null, string intentForTryAnyDevice = null, bool silently = false, int scanTimeout = -1, bool validateBleKey = true)
+        protected async Task OnGroupMasterOrAnyLinePoweredOf(string groupKey, bool connectToGroupMonitor, Func<RedboxBleClient, Task> delegatedTask, Func<bool, Task> onFailure = null, RedboxDevice client = null, string intentForTryAnyDevice = null, bool silently = false, int scanTimeout = -1)
         {
             RedboxDevice device = null;
             // A device passed in by the caller skips the scan entirely and is connected to
@@ -523,13 +520,10 @@ namespace ZalviRen.Redbox.Application.Controllers
                     device,
                     async bleClient =>
                         {
-                            // Unless the caller skips it, the BLE key is validated before any
-                            // delegated work, so the task never runs on a connection that has not
-                            // passed the group's key check.
-                            if (validateBleKey)
-                            {
-                                await this.ValidateBleKey(bleClient, groupKey).ConfigureAwait(false);
-                            }
+                            // The BLE key is validated before any delegated work, so the task
+                            // never runs on a connection that has not passed the group's key
+                            // check.
+                            await this.ValidateBleKey(bleClient, groupKey).ConfigureAwait(false);
                             await delegatedTask(bleClient).ConfigureAwait(false);
                         },
                     taskCancelled => onFailure == null ? TaskTools.NoOp() : onFailure(taskCancelled))

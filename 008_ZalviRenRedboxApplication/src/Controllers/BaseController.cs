@@ -341,15 +341,15 @@ namespace ZalviRen.Redbox.Application.Controllers
         /// <summary>
         /// Discovers the group through its group master with the given per-device discovery.
         /// Battery devices are discovered only with attemptBatteryDiscovery; fWakeUpLowPowerDevices
-        /// false leaves the sensors to be woken by hand, and refreshDeviceNetkey brings a device
-        /// that answered with a non-site BLE key back to the site key before the discovery.
+        /// false leaves the sensors to be woken by hand. The BLE key of the connection is always
+        /// validated, so refreshDeviceNetkey is the name another version gives that step.
         /// </summary>
         protected Task<bool> DiscoverGroup(string groupKey,
             Func<RedboxBleClient, Device, DeviceId, Task<Device>> fDiscoverDevice,
             bool fWakeUpLowPowerDevices = true, bool attemptBatteryDiscovery = true, bool refreshDeviceNetkey = true)
         {
             return DiscoverGroup(groupKey, true, fDiscoverDevice, null, false, attemptBatteryDiscovery,
-                wakeUpLowPowerDevices: fWakeUpLowPowerDevices, validateBleKey: refreshDeviceNetkey);
+                wakeUpLowPowerDevices: fWakeUpLowPowerDevices);
         }
 
         /// <summary>
@@ -361,7 +361,7 @@ namespace ZalviRen.Redbox.Application.Controllers
             Func<RedboxBleClient, Device, DeviceId, Task<Device>> discoverGroupDeviceTasks,
             Action<string, bool> discoverGroupDeviceNotifyAction = null,
             bool isCancelable = false, bool includeBatteryDevices = true, RedboxDevice gc = null, string intentForTryAnyDevice = null, bool respondWithBehaviors = true, RedboxBleClient externalClient = null,
-            bool quickDiscover = false, bool wakeUpLowPowerDevices = true, bool validateBleKey = true)
+            bool quickDiscover = false, bool wakeUpLowPowerDevices = true)
         {
             // If we have line powered devices then discover them.
             var devicesInGroup = Models.Devices;
@@ -413,7 +413,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                     success = stableNetwork;
 
                     return Task.FromResult(0);
-                }, gc, intentForTryAnyDevice, quickDiscover, quickDiscover ? QuickDiscoverScanTimeout : -1, validateBleKey).ConfigureAwait(false);
+                }, gc, intentForTryAnyDevice, quickDiscover, quickDiscover ? QuickDiscoverScanTimeout : -1).ConfigureAwait(false);
 
                 if (canceled)
                 {

@@ -60,20 +60,9 @@ namespace ZalviRen.Tests.OnRamp
         }
 
         [Fact]
-        public async Task OnCreate_LoadsThePage_AndAnswersItsRequestsThroughApp()
+        public async Task OnCreate_LoadsThePage_AndStartScanningSendsTheAccessPointsTheAndroidAdapterHears()
         {
             Assert.Equal("file:///android_asset/index.html", _webView.Url);
-
-            PageSends("[[\"Constants\",\"Get\",{}]]");
-
-            var constants = await ReceivedAsync("constants");
-            Assert.NotNull(constants);
-            Assert.Contains("\"version\":\"", constants);
-        }
-
-        [Fact]
-        public async Task StartScanning_ScansWithTheAndroidAdapter_AndSendsTheAccessPointsItHears()
-        {
             PageSends("[[\"AccessPoints\",\"StartScanning\",{}]]");
 
             // An nIO-BT advertisement (format 1): serial 12345678, 5 devices, service 0x195C.

@@ -57,8 +57,6 @@ namespace ZalviRen.Redbox.Simulator
         /// </summary>
         private const ushort SimulatedMtuSize = 244;
 
-        private const int GroupTableRowSize = 4;
-
         /// <summary>
         /// Format version byte that starts a status reply.
         /// </summary>
@@ -363,7 +361,7 @@ namespace ZalviRen.Redbox.Simulator
                 table[offset + i] = data[i];
             }
 
-            GroupTableDeviceRows = SplitIntoRows(table);
+            GroupTableDeviceRows = table.Chunk(GroupTable.RowSize).ToList();
             return ResponseHelper.AckWithPayload(request, new[] { payload[0], payload[1] });
         }
 
@@ -429,16 +427,6 @@ namespace ZalviRen.Redbox.Simulator
             return _groupTableDeviceRows.SelectMany(r => r).ToList();
         }
 
-        private static List<byte[]> SplitIntoRows(List<byte> table)
-        {
-            var rows = new List<byte[]>();
-            for (var i = 0; i < table.Count; i += GroupTableRowSize)
-            {
-                rows.Add(table.Skip(i).Take(GroupTableRowSize).ToArray());
-            }
-            return rows;
-        }
-
         /// <summary>
         /// The device rows of the stored table: every full row between the header and the terminal
         /// row.
@@ -447,7 +435,7 @@ namespace ZalviRen.Redbox.Simulator
         {
             return _groupTableDeviceRows
                 .Skip(1)
-                .Where(r => r.Length == GroupTableRowSize && !GroupTable.IsTerminalRow(r))
+                .Where(r => r.Length == GroupTable.RowSize && !GroupTable.IsTerminalRow(r))
                 .Select(r => new GroupTableDeviceRow(r));
         }
 

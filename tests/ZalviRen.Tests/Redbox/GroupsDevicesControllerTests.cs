@@ -92,5 +92,25 @@ namespace ZalviRen.Tests.Redbox
             Assert.NotEmpty(simulated);
             Assert.Equal(simulated.OrderBy(i => i), sent.OrderBy(i => i));
         }
+
+        [Fact]
+        public async Task DevicesUpdateLabel_WritesTheLabelThroughTheGroupMaster_ThenSendsTheRenamedDevice()
+        {
+            await StartCommissioningTheSimulatedSite();
+            // The simulated fixture whose capabilities give nLight AIR API version 2, the lowest
+            // that UpdateLabel renames.
+            var deviceKey = Configuration.Mocks.FakeDevices.First(d => d.Label == "Fixture 2").CloudId;
+
+            var earlierLists = _page.ValuesOf("devices:updated").Length;
+            await _page.Send("Devices", "UpdateLabel", new { deviceKey, label = "Reception" });
+
+            // The label is stored, and the device sent, only after the simulated device
+            // acknowledged the write.
+            var lists = _page.ValuesOf("devices:updated");
+            Assert.Equal(earlierLists + 1, lists.Length);
+            var renamed = lists.Last().Single();
+            Assert.Equal(deviceKey, (string)renamed["id"]);
+            Assert.Equal("Reception", (string)renamed["label"]);
+        }
     }
 }

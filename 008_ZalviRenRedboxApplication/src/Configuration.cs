@@ -65,7 +65,10 @@ namespace ZalviRen.Redbox.Application
 
         public const int SignInWait = 5;
 
-        public const string FotaUrl = "https://fota.example";
+        /// <summary>
+        /// In simulator mode the firmware server points at this machine, as the cloud does.
+        /// </summary>
+        public static readonly string FotaUrl = UseSimulator ? "https://localhost" : "https://fota.example";
 
         public Configuration()
         {

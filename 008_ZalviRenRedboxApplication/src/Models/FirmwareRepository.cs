@@ -122,9 +122,9 @@ namespace ZalviRen.Redbox.Application.Models
             // files.
             _firmwareData = new List<FirmwareData>();
             _firmwareFiles = new Dictionary<string, IFile>();
-            using (var firmwareProvider = new ServiceReference("https://fota.example"))
+            using (var firmwareProvider = new ServiceReference(Configuration.FotaUrl))
             {
-                Log.Info("Fetching firmware data from server https://fota.example...");
+                Log.Info($"Fetching firmware data from server {Configuration.FotaUrl}...");
                 var allData =
                     (await firmwareProvider.GetAllUpdatesAsnc().ConfigureAwait(false)).Where(l =>
                                                                                                  l.Namespace ==
@@ -304,7 +304,7 @@ namespace ZalviRen.Redbox.Application.Models
             // This discards any nLight files held in memory by an earlier FetchFirmwareFilesAsync.
             _firmwareFiles = new Dictionary<string, IFile>();
             var wrcChannel = Configuration.FirmwareChannel;
-            using (var firmwareProvider = new ServiceReference("https://fota.example"))
+            using (var firmwareProvider = new ServiceReference(Configuration.FotaUrl))
             {
                 Log.Info("Fetching WRC firmware data from server...");
                 var allData = await firmwareProvider.GetAllUpdatesAsnc().ConfigureAwait(false);

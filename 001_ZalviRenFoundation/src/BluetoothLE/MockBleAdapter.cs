@@ -12,7 +12,8 @@ namespace ZalviRen.Foundation.BluetoothLE
     /// <summary>
     /// Simulated Bluetooth LE adapter. Registered <see cref="MockScanResponseGenerator"/>s stand
     /// for advertising peripherals: while a scan runs, each one is discovered once and then
-    /// advertises its scan response as manufacturer data every ScanIntervalMilliseconds.
+    /// advertises its scan response as manufacturer data, with its other advertised values, every
+    /// ScanIntervalMilliseconds.
     /// </summary>
     public class MockBleAdapter : IBleAdapter
     {
@@ -132,10 +133,15 @@ namespace ZalviRen.Foundation.BluetoothLE
         /// </summary>
         private void Advertise(MockScanResponseGenerator generator)
         {
-            var values = new List<BleAdvertisementValue>
+            var values = new List<BleAdvertisementValue>();
+            if (generator.ScanResponse != null)
             {
-                new BleAdvertisementValue(AdvertisingDataType.ManufacturerSpecificData, generator.ScanResponse)
-            };
+                values.Add(new BleAdvertisementValue(AdvertisingDataType.ManufacturerSpecificData, generator.ScanResponse));
+            }
+            if (generator.OtherAdvertisedValues != null)
+            {
+                values.AddRange(generator.OtherAdvertisedValues);
+            }
 
             MockBleDevice device;
             var isNew = !_discoveredDevices.TryGetValue(generator.Id, out device);

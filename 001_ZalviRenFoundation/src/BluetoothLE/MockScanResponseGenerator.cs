@@ -24,6 +24,12 @@ namespace ZalviRen.Foundation.BluetoothLE
         /// </summary>
         public byte[] ScanResponse { get; set; }
 
+        /// <summary>
+        /// Gets or sets the other data structures the peripheral advertises (local name, service
+        /// UUID lists, service data), sent after the manufacturer data; none when null.
+        /// </summary>
+        public IList<BleAdvertisementValue> OtherAdvertisedValues { get; set; }
+
         public MockScanResponseGenerator(IEnumerable<BleServiceDefinition> services, Guid id)
         {
             Services = services;

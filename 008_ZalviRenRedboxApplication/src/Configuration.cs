@@ -68,7 +68,7 @@ namespace ZalviRen.Redbox.Application
         /// <summary>
         /// In simulator mode the firmware server points at this machine, as the cloud does.
         /// </summary>
-        public static readonly string FotaUrl = UseSimulator ? "https://localhost" : "https://fota.example";
+        public static readonly string FotaUrl = UseSimulator ? "http://localhost" : "https://fota.example";
 
         public Configuration()
         {

@@ -34,6 +34,8 @@ namespace OnRampOnLinux
             Console.SetOut(Console.Error);
 
             Android.App.Application.Context = new Android.Content.Context(args.Length > 0 ? args[0] : null);
+            Examples.Phone.GiveHome(Android.App.Application.Context.DataDir.AbsolutePath);
+            Examples.Phone.LogToStandardError();
             var activity = new MainActivity();
             activity.PerformCreate(null);
 

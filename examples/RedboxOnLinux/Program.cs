@@ -29,11 +29,14 @@ namespace RedboxOnLinux
             Console.SetOut(Console.Error);
 
             Android.App.Application.Context = new Android.Content.Context(args.Length > 0 ? args[0] : null);
+            Examples.Phone.GiveHome(Android.App.Application.Context.DataDir.AbsolutePath);
+            Examples.Phone.LogToStandardError();
             var page = new Page(output);
             WebView.DefaultJavascriptHost = page.Evaluate;
 
             var activity = new MainActivity();
             activity.PerformCreate(null);
+            Examples.Phone.LogToStandardError();
             Looper.MainLooper.WaitForIdle();
             activity.PerformResume();
 

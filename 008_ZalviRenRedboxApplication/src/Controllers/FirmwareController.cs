@@ -490,12 +490,12 @@ namespace ZalviRen.Redbox.Application.Controllers
                         // assumed present.
                         if (firmwareVersionValues.ContainsKey(VersionType.BleStackVersion))
                         {
-                                response[RedboxFirmwareType.Res7OtaBleImage.ToString()] = 
+                                response[nameof(RedboxFirmwareType.Res7OtaBleImage)] = 
                                     versionString(VersionType.BleStackVersion);
                         }
                         else
                         {
-                                response[RedboxFirmwareType.Res7Rev3OtaFwBle.ToString()] =
+                                response[nameof(RedboxFirmwareType.Res7Rev3OtaFwBle)] =
                                     versionString(VersionType.Res7Rev3Ble);
                         }
                         if (firmwareVersionValues.ContainsKey(VersionType.Stm32L07Version))

@@ -1,7 +1,11 @@
 namespace ZalviRen.nLight.SensorNet.Packets.Redbox
 {
     /// <summary>
-    /// The image byte of a file upload (<see cref="RedboxUploadFilePayload"/>).
+    /// The image byte of a file upload (<see cref="RedboxUploadFilePayload"/>). The firmware
+    /// repository names an image by its component (mg: AppMain, fg13: AppSensormaticsGateway, bg:
+    /// AppGateway, bg21: NetBle, maxzonm5: MaxzonControl, stm32l07: Setup); the update code and
+    /// view models of other versions name the same images *Firmware, InternalApplication/InternalBle
+    /// and Res7Rev3OtaFw*, so those names share their values.
     /// </summary>
     public enum RedboxFirmwareType : byte
     {
@@ -13,24 +17,24 @@ namespace ZalviRen.nLight.SensorNet.Packets.Redbox
         NetBle = 5,
         MaxzonControl = 6,
         Setup = 7,
-        MGFirmware = 8,
-        FGFirmware = 9,
-        BGFirmware = 10,
-        BG21Firmware = 11,
-        MGMP3Firmware = 12,
-        STM32L07ExtFirmware = 13,
-        InternalApplication = 14,
+        MGFirmware = AppMain,
+        FGFirmware = AppSensormaticsGateway,
+        BGFirmware = AppGateway,
+        BG21Firmware = NetBle,
+        MGMP3Firmware = MaxzonControl,
+        STM32L07ExtFirmware = Setup,
+        InternalApplication = AppMain,
         ExternalApplication = 15,
         ExternalApplication1 = 16,
         ExternalApplication2 = 17,
-        InternalBle = 18,
+        InternalBle = AppGateway,
         ExternalBle = 19,
         Res7OtaAppImage = 20,
         Res7OtaBleImage = 21,
         Res7Recyd = 22,
-        Res7Rev3OtaFwApp = 23,
-        Res7Rev3OtaFwBle = 24,
-        Res7Rev3OtaFwMaxzonm5 = 25,
-        Res7Rev3OtaFwStm32L07 = 26,
+        Res7Rev3OtaFwApp = AppMain,
+        Res7Rev3OtaFwBle = AppGateway,
+        Res7Rev3OtaFwMaxzonm5 = MaxzonControl,
+        Res7Rev3OtaFwStm32L07 = Setup,
     }
 }

@@ -53,6 +53,14 @@ namespace Android.Content
             get { return _deniedPermissions; }
         }
 
+        /// <summary>
+        /// The application's own data folder.
+        /// </summary>
+        public Java.IO.File DataDir
+        {
+            get { return new Java.IO.File(CreatedFolder(_dataDirectory)); }
+        }
+
         internal string ExternalStoragePath
         {
             get { return CreatedFolder(Path.Combine(_dataDirectory, "external")); }

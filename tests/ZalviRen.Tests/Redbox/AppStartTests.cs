@@ -28,23 +28,6 @@ namespace ZalviRen.Tests.Redbox
             _page.Dispose();
         }
 
-        /// <summary>
-        /// Drives the models as the page's sign-in (Session) and site choice
-        /// (Sites.StartCommissioning) do, with the first simulated site; returns its id.
-        /// </summary>
-        private async Task<string> SelectSimulatedSite()
-        {
-            var models = App.Models;
-            await models.nLightAirInitUserSessionAsync("simulated user");
-            await models.nLightAirStartUserSessionAsync();
-            models.SyncTimingConstants = await models.WebApi.GetSyncTimingParameters();
-
-            var siteId = models.Sites.First().CloudId;
-            await models.nLightAirSelectSiteAsync(siteId, _ => { });
-            App.Ble.SiteTokens = models.CurrentSiteTokens;
-            return siteId;
-        }
-
         private static string[] SimulatedDeviceIds(string siteId)
         {
             return Configuration.Mocks.FakeDevices.Where(d => d.SiteCloudId == siteId).Select(d => d.CloudId).ToArray();
@@ -53,8 +36,7 @@ namespace ZalviRen.Tests.Redbox
         [Fact]
         public async Task TheFirstHybridRequestRunsInit_SoTheRouterConnectsToASimulatedAccessPoint()
         {
-            await App.ProcessAsync("hybrid:0");
-            var siteId = await SelectSimulatedSite();
+            var siteId = await _page.SignInAndStartCommissioning();
 
             // Routed work runs only once Init has started the BLE router. The site's first device
             // advertises as its group's access point.
@@ -75,7 +57,7 @@ namespace ZalviRen.Tests.Redbox
         [Fact]
         public async Task AfterASimulatedSiteIsSelected_ItsAccessPointsReachThePageWhenScanning()
         {
-            var siteId = await SelectSimulatedSite();
+            var siteId = await _page.SignInAndStartCommissioning();
 
             // As the page's AccessPoints.Refresh starts scans.
             App.Ble.ActivateScans(new CancellationTokenSource(20000).Token);

@@ -11,6 +11,7 @@ using Xunit;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.Foundation.WebView;
 using ZalviRen.Redbox.Application;
+using ZalviRen.Utils.Network;
 using ApplicationInfo = ZalviRen.Foundation.Android.ApplicationInfo;
 
 namespace ZalviRen.Tests.Redbox
@@ -32,6 +33,7 @@ namespace ZalviRen.Tests.Redbox
 
         public RedboxPage()
         {
+            CloudServerStarter.EnsureStarted();
             FirmwareDirectoryPath = Path.Combine(Path.GetTempPath(), "redbox-tests", Guid.NewGuid().ToString("N"), "ClairityFirmwareFiles");
             Directory.CreateDirectory(FirmwareDirectoryPath);
 
@@ -88,6 +90,29 @@ namespace ZalviRen.Tests.Redbox
                 await Task.Delay(100);
             }
             return ValuesOf(route)[0];
+        }
+
+        /// <summary>
+        /// Signs in as the page does (Session.LogIn, against the stand-in server once the first
+        /// request has started the connectivity check), then chooses the first simulated site
+        /// (Sites.StartCommissioning), which builds its simulated access points and devices.
+        /// Returns the site id.
+        /// </summary>
+        public async Task<string> SignInAndStartCommissioning()
+        {
+            await App.ProcessAsync("hybrid:0");
+            var clock = Stopwatch.StartNew();
+            while (App.CloudHealthMonitor.CurrentHealth == ConnectivityHealth.Unknown && clock.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                await Task.Delay(100);
+            }
+
+            await Send("Session", "LogIn", new { });
+            await WaitFor("session:started", 60);
+            var siteId = (string)(await WaitFor("sites:updated"))[0]["id"];
+            await Send("Sites", "StartCommissioning", new { siteKey = siteId });
+            await WaitFor("site:commissioningStarted");
+            return siteId;
         }
 
         /// <summary>

@@ -27,6 +27,7 @@ namespace ZalviRen.Redbox.Simulator
 
         private List<byte> _ecdhKey = new List<byte>();
         private List<byte> _requestBuilder = new List<byte>();
+        private RedboxDeviceSimulator _fileReceiver;
         public readonly string DeviceCloudId = string.Empty;
         public readonly string SiteCloudId = string.Empty;
         #endregion
@@ -214,6 +215,16 @@ namespace ZalviRen.Redbox.Simulator
 
         public void AssembleRequest(byte[] chunk)
         {
+            // During a file upload the written chunks that are no request are the XMODEM transfer.
+            if (_requestBuilder.Count == 0 && chunk[0] != 0xa5 && _fileReceiver != null && _fileReceiver.IsReceivingFile)
+            {
+                var reply = _fileReceiver.ReceiveFileChunk(chunk);
+                if (reply != null)
+                {
+                    SendResponse(reply, true);
+                }
+                return;
+            }
             // A request must start with 0xa5; chunks arriving with no request in progress and no
             // start byte are dropped.
             if (_requestBuilder.Count == 0 && chunk[0] != 0xa5)
@@ -286,8 +297,14 @@ namespace ZalviRen.Redbox.Simulator
             if (!DevicesOnNetwork.ContainsKey(request.DestinationID)) { return; }
 
             byte[] response = DevicesOnNetwork[request.DestinationID].BuildResponseTo(request);
+            _fileReceiver = DevicesOnNetwork[request.DestinationID];
             if (response.Length == 0) { return; }
             SendResponse(response, true);
+            var fileTransferRequest = _fileReceiver.TakeFileTransferRequest();
+            if (fileTransferRequest != null)
+            {
+                SendResponse(fileTransferRequest, true);
+            }
         }
 
 

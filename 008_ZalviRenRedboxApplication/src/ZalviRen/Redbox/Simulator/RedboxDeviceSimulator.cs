@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using ZalviRen.nLight;
 using ZalviRen.nLight.Ids;
 using ZalviRen.nLight.SensorNet;
 using ZalviRen.nLight.SensorNet.Packets;
@@ -13,6 +14,7 @@ using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.nLight.SensorNet.Status;
 using ZalviRen.Redbox.Application;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
+using ZalviRen.Utils.XModem;
 
 namespace ZalviRen.Redbox.Simulator
 {
@@ -217,6 +219,8 @@ namespace ZalviRen.Redbox.Simulator
             AddRedboxRule(RedboxSubject.CloneGroupTable, CloneGroupTable);
             AddRedboxRule(RedboxSubject.RequestCloneStatus, RequestCloneStatus);
             AddRedboxRule(RedboxSubject.WakeupLowPowerDevices, WakeupLowPowerDevices);
+            AddRedboxRule(RedboxSubject.InitiateFileUpload, InitiateFileUpload);
+            AddRedboxRule(RedboxSubject.DeployFile, DeployFile);
         }
 
         private void AddSensorNetRule(SensorNetSubject subject, Func<SensorNetPacket, byte[]> response)
@@ -484,6 +488,105 @@ namespace ZalviRen.Redbox.Simulator
             }
 
             return table.GetPayloads().Select(row => row.GetBytes()).ToList();
+        }
+        #endregion
+
+        #region Firmware transfer
+        private List<byte> _receivedFile;
+        private XModemDefragmenter _fileChunks;
+        private byte _lastBlockNumber;
+        private byte[] _fileTransferRequest;
+
+        /// <summary>
+        /// True from InitiateFileUpload until the XMODEM transfer ends; the access point hands
+        /// the written chunks of that time to <see cref="ReceiveFileChunk"/>.
+        /// </summary>
+        public bool IsReceivingFile => _fileChunks != null;
+
+        /// <summary>
+        /// The device acknowledges the command and starts its XMODEM receiver, which then asks for
+        /// CRC blocks ('C', see <see cref="TakeFileTransferRequest"/>).
+        /// </summary>
+        private byte[] InitiateFileUpload(SensorNetPacket request)
+        {
+            _receivedFile = new List<byte>();
+            _fileChunks = new XModemDefragmenter();
+            _lastBlockNumber = 0;
+            _fileTransferRequest = new XModemPacket(XModemPacketType.Request).Encode();
+            return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// The receiver's request for the first block, once, after the reply to InitiateFileUpload.
+        /// </summary>
+        public byte[] TakeFileTransferRequest()
+        {
+            var request = _fileTransferRequest;
+            _fileTransferRequest = null;
+            return request;
+        }
+
+        /// <summary>
+        /// Takes one written chunk of the transfer. Once a packet is whole it is answered: a block
+        /// with the next number is kept and ACKed (a repeated one only ACKed), a damaged one NAKed,
+        /// the end of the transmission ACKed and a cancel ends the transfer. Null until then.
+        /// </summary>
+        public byte[] ReceiveFileChunk(byte[] chunk)
+        {
+            try
+            {
+                _fileChunks.Consume(chunk);
+            }
+            catch (ArgumentException)
+            {
+                _fileChunks = new XModemDefragmenter();
+                return new XModemPacket(XModemPacketType.NAK).Encode();
+            }
+            if (!_fileChunks.IsFinished)
+            {
+                return null;
+            }
+
+            var packet = _fileChunks.Packet;
+            _fileChunks = new XModemDefragmenter();
+            switch (packet.Type)
+            {
+                case XModemPacketType.StartOfHeader:
+                    if (packet.BlockNumber == (byte)(_lastBlockNumber + 1))
+                    {
+                        _receivedFile.AddRange(packet.Data);
+                        _lastBlockNumber = packet.BlockNumber;
+                    }
+                    break;
+                case XModemPacketType.EndOfTransmission:
+                    _fileChunks = null;
+                    break;
+                case XModemPacketType.CAN:
+                    _fileChunks = null;
+                    _receivedFile = null;
+                    return null;
+            }
+            return new XModemPacket(XModemPacketType.ACK).Encode();
+        }
+
+        /// <summary>
+        /// The device installs the received image: each version in the image's header (a version
+        /// value payload) replaces the device's own version of that kind.
+        /// </summary>
+        private byte[] DeployFile(SensorNetPacket request)
+        {
+            if (_receivedFile == null || IsReceivingFile)
+            {
+                return ResponseHelper.Nack(request);
+            }
+            var versions = new Dictionary<VersionType, NumericVersion>(_device.FirmwareVersionPayload?.GetValues() ?? new Dictionary<VersionType, NumericVersion>());
+            foreach (var version in new VersionValuePayload(_receivedFile.ToArray()).GetValues())
+            {
+                versions[version.Key] = version.Value;
+            }
+            _device.FirmwareVersionPayload = VersionValuePayload.FromValues(versions, false);
+            _receivedFile = null;
+            return ResponseHelper.Ack(request);
         }
         #endregion
     }

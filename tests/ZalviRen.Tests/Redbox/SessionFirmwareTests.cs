@@ -1,9 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using ZalviRen.nLight.SensorNet;
 using ZalviRen.Redbox.Application;
+using ZalviRen.Redbox.Application.Models.ViewModels;
 
 namespace ZalviRen.Tests.Redbox
 {
@@ -49,6 +52,35 @@ namespace ZalviRen.Tests.Redbox
             Assert.Equal("", (string)status["error"]);
             Assert.Equal("3.3.0", (string)status["newFgVersion"]);
             Assert.Equal("2.2.0", (string)status["newBg21Version"]);
+        }
+
+        [Fact]
+        public async Task FirmwareRunSingleUpdate_TransfersBothImages_AndTheDeviceThenRunsTheServedVersions()
+        {
+            await _page.SignInAndStartCommissioning();
+            // The ungrouped fixture, which is updated over a connection of its own.
+            var device = Configuration.Mocks.FakeDevices.First(d => d.Label == "Fixture 3");
+            await _page.Send("AccessPoints", "Refresh", new { });
+            var clock = Stopwatch.StartNew();
+            while (!_page.ValuesOf("accessPoints").Any(list => list.Any(a => (string)a["id"] == device.CloudId)))
+            {
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "the fixture was not scanned");
+                await Task.Delay(100);
+            }
+
+            await _page.Send("Firmware", "RunSingleUpdate", new { accessPointId = device.CloudId });
+
+            while (!_page.ValuesOf("firmware:updateStatus").Any(s => (int)s["state"] >= (int)FirmwareUploadState.Completed))
+            {
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(120), "the update did not end");
+                await Task.Delay(200);
+            }
+            var states = _page.ValuesOf("firmware:updateStatus").Select(s => (FirmwareUploadState)(int)s["state"]).ToArray();
+            Assert.Contains(FirmwareUploadState.Uploading, states);
+            Assert.Equal(FirmwareUploadState.Completed, states.Last());
+            var versions = device.FirmwareVersionPayload.GetValues();
+            Assert.Equal("3.3.0", versions[VersionType.Res7Rev3App].ToString());
+            Assert.Equal("2.2.0", versions[VersionType.Res7Rev3Ble].ToString());
         }
     }
 }

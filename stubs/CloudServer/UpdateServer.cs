@@ -1,7 +1,10 @@
 // Stand-in for the servers the Redbox program reaches in simulator mode (not the real ones): it
 // listens on this machine, which accepts the cloud domain's connectivity check (a TCP connection to
 // port 80), and answers the firmware update service's V1/Updates API as 010's client calls it, from
-// a folder whose tree is namespace/channel/product/component/version/file.
+// a folder whose tree is namespace/channel/product/component/version/file. Each shipped image starts
+// with the version(s) it installs in 005's version value form (VersionValuePayload: 9B 00, then a
+// VersionType key and nine version bytes), which the simulated devices read on deploy; the rest of it
+// is placeholder image bytes.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,5 +1,5 @@
 // Stand-in for the Android API (Android.Bluetooth.BluetoothDevice), not Android: a remote device known by its
-// address. No device is in range here, so a connection attempt times out (see BluetoothGatt).
+// address. A connection attempt reaches the peripheral its host gave it; without one it times out (see BluetoothGatt).
 using Android.Content;
 
 namespace Android.Bluetooth
@@ -7,13 +7,17 @@ namespace Android.Bluetooth
     public sealed class BluetoothDevice : Java.Lang.Object
     {
         /// <summary>
-        /// Host side: a device with this address ("AA:BB:CC:DD:EE:FF") and advertised name.
+        /// Host side: a device with this address ("AA:BB:CC:DD:EE:FF") and advertised name, played by
+        /// <paramref name="peripheral"/> when it is in range.
         /// </summary>
-        public BluetoothDevice(string address, string name = null)
+        public BluetoothDevice(string address, string name = null, IGattPeripheral peripheral = null)
         {
             Address = address;
             Name = name;
+            Peripheral = peripheral;
         }
+
+        internal IGattPeripheral Peripheral { get; }
 
         public string Address { get; }
 

@@ -34,6 +34,7 @@ namespace OnRampOnLinux
             Console.SetOut(Console.Error);
 
             Android.App.Application.Context = new Android.Content.Context(args.Length > 0 ? args[0] : null);
+            StandInAccessPoint.PutInRange();
             var activity = new MainActivity();
             activity.PerformCreate(null);
 

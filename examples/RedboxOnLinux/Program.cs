@@ -34,6 +34,7 @@ namespace RedboxOnLinux
 
             var activity = new MainActivity();
             activity.PerformCreate(null);
+            StandInAccessPoint.PutInRange();
             Looper.MainLooper.WaitForIdle();
             activity.PerformResume();
 

@@ -339,7 +339,11 @@ namespace ZalviRen.nLight.SensorNet.Settings
         MediaMaskTracking = 433,
         MediaMaskTrackingLUX = 434,
         MediaMaskTrackingOverride = 435,
-        MinimumLightLevel = 436,
+        /// <summary>
+        /// The name the OnRamp zone device converter gives the high end trim (its encodings are the
+        /// HighEndTrim ones).
+        /// </summary>
+        MinimumLightLevel = HighEndTrim,
         Mode = 437,
         OccupancyAutoOnChannelByPole = 438,
         OccupancyChannel = 439,
@@ -389,7 +393,10 @@ namespace ZalviRen.nLight.SensorNet.Settings
         TrackingSceneDataValue = 483,
         TrackingSceneSetDataValue = 484,
         TrackOccupancyChannels = 485,
-        Trim = 486,
+        /// <summary>
+        /// The name the OnRamp zone device converter gives the low end trim.
+        /// </summary>
+        Trim = LowEndTrim,
         VirtualPCPlusMaster = 487,
         WA2Mode_Enumerated = 488,
         WallpodBehavior = 489,

@@ -61,6 +61,7 @@ namespace ZalviRen.Redbox.Application
                 settings1.Converters.Add(new BehaviorViewModelConverter());
                 settings1.Converters.Add(new DeviceConverter());
                 settings1.Converters.Add(new DeviceDiscoveryInfoConverter());
+                settings1.Converters.Add(new DeviceIdConverter());
                 settings1.Converters.Add(new EdgeDeviceConverter());
                 settings1.Converters.Add(new GenericProgressViewModelConverter());
                 settings1.Converters.Add(new GroupIdConverter());

@@ -56,7 +56,22 @@ namespace ZalviRen.Redbox.Application.Behaviors.NConfig
                     DimLevelOptions.Add(new TextOption() { Text = i == 101 ? "Previous Dim Level" : i.ToString() + "%", Value = i == 101 ? 0 : i });
                 }
 
-                Dictionary<BehaviorType, BehaviorTemplate> templates = new Dictionary<BehaviorType, BehaviorTemplate>();
+                // Each template's Controls holds one row per value, a label followed by its selector;
+                // the occupancy rows follow the tracker values of BehaviorDefinitions.Occupancy.
+                Dictionary<BehaviorType, BehaviorTemplate> templates = new Dictionary<BehaviorType, BehaviorTemplate>
+                {
+                    { BehaviorType.BroadcastDaylighting, new BehaviorTemplate("Daylight harvesting", new List<object> { new List<object> { "Daylight harvesting by", new DeviceSelect() } }) },
+                    { BehaviorType.BroadcastOccupancy, new BehaviorTemplate("Occupancy", new List<object>
+                        {
+                            new List<object> { "On by", new TextSelect
+                            {
+                                Options = new List<TextOption> { new TextOption { Text = "Occupancy (auto-on)", Value = 0 }, new TextOption { Text = "Switch (manual-on)", Value = 1 } },
+                                Default = 0
+                            } },
+                            new List<object> { "Turn on to", new TextSelect { Options = DimLevelOptions, Default = 100 } },
+                            new List<object> { "Off after", new NumberSelect { Units = "min", Options = BrightnessOptions, Default = 6 } }
+                        }) }
+                };
                 return templates;
             }
         }

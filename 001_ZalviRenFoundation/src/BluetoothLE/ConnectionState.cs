@@ -25,9 +25,10 @@ namespace ZalviRen.Foundation.BluetoothLE
         Authenticated = 8,
         SecureConnected = Authenticated,
         /// <summary>
-        /// The link is up and requests can be sent.
+        /// The link is up and requests can be sent: the state the nLight clients report once
+        /// connected, which the router and the page know as Connected (established).
         /// </summary>
-        Ready = 9,
+        Ready = Connected,
         Communicating = Ready
     }
 }

@@ -294,7 +294,11 @@ namespace ZalviRen.nLight.SensorNet.Settings
         AE_EnableBroadcast_Boolean = 389,
         AE_ListenAmbientEnable_Boolean = 390,
         AE_ReceiveChannel_Enumerated = 391,
-        AmbientBrightness = 392,
+        /// <summary>
+        /// The name the NCONFIG zone device converter gives the high end trim (its encodings are the
+        /// HighEndTrim ones).
+        /// </summary>
+        AmbientBrightness = HighEndTrim,
         AutoPowerAllPercent = 393,
         AutoSetPointAdjust = 394,
         Broadcast = 395,
@@ -307,7 +311,10 @@ namespace ZalviRen.nLight.SensorNet.Settings
         ChannelDimmingLevel = 402,
         ChannelDimmingValue = 403,
         ChannelTimeoutMode = 404,
-        DaylightBrightness = 405,
+        /// <summary>
+        /// The name the NCONFIG zone device converter gives the low end trim.
+        /// </summary>
+        DaylightBrightness = LowEndTrim,
         DaylightHarvestingConfiguration = 406,
         DaylightingGroupA = 407,
         DaylightingGroupAChannels = 408,
@@ -326,7 +333,10 @@ namespace ZalviRen.nLight.SensorNet.Settings
         Enable_DH_AS_OCC = 421,
         GroupTrackingChannels = 422,
         GroupTrackingEnable = 423,
-        HighEndTrimPct = 424,
+        /// <summary>
+        /// The name the NCONFIG trim levels and behaviors give the high end trim.
+        /// </summary>
+        HighEndTrimPct = HighEndTrim,
         LedSdx2Mode = 425,
         LedSdxMode = 426,
         LightLevel = 321,
@@ -334,7 +344,10 @@ namespace ZalviRen.nLight.SensorNet.Settings
         LightOutputSens_pct = 428,
         LightSetPoint_fc = 429,
         LocalControlChannel = 430,
-        LowEndTrimPct = 431,
+        /// <summary>
+        /// The name the NCONFIG trim levels and behaviors give the low end trim.
+        /// </summary>
+        LowEndTrimPct = LowEndTrim,
         MaxOutput = 432,
         MediaMaskTracking = 433,
         MediaMaskTrackingLUX = 434,

@@ -185,7 +185,7 @@ namespace NConfigAccessPoint
                     case SensorNetSubject.LocalPresetPoll:
                         return PollSceneLine(request, payload[0]);
                     case SensorNetSubject.ExecuteScene:
-                        var isScene = _scenes.ContainsKey(payload[0]) || _files.ContainsKey(SceneFileName(payload[0]));
+                        var isScene = _scenes.ContainsKey(payload[0]) || _files.ContainsKey(SceneFileName(payload[0] + 1));
                         return isScene ? Ack(request) : Nack(request);
                     case SensorNetSubject.GfxFileOperation:
                         return FileOperation(request, payload);

@@ -10,6 +10,7 @@ using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.Metadata;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.nLight.SensorNet.Scenes;
+using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.nLight.SensorNet.Comm;
 using ZalviRen.nLight.SensorNet.Status;
 using ZalviRen.Utils.Logging;
@@ -103,13 +104,13 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         /// <param name="cachedOkay">If false, always re-read the devices.</param>
         /// <param name="includeOffline">Whether to return offline devices.</param>
         /// <param name="alwaysFetchFromDevice">If true, always re-read the devices.</param>
-        /// <param name="onlyReadCache">If true, return the cached devices without asking the access point.</param>
+        /// <param name="onlyReadCache">If true, return the cached devices without asking the access point, once there are any.</param>
         /// <param name="reconnect">If true, connect again first when the link was lost.</param>
         /// <param name="badSyncDetection">If true, compare the access point's device count with the devices found.</param>
         public async Task<ZoneDevice[]> GetZoneDevicesAsync(bool cachedOkay = true, bool includeOffline = false,
             bool alwaysFetchFromDevice = false, bool onlyReadCache = false, bool reconnect = false, bool badSyncDetection = false)
         {
-            if (onlyReadCache)
+            if (onlyReadCache && ZoneDevices.Any())
             {
                 return ZoneDevices.Where(dev => includeOffline || dev.IsOnline).ToArray();
             }
@@ -208,12 +209,13 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
 
         /// <summary>
         /// Reads the scene of each button (1 to the pole count) of every supported, online scene
-        /// selector and graphic wallpod. A button without a scene gets an empty, unconfigured file.
+        /// selector and graphic wallpod of the zone (discovered first when none is known yet). A
+        /// button without a scene gets an empty, unconfigured file.
         /// </summary>
         public async Task<Dictionary<DeviceId, List<SceneFileInfo>>> ReadDeviceScenes()
         {
             var result = new Dictionary<DeviceId, List<SceneFileInfo>>();
-            var sceneDevices = ZoneDevices.Where(d => d.IsSupported && d.IsOnline && (d.IsSceneSelector || d.IsGraphicWallpod)).ToList();
+            var sceneDevices = (await GetZoneDevicesAsync().ConfigureAwait(false)).Where(d => d.IsSupported && (d.IsSceneSelector || d.IsGraphicWallpod)).ToList();
 
             foreach (var device in sceneDevices)
             {
@@ -229,7 +231,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
 
                     scenes.Add(sceneFile != null
                         ? new SceneFileInfo(buttonId, sceneFile, true)
-                        : new SceneFileInfo(buttonId, new SceneFile(device.SceneFileVersion, $"Scene {buttonId}", new List<SceneLine>())));
+                        : new SceneFileInfo(buttonId, new SceneFile(SceneFileHeader.FromValues(device.SceneFileVersion, $"Scene {buttonId}", SceneType.Disabled, SceneExpirationTime.Never), new List<SceneLine>())));
                 }
 
                 result[device.DeviceId] = scenes;

@@ -40,9 +40,40 @@ namespace ZalviRen.Redbox.Application.Behaviors.NConfig
             return behaviors;
         }
 
+        /// <summary>
+        /// Fills Behaviours with one group per channel, in channel order (group n is channel n + 1):
+        /// the poles of the channel's controllers and outputs, and per behaviour the values of its
+        /// first controller zone, which broadcasts it.
+        /// </summary>
         [Obsolete]
         public static void GetBehaviors(ZoneDevice[] devicesInZone)
         {
+            var behaviors = devicesInZone.ToList().ReconstructBehaviors().OfType<ControllerAndOutputBehavior>().ToList();
+            var channelCount = behaviors.Count == 0 ? 0 : behaviors.Max(b => b.ChannelIndex) + 1;
+            Behaviours = Enumerable.Range(0, channelCount).Select(channelIndex =>
+            {
+                var group = new BehaviorGroup();
+                foreach (var behavior in behaviors.Where(b => b.ChannelIndex == channelIndex))
+                {
+                    foreach (var devicePoles in behavior.ControllerZones.Concat(behavior.OutputZones).SelectMany(z => z.DevicePoles))
+                    {
+                        var deviceId = new DeviceId(devicePoles.Key);
+                        if (!group.Poles.TryGetValue(deviceId, out var poles))
+                        {
+                            group.Poles[deviceId] = poles = new List<int>();
+                        }
+                        poles.AddRange(devicePoles.Value.Except(poles));
+                    }
+                    var controller = behavior.ControllerZones.FirstOrDefault();
+                    group.Behaviors[behavior.Type] = new BehaviorValues
+                    {
+                        Values = controller?.BehaviorValues ?? new List<int>(),
+                        BroadcastId = controller == null ? null : new DeviceId(controller.DevicePoles.Keys.First()),
+                        isDaylightEnabled = behavior.Type == BehaviorType.BroadcastDaylighting
+                    };
+                }
+                return group;
+            }).ToList();
         }
 
         public static List<BehaviorGroup> Behaviours { get; set; }

@@ -75,7 +75,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                     deviceList.Add(new GroupLabel() { ModelName = "Nio-BT", DeviceCount = 1, Devices = new List<DeviceLabel>() });
                     // The first group always holds the access point itself, keyed by its own
                     // device id, and is marked as not able to identify itself.
-                    deviceList[0].Devices.Add(new DeviceLabel() { DeviceId = GetDeviceId(accessPointId), IsIdentitySupport = false });
+                    deviceList[0].Devices.Add(new DeviceLabel() { DeviceId = nConfigDevice.SerialId, IsIdentitySupport = false });
                     deviceList[0].Devices[0].Label = await client.ReadUserLabelAsync(deviceList[0].Devices[0].DeviceId);
 
 

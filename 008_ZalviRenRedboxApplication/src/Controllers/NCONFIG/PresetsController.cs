@@ -49,7 +49,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
         {
             await Ble.WithConnectionToNConfig(accessPointId, CurrentPinCode, async (client, _) =>
             {
-                var deviceList = client.ZoneDevices.Where(device => device.IsSupported && device.IsOnline && (device.IsSceneSelector || device.IsGraphicWallpod)).ToDictionary(
+                var deviceList = (await client.GetZoneDevicesAsync().ConfigureAwait(false)).Where(device => device.IsSupported && device.IsOnline && (device.IsSceneSelector || device.IsGraphicWallpod)).ToDictionary(
                                         x => x.DeviceId,
                                         x => x.ModelName);
                 App.Respond("deviceListLoaded", deviceList);
@@ -717,7 +717,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
             DeviceId zoneDeviceId = new DeviceId(deviceId);
             await Ble.WithConnectionToNConfig(accessPointId, CurrentPinCode, async (client, _) =>
             {
-                ZoneDevice zoneDevice = client.ZoneDevices.FirstOrDefault(dev => dev.DeviceId == zoneDeviceId);
+                ZoneDevice zoneDevice = (await client.GetZoneDevicesAsync().ConfigureAwait(false)).FirstOrDefault(dev => dev.DeviceId == zoneDeviceId);
                 bool playStatus = false;
 
                 if (zoneDevice.IsSceneSelector)

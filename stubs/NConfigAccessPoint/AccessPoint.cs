@@ -17,6 +17,7 @@ using ZalviRen.nLight.Ids;
 using ZalviRen.nLight.SensorNet.Capabilities;
 using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.Metadata;
+using ZalviRen.nLight.SensorNet.Scenes;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.nLight.SensorNet.Status;
 using ZalviRen.Utils.Bits;
@@ -55,7 +56,8 @@ namespace NConfigAccessPoint
 
         /// <summary>
         /// The stand-in access point of these examples and tests: a dimming fixture, an occupancy and daylight
-        /// sensor with two relays, a four-button scene selector and a graphic wall pod.
+        /// sensor with two relays, a four-button scene selector and a graphic wall pod (with its wall pod file:
+        /// four secure wall pods).
         /// </summary>
         public static AccessPoint WithDevices()
         {
@@ -74,7 +76,9 @@ namespace NConfigAccessPoint
                     new CapabilityValue(CapabilityType.EnableFeedback), new CapabilityValue(CapabilityType.ButtonCount, 4)),
                 new Device("00130014", "Stand-in graphic pod", "Graphic pod", "F0000701Z-015", SettingFormatKeys.GraphicWallPod,
                     new CapabilityValue(CapabilityType.BroadcastPoleCount, 4), new CapabilityValue(CapabilityType.BroadcastPollLimit, 4),
-                    new CapabilityValue(CapabilityType.EnableFeedback), new CapabilityValue(CapabilityType.GraphicWallpodModeReceiver)));
+                    new CapabilityValue(CapabilityType.EnableFeedback), new CapabilityValue(CapabilityType.GraphicWallpodModeReceiver))
+                    .WithFactoryFile("virtdev.bin", new GfxWallPodFile(1, Enumerable.Range(0, 4)
+                        .Select(pole => GfxWallPodLine.FromValues(false, 1, pole, GfxWallPodType.Secure, (pole + 1).ToString())).ToList()).GetBytes()));
         }
 
         public DeviceId SerialId

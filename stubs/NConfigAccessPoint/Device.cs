@@ -44,6 +44,7 @@ namespace NConfigAccessPoint
         private readonly Dictionary<int, List<byte[]>> _scenes = new Dictionary<int, List<byte[]>>();
         private readonly Dictionary<int, int> _sceneReadLine = new Dictionary<int, int>();
         private readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>();
+        private readonly Dictionary<string, byte[]> _factoryFiles = new Dictionary<string, byte[]>();
         private readonly Dictionary<byte, KeyValuePair<string, List<byte>>> _createdFiles = new Dictionary<byte, KeyValuePair<string, List<byte>>>();
         private string _openFile;
         private string _label;
@@ -81,6 +82,19 @@ namespace NConfigAccessPoint
         }
 
         public DeviceId Id { get; }
+
+        /// <summary>
+        /// A file the device keeps from the factory on (as a graphic wall pod keeps its wall pod file).
+        /// </summary>
+        public Device WithFactoryFile(string name, byte[] content)
+        {
+            lock (_lock)
+            {
+                _factoryFiles[name] = content;
+                _files[name] = content;
+            }
+            return this;
+        }
 
         public string Label
         {
@@ -177,7 +191,8 @@ namespace NConfigAccessPoint
                     case SensorNetSubject.RecallScene:
                         return RecallScene(request, payload[0]);
                     case SensorNetSubject.DeleteScene:
-                        return _scenes.Remove(payload[0]) ? Ack(request) : Nack(request);
+                        _scenes.Remove(payload[0]);
+                        return Ack(request);
                     case SensorNetSubject.LocalPresetWrite:
                         return WriteSceneLine(request, payload);
                     case SensorNetSubject.LocalPresetRead:
@@ -283,6 +298,10 @@ namespace NConfigAccessPoint
             _master = FactorySettings(DataFieldNamespace.MasterSettings);
             _scenes.Clear();
             _files.Clear();
+            foreach (var file in _factoryFiles)
+            {
+                _files[file.Key] = file.Value;
+            }
         }
 
         private byte[] FactorySettings(DataFieldNamespace ns)
@@ -437,7 +456,8 @@ namespace NConfigAccessPoint
                 case GfxCommand.FileWrite:
                     return WriteFile(request, payload);
                 case GfxCommand.FileDelete:
-                    return _files.Remove(name) ? Ack(request) : Nack(request);
+                    _files.Remove(name);
+                    return Ack(request);
                 case GfxCommand.RefershShared:
                     return Ack(request);
                 default:

@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading.Tasks;
+using Android.Webkit;
+using NConfigAccessPoint;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZalviRen.nLight.SensorNet.Scenes;
+using ZalviRen.nLight.SensorNet.Settings;
+using ZalviRen.OnRamp.Application.Android;
+using OnRampApp = ZalviRen.OnRamp.Application.App;
+
+namespace ZalviRen.Tests.OnRamp
+{
+    /// <summary>
+    /// The OnRamp program as it starts on a phone (the real MainActivity on the Android stand-in), with the stand-in
+    /// access point and its devices in range of the Android stand-in's Bluetooth and this test playing the page.
+    /// </summary>
+    [Collection("OnRamp App")]
+    public class OnRampStandInAccessPointTests : IDisposable
+    {
+        private const string Fixture = "00130011";
+        private const string Sensor = "00130012";
+        private const string GraphicPod = "00130014";
+
+        private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
+        private readonly ConcurrentQueue<string> _received = new ConcurrentQueue<string>();
+        private readonly AccessPoint _accessPoint = AccessPoint.WithDevices();
+        private readonly AndroidPeripheral _inRange;
+        private readonly WebView _webView;
+
+        public OnRampStandInAccessPointTests()
+        {
+            _inRange = AndroidPeripheral.PutInRange(_accessPoint);
+            var activity = new MainActivity();
+            activity.PerformCreate(null);
+            _webView = activity.FindViewById<WebView>(Resource.Id.webView);
+            _webView.JavascriptHost = script =>
+            {
+                if (script.StartsWith("comm.flush("))
+                {
+                    return _requests.TryDequeue(out var requests) ? requests : "[]";
+                }
+                _received.Enqueue(script);
+                return null;
+            };
+        }
+
+        public void Dispose()
+        {
+            Send("AccessPoints", "StopScanning", new { });
+            OnRampApp.GetInstance.BleResetClientAsync().Wait();
+            _inRange.Dispose();
+        }
+
+        private void Send(string controller, string action, object parameters)
+        {
+            _requests.Enqueue(new JArray { new JArray(controller, action, JObject.FromObject(parameters)) }.ToString());
+            _webView.Navigate("hybrid:1");
+        }
+
+        /// <summary>
+        /// The values the page has received on the route so far.
+        /// </summary>
+        private JToken[] ValuesOf(string route)
+        {
+            var prefix = "comm.receive(\"" + route + "\", ";
+            return _received.Where(s => s.StartsWith(prefix)).Select(s => JToken.Parse(s.Substring(prefix.Length, s.Length - prefix.Length - 1))).ToArray();
+        }
+
+        private async Task<JToken> WaitFor(string route, Func<JToken, bool> condition = null, int seconds = 30)
+        {
+            for (var waited = 0; waited < seconds * 10; waited++)
+            {
+                var value = ValuesOf(route).FirstOrDefault(v => condition == null || condition(v));
+                if (value != null)
+                {
+                    return value;
+                }
+                await Task.Delay(100);
+            }
+            throw new TimeoutException($"\"{route}\" did not reach the page within {seconds} s");
+        }
+
+        /// <summary>
+        /// The page scans, and then opens the zone of the access point it found.
+        /// </summary>
+        private async Task OpenZone()
+        {
+            Send("AccessPoints", "StartScanning", new { });
+            await WaitFor("accessPoints", v => v.Any(ap => (Guid)ap["id"] == AccessPoint.Id));
+            Send("Zones", "Get", new { accessPointId = AccessPoint.Id });
+            await WaitFor("zone:discoveryComplete");
+        }
+
+        [Fact]
+        public async Task ZonesGet_ListsTheDevicesBehindTheAccessPoint()
+        {
+            await OpenZone();
+
+            var devices = ValuesOf("zone:device").Select(v => v["zoneDevice"]).ToList();
+            Assert.Equal(_accessPoint.Devices.Select(d => d.Id.ToString()), devices.Select(d => (string)d["deviceId"]));
+            var fixture = devices.Single(d => (string)d["deviceId"] == Fixture);
+            Assert.True((bool)fixture["capabilities"]["isDimmable"]);
+            Assert.True((bool)devices.Single(d => (string)d["deviceId"] == GraphicPod)["capabilities"]["isGraphicWallpod"]);
+        }
+
+        [Fact]
+        public async Task DevicesUpdateLabelNames_WritesLabelsThatGetLabelsReadsBack_AndReportsAnUnknownDeviceAsFailed()
+        {
+            await OpenZone();
+
+            Send("Devices", "UpdateLabelNames", new
+            {
+                accessPointId = AccessPoint.Id,
+                deviceLabelsList = new JObject { [Fixture] = "Desk light", [Sensor] = "Hall sensor", ["00139999"] = "Nobody" },
+                previouslySuccessfulDevices = new string[0]
+            });
+            var progress = await WaitFor("changeDeviceLabels:progressSaving", v => (bool)v["completed"]);
+            Assert.Equal(new[] { "00139999" }, progress["failedDevices"].Values<string>());
+
+            Send("Devices", "GetLabels", new { accessPointId = AccessPoint.Id });
+            var labels = (await WaitFor("labelsLoded"))["devices"].SelectMany(g => g["devices"]).ToDictionary(d => (string)d["deviceId"], d => (string)d["label"]);
+            Assert.Equal("Desk light", labels[Fixture]);
+            Assert.Equal("Hall sensor", labels[Sensor]);
+            Assert.Equal("Stand-in zone", labels[_accessPoint.SerialId.ToString()]);
+        }
+
+        [Fact]
+        public async Task TrimLevelsSaveTrim_WritesTheFixturesHighAndLowEndTrims()
+        {
+            await OpenZone();
+
+            Send("TrimLevels", "SaveTrim", new
+            {
+                accessPointId = AccessPoint.Id,
+                trimDevice = new[] { new { serialID = Fixture, maxValue = "90", minValue = "12", voltageType = "v3", screenID = "s1" } },
+                previouslySuccessfulDevices = new string[0]
+            });
+            await WaitFor("trimLevels:progressSaving", v => (bool)v["isComplete"]);
+
+            var trims = _accessPoint.Devices.Single(d => d.Id.ToString() == Fixture).MasterSettings.GetValues();
+            Assert.Equal(90, trims.Single(v => v.Type == SettingType.HighEndTrim).GetValueInt32());
+            Assert.Equal(12, trims.Single(v => v.Type == SettingType.LowEndTrim).GetValueInt32());
+        }
+
+        [Fact]
+        public async Task PresetsSave_WritesTheSceneFileOfTheGraphicPodsButton()
+        {
+            await OpenZone();
+
+            Send("Presets", "Save", new
+            {
+                accessPointId = AccessPoint.Id,
+                sceneDeviceList = new[]
+                {
+                    new
+                    {
+                        deviceID = GraphicPod, deviceName = "Stand-in graphic pod", isChecked = true,
+                        scenes = new[] { new { sceneID = 0, sceneName = "Meeting", buttonID = 1, isConfigured = true, isSceneChanged = true,
+                            devicePoles = new[] { new { devicePoleID = 1, dimmingValue = 60, isSelected = true, channelNumber = 1 } } } }
+                    }
+                },
+                previouslySuccessfulDevices = new string[0]
+            });
+            var progress = await WaitFor("presets:progressSaving", v => (bool)v["completed"]);
+
+            Assert.Empty(progress["failedDevices"]);
+            var file = SceneFile.FromBytes(_accessPoint.Devices.Single(d => d.Id.ToString() == GraphicPod).GetFile("scene1.bin"));
+            Assert.Equal("Meeting", file.GetSceneLabel());
+            Assert.Equal(60, file.Lines.SelectMany(l => l.GetLocalPresetAtoms()).Single().DimLevel);
+        }
+    }
+}

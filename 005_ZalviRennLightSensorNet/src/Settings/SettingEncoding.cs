@@ -436,6 +436,12 @@ namespace ZalviRen.nLight.SensorNet.Settings
         UseBroadcastOnChannel = 380,
         WallPodMode = 381,
         WallpodSwitchOffLogic = 382,
+        /// <summary>
+        /// The time clock of dimming outputs, which OnRamp's dimming adjustments write; the codes
+        /// are the SettingType ones.
+        /// </summary>
+        TimeClockFadeLevel = 477,
+        TimeClockMode = 478,
         CombinedSetpoints1 = SetPoint_Original,
         CombinedSetpoints2 = SetPoint_Extended,
         SetPoint = SetPoint_Original,

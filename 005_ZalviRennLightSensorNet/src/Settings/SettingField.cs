@@ -296,6 +296,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
 					return "{{value}}";
 				case SettingEncoding.OccupiedBrightLevel_Granular:
 				case SettingEncoding.UnoccupiedDimLevel_Granular:
+				case SettingEncoding.TimeClockFadeLevel:
 				case SettingEncoding.ColorTemperaturePercent:
 				case SettingEncoding.DaylightLevelBright:
 				case SettingEncoding.DaylightLevelDim:
@@ -2040,6 +2041,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
 				case SettingEncoding.ColorTemperaturePercent:
 				case SettingEncoding.OccupiedBrightLevel_Granular:
 				case SettingEncoding.UnoccupiedDimLevel_Granular:
+				case SettingEncoding.TimeClockFadeLevel:
 					return new[]
 					{
 						new SettingOption(0, "Default"),

@@ -104,6 +104,9 @@ namespace ZalviRen.nLight.SensorNet.Settings
                     Field(SettingEncoding.SpecialModes_nLight, 11, d => d["PIR"] == 1),
                     Field(SettingEncoding.NioInput_Original, 12, d => d["IO"] == 1),
                     Field(SettingEncoding.SwitchBroadcasting, 13, d => d["IO"] == 1 && d["SWBROADCASTER"] == 1),
+                    // Dimming outputs without IO keep their time clock in the two IO bytes.
+                    Field(SettingEncoding.TimeClockMode, 12, d => d["DIMMING"] == 1 && d["IO"] == 0),
+                    Field(SettingEncoding.TimeClockFadeLevel, 13, d => d["DIMMING"] == 1 && d["IO"] == 0),
                 },
                 DeviceMasterLength = 4,
                 DeviceMaster = new[]

@@ -128,6 +128,34 @@ namespace ZalviRen.Tests.OnRamp
         }
 
         [Fact]
+        public async Task BehaviorsSave_WritesTheDimmingAdjustmentToTheFixtureOfTheGroup()
+        {
+            await OpenZone();
+
+            Send("Behaviors", "Save", new
+            {
+                accessPointId = AccessPoint.Id,
+                behaviorGroups = new[]
+                {
+                    new
+                    {
+                        behaviors = new { occupancy = new { values = new[] { 6 } }, dimming = new { values = new[] { 50, 5 } } },
+                        poles = new JObject { [Fixture] = new JArray(0), [Sensor] = new JArray(0) },
+                        deletedDevices = new { },
+                        wallPodButtonModes = new int[0]
+                    }
+                },
+                previouslySuccessfulDevices = new string[0]
+            });
+            var progress = await WaitFor("behaviors:progressSaving", v => (bool)v["saveComplete"], 60);
+
+            Assert.False((bool)progress["discoveryFailed"]);
+            var settings = _accessPoint.Devices.Single(d => d.Id.ToString() == Fixture).DefaultSettings.GetValues();
+            Assert.Equal(50, settings.Single(v => v.Type == SettingType.TimeClockFadeLevel).GetValueInt32());
+            Assert.Equal(3, settings.Single(v => v.Type == SettingType.TimeClockMode).GetValueInt32());
+        }
+
+        [Fact]
         public async Task TrimLevelsSaveTrim_WritesTheFixturesHighAndLowEndTrims()
         {
             await OpenZone();

@@ -36,6 +36,7 @@ namespace OnRampOnLinux
             Android.App.Application.Context = new Android.Content.Context(args.Length > 0 ? args[0] : null);
             Examples.Phone.GiveHome(Android.App.Application.Context.DataDir.AbsolutePath);
             Examples.Phone.LogToStandardError();
+            StandInAccessPoint.PutInRange();
             var activity = new MainActivity();
             activity.PerformCreate(null);
 

@@ -37,6 +37,7 @@ namespace RedboxOnLinux
             var activity = new MainActivity();
             activity.PerformCreate(null);
             Examples.Phone.LogToStandardError();
+            StandInAccessPoint.PutInRange();
             Looper.MainLooper.WaitForIdle();
             activity.PerformResume();
 

@@ -35,6 +35,7 @@ namespace RedboxOnLinux
             var activity = new MainActivity();
             activity.PerformCreate(null);
             Looper.MainLooper.WaitForIdle();
+            WrcDevicesInRange.Add();
             activity.PerformResume();
 
             var webView = activity.FindViewById<WebView>(Resource.Id.webView1);

@@ -25,6 +25,12 @@ namespace ZalviRen.Foundation.BluetoothLE
 	    /// </summary>
 	    public event System.Action<byte[]> OnWrite = _ => { };
 
+	    /// <summary>
+	    /// Raised when a read starts, once the read waits for the next Notify, so that a simulated
+	    /// peripheral can answer the read by calling Notify.
+	    /// </summary>
+	    public event System.Action OnRead = () => { };
+
 		public MockBleCharacteristic(MockBleDevice device, System.Guid id, BleCharacteristicProperties properties)
 		{
 		    Device = device;
@@ -63,11 +69,14 @@ namespace ZalviRen.Foundation.BluetoothLE
 		}
 
 		/// <summary>
-		/// Completes only on the next Notify, so a read without a later Notify never finishes.
+		/// Completes only on the next Notify, so a read that no OnRead handler answers and no later
+		/// Notify completes never finishes.
 		/// </summary>
 		protected override System.Threading.Tasks.Task<byte[]> Read()
 		{
-		    return ValueReceivedEventSink.ExpectEvent(System.Threading.CancellationToken.None);
+		    var value = ValueReceivedEventSink.ExpectEvent(System.Threading.CancellationToken.None);
+		    OnRead();
+		    return value;
 		}
 
 	    protected override async System.Threading.Tasks.Task FastWrite(byte[] data)

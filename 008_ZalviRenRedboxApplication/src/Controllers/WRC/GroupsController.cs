@@ -148,10 +148,16 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
         /// <param name="groupId">The group we want to update.</param>
         /// <param name="type">Which password should be updated.</param>
         /// <param name="passcode">The new passcode.</param>
-        public void UpdatePasscode(string groupId, PasscodeType type, string passcode)
+        public async Task UpdatePasscode(string groupId, PasscodeType type, string passcode)
         {
             Log.Debug(
                 "####################++++++++++++++++++++ Update Passcode ++++++++++++++++++++####################");
+            // The keychain keeps the configuration passcodes only, the ones LoadPasscodes reads back.
+            if (type == PasscodeType.Configuration)
+            {
+                WrcGroup group = Models.WrcGroups.FirstOrDefault(g => g.CloudId == groupId);
+                await SetPasscode(passcode, group).ConfigureAwait(false);
+            }
         }
 
         /// <summary>

@@ -111,15 +111,30 @@ namespace WrcStandIn
         public ushort UnicastAddress => NetworkStarted ? ConfiguratorAddress : (ushort)0;
 
         /// <summary>
-        /// Gets the advertised flags: configurable while in no network, open to smartphone
-        /// provisioning once it started one, a password once a passcode is not the factory one.
+        /// Gets whether the device advertises its configuration service: while it is in no network,
+        /// or in one that still has the factory configuration passcode. Otherwise it advertises as
+        /// the network's mesh proxy.
+        /// </summary>
+        public bool OpenToConfiguration => !NetworkStarted || ConfigurationPasscode.SequenceEqual(FactoryPasscode);
+
+        /// <summary>
+        /// Gets the advertised flags: configurable while open to configuration, open to smartphone
+        /// provisioning once it started a network, a password once a passcode is not the factory
+        /// one.
         /// </summary>
         public WrcInfoFlags Flags
         {
             get
             {
                 var flags = WrcInfoFlags.ShowDeviceType;
-                flags |= NetworkStarted ? WrcInfoFlags.SmartphoneProvisioningMode : WrcInfoFlags.ConfigMode;
+                if (OpenToConfiguration)
+                {
+                    flags |= WrcInfoFlags.ConfigMode;
+                }
+                if (NetworkStarted)
+                {
+                    flags |= WrcInfoFlags.SmartphoneProvisioningMode;
+                }
                 if (!ConfigurationPasscode.SequenceEqual(FactoryPasscode) || !ControlPasscode.SequenceEqual(FactoryPasscode))
                 {
                     flags |= WrcInfoFlags.Password;

@@ -184,8 +184,8 @@ namespace WrcStandIn
 
         /// <summary>
         /// Advertises what the state gives: in PB-GATT mode the mesh provisioning service with the
-        /// device UUID; once it started a network the mesh proxy service with the network id;
-        /// otherwise the configuration service. Each carries the name and the WRC info.
+        /// device UUID; while open to configuration the configuration service; otherwise the mesh
+        /// proxy service with the network id. Each carries the name and the WRC info.
         /// </summary>
         public void Advertise()
         {
@@ -198,14 +198,14 @@ namespace WrcStandIn
                 values.Add(new BleAdvertisementValue(AdvertisingDataType.IncompleteLocalService128BitIdList, ProvisioningServiceUuid));
                 values.Add(new BleAdvertisementValue(AdvertisingDataType.ServiceData, State.Uuid.Concat(new byte[2]).ToArray()));
             }
-            else if (State.NetworkStarted)
+            else if (State.OpenToConfiguration)
             {
-                values.Add(new BleAdvertisementValue(AdvertisingDataType.IncompleteLocalService128BitIdList, ProxyServiceUuid));
-                values.Add(new BleAdvertisementValue(AdvertisingDataType.ServiceData, new byte[1].Concat(SecurityProtocolHelper.Mesh_K3(State.NetworkKey)).ToArray()));
+                values.Add(new BleAdvertisementValue(AdvertisingDataType.PartialListOf128BitServiceClassUuids, AdvertisedUuid(WrcJalrotraConfigDeviceLink.JalrotraConfigServiceId)));
             }
             else
             {
-                values.Add(new BleAdvertisementValue(AdvertisingDataType.PartialListOf128BitServiceClassUuids, AdvertisedUuid(WrcJalrotraConfigDeviceLink.JalrotraConfigServiceId)));
+                values.Add(new BleAdvertisementValue(AdvertisingDataType.IncompleteLocalService128BitIdList, ProxyServiceUuid));
+                values.Add(new BleAdvertisementValue(AdvertisingDataType.ServiceData, new byte[1].Concat(SecurityProtocolHelper.Mesh_K3(State.NetworkKey)).ToArray()));
             }
             OtherAdvertisedValues = values;
             ScanResponse = State.WrcInfo();

@@ -7,6 +7,7 @@ using Xunit;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.Redbox.Application.Controllers.WRC;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
+using ZalviRen.Utils.Network;
 using ZalviRen.WRC.Core.Addresses;
 
 namespace ZalviRen.Tests.Redbox
@@ -27,9 +28,13 @@ namespace ZalviRen.Tests.Redbox
             _page.Dispose();
         }
 
+        /// <summary>
+        /// A factory-fresh device of type 0001 (the type the stand-in server has WRC firmware for),
+        /// running application and stack 1.0.0.
+        /// </summary>
         private WrcStandInDevice PutInRange(int number)
         {
-            return WrcStandInDevice.PutInRange((MockBleAdapter)_page.App.Ble.Adapter, Guid.NewGuid(), "WRC " + number, 0xF001);
+            return WrcStandInDevice.PutInRange((MockBleAdapter)_page.App.Ble.Adapter, Guid.NewGuid(), "WRC " + number, 0x0001);
         }
 
         private static async Task WaitUntil(Func<bool> condition, int seconds = 30)
@@ -125,6 +130,23 @@ namespace ZalviRen.Tests.Redbox
 
             await WaitUntil(() => device.State.Nodes.Any(n => n.IsSmartphone), 40);
             await verifying;
+        }
+
+        [Fact]
+        public async Task FirmwareUpdateSingleDevice_BringsTheDeviceToTheServedApplicationAndStack()
+        {
+            await _page.App.ProcessAsync("hybrid:0");
+            await WaitUntil(() => _page.App.CloudHealthMonitor.CurrentHealth != ConnectivityHealth.Unknown);
+            await _page.Send("WRC.Firmware", "Download", new { });
+            await _page.WaitFor("wrc.firmware:downloaded");
+            var device = PutInRange(1);
+
+            await _page.Send("WRC.Firmware", "UpdateSingleDevice", new { accessPointId = device.State.Id });
+
+            var progress = _page.ValuesOf("wrc.firmwareDeviceUpdate:progress").Last();
+            Assert.Equal(new[] { WrcFirmwareStatus.Succeeded, WrcFirmwareStatus.Succeeded }, progress.Select(p => p["status"].ToObject<WrcFirmwareStatus>()));
+            Assert.Equal(new byte[] { 2, 0, 0 }, device.State.AppVersion);
+            Assert.Equal(new byte[] { 1, 1, 0 }, device.State.StackVersion);
         }
 
         [Fact]

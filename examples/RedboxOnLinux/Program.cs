@@ -39,6 +39,7 @@ namespace RedboxOnLinux
             Examples.Phone.LogToStandardError();
             StandInAccessPoint.PutInRange();
             Looper.MainLooper.WaitForIdle();
+            WrcDevicesInRange.Add();
             activity.PerformResume();
 
             var webView = activity.FindViewById<WebView>(Resource.Id.webView1);

@@ -199,7 +199,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                     // the indexer throws. That exception is swallowed by the empty catch below,
                     // and the device is silently skipped.
                     var overlay = settingsOverlays[deviceKey];
-                    var device = Models.Devices.ById(deviceKey);
+                    var device = pair.Value;
 
                     Log.Info($"Saving settings to device {deviceKey}");
 

@@ -125,8 +125,8 @@ namespace ZalviRen.Redbox.Application.Controllers
                 wrcFirmwareType = EnumToLowerCamelDictionaryWithInts<WrcFirmwareType>(),
                 passcodeResult = EnumToLowerCamelDictionaryWithInts<WRC.BaseController.PasscodeResult>(),
                 wrcTaskStatus = EnumToLowerCamelDictionaryWithInts<WrcTaskStatus>(),
-                redTestType = EnumToLowerCamelDictionaryWithInts<ClsTestResult>(),
-                redTestResult = EnumToLowerCamelDictionaryWithInts<ClsTestType>()
+                redTestType = EnumToLowerCamelDictionaryWithInts<ClsTestType>(),
+                redTestResult = EnumToLowerCamelDictionaryWithInts<ClsTestResult>()
             };
             // Sends the whole object in one message; any dictionary above that throws stops the
             // response entirely.

@@ -69,7 +69,7 @@ namespace ZalviRen.Redbox.Application.Controllers.CLS
 
             // Find any other devices with the same MAC Id but different cloud id.
             // All other devices must have the same data applied.
-            var conflictingDevices = Models.Devices.Where(d => d.MacId == device.MacId && d.CloudId != deviceId);
+            var conflictingDevices = Models.Devices.Where(d => d.MacId == deviceToUpdate.MacId && d.CloudId != deviceId);
             foreach(var conflictingDevice in conflictingDevices)
             {
                 conflictingDevice.Label = deviceToUpdate.Label;

@@ -18,6 +18,7 @@ using ZalviRen.Foundation.Android.BluetoothLE;
 using Android.Support.V4.Content;
 using ZalviRen.Redbox.Application.Android.Helper;
 using ZalviRen.Brarito.Application.Shared;
+using ZalviRen.Redbox.Application.Exceptions;
 using Java.IO;
 using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
@@ -181,6 +182,11 @@ namespace ZalviRen.Redbox.Application.Android
             };
 
             App.SaveDiagnosticsToFile += SaveDiagnosticsToFile;            
+            // Errors the web page reports are tracked as errors, together with their stack trace.
+            App.WebViewError += ( message, stackTrace, extraData ) =>
+            {
+                AppAnalytics.TrackException( new JavascriptException( message, stackTrace ), "Javascript error", extraData );
+            };
             App.ShareAction += Share;
             App.ShareFileBinaryAction += ShareFileBinary;
             App.DisplayNativeAlertAction += DisplayAlert;
@@ -702,8 +708,23 @@ namespace ZalviRen.Redbox.Application.Android
             }
         }
 
-        private void SaveDiagnosticsToFile(string frontendMessages, string backendMessages)
+        /// <summary>
+        /// Appends the page's messages, then the program's log lines, to today's diagnostics file in
+        /// the personal folder, where the program keeps its logs.
+        /// </summary>
+        private async void SaveDiagnosticsToFile(string frontendMessages, string backendMessages)
         {
+            try
+            {
+                var diagnosticsFile = new DiagnosticsFile( Environment.GetFolderPath( Environment.SpecialFolder.Personal ) );
+                await diagnosticsFile.AppendDataAsync( frontendMessages ).ConfigureAwait( false );
+                await diagnosticsFile.AppendDataAsync( backendMessages ).ConfigureAwait( false );
+            }
+            catch (Exception ex)
+            {
+                AppAnalytics.TrackException(ex, "Failed to save diagnostics locally", null, nameof(SaveDiagnosticsToFile));
+                Log.Error($"Failed to save diagnostics: {ex}");
+            }
         }
         
         void ConfigureLogging(string logDirectoryPathForDebug)

@@ -68,6 +68,7 @@ namespace ZalviRen.Redbox.Application
                     deviceSimulator.DeviceAwoken +=
                         new RedboxDeviceSimulator.OnDeviceWakeEventHandler(this.WakeUpDevice);
 
+                    deviceSimulator.DevicesInRange = () => DeviceSimulators.Values;
                     DeviceSimulators.Add(key, deviceSimulator);
                     var apSimulator = new RedboxAccessPointSimulator(AppBleAdapter, modelGroup.GroupId, device);
                     apSimulator.AddDevice(DeviceId.RedboxConnectedId, deviceSimulator);
@@ -97,6 +98,7 @@ namespace ZalviRen.Redbox.Application
                         .UpdateAssociatedAccessPoint);
                 deviceSimulator.DeviceAwoken += new RedboxDeviceSimulator.OnDeviceWakeEventHandler(this.WakeUpDevice);
 
+                deviceSimulator.DevicesInRange = () => DeviceSimulators.Values;
                 DeviceSimulators.Add(key, deviceSimulator);
 
                 // Unlike the grouped loop, the init handler is attached before Init(), so an event

@@ -20,19 +20,15 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
 
         /// <summary>
         /// Legacy 20-byte Redbox layout with app version, BT version and the line-powered flag
-        /// (V3 advertising, sent as an active scan response).
+        /// (V3 advertising, sent as an active scan response). Groups.AddDevice accepts the formats
+        /// 4 to 6, the three Redbox formats.
         /// </summary>
-        RedboxV3 = 3,
+        RedboxV3 = 4,
         Redbox = RedboxV3,
         ActiveScan = RedboxV3,
 
         /// <summary>
-        /// Legacy 20-byte Redbox layout without V3 advertising.
-        /// </summary>
-        RedboxV4 = 4,
-
-        /// <summary>
-        /// Last legacy 20-byte Redbox layout.
+        /// Last legacy 20-byte Redbox layout, without V3 advertising.
         /// </summary>
         RedboxV5 = 5,
 

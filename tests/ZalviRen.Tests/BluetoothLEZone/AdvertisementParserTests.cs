@@ -35,8 +35,8 @@ namespace ZalviRen.Tests.BluetoothLEZone
         [Fact]
         public void Redbox_legacy_layout_reads_fields_and_drops_line_power_without_v3_advertising()
         {
-            // format 3, capabilities, 3046, group, 00, flags (line powered | OTA check-in), app 2.3.4, address, BT version
-            var bytes = Hex("03053046ABCD000101020304CAFE123400000000");
+            // format 4, capabilities, 3046, group, 00, flags (line powered | OTA check-in), app 2.3.4, address, BT version
+            var bytes = Hex("04053046ABCD000101020304CAFE123400000000");
             var values = new List<BleAdvertisementValue> { Ad(AdvertisingDataType.ManufacturerSpecificData, bytes) };
 
             Assert.True(RedboxZoneData.TryParse(values, out var v3));
@@ -48,12 +48,12 @@ namespace ZalviRen.Tests.BluetoothLEZone
             Assert.Equal(RedboxDeviceCapabilities.Controllable | RedboxDeviceCapabilities.XbeeNetworking, v3.DeviceCapabilities);
             Assert.Equal(RedboxDeviceFlags.IsLinePowered | RedboxDeviceFlags.OtaCheckin, v3.DeviceFlags);
 
-            bytes[0] = 4;
-            Assert.True(RedboxZoneData.TryParse(values, out var v4));
-            Assert.Equal(RedboxDeviceFlags.OtaCheckin, v4.DeviceFlags);
-            Assert.Equal("0.0.0", v4.AppVersion);
+            bytes[0] = 5;
+            Assert.True(RedboxZoneData.TryParse(values, out var v5));
+            Assert.Equal(RedboxDeviceFlags.OtaCheckin, v5.DeviceFlags);
+            Assert.Equal("0.0.0", v5.AppVersion);
 
-            bytes[0] = 2;
+            bytes[0] = 3;
             Assert.False(RedboxZoneData.TryParse(values, out _));
         }
 

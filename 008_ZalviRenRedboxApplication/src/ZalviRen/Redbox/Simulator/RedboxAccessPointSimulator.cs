@@ -52,7 +52,7 @@ namespace ZalviRen.Redbox.Simulator
             _adapter = adapter;
             DeviceCloudId = device.CloudId;
             SiteCloudId = device.SiteCloudId;
-            ScanManager = new RedboxScanResponseSimulator(new Guid(device.CloudId), groupId, device.NetworkAddress, device.Capabilities, device.ScanResponseFlags, device.Label);
+            ScanManager = new RedboxScanResponseSimulator(new Guid(device.CloudId), groupId, device.NetworkAddress, device.Capabilities, device.ScanResponseFlags, AdvertisedName(device));
             _adapter.AddScanningDevice(ScanManager);
             ScanManager.GenerateDevice();
             DevicesOnNetwork = new Dictionary<DeviceId, RedboxDeviceSimulator>();
@@ -110,8 +110,18 @@ namespace ZalviRen.Redbox.Simulator
             {
                 flags = flags & ~RedboxDeviceFlags.GroupMaster;
             }
-            ScanManager = new RedboxScanResponseSimulator(new Guid(device.CloudId), sim.GroupId, device.NetworkAddress, caps, flags, device.Label);
+            ScanManager = new RedboxScanResponseSimulator(new Guid(device.CloudId), sim.GroupId, device.NetworkAddress, caps, flags, AdvertisedName(device));
             _adapter.AddScanningDevice(ScanManager);
+        }
+
+        /// <summary>
+        /// A device advertises its model name and its MAC id, e.g. "rPP20 D 1A:04"; the app reads
+        /// the MAC id of the legacy scan formats from the end of the name.
+        /// </summary>
+        private static string AdvertisedName(Device device)
+        {
+            var macId = device.MacId ?? string.Empty;
+            return macId.Length == 4 ? $"{device.ModelName} {macId.Substring(0, 2)}:{macId.Substring(2)}" : device.ModelName;
         }
 
         public void RemoveDeviceScan()

@@ -53,6 +53,16 @@ namespace ZalviRen.Redbox.Simulator
         private const byte SimulatedRssi = unchecked((byte)-45);
 
         /// <summary>
+        /// Signal strength, in dBm, of a channel on which nothing transmits.
+        /// </summary>
+        private const byte NoiseFloor = unchecked((byte)-95);
+
+        /// <summary>
+        /// Samples a simulated channel scan takes.
+        /// </summary>
+        private const ushort ScanSampleCount = 100;
+
+        /// <summary>
         /// Largest request size the simulated device reports for GetMtuSize.
         /// </summary>
         private const ushort SimulatedMtuSize = 244;
@@ -78,6 +88,8 @@ namespace ZalviRen.Redbox.Simulator
         private RfChannel _rfChannel;
         private PanId _panId = new PanId("0000");
         private sbyte _txPower;
+        private NetworkAddress _coordinatorAlias = NetworkAddress.Default;
+        private NetworkAddress _ecyAddress = NetworkAddress.Default;
         private List<byte[]> _groupTableDeviceRows = new List<byte[]>();
         #endregion
 
@@ -122,6 +134,13 @@ namespace ZalviRen.Redbox.Simulator
         public bool IsCommissioned { get; private set; }
 
         public bool IsGroupMaster { get; private set; }
+
+        public RfChannel Channel => _rfChannel;
+
+        /// <summary>
+        /// The simulated devices in radio range of this one; the SimulatorManager sets it.
+        /// </summary>
+        public Func<IEnumerable<RedboxDeviceSimulator>> DevicesInRange { get; set; } = Enumerable.Empty<RedboxDeviceSimulator>;
 
         /// <summary>
         /// The group table as the device stores it: 4-byte rows, header first and terminal row
@@ -208,6 +227,9 @@ namespace ZalviRen.Redbox.Simulator
             AddRedboxRule(RedboxSubject.RemotePing, p => ResponseHelper.AckWithPayload(p, p.Payload.Skip(1).Take(2).Concat(new byte[] { SimulatedRssi, SimulatedRssi }).ToArray()));
             AddRedboxRule(RedboxSubject.GetSetting, p => ResponseHelper.AckWithPayload(p, RfSettingsPayload.FromValues(Address, _rfChannel, _panId, GroupId, _txPower).GetBytes()));
             AddRedboxRule(RedboxSubject.SetSetting, WriteRfSettings);
+            AddRedboxRule(RedboxSubject.GetAdvRf, p => ResponseHelper.AckWithPayload(p, AdvancedRfSettingsPayload.FromValues(Address, _rfChannel, _panId, GroupId, _txPower, _coordinatorAlias, _ecyAddress).GetBytes()));
+            AddRedboxRule(RedboxSubject.SetAdvRf, WriteRfSettings);
+            AddRedboxRule(RedboxSubject.RequestChannelScanResults, p => ResponseHelper.AckWithPayload(p, ChannelScanResults()));
             AddRedboxRule(RedboxSubject.SetRfChannel, SetRfChannel);
             AddRedboxRule(RedboxSubject.ChannelDiscovery, p => ResponseHelper.AckWithPayload(p, new byte[] { (byte)_rfChannel }));
             AddRedboxRule(RedboxSubject.ClearTable, ClearGroupTable);
@@ -304,12 +326,18 @@ namespace ZalviRen.Redbox.Simulator
         }
 
         /// <summary>
-        /// Takes the address, channel, PAN id and group the app writes. A device given an address
-        /// other than the default counts as commissioned.
+        /// Takes the address, channel, PAN id and group the app writes, and with the advanced
+        /// settings the coordinator alias and the edge device's address too. A device given an
+        /// address other than the default counts as commissioned.
         /// </summary>
         private byte[] WriteRfSettings(SensorNetPacket request)
         {
-            var settings = new RfSettingsPayload(request.Payload.GetBytes().Skip(1).ToArray());
+            var settings = new AdvancedRfSettingsPayload(request.Payload.GetBytes().Skip(1).ToArray());
+            if (settings.Length >= 12)
+            {
+                _coordinatorAlias = settings.GroupCoordinatorAlias;
+                _ecyAddress = settings.EcyAddress;
+            }
             var changed = settings.NetworkAddress != Address || settings.GroupId != GroupId;
 
             Address = settings.NetworkAddress;
@@ -324,6 +352,28 @@ namespace ZalviRen.Redbox.Simulator
                 AssociatedAccessPointUpdated(this);
             }
             return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// A scan of the twelve channels: a channel this device hears other simulated devices on
+        /// reads at their signal strength, every other channel at the noise floor.
+        /// </summary>
+        private byte[] ChannelScanResults()
+        {
+            var busyChannels = SimulatedChannelsInUse();
+            var results = new byte[2 + 12];
+            results[0] = (byte)(ScanSampleCount >> 8);
+            results[1] = (byte)(ScanSampleCount & 0xFF);
+            for (var channel = 1; channel <= 12; channel++)
+            {
+                results[1 + channel] = busyChannels.Contains((RfChannel)channel) ? SimulatedRssi : NoiseFloor;
+            }
+            return results;
+        }
+
+        private HashSet<RfChannel> SimulatedChannelsInUse()
+        {
+            return new HashSet<RfChannel>(DevicesInRange().Where(d => d != this && d.IsCommissioned).Select(d => d.Channel));
         }
 
         private byte[] SetRfChannel(SensorNetPacket request)

@@ -91,8 +91,9 @@ namespace ZalviRen.Redbox.Simulator
         }
 
         /// <summary>
-        /// The scan entry is rebuilt from the given device's identity but keeps this access point's
-        /// capabilities and flags, with only the GroupMaster bit set or cleared.
+        /// The scan entry advertises the given device's group and address but keeps this access
+        /// point's capabilities and flags, with only the GroupMaster bit set or cleared. It stays
+        /// the same peripheral, so later connections reach the same request handlers.
         /// </summary>
         public void ReplaceDevice(RedboxDeviceSimulator sim, bool isGroupMaster = false)
         {
@@ -100,7 +101,6 @@ namespace ZalviRen.Redbox.Simulator
             this.RemoveDeviceScan();
             Device device = sim.ToDevice();
 
-            RedboxDeviceCapabilities caps = this.ScanManager.Capabilities;
             var flags = this.ScanManager.Flags;
             if (isGroupMaster)
             {
@@ -110,7 +110,10 @@ namespace ZalviRen.Redbox.Simulator
             {
                 flags = flags & ~RedboxDeviceFlags.GroupMaster;
             }
-            ScanManager = new RedboxScanResponseSimulator(new Guid(device.CloudId), sim.GroupId, device.NetworkAddress, caps, flags, AdvertisedName(device));
+            ScanManager.GroupId = sim.GroupId;
+            ScanManager.Address = device.NetworkAddress;
+            ScanManager.Flags = flags;
+            ScanManager.RegenerateScanResponse();
             _adapter.AddScanningDevice(ScanManager);
         }
 

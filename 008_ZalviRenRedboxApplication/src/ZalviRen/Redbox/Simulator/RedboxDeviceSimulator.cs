@@ -11,6 +11,8 @@ using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.nLight.SensorNet.Redbox;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.nLight.SensorNet.Status;
+using ZalviRen.nLight.SensorNet.KeyValueHealth;
+using ZalviRen.Utils.Bits;
 using ZalviRen.Redbox.Application;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 
@@ -73,6 +75,11 @@ namespace ZalviRen.Redbox.Simulator
         private const byte StatusFormatVersion = 1;
 
         /// <summary>
+        /// Format version byte that starts a health segment.
+        /// </summary>
+        private const byte HealthFormatVersion = 2;
+
+        /// <summary>
         /// The value GetOption reports when networking is allowed.
         /// </summary>
         private const byte NetworkingEnabled = 1;
@@ -91,6 +98,10 @@ namespace ZalviRen.Redbox.Simulator
         private NetworkAddress _coordinatorAlias = NetworkAddress.Default;
         private NetworkAddress _ecyAddress = NetworkAddress.Default;
         private List<byte[]> _groupTableDeviceRows = new List<byte[]>();
+        private readonly DateTime _poweredOn = DateTime.UtcNow;
+        private LegacyGroupTableHeader _legacyHeader;
+        private List<GroupTableDeviceRow> _legacyRowsWritten = new List<GroupTableDeviceRow>();
+        private readonly Dictionary<NetworkAddress, byte[]> _legacyTrackingChannels = new Dictionary<NetworkAddress, byte[]>();
         #endregion
 
         #region Construction
@@ -208,6 +219,8 @@ namespace ZalviRen.Redbox.Simulator
             // The extended ping is answered with status 0 from the first hop, with no daughters.
             AddSensorNetRule(SensorNetSubject.PingExtended, p => ResponseHelper.AckWithPayload(p, new byte[] { 0, 1, 0, (byte)NetworkPingFlags() }));
 
+            AddSensorNetRule(SensorNetSubject.ReadVersionsAndHealthMessages, ReadHealthSegment);
+
             AddSensorNetRule(SensorNetSubject.WriteLabel, WriteLabel);
             AddSensorNetRule(SensorNetSubject.WriteDefaultSettings, p => WriteSettings(p, ref _defaultSettings, DataFieldNamespace.DefaultSettings));
             AddSensorNetRule(SensorNetSubject.WriteSettingsApplyNow, p => WriteSettings(p, ref _defaultSettings, DataFieldNamespace.DefaultSettings));
@@ -235,6 +248,8 @@ namespace ZalviRen.Redbox.Simulator
             AddRedboxRule(RedboxSubject.ClearTable, ClearGroupTable);
             AddRedboxRule(RedboxSubject.WriteGroupTableChunk, WriteGroupTableChunk);
             AddRedboxRule(RedboxSubject.ReadGroupTableChunk, ReadGroupTableChunk);
+            AddRedboxRule(RedboxSubject.ReadRow, ReadLegacyGroupTableRow);
+            AddRedboxRule(RedboxSubject.WriteRow, WriteLegacyGroupTableRow);
             AddRedboxRule(RedboxSubject.CheckIntegrity, CheckGroupTableIntegrity);
             AddRedboxRule(RedboxSubject.CloneGroupTable, CloneGroupTable);
             AddRedboxRule(RedboxSubject.RequestCloneStatus, RequestCloneStatus);
@@ -281,6 +296,39 @@ namespace ZalviRen.Redbox.Simulator
             var pole = request.Payload.Length > 0 ? request.Payload[0] : (byte)0;
             var settings = _airLocalSettings.FirstOrDefault(s => s.PoleNumber == pole + 1);
             return Respond(request, settings == null ? null : new[] { pole }.Concat(settings.GetBytes()).ToArray());
+        }
+
+        /// <summary>
+        /// The request names a health segment; the reply echoes its index, then the format version
+        /// and the segment entry, whose high nibble is the index of the last segment (the app asks
+        /// for segments up to that one) and whose low nibble is this segment's index.
+        /// </summary>
+        private byte[] ReadHealthSegment(SensorNetPacket request)
+        {
+            var index = request.Payload.Length > 0 ? request.Payload[0] : (byte)0;
+            var segments = HealthSegments();
+            if (index >= segments.Length)
+            {
+                return ResponseHelper.Nack(request);
+            }
+
+            var header = new byte[] { index, HealthFormatVersion, (byte)HealthIdentifier.MultiPacketRequest, (byte)(((segments.Length - 1) << 4) | index) };
+            return Respond(request, header.Concat(segments[index]).ToArray());
+        }
+
+        /// <summary>
+        /// The device's counters: the time it has been on, then its reboots and failed channel
+        /// assessments, none on a simulated device.
+        /// </summary>
+        private byte[][] HealthSegments()
+        {
+            var onTime = (uint)(DateTime.UtcNow - _poweredOn).TotalSeconds;
+            return new[]
+            {
+                new[] { (byte)HealthIdentifier.FlashaddrOntime }.Concat(onTime.UInt32ToBytes()).ToArray(),
+                new[] { (byte)HealthIdentifier.FlashRebootCountAll }.Concat(0u.UInt32ToBytes())
+                    .Concat(new[] { (byte)HealthIdentifier.CCAFailureCount }).Concat(0u.UInt32ToBytes()).ToArray()
+            };
         }
 
         private byte[] WriteLabel(SensorNetPacket request)
@@ -432,7 +480,8 @@ namespace ZalviRen.Redbox.Simulator
         }
 
         /// <summary>
-        /// ACKs when the given 2-byte CRC is the one in the stored table's terminal row.
+        /// ACKs when the given 2-byte CRC is the one in the stored table's terminal row, or the CRC
+        /// of the table as the legacy rows present it.
         /// </summary>
         private byte[] CheckGroupTableIntegrity(SensorNetPacket request)
         {
@@ -440,7 +489,64 @@ namespace ZalviRen.Redbox.Simulator
             var terminalRow = _groupTableDeviceRows.LastOrDefault();
             var matches = terminalRow != null && GroupTable.IsTerminalRow(terminalRow)
                           && new GroupTableTerminalRow(terminalRow).Crc.SequenceEqual(crc);
-            return matches ? ResponseHelper.Ack(request) : ResponseHelper.Nack(request);
+            return matches || LegacyGroupTableView().Crc.SequenceEqual(crc) ? ResponseHelper.Ack(request) : ResponseHelper.Nack(request);
+        }
+
+        /// <summary>
+        /// The stored table in the 21-byte rows of the legacy interface: a header with the
+        /// coordinator alias and the group, one row per device with the tracking channels written
+        /// for it, and the terminal row with the CRC.
+        /// </summary>
+        private LegacyGroupTable LegacyGroupTableView()
+        {
+            var table = new LegacyGroupTable(_legacyHeader?.GroupId ?? GroupId, _legacyHeader?.CoordinatorAlias ?? _coordinatorAlias);
+            foreach (var row in GroupTableDevices())
+            {
+                var channels = _legacyTrackingChannels.TryGetValue(row.NetworkAddress, out var written) ? written : new byte[16];
+                table.AddDevice(row.NetworkAddress, channels, row.IsBatteryOperated);
+            }
+            return table;
+        }
+
+        /// <summary>
+        /// The request names the row: 0 is the header, then the devices, then the terminal row; a
+        /// row past the terminal one is refused.
+        /// </summary>
+        private byte[] ReadLegacyGroupTableRow(SensorNetPacket request)
+        {
+            var rowIndex = request.Payload.Length > 1 ? request.Payload[1] : 0;
+            var row = LegacyGroupTableView().GetPayloads().ElementAtOrDefault(rowIndex);
+            return row == null ? ResponseHelper.Nack(request) : ResponseHelper.AckWithPayload(request, row.GetBytes());
+        }
+
+        /// <summary>
+        /// The header starts a new table and the terminal row stores it, with its first device as
+        /// the group coordinator.
+        /// </summary>
+        private byte[] WriteLegacyGroupTableRow(SensorNetPacket request)
+        {
+            var row = new SimpleBinaryChunk(request.Payload.GetBytes().Skip(1).ToArray());
+            if (row.Length != 21)
+            {
+                return ResponseHelper.Nack(request);
+            }
+
+            if (row[0] == 0)
+            {
+                _legacyHeader = new LegacyGroupTableHeader(row);
+                _legacyRowsWritten = new List<GroupTableDeviceRow>();
+            }
+            else if (LegacyGroupTable.IsTerminalRow(row))
+            {
+                GroupTableDeviceRows = new GroupTable(_legacyRowsWritten).GetPayloads().Select(r => r.GetBytes()).ToList();
+            }
+            else
+            {
+                var deviceRow = new LegacyGroupTableDeviceRow(row);
+                _legacyTrackingChannels[deviceRow.NetworkAddress] = deviceRow.Channels;
+                _legacyRowsWritten.Add(GroupTableDeviceRow.FromValues(deviceRow.NetworkAddress, deviceRow.IsBatteryPowered));
+            }
+            return ResponseHelper.Ack(request);
         }
 
         private byte[] CloneGroupTable(SensorNetPacket request)

@@ -223,7 +223,7 @@ namespace ZalviRen.Redbox.Application
 
         /// <summary>
         /// Swaps the changed device into the access point keyed by its cloud id; devices without an
-        /// access point are ignored.
+        /// access point are ignored. Then every access point's visible devices are rebuilt.
         /// </summary>
         void UpdateAssociatedAccessPoint(RedboxDeviceSimulator device)
         {
@@ -234,6 +234,9 @@ namespace ZalviRen.Redbox.Application
             {
                 associatedAccessPointSimulator.ReplaceDevice(device, device.IsGroupMaster);
             }
+
+            // The device may have joined or left a group, which changes who can reach it.
+            UpdateAccessPointDeviceList();
         }
 
         /// <summary>

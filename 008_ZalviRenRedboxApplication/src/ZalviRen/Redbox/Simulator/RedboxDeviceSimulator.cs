@@ -221,6 +221,7 @@ namespace ZalviRen.Redbox.Simulator
 
             AddSensorNetRule(SensorNetSubject.ReadVersionsAndHealthMessages, ReadHealthSegment);
 
+            AddSensorNetRule(SensorNetSubject.RestoreFactoryDefaults, RestoreFactoryDefaults);
             AddSensorNetRule(SensorNetSubject.WriteLabel, WriteLabel);
             AddSensorNetRule(SensorNetSubject.WriteDefaultSettings, p => WriteSettings(p, ref _defaultSettings, DataFieldNamespace.DefaultSettings));
             AddSensorNetRule(SensorNetSubject.WriteSettingsApplyNow, p => WriteSettings(p, ref _defaultSettings, DataFieldNamespace.DefaultSettings));
@@ -329,6 +330,34 @@ namespace ZalviRen.Redbox.Simulator
                 new[] { (byte)HealthIdentifier.FlashRebootCountAll }.Concat(0u.UInt32ToBytes())
                     .Concat(new[] { (byte)HealthIdentifier.CCAFailureCount }).Concat(0u.UInt32ToBytes()).ToArray()
             };
+        }
+
+        /// <summary>
+        /// The label and the settings return to the factory's. When the second payload byte asks
+        /// for the RF settings too, the device leaves its group: the default address, no group, no
+        /// coordinator and an empty group table.
+        /// </summary>
+        private byte[] RestoreFactoryDefaults(SensorNetPacket request)
+        {
+            _label = string.Empty;
+            _defaultSettings = _device.DefaultSettingsPayload;
+            _masterSettings = _device.MasterSettingsPayload;
+            _activeSettings = _device.DefaultSettingsPayload;
+            _airLocalSettings = _device.AirLocalSettings?.ToList() ?? new List<WideBitmaskChannelPayload>();
+
+            if (request.Payload.Length > 1 && request.Payload[1] == 1)
+            {
+                Address = NetworkAddress.RedboxDefaultId;
+                GroupId = new GroupId("0000");
+                _panId = new PanId("0000");
+                _coordinatorAlias = NetworkAddress.Default;
+                _ecyAddress = NetworkAddress.Default;
+                IsCommissioned = false;
+                _groupTableDeviceRows = new List<byte[]>();
+                IsGroupMaster = false;
+                AssociatedAccessPointUpdated(this);
+            }
+            return ResponseHelper.Ack(request);
         }
 
         private byte[] WriteLabel(SensorNetPacket request)

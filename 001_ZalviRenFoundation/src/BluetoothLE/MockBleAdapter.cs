@@ -129,7 +129,8 @@ namespace ZalviRen.Foundation.BluetoothLE
         /// <summary>
         /// The first advertisement of a peripheral in a scan raises DeviceDiscovered with the
         /// device its generator builds; every advertisement raises DeviceScanned. A connected
-        /// device does not advertise, as real peripherals stop advertising while connected.
+        /// device keeps advertising, as the Redbox devices do: the app looks for the scan of the
+        /// device it is connected to before it routes work to that connection.
         /// </summary>
         private void Advertise(MockScanResponseGenerator generator)
         {
@@ -149,11 +150,6 @@ namespace ZalviRen.Foundation.BluetoothLE
             {
                 device = generator.GenerateDevice();
             }
-            if (device.State == ConnectionState.Connected)
-            {
-                return;
-            }
-
             device.SetScanResponse(values);
             device.Rssi = MockRssi;
             if (isNew)

@@ -216,6 +216,13 @@ namespace ZalviRen.Redbox.Application
                                 apToEdit.AddDevice(DeviceId.AirGatewayAlias, egdeDeviceSimulator);
                             }
                         }
+
+                        // Every other edge device on the device's channel is in radio reach too.
+                        foreach (var edgeDevice in workingAPs.Where(e => e.Channel == device.Channel
+                                     && !apToEdit.DevicesOnNetwork.ContainsKey(e.Address.ToDeviceId())))
+                        {
+                            apToEdit.AddDevice(edgeDevice.Address.ToDeviceId(), edgeDevice);
+                        }
                     }
                 }
             }

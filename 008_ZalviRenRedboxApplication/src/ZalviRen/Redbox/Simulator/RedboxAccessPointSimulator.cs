@@ -296,13 +296,37 @@ namespace ZalviRen.Redbox.Simulator
         {
             // Requests for devices not on this network, or that yield an empty response, get no
             // reply.
-            if (!DevicesOnNetwork.ContainsKey(request.DestinationID)) { return; }
+            var device = FindDestination(request.DestinationID);
+            if (device == null) { return; }
 
-            byte[] response = DevicesOnNetwork[request.DestinationID].BuildResponseTo(request);
+            byte[] response = device.BuildResponseTo(request);
             if (response.Length == 0) { return; }
             SendResponse(response, true);
         }
 
+
+        /// <summary>
+        /// A request for the air gateway goes to the edge device mapped for the group; otherwise
+        /// the connected device answers it when it is an edge device itself, and passes it on to
+        /// the edge device it reports to when that one is in reach.
+        /// </summary>
+        private RedboxDeviceSimulator FindDestination(DeviceId id)
+        {
+            if (DevicesOnNetwork.TryGetValue(id, out var device))
+            {
+                return device;
+            }
+            if (id != DeviceId.AirGatewayAlias || !DevicesOnNetwork.TryGetValue(DeviceId.RedboxConnectedId, out var connected))
+            {
+                return null;
+            }
+            if (connected.IsEdgeDevice)
+            {
+                return connected;
+            }
+            DevicesOnNetwork.TryGetValue(connected.EdgeDeviceAddress.ToDeviceId(), out device);
+            return device;
+        }
 
         public void SendResponse(byte[] data, bool encode = true)
         {

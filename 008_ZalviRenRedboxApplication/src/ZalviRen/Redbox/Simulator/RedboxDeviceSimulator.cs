@@ -8,6 +8,8 @@ using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.Metadata;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
+using ZalviRen.nLight.SensorNet.Packets.AirEcy;
+using ZalviRen.nLight.SensorNet.Capabilities;
 using ZalviRen.nLight.SensorNet.Redbox;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.nLight.SensorNet.Status;
@@ -60,6 +62,11 @@ namespace ZalviRen.Redbox.Simulator
         private const byte NoiseFloor = unchecked((byte)-95);
 
         /// <summary>
+        /// Ids an edge device sends in one page of its network table.
+        /// </summary>
+        private const int NetworkTablePageSize = 8;
+
+        /// <summary>
         /// Samples a simulated channel scan takes.
         /// </summary>
         private const ushort ScanSampleCount = 100;
@@ -99,6 +106,9 @@ namespace ZalviRen.Redbox.Simulator
         private NetworkAddress _ecyAddress = NetworkAddress.Default;
         private List<byte[]> _groupTableDeviceRows = new List<byte[]>();
         private readonly DateTime _poweredOn = DateTime.UtcNow;
+        private byte[] _siteId;
+        private readonly Dictionary<GroupId, byte[]> _groupLabels = new Dictionary<GroupId, byte[]>();
+        private readonly SortedDictionary<GroupId, SortedSet<NetworkAddress>> _networkTable = new SortedDictionary<GroupId, SortedSet<NetworkAddress>>();
         private LegacyGroupTableHeader _legacyHeader;
         private List<GroupTableDeviceRow> _legacyRowsWritten = new List<GroupTableDeviceRow>();
         private readonly Dictionary<NetworkAddress, byte[]> _legacyTrackingChannels = new Dictionary<NetworkAddress, byte[]>();
@@ -147,6 +157,17 @@ namespace ZalviRen.Redbox.Simulator
         public bool IsGroupMaster { get; private set; }
 
         public RfChannel Channel => _rfChannel;
+
+        /// <summary>
+        /// The edge devices (air gateways) are the devices that sense motion, as the
+        /// SimulatorManager tells them apart.
+        /// </summary>
+        public bool IsEdgeDevice => Capabilities?.HasValue(CapabilityType.SensedMotion) == true;
+
+        /// <summary>
+        /// The edge device this device reports to, set by the app (SetnEcydAddress).
+        /// </summary>
+        public NetworkAddress EdgeDeviceAddress => _ecyAddress;
 
         /// <summary>
         /// The simulated devices in radio range of this one; the SimulatorManager sets it.
@@ -238,7 +259,7 @@ namespace ZalviRen.Redbox.Simulator
             AddRedboxRule(RedboxSubject.GetOption, p => ResponseHelper.AckWithPayload(p, new byte[] { NetworkingEnabled }));
             AddRedboxRule(RedboxSubject.ReadBleMacAddress, p => ResponseHelper.AckWithPayload(p, BleMacAddress()));
             AddRedboxRule(RedboxSubject.Ping, p => ResponseHelper.AckWithPayload(p, new byte[] { SimulatedRssi, SimulatedRssi }));
-            AddRedboxRule(RedboxSubject.RemotePing, p => ResponseHelper.AckWithPayload(p, p.Payload.Skip(1).Take(2).Concat(new byte[] { SimulatedRssi, SimulatedRssi }).ToArray()));
+            AddRedboxRule(RedboxSubject.RemotePing, RemotePing);
             AddRedboxRule(RedboxSubject.GetSetting, p => ResponseHelper.AckWithPayload(p, RfSettingsPayload.FromValues(Address, _rfChannel, _panId, GroupId, _txPower).GetBytes()));
             AddRedboxRule(RedboxSubject.SetSetting, WriteRfSettings);
             AddRedboxRule(RedboxSubject.GetAdvRf, p => ResponseHelper.AckWithPayload(p, AdvancedRfSettingsPayload.FromValues(Address, _rfChannel, _panId, GroupId, _txPower, _coordinatorAlias, _ecyAddress).GetBytes()));
@@ -255,6 +276,18 @@ namespace ZalviRen.Redbox.Simulator
             AddRedboxRule(RedboxSubject.CloneGroupTable, CloneGroupTable);
             AddRedboxRule(RedboxSubject.RequestCloneStatus, RequestCloneStatus);
             AddRedboxRule(RedboxSubject.WakeupLowPowerDevices, WakeupLowPowerDevices);
+            AddRedboxRule(RedboxSubject.SetnEcydAddress, SetEdgeDeviceAddress);
+
+            // An edge device keeps the site, the group labels and the table of networked devices.
+            AddAirEcyRule(AirEcySubject.SetSiteId, p => { _siteId = p.Payload.GetBytes().Skip(1).ToArray(); return ResponseHelper.Ack(p); });
+            AddAirEcyRule(AirEcySubject.GetSiteId, p => AckWith(p, _siteId));
+            AddAirEcyRule(AirEcySubject.SetGroupLabel, SetGroupLabel);
+            AddAirEcyRule(AirEcySubject.GetGroupLabel, p => AckWith(p, _groupLabels.TryGetValue(new GroupId(p.Payload.GetBytes().Skip(1).Take(2).ToArray()), out var label) ? label : null));
+            AddRedboxRule(RedboxSubject.DirectNetworkAddDelete, AddOrDropNetworkedDevice);
+            AddRedboxRule(RedboxSubject.ReadNetworkGroupIds, ReadNetworkGroupIds);
+            AddRedboxRule(RedboxSubject.ReadNetworkDeviceAddresses, ReadNetworkDeviceAddresses);
+            AddRedboxRule(RedboxSubject.NetworkGroupDelete, p => { _networkTable.Remove(new GroupId(p.Payload.GetBytes().Skip(1).Take(2).ToArray())); return ResponseHelper.Ack(p); });
+            AddRedboxRule(RedboxSubject.RequestnEcydScanResults, EdgeDeviceDiscovery);
         }
 
         private void AddSensorNetRule(SensorNetSubject subject, Func<SensorNetPacket, byte[]> response)
@@ -265,6 +298,14 @@ namespace ZalviRen.Redbox.Simulator
         private void AddRedboxRule(RedboxSubject subject, Func<SensorNetPacket, byte[]> response)
         {
             _responseRules.AddRule(new ResponseRule(p => p.Subject == SensorNetSubject.RedboxPackets && p.Payload.Length > 0 && p.Payload[0] == (byte)subject, response));
+        }
+
+        /// <summary>
+        /// Only an edge device answers the air gateway commands.
+        /// </summary>
+        private void AddAirEcyRule(AirEcySubject subject, Func<SensorNetPacket, byte[]> response)
+        {
+            _responseRules.AddRule(new ResponseRule(p => IsEdgeDevice && p.Subject == SensorNetSubject.AirEcy && p.Payload.Length > 0 && p.Payload[0] == (byte)subject, response));
         }
 
         /// <summary>
@@ -446,6 +487,97 @@ namespace ZalviRen.Redbox.Simulator
                 results[1 + channel] = busyChannels.Contains((RfChannel)channel) ? SimulatedRssi : NoiseFloor;
             }
             return results;
+        }
+
+        /// <summary>
+        /// This device pings the requested address; it is heard when a device in range has that
+        /// address on this device's channel.
+        /// </summary>
+        private byte[] RemotePing(SensorNetPacket request)
+        {
+            var target = request.Payload.GetBytes().Skip(1).Take(2).ToArray();
+            var heard = DevicesInRange().Any(d => d != this && d.Address == new NetworkAddress(target) && d.Channel == Channel);
+            return heard ? ResponseHelper.AckWithPayload(request, target.Concat(new byte[] { SimulatedRssi, SimulatedRssi }).ToArray()) : ResponseHelper.Nack(request);
+        }
+
+        private byte[] SetEdgeDeviceAddress(SensorNetPacket request)
+        {
+            _ecyAddress = new NetworkAddress(request.Payload.GetBytes().Skip(1).Take(2).ToArray());
+            return ResponseHelper.Ack(request);
+        }
+
+        private byte[] SetGroupLabel(SensorNetPacket request)
+        {
+            var label = request.Payload.GetBytes().Skip(1).ToArray();
+            _groupLabels[new GroupId(label.Take(2).ToArray())] = label;
+            return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// The payload is the action (0 drop, 1 add), the device's address, its type and its group.
+        /// </summary>
+        private byte[] AddOrDropNetworkedDevice(SensorNetPacket request)
+        {
+            var payload = request.Payload.GetBytes().Skip(1).ToArray();
+            var address = new NetworkAddress(payload.Skip(1).Take(2).ToArray());
+            var groupId = new GroupId(payload.Skip(5).Take(2).ToArray());
+            if (payload[0] == 1)
+            {
+                if (!_networkTable.TryGetValue(groupId, out var addresses))
+                {
+                    _networkTable[groupId] = addresses = new SortedSet<NetworkAddress>();
+                }
+                addresses.Add(address);
+            }
+            else if (!_networkTable.TryGetValue(groupId, out var addresses) || !addresses.Remove(address))
+            {
+                return ResponseHelper.Nack(request);
+            }
+            return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// The networked groups after the given one, a page at a time; the last page ends with the
+        /// default group.
+        /// </summary>
+        private byte[] ReadNetworkGroupIds(SensorNetPacket request)
+        {
+            var reference = request.Payload.GetBytes().Skip(1).Take(2).ToArray();
+            var after = _networkTable.Keys.Where(g => g.CompareTo(new GroupId(reference)) > 0).ToList();
+            return ResponseHelper.AckWithPayload(request, reference.Concat(TablePage(after.Select(g => g.ToBytes()).ToList(), GroupId.Default.ToBytes())).ToArray());
+        }
+
+        /// <summary>
+        /// The networked devices of a group after the given address, a page at a time; the last
+        /// page ends with the default address.
+        /// </summary>
+        private byte[] ReadNetworkDeviceAddresses(SensorNetPacket request)
+        {
+            var payload = request.Payload.GetBytes().Skip(1).ToArray();
+            var reference = new NetworkAddress(payload.Skip(2).Take(2).ToArray());
+            var addresses = _networkTable.TryGetValue(new GroupId(payload.Take(2).ToArray()), out var networked) ? networked.Where(a => a.CompareTo(reference) > 0).ToList() : new List<NetworkAddress>();
+            return ResponseHelper.AckWithPayload(request, payload.Take(4).Concat(TablePage(addresses.Select(a => a.ToBytes()).ToList(), NetworkAddress.Default.ToBytes())).ToArray());
+        }
+
+        private static IEnumerable<byte> TablePage(List<byte[]> ids, byte[] endOfTable)
+        {
+            var page = ids.Take(NetworkTablePageSize).SelectMany(id => id);
+            return ids.Count > NetworkTablePageSize ? page : page.Concat(endOfTable);
+        }
+
+        /// <summary>
+        /// The edge devices heard on the requested channel: their address, their networked
+        /// devices and the signal strength both ways.
+        /// </summary>
+        private byte[] EdgeDeviceDiscovery(SensorNetPacket request)
+        {
+            var channel = (RfChannel)request.Payload[1];
+            var heard = DevicesInRange().Where(d => d != this && d.IsEdgeDevice && d.IsCommissioned && d.Channel == channel).ToList();
+            var records = heard.SelectMany(d => d.Address.ToBytes()
+                .Concat(((ushort)d._networkTable.Values.Sum(a => a.Count)).UInt16ToBytes())
+                .Concat(new byte[4])
+                .Concat(new[] { SimulatedRssi, SimulatedRssi }));
+            return ResponseHelper.AckWithPayload(request, new[] { (byte)channel, (byte)heard.Count }.Concat(records).ToArray());
         }
 
         private HashSet<RfChannel> SimulatedChannelsInUse()

@@ -33,8 +33,8 @@ namespace ZalviRen.Redbox.Simulator
         public delegate void OnDeviceWakeEventHandler(DeviceId deviceId);
 
         /// <summary>
-        /// Raised when the address, group or group master role changes, so the access point that
-        /// advertises this device rebuilds its scan response.
+        /// Raised when the address, group, channel or group master role changes, so the access
+        /// point that advertises this device rebuilds its scan response.
         /// </summary>
         public event OnAssociatedAccessPointUpdateEventHandler AssociatedAccessPointUpdated = (device) => { };
 
@@ -287,6 +287,7 @@ namespace ZalviRen.Redbox.Simulator
             AddRedboxRule(RedboxSubject.ReadNetworkGroupIds, ReadNetworkGroupIds);
             AddRedboxRule(RedboxSubject.ReadNetworkDeviceAddresses, ReadNetworkDeviceAddresses);
             AddRedboxRule(RedboxSubject.NetworkGroupDelete, p => { _networkTable.Remove(new GroupId(p.Payload.GetBytes().Skip(1).Take(2).ToArray())); return ResponseHelper.Ack(p); });
+            AddAirEcyRule(AirEcySubject.GroupDecommission, DecommissionNetworkedGroup);
             AddRedboxRule(RedboxSubject.RequestnEcydScanResults, EdgeDeviceDiscovery);
         }
 
@@ -456,7 +457,7 @@ namespace ZalviRen.Redbox.Simulator
                 _coordinatorAlias = settings.GroupCoordinatorAlias;
                 _ecyAddress = settings.EcyAddress;
             }
-            var changed = settings.NetworkAddress != Address || settings.GroupId != GroupId;
+            var changed = settings.NetworkAddress != Address || settings.GroupId != GroupId || settings.Channel != _rfChannel;
 
             Address = settings.NetworkAddress;
             GroupId = settings.GroupId;
@@ -503,6 +504,14 @@ namespace ZalviRen.Redbox.Simulator
         private byte[] SetEdgeDeviceAddress(SensorNetPacket request)
         {
             _ecyAddress = new NetworkAddress(request.Payload.GetBytes().Skip(1).Take(2).ToArray());
+            return ResponseHelper.Ack(request);
+        }
+
+        private byte[] DecommissionNetworkedGroup(SensorNetPacket request)
+        {
+            var groupId = new GroupId(request.Payload.GetBytes().Skip(1).Take(2).ToArray());
+            _networkTable.Remove(groupId);
+            _groupLabels.Remove(groupId);
             return ResponseHelper.Ack(request);
         }
 
@@ -587,9 +596,10 @@ namespace ZalviRen.Redbox.Simulator
 
         private byte[] SetRfChannel(SensorNetPacket request)
         {
-            if (request.Payload.Length > 1)
+            if (request.Payload.Length > 1 && (RfChannel)request.Payload[1] != _rfChannel)
             {
                 _rfChannel = (RfChannel)request.Payload[1];
+                AssociatedAccessPointUpdated(this);
             }
             return ResponseHelper.Ack(request);
         }

@@ -143,7 +143,7 @@ namespace ZalviRen.Redbox.Simulator
             GroupId groupId = new GroupId(groupIdStr);
 
             //Clone group table to each common device
-            foreach (KeyValuePair<DeviceId, RedboxDeviceSimulator> kvp in DevicesOnNetwork.Where(d => d.Value.GroupId == groupId))
+            foreach (KeyValuePair<DeviceId, RedboxDeviceSimulator> kvp in DevicesOnNetwork.Where(d => d.Value.GroupId == groupId).ToList())
             {
                 // Every matching device receives the same list instance, not a copy.
                 kvp.Value.GroupTableDeviceRows = groupTable;

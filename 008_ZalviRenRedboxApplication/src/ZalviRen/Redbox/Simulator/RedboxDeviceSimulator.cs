@@ -9,6 +9,7 @@ using ZalviRen.nLight.SensorNet.Packets.Metadata;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.nLight.SensorNet.Packets.AirEcy;
+using ZalviRen.nLight.SensorNet.Packets.Repeater;
 using ZalviRen.nLight.SensorNet.Capabilities;
 using ZalviRen.nLight.SensorNet.Redbox;
 using ZalviRen.nLight.SensorNet.Settings;
@@ -106,6 +107,7 @@ namespace ZalviRen.Redbox.Simulator
         private NetworkAddress _ecyAddress = NetworkAddress.Default;
         private List<byte[]> _groupTableDeviceRows = new List<byte[]>();
         private readonly DateTime _poweredOn = DateTime.UtcNow;
+        private bool _isRepeater;
         private byte[] _siteId;
         private readonly Dictionary<GroupId, byte[]> _groupLabels = new Dictionary<GroupId, byte[]>();
         private readonly SortedDictionary<GroupId, SortedSet<NetworkAddress>> _networkTable = new SortedDictionary<GroupId, SortedSet<NetworkAddress>>();
@@ -277,6 +279,8 @@ namespace ZalviRen.Redbox.Simulator
             AddRedboxRule(RedboxSubject.RequestCloneStatus, RequestCloneStatus);
             AddRedboxRule(RedboxSubject.WakeupLowPowerDevices, WakeupLowPowerDevices);
             AddRedboxRule(RedboxSubject.SetnEcydAddress, SetEdgeDeviceAddress);
+            AddRepeaterRule(RepeaterSubject.ClairitySetRepeater, SetRepeater);
+            AddRepeaterRule(RepeaterSubject.ClairityUnsetRepeater, p => { _isRepeater = false; return ResponseHelper.Ack(p); });
 
             // An edge device keeps the site, the group labels and the table of networked devices.
             AddAirEcyRule(AirEcySubject.SetSiteId, p => { _siteId = p.Payload.GetBytes().Skip(1).ToArray(); return ResponseHelper.Ack(p); });
@@ -299,6 +303,11 @@ namespace ZalviRen.Redbox.Simulator
         private void AddRedboxRule(RedboxSubject subject, Func<SensorNetPacket, byte[]> response)
         {
             _responseRules.AddRule(new ResponseRule(p => p.Subject == SensorNetSubject.RedboxPackets && p.Payload.Length > 0 && p.Payload[0] == (byte)subject, response));
+        }
+
+        private void AddRepeaterRule(RepeaterSubject subject, Func<SensorNetPacket, byte[]> response)
+        {
+            _responseRules.AddRule(new ResponseRule(p => p.Subject == SensorNetSubject.nEcydRepeaterCommand && p.Payload.Length > 0 && p.Payload[0] == (byte)subject, response));
         }
 
         /// <summary>
@@ -427,7 +436,22 @@ namespace ZalviRen.Redbox.Simulator
 
         private NetworkPingPayload.DeviceFlags NetworkPingFlags()
         {
-            return IsGroupMaster ? NetworkPingPayload.DeviceFlags.GmConnected : 0;
+            return (IsGroupMaster ? NetworkPingPayload.DeviceFlags.GmConnected : 0)
+                   | (_isRepeater ? NetworkPingPayload.DeviceFlags.IsRepeater : 0)
+                   | (_ecyAddress != NetworkAddress.Default ? NetworkPingPayload.DeviceFlags.AdapterConnected : 0);
+        }
+
+        /// <summary>
+        /// Only a device with the nLight AIR repeater capability becomes a repeater.
+        /// </summary>
+        private byte[] SetRepeater(SensorNetPacket request)
+        {
+            if (Capabilities?.HasValue(CapabilityType.PwmRepeater) != true)
+            {
+                return ResponseHelper.Nack(request);
+            }
+            _isRepeater = true;
+            return ResponseHelper.Ack(request);
         }
 
         /// <summary>

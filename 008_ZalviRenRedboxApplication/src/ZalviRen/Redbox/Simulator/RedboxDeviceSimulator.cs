@@ -10,6 +10,7 @@ using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.nLight.SensorNet.Packets.AirEcy;
 using ZalviRen.nLight.SensorNet.Packets.Repeater;
+using ZalviRen.nLight.SensorNet.Packets.IndoorPositioning;
 using ZalviRen.nLight.SensorNet.Capabilities;
 using ZalviRen.nLight.SensorNet.Redbox;
 using ZalviRen.nLight.SensorNet.Settings;
@@ -161,6 +162,13 @@ namespace ZalviRen.Redbox.Simulator
         public RfChannel Channel => _rfChannel;
 
         /// <summary>
+        /// Whether the device broadcasts its light code for indoor positioning, and the code.
+        /// </summary>
+        public bool IsIndoorPositioning { get; private set; }
+
+        public byte[] VlcCode { get; private set; }
+
+        /// <summary>
         /// The edge devices (air gateways) are the devices that sense motion, as the
         /// SimulatorManager tells them apart.
         /// </summary>
@@ -280,6 +288,8 @@ namespace ZalviRen.Redbox.Simulator
             AddRedboxRule(RedboxSubject.WakeupLowPowerDevices, WakeupLowPowerDevices);
             AddRedboxRule(RedboxSubject.SetnEcydAddress, SetEdgeDeviceAddress);
             AddRepeaterRule(RepeaterSubject.ClairitySetRepeater, SetRepeater);
+            AddIndoorPositioningRule(IndoorPositioningSubject.SetIpsMode, p => { IsIndoorPositioning = p.Payload.Length > 1 && p.Payload[1] == 1; return ResponseHelper.Ack(p); });
+            AddIndoorPositioningRule(IndoorPositioningSubject.SetVlcCode, p => { VlcCode = p.Payload.GetBytes().Skip(1).ToArray(); return ResponseHelper.Ack(p); });
             AddRepeaterRule(RepeaterSubject.ClairityUnsetRepeater, p => { _isRepeater = false; return ResponseHelper.Ack(p); });
 
             // An edge device keeps the site, the group labels and the table of networked devices.
@@ -303,6 +313,15 @@ namespace ZalviRen.Redbox.Simulator
         private void AddRedboxRule(RedboxSubject subject, Func<SensorNetPacket, byte[]> response)
         {
             _responseRules.AddRule(new ResponseRule(p => p.Subject == SensorNetSubject.RedboxPackets && p.Payload.Length > 0 && p.Payload[0] == (byte)subject, response));
+        }
+
+        /// <summary>
+        /// Only a device with the indoor positioning capability takes the positioning commands.
+        /// </summary>
+        private void AddIndoorPositioningRule(IndoorPositioningSubject subject, Func<SensorNetPacket, byte[]> response)
+        {
+            _responseRules.AddRule(new ResponseRule(p => p.Subject == SensorNetSubject.IndoorPositioningCommand && p.Payload.Length > 0 && p.Payload[0] == (byte)subject
+                                                          && Capabilities?.HasValue(CapabilityType.IpsClusters) == true, response));
         }
 
         private void AddRepeaterRule(RepeaterSubject subject, Func<SensorNetPacket, byte[]> response)

@@ -11,6 +11,7 @@ using ZalviRen.nLight.SensorNet.Packets.Settings;
 using ZalviRen.nLight.SensorNet.Packets.AirEcy;
 using ZalviRen.nLight.SensorNet.Packets.Repeater;
 using ZalviRen.nLight.SensorNet.Packets.IndoorPositioning;
+using ZalviRen.nLight.SensorNet.TriggerEffect;
 using ZalviRen.nLight.SensorNet.Capabilities;
 using ZalviRen.nLight.SensorNet.Redbox;
 using ZalviRen.nLight.SensorNet.Settings;
@@ -64,6 +65,11 @@ namespace ZalviRen.Redbox.Simulator
         private const byte NoiseFloor = unchecked((byte)-95);
 
         /// <summary>
+        /// Largest part of the trigger-effect table one read returns.
+        /// </summary>
+        private const int TriggerEffectChunkSize = 32;
+
+        /// <summary>
         /// Ids an edge device sends in one page of its network table.
         /// </summary>
         private const int NetworkTablePageSize = 8;
@@ -108,6 +114,8 @@ namespace ZalviRen.Redbox.Simulator
         private NetworkAddress _ecyAddress = NetworkAddress.Default;
         private List<byte[]> _groupTableDeviceRows = new List<byte[]>();
         private readonly DateTime _poweredOn = DateTime.UtcNow;
+        private readonly List<byte> _triggerEffects = new List<byte>();
+        private readonly Dictionary<byte, byte[]> _presetSceneTokens = new Dictionary<byte, byte[]>();
         private bool _isRepeater;
         private byte[] _siteId;
         private readonly Dictionary<GroupId, byte[]> _groupLabels = new Dictionary<GroupId, byte[]>();
@@ -287,6 +295,14 @@ namespace ZalviRen.Redbox.Simulator
             AddRedboxRule(RedboxSubject.RequestCloneStatus, RequestCloneStatus);
             AddRedboxRule(RedboxSubject.WakeupLowPowerDevices, WakeupLowPowerDevices);
             AddRedboxRule(RedboxSubject.SetnEcydAddress, SetEdgeDeviceAddress);
+            AddTriggerEffectRule(TriggerEffectSubject.ClearAllChunks, p => { _triggerEffects.Clear(); return ResponseHelper.Ack(p); });
+            AddTriggerEffectRule(TriggerEffectSubject.WriteChunk, WriteTriggerEffectChunk);
+            AddTriggerEffectRule(TriggerEffectSubject.ReadChunk, ReadTriggerEffectChunk);
+            AddTriggerEffectRule(TriggerEffectSubject.ReadCountAndCrc, p => ResponseHelper.AckWithPayload(p, ((ushort)_triggerEffects.Count).UInt16ToBytes()
+                .Concat(_triggerEffects.ToArray().CalcCrcCcitt(BitHelper.InitialCrcValue.CRC_SEED_0xFFFF)).ToArray()));
+            AddTriggerEffectRule(TriggerEffectSubject.WritePresetSceneToken, WritePresetSceneToken);
+            AddTriggerEffectRule(TriggerEffectSubject.ReadPresetSceneToken, p => ResponseHelper.AckWithPayload(p, PresetSceneTokenReply(p.Payload[1])));
+            AddTriggerEffectRule(TriggerEffectSubject.RestorePresetSceneTokens, p => { _presetSceneTokens.Clear(); return ResponseHelper.Ack(p); });
             AddRepeaterRule(RepeaterSubject.ClairitySetRepeater, SetRepeater);
             AddIndoorPositioningRule(IndoorPositioningSubject.SetIpsMode, p => { IsIndoorPositioning = p.Payload.Length > 1 && p.Payload[1] == 1; return ResponseHelper.Ack(p); });
             AddIndoorPositioningRule(IndoorPositioningSubject.SetVlcCode, p => { VlcCode = p.Payload.GetBytes().Skip(1).ToArray(); return ResponseHelper.Ack(p); });
@@ -322,6 +338,11 @@ namespace ZalviRen.Redbox.Simulator
         {
             _responseRules.AddRule(new ResponseRule(p => p.Subject == SensorNetSubject.IndoorPositioningCommand && p.Payload.Length > 0 && p.Payload[0] == (byte)subject
                                                           && Capabilities?.HasValue(CapabilityType.IpsClusters) == true, response));
+        }
+
+        private void AddTriggerEffectRule(TriggerEffectSubject subject, Func<SensorNetPacket, byte[]> response)
+        {
+            _responseRules.AddRule(new ResponseRule(p => p.Subject == SensorNetSubject.TriggerEffectCommand && p.Payload.Length > 0 && p.Payload[0] == (byte)subject, response));
         }
 
         private void AddRepeaterRule(RepeaterSubject subject, Func<SensorNetPacket, byte[]> response)
@@ -403,7 +424,8 @@ namespace ZalviRen.Redbox.Simulator
         }
 
         /// <summary>
-        /// The label and the settings return to the factory's. When the second payload byte asks
+        /// The label, the settings, the trigger effects and the preset scenes return to the
+        /// factory's. When the second payload byte asks
         /// for the RF settings too, the device leaves its group: the default address, no group, no
         /// coordinator and an empty group table.
         /// </summary>
@@ -414,6 +436,8 @@ namespace ZalviRen.Redbox.Simulator
             _masterSettings = _device.MasterSettingsPayload;
             _activeSettings = _device.DefaultSettingsPayload;
             _airLocalSettings = _device.AirLocalSettings?.ToList() ?? new List<WideBitmaskChannelPayload>();
+            _triggerEffects.Clear();
+            _presetSceneTokens.Clear();
 
             if (request.Payload.Length > 1 && request.Payload[1] == 1)
             {
@@ -542,6 +566,54 @@ namespace ZalviRen.Redbox.Simulator
             var target = request.Payload.GetBytes().Skip(1).Take(2).ToArray();
             var heard = DevicesInRange().Any(d => d != this && d.Address == new NetworkAddress(target) && d.Channel == Channel);
             return heard ? ResponseHelper.AckWithPayload(request, target.Concat(new byte[] { SimulatedRssi, SimulatedRssi }).ToArray()) : ResponseHelper.Nack(request);
+        }
+
+        /// <summary>
+        /// The chunk is a 2-byte address into the trigger-effect table and the bytes to place there.
+        /// </summary>
+        private byte[] WriteTriggerEffectChunk(SensorNetPacket request)
+        {
+            var chunk = request.Payload.GetBytes().Skip(1).ToArray();
+            var address = (chunk[0] << 8) | chunk[1];
+            if (_triggerEffects.Count < address + chunk.Length - 2)
+            {
+                _triggerEffects.AddRange(new byte[address + chunk.Length - 2 - _triggerEffects.Count]);
+            }
+            for (var i = 2; i < chunk.Length; i++)
+            {
+                _triggerEffects[address + i - 2] = chunk[i];
+            }
+            return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// Replies with the address and up to 32 bytes of the table from there.
+        /// </summary>
+        private byte[] ReadTriggerEffectChunk(SensorNetPacket request)
+        {
+            var address = request.Payload.GetBytes().Skip(1).Take(2).ToArray();
+            var data = _triggerEffects.Skip((address[0] << 8) | address[1]).Take(TriggerEffectChunkSize);
+            return ResponseHelper.AckWithPayload(request, address.Concat(data).ToArray());
+        }
+
+        /// <summary>
+        /// The reply echoes the preset's index.
+        /// </summary>
+        private byte[] WritePresetSceneToken(SensorNetPacket request)
+        {
+            var index = request.Payload[1];
+            _presetSceneTokens[index] = request.Payload.GetBytes().Skip(2).ToArray();
+            return ResponseHelper.AckWithPayload(request, new[] { index });
+        }
+
+        /// <summary>
+        /// The index then the token; a preset never written holds the factory token: full output,
+        /// saving from a wall pod allowed.
+        /// </summary>
+        private byte[] PresetSceneTokenReply(byte index)
+        {
+            var token = _presetSceneTokens.TryGetValue(index, out var written) ? written : PresetSceneToken.BasicTokenFromValues(index, PresetSceneToken.SetpointLimit, true).GetBytes();
+            return new[] { index }.Concat(token).ToArray();
         }
 
         private byte[] SetEdgeDeviceAddress(SensorNetPacket request)

@@ -1454,7 +1454,61 @@ namespace ZalviRen.nLight.SensorNet.Settings
                         SettingType.PhotoScale10,
                         SettingDataType.OptionSet,
                         "Photocell Calibration @10VDC",
-                        SettingFieldFlags.MasterSetting)
+                        SettingFieldFlags.MasterSetting),
+                    new SettingField(
+                        SettingEncoding.TrimVoltageHighEnd,
+                        SettingType.HighEndTrim,
+                        SettingDataType.UniformRange,
+                        "0-10V High End Trim",
+                        SettingFieldFlags.MasterSetting | SettingFieldFlags.DimmingCategory),
+                    new SettingField(
+                        SettingEncoding.TrimVoltageLowEnd,
+                        SettingType.LowEndTrim,
+                        SettingDataType.UniformRange,
+                        "0-10V Low End Trim",
+                        SettingFieldFlags.MasterSetting | SettingFieldFlags.DimmingCategory),
+                    new SettingField(
+                        SettingEncoding.TrimDigitalHighEnd,
+                        SettingType.HighEndTrim,
+                        SettingDataType.UniformRange,
+                        "Digital High End Trim",
+                        SettingFieldFlags.MasterSetting | SettingFieldFlags.DimmingCategory),
+                    new SettingField(
+                        SettingEncoding.TrimDigitalLowEnd,
+                        SettingType.LowEndTrim,
+                        SettingDataType.UniformRange,
+                        "Digital Low End Trim",
+                        SettingFieldFlags.MasterSetting | SettingFieldFlags.DimmingCategory),
+                    new SettingField(
+                        SettingEncoding.TrimPrecisionHighEnd,
+                        SettingType.HighEndTrim,
+                        SettingDataType.UniformRange,
+                        "Phase Cut High End Trim",
+                        SettingFieldFlags.MasterSetting | SettingFieldFlags.DimmingCategory),
+                    new SettingField(
+                        SettingEncoding.TrimPrecisionLowEnd,
+                        SettingType.LowEndTrim,
+                        SettingDataType.UniformRange,
+                        "Phase Cut Low End Trim",
+                        SettingFieldFlags.MasterSetting | SettingFieldFlags.DimmingCategory),
+                    new SettingField(
+                        SettingEncoding.TrimPrecisionHighEnd277,
+                        SettingType.HighEndTrim,
+                        SettingDataType.UniformRange,
+                        "Phase Cut High End Trim (277 V)",
+                        SettingFieldFlags.MasterSetting | SettingFieldFlags.DimmingCategory),
+                    new SettingField(
+                        SettingEncoding.TrimPrecisionLowEnd277,
+                        SettingType.LowEndTrim,
+                        SettingDataType.UniformRange,
+                        "Phase Cut Low End Trim (277 V)",
+                        SettingFieldFlags.MasterSetting | SettingFieldFlags.DimmingCategory),
+                    new SettingField(
+                        SettingEncoding.NecPhaseLoadType,
+                        SettingType.PhaseCutDimmingType,
+                        SettingDataType.OptionSet,
+                        "Phase Load Type",
+                        SettingFieldFlags.MasterSetting | SettingFieldFlags.DimmingCategory)
                 };
             // The returned collection holds exactly the entries listed above. An encoding that is
             // not listed has no field here, and callers must handle a missing key for such

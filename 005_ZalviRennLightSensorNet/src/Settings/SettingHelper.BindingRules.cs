@@ -195,7 +195,38 @@ namespace ZalviRen.nLight.SensorNet.Settings
                 },
             };
 
-            return new[] { outputs, buttons, graphic, bridges };
+            // nLight AIR fixtures and sensors: the pole blocks of the outputs family, with
+            // device-wide daylighting settings and device-wide trims.
+            var air = new SettingLayout
+            {
+                Schemes = new[] { AirScheme },
+                DeviceStandardLength = 4,
+                DeviceStandard = new[]
+                {
+                    Field(SettingEncoding.AutoSetPoint, 0, d => d["PHOTOCELL"] == 1),
+                    Field(SettingEncoding.SetPointBright_Original, 1, 0, 16, d => d["PHOTOCELL"] == 1),
+                    Field(SettingEncoding.MaxLightOutput, 3, d => d["PHOTOCELL"] == 1),
+                },
+                PoleStandardLength = outputs.PoleStandardLength,
+                PoleStandard = outputs.PoleStandard,
+                DeviceMasterLength = 11,
+                DeviceMaster = new[]
+                {
+                    Field(SettingEncoding.TrimVoltageHighEnd, 0, d => d["DIMMING"] == 1 && d["PCD"] == 0),
+                    Field(SettingEncoding.TrimVoltageLowEnd, 1, d => d["DIMMING"] == 1 && d["PCD"] == 0),
+                    Field(SettingEncoding.TrimDigitalHighEnd, 2, 0, 16, d => d["DIMMING"] == 1 && d["PCD"] == 0),
+                    Field(SettingEncoding.TrimDigitalLowEnd, 4, 0, 16, d => d["DIMMING"] == 1 && d["PCD"] == 0),
+                    Field(SettingEncoding.TrimPrecisionHighEnd, 2, 0, 16, d => d["PCD"] == 1),
+                    Field(SettingEncoding.TrimPrecisionLowEnd, 4, 0, 16, d => d["PCD"] == 1),
+                    Field(SettingEncoding.TrimPrecisionHighEnd277, 6, 0, 16, d => d["PCD"] == 1),
+                    Field(SettingEncoding.TrimPrecisionLowEnd277, 8, 0, 16, d => d["PCD"] == 1),
+                    Field(SettingEncoding.NecPhaseLoadType, 10, d => d["PCD"] == 1),
+                },
+                PoleMasterLength = outputs.PoleMasterLength,
+                PoleMaster = outputs.PoleMaster,
+            };
+
+            return new[] { outputs, buttons, graphic, bridges, air };
         }
 
         /// <summary>
@@ -229,14 +260,15 @@ namespace ZalviRen.nLight.SensorNet.Settings
         }
 
         /// <summary>
-        /// Device-wide fields belong to pole 1.
+        /// Device-wide fields belong to pole 0, as the app writes them (the trims) and as
+        /// SettingFieldWithPole names them.
         /// </summary>
         private static void AddDeviceBindings(SchemeMaskFormatRuleProcessor<SettingBindingWithPole> rules, SettingLayout family, LayoutField[] fields)
         {
             foreach (var field in fields)
             {
                 var feature = field.Feature;
-                rules.Add(new SettingBindingWithPole(field.Encoding, 1, SchemeMaskLength + field.Offset, field.StartBit, field.BitLength),
+                rules.Add(new SettingBindingWithPole(field.Encoding, 0, SchemeMaskLength + field.Offset, field.StartBit, field.BitLength),
                     d => family.Matches(d) && feature(d));
             }
         }

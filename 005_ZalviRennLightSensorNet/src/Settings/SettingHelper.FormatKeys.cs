@@ -12,6 +12,15 @@ namespace ZalviRen.nLight.SensorNet.Settings
         private const int MaxPoles = 8;
 
         /// <summary>
+        /// The scheme of the nLight AIR fixtures and sensors, and their format keys: a 0-10V
+        /// fixture, a phase-cut fixture and a two-pole occupancy and daylight sensor.
+        /// </summary>
+        private const int AirScheme = 0x1C;
+        private const int AirDimmingFixture = 0x1C01;
+        private const int AirPhaseCutFixture = 0x1C02;
+        private const int AirSensor = 0x1C03;
+
+        /// <summary>
         /// The settings version of every format key below.
         /// </summary>
         private const int LayoutSettingsVersion = 1;
@@ -34,6 +43,11 @@ namespace ZalviRen.nLight.SensorNet.Settings
             keys.Add(MakeLayoutKey(FormatKeyIds.EPPIM, 1, "RELAY", "OUTPUTS"));
             keys.Add(MakeLayoutKey(FormatKeyIds.EPS60, 1, "RELAY", "DIMMING", "OUTPUTS"));
             keys.Add(MakeLayoutKey(FormatKeyIds.Term, 1, "OUTPUTS"));
+
+            // nLight AIR fixtures and sensors
+            keys.Add(MakeLayoutKey(AirDimmingFixture, 1, "RELAY", "DIMMING", "OUTPUTS"));
+            keys.Add(MakeLayoutKey(AirPhaseCutFixture, 1, "RELAY", "DIMMING", "OUTPUTS", "PCD"));
+            keys.Add(MakeLayoutKey(AirSensor, 2, "PIR", "PHOTOCELL", "SENSOR", "RELAY", "OUTPUTS", "TWOPOLE"));
 
             // IO devices
             keys.Add(MakeLayoutKey(FormatKeyIds.StandardIO, 1, "IO", "SWBROADCASTER"));

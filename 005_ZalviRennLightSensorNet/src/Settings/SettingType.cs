@@ -296,7 +296,6 @@ namespace ZalviRen.nLight.SensorNet.Settings
         AE_ReceiveChannel_Enumerated = 391,
         AmbientBrightness = 392,
         AutoPowerAllPercent = 393,
-        AutoSetPointAdjust = 394,
         Broadcast = 395,
         BroadcastChannelByPole = 396,
         BroadcastOccupancyChannel = 397,
@@ -331,8 +330,6 @@ namespace ZalviRen.nLight.SensorNet.Settings
         LedSdxMode = 426,
         LightLevel = 321,
         LightLevelSetPointAutomatic = 427,
-        LightOutputSens_pct = 428,
-        LightSetPoint_fc = 429,
         LocalControlChannel = 430,
         LowEndTrimPct = 431,
         MaxOutput = 432,
@@ -421,5 +418,14 @@ namespace ZalviRen.nLight.SensorNet.Settings
         WS_SwitchTrackingChannel_Enumerated = 515,
         WS_TimerHoldTime_Seconds_x10 = 516,
         WS_TrackingDisable_Boolean = 517,
+
+        /// <summary>
+        /// Names the photocell adjustments of the Redbox program use for the daylighting settings
+        /// above: the auto set-point command, the bright set point in foot-candles and the light
+        /// output in percent.
+        /// </summary>
+        AutoSetPointAdjust = AutoSetPoint,
+        LightSetPoint_fc = SetPointBright,
+        LightOutputSens_pct = MaxLightOutput,
     }
 }

@@ -65,6 +65,11 @@ namespace ZalviRen.Redbox.Simulator
         private const byte NoiseFloor = unchecked((byte)-95);
 
         /// <summary>
+        /// Daylight, in foot-candles, that a photocell measures under its fixtures' full output.
+        /// </summary>
+        private const int FullOutputFootCandles = 50;
+
+        /// <summary>
         /// Largest part of the trigger-effect table one read returns.
         /// </summary>
         private const int TriggerEffectChunkSize = 32;
@@ -265,7 +270,7 @@ namespace ZalviRen.Redbox.Simulator
             AddSensorNetRule(SensorNetSubject.WriteDefaultSettings, p => WriteSettings(p, ref _defaultSettings, DataFieldNamespace.DefaultSettings));
             AddSensorNetRule(SensorNetSubject.WriteSettingsApplyNow, p => WriteSettings(p, ref _defaultSettings, DataFieldNamespace.DefaultSettings));
             AddSensorNetRule(SensorNetSubject.WriteMasterSettings, p => WriteSettings(p, ref _masterSettings, DataFieldNamespace.MasterSettings));
-            AddSensorNetRule(SensorNetSubject.WriteActiveSettings, p => WriteSettings(p, ref _activeSettings, DataFieldNamespace.DefaultSettings));
+            AddSensorNetRule(SensorNetSubject.WriteActiveSettings, WriteActiveSettings);
             AddSensorNetRule(SensorNetSubject.WriteNLightAirLocalSettings, WriteAirLocalSettings);
 
             // Redbox replies are ACKs that echo the Redbox subject and the extended subject before
@@ -463,6 +468,28 @@ namespace ZalviRen.Redbox.Simulator
         private static byte[] WriteSettings(SensorNetPacket request, ref SettingsPayload settings, DataFieldNamespace dataFieldNamespace)
         {
             settings = new SettingsPayload(dataFieldNamespace, request.Payload.GetBytes());
+            return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// An auto set-point command in the active settings runs the calibration at once: the set
+        /// point becomes the daylight the sensor measures, which its light output gives, and the
+        /// command clears.
+        /// </summary>
+        private byte[] WriteActiveSettings(SensorNetPacket request)
+        {
+            WriteSettings(request, ref _activeSettings, DataFieldNamespace.DefaultSettings);
+            var values = _activeSettings.GetValues();
+            if (!values.Any(v => v.Type == SettingType.AutoSetPointAdjust && v.GetValueInt32() == 1))
+            {
+                return ResponseHelper.Ack(request);
+            }
+
+            var lightOutput = values.FirstOrDefault(v => v.Type == SettingType.LightOutputSens_pct)?.GetValueInt32() ?? 100;
+            var measured = Math.Max(1, FullOutputFootCandles * lightOutput / 100);
+            var calibrated = values.Select(v => v.Type == SettingType.AutoSetPointAdjust ? new SimpleSettingValue(v.Encoding, v.PoleNumber, 0)
+                : v.Type == SettingType.LightSetPoint_fc ? new SimpleSettingValue(v.Encoding, v.PoleNumber, measured) : v).ToList();
+            _activeSettings = SettingsPayload.FromValues(_activeSettings.Namespace, _activeSettings.SettingFormatKey, calibrated);
             return ResponseHelper.Ack(request);
         }
 

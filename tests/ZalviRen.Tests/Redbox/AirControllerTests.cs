@@ -30,6 +30,8 @@ namespace ZalviRen.Tests.Redbox
             Assert.Equal(7, (int)airApiVersion["supportsIntragroupRepeating"]);
             Assert.Equal(7, (int)airApiVersion["v7"]);
             Assert.Equal(0, (int)constants["networkAddState"]["valid"]);
+            Assert.Equal(1, (int)constants["redTestType"]["duration"]);
+            Assert.Equal(0x20, (int)constants["redTestResult"]["lampFailure"]);
         }
 
         [Fact]

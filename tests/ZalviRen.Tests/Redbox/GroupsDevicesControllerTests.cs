@@ -23,33 +23,10 @@ namespace ZalviRen.Tests.Redbox
             _page.Dispose();
         }
 
-        /// <summary>
-        /// Signs in through the models as AppStartTests does, with the firmware channels that the
-        /// page's Session.LogIn sets and Sites.StartCommissioning reads; then chooses the first
-        /// simulated site as the page does (Sites.StartCommissioning), which builds its simulated
-        /// access points and devices. Returns the site id.
-        /// </summary>
-        private async Task<string> StartCommissioningTheSimulatedSite()
-        {
-            await App.ProcessAsync("hybrid:0");
-            var models = App.Models;
-            await models.nLightAirInitUserSessionAsync("simulated user");
-            await models.nLightAirStartUserSessionAsync();
-            models.SyncTimingConstants = await models.WebApi.GetSyncTimingParameters();
-            var firmwareFilter = await models.WebApi.GetFirmwareFilterOverride();
-            models.SitesChannel = firmwareFilter.SitesChannel;
-            models.DefaultChannel = firmwareFilter.Channel;
-
-            var siteId = models.Sites.First().CloudId;
-            await _page.Send("Sites", "StartCommissioning", new { siteKey = siteId });
-            await _page.WaitFor("site:commissioningStarted");
-            return siteId;
-        }
-
         [Fact]
         public async Task GroupsCreate_ReservesADifferentGroupIdForEachGroup_AndGetListsThem()
         {
-            var siteId = await StartCommissioningTheSimulatedSite();
+            var siteId = await _page.SignInAndStartCommissioning();
 
             await _page.Send("Groups", "Create", new { siteKey = siteId, name = "Hall", edgeDeviceId = (string)null });
             await _page.Send("Groups", "Create", new { siteKey = siteId, name = "Lobby", edgeDeviceId = (string)null });
@@ -58,6 +35,9 @@ namespace ZalviRen.Tests.Redbox
             Assert.Equal(new[] { "Hall", "Lobby" }, added.Select(g => (string)g["name"]).ToArray());
             Assert.All(added, g => Assert.Equal(siteId, (string)g["siteId"]));
             Assert.NotEqual((string)added[0]["address"], (string)added[1]["address"]);
+            // The banks hand out no address that a simulated group already has.
+            var simulatedAddresses = Configuration.Mocks.FakeGroups.Select(g => g.GroupId.ToString());
+            Assert.Empty(added.Select(g => (string)g["address"]).Intersect(simulatedAddresses));
 
             var earlierLists = _page.ValuesOf("groups:updated").Length;
             await _page.Send("Groups", "Get", new { siteKey = siteId });
@@ -70,7 +50,7 @@ namespace ZalviRen.Tests.Redbox
         [Fact]
         public async Task GroupsCacheAndDiscover_ReachesTheSimulatedGroupMaster_ThenSelectSendsTheGroupsDevices()
         {
-            var siteId = await StartCommissioningTheSimulatedSite();
+            var siteId = await _page.SignInAndStartCommissioning();
             var groupKey = App.Models.Groups.First(g => g.SiteCloudId == siteId).CloudId;
 
             // Discovery waits, without a time limit, until the group's master answers a scan;
@@ -96,10 +76,8 @@ namespace ZalviRen.Tests.Redbox
         [Fact]
         public async Task DevicesUpdateLabel_WritesTheLabelThroughTheGroupMaster_ThenSendsTheRenamedDevice()
         {
-            await StartCommissioningTheSimulatedSite();
-            // The simulated fixture whose capabilities give nLight AIR API version 2, the lowest
-            // that UpdateLabel renames.
-            var deviceKey = Configuration.Mocks.FakeDevices.First(d => d.Label == "Fixture 2").CloudId;
+            await _page.SignInAndStartCommissioning();
+            var deviceKey = Configuration.Mocks.FakeDevices.First(d => d.Label == "Sensor 1").CloudId;
 
             var earlierLists = _page.ValuesOf("devices:updated").Length;
             await _page.Send("Devices", "UpdateLabel", new { deviceKey, label = "Reception" });

@@ -76,6 +76,33 @@ namespace ZalviRen.Tests.Redbox
         }
 
         /// <summary>
+        /// Signs in through the models as Session.LogIn does once the user is authenticated (the
+        /// cloud parameters and the firmware channels it sets), then chooses the first simulated
+        /// site as the page does (Sites.StartCommissioning), which builds its simulated access
+        /// points and devices. Returns the site id.
+        /// </summary>
+        public async Task<string> SignInAndStartCommissioning()
+        {
+            await App.ProcessAsync("hybrid:0");
+            var models = App.Models;
+            await models.nLightAirInitUserSessionAsync("simulated user");
+            await models.nLightAirStartUserSessionAsync();
+            models.EdgeDeviceDiscoveryConstants = await models.WebApi.GetAutoChannelParameters();
+            models.MinimumRfChannelScanResultsSampleCount = await models.WebApi.GetMinimumRfChannelScanResultsSampleCount();
+            models.RssiThreshold = await models.WebApi.GetRssiThreshold();
+            models.SyncTimingConstants = await models.WebApi.GetSyncTimingParameters();
+            models.ReservedAddressStart = await models.WebApi.GetReservedAddressStart();
+            var firmwareFilter = await models.WebApi.GetFirmwareFilterOverride();
+            models.SitesChannel = firmwareFilter.SitesChannel;
+            models.DefaultChannel = firmwareFilter.Channel;
+
+            var siteId = models.Sites.First().CloudId;
+            await Send("Sites", "StartCommissioning", new { siteKey = siteId });
+            await WaitFor("site:commissioningStarted");
+            return siteId;
+        }
+
+        /// <summary>
         /// Waits, polling, until the route has been received, and returns its first value; fails the
         /// test when it has not come within the time.
         /// </summary>

@@ -87,5 +87,31 @@ namespace ZalviRen.Tests.RedboxAndroid
                 AlertDialog.Shown -= onShown;
             }
         }
+
+        [Fact]
+        public void ErrorsTheWebPageReports_AreTrackedAsErrors_AndItsDiagnosticsAreSavedInThePersonalFolder()
+        {
+            var activity = CreateActivity();
+            activity.PerformCreate(null);
+            Looper.MainLooper.WaitForIdle();
+            var webView = activity.FindViewById<WebView>(Resource.Id.webView1);
+            var marker = Guid.NewGuid().ToString("N");
+            var requests = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            requests.Enqueue("[[\"Application\",\"ReportError\",{\"errorMessage\":\"page error " + marker + "\",\"stackTrace\":\"at page\",\"extraData\":{}}]]");
+            requests.Enqueue("[[\"Application\",\"SaveDiagnosticsToFile\",{\"frontendMessages\":\"page log " + marker + "\"}]]");
+            webView.JavascriptHost = script => script.StartsWith("comm.flush(", StringComparison.Ordinal) && requests.TryDequeue(out var batch) ? batch : "[]";
+
+            Assert.True(webView.Navigate("hybrid:1"));
+            Assert.True(webView.Navigate("hybrid:2"));
+
+            var diagnostics = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), $"ApplicationDiagnosticsLog{DateTime.Now:yy-MM-dd}.txt");
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!(File.Exists(diagnostics) && File.ReadAllText(diagnostics).Contains("page log " + marker)))
+            {
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "the diagnostics were not saved");
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.Contains(activity.logQueue, line => line.Contains("page error " + marker) && line.Contains("AppCenter error report"));
+        }
     }
 }

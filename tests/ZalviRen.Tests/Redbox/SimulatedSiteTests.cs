@@ -1,0 +1,192 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZalviRen.nLight.SensorNet.Settings;
+using ZalviRen.Redbox.Application;
+using ZalviRen.Redbox.Application.Models.ApplicationTypes;
+using ZalviRen.Redbox.Application.Models.ViewModels;
+
+namespace ZalviRen.Tests.Redbox
+{
+    /// <summary>
+    /// nLight AIR jobs on the simulated site, driven as the page drives them through
+    /// App.ProcessAsync after sign-in and Sites.StartCommissioning; the simulated devices answer
+    /// from their own state, so each test asserts on what the program makes of those answers.
+    /// </summary>
+    [Collection("Redbox App")]
+    public class SimulatedSiteTests : IDisposable
+    {
+        private readonly RedboxPage _page = new RedboxPage();
+        private App App => _page.App;
+
+        public void Dispose()
+        {
+            _page.Dispose();
+        }
+
+        private static string SimulatedDevice(string label)
+        {
+            return Configuration.Mocks.FakeDevices.First(d => d.Label == label).CloudId;
+        }
+
+        private static string OpenOffice => Configuration.Mocks.FakeGroups.First(g => g.Name == "Open Office").CloudId;
+
+        /// <summary>
+        /// Starts a scan, as AccessPoints.Refresh does on the page, so the access points' scan
+        /// responses are at hand.
+        /// </summary>
+        private async Task<string> StartCommissioningAndScan()
+        {
+            var siteId = await _page.SignInAndStartCommissioning();
+            await _page.Send("AccessPoints", "Refresh", new { });
+            await _page.WaitFor("accessPoints");
+            await Task.Delay(1500);
+            return siteId;
+        }
+
+        private async Task<JToken> WaitForNext(string route, int earlier, int seconds = 30)
+        {
+            var clock = DateTime.UtcNow;
+            while (_page.ValuesOf(route).Length <= earlier)
+            {
+                Assert.True(DateTime.UtcNow - clock < TimeSpan.FromSeconds(seconds), $"no new \"{route}\" within {seconds} s");
+                await Task.Delay(100);
+            }
+            return _page.ValuesOf(route)[earlier];
+        }
+
+        [Fact]
+        public async Task GroupsAddDevice_CommissionsTheUnassignedDevice_WithItsAdvertisedMacAndANewAddress()
+        {
+            await StartCommissioningAndScan();
+            var unassigned = SimulatedDevice("Fixture 3");
+
+            await _page.Send("Groups", "AddDevice", new { accessPointId = unassigned, groupKey = OpenOffice, x = 3, y = 0 });
+
+            var lists = _page.ValuesOf("devices:updated").SelectMany(l => l);
+            var device = lists.Single(d => (string)d["label"] == "1A04_Open Office");
+            Assert.Equal(OpenOffice, (string)device["groupId"]);
+            Assert.EndsWith("1A04", (string)device["name"]);
+            Assert.Empty(_page.ValuesOf("alert"));
+        }
+
+        [Fact]
+        public async Task GroupsHealthCheckDevices_ReadsEveryLinePoweredDevice()
+        {
+            await _page.SignInAndStartCommissioning();
+
+            await _page.Send("Groups", "HealthCheckDevices", new { groupKey = OpenOffice });
+
+            await _page.WaitFor("groupDevices:healthCheckCompleted");
+            var progress = _page.ValuesOf("groupDevices:healthProgress").Select(p => p["reports"]["deviceProgression"]).ToArray();
+            Assert.Equal(new[] { 0, 33, 66, 100 }, progress.Where(p => (int)p["state"] == 1).Select(p => (int)p["progress"]).ToArray());
+            Assert.Equal((int)ProgressState.Succeeded, (int)progress.Last()["state"]);
+        }
+
+        [Fact]
+        public async Task AConnectionAfterBasicCommission_RunsAFreshKeyExchange_SoDiscoverReachesTheGroup()
+        {
+            await _page.SignInAndStartCommissioning();
+
+            await _page.Send("Groups", "BasicCommission", new { groupKey = OpenOffice, connectToGroupMonitor = true, intentForTryAnyDevice = "" });
+            await _page.Send("Groups", "Discover", new { groupKey = OpenOffice, connectToGroupMonitor = false, intentForTryAnyDevice = "" });
+
+            Assert.Equal(OpenOffice, (string)await _page.WaitFor("groups:discoverCompleted", 30));
+        }
+
+        [Fact]
+        public async Task SettingsAdjustVoltageTrim_ReachesTheFixture_AndIsReadBack()
+        {
+            await StartCommissioningAndScan();
+            var fixture = SimulatedDevice("Fixture 1");
+
+            await _page.Send("Settings", "AdjustVoltageTrim", new { deviceKeys = new[] { fixture }, lowEndVoltageTrim = 15, highEndVoltageTrim = 90 });
+
+            // Each trim is written into the master settings read back from the fixture, so the
+            // second write keeps the first.
+            var master = App.AppSimulatorManager.DeviceSimulators[new Guid(fixture)].ToDevice().MasterSettingsPayload.GetValues();
+            Assert.Equal(90, master.Single(v => v.Encoding == SettingEncoding.TrimVoltageHighEnd).GetValueInt32());
+            Assert.Equal(15, master.Single(v => v.Encoding == SettingEncoding.TrimVoltageLowEnd).GetValueInt32());
+        }
+
+        [Fact]
+        public async Task PhotocellsAdjust_ThenAutoAdjust_ReportTheSetPointTheSensorHolds()
+        {
+            await StartCommissioningAndScan();
+            var sensor = SimulatedDevice("Sensor 1");
+
+            await _page.Send("Photocells", "Adjust", new { groupKey = OpenOffice, deviceKeys = new[] { sensor }, newSetPoint = 40 });
+            var adjusted = (await _page.WaitFor("photocellAdjustments", 30))[sensor];
+            Assert.Equal(40, (int)adjusted["currentSetPoint"]);
+            Assert.Equal(100, (int)adjusted["outputLevel"]);
+
+            // The calibration sets the point to the daylight the sensor measures at full output.
+            await _page.Send("Photocells", "AutoAdjust", new { groupKey = OpenOffice, deviceKeys = new[] { sensor } });
+            var calibrated = (await WaitForNext("photocellAdjustments", 1, 40))[sensor];
+            Assert.Equal(50, (int)calibrated["currentSetPoint"]);
+        }
+
+        [Fact]
+        public async Task EdgeDevicesCommission_ThenGroupNetworkAddAndRemove_NetworkTheGroupThroughTheEdgeDevice()
+        {
+            var siteId = await StartCommissioningAndScan();
+
+            await _page.Send("EdgeDevices", "Commission", new { accessPointId = SimulatedDevice("Edge 1"), siteKey = siteId, selectedChannel = 1, deviceName = "Edge A" });
+            var edgeDevice = (await _page.WaitFor("edgeDevices:updated", 30)).Single();
+            Assert.Equal("Edge A", (string)edgeDevice["label"]);
+
+            await _page.Send("GroupNetwork", "Add", new { groupKey = OpenOffice, edgeDeviceKey = (string)edgeDevice["cloudId"] });
+            Assert.Equal(0, (int)(await _page.WaitFor("groupNetwork:addCompleted", 30))["status"]);
+            Assert.All(App.Models.Devices.ToList(), d => Assert.True(d.IsNetworked));
+
+            await _page.Send("GroupNetwork", "Remove", new { groupKey = OpenOffice });
+            Assert.Equal(0, (int)(await _page.WaitFor("groupNetwork:removeCompleted", 30))["status"]);
+        }
+
+        [Fact]
+        public async Task SitesRecoverGroupDevice_ResetsTheGroupThroughItsMaster()
+        {
+            await StartCommissioningAndScan();
+
+            await _page.Send("Sites", "RecoverGroupDevice", new { accessPointId = SimulatedDevice("Fixture 1") });
+
+            Assert.Equal("Decommission succeeded", (string)(await _page.WaitFor("alert", 40))["message"]);
+        }
+
+        [Fact]
+        public async Task GroupsSetRepeater_MakesTheFixtureARepeater_AsItsNetworkPingReports()
+        {
+            await _page.SignInAndStartCommissioning();
+            var fixture = SimulatedDevice("Fixture 2");
+            await _page.Send("Groups", "ConnectToActiveState", new { groupKey = OpenOffice });
+            await Task.Delay(5000);
+
+            await _page.Send("Groups", "SetRepeater", new { deviceKey = fixture });
+
+            var status = await _page.WaitFor("device:repeaterInfo");
+            Assert.Equal(fixture, (string)status["deviceId"]);
+            Assert.True((bool)status["isRepeater"]);
+            await _page.Send("Groups", "DisconnectFromActiveState", new { });
+        }
+
+        [Fact]
+        public async Task ClsDevicesUpdate_GivesTheLabelToTheOtherRecordsOfTheSameMac()
+        {
+            await _page.SignInAndStartCommissioning();
+            await _page.Send("Groups", "Select", new { groupKey = OpenOffice });
+            var stored = App.Models.Devices.ById(SimulatedDevice("Fixture 2"));
+            var twin = await App.Models.Devices.AddAsync(new Device
+            {
+                SiteCloudId = stored.SiteCloudId, GroupCloudId = stored.GroupCloudId, MacId = stored.MacId, Label = "old",
+                ModelNameAndDateCodePayload = stored.ModelNameAndDateCodePayload, CapabilitiesPayload = stored.CapabilitiesPayload,
+                DefaultSettingsPayload = stored.DefaultSettingsPayload, MasterSettingsPayload = stored.MasterSettingsPayload
+            });
+
+            await _page.Send("CLS.Devices", "Update", new { device = new { id = stored.CloudId, label = "Stairs", siteId = stored.SiteCloudId, groupId = stored.GroupCloudId, details = new { } } });
+
+            Assert.Equal("Stairs", App.Models.Devices.ById(twin.CloudId).Label);
+        }
+    }
+}

@@ -333,7 +333,7 @@ namespace ZalviRen.Redbox.Simulator
 
         private void AddRedboxRule(RedboxSubject subject, Func<SensorNetPacket, byte[]> response)
         {
-            _responseRules.AddRule(new ResponseRule(p => p.Subject == SensorNetSubject.RedboxPackets && p.Payload.Length > 0 && p.Payload[0] == (byte)subject, response));
+            AddExtendedRule(SensorNetSubject.RedboxPackets, (byte)subject, response);
         }
 
         /// <summary>
@@ -341,18 +341,17 @@ namespace ZalviRen.Redbox.Simulator
         /// </summary>
         private void AddIndoorPositioningRule(IndoorPositioningSubject subject, Func<SensorNetPacket, byte[]> response)
         {
-            _responseRules.AddRule(new ResponseRule(p => p.Subject == SensorNetSubject.IndoorPositioningCommand && p.Payload.Length > 0 && p.Payload[0] == (byte)subject
-                                                          && Capabilities?.HasValue(CapabilityType.IpsClusters) == true, response));
+            AddExtendedRule(SensorNetSubject.IndoorPositioningCommand, (byte)subject, response, () => Capabilities?.HasValue(CapabilityType.IpsClusters) == true);
         }
 
         private void AddTriggerEffectRule(TriggerEffectSubject subject, Func<SensorNetPacket, byte[]> response)
         {
-            _responseRules.AddRule(new ResponseRule(p => p.Subject == SensorNetSubject.TriggerEffectCommand && p.Payload.Length > 0 && p.Payload[0] == (byte)subject, response));
+            AddExtendedRule(SensorNetSubject.TriggerEffectCommand, (byte)subject, response);
         }
 
         private void AddRepeaterRule(RepeaterSubject subject, Func<SensorNetPacket, byte[]> response)
         {
-            _responseRules.AddRule(new ResponseRule(p => p.Subject == SensorNetSubject.nEcydRepeaterCommand && p.Payload.Length > 0 && p.Payload[0] == (byte)subject, response));
+            AddExtendedRule(SensorNetSubject.nEcydRepeaterCommand, (byte)subject, response);
         }
 
         /// <summary>
@@ -360,7 +359,16 @@ namespace ZalviRen.Redbox.Simulator
         /// </summary>
         private void AddAirEcyRule(AirEcySubject subject, Func<SensorNetPacket, byte[]> response)
         {
-            _responseRules.AddRule(new ResponseRule(p => IsEdgeDevice && p.Subject == SensorNetSubject.AirEcy && p.Payload.Length > 0 && p.Payload[0] == (byte)subject, response));
+            AddExtendedRule(SensorNetSubject.AirEcy, (byte)subject, response, () => IsEdgeDevice);
+        }
+
+        /// <summary>
+        /// A rule for the requests whose subject carries the extended subject as its first payload
+        /// byte, when the device takes them.
+        /// </summary>
+        private void AddExtendedRule(SensorNetSubject subject, byte extendedSubject, Func<SensorNetPacket, byte[]> response, Func<bool> takes = null)
+        {
+            _responseRules.AddRule(new ResponseRule(p => p.Subject == subject && p.Payload.Length > 0 && p.Payload[0] == extendedSubject && (takes == null || takes()), response));
         }
 
         /// <summary>

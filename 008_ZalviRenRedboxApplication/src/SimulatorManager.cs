@@ -68,6 +68,7 @@ namespace ZalviRen.Redbox.Application
                     deviceSimulator.DeviceAwoken +=
                         new RedboxDeviceSimulator.OnDeviceWakeEventHandler(this.WakeUpDevice);
 
+                    deviceSimulator.DevicesInRange = () => DeviceSimulators.Values;
                     DeviceSimulators.Add(key, deviceSimulator);
                     var apSimulator = new RedboxAccessPointSimulator(AppBleAdapter, modelGroup.GroupId, device);
                     apSimulator.AddDevice(DeviceId.RedboxConnectedId, deviceSimulator);
@@ -97,6 +98,7 @@ namespace ZalviRen.Redbox.Application
                         .UpdateAssociatedAccessPoint);
                 deviceSimulator.DeviceAwoken += new RedboxDeviceSimulator.OnDeviceWakeEventHandler(this.WakeUpDevice);
 
+                deviceSimulator.DevicesInRange = () => DeviceSimulators.Values;
                 DeviceSimulators.Add(key, deviceSimulator);
 
                 // Unlike the grouped loop, the init handler is attached before Init(), so an event
@@ -214,6 +216,13 @@ namespace ZalviRen.Redbox.Application
                                 apToEdit.AddDevice(DeviceId.AirGatewayAlias, egdeDeviceSimulator);
                             }
                         }
+
+                        // Every other edge device on the device's channel is in radio reach too.
+                        foreach (var edgeDevice in workingAPs.Where(e => e.Channel == device.Channel
+                                     && !apToEdit.DevicesOnNetwork.ContainsKey(e.Address.ToDeviceId())))
+                        {
+                            apToEdit.AddDevice(edgeDevice.Address.ToDeviceId(), edgeDevice);
+                        }
                     }
                 }
             }
@@ -221,7 +230,7 @@ namespace ZalviRen.Redbox.Application
 
         /// <summary>
         /// Swaps the changed device into the access point keyed by its cloud id; devices without an
-        /// access point are ignored.
+        /// access point are ignored. Then every access point's visible devices are rebuilt.
         /// </summary>
         void UpdateAssociatedAccessPoint(RedboxDeviceSimulator device)
         {
@@ -232,6 +241,9 @@ namespace ZalviRen.Redbox.Application
             {
                 associatedAccessPointSimulator.ReplaceDevice(device, device.IsGroupMaster);
             }
+
+            // The device may have joined or left a group, which changes who can reach it.
+            UpdateAccessPointDeviceList();
         }
 
         /// <summary>

@@ -300,7 +300,6 @@ namespace ZalviRen.nLight.SensorNet.Settings
         /// </summary>
         AmbientBrightness = HighEndTrim,
         AutoPowerAllPercent = 393,
-        AutoSetPointAdjust = 394,
         Broadcast = 395,
         BroadcastChannelByPole = 396,
         BroadcastOccupancyChannel = 397,
@@ -341,8 +340,6 @@ namespace ZalviRen.nLight.SensorNet.Settings
         LedSdxMode = 426,
         LightLevel = 321,
         LightLevelSetPointAutomatic = 427,
-        LightOutputSens_pct = 428,
-        LightSetPoint_fc = 429,
         LocalControlChannel = 430,
         /// <summary>
         /// The name the NCONFIG trim levels and behaviors give the low end trim.
@@ -441,5 +438,14 @@ namespace ZalviRen.nLight.SensorNet.Settings
         WS_SwitchTrackingChannel_Enumerated = 515,
         WS_TimerHoldTime_Seconds_x10 = 516,
         WS_TrackingDisable_Boolean = 517,
+
+        /// <summary>
+        /// Names the photocell adjustments of the Redbox program use for the daylighting settings
+        /// above: the auto set-point command, the bright set point in foot-candles and the light
+        /// output in percent.
+        /// </summary>
+        AutoSetPointAdjust = AutoSetPoint,
+        LightSetPoint_fc = SetPointBright,
+        LightOutputSens_pct = MaxLightOutput,
     }
 }

@@ -35,6 +35,9 @@ namespace ZalviRen.Tests.Redbox
             Assert.Equal(new[] { "Hall", "Lobby" }, added.Select(g => (string)g["name"]).ToArray());
             Assert.All(added, g => Assert.Equal(siteId, (string)g["siteId"]));
             Assert.NotEqual((string)added[0]["address"], (string)added[1]["address"]);
+            // The banks hand out no address that a simulated group already has.
+            var simulatedAddresses = Configuration.Mocks.FakeGroups.Select(g => g.GroupId.ToString());
+            Assert.Empty(added.Select(g => (string)g["address"]).Intersect(simulatedAddresses));
 
             var earlierLists = _page.ValuesOf("groups:updated").Length;
             await _page.Send("Groups", "Get", new { siteKey = siteId });
@@ -74,9 +77,7 @@ namespace ZalviRen.Tests.Redbox
         public async Task DevicesUpdateLabel_WritesTheLabelThroughTheGroupMaster_ThenSendsTheRenamedDevice()
         {
             await _page.SignInAndStartCommissioning();
-            // The simulated fixture whose capabilities give nLight AIR API version 2, the lowest
-            // that UpdateLabel renames.
-            var deviceKey = Configuration.Mocks.FakeDevices.First(d => d.Label == "Fixture 2").CloudId;
+            var deviceKey = Configuration.Mocks.FakeDevices.First(d => d.Label == "Sensor 1").CloudId;
 
             var earlierLists = _page.ValuesOf("devices:updated").Length;
             await _page.Send("Devices", "UpdateLabel", new { deviceKey, label = "Reception" });

@@ -53,7 +53,7 @@ namespace ZalviRen.Redbox.Simulator
             _adapter = adapter;
             DeviceCloudId = device.CloudId;
             SiteCloudId = device.SiteCloudId;
-            ScanManager = new RedboxScanResponseSimulator(new Guid(device.CloudId), groupId, device.NetworkAddress, device.Capabilities, device.ScanResponseFlags, device.Label);
+            ScanManager = new RedboxScanResponseSimulator(new Guid(device.CloudId), groupId, device.NetworkAddress, device.Capabilities, device.ScanResponseFlags, AdvertisedName(device));
             _adapter.AddScanningDevice(ScanManager);
             ScanManager.GenerateDevice();
             DevicesOnNetwork = new Dictionary<DeviceId, RedboxDeviceSimulator>();
@@ -92,8 +92,9 @@ namespace ZalviRen.Redbox.Simulator
         }
 
         /// <summary>
-        /// The scan entry is rebuilt from the given device's identity but keeps this access point's
-        /// capabilities and flags, with only the GroupMaster bit set or cleared.
+        /// The scan entry advertises the given device's group and address but keeps this access
+        /// point's capabilities and flags, with only the GroupMaster bit set or cleared. It stays
+        /// the same peripheral, so later connections reach the same request handlers.
         /// </summary>
         public void ReplaceDevice(RedboxDeviceSimulator sim, bool isGroupMaster = false)
         {
@@ -101,7 +102,6 @@ namespace ZalviRen.Redbox.Simulator
             this.RemoveDeviceScan();
             Device device = sim.ToDevice();
 
-            RedboxDeviceCapabilities caps = this.ScanManager.Capabilities;
             var flags = this.ScanManager.Flags;
             if (isGroupMaster)
             {
@@ -111,8 +111,21 @@ namespace ZalviRen.Redbox.Simulator
             {
                 flags = flags & ~RedboxDeviceFlags.GroupMaster;
             }
-            ScanManager = new RedboxScanResponseSimulator(new Guid(device.CloudId), sim.GroupId, device.NetworkAddress, caps, flags, device.Label);
+            ScanManager.GroupId = sim.GroupId;
+            ScanManager.Address = device.NetworkAddress;
+            ScanManager.Flags = flags;
+            ScanManager.RegenerateScanResponse();
             _adapter.AddScanningDevice(ScanManager);
+        }
+
+        /// <summary>
+        /// A device advertises its model name and its MAC id, e.g. "rPP20 D 1A:04"; the app reads
+        /// the MAC id of the legacy scan formats from the end of the name.
+        /// </summary>
+        private static string AdvertisedName(Device device)
+        {
+            var macId = device.MacId ?? string.Empty;
+            return macId.Length == 4 ? $"{device.ModelName} {macId.Substring(0, 2)}:{macId.Substring(2)}" : device.ModelName;
         }
 
         public void RemoveDeviceScan()
@@ -131,7 +144,7 @@ namespace ZalviRen.Redbox.Simulator
             GroupId groupId = new GroupId(groupIdStr);
 
             //Clone group table to each common device
-            foreach (KeyValuePair<DeviceId, RedboxDeviceSimulator> kvp in DevicesOnNetwork.Where(d => d.Value.GroupId == groupId))
+            foreach (KeyValuePair<DeviceId, RedboxDeviceSimulator> kvp in DevicesOnNetwork.Where(d => d.Value.GroupId == groupId).ToList())
             {
                 // Every matching device receives the same list instance, not a copy.
                 kvp.Value.GroupTableDeviceRows = groupTable;
@@ -294,10 +307,11 @@ namespace ZalviRen.Redbox.Simulator
         {
             // Requests for devices not on this network, or that yield an empty response, get no
             // reply.
-            if (!DevicesOnNetwork.ContainsKey(request.DestinationID)) { return; }
+            var device = FindDestination(request.DestinationID);
+            if (device == null) { return; }
 
-            byte[] response = DevicesOnNetwork[request.DestinationID].BuildResponseTo(request);
-            _fileReceiver = DevicesOnNetwork[request.DestinationID];
+            byte[] response = device.BuildResponseTo(request);
+            _fileReceiver = device;
             if (response.Length == 0) { return; }
             SendResponse(response, true);
             var fileTransferRequest = _fileReceiver.TakeFileTransferRequest();
@@ -307,6 +321,29 @@ namespace ZalviRen.Redbox.Simulator
             }
         }
 
+
+        /// <summary>
+        /// A request for the air gateway goes to the edge device mapped for the group; otherwise
+        /// the connected device answers it when it is an edge device itself, and passes it on to
+        /// the edge device it reports to when that one is in reach.
+        /// </summary>
+        private RedboxDeviceSimulator FindDestination(DeviceId id)
+        {
+            if (DevicesOnNetwork.TryGetValue(id, out var device))
+            {
+                return device;
+            }
+            if (id != DeviceId.AirGatewayAlias || !DevicesOnNetwork.TryGetValue(DeviceId.RedboxConnectedId, out var connected))
+            {
+                return null;
+            }
+            if (connected.IsEdgeDevice)
+            {
+                return connected;
+            }
+            DevicesOnNetwork.TryGetValue(connected.EdgeDeviceAddress.ToDeviceId(), out device);
+            return device;
+        }
 
         public void SendResponse(byte[] data, bool encode = true)
         {

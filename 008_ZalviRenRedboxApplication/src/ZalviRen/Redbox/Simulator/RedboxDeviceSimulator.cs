@@ -9,9 +9,16 @@ using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.nLight.SensorNet.Packets.Metadata;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
+using ZalviRen.nLight.SensorNet.Packets.AirEcy;
+using ZalviRen.nLight.SensorNet.Packets.Repeater;
+using ZalviRen.nLight.SensorNet.Packets.IndoorPositioning;
+using ZalviRen.nLight.SensorNet.TriggerEffect;
+using ZalviRen.nLight.SensorNet.Capabilities;
 using ZalviRen.nLight.SensorNet.Redbox;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.nLight.SensorNet.Status;
+using ZalviRen.nLight.SensorNet.KeyValueHealth;
+using ZalviRen.Utils.Bits;
 using ZalviRen.Redbox.Application;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Utils.XModem;
@@ -31,8 +38,8 @@ namespace ZalviRen.Redbox.Simulator
         public delegate void OnDeviceWakeEventHandler(DeviceId deviceId);
 
         /// <summary>
-        /// Raised when the address, group or group master role changes, so the access point that
-        /// advertises this device rebuilds its scan response.
+        /// Raised when the address, group, channel or group master role changes, so the access
+        /// point that advertises this device rebuilds its scan response.
         /// </summary>
         public event OnAssociatedAccessPointUpdateEventHandler AssociatedAccessPointUpdated = (device) => { };
 
@@ -55,6 +62,31 @@ namespace ZalviRen.Redbox.Simulator
         private const byte SimulatedRssi = unchecked((byte)-45);
 
         /// <summary>
+        /// Signal strength, in dBm, of a channel on which nothing transmits.
+        /// </summary>
+        private const byte NoiseFloor = unchecked((byte)-95);
+
+        /// <summary>
+        /// Daylight, in foot-candles, that a photocell measures under its fixtures' full output.
+        /// </summary>
+        private const int FullOutputFootCandles = 50;
+
+        /// <summary>
+        /// Largest part of the trigger-effect table one read returns.
+        /// </summary>
+        private const int TriggerEffectChunkSize = 32;
+
+        /// <summary>
+        /// Ids an edge device sends in one page of its network table.
+        /// </summary>
+        private const int NetworkTablePageSize = 8;
+
+        /// <summary>
+        /// Samples a simulated channel scan takes.
+        /// </summary>
+        private const ushort ScanSampleCount = 100;
+
+        /// <summary>
         /// Largest request size the simulated device reports for GetMtuSize.
         /// </summary>
         private const ushort SimulatedMtuSize = 244;
@@ -63,6 +95,11 @@ namespace ZalviRen.Redbox.Simulator
         /// Format version byte that starts a status reply.
         /// </summary>
         private const byte StatusFormatVersion = 1;
+
+        /// <summary>
+        /// Format version byte that starts a health segment.
+        /// </summary>
+        private const byte HealthFormatVersion = 2;
 
         /// <summary>
         /// The value GetOption reports when networking is allowed.
@@ -80,7 +117,19 @@ namespace ZalviRen.Redbox.Simulator
         private RfChannel _rfChannel;
         private PanId _panId = new PanId("0000");
         private sbyte _txPower;
+        private NetworkAddress _coordinatorAlias = NetworkAddress.Default;
+        private NetworkAddress _ecyAddress = NetworkAddress.Default;
         private List<byte[]> _groupTableDeviceRows = new List<byte[]>();
+        private readonly DateTime _poweredOn = DateTime.UtcNow;
+        private readonly List<byte> _triggerEffects = new List<byte>();
+        private readonly Dictionary<byte, byte[]> _presetSceneTokens = new Dictionary<byte, byte[]>();
+        private bool _isRepeater;
+        private byte[] _siteId;
+        private readonly Dictionary<GroupId, byte[]> _groupLabels = new Dictionary<GroupId, byte[]>();
+        private readonly SortedDictionary<GroupId, SortedSet<NetworkAddress>> _networkTable = new SortedDictionary<GroupId, SortedSet<NetworkAddress>>();
+        private LegacyGroupTableHeader _legacyHeader;
+        private List<GroupTableDeviceRow> _legacyRowsWritten = new List<GroupTableDeviceRow>();
+        private readonly Dictionary<NetworkAddress, byte[]> _legacyTrackingChannels = new Dictionary<NetworkAddress, byte[]>();
         #endregion
 
         #region Construction
@@ -124,6 +173,31 @@ namespace ZalviRen.Redbox.Simulator
         public bool IsCommissioned { get; private set; }
 
         public bool IsGroupMaster { get; private set; }
+
+        public RfChannel Channel => _rfChannel;
+
+        /// <summary>
+        /// Whether the device broadcasts its light code for indoor positioning, and the code.
+        /// </summary>
+        public bool IsIndoorPositioning { get; private set; }
+
+        public byte[] VlcCode { get; private set; }
+
+        /// <summary>
+        /// The edge devices (air gateways) are the devices that sense motion, as the
+        /// SimulatorManager tells them apart.
+        /// </summary>
+        public bool IsEdgeDevice => Capabilities?.HasValue(CapabilityType.SensedMotion) == true;
+
+        /// <summary>
+        /// The edge device this device reports to, set by the app (SetnEcydAddress).
+        /// </summary>
+        public NetworkAddress EdgeDeviceAddress => _ecyAddress;
+
+        /// <summary>
+        /// The simulated devices in radio range of this one; the SimulatorManager sets it.
+        /// </summary>
+        public Func<IEnumerable<RedboxDeviceSimulator>> DevicesInRange { get; set; } = Enumerable.Empty<RedboxDeviceSimulator>;
 
         /// <summary>
         /// The group table as the device stores it: 4-byte rows, header first and terminal row
@@ -191,11 +265,14 @@ namespace ZalviRen.Redbox.Simulator
             // The extended ping is answered with status 0 from the first hop, with no daughters.
             AddSensorNetRule(SensorNetSubject.PingExtended, p => ResponseHelper.AckWithPayload(p, new byte[] { 0, 1, 0, (byte)NetworkPingFlags() }));
 
+            AddSensorNetRule(SensorNetSubject.ReadVersionsAndHealthMessages, ReadHealthSegment);
+
+            AddSensorNetRule(SensorNetSubject.RestoreFactoryDefaults, RestoreFactoryDefaults);
             AddSensorNetRule(SensorNetSubject.WriteLabel, WriteLabel);
             AddSensorNetRule(SensorNetSubject.WriteDefaultSettings, p => WriteSettings(p, ref _defaultSettings, DataFieldNamespace.DefaultSettings));
             AddSensorNetRule(SensorNetSubject.WriteSettingsApplyNow, p => WriteSettings(p, ref _defaultSettings, DataFieldNamespace.DefaultSettings));
             AddSensorNetRule(SensorNetSubject.WriteMasterSettings, p => WriteSettings(p, ref _masterSettings, DataFieldNamespace.MasterSettings));
-            AddSensorNetRule(SensorNetSubject.WriteActiveSettings, p => WriteSettings(p, ref _activeSettings, DataFieldNamespace.DefaultSettings));
+            AddSensorNetRule(SensorNetSubject.WriteActiveSettings, WriteActiveSettings);
             AddSensorNetRule(SensorNetSubject.WriteNLightAirLocalSettings, WriteAirLocalSettings);
 
             // Redbox replies are ACKs that echo the Redbox subject and the extended subject before
@@ -207,20 +284,50 @@ namespace ZalviRen.Redbox.Simulator
             AddRedboxRule(RedboxSubject.GetOption, p => ResponseHelper.AckWithPayload(p, new byte[] { NetworkingEnabled }));
             AddRedboxRule(RedboxSubject.ReadBleMacAddress, p => ResponseHelper.AckWithPayload(p, BleMacAddress()));
             AddRedboxRule(RedboxSubject.Ping, p => ResponseHelper.AckWithPayload(p, new byte[] { SimulatedRssi, SimulatedRssi }));
-            AddRedboxRule(RedboxSubject.RemotePing, p => ResponseHelper.AckWithPayload(p, p.Payload.Skip(1).Take(2).Concat(new byte[] { SimulatedRssi, SimulatedRssi }).ToArray()));
+            AddRedboxRule(RedboxSubject.RemotePing, RemotePing);
             AddRedboxRule(RedboxSubject.GetSetting, p => ResponseHelper.AckWithPayload(p, RfSettingsPayload.FromValues(Address, _rfChannel, _panId, GroupId, _txPower).GetBytes()));
             AddRedboxRule(RedboxSubject.SetSetting, WriteRfSettings);
+            AddRedboxRule(RedboxSubject.GetAdvRf, p => ResponseHelper.AckWithPayload(p, AdvancedRfSettingsPayload.FromValues(Address, _rfChannel, _panId, GroupId, _txPower, _coordinatorAlias, _ecyAddress).GetBytes()));
+            AddRedboxRule(RedboxSubject.SetAdvRf, WriteRfSettings);
+            AddRedboxRule(RedboxSubject.RequestChannelScanResults, p => ResponseHelper.AckWithPayload(p, ChannelScanResults()));
             AddRedboxRule(RedboxSubject.SetRfChannel, SetRfChannel);
             AddRedboxRule(RedboxSubject.ChannelDiscovery, p => ResponseHelper.AckWithPayload(p, new byte[] { (byte)_rfChannel }));
             AddRedboxRule(RedboxSubject.ClearTable, ClearGroupTable);
             AddRedboxRule(RedboxSubject.WriteGroupTableChunk, WriteGroupTableChunk);
             AddRedboxRule(RedboxSubject.ReadGroupTableChunk, ReadGroupTableChunk);
+            AddRedboxRule(RedboxSubject.ReadRow, ReadLegacyGroupTableRow);
+            AddRedboxRule(RedboxSubject.WriteRow, WriteLegacyGroupTableRow);
             AddRedboxRule(RedboxSubject.CheckIntegrity, CheckGroupTableIntegrity);
             AddRedboxRule(RedboxSubject.CloneGroupTable, CloneGroupTable);
             AddRedboxRule(RedboxSubject.RequestCloneStatus, RequestCloneStatus);
             AddRedboxRule(RedboxSubject.WakeupLowPowerDevices, WakeupLowPowerDevices);
             AddRedboxRule(RedboxSubject.InitiateFileUpload, InitiateFileUpload);
             AddRedboxRule(RedboxSubject.DeployFile, DeployFile);
+            AddRedboxRule(RedboxSubject.SetnEcydAddress, SetEdgeDeviceAddress);
+            AddTriggerEffectRule(TriggerEffectSubject.ClearAllChunks, p => { _triggerEffects.Clear(); return ResponseHelper.Ack(p); });
+            AddTriggerEffectRule(TriggerEffectSubject.WriteChunk, WriteTriggerEffectChunk);
+            AddTriggerEffectRule(TriggerEffectSubject.ReadChunk, ReadTriggerEffectChunk);
+            AddTriggerEffectRule(TriggerEffectSubject.ReadCountAndCrc, p => ResponseHelper.AckWithPayload(p, ((ushort)_triggerEffects.Count).UInt16ToBytes()
+                .Concat(_triggerEffects.ToArray().CalcCrcCcitt(BitHelper.InitialCrcValue.CRC_SEED_0xFFFF)).ToArray()));
+            AddTriggerEffectRule(TriggerEffectSubject.WritePresetSceneToken, WritePresetSceneToken);
+            AddTriggerEffectRule(TriggerEffectSubject.ReadPresetSceneToken, p => ResponseHelper.AckWithPayload(p, PresetSceneTokenReply(p.Payload[1])));
+            AddTriggerEffectRule(TriggerEffectSubject.RestorePresetSceneTokens, p => { _presetSceneTokens.Clear(); return ResponseHelper.Ack(p); });
+            AddRepeaterRule(RepeaterSubject.ClairitySetRepeater, SetRepeater);
+            AddIndoorPositioningRule(IndoorPositioningSubject.SetIpsMode, p => { IsIndoorPositioning = p.Payload.Length > 1 && p.Payload[1] == 1; return ResponseHelper.Ack(p); });
+            AddIndoorPositioningRule(IndoorPositioningSubject.SetVlcCode, p => { VlcCode = p.Payload.GetBytes().Skip(1).ToArray(); return ResponseHelper.Ack(p); });
+            AddRepeaterRule(RepeaterSubject.ClairityUnsetRepeater, p => { _isRepeater = false; return ResponseHelper.Ack(p); });
+
+            // An edge device keeps the site, the group labels and the table of networked devices.
+            AddAirEcyRule(AirEcySubject.SetSiteId, p => { _siteId = p.Payload.GetBytes().Skip(1).ToArray(); return ResponseHelper.Ack(p); });
+            AddAirEcyRule(AirEcySubject.GetSiteId, p => AckWith(p, _siteId));
+            AddAirEcyRule(AirEcySubject.SetGroupLabel, SetGroupLabel);
+            AddAirEcyRule(AirEcySubject.GetGroupLabel, p => AckWith(p, _groupLabels.TryGetValue(new GroupId(p.Payload.GetBytes().Skip(1).Take(2).ToArray()), out var label) ? label : null));
+            AddRedboxRule(RedboxSubject.DirectNetworkAddDelete, AddOrDropNetworkedDevice);
+            AddRedboxRule(RedboxSubject.ReadNetworkGroupIds, ReadNetworkGroupIds);
+            AddRedboxRule(RedboxSubject.ReadNetworkDeviceAddresses, ReadNetworkDeviceAddresses);
+            AddRedboxRule(RedboxSubject.NetworkGroupDelete, p => { _networkTable.Remove(new GroupId(p.Payload.GetBytes().Skip(1).Take(2).ToArray())); return ResponseHelper.Ack(p); });
+            AddAirEcyRule(AirEcySubject.GroupDecommission, DecommissionNetworkedGroup);
+            AddRedboxRule(RedboxSubject.RequestnEcydScanResults, EdgeDeviceDiscovery);
         }
 
         private void AddSensorNetRule(SensorNetSubject subject, Func<SensorNetPacket, byte[]> response)
@@ -230,7 +337,42 @@ namespace ZalviRen.Redbox.Simulator
 
         private void AddRedboxRule(RedboxSubject subject, Func<SensorNetPacket, byte[]> response)
         {
-            _responseRules.AddRule(new ResponseRule(p => p.Subject == SensorNetSubject.RedboxPackets && p.Payload.Length > 0 && p.Payload[0] == (byte)subject, response));
+            AddExtendedRule(SensorNetSubject.RedboxPackets, (byte)subject, response);
+        }
+
+        /// <summary>
+        /// Only a device with the indoor positioning capability takes the positioning commands.
+        /// </summary>
+        private void AddIndoorPositioningRule(IndoorPositioningSubject subject, Func<SensorNetPacket, byte[]> response)
+        {
+            AddExtendedRule(SensorNetSubject.IndoorPositioningCommand, (byte)subject, response, () => Capabilities?.HasValue(CapabilityType.IpsClusters) == true);
+        }
+
+        private void AddTriggerEffectRule(TriggerEffectSubject subject, Func<SensorNetPacket, byte[]> response)
+        {
+            AddExtendedRule(SensorNetSubject.TriggerEffectCommand, (byte)subject, response);
+        }
+
+        private void AddRepeaterRule(RepeaterSubject subject, Func<SensorNetPacket, byte[]> response)
+        {
+            AddExtendedRule(SensorNetSubject.nEcydRepeaterCommand, (byte)subject, response);
+        }
+
+        /// <summary>
+        /// Only an edge device answers the air gateway commands.
+        /// </summary>
+        private void AddAirEcyRule(AirEcySubject subject, Func<SensorNetPacket, byte[]> response)
+        {
+            AddExtendedRule(SensorNetSubject.AirEcy, (byte)subject, response, () => IsEdgeDevice);
+        }
+
+        /// <summary>
+        /// A rule for the requests whose subject carries the extended subject as its first payload
+        /// byte, when the device takes them.
+        /// </summary>
+        private void AddExtendedRule(SensorNetSubject subject, byte extendedSubject, Func<SensorNetPacket, byte[]> response, Func<bool> takes = null)
+        {
+            _responseRules.AddRule(new ResponseRule(p => p.Subject == subject && p.Payload.Length > 0 && p.Payload[0] == extendedSubject && (takes == null || takes()), response));
         }
 
         /// <summary>
@@ -265,6 +407,70 @@ namespace ZalviRen.Redbox.Simulator
             return Respond(request, settings == null ? null : new[] { pole }.Concat(settings.GetBytes()).ToArray());
         }
 
+        /// <summary>
+        /// The request names a health segment; the reply echoes its index, then the format version
+        /// and the segment entry, whose high nibble is the index of the last segment (the app asks
+        /// for segments up to that one) and whose low nibble is this segment's index.
+        /// </summary>
+        private byte[] ReadHealthSegment(SensorNetPacket request)
+        {
+            var index = request.Payload.Length > 0 ? request.Payload[0] : (byte)0;
+            var segments = HealthSegments();
+            if (index >= segments.Length)
+            {
+                return ResponseHelper.Nack(request);
+            }
+
+            var header = new byte[] { index, HealthFormatVersion, (byte)HealthIdentifier.MultiPacketRequest, (byte)(((segments.Length - 1) << 4) | index) };
+            return Respond(request, header.Concat(segments[index]).ToArray());
+        }
+
+        /// <summary>
+        /// The device's counters: the time it has been on, then its reboots and failed channel
+        /// assessments, none on a simulated device.
+        /// </summary>
+        private byte[][] HealthSegments()
+        {
+            var onTime = (uint)(DateTime.UtcNow - _poweredOn).TotalSeconds;
+            return new[]
+            {
+                new[] { (byte)HealthIdentifier.FlashaddrOntime }.Concat(onTime.UInt32ToBytes()).ToArray(),
+                new[] { (byte)HealthIdentifier.FlashRebootCountAll }.Concat(0u.UInt32ToBytes())
+                    .Concat(new[] { (byte)HealthIdentifier.CCAFailureCount }).Concat(0u.UInt32ToBytes()).ToArray()
+            };
+        }
+
+        /// <summary>
+        /// The label, the settings, the trigger effects and the preset scenes return to the
+        /// factory's. When the second payload byte asks
+        /// for the RF settings too, the device leaves its group: the default address, no group, no
+        /// coordinator and an empty group table.
+        /// </summary>
+        private byte[] RestoreFactoryDefaults(SensorNetPacket request)
+        {
+            _label = string.Empty;
+            _defaultSettings = _device.DefaultSettingsPayload;
+            _masterSettings = _device.MasterSettingsPayload;
+            _activeSettings = _device.DefaultSettingsPayload;
+            _airLocalSettings = _device.AirLocalSettings?.ToList() ?? new List<WideBitmaskChannelPayload>();
+            _triggerEffects.Clear();
+            _presetSceneTokens.Clear();
+
+            if (request.Payload.Length > 1 && request.Payload[1] == 1)
+            {
+                Address = NetworkAddress.RedboxDefaultId;
+                GroupId = new GroupId("0000");
+                _panId = new PanId("0000");
+                _coordinatorAlias = NetworkAddress.Default;
+                _ecyAddress = NetworkAddress.Default;
+                IsCommissioned = false;
+                _groupTableDeviceRows = new List<byte[]>();
+                IsGroupMaster = false;
+                AssociatedAccessPointUpdated(this);
+            }
+            return ResponseHelper.Ack(request);
+        }
+
         private byte[] WriteLabel(SensorNetPacket request)
         {
             _label = Encoding.UTF8.GetString(request.Payload.GetBytes()).TrimEnd('\0');
@@ -274,6 +480,28 @@ namespace ZalviRen.Redbox.Simulator
         private static byte[] WriteSettings(SensorNetPacket request, ref SettingsPayload settings, DataFieldNamespace dataFieldNamespace)
         {
             settings = new SettingsPayload(dataFieldNamespace, request.Payload.GetBytes());
+            return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// An auto set-point command in the active settings runs the calibration at once: the set
+        /// point becomes the daylight the sensor measures, which its light output gives, and the
+        /// command clears.
+        /// </summary>
+        private byte[] WriteActiveSettings(SensorNetPacket request)
+        {
+            WriteSettings(request, ref _activeSettings, DataFieldNamespace.DefaultSettings);
+            var values = _activeSettings.GetValues();
+            if (!values.Any(v => v.Type == SettingType.AutoSetPointAdjust && v.GetValueInt32() == 1))
+            {
+                return ResponseHelper.Ack(request);
+            }
+
+            var lightOutput = values.FirstOrDefault(v => v.Type == SettingType.LightOutputSens_pct)?.GetValueInt32() ?? 100;
+            var measured = Math.Max(1, FullOutputFootCandles * lightOutput / 100);
+            var calibrated = values.Select(v => v.Type == SettingType.AutoSetPointAdjust ? new SimpleSettingValue(v.Encoding, v.PoleNumber, 0)
+                : v.Type == SettingType.LightSetPoint_fc ? new SimpleSettingValue(v.Encoding, v.PoleNumber, measured) : v).ToList();
+            _activeSettings = SettingsPayload.FromValues(_activeSettings.Namespace, _activeSettings.SettingFormatKey, calibrated);
             return ResponseHelper.Ack(request);
         }
 
@@ -290,7 +518,22 @@ namespace ZalviRen.Redbox.Simulator
 
         private NetworkPingPayload.DeviceFlags NetworkPingFlags()
         {
-            return IsGroupMaster ? NetworkPingPayload.DeviceFlags.GmConnected : 0;
+            return (IsGroupMaster ? NetworkPingPayload.DeviceFlags.GmConnected : 0)
+                   | (_isRepeater ? NetworkPingPayload.DeviceFlags.IsRepeater : 0)
+                   | (_ecyAddress != NetworkAddress.Default ? NetworkPingPayload.DeviceFlags.AdapterConnected : 0);
+        }
+
+        /// <summary>
+        /// Only a device with the nLight AIR repeater capability becomes a repeater.
+        /// </summary>
+        private byte[] SetRepeater(SensorNetPacket request)
+        {
+            if (Capabilities?.HasValue(CapabilityType.PwmRepeater) != true)
+            {
+                return ResponseHelper.Nack(request);
+            }
+            _isRepeater = true;
+            return ResponseHelper.Ack(request);
         }
 
         /// <summary>
@@ -308,13 +551,19 @@ namespace ZalviRen.Redbox.Simulator
         }
 
         /// <summary>
-        /// Takes the address, channel, PAN id and group the app writes. A device given an address
-        /// other than the default counts as commissioned.
+        /// Takes the address, channel, PAN id and group the app writes, and with the advanced
+        /// settings the coordinator alias and the edge device's address too. A device given an
+        /// address other than the default counts as commissioned.
         /// </summary>
         private byte[] WriteRfSettings(SensorNetPacket request)
         {
-            var settings = new RfSettingsPayload(request.Payload.GetBytes().Skip(1).ToArray());
-            var changed = settings.NetworkAddress != Address || settings.GroupId != GroupId;
+            var settings = new AdvancedRfSettingsPayload(request.Payload.GetBytes().Skip(1).ToArray());
+            if (settings.Length >= 12)
+            {
+                _coordinatorAlias = settings.GroupCoordinatorAlias;
+                _ecyAddress = settings.EcyAddress;
+            }
+            var changed = settings.NetworkAddress != Address || settings.GroupId != GroupId || settings.Channel != _rfChannel;
 
             Address = settings.NetworkAddress;
             GroupId = settings.GroupId;
@@ -330,11 +579,181 @@ namespace ZalviRen.Redbox.Simulator
             return ResponseHelper.Ack(request);
         }
 
+        /// <summary>
+        /// A scan of the twelve channels: a channel this device hears other simulated devices on
+        /// reads at their signal strength, every other channel at the noise floor.
+        /// </summary>
+        private byte[] ChannelScanResults()
+        {
+            var busyChannels = SimulatedChannelsInUse();
+            var results = new byte[2 + 12];
+            results[0] = (byte)(ScanSampleCount >> 8);
+            results[1] = (byte)(ScanSampleCount & 0xFF);
+            for (var channel = 1; channel <= 12; channel++)
+            {
+                results[1 + channel] = busyChannels.Contains((RfChannel)channel) ? SimulatedRssi : NoiseFloor;
+            }
+            return results;
+        }
+
+        /// <summary>
+        /// This device pings the requested address; it is heard when a device in range has that
+        /// address on this device's channel.
+        /// </summary>
+        private byte[] RemotePing(SensorNetPacket request)
+        {
+            var target = request.Payload.GetBytes().Skip(1).Take(2).ToArray();
+            var heard = DevicesInRange().Any(d => d != this && d.Address == new NetworkAddress(target) && d.Channel == Channel);
+            return heard ? ResponseHelper.AckWithPayload(request, target.Concat(new byte[] { SimulatedRssi, SimulatedRssi }).ToArray()) : ResponseHelper.Nack(request);
+        }
+
+        /// <summary>
+        /// The chunk is a 2-byte address into the trigger-effect table and the bytes to place there.
+        /// </summary>
+        private byte[] WriteTriggerEffectChunk(SensorNetPacket request)
+        {
+            var chunk = request.Payload.GetBytes().Skip(1).ToArray();
+            var address = (chunk[0] << 8) | chunk[1];
+            if (_triggerEffects.Count < address + chunk.Length - 2)
+            {
+                _triggerEffects.AddRange(new byte[address + chunk.Length - 2 - _triggerEffects.Count]);
+            }
+            for (var i = 2; i < chunk.Length; i++)
+            {
+                _triggerEffects[address + i - 2] = chunk[i];
+            }
+            return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// Replies with the address and up to 32 bytes of the table from there.
+        /// </summary>
+        private byte[] ReadTriggerEffectChunk(SensorNetPacket request)
+        {
+            var address = request.Payload.GetBytes().Skip(1).Take(2).ToArray();
+            var data = _triggerEffects.Skip((address[0] << 8) | address[1]).Take(TriggerEffectChunkSize);
+            return ResponseHelper.AckWithPayload(request, address.Concat(data).ToArray());
+        }
+
+        /// <summary>
+        /// The reply echoes the preset's index.
+        /// </summary>
+        private byte[] WritePresetSceneToken(SensorNetPacket request)
+        {
+            var index = request.Payload[1];
+            _presetSceneTokens[index] = request.Payload.GetBytes().Skip(2).ToArray();
+            return ResponseHelper.AckWithPayload(request, new[] { index });
+        }
+
+        /// <summary>
+        /// The index then the token; a preset never written holds the factory token: full output,
+        /// saving from a wall pod allowed.
+        /// </summary>
+        private byte[] PresetSceneTokenReply(byte index)
+        {
+            var token = _presetSceneTokens.TryGetValue(index, out var written) ? written : PresetSceneToken.BasicTokenFromValues(index, PresetSceneToken.SetpointLimit, true).GetBytes();
+            return new[] { index }.Concat(token).ToArray();
+        }
+
+        private byte[] SetEdgeDeviceAddress(SensorNetPacket request)
+        {
+            _ecyAddress = new NetworkAddress(request.Payload.GetBytes().Skip(1).Take(2).ToArray());
+            return ResponseHelper.Ack(request);
+        }
+
+        private byte[] DecommissionNetworkedGroup(SensorNetPacket request)
+        {
+            var groupId = new GroupId(request.Payload.GetBytes().Skip(1).Take(2).ToArray());
+            _networkTable.Remove(groupId);
+            _groupLabels.Remove(groupId);
+            return ResponseHelper.Ack(request);
+        }
+
+        private byte[] SetGroupLabel(SensorNetPacket request)
+        {
+            var label = request.Payload.GetBytes().Skip(1).ToArray();
+            _groupLabels[new GroupId(label.Take(2).ToArray())] = label;
+            return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// The payload is the action (0 drop, 1 add), the device's address, its type and its group.
+        /// </summary>
+        private byte[] AddOrDropNetworkedDevice(SensorNetPacket request)
+        {
+            var payload = request.Payload.GetBytes().Skip(1).ToArray();
+            var address = new NetworkAddress(payload.Skip(1).Take(2).ToArray());
+            var groupId = new GroupId(payload.Skip(5).Take(2).ToArray());
+            if (payload[0] == 1)
+            {
+                if (!_networkTable.TryGetValue(groupId, out var addresses))
+                {
+                    _networkTable[groupId] = addresses = new SortedSet<NetworkAddress>();
+                }
+                addresses.Add(address);
+            }
+            else if (!_networkTable.TryGetValue(groupId, out var addresses) || !addresses.Remove(address))
+            {
+                return ResponseHelper.Nack(request);
+            }
+            return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// The networked groups after the given one, a page at a time; the last page ends with the
+        /// default group.
+        /// </summary>
+        private byte[] ReadNetworkGroupIds(SensorNetPacket request)
+        {
+            var reference = request.Payload.GetBytes().Skip(1).Take(2).ToArray();
+            var after = _networkTable.Keys.Where(g => g.CompareTo(new GroupId(reference)) > 0).ToList();
+            return ResponseHelper.AckWithPayload(request, reference.Concat(TablePage(after.Select(g => g.ToBytes()).ToList(), GroupId.Default.ToBytes())).ToArray());
+        }
+
+        /// <summary>
+        /// The networked devices of a group after the given address, a page at a time; the last
+        /// page ends with the default address.
+        /// </summary>
+        private byte[] ReadNetworkDeviceAddresses(SensorNetPacket request)
+        {
+            var payload = request.Payload.GetBytes().Skip(1).ToArray();
+            var reference = new NetworkAddress(payload.Skip(2).Take(2).ToArray());
+            var addresses = _networkTable.TryGetValue(new GroupId(payload.Take(2).ToArray()), out var networked) ? networked.Where(a => a.CompareTo(reference) > 0).ToList() : new List<NetworkAddress>();
+            return ResponseHelper.AckWithPayload(request, payload.Take(4).Concat(TablePage(addresses.Select(a => a.ToBytes()).ToList(), NetworkAddress.Default.ToBytes())).ToArray());
+        }
+
+        private static IEnumerable<byte> TablePage(List<byte[]> ids, byte[] endOfTable)
+        {
+            var page = ids.Take(NetworkTablePageSize).SelectMany(id => id);
+            return ids.Count > NetworkTablePageSize ? page : page.Concat(endOfTable);
+        }
+
+        /// <summary>
+        /// The edge devices heard on the requested channel: their address, their networked
+        /// devices and the signal strength both ways.
+        /// </summary>
+        private byte[] EdgeDeviceDiscovery(SensorNetPacket request)
+        {
+            var channel = (RfChannel)request.Payload[1];
+            var heard = DevicesInRange().Where(d => d != this && d.IsEdgeDevice && d.IsCommissioned && d.Channel == channel).ToList();
+            var records = heard.SelectMany(d => d.Address.ToBytes()
+                .Concat(((ushort)d._networkTable.Values.Sum(a => a.Count)).UInt16ToBytes())
+                .Concat(new byte[4])
+                .Concat(new[] { SimulatedRssi, SimulatedRssi }));
+            return ResponseHelper.AckWithPayload(request, new[] { (byte)channel, (byte)heard.Count }.Concat(records).ToArray());
+        }
+
+        private HashSet<RfChannel> SimulatedChannelsInUse()
+        {
+            return new HashSet<RfChannel>(DevicesInRange().Where(d => d != this && d.IsCommissioned).Select(d => d.Channel));
+        }
+
         private byte[] SetRfChannel(SensorNetPacket request)
         {
-            if (request.Payload.Length > 1)
+            if (request.Payload.Length > 1 && (RfChannel)request.Payload[1] != _rfChannel)
             {
                 _rfChannel = (RfChannel)request.Payload[1];
+                AssociatedAccessPointUpdated(this);
             }
             return ResponseHelper.Ack(request);
         }
@@ -386,7 +805,8 @@ namespace ZalviRen.Redbox.Simulator
         }
 
         /// <summary>
-        /// ACKs when the given 2-byte CRC is the one in the stored table's terminal row.
+        /// ACKs when the given 2-byte CRC is the one in the stored table's terminal row, or the CRC
+        /// of the table as the legacy rows present it.
         /// </summary>
         private byte[] CheckGroupTableIntegrity(SensorNetPacket request)
         {
@@ -394,7 +814,64 @@ namespace ZalviRen.Redbox.Simulator
             var terminalRow = _groupTableDeviceRows.LastOrDefault();
             var matches = terminalRow != null && GroupTable.IsTerminalRow(terminalRow)
                           && new GroupTableTerminalRow(terminalRow).Crc.SequenceEqual(crc);
-            return matches ? ResponseHelper.Ack(request) : ResponseHelper.Nack(request);
+            return matches || LegacyGroupTableView().Crc.SequenceEqual(crc) ? ResponseHelper.Ack(request) : ResponseHelper.Nack(request);
+        }
+
+        /// <summary>
+        /// The stored table in the 21-byte rows of the legacy interface: a header with the
+        /// coordinator alias and the group, one row per device with the tracking channels written
+        /// for it, and the terminal row with the CRC.
+        /// </summary>
+        private LegacyGroupTable LegacyGroupTableView()
+        {
+            var table = new LegacyGroupTable(_legacyHeader?.GroupId ?? GroupId, _legacyHeader?.CoordinatorAlias ?? _coordinatorAlias);
+            foreach (var row in GroupTableDevices())
+            {
+                var channels = _legacyTrackingChannels.TryGetValue(row.NetworkAddress, out var written) ? written : new byte[16];
+                table.AddDevice(row.NetworkAddress, channels, row.IsBatteryOperated);
+            }
+            return table;
+        }
+
+        /// <summary>
+        /// The request names the row: 0 is the header, then the devices, then the terminal row; a
+        /// row past the terminal one is refused.
+        /// </summary>
+        private byte[] ReadLegacyGroupTableRow(SensorNetPacket request)
+        {
+            var rowIndex = request.Payload.Length > 1 ? request.Payload[1] : 0;
+            var row = LegacyGroupTableView().GetPayloads().ElementAtOrDefault(rowIndex);
+            return row == null ? ResponseHelper.Nack(request) : ResponseHelper.AckWithPayload(request, row.GetBytes());
+        }
+
+        /// <summary>
+        /// The header starts a new table and the terminal row stores it, with its first device as
+        /// the group coordinator.
+        /// </summary>
+        private byte[] WriteLegacyGroupTableRow(SensorNetPacket request)
+        {
+            var row = new SimpleBinaryChunk(request.Payload.GetBytes().Skip(1).ToArray());
+            if (row.Length != 21)
+            {
+                return ResponseHelper.Nack(request);
+            }
+
+            if (row[0] == 0)
+            {
+                _legacyHeader = new LegacyGroupTableHeader(row);
+                _legacyRowsWritten = new List<GroupTableDeviceRow>();
+            }
+            else if (LegacyGroupTable.IsTerminalRow(row))
+            {
+                GroupTableDeviceRows = new GroupTable(_legacyRowsWritten).GetPayloads().Select(r => r.GetBytes()).ToList();
+            }
+            else
+            {
+                var deviceRow = new LegacyGroupTableDeviceRow(row);
+                _legacyTrackingChannels[deviceRow.NetworkAddress] = deviceRow.Channels;
+                _legacyRowsWritten.Add(GroupTableDeviceRow.FromValues(deviceRow.NetworkAddress, deviceRow.IsBatteryPowered));
+            }
+            return ResponseHelper.Ack(request);
         }
 
         private byte[] CloneGroupTable(SensorNetPacket request)

@@ -66,7 +66,7 @@ namespace NConfigAccessPoint
                     new CapabilityValue(CapabilityType.TrackingPoleCount, 1), new CapabilityValue(CapabilityType.TrackerPollCount, 1),
                     new CapabilityValue(CapabilityType.OutProductSwitchedRelay), new CapabilityValue(CapabilityType.OutDimming),
                     new CapabilityValue(CapabilityType.SupportsCurtsy)),
-                new Device("00130012", "Stand-in sensor", "Sensor", "F0000212A", SettingFormatKeys.NCMR2P,
+                new Device("00130012", "Stand-in sensor", "Sensor", "F0000212A", SettingFormatKeys.NCMR2PPhotocell,
                     new CapabilityValue(CapabilityType.TrackingPoleCount, 2), new CapabilityValue(CapabilityType.BroadcastPoleCount, 2),
                     new CapabilityValue(CapabilityType.TrackerPollCount, 2), new CapabilityValue(CapabilityType.BroadcastPollLimit, 2),
                     new CapabilityValue(CapabilityType.OutProductSwitchedRelay), new CapabilityValue(CapabilityType.OccupancyEngine),

@@ -298,7 +298,9 @@ namespace ZalviRen.nLight.SensorNet.Settings
         /// <summary>
         /// Settings of other device generations (the Redbox and OnRamp programs name them),
         /// numbered on in the standard range; the last names are those versions' names for
-        /// encodings above.
+        /// encodings above, as are the offset jobs' DualZone and LightLevel (the dual zone offset,
+        /// whose "-20%" option texts they parse) and OnRamp's SinglePress and DoublePress (the
+        /// button action that its preset save puts in scene mode, as NCONFIG's does).
         /// </summary>
         ActivationDeviceEnable = 247,
         ActivationDeviceRrChannel = 248,
@@ -358,8 +360,8 @@ namespace ZalviRen.nLight.SensorNet.Settings
         DimmingLevelCurrentSource2Policy = 302,
         DimmingLevelRequested2 = 303,
         DimmingLevelRequestedSource = 304,
-        DoublePress = 305,
-        DualZone = 306,
+        DoublePress = ButtonAction,
+        DualZone = DualZoneOffset,
         EM_Emergency_High_End_Trim = 307,
         EmergencyDimmingReductionRate = 308,
         FieldProfile = 309,
@@ -374,7 +376,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
         LegacyOccTimeZone1Level = 318,
         LegacyOccTimeZoneCount = 319,
         LegacyPhotoTimeZone1Level = 320,
-        LightLevel = 321,
+        LightLevel = DualZoneOffset,
         ManualBrLowerLimit = 322,
         ManualMaxBrLimitation = 323,
         ManualoutputLevel = 324,
@@ -415,7 +417,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
         Setpoint1 = 359,
         Setpoint2 = 360,
         Setpoint3 = 361,
-        SinglePress = 362,
+        SinglePress = ButtonAction,
         StrobeMask = 363,
         SwitchingOffAutomatic = 364,
         SwitchingOffAutomaticOnDemandBeginSeconds = 365,
@@ -438,10 +440,12 @@ namespace ZalviRen.nLight.SensorNet.Settings
         WallpodSwitchOffLogic = 382,
         /// <summary>
         /// The time clock of dimming outputs, which OnRamp's dimming adjustments write; the codes
-        /// are the SettingType ones.
+        /// are the SettingType ones. The mode (1 for the previous level, 3 for a fade level) is
+        /// the wall pod dimming adjustments setting, whose option 1 ("Permanent") the behavior
+        /// reconstruction reads as the previous level.
         /// </summary>
         TimeClockFadeLevel = 477,
-        TimeClockMode = 478,
+        TimeClockMode = WallPodDimmingAdjustments,
         CombinedSetpoints1 = SetPoint_Original,
         CombinedSetpoints2 = SetPoint_Extended,
         SetPoint = SetPoint_Original,

@@ -31,6 +31,11 @@ namespace ZalviRen.nLight.SensorNet.Settings
         public const int IOLED = 0x0A05;
         public const int EPPIM = 0x1619;
         public const int NCMR2P = 0x020C;
+        /// <summary>
+        /// The two-pole occupancy sensor with a photocell; no code gives its key, so it takes the
+        /// next mask of the sensor scheme.
+        /// </summary>
+        public const int NCMR2PPhotocell = 0x020D;
 
         public const int StandardSceneSelector = 0x0901;
         public const int IOX = 0x0903;

@@ -280,12 +280,6 @@ namespace ZalviRen.nLight.SensorNet.Settings
                         "Unoccupied Dim Level",
                         SettingFieldFlags.SceneEligible | SettingFieldFlags.DimmingCategory),
                     new SettingField(
-                        SettingEncoding.TimeClockMode,
-                        SettingType.TimeClockMode,
-                        SettingDataType.OptionSet,
-                        "Time Clock Mode",
-                        SettingFieldFlags.DimmingCategory),
-                    new SettingField(
                         SettingEncoding.TimeClockFadeLevel,
                         SettingType.TimeClockFadeLevel,
                         SettingDataType.UniformRange,

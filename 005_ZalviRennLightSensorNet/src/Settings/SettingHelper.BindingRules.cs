@@ -101,12 +101,20 @@ namespace ZalviRen.nLight.SensorNet.Settings
                     Field(SettingEncoding.PhotocellMode, 8, d => d["PHOTOCELL"] == 1),
                     Field(SettingEncoding.OccupancyBroadcasting, 9, d => d["PIR"] == 1),
                     Field(SettingEncoding.PhotocellBroadcasting, 10, d => d["PHOTOCELL"] == 1),
-                    Field(SettingEncoding.SpecialModes_nLight, 11, d => d["PIR"] == 1),
+                    Field(SettingEncoding.SpecialModes_nLight, 11, d => d["PIR"] == 1 || d["OUTPUTS"] == 1),
                     Field(SettingEncoding.NioInput_Original, 12, d => d["IO"] == 1),
                     Field(SettingEncoding.SwitchBroadcasting, 13, d => d["IO"] == 1 && d["SWBROADCASTER"] == 1),
                     // Dimming outputs without IO keep their time clock in the two IO bytes.
                     Field(SettingEncoding.TimeClockMode, 12, d => d["DIMMING"] == 1 && d["IO"] == 0),
                     Field(SettingEncoding.TimeClockFadeLevel, 13, d => d["DIMMING"] == 1 && d["IO"] == 0),
+                    // Outputs follow a photocell at an offset from its level, in the photocell byte of
+                    // devices without one; photocells without dimming or IO keep their bright
+                    // set-point (1 to 900 fc), the offset and their daylight method in the dimming and
+                    // IO bytes.
+                    Field(SettingEncoding.DualZoneOffset, 8, d => d["OUTPUTS"] == 1 && d["PHOTOCELL"] == 0),
+                    Field(SettingEncoding.SetPointBright_Original, 5, 0, 16, d => d["PHOTOCELL"] == 1 && d["DIMMING"] == 0),
+                    Field(SettingEncoding.DualZoneOffset, 12, d => d["OUTPUTS"] == 1 && d["PHOTOCELL"] == 1 && d["DIMMING"] == 0 && d["IO"] == 0),
+                    Field(SettingEncoding.DaylightMethod, 13, d => d["PHOTOCELL"] == 1 && d["DIMMING"] == 0 && d["IO"] == 0),
                 },
                 DeviceMasterLength = 4,
                 DeviceMaster = new[]

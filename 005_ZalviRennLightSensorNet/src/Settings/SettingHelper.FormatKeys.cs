@@ -27,6 +27,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
 
             // Sensors and outputs
             keys.Add(MakeLayoutKey(FormatKeyIds.NCMR2P, 2, "PIR", "SENSOR", "RELAY", "OUTPUTS", "TWOPOLE", "TWOP"));
+            keys.Add(MakeLayoutKey(FormatKeyIds.NCMR2PPhotocell, 2, "PIR", "PHOTOCELL", "SENSOR", "RELAY", "OUTPUTS", "TWOPOLE", "TWOP"));
             keys.Add(MakeLayoutKey(FormatKeyIds.PP16, 1, "RELAY", "OUTPUTS", "PP"));
             keys.Add(MakeLayoutKey(FormatKeyIds.PS80, 1, "RELAY", "OUTPUTS", "PP"));
             keys.Add(MakeLayoutKey(FormatKeyIds.PCD, 1, "RELAY", "DIMMING", "OUTPUTS", "PCD"));

@@ -208,13 +208,14 @@ namespace ZalviRen.nLight.SensorNet.Status
         BluetoothSignalRssi = 162,
         ActivateCommissioningMode = 163,
         DimLevel = 164,
-        DimmingPole = 165,
+        DimmingPole = DimmingOutput,
         Float = 166,
-        OnOff = 167,
-        SwitchState = 168,
+        OnOff = RelayState,
+        SwitchState = RelayState,
 
         /// <summary>
-        /// Names other versions use for the values above.
+        /// Names other versions use for the values above (the controls jobs read a pole's level as
+        /// DimmingPole and its on/off state as OnOff or SwitchState).
         /// </summary>
         IsDiscovering = DiscoveryInProgress,
         HasPassedSelfTest = SelfTestOK,

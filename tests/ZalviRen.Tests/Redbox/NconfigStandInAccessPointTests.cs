@@ -53,13 +53,15 @@ namespace ZalviRen.Tests.Redbox
         }
 
         [Fact]
-        public async Task PhotoSensorOffsetsGetOffsetDevices_ReadsTheDeviceIdOfThePhotocell()
+        public async Task PhotoSensorOffsetsGetOffsetDevices_ListsTheFixtureFollowingThePhotocellWithItsOffset()
         {
             await _page.App.ProcessAsync("hybrid:0");
 
             await _page.Send("NCONFIG.PhotoSensorOffsets", "GetOffsetDevices", new { accessPointId = AccessPoint.Id, photocellId = "00130012", pole = 1 });
 
-            Assert.Empty(await _page.WaitFor("photosensorOffset:updateOffsetDevicesList", 40));
+            var fixture = (await _page.WaitFor("photosensorOffset:updateOffsetDevicesList", 40)).Single();
+            Assert.Equal("00130011", (string)fixture["deviceId"]);
+            Assert.Equal(-200, (int)fixture["dimValue"]);
         }
     }
 }

@@ -332,7 +332,8 @@ namespace ZalviRen.OnRamp.Application.Controllers
 											if (device.IsGraphicWallpod)
 												status = await client.WriteGFXSceneAsync(device.DeviceId, scene.ButtonID, file);
 											else
-												status = await client.WritenPODMSceneAsync(device.DeviceId, scene.ButtonID, isPresetScene, file.Lines, file.GetCrc16());
+												// A scene selector only receives the lines, and its CRC covers them alone.
+												status = await client.WritenPODMSceneAsync(device.DeviceId, scene.ButtonID, isPresetScene, file.Lines, file.GetCrc16(false));
 										}
 										catch (NoPacketResponseReceivedException)
 										{

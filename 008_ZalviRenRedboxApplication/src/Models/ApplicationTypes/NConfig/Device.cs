@@ -8,9 +8,13 @@ namespace ZalviRen.Redbox.Application.Models.ApplicationTypes.NConfig
     {
         private int _rssi;
 
-        public Device(Guid deviceId, DateTime lastUpdated, int rssi)
+        /// <summary>
+        /// The Guid is the Bluetooth id (Id); the page's "deviceID" is the nLight DeviceID, which the
+        /// serializer sets after construction.
+        /// </summary>
+        public Device(Guid id, DateTime lastUpdated, int rssi)
         {
-            Id = deviceId;
+            Id = id;
             Rssi = rssi;
             LastUpdated = lastUpdated;
         }

@@ -268,7 +268,7 @@ namespace NConfigAccessPoint
                     ? (_relayClosed[pole] ? DeviceRelayStateReason.ForcedOnSwitch : DeviceRelayStateReason.OverrideOffManualSwitch)
                     : (_relayClosed[pole] ? DeviceRelayStateReason.ClosedNotTrackingOrNotInhibiting : DeviceRelayStateReason.Unoccupied);
                 records.Add(Record(StatusIdentifier.Pole, (StatusType.StateReason, (int)reason), (StatusType.HasDimming, _dimmable ? 1 : 0), (StatusType.RelayPresent, 1)));
-                records.Add(Record(StatusIdentifier.Output, (StatusType.RelayState, _relayClosed[pole] ? 1 : 0), (StatusType.DimmingOutput, _level[pole])));
+                records.Add(Record(StatusIdentifier.Output, (StatusType.RelayState, _relayClosed[pole] ? 1 : 0), (StatusType.DimmingOutput, _relayClosed[pole] ? _level[pole] : 0)));
                 if (_dimmable)
                 {
                     records.Add(Record(StatusIdentifier.DimOutputInfo, (StatusType.TrueDimLevel, _relayClosed[pole] ? _level[pole] * 10 : 0)));
@@ -323,8 +323,10 @@ namespace NConfigAccessPoint
         }
 
         /// <summary>
-        /// Payload: pole (1-based), on/off/up/down, level. On and up close the relay, off opens it; a level
-        /// given with on, up or down is the new level, up and down without one step it by ten.
+        /// Payload: pole (1-based), on/off/up/down (or no change), and a count of 5 % steps. On and up close the
+        /// relay and raise the level by the steps (an output dimmed to nothing comes on full); off lowers the
+        /// level by them and opens the relay when it reaches nothing or no steps are given; down, and steps
+        /// without a change, dim down to 1 % at least.
         /// </summary>
         private SensorNetPacket Exert(SensorNetPacket request, byte[] payload)
         {
@@ -333,22 +335,20 @@ namespace NConfigAccessPoint
             {
                 return Nack(request);
             }
-            var level = payload[2];
+            var step = payload[2] * 5;
             switch ((OnOffUpDown)payload[1])
             {
                 case OnOffUpDown.On:
-                    _relayClosed[pole] = true;
-                    _level[pole] = level > 0 ? Math.Min(100, (int)level) : _level[pole];
-                    break;
-                case OnOffUpDown.Off:
-                    _relayClosed[pole] = false;
-                    break;
                 case OnOffUpDown.Up:
                     _relayClosed[pole] = true;
-                    _level[pole] = level > 0 ? Math.Min(100, (int)level) : Math.Min(100, _level[pole] + 10);
+                    _level[pole] = _level[pole] + step == 0 ? 100 : Math.Min(100, _level[pole] + step);
                     break;
-                case OnOffUpDown.Down:
-                    _level[pole] = level > 0 ? Math.Min(100, (int)level) : Math.Max(1, _level[pole] - 10);
+                case OnOffUpDown.Off:
+                    _level[pole] = Math.Max(0, _level[pole] - step);
+                    _relayClosed[pole] = step > 0 && _level[pole] > 0;
+                    break;
+                default:
+                    _level[pole] = Math.Max(1, _level[pole] - step);
                     break;
             }
             _exerted[pole] = true;

@@ -110,11 +110,12 @@ namespace ZalviRen.nLight.SensorNet.Settings
                     // Outputs follow a photocell at an offset from its level, in the photocell byte of
                     // devices without one; photocells without dimming or IO keep their bright
                     // set-point (1 to 900 fc), the offset and their daylight method in the dimming and
-                    // IO bytes.
+                    // IO bytes, with the run flag of its automatic set-point.
                     Field(SettingEncoding.DualZoneOffset, 8, d => d["OUTPUTS"] == 1 && d["PHOTOCELL"] == 0),
                     Field(SettingEncoding.SetPointBright_Original, 5, 0, 16, d => d["PHOTOCELL"] == 1 && d["DIMMING"] == 0),
                     Field(SettingEncoding.DualZoneOffset, 12, d => d["OUTPUTS"] == 1 && d["PHOTOCELL"] == 1 && d["DIMMING"] == 0 && d["IO"] == 0),
-                    Field(SettingEncoding.DaylightMethod, 13, d => d["PHOTOCELL"] == 1 && d["DIMMING"] == 0 && d["IO"] == 0),
+                    Field(SettingEncoding.DaylightMethod, 13, 0, 4, d => d["PHOTOCELL"] == 1 && d["DIMMING"] == 0 && d["IO"] == 0),
+                    Field(SettingEncoding.AutoSetPoint, 13, 4, 1, d => d["PHOTOCELL"] == 1 && d["DIMMING"] == 0 && d["IO"] == 0),
                 },
                 DeviceMasterLength = 4,
                 DeviceMaster = new[]

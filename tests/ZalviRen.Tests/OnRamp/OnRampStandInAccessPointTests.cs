@@ -6,6 +6,7 @@ using Android.Webkit;
 using NConfigAccessPoint;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using ZalviRen.nLight;
 using ZalviRen.nLight.SensorNet.Scenes;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.OnRamp.Application.Android;
@@ -22,6 +23,7 @@ namespace ZalviRen.Tests.OnRamp
     {
         private const string Fixture = "00130011";
         private const string Sensor = "00130012";
+        private const string ScenePod = "00130013";
         private const string GraphicPod = "00130014";
 
         private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
@@ -174,22 +176,19 @@ namespace ZalviRen.Tests.OnRamp
         }
 
         [Fact]
-        public async Task PresetsSave_WritesTheSceneFileOfTheGraphicPodsButton()
+        public async Task PresetsSave_WritesTheSceneFileOfTheGraphicPodsButton_AndTheSceneOfTheSceneSelectorsButton()
         {
             await OpenZone();
 
             Send("Presets", "Save", new
             {
                 accessPointId = AccessPoint.Id,
-                sceneDeviceList = new[]
+                sceneDeviceList = new[] { GraphicPod, ScenePod }.Select(pod => new
                 {
-                    new
-                    {
-                        deviceID = GraphicPod, deviceName = "Stand-in graphic pod", isChecked = true,
-                        scenes = new[] { new { sceneID = 0, sceneName = "Meeting", buttonID = 1, isConfigured = true, isSceneChanged = true,
-                            devicePoles = new[] { new { devicePoleID = 1, dimmingValue = 60, isSelected = true, channelNumber = 1 } } } }
-                    }
-                },
+                    deviceID = pod, deviceName = "pod", isChecked = true,
+                    scenes = new[] { new { sceneID = 0, sceneName = "Meeting", buttonID = 1, isConfigured = true, isSceneChanged = true,
+                        devicePoles = new[] { new { devicePoleID = 1, dimmingValue = 60, isSelected = true, channelNumber = 1 } } } }
+                }),
                 previouslySuccessfulDevices = new string[0]
             });
             var progress = await WaitFor("presets:progressSaving", v => (bool)v["completed"]);
@@ -198,6 +197,42 @@ namespace ZalviRen.Tests.OnRamp
             var file = SceneFile.FromBytes(_accessPoint.Devices.Single(d => d.Id.ToString() == GraphicPod).GetFile("scene1.bin"));
             Assert.Equal("Meeting", file.GetSceneLabel());
             Assert.Equal(60, file.Lines.SelectMany(l => l.GetLocalPresetAtoms()).Single().DimLevel);
+            var sceneLine = new SceneLine(_accessPoint.Devices.Single(d => d.Id.ToString() == ScenePod).GetSceneLines(0).Single().ToArray());
+            Assert.Equal(60, sceneLine.GetLocalPresetAtoms().Single().DimLevel);
+        }
+
+        [Fact]
+        public async Task PhotoSensorOffsetsSaveOffsetDevices_WritesTheOffsetThatGetOffsetDevicesListsForTheFixtureFollowingThePhotocell()
+        {
+            await OpenZone();
+
+            Send("PhotoSensorOffsets", "SaveOffsetDevices", new
+            {
+                accessPointId = AccessPoint.Id, photocellId = Sensor, pole = 0,
+                offsetChanges = new[] { new { deviceId = Fixture, pole = 1, dimValue = -20 } },
+                previouslySuccessfulDevices = new string[0]
+            });
+            await WaitFor("photosensorOffset:progressSaving", v => (bool)v["isComplete"]);
+            Send("PhotoSensorOffsets", "GetOffsetDevices", new { accessPointId = AccessPoint.Id, photocellId = Sensor, pole = 0 });
+
+            var fixture = (await WaitFor("photosensorOffset:updateOffsetDevicesList")).Single();
+            Assert.Equal(Fixture, (string)fixture["deviceId"]);
+            Assert.Equal(-20, (int)fixture["dimValue"]);
+        }
+
+        [Fact]
+        public async Task ControlsTestScene_SwitchesOffTheFixtureThatGetControlsListsOnTheChannelItTracks()
+        {
+            await OpenZone();
+            Send("Controls", "GetControls", new { accessPointId = AccessPoint.Id });
+            var channel = (await WaitFor("controlsLoaded"))["item"]["devicePoles"].Single(p => p["devices"].Any(d => (string)d["deviceID"] == Fixture));
+            Assert.Equal(1, (int)channel["channelNumber"]);
+
+            Send("Controls", "TestScene", new { controlPoles = channel, dimmingValue = 40, changeType = 1, accessPointId = AccessPoint.Id });
+            await WaitFor("controls:updateButtonStatus", v => !(bool)v["showSpinner"]);
+            Send("Controls", "GetControls", new { accessPointId = AccessPoint.Id });
+
+            await WaitFor("controlsLoaded", v => (int)v["item"]["dimState"] == (int)ControlState.Off, 40);
         }
     }
 }

@@ -2,8 +2,10 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using NConfigAccessPoint;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using ZalviRen.Foundation.BluetoothLE;
+using ZalviRen.nLight.SensorNet.Settings;
 
 namespace ZalviRen.Tests.Redbox
 {
@@ -14,6 +16,9 @@ namespace ZalviRen.Tests.Redbox
     [Collection("Redbox App")]
     public class NconfigStandInAccessPointTests : IDisposable
     {
+        private const string Fixture = "00130011";
+        private const string Sensor = "00130012";
+
         private readonly RedboxPage _page = new RedboxPage();
         private readonly AccessPoint _accessPoint = AccessPoint.WithDevices();
 
@@ -62,6 +67,55 @@ namespace ZalviRen.Tests.Redbox
             var fixture = (await _page.WaitFor("photosensorOffset:updateOffsetDevicesList", 40)).Single();
             Assert.Equal("00130011", (string)fixture["deviceId"]);
             Assert.Equal(-200, (int)fixture["dimValue"]);
+        }
+
+        [Fact]
+        public async Task BehaviorsSave_WritesTheBehaviorsThatGetCurrentReadsBack()
+        {
+            await _page.App.ProcessAsync("hybrid:0");
+            var behaviors = JArray.Parse(@"[
+                {'channelIndex':0,'behaviorType':'broadcastOccupancy','controllerZones':[{'behaviorValues':[6,0],'devicePoles':{'00130012':[0]}}],'outputZones':[{'behaviorValues':[1,50,8],'devicePoles':{'00130011':[0]}}]},
+                {'channelIndex':1,'behaviorType':'broadcastDaylighting','controllerZones':[{'behaviorValues':[],'devicePoles':{'00130012':[1]}}],'outputZones':[{'behaviorValues':[9],'devicePoles':{'00130011':[0]}}]},
+                {'channelIndex':2,'behaviorType':'switchControl','controllerZones':[{'behaviorValues':[],'devicePoles':{'00130014':[2]}}],'outputZones':[{'behaviorValues':[],'devicePoles':{'00130011':[0]}}]}]");
+
+            await _page.Send("NCONFIG.Behaviors", "Save", new { accessPointId = AccessPoint.Id, behaviors, previouslySuccessfulDevices = new string[0] });
+            await _page.WaitFor("nconfig.behaviors:updated", 60);
+            while (_page.Received.TryDequeue(out _))
+            {
+            }
+            await _page.Send("NCONFIG.Behaviors", "GetCurrent", new { accessPointId = AccessPoint.Id });
+
+            var current = (await _page.WaitFor("nconfig.behaviors:updated", 40))["behaviors"];
+            Assert.All(behaviors, b => Assert.Contains(current, c => JToken.DeepEquals(b, c)));
+        }
+
+        [Fact]
+        public async Task PhotocellsAdjust_StepsTheSetPointOfThePhotocell()
+        {
+            await _page.App.ProcessAsync("hybrid:0");
+
+            await _page.Send("NCONFIG.Photocells", "Adjust", new { accessPointId = AccessPoint.Id, deviceId = Sensor, steps = 3 });
+
+            Assert.Equal(4, (int)(await _page.WaitFor("photocellAdjustments", 40))[Sensor]["lightLevel"]);
+            var sensor = _accessPoint.Devices.Single(d => d.Id.ToString() == Sensor);
+            Assert.All(sensor.DefaultSettings.GetValues().Where(v => v.Type == SettingType.LightLevelSetPointAutomatic), v => Assert.Equal(4, v.GetValueInt32()));
+        }
+
+        [Fact]
+        public async Task ControlsTestScene_ReadsThePagesDeviceIds_AndSwitchesOffTheFixture()
+        {
+            await _page.App.ProcessAsync("hybrid:0");
+            await _page.Send("NCONFIG.Controls", "GetControls", new { accessPointId = AccessPoint.Id });
+            var channel = (await _page.WaitFor("controlsLoaded", 40))["control"]["devicePoles"].Single();
+            Assert.Contains(channel["devices"], d => (string)d["deviceID"] == Fixture);
+
+            await _page.Send("NCONFIG.Controls", "TestScene", new { controlPoles = channel, dimmingValue = 40, changeType = 2, accessPointId = AccessPoint.Id });
+            while (_page.Received.TryDequeue(out _))
+            {
+            }
+            await _page.Send("NCONFIG.Controls", "GetControls", new { accessPointId = AccessPoint.Id });
+
+            Assert.Equal(0, (int)(await _page.WaitFor("controlsLoaded", 40))["control"]["dimState"]);
         }
     }
 }

@@ -3,14 +3,18 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZalviRen.BluetoothLE.Zone.Comm;
+using ZalviRen.Utils.Bits;
+using ZalviRen.WRC.Core;
 using ZalviRen.WRC.Core.Helpers;
+using ZalviRen.WRC.Core.Ids;
 
 namespace WrcStandIn
 {
     /// <summary>
     /// The stand-in device's state, in one place: identity, firmware versions, passcodes, the
-    /// network it started (keys, site id, nodes) and its modes. The services read and change it,
-    /// and the advertisement is computed from it.
+    /// network it is in (keys, addresses, site), the node database of a network it started, its
+    /// model settings and its modes. The services read and change it, and the advertisement is
+    /// computed from it.
     /// </summary>
     public class WrcDeviceState
     {
@@ -26,6 +30,17 @@ namespace WrcStandIn
         /// The unicast address the device takes in a network it starts.
         /// </summary>
         public const ushort ConfiguratorAddress = 0x0001;
+
+        /// <summary>
+        /// The device has one element: a dimming switch (generic on/off and level clients) with
+        /// the vendor node, configurator and light control models.
+        /// </summary>
+        public const int ElementCount = 1;
+
+        public static readonly ModelId[] SigModels =
+            { ModelId.ConfigurationServer, ModelId.HealthServer, ModelId.GenericOnOffClient, ModelId.GenericLevelClient };
+
+        public static readonly ModelId[] VendorModels = { ModelId.JalrotraNode, ModelId.JalrotraConfigurator, ModelId.JalrotraLC };
 
         /// <summary>
         /// Largest passcode value the device takes.
@@ -80,20 +95,72 @@ namespace WrcStandIn
 
         public byte[] NetworkKey { get; private set; }
 
-        public byte[] ConfigApplicationKey { get; private set; }
+        /// <summary>
+        /// Gets or sets the configuration (index 0) and control (index 1) application keys.
+        /// </summary>
+        public byte[] ConfigApplicationKey { get; set; }
 
-        public byte[] ControlApplicationKey { get; private set; }
+        public byte[] ControlApplicationKey { get; set; }
 
         public byte[] IvIndex { get; private set; }
 
-        public ushort SiteId { get; private set; }
+        /// <summary>
+        /// Gets the device's own device key, shared with whoever provisioned it.
+        /// </summary>
+        public byte[] DeviceKey { get; private set; }
+
+        /// <summary>
+        /// Gets the device's primary unicast address: 0 while it is in no network.
+        /// </summary>
+        public ushort UnicastAddress { get; private set; }
+
+        /// <summary>
+        /// Gets or sets the site id of the network; a network's site id is the last two bytes of
+        /// its network id.
+        /// </summary>
+        public ushort SiteId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the site label, up to ten bytes of UTF-8.
+        /// </summary>
+        public string SiteLabel { get; set; }
 
         public bool NetworkStarted => NetworkKey != null;
 
         /// <summary>
-        /// Gets the nodes of the network the device started, the device itself first.
+        /// Gets the nodes of the network the device started and configures, the device itself
+        /// first; empty on a device that was provisioned into a network.
         /// </summary>
         public List<WrcNode> Nodes { get; } = new List<WrcNode>();
+
+        public bool IsConfigurator => Nodes.Count > 0;
+
+        /// <summary>
+        /// Gets or sets the next unicast address the configurator gives out.
+        /// </summary>
+        public ushort NextFreeAddress { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether the network's configurator registered the device.
+        /// </summary>
+        public RegistrationConfirmedState Registration { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether a device in a network also offers its configuration service.
+        /// </summary>
+        public JalrotraConfigGATTState ConfigGattMode { get; set; }
+
+        /// <summary>
+        /// Gets the address each of the device's client models publishes to, by element address
+        /// and model.
+        /// </summary>
+        public Dictionary<(ushort Element, ModelId Model), ushort> Publications { get; } = new Dictionary<(ushort, ModelId), ushort>();
+
+        /// <summary>
+        /// Gets the value of each vendor model setting, by element address, model and the
+        /// setting's get command, as written (least significant byte first).
+        /// </summary>
+        public Dictionary<(ushort Element, ModelId Model, byte Command), byte[]> Settings { get; } = new Dictionary<(ushort, ModelId, byte), byte[]>();
 
         /// <summary>
         /// Gets or sets whether the device waits to be provisioned over PB-GATT.
@@ -105,37 +172,51 @@ namespace WrcStandIn
         /// </summary>
         public int Curtsies { get; set; }
 
-        /// <summary>
-        /// Gets the device's own unicast address: 0 until it starts a network.
-        /// </summary>
-        public ushort UnicastAddress => NetworkStarted ? ConfiguratorAddress : (ushort)0;
+        private int _sequenceNumber;
 
         /// <summary>
-        /// Gets whether the device advertises its configuration service: while it is in no network,
-        /// or in one that still has the factory configuration passcode. Otherwise it advertises as
-        /// the network's mesh proxy.
+        /// Gets whether the configuration passcode is still the factory one.
         /// </summary>
-        public bool OpenToConfiguration => !NetworkStarted || ConfigurationPasscode.SequenceEqual(FactoryPasscode);
+        private bool HasFactoryPasscode => ConfigurationPasscode.SequenceEqual(FactoryPasscode);
 
         /// <summary>
-        /// Gets the advertised flags: configurable while open to configuration, open to smartphone
-        /// provisioning once it started a network, a password once a passcode is not the factory
-        /// one.
+        /// Gets whether the device advertises its configuration service: while it is in no
+        /// network, while the network it started still has the factory configuration passcode,
+        /// and while its configuration service is switched on in a network.
+        /// </summary>
+        public bool AdvertisesConfiguration => !NetworkStarted || (IsConfigurator && HasFactoryPasscode) || ConfigGattMode != JalrotraConfigGATTState.Inactive;
+
+        /// <summary>
+        /// Gets whether the device advertises as the network's mesh proxy: in a network, unless it
+        /// started it and it has no passcode of its own yet.
+        /// </summary>
+        public bool AdvertisesProxy => NetworkStarted && !(IsConfigurator && HasFactoryPasscode);
+
+        /// <summary>
+        /// Gets whether the device offers the mesh provisioning service: in PB-GATT mode, and as
+        /// any unprovisioned mesh device, while it is in no network.
+        /// </summary>
+        public bool AdvertisesProvisioning => PbGattMode || !NetworkStarted;
+
+        /// <summary>
+        /// Gets the advertised flags: configurable while it offers its configuration service, open
+        /// to smartphone provisioning as a network's configurator, a password once a passcode is
+        /// not the factory one.
         /// </summary>
         public WrcInfoFlags Flags
         {
             get
             {
                 var flags = WrcInfoFlags.ShowDeviceType;
-                if (OpenToConfiguration)
+                if (AdvertisesConfiguration)
                 {
                     flags |= WrcInfoFlags.ConfigMode;
                 }
-                if (NetworkStarted)
+                if (IsConfigurator)
                 {
                     flags |= WrcInfoFlags.SmartphoneProvisioningMode;
                 }
-                if (!ConfigurationPasscode.SequenceEqual(FactoryPasscode) || !ControlPasscode.SequenceEqual(FactoryPasscode))
+                if (!HasFactoryPasscode || !ControlPasscode.SequenceEqual(FactoryPasscode))
                 {
                     flags |= WrcInfoFlags.Password;
                 }
@@ -144,17 +225,52 @@ namespace WrcStandIn
         }
 
         /// <summary>
-        /// Starts a new network: new keys and site id, with the device as its configurator.
+        /// Starts a new network: new keys, with the device as its configurator and first node.
         /// </summary>
         public void StartNewNetwork()
         {
-            NetworkKey = SecurityProtocolHelper.GenerateSecureRandom(KeySize);
+            JoinNetwork(SecurityProtocolHelper.GenerateSecureRandom(KeySize), new byte[4], ConfiguratorAddress, SecurityProtocolHelper.GenerateSecureRandom(KeySize));
             ConfigApplicationKey = SecurityProtocolHelper.GenerateSecureRandom(KeySize);
             ControlApplicationKey = SecurityProtocolHelper.GenerateSecureRandom(KeySize);
-            IvIndex = new byte[4];
-            SiteId = BitConverter.ToUInt16(SecurityProtocolHelper.GenerateSecureRandom(2), 0);
+            Registration = RegistrationConfirmedState.Confirmed;
+            Nodes.Add(new WrcNode(ConfiguratorAddress, Uuid, DeviceKey, false, false));
+            NextFreeAddress = ConfiguratorAddress + 1;
+        }
+
+        /// <summary>
+        /// Takes the network a provisioner gave the device: its key, IV index, the device's
+        /// address and device key. Application keys come later, from the configuration client.
+        /// </summary>
+        public void JoinNetwork(byte[] networkKey, byte[] ivIndex, ushort address, byte[] deviceKey)
+        {
+            LeaveNetwork();
+            NetworkKey = networkKey;
+            IvIndex = ivIndex;
+            UnicastAddress = address;
+            DeviceKey = deviceKey;
+            var networkId = new NetworkID(SecurityProtocolHelper.Mesh_K3(networkKey));
+            SiteId = SiteIdentifier.FromNetworkId(networkId).ToBytes().BytesToUInt16();
+        }
+
+        /// <summary>
+        /// Leaves any network, and forgets what the device kept for it; passcodes and firmware
+        /// stay.
+        /// </summary>
+        public void LeaveNetwork()
+        {
+            NetworkKey = null;
+            ConfigApplicationKey = null;
+            ControlApplicationKey = null;
+            IvIndex = null;
+            DeviceKey = null;
+            UnicastAddress = 0;
+            SiteId = 0;
+            SiteLabel = "";
             Nodes.Clear();
-            Nodes.Add(new WrcNode(ConfiguratorAddress, Uuid, SecurityProtocolHelper.GenerateSecureRandom(KeySize), false, false));
+            Publications.Clear();
+            Settings.Clear();
+            Registration = RegistrationConfirmedState.NotConfirmed;
+            ConfigGattMode = JalrotraConfigGATTState.Inactive;
             PbGattMode = false;
         }
 
@@ -165,13 +281,7 @@ namespace WrcStandIn
         {
             ConfigurationPasscode = FactoryPasscode.ToArray();
             ControlPasscode = FactoryPasscode.ToArray();
-            NetworkKey = null;
-            ConfigApplicationKey = null;
-            ControlApplicationKey = null;
-            IvIndex = null;
-            SiteId = 0;
-            Nodes.Clear();
-            PbGattMode = false;
+            LeaveNetwork();
         }
 
         /// <summary>
@@ -200,10 +310,59 @@ namespace WrcStandIn
         /// </summary>
         public WrcNode AddSmartphone(bool controlOnly)
         {
-            var address = (ushort)(Nodes.Max(n => n.Address) + 1);
-            var node = new WrcNode(address, SecurityProtocolHelper.GenerateSecureRandom(KeySize), SecurityProtocolHelper.GenerateSecureRandom(KeySize), true, controlOnly);
+            var node = new WrcNode(NextFreeAddress++, SecurityProtocolHelper.GenerateSecureRandom(KeySize), SecurityProtocolHelper.GenerateSecureRandom(KeySize), true, controlOnly);
             Nodes.Add(node);
             return node;
+        }
+
+        /// <summary>
+        /// Takes the next sequence number for a network PDU the device sends.
+        /// </summary>
+        public int NextSequenceNumber()
+        {
+            _sequenceNumber = Math.Max(1, SecurityProtocolHelper.IncrementSequence(_sequenceNumber));
+            return _sequenceNumber;
+        }
+
+        /// <summary>
+        /// Whether a network PDU to this address is for the device: one of its elements, or the
+        /// configurators' group address on the configurator.
+        /// </summary>
+        public bool IsAddressedBy(ushort address)
+        {
+            return NetworkStarted && ((address >= UnicastAddress && address < UnicastAddress + ElementCount)
+                || (IsConfigurator && address == GroupAddressValue(ZalviRen.WRC.Core.Addresses.GroupAddress.TheConfigurator)));
+        }
+
+        public static ushort GroupAddressValue(ZalviRen.WRC.Core.Addresses.Address address)
+        {
+            return address.ToBytes().BytesToUInt16();
+        }
+
+        /// <summary>
+        /// Composition data page 0: company, product (the device type), version, replay list
+        /// size and features (relay and proxy), then each element with its location and its SIG
+        /// and vendor model ids, all least significant byte first.
+        /// </summary>
+        public byte[] CompositionData()
+        {
+            var data = new List<byte>();
+            data.AddRange(BitConverter.GetBytes(VendorId));
+            data.AddRange(BitConverter.GetBytes(DeviceType));
+            data.AddRange(new[] { AppVersion[1], AppVersion[0] });
+            data.AddRange(BitConverter.GetBytes((ushort)32));
+            data.AddRange(BitConverter.GetBytes((ushort)0x0003));
+            data.AddRange(new byte[] { 0, 0, (byte)SigModels.Length, (byte)VendorModels.Length });
+            foreach (var model in SigModels)
+            {
+                data.AddRange(BitConverter.GetBytes((ushort)model));
+            }
+            foreach (var model in VendorModels)
+            {
+                data.AddRange(BitConverter.GetBytes(VendorId));
+                data.AddRange(BitConverter.GetBytes((ushort)((int)model & 0xFFFF)));
+            }
+            return data.ToArray();
         }
 
         /// <summary>
@@ -227,12 +386,13 @@ namespace WrcStandIn
         }
 
         /// <summary>
-        /// The firmware number the device reads out: the device type (big-endian), then the
-        /// application and stack versions, as in a mesh firmware information message.
+        /// The firmware number the device reads out, as in a mesh firmware information message:
+        /// the device type (least significant byte first), then the application and stack
+        /// versions.
         /// </summary>
         public byte[] FirmwareInformation()
         {
-            return new[] { (byte)(DeviceType >> 8), (byte)DeviceType }.Concat(AppVersion).Concat(StackVersion).ToArray();
+            return BitConverter.GetBytes(DeviceType).Concat(AppVersion).Concat(StackVersion).ToArray();
         }
     }
 }

@@ -3,13 +3,15 @@
 namespace WrcStandIn
 {
     /// <summary>
-    /// A node the stand-in device knows in the network it started: the device itself, or a phone
-    /// that generated its configuration or control device on it.
+    /// A node the stand-in device knows in the network it started: the device itself, a phone
+    /// that generated its configuration or control device on it, or a device the phone
+    /// provisioned and added.
     /// </summary>
     public class WrcNode
     {
-        public WrcNode(ushort address, byte[] uuid, byte[] deviceKey, bool isSmartphone, bool isControlOnly)
+        public WrcNode(ushort address, byte[] uuid, byte[] deviceKey, bool isSmartphone, bool isControlOnly, int elements = 1)
         {
+            Elements = elements;
             Address = address;
             Uuid = uuid;
             DeviceKey = deviceKey;
@@ -27,6 +29,11 @@ namespace WrcStandIn
         public byte[] DeviceKey { get; }
 
         public bool IsSmartphone { get; }
+
+        /// <summary>
+        /// Gets how many elements (consecutive addresses) the node has.
+        /// </summary>
+        public int Elements { get; }
 
         /// <summary>
         /// Gets whether the node is a phone's control device, which gets the control application

@@ -4,21 +4,24 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone;
 using ZalviRen.BluetoothLE.Zone.Comm;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.Utils.Logging;
+using ZalviRen.WRC.Core;
 using ZalviRen.WRC.Core.Helpers;
 
 namespace WrcStandIn
 {
     /// <summary>
     /// A WRC device in range of the simulated adapter. It advertises what its state gives (the
-    /// configuration service with its WRC info, the mesh proxy once it started a network, the mesh
-    /// provisioning service in PB-GATT mode) and answers the writes and reads of its GATT services
-    /// through the handlers its services register. One device object stands for the peripheral
-    /// across scans; each connection gets a new key exchange session.
+    /// configuration service, the mesh provisioning service, the mesh proxy, each with its WRC
+    /// info; in turn when it offers more than one) and answers the writes and reads of its GATT
+    /// services through the handlers its services register. As a mesh node it hears the network
+    /// PDUs of the other stand-in devices in range and sends its own to them. One device object
+    /// stands for the peripheral across scans; each connection gets a new key exchange session.
     /// </summary>
     public class WrcStandInDevice : MockScanResponseGenerator
     {
@@ -44,6 +47,17 @@ namespace WrcStandIn
         /// </summary>
         private const int AnswerDelayMilliseconds = 50;
 
+        /// <summary>
+        /// A device that offers several services advertises each in turn, for this long.
+        /// </summary>
+        private const int AdvertisingSetMilliseconds = 1000;
+
+        /// <summary>
+        /// A device leaves its network this long after it answered the request to, once the answer
+        /// is out.
+        /// </summary>
+        private const int ResetDelayMilliseconds = 300;
+
         private static readonly byte[] ProvisioningServiceUuid = { 0x27, 0x18 };
         private static readonly byte[] ProxyServiceUuid = { 0x28, 0x18 };
 
@@ -51,25 +65,45 @@ namespace WrcStandIn
         private readonly Dictionary<Guid, (Action<byte[]> Handler, Access Access)> _writes = new Dictionary<Guid, (Action<byte[]>, Access)>();
         private readonly Dictionary<Guid, (Func<byte[]> Handler, Access Access)> _reads = new Dictionary<Guid, (Func<byte[]>, Access)>();
         private MockBleDevice _device;
+        private List<List<BleAdvertisementValue>> _advertisingSets = new List<List<BleAdvertisementValue>>();
+        private int _advertisingSet;
+        private Timer _advertisingTimer;
 
-        public WrcStandInDevice(WrcDeviceState state) : base(GattTable(), state.Id)
+        public WrcStandInDevice(WrcDeviceState state, WrcMesh mesh) : base(GattTable(), state.Id)
         {
             State = state;
+            Mesh = mesh;
             new KeyExchangeService(this);
             new ConfigurationService(this);
             new SmartphoneProvisioningService(this);
+            new MeshProvisioningService(this);
+            Proxy = new ProxyService(this);
+            Node = new MeshNode(this);
+            Node.AddModel(new ConfigurationServerModel(this).Answer);
+            Node.AddModel(new NodeModel(this).Answer);
+            Node.AddModel(new ConfiguratorModel(this).Answer);
+            mesh.Add(this);
             Advertise();
         }
 
         public WrcDeviceState State { get; }
 
         /// <summary>
+        /// Gets the stand-in devices in range, which hear this one's network PDUs.
+        /// </summary>
+        public WrcMesh Mesh { get; }
+
+        public MeshNode Node { get; }
+
+        public ProxyService Proxy { get; }
+
+        /// <summary>
         /// Puts a factory-fresh device (application and stack firmware 1.0.0) in range of the
-        /// simulated adapter.
+        /// simulated adapter, and of the stand-in devices already in its range.
         /// </summary>
         public static WrcStandInDevice PutInRange(MockBleAdapter adapter, Guid id, string name, ushort deviceType)
         {
-            var device = new WrcStandInDevice(new WrcDeviceState(id, name, deviceType, new byte[] { 1, 0, 0 }, new byte[] { 1, 0, 0 }));
+            var device = new WrcStandInDevice(new WrcDeviceState(id, name, deviceType, new byte[] { 1, 0, 0 }, new byte[] { 1, 0, 0 }), WrcMesh.Of(adapter));
             adapter.AddScanningDevice(device);
             return device;
         }
@@ -109,7 +143,14 @@ namespace WrcStandIn
 
                 _device = base.GenerateDevice();
                 _device.SetDeviceName(State.Name);
-                _device.Connected += (sender, e) => NewSession(new KeyExchangeSession());
+                _device.Connected += (sender, e) =>
+                {
+                    NewSession(new KeyExchangeSession());
+                    lock (_lock)
+                    {
+                        Proxy.Connected();
+                    }
+                };
                 _device.Disconnected += (sender, e) => NewSession(null);
                 foreach (var characteristic in Services.SelectMany(s => _device.GetService(s.Id).Characteristics).Cast<MockBleCharacteristic>())
                 {
@@ -147,9 +188,10 @@ namespace WrcStandIn
 
         /// <summary>
         /// Sends the value as a notification or indication a moment later, encrypted for the
-        /// session it was meant for; nothing is sent once that session has ended.
+        /// session it was meant for (or in plain bytes, for the mesh services, which secure their
+        /// own PDUs); nothing is sent once that session has ended.
         /// </summary>
-        public void Indicate(Guid characteristic, byte[] value)
+        public void Indicate(Guid characteristic, byte[] value, bool plain = false)
         {
             var session = Session;
             Task.Run(async () =>
@@ -157,11 +199,89 @@ namespace WrcStandIn
                 await Task.Delay(AnswerDelayMilliseconds).ConfigureAwait(false);
                 lock (_lock)
                 {
-                    if (Session == session && session?.HasKeys == true)
+                    if (Session == session && session != null && (plain || session.HasKeys))
                     {
-                        Characteristic(characteristic).Notify(session.ToPhone(value));
+                        Characteristic(characteristic).Notify(plain ? value : session.ToPhone(value));
                     }
                 }
+            });
+        }
+
+        /// <summary>
+        /// Notifies the connected phone of the value now, in plain bytes.
+        /// </summary>
+        public void Notify(Guid characteristic, byte[] value)
+        {
+            lock (_lock)
+            {
+                if (Session != null)
+                {
+                    Characteristic(characteristic).Notify(value);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sends network PDUs the device built to a destination, a moment later: to the phone
+        /// connected to it when its proxy filter lets them through, and on the air.
+        /// </summary>
+        public void Transmit(ushort destination, List<byte[]> pdus)
+        {
+            Task.Run(async () =>
+            {
+                await Task.Delay(AnswerDelayMilliseconds).ConfigureAwait(false);
+                lock (_lock)
+                {
+                    foreach (var pdu in pdus)
+                    {
+                        Proxy.Forward(destination, pdu);
+                    }
+                }
+                Mesh.Transmit(this, pdus);
+            });
+        }
+
+        /// <summary>
+        /// Takes a network PDU another device sent: the device handles it when it is addressed
+        /// to it, and otherwise relays it to its phone, through the proxy filter.
+        /// </summary>
+        public void Hear(byte[] encrypted)
+        {
+            lock (_lock)
+            {
+                var pdu = Node.Decode(encrypted, PduType.Network);
+                if (pdu == null)
+                {
+                    return;
+                }
+                var destination = MeshNode.AddressValue(pdu.Destination);
+                if (State.IsAddressedBy(destination))
+                {
+                    Node.Receive(pdu);
+                }
+                else
+                {
+                    Proxy.Forward(destination, encrypted);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Leaves the network and takes the factory passcodes a moment later, once the answer
+        /// that announced it is out; a phone connected to the device loses the link.
+        /// </summary>
+        public void ResetLater()
+        {
+            Task.Run(async () =>
+            {
+                await Task.Delay(ResetDelayMilliseconds).ConfigureAwait(false);
+                lock (_lock)
+                {
+                    State.RestoreManufacturingDefaults();
+                    Log.Info($"{State.Name}: left its network, manufacturing defaults restored");
+                    Advertise();
+                }
+                DropLink();
             });
         }
 
@@ -174,7 +294,7 @@ namespace WrcStandIn
             Task.Run(async () =>
             {
                 await Task.Delay(afterMilliseconds).ConfigureAwait(false);
-                if (_device.State == ConnectionState.Connected)
+                if (_device?.State == ConnectionState.Connected)
                 {
                     Log.Info($"{State.Name}: dropping the link");
                     _device.FakeDisconnection();
@@ -183,32 +303,54 @@ namespace WrcStandIn
         }
 
         /// <summary>
-        /// Advertises what the state gives: in PB-GATT mode the mesh provisioning service with the
-        /// device UUID; while open to configuration the configuration service; otherwise the mesh
-        /// proxy service with the network id. Each carries the name and the WRC info.
+        /// Advertises what the state gives, each with the name and the WRC info: the mesh
+        /// provisioning service with the device UUID (the only one in PB-GATT mode), the
+        /// configuration service, the mesh proxy service with the network id. A device that offers
+        /// more than one advertises them in turn.
         /// </summary>
         public void Advertise()
         {
-            var values = new List<BleAdvertisementValue>
+            var sets = new List<List<BleAdvertisementValue>>();
+            if (State.AdvertisesConfiguration && !State.PbGattMode)
             {
-                new BleAdvertisementValue(AdvertisingDataType.CompleteLocalName, Encoding.UTF8.GetBytes(State.Name))
-            };
-            if (State.PbGattMode)
-            {
-                values.Add(new BleAdvertisementValue(AdvertisingDataType.IncompleteLocalService128BitIdList, ProvisioningServiceUuid));
-                values.Add(new BleAdvertisementValue(AdvertisingDataType.ServiceData, State.Uuid.Concat(new byte[2]).ToArray()));
+                sets.Add(AdvertisingSet(new BleAdvertisementValue(AdvertisingDataType.PartialListOf128BitServiceClassUuids, AdvertisedUuid(WrcJalrotraConfigDeviceLink.JalrotraConfigServiceId))));
             }
-            else if (State.OpenToConfiguration)
+            if (State.AdvertisesProvisioning)
             {
-                values.Add(new BleAdvertisementValue(AdvertisingDataType.PartialListOf128BitServiceClassUuids, AdvertisedUuid(WrcJalrotraConfigDeviceLink.JalrotraConfigServiceId)));
+                sets.Add(AdvertisingSet(new BleAdvertisementValue(AdvertisingDataType.IncompleteLocalService128BitIdList, ProvisioningServiceUuid),
+                    new BleAdvertisementValue(AdvertisingDataType.ServiceData, State.Uuid.Concat(new byte[2]).ToArray())));
             }
-            else
+            if (State.AdvertisesProxy && !State.PbGattMode)
             {
-                values.Add(new BleAdvertisementValue(AdvertisingDataType.IncompleteLocalService128BitIdList, ProxyServiceUuid));
-                values.Add(new BleAdvertisementValue(AdvertisingDataType.ServiceData, new byte[1].Concat(SecurityProtocolHelper.Mesh_K3(State.NetworkKey)).ToArray()));
+                sets.Add(AdvertisingSet(new BleAdvertisementValue(AdvertisingDataType.IncompleteLocalService128BitIdList, ProxyServiceUuid),
+                    new BleAdvertisementValue(AdvertisingDataType.ServiceData, new byte[1].Concat(SecurityProtocolHelper.Mesh_K3(State.NetworkKey)).ToArray())));
             }
-            OtherAdvertisedValues = values;
-            ScanResponse = State.WrcInfo();
+
+            lock (_lock)
+            {
+                _advertisingSets = sets;
+                _advertisingSet = 0;
+                OtherAdvertisedValues = sets[0];
+                ScanResponse = State.WrcInfo();
+                if (sets.Count > 1 && _advertisingTimer == null)
+                {
+                    _advertisingTimer = new Timer(_ => NextAdvertisingSet(), null, AdvertisingSetMilliseconds, AdvertisingSetMilliseconds);
+                }
+            }
+        }
+
+        private List<BleAdvertisementValue> AdvertisingSet(params BleAdvertisementValue[] values)
+        {
+            return new[] { new BleAdvertisementValue(AdvertisingDataType.CompleteLocalName, Encoding.UTF8.GetBytes(State.Name)) }.Concat(values).ToList();
+        }
+
+        private void NextAdvertisingSet()
+        {
+            lock (_lock)
+            {
+                _advertisingSet = (_advertisingSet + 1) % _advertisingSets.Count;
+                OtherAdvertisedValues = _advertisingSets[_advertisingSet];
+            }
         }
 
         /// <summary>

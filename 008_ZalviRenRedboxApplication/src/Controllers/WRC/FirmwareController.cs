@@ -72,7 +72,7 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
         public async Task UpdateSingleProvisionedDevice(Guid deviceId, byte[] passcode, string siteId)
         {
             AppAnalytics.TrackWrcEvent(new Dictionary<string, string> { { "siteId", siteId }, { "deviceId", deviceId.ToString() } });
-            var device = Models.WrcDevices.ById(deviceId.ToString("N"));
+            var device = Models.WrcDevices.ById(deviceId.ToString());
             // The unicast address bytes are reversed before being read as a 16-bit integer. This
             // gives the device id as it appears in the scan response's WrcInfo.
             var intDeviceId = BitConverter.ToUInt16(device.PrimaryUnicastAddress.ToBytes().Reverse().ToArray(), 0);
@@ -282,8 +282,8 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
             AppAnalytics.TrackWrcEvent(new Dictionary<string, string> { { "groupId", groupId.ToString() }, { "deviceId", deviceId.ToString() } });
             // Wake-up happens first so that the device starts advertising the config service,
             // which the provisioned-device scan then searches for.
-            var succeeded = await WakeupProvisionedDevice(groupId.ToString("N"), deviceId.ToString("N")).ConfigureAwait(false);
-            var group = Models.WrcGroups.FirstOrDefault(g => g.CloudId == groupId.ToString("N"));
+            var succeeded = await WakeupProvisionedDevice(groupId.ToString(), deviceId.ToString()).ConfigureAwait(false);
+            var group = Models.WrcGroups.FirstOrDefault(g => g.CloudId == groupId.ToString());
 
             // A missing passcode leaves code at its default. The conversion result then decides
             // whether the update proceeds.

@@ -763,7 +763,7 @@ namespace ZalviRen.BluetoothLE.Zone
                                 segmentationTimer.Reset();
                             }
                         }
-                        else if (SegmentAcknowledgementPdu.GetIsAckPdu(transportPdu.ToArray()))
+                        else if (networkPdu.NetworkControl == NetworkPdu.ControlMessageType.ControlMessage && SegmentAcknowledgementPdu.GetIsAckPdu(transportPdu.ToArray()))
                         {
                             //for an ACK, continue polling
                             Log.Debug("ConsumeMessageQueue: ACK PDU received, waiting for next message");
@@ -961,7 +961,7 @@ namespace ZalviRen.BluetoothLE.Zone
                             responsePdu.Destination,
                             responseLowerTransportPdu.SeqZeroBytes,
                             responsePdu.SequenceNumber,
-                            SegmentAcknowledgementPdu.GetIsAckPdu(responseLowerTransportPdu.ToArray()),
+                            responsePdu.NetworkControl == NetworkPdu.ControlMessageType.ControlMessage && SegmentAcknowledgementPdu.GetIsAckPdu(responseLowerTransportPdu.ToArray()),
                             responsePdu.TimeToLive);
 
                     //Good to add

@@ -2128,9 +2128,16 @@ namespace ZalviRen.Redbox.Application
             await mshMaintTask.WaitToComplete().ConfigureAwait(false);
 
             // This was added in to send back a completion callback...
+            // The router signals and drops the future as a routing cycle ends, which may be the cycle
+            // before this task's: the disconnection is then awaited on the connection itself.
+            var disconnection = WaitForDisconnect;
             if (waitForDisconnect && this.CurrentConnectionState != ConnectionState.Disconnected)
             {
-                await WaitForDisconnect.ExpectEvent().ConfigureAwait(false);
+                while (disconnection == null && ConnectedAccessPointId == accessPointId)
+                {
+                    await Task.Delay(50).ConfigureAwait(false);
+                }
+                await (disconnection?.ExpectEvent() ?? Task.CompletedTask).ConfigureAwait(false);
             }
         }
         public async Task<Guid> WaitForBleMeshProxyScanResponse(Predicate<BleMeshProxyDevice> predicate, CancellationToken token)

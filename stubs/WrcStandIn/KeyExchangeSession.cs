@@ -45,6 +45,11 @@ namespace WrcStandIn
         public bool HasKeys => _streams != null;
 
         /// <summary>
+        /// Gets whether the phone has begun the key exchange (a mesh proxy client does not).
+        /// </summary>
+        public bool KeyExchangeStarted => Passcode != null || _wrappedPhoneKey.Count > 0;
+
+        /// <summary>
         /// Gets whether the phone proved the passcode over the encrypted session.
         /// </summary>
         public bool Authenticated { get; private set; }

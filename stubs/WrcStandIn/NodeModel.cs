@@ -97,7 +97,7 @@ namespace WrcStandIn
                 case NodeCommand.JalrotraConfigGATTModeSet:
                     State.ConfigGattMode = (JalrotraConfigGATTState)data[0];
                     Log.Info($"{State.Name}: configuration service {State.ConfigGattMode}");
-                    _device.Advertise();
+                    _device.AdvertiseLater();
                     return Ack(command);
                 case NodeCommand.FirmwareInformationGet:
                     return new JalrotraNodePdu(new FirmwareInformationDataPayload(State.FirmwareInformation()));

@@ -47,7 +47,7 @@ namespace WrcStandIn
 
         /// <summary>
         /// A new connection starts with an empty accept list, and gets the beacon when the device
-        /// is a proxy.
+        /// is a proxy and the phone connected as a proxy client (it starts no key exchange).
         /// </summary>
         public void Connected()
         {
@@ -56,7 +56,14 @@ namespace WrcStandIn
             if (State.AdvertisesProxy)
             {
                 var beacon = SecureNetworkBeacon();
-                Task.Delay(BeaconDelayMilliseconds).ContinueWith(_ => _device.Notify(BleMeshProxyLink.ResponseCharacteristicId, beacon));
+                var session = _device.Session;
+                Task.Delay(BeaconDelayMilliseconds).ContinueWith(_ =>
+                {
+                    if (_device.Session == session && !session.KeyExchangeStarted)
+                    {
+                        _device.Notify(BleMeshProxyLink.ResponseCharacteristicId, beacon);
+                    }
+                });
             }
         }
 

@@ -303,6 +303,15 @@ namespace WrcStandIn
         }
 
         /// <summary>
+        /// Advertises what the state gives a moment later, as a device restarting its advertising
+        /// after it switched a service on.
+        /// </summary>
+        public void AdvertiseLater()
+        {
+            Task.Delay(AdvertisingSetMilliseconds).ContinueWith(_ => Advertise());
+        }
+
+        /// <summary>
         /// Advertises what the state gives, each with the name and the WRC info: the mesh
         /// provisioning service with the device UUID (the only one in PB-GATT mode), the
         /// configuration service, the mesh proxy service with the network id. A device that offers

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using WrcStandIn;
 using Xunit;
 using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.Foundation.WebView;
@@ -90,6 +91,49 @@ namespace ZalviRen.Tests.Redbox
                 await Task.Delay(100);
             }
             return ValuesOf(route)[0];
+        }
+
+        /// <summary>
+        /// Puts a factory-fresh stand-in WRC device of type 0001 (the type the stand-in server has
+        /// WRC firmware for), running application and stack 1.0.0, in range of the simulated
+        /// adapter.
+        /// </summary>
+        public WrcStandInDevice PutWrcDeviceInRange(int number)
+        {
+            return WrcStandInDevice.PutInRange((MockBleAdapter)App.Ble.Adapter, Guid.NewGuid(), "WRC " + number, 0x0001);
+        }
+
+        /// <summary>
+        /// Creates a WRC group of the devices as the page does (WRC.Groups.Create, configuration
+        /// passcode 123456) and returns its cloud id once the page has it and the link is closed.
+        /// </summary>
+        public async Task<string> CreateWrcGroup(params WrcStandInDevice[] devices)
+        {
+            await Send("WRC.Groups", "Create", new
+            {
+                configurationPasscode = "123456",
+                controlPasscode = "654321",
+                name = "Lab",
+                allowControlAccess = true,
+                accessPointIds = devices.Select(d => d.State.Id)
+            });
+            var groupId = (string)(await WaitFor("wrc.group:added", 60))["cloudId"];
+            // As a user would, the next job waits until the router has let the device go.
+            await WaitUntil(() => App.Ble.ConnectedAccessPointId == Guid.Empty);
+            return groupId;
+        }
+
+        /// <summary>
+        /// Polls the condition; fails the test when it does not hold within the time.
+        /// </summary>
+        public static async Task WaitUntil(Func<bool> condition, int seconds = 30)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(seconds), "the device did not get there in time");
+                await Task.Delay(100);
+            }
         }
 
         /// <summary>

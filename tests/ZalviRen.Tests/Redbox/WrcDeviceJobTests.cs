@@ -28,23 +28,14 @@ namespace ZalviRen.Tests.Redbox
             _page.Dispose();
         }
 
-        /// <summary>
-        /// A factory-fresh device of type 0001 (the type the stand-in server has WRC firmware for),
-        /// running application and stack 1.0.0.
-        /// </summary>
         private WrcStandInDevice PutInRange(int number)
         {
-            return WrcStandInDevice.PutInRange((MockBleAdapter)_page.App.Ble.Adapter, Guid.NewGuid(), "WRC " + number, 0x0001);
+            return _page.PutWrcDeviceInRange(number);
         }
 
-        private static async Task WaitUntil(Func<bool> condition, int seconds = 30)
+        private static Task WaitUntil(Func<bool> condition, int seconds = 30)
         {
-            var clock = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(seconds), "the device did not get there in time");
-                await Task.Delay(100);
-            }
+            return RedboxPage.WaitUntil(condition, seconds);
         }
 
         [Fact]
@@ -130,6 +121,9 @@ namespace ZalviRen.Tests.Redbox
 
             await WaitUntil(() => device.State.Nodes.Any(n => n.IsSmartphone), 40);
             await verifying;
+            var verified = _page.ValuesOf("wrc.group:passcodeVerification").Last();
+            Assert.Equal(BaseController.PasscodeResult.Succeeded, verified["passcodeResult"].ToObject<BaseController.PasscodeResult>());
+            Assert.Equal(WrcTaskStatus.Succeeded, _page.ValuesOf("wrc.groupDownload:progress").Last().Single()["status"].ToObject<WrcTaskStatus>());
         }
 
         [Fact]
@@ -153,21 +147,15 @@ namespace ZalviRen.Tests.Redbox
         public async Task GroupsUpdatePasscode_IsReadBackByLoadPasscodes()
         {
             await _page.App.ProcessAsync("hybrid:0");
-            var group = await _page.App.Models.WrcGroups.AddAsync(new WrcGroup
-            {
-                Name = "Lab",
-                NetworkId = Guid.NewGuid().ToString("N"),
-                SmartphoneUnicastAddress = new UnicastAddress(1),
-                ConfiguratorUnicastAddress = new UnicastAddress(0)
-            });
+            var groupId = await _page.CreateWrcGroup(PutInRange(1));
 
-            await _page.Send("WRC.Groups", "UpdatePasscode", new { groupId = group.CloudId, type = "Configuration", passcode = "123456" });
-            await _page.WaitFor("wrc.passcodes");
+            await _page.Send("WRC.Groups", "UpdatePasscode", new { groupId, type = "Configuration", passcode = "654321" });
             _page.App.Models.WrcGroupPasscodes.Clear();
+            var answers = _page.ValuesOf("wrc.passcodes").Length;
             await _page.Send("WRC.Groups", "LoadPasscodes", new { });
 
-            await WaitUntil(() => _page.ValuesOf("wrc.passcodes").Length == 2);
-            Assert.Equal("123456", (string)_page.ValuesOf("wrc.passcodes")[1][group.CloudId]);
+            await WaitUntil(() => _page.ValuesOf("wrc.passcodes").Length > answers);
+            Assert.Equal("654321", (string)_page.ValuesOf("wrc.passcodes").Last()[groupId]);
         }
     }
 }

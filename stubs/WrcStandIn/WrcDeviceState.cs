@@ -158,7 +158,7 @@ namespace WrcStandIn
 
         /// <summary>
         /// Gets the value of each vendor model setting, by element address, model and the
-        /// setting's get command, as written (least significant byte first).
+        /// setting's get command, in the byte order of the setting's value converter.
         /// </summary>
         public Dictionary<(ushort Element, ModelId Model, byte Command), byte[]> Settings { get; } = new Dictionary<(ushort, ModelId, byte), byte[]>();
 

@@ -150,6 +150,11 @@ namespace ZalviRen.Foundation.BluetoothLE
             {
                 device = generator.GenerateDevice();
             }
+            if (device.State == ConnectionState.Connected && !generator.AdvertisesWhileConnected)
+            {
+                return;
+            }
+
             device.SetScanResponse(values);
             device.Rssi = MockRssi;
             if (isNew)

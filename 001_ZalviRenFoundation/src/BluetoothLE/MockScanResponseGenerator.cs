@@ -30,6 +30,12 @@ namespace ZalviRen.Foundation.BluetoothLE
         /// </summary>
         public IList<BleAdvertisementValue> OtherAdvertisedValues { get; set; }
 
+        /// <summary>
+        /// Gets or sets whether the peripheral keeps advertising while connected, as the Redbox
+        /// devices do; other peripherals stop advertising while connected.
+        /// </summary>
+        public bool AdvertisesWhileConnected { get; set; }
+
         public MockScanResponseGenerator(IEnumerable<BleServiceDefinition> services, Guid id)
         {
             Services = services;

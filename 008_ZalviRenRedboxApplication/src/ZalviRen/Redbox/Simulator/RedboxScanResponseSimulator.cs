@@ -30,6 +30,7 @@ namespace ZalviRen.Redbox.Simulator
             Flags = isFixture ? RedboxDeviceFlags.HasHour2Sensor : RedboxDeviceFlags.None;
             if (isCoordinator) Flags |= RedboxDeviceFlags.Coordinates;
             _deviceName = deviceName;
+            AdvertisesWhileConnected = true;
             RegenerateScanResponse();
         }
 
@@ -50,6 +51,7 @@ namespace ZalviRen.Redbox.Simulator
             Flags = flags;
 
             _deviceName = deviceName;
+            AdvertisesWhileConnected = true;
 
             RegenerateScanResponse();
         }

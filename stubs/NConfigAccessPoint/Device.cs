@@ -106,11 +106,6 @@ namespace NConfigAccessPoint
             get { lock (_lock) { return new SettingsPayload(DataFieldNamespace.StandardSettings, _default); } }
         }
 
-        public SettingsPayload ActiveSettings
-        {
-            get { lock (_lock) { return new SettingsPayload(DataFieldNamespace.StandardSettings, _active); } }
-        }
-
         public SettingsPayload MasterSettings
         {
             get { lock (_lock) { return new SettingsPayload(DataFieldNamespace.MasterSettings, _master); } }
@@ -139,7 +134,7 @@ namespace NConfigAccessPoint
         }
 
         /// <summary>
-        /// The answer to a request addressed to this device; null when it sends none.
+        /// The answer to a request addressed to this device.
         /// </summary>
         internal SensorNetPacket Answer(SensorNetPacket request)
         {

@@ -331,12 +331,7 @@ namespace WrcStandIn
         public bool IsAddressedBy(ushort address)
         {
             return NetworkStarted && ((address >= UnicastAddress && address < UnicastAddress + ElementCount)
-                || (IsConfigurator && address == GroupAddressValue(ZalviRen.WRC.Core.Addresses.GroupAddress.TheConfigurator)));
-        }
-
-        public static ushort GroupAddressValue(ZalviRen.WRC.Core.Addresses.Address address)
-        {
-            return address.ToBytes().BytesToUInt16();
+                || (IsConfigurator && address == MeshNode.AddressValue(ZalviRen.WRC.Core.Addresses.GroupAddress.TheConfigurator)));
         }
 
         /// <summary>

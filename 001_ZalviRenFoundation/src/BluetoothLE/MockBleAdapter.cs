@@ -129,8 +129,8 @@ namespace ZalviRen.Foundation.BluetoothLE
         /// <summary>
         /// The first advertisement of a peripheral in a scan raises DeviceDiscovered with the
         /// device its generator builds; every advertisement raises DeviceScanned. A connected
-        /// device keeps advertising, as the Redbox devices do: the app looks for the scan of the
-        /// device it is connected to before it routes work to that connection.
+        /// device does not advertise, as real peripherals stop advertising while connected, unless
+        /// its generator keeps advertising while connected (the Redbox devices do).
         /// </summary>
         private void Advertise(MockScanResponseGenerator generator)
         {

@@ -98,7 +98,9 @@ namespace ZalviRen.Tests.Redbox
 
             Assert.Equal(4, (int)(await _page.WaitFor("photocellAdjustments", 40))[Sensor]["lightLevel"]);
             var sensor = _accessPoint.Devices.Single(d => d.Id.ToString() == Sensor);
-            Assert.All(sensor.DefaultSettings.GetValues().Where(v => v.Type == SettingType.LightLevelSetPointAutomatic), v => Assert.Equal(4, v.GetValueInt32()));
+            var setPoints = sensor.DefaultSettings.GetValues().Where(v => v.Type == SettingType.LightLevelSetPointAutomatic).ToList();
+            Assert.NotEmpty(setPoints);
+            Assert.All(setPoints, v => Assert.Equal(4, v.GetValueInt32()));
         }
 
         [Fact]

@@ -1,14 +1,11 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using WrcStandIn;
 using Xunit;
-using ZalviRen.Foundation.BluetoothLE;
 using ZalviRen.Redbox.Application.Controllers.WRC;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Utils.Network;
-using ZalviRen.WRC.Core.Addresses;
 
 namespace ZalviRen.Tests.Redbox
 {

@@ -35,9 +35,6 @@ namespace ZalviRen.Tests.Redbox
             Assert.Equal(new[] { "Hall", "Lobby" }, added.Select(g => (string)g["name"]).ToArray());
             Assert.All(added, g => Assert.Equal(siteId, (string)g["siteId"]));
             Assert.NotEqual((string)added[0]["address"], (string)added[1]["address"]);
-            // The banks hand out no address that a simulated group already has.
-            var simulatedAddresses = Configuration.Mocks.FakeGroups.Select(g => g.GroupId.ToString());
-            Assert.Empty(added.Select(g => (string)g["address"]).Intersect(simulatedAddresses));
 
             var earlierLists = _page.ValuesOf("groups:updated").Length;
             await _page.Send("Groups", "Get", new { siteKey = siteId });

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -61,20 +60,11 @@ namespace ZalviRen.Tests.Redbox
             // The ungrouped fixture, which is updated over a connection of its own.
             var device = Configuration.Mocks.FakeDevices.First(d => d.Label == "Fixture 3");
             await _page.Send("AccessPoints", "Refresh", new { });
-            var clock = Stopwatch.StartNew();
-            while (!_page.ValuesOf("accessPoints").Any(list => list.Any(a => (string)a["id"] == device.CloudId)))
-            {
-                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "the fixture was not scanned");
-                await Task.Delay(100);
-            }
+            await RedboxPage.WaitUntil(() => _page.ValuesOf("accessPoints").Any(list => list.Any(a => (string)a["id"] == device.CloudId)), 20);
 
             await _page.Send("Firmware", "RunSingleUpdate", new { accessPointId = device.CloudId });
 
-            while (!_page.ValuesOf("firmware:updateStatus").Any(s => (int)s["state"] >= (int)FirmwareUploadState.Completed))
-            {
-                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(120), "the update did not end");
-                await Task.Delay(200);
-            }
+            await RedboxPage.WaitUntil(() => _page.ValuesOf("firmware:updateStatus").Any(s => (int)s["state"] >= (int)FirmwareUploadState.Completed), 120);
             var states = _page.ValuesOf("firmware:updateStatus").Select(s => (FirmwareUploadState)(int)s["state"]).ToArray();
             Assert.Contains(FirmwareUploadState.Uploading, states);
             Assert.Equal(FirmwareUploadState.Completed, states.Last());

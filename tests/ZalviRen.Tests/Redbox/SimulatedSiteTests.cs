@@ -1,7 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using Xunit;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.Redbox.Application;
@@ -46,17 +46,6 @@ namespace ZalviRen.Tests.Redbox
             return siteId;
         }
 
-        private async Task<JToken> WaitForNext(string route, int earlier, int seconds = 30)
-        {
-            var clock = DateTime.UtcNow;
-            while (_page.ValuesOf(route).Length <= earlier)
-            {
-                Assert.True(DateTime.UtcNow - clock < TimeSpan.FromSeconds(seconds), $"no new \"{route}\" within {seconds} s");
-                await Task.Delay(100);
-            }
-            return _page.ValuesOf(route)[earlier];
-        }
-
         [Fact]
         public async Task GroupsAddDevice_CommissionsTheUnassignedDevice_WithItsAdvertisedMacAndANewAddress()
         {
@@ -77,9 +66,14 @@ namespace ZalviRen.Tests.Redbox
         {
             await _page.SignInAndStartCommissioning();
 
-            await _page.Send("Groups", "HealthCheckDevices", new { groupKey = OpenOffice });
+            var job = _page.Send("Groups", "HealthCheckDevices", new { groupKey = OpenOffice });
 
+            // An unanswered health read waits out its 5 s timeout, so three answered reads end well before.
+            await _page.WaitFor("groupDevices:healthProgress");
+            var reading = Stopwatch.StartNew();
             await _page.WaitFor("groupDevices:healthCheckCompleted");
+            Assert.True(reading.Elapsed < TimeSpan.FromSeconds(4), $"the health reads took {reading.Elapsed}");
+            await job;
             var progress = _page.ValuesOf("groupDevices:healthProgress").Select(p => p["reports"]["deviceProgression"]).ToArray();
             Assert.Equal(new[] { 0, 33, 66, 100 }, progress.Where(p => (int)p["state"] == 1).Select(p => (int)p["progress"]).ToArray());
             Assert.Equal((int)ProgressState.Succeeded, (int)progress.Last()["state"]);
@@ -124,7 +118,8 @@ namespace ZalviRen.Tests.Redbox
 
             // The calibration sets the point to the daylight the sensor measures at full output.
             await _page.Send("Photocells", "AutoAdjust", new { groupKey = OpenOffice, deviceKeys = new[] { sensor } });
-            var calibrated = (await WaitForNext("photocellAdjustments", 1, 40))[sensor];
+            await RedboxPage.WaitUntil(() => _page.ValuesOf("photocellAdjustments").Length > 1, 40);
+            var calibrated = _page.ValuesOf("photocellAdjustments")[1][sensor];
             Assert.Equal(50, (int)calibrated["currentSetPoint"]);
         }
 

@@ -124,8 +124,6 @@ namespace ZalviRen.Redbox.Simulator
         private readonly List<byte> _triggerEffects = new List<byte>();
         private readonly Dictionary<byte, byte[]> _presetSceneTokens = new Dictionary<byte, byte[]>();
         private bool _isRepeater;
-        private byte[] _siteId;
-        private readonly Dictionary<GroupId, byte[]> _groupLabels = new Dictionary<GroupId, byte[]>();
         private readonly SortedDictionary<GroupId, SortedSet<NetworkAddress>> _networkTable = new SortedDictionary<GroupId, SortedSet<NetworkAddress>>();
         private LegacyGroupTableHeader _legacyHeader;
         private List<GroupTableDeviceRow> _legacyRowsWritten = new List<GroupTableDeviceRow>();
@@ -175,13 +173,6 @@ namespace ZalviRen.Redbox.Simulator
         public bool IsGroupMaster { get; private set; }
 
         public RfChannel Channel => _rfChannel;
-
-        /// <summary>
-        /// Whether the device broadcasts its light code for indoor positioning, and the code.
-        /// </summary>
-        public bool IsIndoorPositioning { get; private set; }
-
-        public byte[] VlcCode { get; private set; }
 
         /// <summary>
         /// The edge devices (air gateways) are the devices that sense motion, as the
@@ -307,21 +298,18 @@ namespace ZalviRen.Redbox.Simulator
             AddTriggerEffectRule(TriggerEffectSubject.ClearAllChunks, p => { _triggerEffects.Clear(); return ResponseHelper.Ack(p); });
             AddTriggerEffectRule(TriggerEffectSubject.WriteChunk, WriteTriggerEffectChunk);
             AddTriggerEffectRule(TriggerEffectSubject.ReadChunk, ReadTriggerEffectChunk);
-            AddTriggerEffectRule(TriggerEffectSubject.ReadCountAndCrc, p => ResponseHelper.AckWithPayload(p, ((ushort)_triggerEffects.Count).UInt16ToBytes()
-                .Concat(_triggerEffects.ToArray().CalcCrcCcitt(BitHelper.InitialCrcValue.CRC_SEED_0xFFFF)).ToArray()));
+            AddTriggerEffectRule(TriggerEffectSubject.ReadCountAndCrc, p => ResponseHelper.AckWithPayload(p, TriggerEffectChunkInfo.FromValues(((ushort)_triggerEffects.Count).UInt16ToBytes(),
+                _triggerEffects.ToArray().CalcCrcCcitt(BitHelper.InitialCrcValue.CRC_SEED_0xFFFF)).GetBytes()));
             AddTriggerEffectRule(TriggerEffectSubject.WritePresetSceneToken, WritePresetSceneToken);
             AddTriggerEffectRule(TriggerEffectSubject.ReadPresetSceneToken, p => ResponseHelper.AckWithPayload(p, PresetSceneTokenReply(p.Payload[1])));
-            AddTriggerEffectRule(TriggerEffectSubject.RestorePresetSceneTokens, p => { _presetSceneTokens.Clear(); return ResponseHelper.Ack(p); });
             AddRepeaterRule(RepeaterSubject.ClairitySetRepeater, SetRepeater);
-            AddIndoorPositioningRule(IndoorPositioningSubject.SetIpsMode, p => { IsIndoorPositioning = p.Payload.Length > 1 && p.Payload[1] == 1; return ResponseHelper.Ack(p); });
-            AddIndoorPositioningRule(IndoorPositioningSubject.SetVlcCode, p => { VlcCode = p.Payload.GetBytes().Skip(1).ToArray(); return ResponseHelper.Ack(p); });
+            AddIndoorPositioningRule(IndoorPositioningSubject.SetIpsMode, ResponseHelper.Ack);
+            AddIndoorPositioningRule(IndoorPositioningSubject.SetVlcCode, ResponseHelper.Ack);
             AddRepeaterRule(RepeaterSubject.ClairityUnsetRepeater, p => { _isRepeater = false; return ResponseHelper.Ack(p); });
 
-            // An edge device keeps the site, the group labels and the table of networked devices.
-            AddAirEcyRule(AirEcySubject.SetSiteId, p => { _siteId = p.Payload.GetBytes().Skip(1).ToArray(); return ResponseHelper.Ack(p); });
-            AddAirEcyRule(AirEcySubject.GetSiteId, p => AckWith(p, _siteId));
-            AddAirEcyRule(AirEcySubject.SetGroupLabel, SetGroupLabel);
-            AddAirEcyRule(AirEcySubject.GetGroupLabel, p => AckWith(p, _groupLabels.TryGetValue(new GroupId(p.Payload.GetBytes().Skip(1).Take(2).ToArray()), out var label) ? label : null));
+            // An edge device keeps the table of networked devices.
+            AddAirEcyRule(AirEcySubject.SetSiteId, ResponseHelper.Ack);
+            AddAirEcyRule(AirEcySubject.SetGroupLabel, ResponseHelper.Ack);
             AddRedboxRule(RedboxSubject.DirectNetworkAddDelete, AddOrDropNetworkedDevice);
             AddRedboxRule(RedboxSubject.ReadNetworkGroupIds, ReadNetworkGroupIds);
             AddRedboxRule(RedboxSubject.ReadNetworkDeviceAddresses, ReadNetworkDeviceAddresses);
@@ -612,15 +600,16 @@ namespace ZalviRen.Redbox.Simulator
         /// </summary>
         private byte[] WriteTriggerEffectChunk(SensorNetPacket request)
         {
-            var chunk = request.Payload.GetBytes().Skip(1).ToArray();
-            var address = (chunk[0] << 8) | chunk[1];
-            if (_triggerEffects.Count < address + chunk.Length - 2)
+            var chunk = new TriggerEffectChunk(request.Payload.GetBytes().Skip(1).ToArray());
+            var address = (chunk.StartingAddress[0] << 8) | chunk.StartingAddress[1];
+            var data = chunk.ChunkData;
+            if (_triggerEffects.Count < address + data.Length)
             {
-                _triggerEffects.AddRange(new byte[address + chunk.Length - 2 - _triggerEffects.Count]);
+                _triggerEffects.AddRange(new byte[address + data.Length - _triggerEffects.Count]);
             }
-            for (var i = 2; i < chunk.Length; i++)
+            for (var i = 0; i < data.Length; i++)
             {
-                _triggerEffects[address + i - 2] = chunk[i];
+                _triggerEffects[address + i] = data[i];
             }
             return ResponseHelper.Ack(request);
         }
@@ -631,8 +620,8 @@ namespace ZalviRen.Redbox.Simulator
         private byte[] ReadTriggerEffectChunk(SensorNetPacket request)
         {
             var address = request.Payload.GetBytes().Skip(1).Take(2).ToArray();
-            var data = _triggerEffects.Skip((address[0] << 8) | address[1]).Take(TriggerEffectChunkSize);
-            return ResponseHelper.AckWithPayload(request, address.Concat(data).ToArray());
+            var data = _triggerEffects.Skip((address[0] << 8) | address[1]).Take(TriggerEffectChunkSize).ToArray();
+            return ResponseHelper.AckWithPayload(request, TriggerEffectChunk.FromAddressData(address, data).GetBytes());
         }
 
         /// <summary>
@@ -665,14 +654,6 @@ namespace ZalviRen.Redbox.Simulator
         {
             var groupId = new GroupId(request.Payload.GetBytes().Skip(1).Take(2).ToArray());
             _networkTable.Remove(groupId);
-            _groupLabels.Remove(groupId);
-            return ResponseHelper.Ack(request);
-        }
-
-        private byte[] SetGroupLabel(SensorNetPacket request)
-        {
-            var label = request.Payload.GetBytes().Skip(1).ToArray();
-            _groupLabels[new GroupId(label.Take(2).ToArray())] = label;
             return ResponseHelper.Ack(request);
         }
 

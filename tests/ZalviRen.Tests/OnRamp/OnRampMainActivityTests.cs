@@ -1,12 +1,9 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.Bluetooth;
 using Android.Bluetooth.LE;
-using Android.Webkit;
 using Xunit;
-using ZalviRen.OnRamp.Application.Android;
 
 namespace ZalviRen.Tests.OnRamp
 {
@@ -18,38 +15,14 @@ namespace ZalviRen.Tests.OnRamp
     [Collection("OnRamp App")]
     public class OnRampMainActivityTests
     {
-        private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
-        private readonly ConcurrentQueue<string> _received = new ConcurrentQueue<string>();
-        private readonly WebView _webView;
-
-        public OnRampMainActivityTests()
-        {
-            var activity = new MainActivity();
-            activity.PerformCreate(null);
-            _webView = activity.FindViewById<WebView>(Resource.Id.webView);
-            _webView.JavascriptHost = script =>
-            {
-                if (script.StartsWith("comm.flush("))
-                {
-                    return _requests.TryDequeue(out var requests) ? requests : "[]";
-                }
-                _received.Enqueue(script);
-                return null;
-            };
-        }
-
-        private void PageSends(string requests)
-        {
-            _requests.Enqueue(requests);
-            _webView.Navigate("hybrid:1");
-        }
+        private readonly OnRampPage _page = new OnRampPage();
 
         private async Task<string> ReceivedAsync(string route, Action whileWaiting = null)
         {
             for (var i = 0; i < 100; i++)
             {
                 whileWaiting?.Invoke();
-                var found = _received.FirstOrDefault(s => s.StartsWith("comm.receive(\"" + route + "\""));
+                var found = _page.Received.FirstOrDefault(s => s.StartsWith("comm.receive(\"" + route + "\""));
                 if (found != null)
                 {
                     return found;
@@ -62,15 +35,15 @@ namespace ZalviRen.Tests.OnRamp
         [Fact]
         public async Task OnCreate_LoadsThePage_AndStartScanningSendsTheAccessPointsTheAndroidAdapterHears()
         {
-            Assert.Equal("file:///android_asset/index.html", _webView.Url);
-            PageSends("[[\"AccessPoints\",\"StartScanning\",{}]]");
+            Assert.Equal("file:///android_asset/index.html", _page.WebView.Url);
+            _page.Sends("[[\"AccessPoints\",\"StartScanning\",{}]]");
 
             // An nIO-BT advertisement (format 1): serial 12345678, 5 devices, service 0x195C.
             var record = new byte[] { 0x0C, 0xFF, 0x01, 0x12, 0x34, 0x56, 0x78, 0x05, 0x00, 0x00, 0x00, 0x19, 0x5C };
             var result = new ScanResult(new BluetoothDevice("00:11:22:33:44:55", "AP"), new ScanRecord(record), -60, 0);
             var accessPoints = await ReceivedAsync("accessPoints", () => BluetoothAdapter.DefaultAdapter.BluetoothLeScanner.DeliverScanResult(result));
 
-            PageSends("[[\"AccessPoints\",\"StopScanning\",{}]]");
+            _page.Sends("[[\"AccessPoints\",\"StopScanning\",{}]]");
             Assert.NotNull(accessPoints);
             Assert.Contains("\"serialId\":\"12345678\"", accessPoints);
             Assert.Contains("\"deviceCount\":5", accessPoints);

@@ -1,15 +1,12 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
-using Android.Webkit;
 using NConfigAccessPoint;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZalviRen.nLight;
 using ZalviRen.nLight.SensorNet.Scenes;
 using ZalviRen.nLight.SensorNet.Settings;
-using ZalviRen.OnRamp.Application.Android;
 using OnRampApp = ZalviRen.OnRamp.Application.App;
 
 namespace ZalviRen.Tests.OnRamp
@@ -26,27 +23,14 @@ namespace ZalviRen.Tests.OnRamp
         private const string ScenePod = "00130013";
         private const string GraphicPod = "00130014";
 
-        private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
-        private readonly ConcurrentQueue<string> _received = new ConcurrentQueue<string>();
         private readonly AccessPoint _accessPoint = AccessPoint.WithDevices();
         private readonly AndroidPeripheral _inRange;
-        private readonly WebView _webView;
+        private readonly OnRampPage _page;
 
         public OnRampStandInAccessPointTests()
         {
             _inRange = AndroidPeripheral.PutInRange(_accessPoint);
-            var activity = new MainActivity();
-            activity.PerformCreate(null);
-            _webView = activity.FindViewById<WebView>(Resource.Id.webView);
-            _webView.JavascriptHost = script =>
-            {
-                if (script.StartsWith("comm.flush("))
-                {
-                    return _requests.TryDequeue(out var requests) ? requests : "[]";
-                }
-                _received.Enqueue(script);
-                return null;
-            };
+            _page = new OnRampPage();
         }
 
         public void Dispose()
@@ -58,8 +42,7 @@ namespace ZalviRen.Tests.OnRamp
 
         private void Send(string controller, string action, object parameters)
         {
-            _requests.Enqueue(new JArray { new JArray(controller, action, JObject.FromObject(parameters)) }.ToString());
-            _webView.Navigate("hybrid:1");
+            _page.Sends(new JArray { new JArray(controller, action, JObject.FromObject(parameters)) }.ToString());
         }
 
         /// <summary>
@@ -68,7 +51,7 @@ namespace ZalviRen.Tests.OnRamp
         private JToken[] ValuesOf(string route)
         {
             var prefix = "comm.receive(\"" + route + "\", ";
-            return _received.Where(s => s.StartsWith(prefix)).Select(s => JToken.Parse(s.Substring(prefix.Length, s.Length - prefix.Length - 1))).ToArray();
+            return _page.Received.Where(s => s.StartsWith(prefix)).Select(s => JToken.Parse(s.Substring(prefix.Length, s.Length - prefix.Length - 1))).ToArray();
         }
 
         private async Task<JToken> WaitFor(string route, Func<JToken, bool> condition = null, int seconds = 30)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.IO;
 using System.Threading.Tasks;
 using Android.App;
@@ -106,12 +107,17 @@ namespace ZalviRen.Tests.RedboxAndroid
 
             var diagnostics = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), $"ApplicationDiagnosticsLog{DateTime.Now:yy-MM-dd}.txt");
             var clock = System.Diagnostics.Stopwatch.StartNew();
+            // The two requests run side by side, so either may end first.
             while (!(File.Exists(diagnostics) && File.ReadAllText(diagnostics).Contains("page log " + marker)))
             {
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "the diagnostics were not saved");
                 System.Threading.Thread.Sleep(100);
             }
-            Assert.Contains(activity.logQueue, line => line.Contains("page error " + marker) && line.Contains("AppCenter error report"));
+            while (!activity.logQueue.Any(line => line.Contains("page error " + marker) && line.Contains("AppCenter error report")))
+            {
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "the page's error was not tracked");
+                System.Threading.Thread.Sleep(100);
+            }
         }
     }
 }

@@ -171,7 +171,7 @@ namespace ZalviRen.Redbox.Application.Controllers
 
             if (!applicationUpdateRequired && !bleUpdateRequired)
             {
-                RespondWithError(AppResources.GroupFirmwareAlreadyUpToDate);
+                RespondWithError(string.Format(AppResources.GroupFirmwareAlreadyUpToDate, applicationFirmware.Version));
                 return;
             }
 
@@ -453,7 +453,7 @@ namespace ZalviRen.Redbox.Application.Controllers
             // pushed through this view model.
             if (!fileUpdateRequired)
             {
-                RespondWithError(AppResources.GroupFirmwareAlreadyUpToDate);
+                RespondWithError(string.Format(AppResources.GroupFirmwareAlreadyUpToDate, firmwareVersion.Version));
                 fwUpdateViewModel.State = FirmwareUploadState.AlreadyUpToDate;
                 fwUpdateViewModel.Updated -= FirmwareViewModel_Updated;
                 return;

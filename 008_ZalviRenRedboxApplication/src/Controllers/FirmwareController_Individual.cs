@@ -301,7 +301,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                         if (!applicationUpdateRequired && !bleUpdateRequired &
                             !extUpdateRequired)
                         {
-                            RespondWithError(AppResources.FirmwareAlreadyUpToDate);
+                            RespondWithError(string.Format(AppResources.FirmwareAlreadyUpToDate, applicationFirmware.Version));
                         }
                         else
                         {
@@ -580,7 +580,7 @@ namespace ZalviRen.Redbox.Application.Controllers
             // upload.
             if (!applicationUpdateRequired && !bleUpdateRequired & !extUpdateRequired)
             {
-                RespondWithError(AppResources.FirmwareAlreadyUpToDate);
+                RespondWithError(string.Format(AppResources.FirmwareAlreadyUpToDate, applicationFirmware.Version));
                 _updateCancellationToken = null;
                 return;
             }

@@ -6,6 +6,7 @@ using Xunit;
 using ZalviRen.nLight.SensorNet;
 using ZalviRen.Redbox.Application;
 using ZalviRen.Redbox.Application.Models.ViewModels;
+using ZalviRen.Redbox.Application.Resources;
 
 namespace ZalviRen.Tests.Redbox
 {
@@ -71,6 +72,11 @@ namespace ZalviRen.Tests.Redbox
             var versions = device.FirmwareVersionPayload.GetValues();
             Assert.Equal("3.3.0", versions[VersionType.Res7Rev3App].ToString());
             Assert.Equal("2.2.0", versions[VersionType.Res7Rev3Ble].ToString());
+
+            // A second run finds the device up to date and names the version it runs.
+            await _page.Send("Firmware", "RunSingleUpdate", new { accessPointId = device.CloudId });
+            var alert = await _page.WaitFor("alert", 30);
+            Assert.Equal(string.Format(AppResources.FirmwareAlreadyUpToDate, "3.3.0"), (string)alert["message"]);
         }
     }
 }

@@ -191,78 +191,9 @@ namespace ZalviRen.Redbox.Application.Controllers
                 oldDefaultSettings.Add(pair.Key, pair.Value.DefaultSettingsPayload);
             }
 
-            await OnGroupMasterOf(groupKey, async client => {
-                foreach (var pair in devicesById)
-                {
-                    var deviceKey = pair.Key;
-                    // Every key in devicesById must also be a key in settingsOverlays, otherwise
-                    // the indexer throws. That exception is swallowed by the empty catch below,
-                    // and the device is silently skipped.
-                    var overlay = settingsOverlays[deviceKey];
-                    var device = pair.Value;
-
-                    Log.Info($"Saving settings to device {deviceKey}");
-
-                    try
-                    {
-                        // update master settings
-                        foreach (var changedValue in overlay.GetChangedValuesFor(device.MasterSettingsPayload))
-                        {
-                            // A failed write is reported to the front end and logged, but the loop
-                            // keeps going. Later settings are still attempted, and nothing is
-                            // rolled back.
-                            if (!await client.UpdateMasterSetting(device.NetworkAddress.ToDeviceId(), changedValue).ConfigureAwait(false))
-                            {
-                                string message = string.Format(AppResources.DeviceNotSaved, "update master setting", deviceKey);
-                                RespondWithError(message);
-                                Log.Error(message);
-                            }
-                        }
-
-                        // update default settings
-                        foreach (var changedValue in overlay.GetChangedValuesFor(device.DefaultSettingsPayload))
-                        {
-                            if (!await client.UpdateDefaultSetting(device.NetworkAddress.ToDeviceId(), changedValue).ConfigureAwait(false))
-                            {
-                                string message = string.Format(AppResources.DeviceNotSaved, "update default setting", deviceKey);
-                                RespondWithError(message);
-                                Log.Error(message);
-                            }
-                        }
-
-                        SettingsValueExtensions.Log("Device Master Payload, deviceKey=" + deviceKey, overlay.MasterSettingsPayload);
-                        SettingsValueExtensions.Log("Device Default Payload, deviceKey=" + deviceKey, overlay.DefaultSettingsPayload);
-                        SettingsValueExtensions.Log($"Result Payload for device {device.CloudId} master:", device.MasterSettingsPayload);
-                        SettingsValueExtensions.Log($"Result Payload for device {device.CloudId} default:", device.DefaultSettingsPayload);
-                        // The payload with more values, the old snapshot or the overlay, is used
-                        // as the reference for the check below. This reports any encoding that was
-                        // present before or requested now but is missing from the device's master
-                        // payload after the write.
-                        var endSettings = oldMasterSettings[deviceKey].GetValues().Count() > overlay.MasterSettingsPayload.GetValues().Count() ? oldMasterSettings[deviceKey] : overlay.MasterSettingsPayload;
-                        
-                        var matchingEncodings = endSettings.GetValues().Where(setting => device.MasterSettingsPayload.GetValues().FirstOrDefault(s => s.Encoding == setting.Encoding) == null);
-
-                        foreach (var settingValue in matchingEncodings)
-                        {
-                            Log.Error($"Device {device.CloudId} is missing master encoding {settingValue.Encoding}");
-                        }
-
-                        endSettings = oldDefaultSettings[deviceKey].GetValues().Count() > overlay.DefaultSettingsPayload.GetValues().Count() ? oldDefaultSettings[deviceKey] : overlay.DefaultSettingsPayload;
-
-                        var matchingEenncodings = endSettings.GetValues().Where(setting => device.DefaultSettingsPayload.GetValues().FirstOrDefault(s => s.Encoding == setting.Encoding) == null);
-
-                        foreach (var settingValue in matchingEenncodings)
-                        {
-                            Log.Error($"Device {device.CloudId} is missing default encoding {settingValue.Encoding}");
-                        }
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
-            },
-            async commited => {
-            });
+            await OnGroupMasterOf(groupKey,
+                client => SaveSettings(client, groupKey, totalDevices, devicesById, failedDevices, successfulDevices, settingsOverlays, oldMasterSettings, oldDefaultSettings),
+                taskCancelled => SaveSettingsCancelled(taskCancelled, groupKey, totalDevices, devicesById, successfulDevices)).ConfigureAwait(false);
         }
 
         /// <summary>

@@ -183,5 +183,22 @@ namespace ZalviRen.Tests.Redbox
 
             Assert.Equal("Stairs", App.Models.Devices.ById(twin.CloudId).Label);
         }
+
+        [Fact]
+        public async Task SettingsAdjustDigitalTrim_AnswersItsProgressToCompletion_AndGroupsSelectHoldsTheNewTrims()
+        {
+            await StartCommissioningAndScan();
+            var fixtures = new[] { SimulatedDevice("Fixture 1"), SimulatedDevice("Fixture 2") };
+
+            await _page.Send("Settings", "AdjustDigitalTrim", new { deviceKeys = fixtures, highEndTrimDigital = 8200, lowEndTrimDigital = 450 });
+
+            var progress = _page.ValuesOf("settings:progressSaving").Last();
+            Assert.True((bool)progress["allSettingsSuccessful"]);
+            Assert.Equal(100, (int)progress["currentProgress"]);
+            await _page.Send("Groups", "Select", new { groupKey = OpenOffice });
+            var master = App.Models.Devices.ById(fixtures[0]).MasterSettingsPayload.GetValues();
+            Assert.Equal(8200, master.Single(v => v.Encoding == SettingEncoding.TrimDigitalHighEnd).GetValueInt32());
+            Assert.Equal(450, master.Single(v => v.Encoding == SettingEncoding.TrimDigitalLowEnd).GetValueInt32());
+        }
     }
 }

@@ -108,13 +108,13 @@ namespace ZalviRen.Redbox.Application.Converters
                 {
                     var settingValues = zd.MasterSettingsPayload.GetValues();
                     var ambientBrightnessType = settingValues.Find(v => v.Type == SettingType.AmbientBrightness).Encoding;
-                    var requestedMaxValue = settingValues.Find(v => v.Type == SettingType.DaylightBrightness);
-                    var requestedMinValue = settingValues.Find(v => v.Type == SettingType.AmbientBrightness);
+                    var requestedMaxValue = settingValues.Find(v => v.Type == SettingType.AmbientBrightness);
+                    var requestedMinValue = settingValues.Find(v => v.Type == SettingType.DaylightBrightness);
                     // The filter bounds come from the first option of DaylightBrightness and the
                     // last option of AmbientBrightness, and both are read before the null checks
                     // below.
-                    minLevelFilter = requestedMaxValue.Field.Options[0].Value;
-                    maxLevelFilter = requestedMinValue.Field.Options[requestedMinValue.Field.Options.Count - 1].Value;
+                    minLevelFilter = requestedMinValue.Field.Options[0].Value;
+                    maxLevelFilter = requestedMaxValue.Field.Options[requestedMaxValue.Field.Options.Count - 1].Value;
 
                     if (requestedMinValue != null)
                     {

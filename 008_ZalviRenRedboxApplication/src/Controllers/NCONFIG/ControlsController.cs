@@ -346,7 +346,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                            catch ( Exception )
                            {
                                App.Respond( "controls:updateButtonStatus", new { showInProgress = false, accessPointId } );
-                               App.RespondWithError( "Test failed for the device " + device.ModelName + "-" + device.DeviceId );
+                               App.RespondWithError( "Test failed for the device " + device?.ModelName + "-" + Zdevice.DeviceID );
                                // After a failure, the rest of the current group is skipped, but
                                // the remaining groups are still tested.
                                break;

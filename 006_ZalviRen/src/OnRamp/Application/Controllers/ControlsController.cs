@@ -315,7 +315,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                     catch (Exception ex)
                     {
                         this.App.Respond("controls:updateButtonStatus", new { showSpinner = false, id = accessPointId });
-                        this.App.RespondWithError("Test failed for the device " + device.ModelName + "-" + device.DeviceId);
+                        this.App.RespondWithError("Test failed for the device " + device?.ModelName + "-" + Zdevice.DeviceID);
                         // break leaves only the current group's device loop, so later groups are
                         // still tested and the final spinner-off response still follows.
                         break;

@@ -45,6 +45,13 @@ namespace ZalviRen.Redbox.Application
         public event WebViewErrorEventHandler WebViewError = (message, stackTrace, extraData) => { };
         public event SaveDiagnosticsFileEventHandler SaveDiagnosticsToFile = (frontendMessages, backendMessages) => { };
 		public event GoToAppStoreEventHandler GoToAppStore = (url) => { };
+        public delegate void SendMailEventHandler();
+        public event SendMailEventHandler SendMail = () => { };
+
+        public void SendEMail()
+        {
+            SendMail.Invoke();
+        }
         public App(IApplicationInfo info, Configuration settings, IWebView webview, IBleAdapter adapter)
         {
             // These default settings apply process-wide to every JsonConvert call without explicit

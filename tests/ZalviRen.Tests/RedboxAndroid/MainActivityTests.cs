@@ -90,7 +90,7 @@ namespace ZalviRen.Tests.RedboxAndroid
         }
 
         [Fact]
-        public void ErrorsTheWebPageReports_AreTrackedAsErrors_AndItsDiagnosticsAreSavedInThePersonalFolder()
+        public void ErrorsTheWebPageReports_AreTrackedAsErrors_ItsDiagnosticsAreSavedInThePersonalFolder_AndSendLogMailsTheLogs()
         {
             var activity = CreateActivity();
             activity.PerformCreate(null);
@@ -117,6 +117,31 @@ namespace ZalviRen.Tests.RedboxAndroid
             {
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "the page's error was not tracked");
                 System.Threading.Thread.Sleep(100);
+            }
+
+            // As a phone does, the host gives the program a home with its personal folder, here with one event log.
+            var home = System.Environment.GetEnvironmentVariable("HOME");
+            var error = Console.Error;
+            var started = new StringWriter();
+            try
+            {
+                System.Environment.SetEnvironmentVariable("HOME", Path.Combine(global::Android.App.Application.Context.DataDir.AbsolutePath, "home"));
+                var personal = Directory.CreateDirectory(Path.Combine(System.Environment.GetEnvironmentVariable("HOME"), "Documents")).FullName;
+                File.WriteAllText(Path.Combine(personal, "ApplicationEventLog" + marker + ".txt"), "event");
+                // The stand-in writes each activity it is asked to start on the error stream.
+                Console.SetError(TextWriter.Synchronized(started));
+                requests.Enqueue("[[\"NCONFIG.Devices\",\"SendLog\",{}]]");
+                Assert.True(webView.Navigate("hybrid:3"));
+                while (!started.ToString().Split('\n').Any(line => line.Contains("StartActivityForResult 22") && line.Contains("ApplicationEventLog" + marker + ".txt")))
+                {
+                    Assert.True(clock.Elapsed < TimeSpan.FromSeconds(60), "the log was not mailed");
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+            finally
+            {
+                Console.SetError(error);
+                System.Environment.SetEnvironmentVariable("HOME", home);
             }
         }
     }

@@ -60,6 +60,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
 
         public void SendLog()
         {
+            App.SendEMail();
         }
 
         public async Task GetLabels(Guid accessPointId)

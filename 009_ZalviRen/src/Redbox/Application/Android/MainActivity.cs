@@ -182,6 +182,7 @@ namespace ZalviRen.Redbox.Application.Android
             };
 
             App.SaveDiagnosticsToFile += SaveDiagnosticsToFile;            
+            App.SendMail += () => LogHelper.SendLogFileAttachments( this, null );
             // Errors the web page reports are tracked as errors, together with their stack trace.
             App.WebViewError += ( message, stackTrace, extraData ) =>
             {

@@ -107,6 +107,9 @@ namespace ZalviRen.nLight.SensorNet.Settings
                     // Dimming outputs without IO keep their time clock in the two IO bytes.
                     Field(SettingEncoding.TimeClockMode, 12, d => d["DIMMING"] == 1 && d["IO"] == 0),
                     Field(SettingEncoding.TimeClockFadeLevel, 13, d => d["DIMMING"] == 1 && d["IO"] == 0),
+                    // Dimming outputs without a sensor keep the idle time until they dim in the
+                    // occupancy broadcasting byte (not the nLight AIR ones).
+                    Field(SettingEncoding.IdleTimeUntilDim_nLight, 9, d => d["DIMMING"] == 1 && d["PIR"] == 0 && d["SCHEME"] != AirScheme),
                     // Outputs follow a photocell at an offset from its level, in the photocell byte of
                     // devices without one; photocells without dimming or IO keep their bright
                     // set-point (1 to 900 fc), the offset and their daylight method in the dimming and

@@ -312,7 +312,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
         BroadcastSceneDataValueSet = OccupancyBroadcasting,
         BroadcastSceneSetDataValue = OccupancyBroadcastChannel,
         ChannelDimmingLevel = TimeClockFadeLevel,
-        ChannelDimmingValue = 403,
+        ChannelDimmingValue = IdleTimeUntilDim,
         ChannelTimeoutMode = WallPodDimmingAdjustments,
         /// <summary>
         /// The name the NCONFIG zone device converter gives the low end trim.
@@ -349,7 +349,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
         /// The name the NCONFIG trim levels and behaviors give the low end trim.
         /// </summary>
         LowEndTrimPct = LowEndTrim,
-        MaxOutput = 432,
+        MaxOutput = IdleTimeUntilDim,
         MediaMaskTracking = OccupancyTrackingChannels,
         MediaMaskTrackingLUX = PhotocellTrackingChannels,
         MediaMaskTrackingOverride = SwitchTrackingChannels,

@@ -113,7 +113,7 @@ namespace ZalviRen.Tests.OnRamp
         }
 
         [Fact]
-        public async Task BehaviorsSave_WritesTheDimmingAdjustmentToTheFixtureOfTheGroup()
+        public async Task BehaviorsSave_WritesTheDimmingAdjustmentToTheFixtureOfTheGroup_WhichGetCurrentReadsBack()
         {
             await OpenZone();
 
@@ -124,7 +124,7 @@ namespace ZalviRen.Tests.OnRamp
                 {
                     new
                     {
-                        behaviors = new { occupancy = new { values = new[] { 6 } }, dimming = new { values = new[] { 50, 5 } } },
+                        behaviors = new { occupancy = new { values = new[] { 6 } }, dimming = new { values = new[] { 50, 4 } } },
                         poles = new JObject { [Fixture] = new JArray(0), [Sensor] = new JArray(0) },
                         deletedDevices = new { },
                         wallPodButtonModes = new int[0]
@@ -138,6 +138,10 @@ namespace ZalviRen.Tests.OnRamp
             var settings = _accessPoint.Devices.Single(d => d.Id.ToString() == Fixture).DefaultSettings.GetValues();
             Assert.Equal(50, settings.Single(v => v.Type == SettingType.TimeClockFadeLevel).GetValueInt32());
             Assert.Equal(3, settings.Single(v => v.Type == SettingType.TimeClockMode).GetValueInt32());
+
+            Send("Behaviors", "GetCurrent", new { accessPointId = AccessPoint.Id });
+            var group = (await WaitFor("behaviors"))["behaviours"].First(g => g["poles"][Fixture] != null);
+            Assert.Equal(new[] { 50, 4 }, group["behaviors"]["dimmingAdjustments"]["values"].Values<int>());
         }
 
         [Fact]
@@ -204,7 +208,7 @@ namespace ZalviRen.Tests.OnRamp
         }
 
         [Fact]
-        public async Task ControlsTestScene_SwitchesOffTheFixtureThatGetControlsListsOnTheChannelItTracks()
+        public async Task ControlsTestScene_SwitchesOffTheFixtureThatGetControlsListsOnTheChannelItTracks_AndAnswersAnUnknownDeviceWithTheError()
         {
             await OpenZone();
             Send("Controls", "GetControls", new { accessPointId = AccessPoint.Id });
@@ -216,6 +220,9 @@ namespace ZalviRen.Tests.OnRamp
             Send("Controls", "GetControls", new { accessPointId = AccessPoint.Id });
 
             await WaitFor("controlsLoaded", v => (int)v["item"]["dimState"] == (int)ControlState.Off, 40);
+
+            Send("Controls", "TestScene", new { controlPoles = new { devices = new[] { new { deviceID = "00139999", poleNumber = 1 } } }, dimmingValue = 40, changeType = 1, accessPointId = AccessPoint.Id });
+            Assert.Equal("Test failed for the device -00139999", (string)(await WaitFor("alert"))["message"]);
         }
     }
 }

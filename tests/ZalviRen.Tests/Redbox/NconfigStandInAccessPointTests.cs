@@ -90,6 +90,25 @@ namespace ZalviRen.Tests.Redbox
         }
 
         [Fact]
+        public async Task TrimLevelsSaveTrim_WritesTheTrimsThatGetCurrentTrimDevicesReadsBack()
+        {
+            await _page.App.ProcessAsync("hybrid:0");
+
+            await _page.Send("NCONFIG.TrimLevels", "SaveTrim", new
+            {
+                accessPointId = AccessPoint.Id,
+                trimDevices = new[] { new { serialID = Fixture, maxValue = "85", minValue = "15", voltageType = "v3" } },
+                isMaster = false
+            });
+            await RedboxPage.WaitUntil(() => _page.ValuesOf("nconfig.progress").Any(p => (int?)p["reports"]["writeDeviceSettings"]?["state"] == 3), 40);
+            await _page.Send("NCONFIG.TrimLevels", "GetCurrentTrimDevices", new { accessPointId = AccessPoint.Id });
+
+            var fixture = (await _page.WaitFor("devices:updated", 40))["devices"].Single();
+            Assert.Equal(85.0, (double)fixture["maxLevel"]);
+            Assert.Equal(15.0, (double)fixture["minLevel"]);
+        }
+
+        [Fact]
         public async Task PhotocellsAdjust_StepsTheSetPointOfThePhotocell()
         {
             await _page.App.ProcessAsync("hybrid:0");
@@ -104,7 +123,7 @@ namespace ZalviRen.Tests.Redbox
         }
 
         [Fact]
-        public async Task ControlsTestScene_ReadsThePagesDeviceIds_AndSwitchesOffTheFixture()
+        public async Task ControlsTestScene_ReadsThePagesDeviceIds_AndSwitchesOffTheFixture_AndAnswersAnUnknownDeviceWithTheError()
         {
             await _page.App.ProcessAsync("hybrid:0");
             await _page.Send("NCONFIG.Controls", "GetControls", new { accessPointId = AccessPoint.Id });
@@ -118,6 +137,9 @@ namespace ZalviRen.Tests.Redbox
             await _page.Send("NCONFIG.Controls", "GetControls", new { accessPointId = AccessPoint.Id });
 
             Assert.Equal(0, (int)(await _page.WaitFor("controlsLoaded", 40))["control"]["dimState"]);
+
+            await _page.Send("NCONFIG.Controls", "TestScene", new { controlPoles = new { devices = new[] { new { deviceID = "00139999", poleNumber = 1 } } }, dimmingValue = 40, changeType = 1, accessPointId = AccessPoint.Id });
+            Assert.Equal("Test failed for the device -00139999", (string)(await _page.WaitFor("alert", 40))["message"]);
         }
     }
 }

@@ -1514,7 +1514,13 @@ namespace ZalviRen.nLight.SensorNet.Settings
                         SettingType.PhaseCutDimmingType,
                         SettingDataType.OptionSet,
                         "Phase Load Type",
-                        SettingFieldFlags.MasterSetting | SettingFieldFlags.DimmingCategory)
+                        SettingFieldFlags.MasterSetting | SettingFieldFlags.DimmingCategory),
+                    new SettingField(
+                        SettingEncoding.OffsetExtBreakInDurationMinutes,
+                        SettingType.UnoccupiedDimLevel,
+                        SettingDataType.UniformRange,
+                        "Unoccupied Dim Level (0 % off)",
+                        SettingFieldFlags.DimmingCategory)
                 };
             // The returned collection holds exactly the entries listed above. An encoding that is
             // not listed has no field here, and callers must handle a missing key for such

@@ -1,3 +1,4 @@
+using System.Linq;
 using ZalviRen.Utils.Collections;
 
 namespace ZalviRen.nLight.SensorNet.Settings
@@ -219,8 +220,17 @@ namespace ZalviRen.nLight.SensorNet.Settings
                     Field(SettingEncoding.SetPointBright_Original, 1, 0, 16, d => d["PHOTOCELL"] == 1),
                     Field(SettingEncoding.MaxLightOutput, 3, d => d["PHOTOCELL"] == 1),
                 },
-                PoleStandardLength = outputs.PoleStandardLength,
-                PoleStandard = outputs.PoleStandard,
+                // After the outputs' pole block, the behaviours' occupancy settings: a sensor's
+                // idle time until dim and microphonics, a dimming output's maintained dim level
+                // and its unoccupied dim level, whose 0 is a level (off), not the default.
+                PoleStandardLength = outputs.PoleStandardLength + 4,
+                PoleStandard = outputs.PoleStandard.Concat(new[]
+                {
+                    Field(SettingEncoding.IdleTimeUntilDim_nLight, 14, d => d["PIR"] == 1),
+                    Field(SettingEncoding.Microphonics, 15, d => d["PIR"] == 1),
+                    Field(SettingEncoding.MaintainDimLevelWhenVacant, 16, d => d["DIMMING"] == 1),
+                    Field(SettingEncoding.OffsetExtBreakInDurationMinutes, 17, d => d["DIMMING"] == 1),
+                }).ToArray(),
                 DeviceMasterLength = 11,
                 DeviceMaster = new[]
                 {

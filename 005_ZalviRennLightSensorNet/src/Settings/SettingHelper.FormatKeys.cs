@@ -13,7 +13,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
 
         /// <summary>
         /// The scheme of the nLight AIR fixtures and sensors, and their format keys: a 0-10V
-        /// fixture, a phase-cut fixture and a two-pole occupancy and daylight sensor.
+        /// fixture, a phase-cut fixture and a one-pole occupancy and daylight sensor.
         /// </summary>
         private const int AirScheme = 0x1C;
         private const int AirDimmingFixture = 0x1C01;
@@ -48,7 +48,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
             // nLight AIR fixtures and sensors
             keys.Add(MakeLayoutKey(AirDimmingFixture, 1, "RELAY", "DIMMING", "OUTPUTS"));
             keys.Add(MakeLayoutKey(AirPhaseCutFixture, 1, "RELAY", "DIMMING", "OUTPUTS", "PCD"));
-            keys.Add(MakeLayoutKey(AirSensor, 2, "PIR", "PHOTOCELL", "SENSOR", "RELAY", "OUTPUTS", "TWOPOLE"));
+            keys.Add(MakeLayoutKey(AirSensor, 1, "PIR", "PHOTOCELL", "SENSOR", "RELAY", "OUTPUTS"));
 
             // IO devices
             keys.Add(MakeLayoutKey(FormatKeyIds.StandardIO, 1, "IO", "SWBROADCASTER"));

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.Redbox.Application;
@@ -182,6 +183,25 @@ namespace ZalviRen.Tests.Redbox
             await _page.Send("CLS.Devices", "Update", new { device = new { id = stored.CloudId, label = "Stairs", siteId = stored.SiteCloudId, groupId = stored.GroupCloudId, details = new { } } });
 
             Assert.Equal("Stairs", App.Models.Devices.ById(twin.CloudId).Label);
+        }
+
+        [Fact]
+        public async Task BehaviorsSave_WritesOccupancyAndDaylighting_AndGroupsSelectReadsThemBack()
+        {
+            await StartCommissioningAndScan();
+            var behaviors = JArray.Parse(("[{'channelIndex':0,'behaviorType':'broadcastOccupancy','controllerZones':[{'behaviorValues':[4,3,-1],'devicePoles':{'S':[0]}}]," +
+                "'outputZones':[{'behaviorValues':[1,80,20,6,0,0],'devicePoles':{'F1':[0],'F2':[0]}}]}," +
+                "{'channelIndex':1,'behaviorType':'broadcastDaylighting','controllerZones':[{'behaviorValues':[],'devicePoles':{'S':[0]}}]," +
+                "'outputZones':[{'behaviorValues':[13],'devicePoles':{'F1':[0],'F2':[0]}}]}]")
+                .Replace("'S'", $"'{SimulatedDevice("Sensor 1")}'").Replace("'F1'", $"'{SimulatedDevice("Fixture 1")}'").Replace("'F2'", $"'{SimulatedDevice("Fixture 2")}'"));
+
+            await _page.Send("Behaviors", "Save", new { groupKey = OpenOffice, behaviors, previouslySuccessfulDevices = new string[0], connectToGroupMonitor = true, intentForTryAnyDevice = "", standardBehaviorName = "" });
+            await _page.WaitFor("behaviors:updated", 40);
+            await _page.Send("Groups", "Select", new { groupKey = OpenOffice });
+            await RedboxPage.WaitUntil(() => _page.ValuesOf("behaviors:updated").Length == 2);
+
+            var readBack = _page.ValuesOf("behaviors:updated")[1]["behaviors"];
+            Assert.True(JToken.DeepEquals(behaviors, readBack), readBack.ToString());
         }
     }
 }

@@ -29,6 +29,18 @@ namespace ZalviRen.BluetoothLE.Zone
         }
 
         /// <summary>
+        /// Initializes a new instance of the <see cref="RedboxStatus"/> class with the check-ins of a group deploy.
+        /// </summary>
+        public RedboxStatus(bool checksumPassed, int checksum, byte groupSize, byte positiveCheckIns, byte negativeCheckIns, RedboxFirmwareStatusState state)
+            : this(checksumPassed, checksum)
+        {
+            GroupSize = groupSize;
+            PositiveCheckIns = positiveCheckIns;
+            NegativeCheckIns = negativeCheckIns;
+            State = state;
+        }
+
+        /// <summary>
         /// Gets the size of the group.
         /// </summary>
         /// <value>

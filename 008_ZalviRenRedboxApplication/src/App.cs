@@ -191,7 +191,7 @@ namespace ZalviRen.Redbox.Application
                                     devicePayloadValues[usedType] = payloadValues[usedType];
                                 }
                             }
-                            device.FirmwareVersionPayload = nLight.SensorNet.Packets.Metadata.VersionValuePayload.FromValues(devicePayloadValues);
+                            device.FirmwareVersionPayload = nLight.SensorNet.Packets.Metadata.VersionValuePayload.FromValues(devicePayloadValues, false);
                             await this.Models.Devices.UpdateAsync(device).ConfigureAwait(false);
                         }                            
                     }

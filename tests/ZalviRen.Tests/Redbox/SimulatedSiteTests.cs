@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
+using ZalviRen.nLight.SensorNet;
 using ZalviRen.nLight.SensorNet.Settings;
 using ZalviRen.Redbox.Application;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
@@ -59,6 +60,12 @@ namespace ZalviRen.Tests.Redbox
             Assert.Equal(OpenOffice, (string)device["groupId"]);
             Assert.EndsWith("1A04", (string)device["name"]);
             Assert.Empty(_page.ValuesOf("alert"));
+
+            // Removed before any commissioning, the device still advertises for the program to find.
+            await _page.Send("AccessPoints", "StopCurtsy", new { accessPointId = unassigned });
+            var removal = _page.Send("Groups", "RemoveDevice", new { deviceKey = (string)device["id"] });
+            Assert.Equal((string)device["id"], (string)(await _page.WaitFor("devices:deleted", 30))[0]);
+            await removal;
         }
 
         [Fact]
@@ -124,7 +131,7 @@ namespace ZalviRen.Tests.Redbox
         }
 
         [Fact]
-        public async Task EdgeDevicesCommission_ThenGroupNetworkAddAndRemove_NetworkTheGroupThroughTheEdgeDevice()
+        public async Task EdgeDevicesCommission_ThenGroupNetworkAddPingAndRemove_NetworkTheGroupThroughTheEdgeDevice()
         {
             var siteId = await StartCommissioningAndScan();
 
@@ -135,6 +142,11 @@ namespace ZalviRen.Tests.Redbox
             await _page.Send("GroupNetwork", "Add", new { groupKey = OpenOffice, edgeDeviceKey = (string)edgeDevice["cloudId"] });
             Assert.Equal(0, (int)(await _page.WaitFor("groupNetwork:addCompleted", 30))["status"]);
             Assert.All(App.Models.Devices.ToList(), d => Assert.True(d.IsNetworked));
+
+            await _page.Send("EdgeDevices", "PingAllDevices", new { edgeDeviceKey = (string)edgeDevice["cloudId"] });
+            var pings = (await _page.WaitFor("edgeDevice:pingResults")).SelectTokens("$.*.*").ToList();
+            Assert.Equal(3, pings.Count);
+            Assert.All(pings, p => Assert.True((bool)p["pingTestPassed"]));
 
             await _page.Send("GroupNetwork", "Remove", new { groupKey = OpenOffice });
             Assert.Equal(0, (int)(await _page.WaitFor("groupNetwork:removeCompleted", 30))["status"]);
@@ -182,6 +194,26 @@ namespace ZalviRen.Tests.Redbox
             await _page.Send("CLS.Devices", "Update", new { device = new { id = stored.CloudId, label = "Stairs", siteId = stored.SiteCloudId, groupId = stored.GroupCloudId, details = new { } } });
 
             Assert.Equal("Stairs", App.Models.Devices.ById(twin.CloudId).Label);
+        }
+
+        [Fact]
+        public async Task FirmwareRunUpdate_BringsEachFixtureOfTheGroupToTheServedVersion()
+        {
+            await StartCommissioningAndScan();
+            var served = (string)(await _page.WaitFor("firmware:downloaded")).First(f => (int)f["firmwareType"] == 1)["version"];
+            await _page.Send("Groups", "Select", new { groupKey = OpenOffice });
+
+            var job = _page.Send("Firmware", "RunUpdate", new { groupKey = OpenOffice, firmwareType = 1 });
+
+            // The deploy ends once the group master reports the check-ins, not after the 5 minutes
+            // the program waits for them.
+            await RedboxPage.WaitUntil(() => _page.ValuesOf("firmware:updateStatus").Any(s => (int)s["state"] == (int)FirmwareUploadState.Completed), 60);
+            await job;
+            foreach (var fixture in new[] { "Fixture 1", "Fixture 2" })
+            {
+                var versions = App.AppSimulatorManager.DeviceSimulators[new Guid(SimulatedDevice(fixture))].ToDevice().FirmwareVersionPayload;
+                Assert.Equal(served, versions.GetValue(VersionType.Res7Rev3App));
+            }
         }
     }
 }

@@ -21,6 +21,10 @@ namespace ZalviRen.nLight.SensorNet.Packets.Redbox
         {
         }
 
+        public RedboxDeployFilePayload(byte[] payloadBytes) : base(payloadBytes, true)
+        {
+        }
+
         public RedboxFirmwareDeploymentType FirmwareDeploymentType
         {
             // This reads back the combined deployment type, not the firmware type that was passed

@@ -93,8 +93,9 @@ namespace ZalviRen.Redbox.Simulator
 
         /// <summary>
         /// The scan entry advertises the given device's group and address but keeps this access
-        /// point's capabilities and flags, with only the GroupMaster bit set or cleared. It stays
-        /// the same peripheral, so later connections reach the same request handlers.
+        /// point's capabilities and flags, with the GroupMaster bit set or cleared and the
+        /// device's completed firmware update added. It stays the same peripheral, so later
+        /// connections reach the same request handlers.
         /// </summary>
         public void ReplaceDevice(RedboxDeviceSimulator sim, bool isGroupMaster = false)
         {
@@ -102,7 +103,7 @@ namespace ZalviRen.Redbox.Simulator
             this.RemoveDeviceScan();
             Device device = sim.ToDevice();
 
-            var flags = this.ScanManager.Flags;
+            var flags = this.ScanManager.Flags | (device.ScanResponseFlags & RedboxDeviceFlags.OtaCompletedSuccessful);
             if (isGroupMaster)
             {
                 flags = flags | RedboxDeviceFlags.GroupMaster;
@@ -319,13 +320,19 @@ namespace ZalviRen.Redbox.Simulator
             {
                 SendResponse(fileTransferRequest, true);
             }
+            var deployStatus = _fileReceiver.TakeDeployStatus();
+            if (deployStatus != null)
+            {
+                this.StatusChar.Notify(deployStatus.ToBytesForMocksOnly());
+            }
         }
 
 
         /// <summary>
         /// A request for the air gateway goes to the edge device mapped for the group; otherwise
         /// the connected device answers it when it is an edge device itself, and passes it on to
-        /// the edge device it reports to when that one is in reach.
+        /// the edge device it reports to when that one is in reach. A connected edge device passes
+        /// any other request on to the device of its network at that address.
         /// </summary>
         private RedboxDeviceSimulator FindDestination(DeviceId id)
         {
@@ -333,13 +340,17 @@ namespace ZalviRen.Redbox.Simulator
             {
                 return device;
             }
-            if (id != DeviceId.AirGatewayAlias || !DevicesOnNetwork.TryGetValue(DeviceId.RedboxConnectedId, out var connected))
+            if (!DevicesOnNetwork.TryGetValue(DeviceId.RedboxConnectedId, out var connected))
             {
                 return null;
             }
             if (connected.IsEdgeDevice)
             {
-                return connected;
+                return id == DeviceId.AirGatewayAlias ? connected : connected.NetworkedDevice(id.ToNetworkAddress());
+            }
+            if (id != DeviceId.AirGatewayAlias)
+            {
+                return null;
             }
             DevicesOnNetwork.TryGetValue(connected.EdgeDeviceAddress.ToDeviceId(), out device);
             return device;

@@ -22,6 +22,8 @@ using ZalviRen.Utils.Bits;
 using ZalviRen.Redbox.Application;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Utils.XModem;
+using ZalviRen.BluetoothLE.Zone;
+using ZalviRen.BluetoothLE.Zone.Comm;
 
 namespace ZalviRen.Redbox.Simulator
 {
@@ -146,10 +148,9 @@ namespace ZalviRen.Redbox.Simulator
 
             Address = device.NetworkAddress ?? NetworkAddress.RedboxDefaultId;
             GroupId = new GroupId(string.IsNullOrEmpty(groupId) ? "0000" : groupId);
-            IsCommissioned = device.IsCommissioned && Address != NetworkAddress.RedboxDefaultId;
             IsGroupMaster = device.IsGroupMaster;
 
-            if (IsCommissioned)
+            if (device.IsCommissioned && Address != NetworkAddress.RedboxDefaultId)
             {
                 _groupTableDeviceRows = BuildGroupTableOfMockedGroup();
                 IsGroupMaster = IsGroupMaster || IsFirstDeviceOfGroupTable();
@@ -168,7 +169,11 @@ namespace ZalviRen.Redbox.Simulator
 
         public CapabilitiesPayload Capabilities => _device.CapabilitiesPayload;
 
-        public bool IsCommissioned { get; private set; }
+        /// <summary>
+        /// A device is commissioned once it holds a group table that lists it, as the program's
+        /// commissioning step writes; an edge device once it has an address.
+        /// </summary>
+        public bool IsCommissioned => Address != NetworkAddress.RedboxDefaultId && (IsEdgeDevice || GroupTableDevices().Any(r => r.NetworkAddress == Address));
 
         public bool IsGroupMaster { get; private set; }
 
@@ -199,8 +204,9 @@ namespace ZalviRen.Redbox.Simulator
             get { return _groupTableDeviceRows; }
             set
             {
+                var wasCommissioned = IsCommissioned;
                 _groupTableDeviceRows = value ?? new List<byte[]>();
-                UpdateGroupMasterFromGroupTable();
+                UpdateGroupMasterFromGroupTable(wasCommissioned);
             }
         }
         #endregion
@@ -451,7 +457,6 @@ namespace ZalviRen.Redbox.Simulator
                 _panId = new PanId("0000");
                 _coordinatorAlias = NetworkAddress.Default;
                 _ecyAddress = NetworkAddress.Default;
-                IsCommissioned = false;
                 _groupTableDeviceRows = new List<byte[]>();
                 IsGroupMaster = false;
                 AssociatedAccessPointUpdated(this);
@@ -540,8 +545,7 @@ namespace ZalviRen.Redbox.Simulator
 
         /// <summary>
         /// Takes the address, channel, PAN id and group the app writes, and with the advanced
-        /// settings the coordinator alias and the edge device's address too. A device given an
-        /// address other than the default counts as commissioned.
+        /// settings the coordinator alias and the edge device's address too.
         /// </summary>
         private byte[] WriteRfSettings(SensorNetPacket request)
         {
@@ -558,7 +562,6 @@ namespace ZalviRen.Redbox.Simulator
             _rfChannel = settings.Channel;
             _panId = settings.PanId;
             _txPower = (sbyte)settings.TxPower;
-            IsCommissioned = Address != NetworkAddress.RedboxDefaultId;
 
             if (changed)
             {
@@ -648,6 +651,16 @@ namespace ZalviRen.Redbox.Simulator
         {
             _ecyAddress = new NetworkAddress(request.Payload.GetBytes().Skip(1).Take(2).ToArray());
             return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// The device in reach on this device's channel that this device's network table holds at
+        /// the address, or null.
+        /// </summary>
+        public RedboxDeviceSimulator NetworkedDevice(NetworkAddress address)
+        {
+            return DevicesInRange().FirstOrDefault(d => d != this && d.Address == address && d.Channel == Channel
+                                                        && _networkTable.TryGetValue(d.GroupId, out var addresses) && addresses.Contains(address));
         }
 
         private byte[] DecommissionNetworkedGroup(SensorNetPacket request)
@@ -910,10 +923,10 @@ namespace ZalviRen.Redbox.Simulator
             return first != null && first.NetworkAddress == Address;
         }
 
-        private void UpdateGroupMasterFromGroupTable()
+        private void UpdateGroupMasterFromGroupTable(bool wasCommissioned)
         {
             var isGroupMaster = IsFirstDeviceOfGroupTable();
-            if (isGroupMaster != IsGroupMaster)
+            if (isGroupMaster != IsGroupMaster || wasCommissioned != IsCommissioned)
             {
                 IsGroupMaster = isGroupMaster;
                 AssociatedAccessPointUpdated(this);
@@ -954,6 +967,7 @@ namespace ZalviRen.Redbox.Simulator
         private XModemDefragmenter _fileChunks;
         private byte _lastBlockNumber;
         private byte[] _fileTransferRequest;
+        private RedboxStatus _deployStatus;
 
         /// <summary>
         /// True from InitiateFileUpload until the XMODEM transfer ends; the access point hands
@@ -1028,8 +1042,10 @@ namespace ZalviRen.Redbox.Simulator
         }
 
         /// <summary>
-        /// The device installs the received image: each version in the image's header (a version
-        /// value payload) replaces the device's own version of that kind.
+        /// The device installs the received image. A group deploy passes it on to the devices in
+        /// reach whose group ends in the tag: those that run this device's firmware product check
+        /// in and install it, the others check in negatively, and the device reports the
+        /// check-ins with the deploy pending (see <see cref="TakeDeployStatus"/>).
         /// </summary>
         private byte[] DeployFile(SensorNetPacket request)
         {
@@ -1037,14 +1053,46 @@ namespace ZalviRen.Redbox.Simulator
             {
                 return ResponseHelper.Nack(request);
             }
+            var image = new VersionValuePayload(_receivedFile.ToArray());
+            _receivedFile = null;
+            Install(image);
+
+            var deploy = new RedboxDeployFilePayload(request.Payload.GetBytes().Skip(1).ToArray());
+            if (deploy.FirmwareDeploymentType == RedboxFirmwareDeploymentType.GroupMightyGecko || deploy.FirmwareDeploymentType == RedboxFirmwareDeploymentType.GroupBluetooth)
+            {
+                var group = DevicesInRange().Where(d => d != this && d.IsCommissioned && d.Channel == Channel && d.GroupId.ToBytes()[1] == deploy.Tag).ToList();
+                var product = _device.FirmwareProductNumber?.AppCodeNumber.Branch.ToString();
+                var takers = group.Where(d => d._device.FirmwareProductNumber?.AppCodeNumber.Branch.ToString() == product).ToList();
+                takers.ForEach(d => d.Install(image));
+                _deployStatus = new RedboxStatus(true, request.GetChecksum(), (byte)group.Count, (byte)takers.Count, (byte)(group.Count - takers.Count), RedboxFirmwareStatusState.NormalDeployPending);
+            }
+            return ResponseHelper.Ack(request);
+        }
+
+        /// <summary>
+        /// Each version in the image's header (a version value payload) replaces the device's own
+        /// version of that kind, and the device advertises the completed update.
+        /// </summary>
+        private void Install(VersionValuePayload image)
+        {
             var versions = new Dictionary<VersionType, NumericVersion>(_device.FirmwareVersionPayload?.GetValues() ?? new Dictionary<VersionType, NumericVersion>());
-            foreach (var version in new VersionValuePayload(_receivedFile.ToArray()).GetValues())
+            foreach (var version in image.GetValues())
             {
                 versions[version.Key] = version.Value;
             }
             _device.FirmwareVersionPayload = VersionValuePayload.FromValues(versions, false);
-            _receivedFile = null;
-            return ResponseHelper.Ack(request);
+            _device.ScanResponseFlags |= RedboxDeviceFlags.OtaCompletedSuccessful;
+            AssociatedAccessPointUpdated(this);
+        }
+
+        /// <summary>
+        /// The status that reports a group deploy's check-ins, once, after the reply to DeployFile.
+        /// </summary>
+        public RedboxStatus TakeDeployStatus()
+        {
+            var status = _deployStatus;
+            _deployStatus = null;
+            return status;
         }
         #endregion
     }

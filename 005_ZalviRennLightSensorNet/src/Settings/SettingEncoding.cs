@@ -392,7 +392,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
         OccTrackTimeZone1Level = OccupiedBrightLevel_Granular,
         OccTrackTimeZoneCount = MaintainDimLevelWhenVacant,
         OccupancyBroadcastZones = OccupancyBroadcasting,
-        OccupancyDayNightModeControlEnabled = 334,
+        OccupancyDayNightModeControlEnabled = GlobalSwitchTracking,
         OccupancyOffTime = TimeDelay_nLight,
         OccupancyPortAssociation = SpecialModes_nLight,
         OccupancyPortAssocWrapper = 337,
@@ -439,8 +439,8 @@ namespace ZalviRen.nLight.SensorNet.Settings
         TrimVoltageHighEnd = 378,
         TrimVoltageLowEnd = 379,
         UseBroadcastOnChannel = GlobalTrackingChannels,
-        WallPodMode = 381,
-        WallpodSwitchOffLogic = 382,
+        WallPodMode = SwitchTracking,
+        WallpodSwitchOffLogic = WallPodDimmingAdjustments,
         /// <summary>
         /// The time clock of dimming outputs, which OnRamp's dimming adjustments write; the codes
         /// are the SettingType ones. The mode (1 for the previous level, 3 for a fade level) is

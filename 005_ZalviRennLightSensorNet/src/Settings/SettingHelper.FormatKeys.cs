@@ -13,12 +13,14 @@ namespace ZalviRen.nLight.SensorNet.Settings
 
         /// <summary>
         /// The scheme of the nLight AIR fixtures and sensors, and their format keys: a 0-10V
-        /// fixture, a phase-cut fixture and a one-pole occupancy and daylight sensor.
+        /// fixture, a phase-cut fixture, a one-pole occupancy and daylight sensor and a one-button
+        /// switch.
         /// </summary>
         private const int AirScheme = 0x1C;
         private const int AirDimmingFixture = 0x1C01;
         private const int AirPhaseCutFixture = 0x1C02;
         private const int AirSensor = 0x1C03;
+        private const int AirSwitch = 0x1C04;
 
         /// <summary>
         /// The settings version of every format key below.
@@ -49,6 +51,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
             keys.Add(MakeLayoutKey(AirDimmingFixture, 1, "RELAY", "DIMMING", "OUTPUTS"));
             keys.Add(MakeLayoutKey(AirPhaseCutFixture, 1, "RELAY", "DIMMING", "OUTPUTS", "PCD"));
             keys.Add(MakeLayoutKey(AirSensor, 1, "PIR", "PHOTOCELL", "SENSOR", "RELAY", "OUTPUTS"));
+            keys.Add(MakeLayoutKey(AirSwitch, 1, "SWBROADCASTER"));
 
             // IO devices
             keys.Add(MakeLayoutKey(FormatKeyIds.StandardIO, 1, "IO", "SWBROADCASTER"));

@@ -36,15 +36,15 @@ namespace ZalviRen.nLight.SensorNet.TriggerEffect
         SceneButtonPressedV2 = 0x14,
         PresetSceneActive = 0x15,
         PresetSceneDeviceControlled = 0x16,
-        SwitchControlEnableDisable2 = 0x17,
         GenericSoundLoop = 0x18,
         PlayTrackWhenOccupied = 0x19,
 
         /// <summary>
-        /// Names other versions use: the wall pod (room) effect and the scene button (zone)
-        /// effects.
+        /// Names other versions use: the wall pod (room) effect, which the behaviours write for a
+        /// switch's button, and the scene button (zone) effects.
         /// </summary>
         CombinedWallPod = CombinedWallPodEffect,
+        SwitchControlEnableDisable2 = CombinedWallPodEffect,
         RoomEffect = CombinedWallPodEffect,
         ScenePressed = SceneButtonPressed,
         ScenePressedV2 = SceneButtonPressedV2,

@@ -142,7 +142,10 @@ namespace ZalviRen.Redbox.Application.Behaviors
             SettingEncoding.OccupancyTrackingZones,
             SettingEncoding.OccTrackTimeZoneCount,
             SettingEncoding.OccTrackTimeZone1Level,
-            SettingEncoding.BpcCommissioningCompleted
+            SettingEncoding.BpcCommissioningCompleted,
+            SettingEncoding.WallPodMode,
+            SettingEncoding.OccupancyDayNightModeControlEnabled,
+            SettingEncoding.WallpodSwitchOffLogic
         });
 
         /// <summary>

@@ -215,14 +215,21 @@ namespace ZalviRen.Tests.Redbox
         }
 
         [Fact]
-        public async Task BehaviorsSave_WritesOccupancyAndDaylighting_AndGroupsSelectReadsThemBack()
+        public async Task BehaviorsSave_WritesOccupancyDaylightingAndTheAddedSwitchsControl_AndGroupsSelectReadsThemBack()
         {
             await StartCommissioningAndScan();
+            // The switch joins the group first; its button's control is kept in the fixtures' trigger effects.
+            await _page.Send("Groups", "AddDevice", new { accessPointId = SimulatedDevice("Switch 1"), groupKey = OpenOffice, x = 3, y = 0 });
+            await _page.Send("AccessPoints", "StopCurtsy", new { accessPointId = SimulatedDevice("Switch 1") });
+            var added = (string)_page.ValuesOf("devices:updated").SelectMany(l => l).Single(d => (string)d["label"] == "1A06_Open Office")["id"];
             var behaviors = JArray.Parse(("[{'channelIndex':0,'behaviorType':'broadcastOccupancy','controllerZones':[{'behaviorValues':[4,3,-1],'devicePoles':{'S':[0]}}]," +
                 "'outputZones':[{'behaviorValues':[1,80,20,6,0,0],'devicePoles':{'F1':[0],'F2':[0]}}]}," +
                 "{'channelIndex':1,'behaviorType':'broadcastDaylighting','controllerZones':[{'behaviorValues':[],'devicePoles':{'S':[0]}}]," +
-                "'outputZones':[{'behaviorValues':[13],'devicePoles':{'F1':[0],'F2':[0]}}]}]")
-                .Replace("'S'", $"'{SimulatedDevice("Sensor 1")}'").Replace("'F1'", $"'{SimulatedDevice("Fixture 1")}'").Replace("'F2'", $"'{SimulatedDevice("Fixture 2")}'"));
+                "'outputZones':[{'behaviorValues':[13],'devicePoles':{'F1':[0],'F2':[0]}}]}," +
+                "{'channelIndex':-1,'behaviorType':'switchControl','controllerZones':[{'behaviorValues':[],'devicePoles':{'SW':[0]}}]," +
+                "'outputZones':[{'behaviorValues':[1],'devicePoles':{'F1':[0],'F2':[0]}}]}]")
+                .Replace("'S'", $"'{SimulatedDevice("Sensor 1")}'").Replace("'SW'", $"'{added}'")
+                .Replace("'F1'", $"'{SimulatedDevice("Fixture 1")}'").Replace("'F2'", $"'{SimulatedDevice("Fixture 2")}'"));
 
             await _page.Send("Behaviors", "Save", new { groupKey = OpenOffice, behaviors, previouslySuccessfulDevices = new string[0], connectToGroupMonitor = true, intentForTryAnyDevice = "", standardBehaviorName = "" });
             await _page.WaitFor("behaviors:updated", 40);

@@ -237,6 +237,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
                 DeviceMasterLength = 11,
                 DeviceMaster = new[]
                 {
+                    Field(SettingEncoding.OccupancyPirSensitivity, 0, d => d["PIR"] == 1),
                     Field(SettingEncoding.TrimVoltageHighEnd, 0, d => d["DIMMING"] == 1 && d["PCD"] == 0),
                     Field(SettingEncoding.TrimVoltageLowEnd, 1, d => d["DIMMING"] == 1 && d["PCD"] == 0),
                     Field(SettingEncoding.TrimDigitalHighEnd, 2, 0, 16, d => d["DIMMING"] == 1 && d["PCD"] == 0),

@@ -222,7 +222,7 @@ namespace ZalviRen.Tests.Redbox
             await _page.Send("Groups", "AddDevice", new { accessPointId = SimulatedDevice("Switch 1"), groupKey = OpenOffice, x = 3, y = 0 });
             await _page.Send("AccessPoints", "StopCurtsy", new { accessPointId = SimulatedDevice("Switch 1") });
             var added = (string)_page.ValuesOf("devices:updated").SelectMany(l => l).Single(d => (string)d["label"] == "1A06_Open Office")["id"];
-            var behaviors = JArray.Parse(("[{'channelIndex':0,'behaviorType':'broadcastOccupancy','controllerZones':[{'behaviorValues':[4,3,-1],'devicePoles':{'S':[0]}}]," +
+            var behaviors = JArray.Parse(("[{'channelIndex':0,'behaviorType':'broadcastOccupancy','controllerZones':[{'behaviorValues':[4,3,1],'devicePoles':{'S':[0]}}]," +
                 "'outputZones':[{'behaviorValues':[1,80,20,6,0,0],'devicePoles':{'F1':[0],'F2':[0]}}]}," +
                 "{'channelIndex':1,'behaviorType':'broadcastDaylighting','controllerZones':[{'behaviorValues':[],'devicePoles':{'S':[0]}}]," +
                 "'outputZones':[{'behaviorValues':[13],'devicePoles':{'F1':[0],'F2':[0]}}]}," +

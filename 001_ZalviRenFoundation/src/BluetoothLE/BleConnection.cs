@@ -87,13 +87,22 @@ namespace ZalviRen.Foundation.BluetoothLE
 				// connect was successful
 				State = ConnectionState.Connected;
 			}
-			catch(TaskCanceledException)
+			catch(OperationCanceledException)
 			{
 				await Disconnect().ConfigureAwait(false);
 				// Disconnect ends in Dispose, which already sets Dead. This line sets it again
 				// after the await.
 				State = ConnectionState.Dead;
 				throw new ConnectionFailureException("Could not establish a connection before timeout");
+			}
+			catch(Exception e) when (State == ConnectionState.Dead)
+			{
+				throw new ConnectionFailureException("Device disconnected before the connection was established",e);
+			}
+			catch(Exception)
+			{
+				await Disconnect().ConfigureAwait(false);
+				throw;
 			}
 		}
 
@@ -134,6 +143,7 @@ namespace ZalviRen.Foundation.BluetoothLE
 			else
 			{
 				Log.Info($"{DateTime.Now}:  Device is not connected: no point attempting to establish notifications...");
+				throw new ConnectionFailureException("Could not establish a connection. Device is not connected.");
 			}
 		}
 

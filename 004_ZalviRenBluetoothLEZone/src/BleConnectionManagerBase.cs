@@ -215,7 +215,7 @@ namespace ZalviRen.BluetoothLE.Zone
             SendCommunicationStateChange(false);
 
             // Without a future, a later Disconnected event starts OnDisconnect's reconnect path.
-            if (!andReconnect)
+            if (!andReconnect && _connection != null)
             {
                 ExpectDisconnect();
             }
@@ -226,8 +226,10 @@ namespace ZalviRen.BluetoothLE.Zone
             if (_connection == null)
                 return;
 
-            await _connection.Disconnect().ConfigureAwait(false);
-            _connection = null;
+            var connection = _connection;
+            await connection.Disconnect().ConfigureAwait(false);
+            if (_connection == connection)
+                _connection = null;
         }
 
         protected async Task<BleCharacteristicBase> GetCharacteristicAsync(Guid serviceId, Guid characteristicId, CancellationToken ct = default(CancellationToken))
@@ -298,8 +300,8 @@ namespace ZalviRen.BluetoothLE.Zone
         }
 
         /// <summary>
-        /// Event handler, so failures cannot propagate to a caller. Only ConnectionFailureException
-        /// is handled below.
+        /// Event handler, so failures cannot propagate to a caller. ConnectionFailureException
+        /// retries below; any other exception ends the reconnect.
         /// </summary>
         protected virtual async void OnDisconnect(object sender, Guid guid)
         {
@@ -337,6 +339,10 @@ namespace ZalviRen.BluetoothLE.Zone
                 OnDisconnect(sender, guid);
                 // run connection loop again if connection was not initiated by 
                 // a call that expected a timely reconnect.
+            }
+            catch (Exception)
+            {
+                // Any other failure ends the reconnect loop; there is no caller to receive it.
             }
         }
 

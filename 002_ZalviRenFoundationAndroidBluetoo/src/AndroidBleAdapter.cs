@@ -132,9 +132,9 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
                     Log.Info("Scan keep alive activated.");
                     var scanner = Adapter.BluetoothLeScanner;
 
-                    scanner.StopScan(_scanCallback);
+                    scanner?.StopScan(_scanCallback);
                     await Task.Delay(1000).ConfigureAwait(false);
-                    if (IsScanning)
+                    if (IsScanning && scanner != null)
                     {
                         scanner.StartScan(null, BuildScanSettings(), _scanCallback);
                     }
@@ -230,6 +230,9 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
         {
             _discoveredIds.Clear();
             Log.Info("Adapter: Starting a scan for devices.");
+
+            // Any scan already running is ended first, so its task completes as canceled.
+            StopScanningForDevices();
 
             // IsScanning becomes true here and stays true until this field is set back to null.
             _scanCancellationTokenSource = new CancellationTokenSource();

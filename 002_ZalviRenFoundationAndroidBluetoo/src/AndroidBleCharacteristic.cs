@@ -155,8 +155,12 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
                 return;
             }
 
-            // always get descriptor 0
-            var descriptor = _nativeCharacteristic.Descriptors[0];
+            // get the client characteristic configuration descriptor
+            var descriptor = _nativeCharacteristic.GetDescriptor(global::Java.Util.UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"));
+            if (descriptor == null)
+            {
+                return;
+            }
             descriptor.SetValue(descriptorValue);
             var descriptorTask = Adapter.ExpectWroteDescriptor(descriptor.Uuid, ct);
 

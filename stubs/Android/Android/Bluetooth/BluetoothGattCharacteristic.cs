@@ -1,6 +1,7 @@
 // Stand-in for the Android API (Android.Bluetooth.BluetoothGattCharacteristic), not Android: a characteristic with
 // its cached value and descriptors.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Android.Bluetooth
 {
@@ -19,6 +20,14 @@ namespace Android.Bluetooth
         public GattProperty Properties { get; }
 
         public IList<BluetoothGattDescriptor> Descriptors { get; } = new List<BluetoothGattDescriptor>();
+
+        /// <summary>
+        /// The descriptor with this UUID, or null when the characteristic has none.
+        /// </summary>
+        public BluetoothGattDescriptor GetDescriptor(Java.Util.UUID uuid)
+        {
+            return Descriptors.FirstOrDefault(descriptor => descriptor.Uuid.Equals(uuid));
+        }
 
         public byte[] GetValue()
         {

@@ -57,9 +57,10 @@ namespace ZalviRen.Utils.Collections.Async
                 }
 
                 // An empty Flush overwrites any earlier waiting _promise.
-                _promise = new AutoResettingFuture<List<T>>();
+                var promise = _promise = new AutoResettingFuture<List<T>>();
+                ct.Register(() => { lock (_items) { if (_promise == promise) _promise = null; } });
 
-                return _promise.ExpectEvent(ct);
+                return promise.ExpectEvent(ct);
             }
         }
     }

@@ -68,7 +68,23 @@ namespace ZalviRen.Utils.Collections.Async
                 // Linking to the queue-wide source lets Clear cancel this wait as well as the
                 // caller's token.
                 var cts = CancellationTokenSource.CreateLinkedTokenSource(token, _token.Token);
-                return future.ExpectEvent(cts.Token);
+                cts.Token.Register(() => RemoveWaiter(future));
+                var task = future.ExpectEvent(cts.Token);
+                task.ContinueWith(_ => cts.Dispose(), TaskScheduler.Default);
+                return task;
+            }
+        }
+
+        private void RemoveWaiter(AutoResettingFuture<T> future)
+        {
+            lock (_items)
+            {
+                for (int i = _waiting.Count; i > 0; i--)
+                {
+                    var w = _waiting.Dequeue();
+                    if (w != future)
+                        _waiting.Enqueue(w);
+                }
             }
         }
 

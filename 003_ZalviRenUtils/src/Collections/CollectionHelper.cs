@@ -700,7 +700,7 @@ namespace ZalviRen.Utils.Collections
         /// <param name="maxChunkLength">The maximum length of any chunk (also the length of all chunks, besides the last one,
         /// optionally). If -1, this value defaults to the full length of the given array.</param>
         /// <param name="initialOffset">The offset to use when copying data from the array.</param>
-        /// <param name="totalLength">The number of elements to copy. If -1, this value defaults to the full length of the array.</param>
+        /// <param name="totalLength">The number of elements to copy. If -1, this value defaults to the rest of the array after initialOffset.</param>
         /// <typeparam name="T">The type of the array to split into pieces. In practice, this is
         /// usually <see cref="byte"/>.</typeparam>
         public static IEnumerable<T[]> Chunk<T>( this T[] data, int maxChunkLength = -1, int initialOffset = 0, int totalLength = -1 ){
@@ -709,7 +709,7 @@ namespace ZalviRen.Utils.Collections
             }
 
             if(totalLength == -1){
-                totalLength = data.Length;
+                totalLength = data.Length - initialOffset;
             }
 
             // chunksCreated counts elements consumed, not chunks. Example: 5 elements with a

@@ -19,9 +19,8 @@ namespace ZalviRen.Utils.Collections
 
         public object Current
         {
-            // Current is the boxed KeyValuePair, not a DictionaryEntry. Use Entry to get a
-            // DictionaryEntry.
-            get { return _enumerator.Current; }
+            // Current is the boxed DictionaryEntry, the same value as Entry.
+            get { return Entry; }
         }
 
         public DictionaryEntry Entry

@@ -120,13 +120,13 @@ namespace ZalviRen.Utils.Json
         }
         public int CompareTo(double other)
         {
-            // other.ToString() here uses the current culture, so in a comma-decimal locale 1.5
-            // will not match "1.5".
-            return ToString().CompareTo(other.ToString());
+            // other is formatted with the invariant culture so it matches the stored text in
+            // every locale.
+            return ToString().CompareTo(other.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
         public int CompareTo(float other)
         {
-            return ToString().CompareTo(other.ToString());
+            return ToString().CompareTo(other.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
     }
 }

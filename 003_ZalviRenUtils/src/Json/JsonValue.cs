@@ -137,10 +137,10 @@ namespace ZalviRen.Utils.Json
             if (other == null)
                 return 1;
 
-            // Subtypes are matched exactly, and values of different subtypes return 1 whichever
-            // side they are on.
+            // Subtypes are matched exactly, and values of different subtypes are ordered by
+            // their type names.
             if (GetType() != other.GetType())
-                return 1;
+                return string.CompareOrdinal(GetType().FullName, other.GetType().FullName);
 
             if (GetType() == typeof(JsonString))
                 return ((JsonString)this).CompareTo((string)(JsonString)other);

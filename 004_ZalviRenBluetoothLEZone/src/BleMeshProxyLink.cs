@@ -513,8 +513,8 @@ namespace ZalviRen.BluetoothLE.Zone
                     else
                     {
                         Log.Debug("GetResponse: !!!COULDNT GET ALL SEGMENTS!!!");
-                        Log.Debug($"GetResponse: Send last ACK, Source: {BitHelper.BytesToHex(appSource.ToBytes())}, Destination: {BitHelper.BytesToHex(requestPdu.Destination.ToBytes())}, SeqZero: {BitHelper.BytesToHex(appSeqZero)}, CurrentSegment Number: {SegmentAcknowledgementPdu.GetSegmentBlockNumber(segmentNumber)}");
-                        await SendBlockAck(appSource, requestPdu.Destination, appSeqZero, SegmentAcknowledgementPdu.GetSegmentBlockNumber(segmentNumber)).ConfigureAwait(false);
+                        Log.Debug($"GetResponse: Send last ACK, Source: {BitHelper.BytesToHex(appSource.ToBytes())}, Destination: {BitHelper.BytesToHex(requestPdu.Destination.ToBytes())}, SeqZero: {BitHelper.BytesToHex(responsePduList.GetSegments().First().SeqZero)}, CurrentSegment Number: {SegmentAcknowledgementPdu.GetSegmentBlockNumber(segmentNumber)}");
+                        await SendBlockAck(appSource, requestPdu.Destination, responsePduList.GetSegments().First().SeqZero, SegmentAcknowledgementPdu.GetSegmentBlockNumber(segmentNumber)).ConfigureAwait(false);
                         consumeMessageQueue = await ConsumeMessageQueue(timeToLive, requestPdu, expectedPduType, appSource, responsePduList).ConfigureAwait(false);
                         lowerTransportPduList = consumeMessageQueue;
                     }
@@ -890,9 +890,9 @@ namespace ZalviRen.BluetoothLE.Zone
                 if (responsePdu == null)
                     return -1;
 
-                // Segment indices are expected in the range from 0 to TotalSegments - 1. Note that
-                // the code elsewhere treats CurrentSegment == TotalSegments as the last segment.
-                var missingSegment = Enumerable.Range(0, responsePdu.TotalSegments).Except(this.Select(m => m.CurrentSegment)).OrderBy(s => s);
+                // Segment indices are expected in the range from 0 to TotalSegments, as the code
+                // elsewhere treats CurrentSegment == TotalSegments as the last segment.
+                var missingSegment = Enumerable.Range(0, responsePdu.TotalSegments + 1).Except(this.Select(m => m.CurrentSegment)).OrderBy(s => s);
 
                 if (missingSegment.Count() == 0)
                     return -1;

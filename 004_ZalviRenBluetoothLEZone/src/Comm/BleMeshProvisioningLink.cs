@@ -135,14 +135,13 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
 			{
 				try
 				{
-					// A response already queued is consumed here; only a failure PDU is returned
-					// directly, any other queued response is discarded together with the Clear
-					// below.
+					// A response already queued is consumed and returned directly; the Clear below
+					// only runs when nothing usable was queued.
 					if (!_responseQueue.IsEmpty())
 					{
 						var peekResponse = await _responseQueue.DequeueAsync().ConfigureAwait(false);
 
-						if (peekResponse != null && peekResponse.Count() > 0 && peekResponse[1] == (byte)ProvisioningPduType.PROVISIONING_FAILED)
+						if (peekResponse != null && peekResponse.Count() > 0)
 						{
 							return new Tuple<bool, byte[]>(true, peekResponse);
 						}
@@ -156,12 +155,9 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
 					// The 5 second token only bounds the chunk dequeues; the notify wait before it
 					// has its own timeout.
 					var cts = new CancellationTokenSource(5000);
-					// Loops while more chunks are queued, so chunks arriving during assembly
-					// replace the previous result rather than being appended.
-					while (response ==null || !_responseQueue.IsEmpty())
-					{
-						response = await AssembleResponsePacket(cts.Token).ConfigureAwait(false);
-					}
+					// Takes a single queued notification, so each call returns one segment and
+					// later segments stay queued for the next call.
+					response = await _responseQueue.DequeueAsync(cts.Token).ConfigureAwait(false);
 
 					return new Tuple<bool, byte[]>(true, response);
 				}

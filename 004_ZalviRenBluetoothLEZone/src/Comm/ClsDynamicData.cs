@@ -105,7 +105,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
                 TestResult = testResult;
                 TestNumber = testNumber;
                 HoursSinceTest = hslt;
-                TestEpoch = DateTimeOffset.Now.ToUnixTimeSeconds() - HoursSinceTest * 3_600; /* 3600 = number of seconds in an hour. */
+                TestEpoch = DateTimeOffset.Now.ToUnixTimeSeconds() - HoursSinceTest * 3_600L; /* 3600 = number of seconds in an hour. */
             }
 
             /// <summary>
@@ -245,7 +245,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
                             (ClsTestType)data[0],
                             (ClsTestResult)data[1],
                             (int)BitHelper.BytesToUInt16(data.Skip(2).Take(2).Reverse().ToArray()),
-                            (int)BitHelper.BytesToUInt32(data.Skip(4).Take(4).Reverse().ToArray())
+                            (int)Math.Min(BitHelper.BytesToUInt32(data.Skip(4).Take(4).Reverse().ToArray()), (uint)int.MaxValue)
                         ));
                         CRC = (BitHelper.BytesToHex(data.Skip(8).Take(2).Reverse().ToArray()));
                         var crcDynamic = ClsDynamicData.GetDataCRC(data.Take(8).ToArray());

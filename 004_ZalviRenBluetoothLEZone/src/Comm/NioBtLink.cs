@@ -39,6 +39,8 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         private DateTime _lastRequestWrite { get; set; }
 
         private CancellationTokenSource _keepAliveTokenSource = new CancellationTokenSource();
+        private static CancellationTokenSource _runningKeepAliveTokenSource;
+        private CancellationTokenSource _requestTokenSource = new CancellationTokenSource();
         private readonly TimeSpan _keepAliveInterval = new TimeSpan(0, 0, 1);
 
 
@@ -75,12 +77,22 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             //
             // Setup to handle the response
             //
+            _requestTokenSource = new CancellationTokenSource();
+            var requestTokenSource = _requestTokenSource;
             var responseTask = this.WaitForResponse(requestPacket, options).ConfigureAwait(false);
             
             //
             // Send the request out over the BT GATT service
             //
-            await this.WriteAsync(NioBtLink.ServiceId, NioBtLink.RequestCharacteristicId, requestPacket.GetBytes()).ConfigureAwait(false);
+            try
+            {
+                await this.WriteAsync(NioBtLink.ServiceId, NioBtLink.RequestCharacteristicId, requestPacket.GetBytes()).ConfigureAwait(false);
+            }
+            catch
+            {
+                requestTokenSource.Cancel();
+                throw;
+            }
             // Every request write resets the keep-alive timer, so pings go out only after a second
             // with no other traffic.
             _lastRequestWrite = DateTime.Now;
@@ -126,6 +138,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             // taken as this request's reply.
             _responseQueue.Clear();
 
+            var requestToken = _requestTokenSource.Token;
             SensorNetPacket response = null;
 
             try
@@ -141,6 +154,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
                 }
 
                 do {
+                    requestToken.ThrowIfCancellationRequested();
                     response = await this.AssembleResponsePacket().ConfigureAwait(false);
                 } while (response == null || (!response.IsResponseTo(request, options) && !_responseQueue.IsEmpty()));
 
@@ -173,6 +187,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         private async Task<bool> CheckRequestStatus(SensorNetSubject expectedSubject)
         {
             bool waitForDiscovery = false;
+            var requestToken = _requestTokenSource.Token;
 
             // Status notifications that arrive while discovery is running are ignored, and so is
             // the first one after it ends; the subject is checked only on later notifications. The
@@ -180,6 +195,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             while (true)
             {
                 await this.WaitForNotify(ServiceId, StatusCharacteristicId).ConfigureAwait(false);
+                requestToken.ThrowIfCancellationRequested();
 
                 if (Status.IsDiscovering)
                 {
@@ -368,6 +384,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         public async Task StopKeepAlives()
         {
             _keepAliveTokenSource.Cancel();
+            _runningKeepAliveTokenSource?.Cancel();
 
             if (KeepAliveTask != null && _keepAliveTokenSource.IsCancellationRequested && !KeepAliveTask.IsCompleted)
             {
@@ -385,6 +402,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             if (KeepAliveTask == null)
             {
                 _keepAliveTokenSource = new CancellationTokenSource();
+                _runningKeepAliveTokenSource = _keepAliveTokenSource;
                 KeepAliveTask = Task.Run(new Func<Task>(KeepAlivePing), _keepAliveTokenSource.Token);
             }
         }

@@ -167,7 +167,16 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
                 // itself goes through the request pipeline.
                 StartRequests();
 
-                var successfulAuthenticationAttemptPayload = await PostConnectAsync().ConfigureAwait(false);
+                object successfulAuthenticationAttemptPayload;
+                try
+                {
+                    successfulAuthenticationAttemptPayload = await PostConnectAsync().ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    Log.Info("Security handshake failed: " + ex.Message);
+                    successfulAuthenticationAttemptPayload = null;
+                }
                 _authenticated = successfulAuthenticationAttemptPayload != null;
 
                 if (!_authenticated)
@@ -288,7 +297,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
                     // starting a second read of the metadata.
                     if (_updateMetadataTask == null || _updateMetadataTask.IsCompleted)
                     {   // Only one caller at a time is responsible for updating
-                        _updateMetadataTask = UpdateZoneDevicesAsync();
+                        _updateMetadataTask = UpdateZoneDevicesAsync(cachedOkay);
                     }
                 }
                 await _updateMetadataTask.ConfigureAwait(false);
@@ -305,11 +314,11 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         /// <summary>
         /// Reads the zone metadata and populates this client with all zone devices that were added.
         /// </summary>
-        protected async Task UpdateZoneDevicesAsync()
+        protected async Task UpdateZoneDevicesAsync(bool useCache)
         {
             // Online devices
             var addedIds = new HashSet<DeviceId>(
-                (await ReadZoneMetadataAsync(useCache: true).ConfigureAwait(false))
+                (await ReadZoneMetadataAsync(useCache: useCache).ConfigureAwait(false))
                 .Where(payload => payload.DeviceWasAdded)
                 .Select(payload => payload.GetDeviceID()));
 

@@ -158,13 +158,6 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
                     return new Tuple<bool, SensorNetPacket>(false, null);
                 }
 
-                // With WaitForValidPacket set, an accepted status alone completes the request and
-                // no response packet is read; the caller then receives a null response.
-                if ((options & SensorNetRequestOptions.WaitForValidPacket) > 0)
-                {
-                    return new Tuple<bool, SensorNetPacket>(true, null);
-                }
-
                 Log.Info($"{DateTime.Now}:  Waiting for response...");
 
                 // Later flags override earlier ones, so the timeout comes from the last matching
@@ -203,7 +196,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             }
 
             // Response is either an ACK or a matching response packet (or an EOT, with the new jot addition process)
-            if (((options & SensorNetRequestOptions.AcceptAckAsFinalResponse) > 0 && response.IsNack ) ||
+            if (((options & SensorNetRequestOptions.AcceptAckAsFinalResponse) > 0 && response.IsAck ) ||
                 response.IsResponseTo(request, options))
             {
                 return new Tuple<bool, SensorNetPacket>(true, response);

@@ -373,8 +373,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             {
                 // Ecdh Handshake must complete within 1.5s
                 CancellationTokenSource cts = new CancellationTokenSource(1500);
-                // Only timeouts and a missing characteristic are turned into false; any other
-                // exception goes out of the async void handler.
+                // Any exception from the handshake is logged and turned into false.
                 succeeded = await BtLink.PerformHandshake(_configurationPasscode, cts.Token).ConfigureAwait(false);
             }
             catch (TaskCanceledException)
@@ -384,6 +383,10 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             catch (BleCharacteristicNotFoundException)
             {
                 Log.Error("ECDH Handshake missing characteristic");
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"ECDH Handshake failed: {ex}");
             }
             return succeeded;
         }

@@ -135,7 +135,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
 
         public async Task JalrotraConfigWrite(Guid serviceId, Guid characteristic, byte[] payload)
         {
-            Log.Info($"Write {BitHelper.BytesToHex(payload)} to {characteristic} ");
+            Log.Info($"Write {payload?.Length} bytes to {characteristic} ");
             if(this._useEncryption)
             {
                 // Encryption applies to the whole payload before it is handed to the transport.

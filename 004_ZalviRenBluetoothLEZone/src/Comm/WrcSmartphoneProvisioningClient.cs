@@ -151,7 +151,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         {
             if (canCommunicate)
             {
-                ConnectionStateChanged(ConnectionState.SecureConnected);
+                ConnectionStateChanged?.Invoke(ConnectionState.SecureConnected);
 
                 bool success = await PostConnectAsync().ConfigureAwait(false);
 
@@ -163,7 +163,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             else
             {
                 PostDisconnectAsync();
-                ConnectionStateChanged(ConnectionState.Disconnected);
+                ConnectionStateChanged?.Invoke(ConnectionState.Disconnected);
             }
         }
 
@@ -172,7 +172,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         /// </summary>
         public override async Task ConnectAsync()
         {
-            ConnectionStateChanged(ConnectionState.Connecting);
+            ConnectionStateChanged?.Invoke(ConnectionState.Connecting);
             SmartphoneBtLink.ResetDevice(BleDevice);
 
             AuthenticationFuture = new AutoResettingFuture<bool>();
@@ -186,7 +186,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
 
             if (success)
             {
-                ConnectionStateChanged(ConnectionState.Connected);
+                ConnectionStateChanged?.Invoke(ConnectionState.Connected);
                 Log.Info("Connected to WRC Smartphone Provisioning GATT");
 
                 var mtuSize = await BleDevice.RequestMaxMtu().ConfigureAwait(false);
@@ -210,10 +210,10 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         /// <returns>The <see cref="T:System.Threading.Tasks.Task"/> object representing the asynchronous operation.</returns>
         public override async Task DisconnectAsync()
         {
-            ConnectionStateChanged(ConnectionState.Disconnecting);
+            ConnectionStateChanged?.Invoke(ConnectionState.Disconnecting);
             await SmartphoneBtLink.Disconnect().ConfigureAwait(false);
             await Task.Delay(100).ConfigureAwait(false);
-            ConnectionStateChanged(ConnectionState.Disconnected);
+            ConnectionStateChanged?.Invoke(ConnectionState.Disconnected);
         }
 
         private async Task<bool> PostConnectAsync()
@@ -236,6 +236,10 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             catch (BleCharacteristicNotFoundException)
             {
                 Log.Error("ECDH Handshake missing characteristic");
+            }
+            catch (Exception ex)
+            {
+                Log.Error("ECDH Handshake failed: " + ex.Message);
             }
             return succeeded;
         }

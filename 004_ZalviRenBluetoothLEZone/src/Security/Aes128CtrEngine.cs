@@ -160,7 +160,7 @@ namespace ZalviRen.BluetoothLE.Zone.Security
         public void PrettyPrint()
         {
             Log.Info("AES 128 CTR Engine:");
-            Log.Info($"    Key: {BitHelper.BytesToHex(EcbKey)}");
+            Log.Info($"    Key: {EcbKey.Length} bytes");
             Log.Info($"    IV:  {BitHelper.BytesToHex(Iv)}");
         }
     }

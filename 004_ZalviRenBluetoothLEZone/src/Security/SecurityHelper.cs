@@ -96,7 +96,7 @@ namespace ZalviRen.BluetoothLE.Zone.Security
             var pubKey = (ECPublicKeyParameters)PublicKeyFactory.CreateKey(buffer);
 
             //Form shared secret from Device's and App's keys
-            var shared = keyAlg.CalculateAgreement(pubKey).ToByteArrayUnsigned();
+            var shared = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(keyAlg.GetFieldSize(), keyAlg.CalculateAgreement(pubKey));
             return shared;
         }
 

@@ -109,6 +109,9 @@ namespace ZalviRen.BluetoothLE.Zone
 
   private bool _useEncryption;
 
+        private static readonly object ServicesMergeLock = new object();
+        private static bool _servicesMerged;
+
         /// <summary>
         /// Initializes a new instance of the <see cref="WrcSmartphoneProvisioningDeviceLink" /> class.
         /// </summary>
@@ -134,7 +137,14 @@ namespace ZalviRen.BluetoothLE.Zone
             SmartphoneSecurity = new SecurityManager(false);
 
             // merge in the base mesh proxy services
-            SmartphoneServices.AddRange(Services);
+            lock (ServicesMergeLock)
+            {
+                if (!_servicesMerged)
+                {
+                    SmartphoneServices.AddRange(Services);
+                    _servicesMerged = true;
+                }
+            }
         }
 
         /// <summary>

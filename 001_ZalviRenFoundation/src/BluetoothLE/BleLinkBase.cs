@@ -98,9 +98,9 @@ namespace ZalviRen.Foundation.BluetoothLE
             Log.Info($"Communication state changed: {(communicationEnabled ? "Communicating" : "Stopped")}");
             _connected = communicationEnabled;
             _lastCommunicationStateSent = communicationEnabled;
-            // Throws NullReferenceException if nothing has subscribed to
+            // Nothing is raised if nothing has subscribed to
             // CommunicationStateChanged.
-            CommunicationStateChanged(communicationEnabled);
+            CommunicationStateChanged?.Invoke(communicationEnabled);
         }
 
         public async Task JotConnect(IEnumerable<BleServiceDefinition> services, int millisecondsTimeout = JotConnectionTimeout)

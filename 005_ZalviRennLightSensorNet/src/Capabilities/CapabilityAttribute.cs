@@ -38,7 +38,7 @@ namespace ZalviRen.nLight.SensorNet.Capabilities
 					(CapabilityAttribute)
 					typeof (CapabilityType).GetRuntimeFields()
 					                       .FirstOrDefault(s => s.Name == type.ToString())
-					                       .GetCustomAttributes(typeof (CapabilityAttribute), false)
+					                       ?.GetCustomAttributes(typeof (CapabilityAttribute), false)
 					                       .FirstOrDefault();
 				Cache.Add(type, attr);
 				return attr;

@@ -428,7 +428,7 @@ namespace ZalviRen.nLight.SensorNet.Comm
             _blockPacketQueuing = true;
             // If the loop is not running there is nothing to wait for. Queuing still stays
             // blocked.
-            if (!_sensorNetQueueRunning)
+            if (!_sensorNetQueueRunning && _requestsPausedFuture == null)
             {
                 return;
             }
@@ -443,6 +443,7 @@ namespace ZalviRen.nLight.SensorNet.Comm
             if (_requestsPausedFuture != null)
             {
                 _requestsPausedFuture.SignalEvent(true);
+                _requestsPausedFuture = null;
             }
             // Returns only after the loop has exited.
             await queueStopTask.ConfigureAwait(false);
@@ -900,6 +901,7 @@ namespace ZalviRen.nLight.SensorNet.Comm
             // The active settings are read up front, with fallback, so photocell-tracking poles
             // can be restored afterwards.
             var activeSettings = await ReadActiveSettingsAsync(deviceId, true);
+            payload = payload ?? activeSettings;
 
             // The fixture counts as inhibited when any state-reason status has value 5 or 6.
             var fixtureInhibited = status.FindAll(s => s.Type == StatusType.StateReason).Any(s => s.GetValueInt32() == 6 || s.GetValueInt32() == 5);

@@ -216,9 +216,8 @@ namespace ZalviRen.nLight.SensorNet.Firmware
 
         public VersionValuePayload Version
         {
-            // Nine bytes from offset 10 end at offset 18, one past ValueLength of 18, so this
-            // reads one byte beyond the value.
-            get { return new VersionValuePayload(new ArraySegment<byte>(value.Array, value.Offset + 10, 9)); }
+            // The bytes from offset 10 up to ValueLength of 18, kept within the value.
+            get { return new VersionValuePayload(new ArraySegment<byte>(value.Array, value.Offset + 10, ValueLength - 10)); }
         }
 
         public override int ValueLength

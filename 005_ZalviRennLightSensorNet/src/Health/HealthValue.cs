@@ -42,7 +42,7 @@ namespace ZalviRen.nLight.SensorNet.Health
                     return GetValueInt32()/10f;
                 case HealthType.VoltageP1: // R30. Must use float for voltage to show '1' decimal.
                 case HealthType.VoltageP2: // R30. Must use float for voltage to show '1' decimal.
-                    return GetValueInt32()/100f;
+                    return GetValueInt32()/10f;
                 default:
                     return GetValueInt32();
             }

@@ -6,14 +6,14 @@ using ZalviRen.Utils.Bits;
 namespace ZalviRen.nLight.SensorNet.Packets.Adura
 {
     /// <summary>
-    /// Decodes a firmware version reply; fixed byte offsets into the segment's underlying array
+    /// Decodes a firmware version reply; fixed byte offsets from the start of the segment
     /// select each field.
     /// </summary>
     public class AduraGetFirmwareVersionResponse : AduraResponse
     {
         /// <summary>
-        /// Offsets index Segment.Array directly, not relative to Segment.Offset, so they assume the
-        /// payload starts at array index zero.
+        /// Offsets are added to Segment.Offset, so they count from the start of the payload
+        /// within the underlying array.
         /// </summary>
         private enum _offsets
         {
@@ -44,7 +44,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Adura
             get
             {
                 // Little-endian: bytes 0x34 0x12 at offsets 8 and 9 give a Build of 0x1234, 4660.
-                return new LittleEndianBitConverter().ToUInt16(Segment.Array, (int) _offsets.Build);
+                return new LittleEndianBitConverter().ToUInt16(Segment.Array, Segment.Offset + (int) _offsets.Build);
             }
         }
 
@@ -53,7 +53,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Adura
             get
             {
                 // Reads the single byte at offset 10 as an unsigned value from 0 to 255.
-                return Segment.Array.Skip((int) _offsets.Minor).Take(1).ToArray()[0];
+                return Segment.Array.Skip(Segment.Offset + (int) _offsets.Minor).Take(1).ToArray()[0];
             }
         }
 
@@ -61,7 +61,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Adura
         {
             get
             {
-                return Segment.Array.Skip((int) _offsets.Major).Take(1).ToArray()[0];
+                return Segment.Array.Skip(Segment.Offset + (int) _offsets.Major).Take(1).ToArray()[0];
             }
         }
 
@@ -69,7 +69,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Adura
         {
             get
             {
-                return new LittleEndianBitConverter().ToUInt16(Segment.Array, (int) _offsets.PCode);
+                return new LittleEndianBitConverter().ToUInt16(Segment.Array, Segment.Offset + (int) _offsets.PCode);
             }
         }
 
@@ -77,7 +77,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Adura
         {
             get
             {
-                return Segment.Array.Skip((int) _offsets.Revision).Take(1).ToArray()[0];
+                return Segment.Array.Skip(Segment.Offset + (int) _offsets.Revision).Take(1).ToArray()[0];
             }
         }
 
@@ -86,7 +86,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Adura
             get
             {
                 // Bootloader occupies bytes 15 and 16, which is why BootloaderType starts at 17.
-                return new LittleEndianBitConverter().ToUInt16(Segment.Array, (int) _offsets.Bootloader);
+                return new LittleEndianBitConverter().ToUInt16(Segment.Array, Segment.Offset + (int) _offsets.Bootloader);
             }
         }
 
@@ -94,7 +94,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Adura
         {
             get
             {
-                return new LittleEndianBitConverter().ToUInt16(Segment.Array, (int) _offsets.BootloaderType);
+                return new LittleEndianBitConverter().ToUInt16(Segment.Array, Segment.Offset + (int) _offsets.BootloaderType);
             }
         }
 
@@ -102,7 +102,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Adura
         {
             get
             {
-                return new LittleEndianBitConverter().ToUInt16(Segment.Array, (int) _offsets.OadPCode);
+                return new LittleEndianBitConverter().ToUInt16(Segment.Array, Segment.Offset + (int) _offsets.OadPCode);
             }
         }
 

@@ -183,11 +183,11 @@ namespace ZalviRen.nLight.SensorNet.Packets
 
 			var byteLocation = StartByte;
 			int bitPadding = 0;
-			int bitMask = 0;
+			long bitMask = 0;
 
 			// The mask is built at the field's absolute bit position, so its size picks how many
 			// bytes the branches below write.
-			for (int i = 0; i < BitLength; i++) { bitMask |= (1 << (StartBit + i)); }
+			for (int i = 0; i < BitLength; i++) { bitMask |= (1L << (StartBit + i)); }
 			// bitPadding is the index of the lowest set mask bit, which is StartBit whenever
 			// BitLength > 0.
 			for (var i = 0; i < 32; i++) { if (((bitMask >> i) & 1) > 0) { bitPadding = i; break; }  }

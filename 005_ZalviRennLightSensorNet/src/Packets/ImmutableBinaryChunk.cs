@@ -239,9 +239,9 @@ namespace ZalviRen.nLight.SensorNet.Packets
 
 		public int IndexOf(byte item)
 		{
-			// Returns -1 when the byte is absent, as long as Array.IndexOf returns Segment.Offset
-			// - 1 for a miss. That holds when the lower bound is 0.
-			return Segment.Array.IndexOf(item, Segment.Offset, Segment.Count) - Segment.Offset;
+			// Returns -1 when the byte is absent.
+			var index = Segment.Array.IndexOf(item, Segment.Offset, Segment.Count);
+			return index < 0 ? -1 : index - Segment.Offset;
 		}
 
 		void IList<byte>.Insert(int index, byte item)

@@ -85,7 +85,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Metadata {
 				if(this[1] > 0) {
 					capabilities.Add(new CapabilityValue(CapabilityType.TrackingPoleCount, this[1]));
 				}
-				if(this[2] > 0) {
+				if(Length > 2 && this[2] > 0) {
 					capabilities.Add(new CapabilityValue(CapabilityType.BroadcastPoleCount, this[2]));
 				}
 				return capabilities;

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using ZalviRen.nLight.SensorNet.Packets.ExtendedLabels;
+using ZalviRen.Utils.Text;
 
 
 namespace ZalviRen.nLight.SensorNet.Packets.Metadata
@@ -91,8 +92,8 @@ namespace ZalviRen.nLight.SensorNet.Packets.Metadata
             // stay zero.
             var buffer = new byte[factoryDataLength];
 
-            // Copy in the model name, forcing it to 20 characters if longer, or leaving zeroes at the end if shorter
-            Encoding.UTF8.GetBytes(modelName, 0, Math.Min(modelName.Length, ExtendedLabelConstants.MaxLabelLength), buffer, 0);
+            // Copy in the model name, cutting it to whole characters that fit in 20 bytes if longer, or leaving zeroes at the end if shorter
+            Encoding.UTF8.GetBytes(modelName, 0, modelName.GetUtf8CharCount(ExtendedLabelConstants.MaxLabelLength), buffer, 0);
             // Copy in the date code
             Encoding.UTF8.GetBytes(dateCode, 0, dateCode.Length, buffer, ExtendedLabelConstants.MaxLabelLength);
 

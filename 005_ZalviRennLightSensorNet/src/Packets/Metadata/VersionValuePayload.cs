@@ -87,9 +87,9 @@ namespace ZalviRen.nLight.SensorNet.Packets.Metadata
             {
                 try
                 {
-                    // If an earlier GetValues call has already filled the cache, this returns the
-                    // cached result without reparsing, so a payload first read leniently reports
-                    // as not malformed.
+                    // The cache is cleared first so the payload is always reparsed strictly, even
+                    // if an earlier lenient GetValues call has already filled it.
+                    this._versionsCache = null;
                     this.GetValues(ignoreFormatExceptions: false);
 
                     return false;

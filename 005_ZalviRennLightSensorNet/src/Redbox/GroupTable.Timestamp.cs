@@ -40,7 +40,7 @@ namespace ZalviRen.nLight.SensorNet.Redbox
             }
 
             // Any seconds are dropped by the cast; for example 2016-01-01 01:30:59 UTC gives 90.
-            return new GroupTableTimestamp((int)(dt - Epoch).TotalMinutes);
+            return new GroupTableTimestamp((int)(dt.ToUniversalTime() - Epoch).TotalMinutes);
         }
 
         public DateTime ToDateTime()

@@ -218,6 +218,10 @@ namespace ZalviRen.nLight.SensorNet.Redbox
             }
             _devices.Add(deviceRow);
             _crc = null;
+            if (Header != null)
+            {
+                AddHeader(Header.MajorRevisionNumber, Header.MinorRevisionNumber, Header.RecordLength, _devices.Count() + 2);
+            }
         }
 
         /// <summary>
@@ -231,6 +235,10 @@ namespace ZalviRen.nLight.SensorNet.Redbox
             }
             _devices.Add(GroupTableDeviceRow.FromValues(address, isBatteryOperated));
             _crc = null;
+            if (Header != null)
+            {
+                AddHeader(Header.MajorRevisionNumber, Header.MinorRevisionNumber, Header.RecordLength, _devices.Count() + 2);
+            }
         }
 
         /// <summary>
@@ -394,10 +402,11 @@ namespace ZalviRen.nLight.SensorNet.Redbox
                         }
                         else //device row
                         {
-                            // Device rows go through AddDevice, which resets the cached CRC so it
-                            // is recomputed from the parsed rows rather than taken from the
-                            // footer.
-                            table.AddDevice(new GroupTableDeviceRow(row));
+                            // Device rows are added directly so the parsed header is kept, and the
+                            // cached CRC is reset so it is recomputed from the parsed rows rather
+                            // than taken from the footer.
+                            table._devices.Add(new GroupTableDeviceRow(row));
+                            table._crc = null;
                         }
 
                         row = new byte[4];

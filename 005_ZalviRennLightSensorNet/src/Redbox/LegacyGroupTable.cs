@@ -284,6 +284,11 @@ namespace ZalviRen.nLight.SensorNet.Redbox
 
             //Process all device rows
             enumerator.MoveNext();
+            if (IsTerminalRow(enumerator.Current))
+            {
+                table.LastSaved = new LegacyGroupTableTerminalRow(enumerator.Current).Timestamp;
+                return table;
+            }
             var deviceRow = new LegacyGroupTableDeviceRow(enumerator.Current);
             table.AddDevice(deviceRow.NetworkAddress, deviceRow.Channels, deviceRow.IsBatteryPowered);
 

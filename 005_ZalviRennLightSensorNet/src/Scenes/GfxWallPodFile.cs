@@ -182,9 +182,9 @@ namespace ZalviRen.nLight.SensorNet.Scenes {
 
 		public string DefaultLabel {
 			get {
-				// One more than ChannelNumber. Example: index 0 gives channel 1, so the default
-				// label is "2".
-				return (ChannelNumber + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
+				// The channel number itself. Example: index 0 gives channel 1, so the default
+				// label is "1".
+				return ChannelNumber.ToString(System.Globalization.CultureInfo.InvariantCulture);
 			}
 		}
 

@@ -78,10 +78,12 @@ namespace ZalviRen.nLight.SensorNet.Scenes
         {
             var headerBytes = new byte[HeaderLength];
             headerBytes[0] = (byte) formatVersion;
-            // Labels are cut or space-padded to 20 characters; characters that encode to more than
-            // one UTF-8 byte can overrun the label field into the type byte.
-            var totalLabel = (label.Length > MaxLabelLength ? label.Substring(0, MaxLabelLength) : label)
-                .PadRight(MaxLabelLength, ' ');
+            // Labels are cut or space-padded to 20 UTF-8 bytes, without splitting a character.
+            var totalLabel = label.Length > MaxLabelLength ? label.Substring(0, MaxLabelLength) : label;
+            while (Encoding.UTF8.GetByteCount(totalLabel) > MaxLabelLength
+                   || (totalLabel.Length > 0 && char.IsHighSurrogate(totalLabel[totalLabel.Length - 1])))
+                totalLabel = totalLabel.Substring(0, totalLabel.Length - 1);
+            totalLabel = totalLabel.PadRight(totalLabel.Length + MaxLabelLength - Encoding.UTF8.GetByteCount(totalLabel), ' ');
             Encoding.UTF8.GetBytes(totalLabel, 0, totalLabel.Length, headerBytes, 1);
             headerBytes[21] = (byte)type;
             headerBytes[22] = (byte)expirationTime;

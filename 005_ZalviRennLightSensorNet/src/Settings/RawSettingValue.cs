@@ -6,8 +6,7 @@ using ZalviRen.Utils.Bits;
 namespace ZalviRen.nLight.SensorNet.Settings
 {
     /// <summary>
-    /// Wraps a setting's raw bits; ordering and Equals compare bit content, but the == operators
-    /// compare the array reference.
+    /// Wraps a setting's raw bits; ordering, Equals and the == operators compare bit content.
     /// </summary>
     public class RawSettingValue : IComparable<RawSettingValue>, IComparable<int>, IComparable<BitArray>, IEquatable<RawSettingValue>, IEquatable<BitArray>, IEquatable<int>
     {
@@ -89,9 +88,8 @@ namespace ZalviRen.nLight.SensorNet.Settings
                 return true;
             if (ReferenceEquals(a, null) || ReferenceEquals(b, null))
                 return false;
-            // Two instances with equal bits but separate arrays are not == here, even though
-            // Equals returns true.
-            return ReferenceEquals(a.BitArrayValue, b.BitArrayValue);
+            // Instances with equal bits in separate arrays are ==, matching Equals.
+            return a.CompareTo(b) == 0;
         }
 
         public static bool operator !=(RawSettingValue a, RawSettingValue b)
@@ -111,7 +109,7 @@ namespace ZalviRen.nLight.SensorNet.Settings
 
         public static bool operator ==(RawSettingValue a, BitArray b)
         {
-            return !ReferenceEquals(a, null) && ReferenceEquals(a.BitArrayValue, b);
+            return !ReferenceEquals(a, null) && a.CompareTo(b) == 0;
         }
 
         public static bool operator !=(RawSettingValue a, BitArray b)
@@ -171,9 +169,14 @@ namespace ZalviRen.nLight.SensorNet.Settings
 
         public override int GetHashCode()
         {
-            // BitArray does not override GetHashCode, so equal bits in different arrays can hash
-            // differently.
-            return BitArrayValue == null ? 0 : BitArrayValue.GetHashCode();
+            // BitArray does not override GetHashCode, so the hash is built from the set bits.
+            if (BitArrayValue == null)
+                return 0;
+            var hash = 0;
+            for (var i = 0; i < BitArrayValue.Length; i++)
+                if (BitArrayValue[i])
+                    hash = unchecked(hash * 31 + i);
+            return hash;
         }
 
         #endregion

@@ -1793,13 +1793,14 @@ namespace ZalviRen.nLight.SensorNet.Settings
 				case SettingEncoding.AdrSheddingMax_Limited:
 				case SettingEncoding.AdrSheddingMedium_Limited:
 				case SettingEncoding.AdrSheddingLow_Limited:
-					// Value 4 (20%) is not in this list; stepping goes from 15% at 3 to 25% at 5.
+					// Values run from 1 (5%) to 20 (100%), one value per 5% step.
 					return new[]
 					{
 						new SettingOption(0, "Off/On"),
 						new SettingOption(1, "5%"),
 						new SettingOption(2, "10%"),
 						new SettingOption(3, "15%"),
+						new SettingOption(4, "20%"),
 						new SettingOption(5, "25%"),
 						new SettingOption(6, "30%"),
 						new SettingOption(7, "35%"),

@@ -37,7 +37,7 @@ namespace ZalviRen.nLight.SensorNet.Settings {
 		/// </remarks>
 		public SettingTransform(SettingEncoding[] srcEncodings, SettingEncoding[] dstEncodings, SettingTransformDelegate transformDelegate) {
 			// The constructor stores the arrays as given and checks nothing. Run and
-			// FindSrcIndicesAllOrNothing read SrcEncodings.Length and DstEncodings directly.
+			// FindSrcIndicesAllOrNothing treat a null array as "not declared".
 			this.SrcEncodings = srcEncodings;
 			this.DstEncodings = dstEncodings;
 			this.TransformDelegate = transformDelegate;
@@ -135,7 +135,7 @@ namespace ZalviRen.nLight.SensorNet.Settings {
 			}
 
 			// Test case: if the destination fields are explicitly defined as an valid sub set of the target setting fields...
-			if (targetFields != null && !Array.TrueForAll(DstEncodings, enc => targetFields.Exists(f => f.Encoding == enc))) {
+			if (targetFields != null && DstEncodings != null && !Array.TrueForAll(DstEncodings, enc => targetFields.Exists(f => f.Encoding == enc))) {
 				// ...then the destination encodings cannot be written to the target pole, and so this transform is not applicable
 				return new SettingValue[] { };
 			}
@@ -153,17 +153,23 @@ namespace ZalviRen.nLight.SensorNet.Settings {
 			var producedValues = TransformDelegate(srcValues);
 
 			// Validate
-			ValidateProducedValues(producedValues, DstEncodings);
-			// At this point the result has exactly one value per DstEncodings entry, in the same
+			if (DstEncodings != null) {
+				ValidateProducedValues(producedValues, DstEncodings);
+			}
+			// When DstEncodings is given, the result has exactly one value per DstEncodings entry, in the same
 			// order, all on one pole.
 			return producedValues;
 		}
 
 		/// <summary>
-		/// Returns either every input in SrcEncodings order, or an empty list. Matching too many
+		/// Returns either every input in SrcEncodings order (every setting when SrcEncodings is null), or an empty list. Matching too many
 		/// values throws inside FindSrcIndicesAllOrNothing.
 		/// </summary>
 		private IList<SettingValue> FindSrcValuesAllOrNothing(IList<SettingValue> poleSettings) {
+			if (SrcEncodings == null) {
+				// No declared inputs: the whole pole configuration is the input
+				return new List<SettingValue>(poleSettings);
+			}
 			// Find inputs indexes
 			var srcValueIndexes = FindSrcIndicesAllOrNothing(poleSettings);
 
@@ -193,6 +199,13 @@ namespace ZalviRen.nLight.SensorNet.Settings {
 		/// </summary>
 		private List<int> FindSrcIndicesAllOrNothing(IList<SettingValue> poleSettings) {
 			var srcValueIndexes = new List<int>();
+			if (SrcEncodings == null) {
+				// No declared inputs: every setting is an input
+				for (int i = 0; i < poleSettings.Count; i++) {
+					srcValueIndexes.Add(i);
+				}
+				return srcValueIndexes;
+			}
 			for (int i = 0; i < poleSettings.Count; i++) {
 				foreach (var enc in SrcEncodings) { // this needs to be a nested loop in order to catch the case:  x :: o :: o :: x
 					if (poleSettings[i].Encoding == enc) {

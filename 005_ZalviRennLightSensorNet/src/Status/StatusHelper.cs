@@ -60,7 +60,7 @@ namespace ZalviRen.nLight.SensorNet.Status
                 rulesProcessor.Add(new LegacyStatusField(StatusIdentifier.Output,    StatusType.DimmingOutput,             "Dimming Output Level",           27, 0,  8,  StatusDataType.Int,     1), d => d["IO"] == 1 && d["DIMMING"] == 1);
                 rulesProcessor.Add(new LegacyStatusField(StatusIdentifier.Output,    StatusType.DimmingOutput,             "Dimming Output Level",           26, 0,  8,  StatusDataType.Int,     1), d => d["IO"] == 0 && d["DIMMING"] == 1 && d["DUAL_DIM"] == 0 && d["PANEL"] == 0);
                 rulesProcessor.Add(new LegacyStatusField(StatusIdentifier.Output,    StatusType.DimmingOutput,             "Dimming Output Level",           26, 0,  8,  StatusDataType.Int,     1), d => d["IO"] == 0 && d["DIMMING"] == 1 && (d["DUAL_DIM"] == 1 || d["PANEL"] == 1));
-                rulesProcessor.Add(new LegacyStatusField(StatusIdentifier.Output,    StatusType.DimmingOutput,             "Dimming Output Level",           27, 0,  8,  StatusDataType.Int,     2), d => d["IO"] == 0 && d["DIMMING"] == 1 && d["DUAL_DIM"] == 1 || d["PANEL"] == 1);
+                rulesProcessor.Add(new LegacyStatusField(StatusIdentifier.Output,    StatusType.DimmingOutput,             "Dimming Output Level",           27, 0,  8,  StatusDataType.Int,     2), d => d["IO"] == 0 && d["DIMMING"] == 1 && (d["DUAL_DIM"] == 1 || d["PANEL"] == 1));
 
                 // Temperature sits in byte 17 for scheme 9 and in byte 30 for the listed other
                 // schemes. Schemes missing from both lists have no temperature entry.

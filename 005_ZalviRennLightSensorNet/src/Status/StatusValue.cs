@@ -478,9 +478,9 @@ namespace ZalviRen.nLight.SensorNet.Status
 
         public override float GetRational()
         {
-            // BitConverter uses machine byte order and RationalWattage then reverses it, so on a
-            // little-endian host the low 16 bits of _value end up in the bits that are decoded.
-            var varBytes = BitConverter.GetBytes(_value);
+            // Big-endian bytes, which RationalWattage then reverses, so the low 16 bits of _value
+            // end up in the bits that are decoded.
+            var varBytes = BitHelper.BigEndian.GetBytes(_value);
 
             return RationalWattage(varBytes);
         }

@@ -121,7 +121,7 @@ namespace ZalviRen.nLight.SensorNet.TriggerEffect
 				List<Effect> allEffects = association.Effects.GetValues();
 				if (allEffects.Exists(e => e.Type == type))
 				{
-					associationsToRemove.Add(association);
+					Remove(association);
 
 					allEffects = allEffects.FindAll(e => e.Type != type);
 					if (allEffects.Count > 0)

@@ -363,12 +363,18 @@ namespace ZalviRen.OnRamp.Application
                         try
                         {
                             // A void action returns null and so is not awaited. Each failing
-                            // request is swallowed so the others still run.
+                            // request is reported so the others still run.
                             Task task = (Task)request.Action.Invoke(request.Controller, request.Parameters);
                             if (task != null) await task.ConfigureAwait(false);
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            Exception error = ex is System.Reflection.TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
+                            Debug.WriteLine(error.ToString());
+                            // A reset by the user (a new scan) aborts connections and cancels
+                            // work on purpose; that is not reported.
+                            if (!(error is ConnectionAbortedException || error is OperationCanceledException))
+                                RespondWithError(error.Message);
                         }
                     }
                     return;

@@ -13,6 +13,7 @@ namespace ZalviRen.OnRamp.Application.BehaviorProgramming
     {
         public static void GetBehaviors(ZoneDevice[] devicesInZone)
         {
+            dimmingValues.Clear();
             //filter out any no supported or non-nio devices
             var supportedNioDevices =
                 (from d in devicesInZone where d.IsSupported && !d.IsNioBt select d);
@@ -233,8 +234,8 @@ namespace ZalviRen.OnRamp.Application.BehaviorProgramming
 
         /// <summary>
         /// Adds each pole whose tracking flag is true to every group whose bit is set in its
-        /// tracking channel bitfield; bit index equals group index. masterValues and the found
-        /// setting must be non-null when tracking is enabled, or this throws.
+        /// tracking channel bitfield; bit index equals group index. Poles without a master payload
+        /// or tracking channel setting are skipped.
         /// </summary>
         private static void GroupTrackers(List<BehaviorGroup> behaviorGroups, Dictionary<string, ZoneDevice> zoneDevices, SettingType trackingType, SettingType trackingChannelType)
         {
@@ -262,10 +263,12 @@ namespace ZalviRen.OnRamp.Application.BehaviorProgramming
                     var settingValues = values.FindAll(sv => sv.PoleNumber == poleIndex + 1);
                     
                     //Determine if the tracker is enabled
-                    if (settingValues.Any(sv => sv.Type == trackingType && sv.GetValueBool()))
+                    if (masterValues != null && settingValues.Any(sv => sv.Type == trackingType && sv.GetValueBool()))
                     {
                         //Get the scenes that will get tracked by this pole
                         var trackingScenes = masterValues.Find(sv => sv.PoleNumber == poleIndex + 1 && sv.Type == trackingChannelType);
+                        if (trackingScenes == null)
+                            continue;
 
                         //Convert this pole's tracked scene bitfield value to a bit array
                         var bits = trackingScenes.GetValueInt32().IntToBitArray();

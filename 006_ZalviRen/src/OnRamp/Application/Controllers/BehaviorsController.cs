@@ -149,7 +149,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                                     var gfxWallPodLines =
                                         device.GfxWallPodFileInfo.WallPods.Where(
                                             item => item.ChannelNumber > behaviorGroups.Count && item.WallPodType != GfxWallPodType.Unused)
-                                            .Select(item => item.ChannelNumber);
+                                            .Select(item => item.ChannelNumber - 1);
 
                                     // The query is copied into a list before the loop, because
                                     // OverlaySwitch replaces entries in the same WallPods

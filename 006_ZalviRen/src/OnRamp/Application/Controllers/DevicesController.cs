@@ -155,12 +155,12 @@ namespace ZalviRen.OnRamp.Application.Controllers
                 }
                 // The guard keeps progress from going past the total when previous successes
                 // include keys that are not in deviceLabelsList.
-                if (currentProgress < totalProgress)
+                if (!previouslySuccessfulDevices.Contains(device.Key) && currentProgress < totalProgress)
                     NotifyProgress(accessPointId, ++currentProgress, totalProgress, failedDevices, successfulDevices, discoveryFailed);
             }
-            // This final notice reports completion even if no steps ran. It throws when the total
-            // is zero or less, because NotifyProgress requires a positive total.
-            NotifyProgress(accessPointId, totalProgress, totalProgress, failedDevices, successfulDevices, discoveryFailed);
+            // This final notice reports completion even if no steps ran. A total of zero or less is
+            // reported as 1 of 1, because NotifyProgress requires a positive total.
+            NotifyProgress(accessPointId, Math.Max(totalProgress, 1), Math.Max(totalProgress, 1), failedDevices, successfulDevices, discoveryFailed);
             await Task.Delay(500);
             App.Respond("zone:updateDeviceLabelNames", new { zone = accessPointId, zoneId = client.AccessPointId.ToString(), devices = updatedDeviceLabelsList });
         }

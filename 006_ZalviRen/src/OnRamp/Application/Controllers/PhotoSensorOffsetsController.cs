@@ -121,10 +121,10 @@ namespace ZalviRen.OnRamp.Application.Controllers
 		{
 			var client = await this.App.GetAccessPointClientAsync(accessPointId, true).ConfigureAwait(false);
 			var devicesList = await client.GetZoneDevicesAsync(forceRefresh: true, includeLightLevel50mSSamples: false).ConfigureAwait(false);
-			// On a retry the progress total is the count of previously successful devices rather
-			// than the changes; with both lists empty the total is zero, but no progress is sent
-			// because the loop does not run.
-			var totalPossibleProgress = previouslySuccessfulDevices.Count == 0 ? offsetChanges.Count : previouslySuccessfulDevices.Count;
+			// On a retry the progress total is the count of changes still to write; with nothing
+			// left to write the total is zero, but no progress is sent because every change is
+			// skipped.
+			var totalPossibleProgress = offsetChanges.Count(o => !previouslySuccessfulDevices.Contains(o.DeviceId));
 			var currentProgress = 0;
 			var successfulDevices = new List<string>();
 			var failedDevices = new List<string>();

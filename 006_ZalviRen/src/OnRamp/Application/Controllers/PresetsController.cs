@@ -157,6 +157,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
 			// we store all device POLES not DEVICES but here DEVICES as PLOES are not assosicated with scene
 			for (int groupNumber = 0; groupNumber < behaviorGroups.Count; groupNumber++)
 			{
+				device_count = 0;
 				// DevicePoles are numbered from 1 to match the channel numbers written into preset
 				// atoms.
 				var devicePoles = new DevicePoles(groupNumber + 1);
@@ -177,7 +178,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
 					{
 						return dev.DeviceId.ToString() == poleItem.Key;
 					});
-					if ((zoneDevice.HasOutput) && (zoneDevice.IsDimmable)
+					if (zoneDevice != null && (zoneDevice.HasOutput) && (zoneDevice.IsDimmable)
 						&& (!zoneDevice.HasPhotocell))
 					{
 						try
@@ -422,9 +423,9 @@ namespace ZalviRen.OnRamp.Application.Controllers
 		private bool ListContainsDevice(List<string> deviceList, string deviceID)
 		{
 			char strColon = ':';
-			// Entries are stored as "model:id:scene" by FormattedDeviceString, and only the text
-			// before the first colon is searched.
-			return deviceList.Any(id => id.Split(strColon).First().Contains(deviceID));
+			// Entries are stored as "model:id:scene" by FormattedDeviceString, and the text
+			// between the first and second colons is compared.
+			return deviceList.Any(id => id.Split(strColon).ElementAtOrDefault(1) == deviceID);
 		}
 
 

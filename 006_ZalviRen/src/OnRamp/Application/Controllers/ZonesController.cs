@@ -51,9 +51,8 @@ namespace ZalviRen.OnRamp.Application.Controllers
             catch (ConnectionFailureException)
             {
                 App.RespondWithError("Failed to establish a BLE connection");
-                // Uses the client field, which still holds whatever an earlier call left there
-                // because the awaited assignment failed.
-                var showSpinner = new { state = false, accessPointId = client.AccessPointId };
+                // Uses the requested access point id, because the awaited assignment failed.
+                var showSpinner = new { state = false, accessPointId = accessPointId };
                 App.Respond("zone:updateShowSpinner", showSpinner);
                 return;
             }

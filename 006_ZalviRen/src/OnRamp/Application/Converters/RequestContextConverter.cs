@@ -41,7 +41,7 @@ namespace ZalviRen.OnRamp.Application.Converters
             requestContext.Controller = App.GetController(controllerName + "Controller");
             // The first method with a matching name is taken; overloads are not told apart and an
             // unknown name throws.
-            requestContext.Action = requestContext.Controller.GetType().GetRuntimeMethods().First(m => m.Name == actionName);
+            requestContext.Action = requestContext.Controller.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly).First(m => m.Name == actionName);
             requestContext.Parameters = DeserializeParameters(actualParams, requestContext.Action.GetParameters()).ToArray();
             return requestContext;
         }

@@ -17,9 +17,8 @@ namespace ZalviRen.OnRamp.Application.Converters
     public class ZoneDeviceConverter : JsonConverter
     {
         /// <summary>
-        /// These flags live on the converter instance, so if the same converter writes a
-        /// non-dimmable device after a dimmable one, it emits the flags left from the earlier
-        /// device.
+        /// These flags live on the converter instance and are cleared at the start of each
+        /// write, so a non-dimmable device is emitted with all flags false.
         /// </summary>
         bool TypeLowVoltage = false;
         bool TypePCD = false;
@@ -38,6 +37,9 @@ namespace ZalviRen.OnRamp.Application.Converters
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             var d = (ZalviRen.BluetoothLE.Zone.ZoneDevice)value;
+            TypeLowVoltage = false;
+            TypePCD = false;
+            TypeDigital = false;
             // Defaults for non-dimmable devices: levels stay at 0 to 10 and both flags stay false.
             bool isDimmable = false, hasSceneCurtainOffsets = false;
             double minTableLevel = 0;
@@ -74,28 +76,26 @@ namespace ZalviRen.OnRamp.Application.Converters
 
             if (d.IsDimmable)
             {
-                // A dimmable device is assumed to have a master payload holding both Trim and
-                // MinimumLightLevel settings; Find returns null otherwise and the dereferences
-                // below throw.
+                // A dimmable device is assumed to have a master payload; a missing Trim or
+                // MinimumLightLevel setting leaves the matching defaults in place.
                 var testmethod = d.MasterSettingsPayload.GetValues();
 
-                SettingEncoding returnValue = testmethod.Find(v => v.Type == SettingType.MinimumLightLevel).Encoding;
+                SettingEncoding returnValue = testmethod.Find(v => v.Type == SettingType.MinimumLightLevel)?.Encoding ?? default(SettingEncoding);
 
                 var minTable = testmethod.Find(v => v.Type == SettingType.Trim);
                 var mindc1 = testmethod.Find(v => v.Type == SettingType.MinimumLightLevel);
 
                 // The DC1 range runs from the first Trim option to the last MinimumLightLevel
                 // option.
-                minDc1 = minTable.Field.Options[0].Value;
-                maxDc1 = mindc1.Field.Options[mindc1.Field.Options.Count-1].Value;
-
                 if (mindc1 != null)
                 {
+                    maxDc1 = mindc1.Field.Options[mindc1.Field.Options.Count-1].Value;
                     maxTableLevel = mindc1.GetValueFloat();
                 }
 
                 if (minTable != null)
                 {
+                    minDc1 = minTable.Field.Options[0].Value;
                     minTableLevel = minTable.GetValueFloat();
                 }
                 

@@ -18,7 +18,7 @@ namespace ZalviRen.OnRamp.Application.Android
             int state = intent.GetIntExtra(BluetoothAdapter.ExtraState, int.MinValue);
             // Depends on MainActivity having run OnCreate and built App. If setup ended early
             // after the Bluetooth check, App is null.
-            var adapter = MainActivity.GetInstance.App.BleAdapter as AndroidBleAdapter;
+            var adapter = MainActivity.GetInstance?.App?.BleAdapter as AndroidBleAdapter;
             if(adapter == null)
                 return;
 

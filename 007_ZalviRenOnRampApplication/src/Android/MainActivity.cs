@@ -255,7 +255,7 @@ namespace ZalviRen.OnRamp.Application.Android
                     var uri = global::Android.Net.Uri.Parse(url);
                     var intent = new Intent(Intent.ActionView, uri);
                     view.Context.StartActivity(intent);
-                    return false;
+                    return true;
                 }
 
                 // All other navigation is passed to the App instead of being loaded, which is how

@@ -127,10 +127,11 @@ namespace ZalviRen.OnRamp.Application.Shared.Utils
             doc.XmlResolver = null;
             doc.Load(_filePath);
             // GetXMLId returns null for a tag it does not know.
-            var nodeList = doc.DocumentElement.GetElementsByTagName(XMLData.GetXMLId(tagName));
+            var xmlId = XMLData.GetXMLId(tagName);
+            var nodeList = xmlId == null ? null : doc.DocumentElement.GetElementsByTagName(xmlId);
             // Only the first matching element is changed, and the file is rewritten only when the
             // text actually differs.
-            if (nodeList != null && nodeList.Item(0).InnerText != data)
+            if (nodeList != null && nodeList.Item(0) != null && nodeList.Item(0).InnerText != data)
             {
                 // Setting InnerText stores the data as text, so any markup in it is escaped rather
                 // than parsed.

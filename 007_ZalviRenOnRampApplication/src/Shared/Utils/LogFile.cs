@@ -32,7 +32,7 @@ namespace ZalviRen.OnRamp.Application.Shared.Utils
         public void CreateIfNotExists()
         {
             if (File.Exists(_filePath) == false)
-                File.Create(_filePath);
+                File.Create(_filePath).Dispose();
         }
 
         /// <summary>

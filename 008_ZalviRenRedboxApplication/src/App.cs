@@ -392,13 +392,20 @@ namespace ZalviRen.Redbox.Application
 
         public void AddCancellableTask(Guid id, Task task, CancellationTokenSource cts)
         {
-            _cancellableTasks[id] = new Tuple<Task, CancellationTokenSource>(task, cts);            
+            lock (_cancellableTasks)
+            {
+                _cancellableTasks[id] = new Tuple<Task, CancellationTokenSource>(task, cts);
+            }
         }
 		
 		public async Task CancelTaskAndWait(Guid id)
 		{
             // The indexer throws KeyNotFoundException for an unknown or already removed id.
-            var taskAndCTSTuple = _cancellableTasks[id];
+            Tuple<Task, CancellationTokenSource> taskAndCTSTuple;
+            lock (_cancellableTasks)
+            {
+                taskAndCTSTuple = _cancellableTasks[id];
+            }
             var task = taskAndCTSTuple.Item1;
             var cts = taskAndCTSTuple.Item2;
 
@@ -418,11 +425,14 @@ namespace ZalviRen.Redbox.Application
             // All completed tasks are swept here, not just the one cancelled, so other finished
             // entries are also dropped.
             List<Guid> idsToRemove = new List<Guid>();
-            foreach(var kvp in _cancellableTasks)
+            lock (_cancellableTasks)
             {
-                if (kvp.Value.Item1.IsCompleted)
+                foreach(var kvp in _cancellableTasks)
                 {
-                    idsToRemove.Add(kvp.Key);
+                    if (kvp.Value.Item1.IsCompleted)
+                    {
+                        idsToRemove.Add(kvp.Key);
+                    }
                 }
             }
             lock (_cancellableTasks)

@@ -280,7 +280,8 @@ namespace ZalviRen.Redbox.Application.Behaviors
                                 oob.ControllerZones.Add(zone);
                             }
                         }
-                        else if (controlSignalType == ControlSignalType.DALI2)
+                        else if (controlSignalType == ControlSignalType.DALI2
+                            && broadcastBehaviorsByChannel[channel].Type == BehaviorType.BroadcastDaylighting)
                         {
                             var oob = broadcastBehaviorsByChannel[channel] as ControllerAndOutputBehavior;
                             // Daylighting zones are built without behavior values, so every later

@@ -165,7 +165,7 @@ namespace ZalviRen.Redbox.Application.Behaviors.NConfig
                             {
                                 // An empty pole list makes OverlaySwitch mark that wallpod line
                                 // NoButtons, and no pole payload is composited.
-                                OverlaySwitch(device, new List<int>(), ch, true);
+                                OverlaySwitch(device, new List<int>(), ch - 1, true);
                             }
                         }
 
@@ -585,19 +585,17 @@ namespace ZalviRen.Redbox.Application.Behaviors.NConfig
 
         private void OverlayWallPodSwitch(ZoneDevice device, List<int> poleIndices, int channelNumber)
         {
-            // pole is one-based here; it is turned back to zero-based by the overload taking an
-            // int, while wallpodPoles is passed directly.
+            // pole is one-based here; it is turned to the zero-based index that both composite
+            // calls expect.
             void ComposeDefaultAndMasterSettings(int pole)
             {
                 SettingsPlan settings = GetSwitchSettings(channelNumber, false);
 
-                List<int> wallpodPoles = new List<int> { pole };
+                List<int> wallpodPoles = new List<int> { pole - 1 };
 
                 device.MasterSettingsPayload = CompositeMasterSettings(device.DeviceId, device.MasterSettingsPayload, settings, wallpodPoles);
-                // This int overload treats its pole argument as zero-based, but it is passed the
-                // one-based pole here, so default settings go to a different pole than master
-                // settings.
-                device.DefaultSettingsPayload = CompositeSettings(device.DefaultSettingsPayload, settings, pole);
+                // This int overload treats its pole argument as zero-based.
+                device.DefaultSettingsPayload = CompositeSettings(device.DefaultSettingsPayload, settings, pole - 1);
             }
 
             List<SettingValue> settingValues = device.DefaultSettingsPayload.GetValues();

@@ -172,7 +172,7 @@ namespace ZalviRen.Redbox.Application.Behaviors.NConfig
                                         }
                                         (channelBehavior as ControllerAndOutputBehavior).ControllerZones.AddDevicePoles(poleIndex, deviceId, behaviorValues);
                                     }
-                                    catch (ArgumentNullException ex)
+                                    catch (Exception ex) when (ex is ArgumentNullException || ex is InvalidOperationException)
                                     {
                                         AppAnalytics.TrackException(ex, "Reconstruction Exception, device did not have expected controller setting.", new Dictionary<string, string>
                                         {
@@ -242,10 +242,16 @@ namespace ZalviRen.Redbox.Application.Behaviors.NConfig
                         {
                             
                             // Each set bit in the tracking-channel mask is a channel index, and
-                            // the same pole can join several channels' outputs. masterSettings is
-                            // read without a null check here. This step also needs a setting of
+                            // the same pole can join several channels' outputs. A pole without
+                            // master settings is skipped. This step also needs a setting of
                             // trackingChannelType for this pole.
-                            var trackingChannelsBitArray = BitHelper.IntToBitArray(masterSettings.Find(sv => sv.PoleNumber == poleIndex + 1 && sv.Type == trackingChannelType).GetValueInt32());
+                            var trackingChannelSetting = masterSettings?.Find(sv => sv.PoleNumber == poleIndex + 1 && sv.Type == trackingChannelType);
+                            if (trackingChannelSetting == null)
+                            {
+                                Log.Error($"Reconstruction Exception, device {deviceId} did not have expected tracking channel setting for behavior type {behaviorType}.");
+                                continue;
+                            }
+                            var trackingChannelsBitArray = BitHelper.IntToBitArray(trackingChannelSetting.GetValueInt32());
                             for (int channelIndex = 0; channelIndex < trackingChannelsBitArray.Length; channelIndex++)
                             {
                                 if (trackingChannelsBitArray[channelIndex])
@@ -274,7 +280,7 @@ namespace ZalviRen.Redbox.Application.Behaviors.NConfig
                                             behavior.OutputZones.AddDevicePoles(poleIndex, deviceId, behaviorValues);
                                         }                                                                                                  
                                     }
-                                    catch (ArgumentNullException ex) {
+                                    catch (Exception ex) when (ex is ArgumentNullException || ex is InvalidOperationException) {
                                         AppAnalytics.TrackException(ex, "Reconstruction Exception, device did not have expected output setting.", new Dictionary<string, string>
                                         {
                                             { "deviceId", deviceId }

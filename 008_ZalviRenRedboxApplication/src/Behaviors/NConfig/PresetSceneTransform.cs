@@ -39,6 +39,11 @@ namespace ZalviRen.Redbox.Application.Behaviors.NConfig
                         var deviceIdString = devicePole.Key;
                         var deviceId = new DeviceId(deviceIdString);
                         var device = devices.FirstOrDefault(d => d.DeviceId == deviceId);
+                        if (device == null)
+                        {
+                            Log.Error($"Preset Scene references device {deviceIdString}, which is not in the device list.");
+                            continue;
+                        }
                         foreach (var pole in devicePole.Value)
                         {
                             foreach (var dp in zone.BehaviorValues.Select((value, index) => new {value, index}))

@@ -395,13 +395,15 @@ namespace ZalviRen.Redbox.Application.Behaviors
 		public bool IsIndividuallyControlledPhotocell(int poleNumber)
 		{
 			return this.Keys.Contains(SettingEncoding.DaylightHarvestAssoc)
-				&& this[SettingEncoding.DaylightHarvestAssoc][poleNumber].GetValueAsInt() == 1;
+				&& this[SettingEncoding.DaylightHarvestAssoc].TryGetValue(poleNumber, out var assocValue)
+				&& assocValue.GetValueAsInt() == 1;
 		}
 
 		public bool IsIndividuallyControlledOccupancy(int poleNumber)
 		{
 			return this.Keys.Contains(SettingEncoding.DaylightHarvestCtrl)
-				&& this[SettingEncoding.DaylightHarvestCtrl][poleNumber].GetValueAsInt() == 1;
+				&& this[SettingEncoding.DaylightHarvestCtrl].TryGetValue(poleNumber, out var ctrlValue)
+				&& ctrlValue.GetValueAsInt() == 1;
 		}
 
 		public static SettingEncoding SignalTypeToBroadcastChannelEncoding(ControlSignalType signalType)

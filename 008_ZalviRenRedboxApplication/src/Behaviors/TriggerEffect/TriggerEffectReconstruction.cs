@@ -193,12 +193,12 @@ namespace ZalviRen.Redbox.Application.Behaviors.TriggerEffect
 			};
 
 			// Matches any existing preset scene using the same control index on any controller.
-			// The match then has this controller and output set to exactly these poles.
+			// The match then gains this controller pole and this output pole.
 			List<ControllerAndOutputBehavior> existingBehaviors = behaviors.Where(b => b.Type == BehaviorType.PresetScene).Where(b => b.ControllerZones[0].DevicePoles.Any(dp => dp.Value.Contains(controlIndex))).ToList();
 			if(existingBehaviors.Any())
 			{
-				existingBehaviors[0].ControllerZones[0].DevicePoles[controlId] = new List<int>{controlIndex};
-				existingBehaviors[0].OutputZones[0].DevicePoles[outputDeviceId] = new List<int>{outputIndex};
+				existingBehaviors[0].ControllerZones[0].DevicePoles.AddDevicePole(controlId, controlIndex);
+				existingBehaviors[0].OutputZones[0].DevicePoles.AddDevicePole(outputDeviceId, outputIndex);
 			}
 			else
 			{

@@ -154,6 +154,10 @@ namespace ZalviRen.Redbox.Application.Behaviors.TriggerEffect
 						{
 							var trgDeviceId = association.Key;
 							var trgPoleNumbers = association.Value;
+							if (!triggerEffectsOverlays.ContainsKey(trgDeviceId))
+							{
+								continue;
+							}
 							foreach (int trgPoleNumber in trgPoleNumbers)
 							{
 								var trgEffect = Effect.FromValues(EffectType.SwitchControlEnableDisable2);

@@ -71,12 +71,18 @@ namespace ZalviRen.Redbox.Application.Behaviors.WRC
             }
 
             /// <summary>
-            /// Reading back drops the stored microphonics delay, so a round trip always restores
-            /// the default 450 rather than the device's value.
+            /// Reading back keeps the stored microphonics delay when present; otherwise a round trip
+            /// restores the default 450.
             /// </summary>
             public static List<int> GetValuesFromSettingsValue(Dictionary<DeviceProperty, int> settingsValue)
             {
-                return GetValuesFromSettings((PIRSensitivity) settingsValue[DeviceProperty.OccupancyPirSensitivity]);
+                var values = GetValuesFromSettings((PIRSensitivity) settingsValue[DeviceProperty.OccupancyPirSensitivity]);
+                int microphonicsTimeDelay;
+                if (settingsValue.TryGetValue(DeviceProperty.MicrophonicsTimeDelay, out microphonicsTimeDelay))
+                {
+                    values.Add(microphonicsTimeDelay);
+                }
+                return values;
             }
         }
 

@@ -63,9 +63,8 @@ namespace ZalviRen.Redbox.Application.Behaviors
         }
 
         /// <summary>
-        /// Hashes pole lists and behavior values in list order, while Equals compares poles as
-        /// sets, so two zones that Equals calls equal can still hash differently if their pole
-        /// order differs.
+        /// Hashes behavior values in list order, but devices and their poles without regard to
+        /// order, since Equals compares poles as sets.
         /// </summary>
         public override int GetHashCode()
         {
@@ -76,14 +75,17 @@ namespace ZalviRen.Redbox.Application.Behaviors
                 {
                     hash = hash * 31 + i.GetHashCode();
                 }
+                int devicesHash = 0;
                 foreach (var pair in DevicePoles)
                 {
-                    hash = hash * 31 + pair.Key.GetHashCode();
+                    int entryHash = pair.Key.GetHashCode() * 31;
                     foreach (int i in pair.Value)
                     {
-                        hash = hash * 31 + i.GetHashCode();
+                        entryHash += i.GetHashCode();
                     }
+                    devicesHash += entryHash;
                 }
+                hash = hash * 31 + devicesHash;
                 return hash;
             }
         }

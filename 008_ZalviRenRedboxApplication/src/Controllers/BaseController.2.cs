@@ -35,10 +35,11 @@ namespace ZalviRen.Redbox.Application.Controllers
             CancellationToken token = default(CancellationToken)
           )
         {
-            ErrorReasons flags = ErrorReasons.None;
+            ErrorReasons allFlags = ErrorReasons.None;
 
             foreach (var device in devices)
             {
+                ErrorReasons flags = ErrorReasons.None;
                 DeviceId deviceId = device.NetworkAddress.ToDeviceId();
 
                 var curCloudId = device.CloudId;
@@ -205,17 +206,18 @@ namespace ZalviRen.Redbox.Application.Controllers
                 }
                 
                 var discoveryInfo = new DeviceDiscoveryInfo(curCloudId);
-                // The flags sent with each device report are cumulative across the loop, so a
-                // later device's report also carries every fault raised for earlier devices.
+                // The flags sent with each device report carry only the faults raised for that
+                // device.
                 discoveryInfo.Flags = flags;
                 discoveryInfo.Info = additionalInfo;
                 // A report goes out for every device that reached this point, success or contact
                 // failure alike.
                 Respond("groups:deviceDiscovery", discoveryInfo);
+                allFlags |= flags;
             }
 
             // True only when no device raised any fault.
-            return flags == ErrorReasons.None;
+            return allFlags == ErrorReasons.None;
         }
 
         private List<KeyValuePair<string, string>> BuildCommonDeviceAdditionalInfos(Device device)

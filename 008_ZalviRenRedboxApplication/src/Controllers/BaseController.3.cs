@@ -336,10 +336,10 @@ namespace ZalviRen.Redbox.Application.Controllers
             // message is never sent.
             await Task.Delay(TimeSpan.FromSeconds(2), token).ConfigureAwait(false);
 
-            // This picks the first known device flagged as group master, and it does not filter by
-            // groupKey. If no such device exists, the message is sent without
+            // This picks the first known device of the group flagged as group master. If no such
+            // device exists, the message is sent without
             // aggregateCloudDeviceId.
-            var connectToDevice = this.Models.Devices.Where(device => device.IsGroupMaster).FirstOrDefault();
+            var connectToDevice = this.Models.Devices.Where(device => device.IsGroupMaster && device.GroupCloudId == groupKey).FirstOrDefault();
 
             var aggregateCloudDeviceId = connectToDevice != null ? connectToDevice.CloudId : null;
             // notify group is far from target device

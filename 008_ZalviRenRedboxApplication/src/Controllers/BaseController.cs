@@ -392,7 +392,8 @@ namespace ZalviRen.Redbox.Application.Controllers
                     // setting this may have been set up from connection to switches, store that value and pass it in there 
                     // this was previously only calling back to WakeAndDiscoverSensors which eventually invokes DiscoverBatterDevice which had logic
                     // preventing it from being overridden
-                    groupRfChannel = await GetRFChannel(fClient, linePoweredDevices[0]).ConfigureAwait(false);
+                    if (linePoweredDevices.Length > 0)
+                        groupRfChannel = await GetRFChannel(fClient, linePoweredDevices[0]).ConfigureAwait(false);
 
                     // Discover the low power sensors
                     var sensorResult = await WakeAndDiscoverSensors(groupKey, discoverGroupDeviceTasks, fClient, batteryPoweredSensors, groupRfChannel, wakeUpLowPowerDevices).ConfigureAwait(false);

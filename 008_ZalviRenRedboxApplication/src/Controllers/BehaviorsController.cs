@@ -472,7 +472,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                         { "deviceId", deviceKey }
                     });
                     // Battery failures are not added to the unreached list, so they are reported
-                    // failed in the else branch and never retried through repeaters.
+                    // failed from failedLineDevices and never retried through repeaters.
                     failedLineDevices.Add(device);
                     Log.Error(e.ToString());
                 }
@@ -512,8 +512,8 @@ namespace ZalviRen.Redbox.Application.Controllers
                 await ControllersHelper.RepeaterSearch(client, WriteDeviceSettingsAsync, groupMonitorAddress, successfulLineDevices, unreachedLineDevices, devices.Select(d => d.CloudId).ToList()).ConfigureAwait(false);
 
                 // Devices still in the unreached list after the search are reported failed. In
-                // this branch, failures recorded only in failedLineDevices, such as battery
-                // devices, are not reported here.
+                // this branch, battery failures, recorded only in failedLineDevices, are reported
+                // after this loop.
                 foreach (var failedDevice in unreachedLineDevices)
                 {
                     var failedDeviceKey = failedDevice.CloudId;
@@ -526,6 +526,11 @@ namespace ZalviRen.Redbox.Application.Controllers
                     {
                         _behaviorViewModel.AddFailedBatteryPoweredDevice(failedDeviceKey);
                     }
+                }
+
+                foreach (var failedDevice in failedLineDevices.Where(d => !lineDeviceKeys.Contains(d.CloudId)))
+                {
+                    _behaviorViewModel.AddFailedBatteryPoweredDevice(failedDevice.CloudId);
                 }
             }
             else
@@ -660,7 +665,14 @@ namespace ZalviRen.Redbox.Application.Controllers
                         return;
                     }
 
-                    await WriteDeviceSettingsAsync(client, gc.NetworkAddress, groupDevices, deviceTeOverlays, devicePresetSceneTokens, groupMonitorAddress).ConfigureAwait(false);
+                    try
+                    {
+                        await WriteDeviceSettingsAsync(client, gc.NetworkAddress, groupDevices, deviceTeOverlays, devicePresetSceneTokens, groupMonitorAddress).ConfigureAwait(false);
+                    }
+                    catch (NoPacketResponseReceivedException e)
+                    {
+                        Log.Error(e.ToString());
+                    }
 
                     if (hasNetworkMode)
                     {

@@ -422,14 +422,21 @@ namespace ZalviRen.Redbox.Application.Controllers
             {
                 RedboxBleClient bleDevice = null;
                 // Not connected: the device is looked up in the scan responses and a fresh
-                // connection is opened below. It must be present in ScanResponses, since the
-                // result is used without a null check.
+                // connection is opened below. If it is not present in ScanResponses, nothing is
+                // read and the access points are released.
                 if (Ble.ConnectedAccessPointId == Guid.Empty)
                 {
                     scanResponse = Models.ScanResponses
                                          .Where(d => d is RedboxDevice)
                                          .Cast<RedboxDevice>()
                                          .FirstOrDefault(sr => sr.Id == accessPointId);
+
+                    if (scanResponse == null)
+                    {
+                        RespondWithError(AppResources.FailedToReadDevice);
+                        RespondAccessPointsFree();
+                        return;
+                    }
 
                     if (!scanResponse.IsLinePowered)
                     {
@@ -587,7 +594,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                 // Group masters and battery devices are excluded. Only these devices are checked
                 // through the master.
                 var linePoweredDevices = Models.Devices
-                    .Where(d => d.IsLinePowered && !d.IsGroupMaster)
+                    .Where(d => d.GroupCloudId == groupKey && d.IsLinePowered && !d.IsGroupMaster)
                     .ToList();
 
                 var totalDevices = linePoweredDevices.Count;

@@ -294,8 +294,8 @@ namespace ZalviRen.Redbox.Application.Controllers
         }
 
         /// <summary>
-        /// Aggregate over all devices, but each pass overwrites both flags. The result reflects the
-        /// last device checked, or the first device that needs both updates.
+        /// Aggregate over all devices. Each flag is set if any device needs that update; the scan
+        /// stops once both are set.
         /// </summary>
         private void DetermineRequiredFirmwareUpdates(FirmwareData applicationFirmware,
             FirmwareData bleFirmware,
@@ -307,11 +307,11 @@ namespace ZalviRen.Redbox.Application.Controllers
             foreach (var d in Models.Devices)
             {
                 var values = d.FirmwareVersionPayload.GetValues(true);
-                applicationUpdateRequired = FirmwareRequiresUpdate(values,
+                applicationUpdateRequired |= FirmwareRequiresUpdate(values,
                     VersionType.ApplicationVersion,
                     applicationFirmware.Version);
 
-                bleUpdateRequired = FirmwareRequiresUpdate(values,
+                bleUpdateRequired |= FirmwareRequiresUpdate(values,
                     VersionType.BleStackVersion,
                     bleFirmware.Version);
 

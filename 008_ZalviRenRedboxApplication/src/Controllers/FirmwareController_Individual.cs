@@ -661,6 +661,12 @@ namespace ZalviRen.Redbox.Application.Controllers
                             // full version set is compared again.
                             fwVersion = await BleVersionPolling(client, deviceId, bleType, bleFirmware.Version)
                                                 .ConfigureAwait(false);
+                            if (fwVersion == null)
+                            {
+                                fwUpdateViewModel.State = FirmwareUploadState.Error;
+                                fwUpdateViewModel.Error = AppResources.FailedToReadDeviceFirmware;
+                                return;
+                            }
 
                             DetermineRequiredFirmwareUpdates(fwVersion, applicationFirmware,
                                                              bleFirmware, extFirmware,

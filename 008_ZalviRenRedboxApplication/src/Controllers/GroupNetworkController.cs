@@ -1096,10 +1096,13 @@ namespace ZalviRen.Redbox.Application.Controllers
                 }
               );
               Log.Error($"Failed set nECYD address to {na}");
+              hasFailures = true;
+              RespondAddDevice(device.CloudId, false);
+              continue;
             }
 
-            // The device is marked networked even if setting its nECYD address failed, and that
-            // failure does not set hasFailures.
+            // The device is marked networked only if setting its nECYD address succeeded; a
+            // failure sets hasFailures.
             device.IsNetworked = true;
             await Models.Devices.UpdateAsync(device).ConfigureAwait(false);
             RespondAddDevice(device.CloudId);

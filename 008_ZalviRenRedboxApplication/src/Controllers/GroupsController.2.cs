@@ -38,20 +38,20 @@ namespace ZalviRen.Redbox.Application.Controllers
 				group.CoordinatorAlias = coordinatorAlias;
 				await this.Models.Groups.UpdateAsync(group, false).ConfigureAwait(false);
 			}
-			NetworkAddress edgeDeviceAddress = group.IsNetworked ? this.Models.EdgeDevices.ById(group.EdgeDeviceKey).NetworkAddress : NetworkAddress.Default;
-			AdvancedRfSettingsPayload oldRfSettings = await client.ReadAdvRfSettingsAsync(DeviceId.RedboxConnectedId).ConfigureAwait(false);
-			// If the device still holds an address from an earlier assignment, the stored device
-			// at that address is deleted first, so the old record does not linger once the device
-			// gets a new address.
-			bool flag = oldRfSettings.NetworkAddress != NetworkAddress.RedboxDefaultId;
-			if (flag)
-			{
-				await this.Models.Devices.DeleteByNetworkAddress(oldRfSettings.NetworkAddress).ConfigureAwait(false);
-			}
-			NetworkAddress networkAddress = await this.Models.nLightAirReserveNetworkAddress(true).ConfigureAwait(false);
-			SiteTokensPackage tokens = this.Models.CurrentSiteTokens;
 			try
 			{
+				NetworkAddress edgeDeviceAddress = group.IsNetworked ? this.Models.EdgeDevices.ById(group.EdgeDeviceKey).NetworkAddress : NetworkAddress.Default;
+				AdvancedRfSettingsPayload oldRfSettings = await client.ReadAdvRfSettingsAsync(DeviceId.RedboxConnectedId).ConfigureAwait(false);
+				// If the device still holds an address from an earlier assignment, the stored device
+				// at that address is deleted first, so the old record does not linger once the device
+				// gets a new address.
+				bool flag = oldRfSettings.NetworkAddress != NetworkAddress.RedboxDefaultId;
+				if (flag)
+				{
+					await this.Models.Devices.DeleteByNetworkAddress(oldRfSettings.NetworkAddress).ConfigureAwait(false);
+				}
+				NetworkAddress networkAddress = await this.Models.nLightAirReserveNetworkAddress(true).ConfigureAwait(false);
+				SiteTokensPackage tokens = this.Models.CurrentSiteTokens;
 				// The device is restored to factory settings before it is labelled and configured,
 				// so none of its earlier settings carry into the new group.
 				await client.RestoreFactorySettingsAsync(DeviceId.RedboxConnectedId, false, -1).ConfigureAwait(false);
@@ -340,13 +340,15 @@ namespace ZalviRen.Redbox.Application.Controllers
 						bool supportsRepeater = groupDevice.SupportsNLaRepeater && edgeDevice.SupportsNLaRepeater && linePoweredDevices.All((Device d) => d.SupportsNLaRepeater);
 						bool proceedWithAdd = supportsRepeater;
 						// Legacy mode is turned on only for this add and turned off again
-						// afterwards. An exception thrown in between skips the switch-off.
+						// afterwards, even if an exception is thrown in between.
 						bool needsEdgeDeviceLegacyMode = edgeDevice.SupportsNLaRepeater && !groupDevice.SupportsNLaRepeater;
 						bool flag2 = needsEdgeDeviceLegacyMode;
 						if (flag2)
 						{
 							await this.TrySetEdgeDeviceLegacyMode(client, edgeDeviceId, true).ConfigureAwait(false);
 						}
+						try
+						{
 						bool flag3 = !proceedWithAdd;
 						if (flag3)
 						{
@@ -386,10 +388,14 @@ namespace ZalviRen.Redbox.Application.Controllers
 						{
 							error = AppResources.CouldNotPingEdgeDevice;
 						}
-						bool flag6 = needsEdgeDeviceLegacyMode;
-						if (flag6)
+						}
+						finally
 						{
-							await this.TrySetEdgeDeviceLegacyMode(client, edgeDeviceId, false).ConfigureAwait(false);
+							bool flag6 = needsEdgeDeviceLegacyMode;
+							if (flag6)
+							{
+								await this.TrySetEdgeDeviceLegacyMode(client, edgeDeviceId, false).ConfigureAwait(false);
+							}
 						}
 						// Errors are collected in one string so legacy mode is undone before the
 						// device is reset and the error is reported.
@@ -423,6 +429,7 @@ namespace ZalviRen.Redbox.Application.Controllers
 							group.CloudId
 						}
 					});
+					await client.RestoreFactorySettingsAsync(DeviceId.RedboxConnectedId, false, -1).ConfigureAwait(false);
 					Log.Error(string.Format("{0} Could not assign device to group. Request timed out: {1}", DateTime.Now, ex2));
 					this.RespondWithError(AppResources.CouldNotAddDeviceToGroup);
 				}

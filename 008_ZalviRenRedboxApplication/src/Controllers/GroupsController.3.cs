@@ -61,11 +61,11 @@ namespace ZalviRen.Redbox.Application.Controllers
                     var newGmAddress = await RemoveDeviceFromGroupTable(client, device.NetworkAddress, (int)device.nLaApiVersion).ConfigureAwait(false);
                     if (newGmAddress != NetworkAddress.Default)
                     {
-                        var newGm = Models.Devices.Where(d => d.NetworkAddress == newGmAddress).FirstOrDefault();
+                        var newGm = Models.Devices.Where(d => d.GroupCloudId == device.GroupCloudId && d.NetworkAddress == newGmAddress).FirstOrDefault();
                         if (newGm != null)
                         {
                             // Set all devices to name newGm as GM
-                            foreach (var remainingDevice in Models.Devices)
+                            foreach (var remainingDevice in Models.Devices.Where(d => d.GroupCloudId == device.GroupCloudId).ToList())
                             {
                                 remainingDevice.IsGroupMaster = remainingDevice.NetworkAddress == newGmAddress;
                                 await Models.Devices.UpdateAsync(remainingDevice).ConfigureAwait(false);
@@ -339,10 +339,10 @@ namespace ZalviRen.Redbox.Application.Controllers
                             }
                             else
                             {
-                                // A pre-V2 non-master member is always reset here as the connected
-                                // device itself, even if it is not the selected device. Only the
-                                // group master connection that follows rewrites the table.
-                                await client.RestoreFactorySettingsAsync(DeviceId.RedboxConnectedId).ConfigureAwait(false);
+                                // The selected device is reset here, addressed as the connected
+                                // device when it is the one connected. Only the group master
+                                // connection that follows rewrites the table.
+                                await client.RestoreFactorySettingsAsync(isSelectedDeviceConnected ? DeviceId.RedboxConnectedId : device.NetworkAddress.ToDeviceId()).ConfigureAwait(false);
 
                                 /*
                                  * We can't rewrite group table while connected to a device with
@@ -480,9 +480,9 @@ namespace ZalviRen.Redbox.Application.Controllers
                             connectedDevice.DefaultSettingsPayload = await client.ReadDefaultSettingsAsync(DeviceId.RedboxConnectedId).ConfigureAwait(false);
                             connectedDevice.CapabilitiesPayload = await client.ReadCapabilitiesAsync(DeviceId.RedboxConnectedId).ConfigureAwait(false);
 
-                            // Unlike the branch above, this picks the table version from the
-                            // removed device's API version, not the connected device's.
-                            var rewriteGroupTableVersion = device.nLaApiVersion < AirApiVersion.V2 ? RewriteGroupTable.Version1 : RewriteGroupTable.Version2;
+                            // Like the branch above, this picks the table version from the
+                            // connected device's API version.
+                            var rewriteGroupTableVersion = connectedDevice.nLaApiVersion < AirApiVersion.V2 ? RewriteGroupTable.Version1 : RewriteGroupTable.Version2;
 
                             await RewriteGroupTableAsync(client, device, rewriteGroupTableVersion).ConfigureAwait(false);
                         }

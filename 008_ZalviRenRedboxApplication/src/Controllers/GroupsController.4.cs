@@ -98,8 +98,8 @@ namespace ZalviRen.Redbox.Application.Controllers
 						var failedDevices = new List<Device>();
 						foreach (var device in nonGroupMasterDevices)
 						{
-							// A ping that throws lands in neither list, so that device is handed
-							// to neither the successful nor the failed set of the repeater search.
+							// A ping that throws counts as failed, so the repeater search still
+							// tries to locate that device.
 							try
 							{
 								var result = await client.NetworkPing(device.NetworkAddress.ToDeviceId()).ConfigureAwait(false);
@@ -114,7 +114,7 @@ namespace ZalviRen.Redbox.Application.Controllers
 							}
 							catch (Exception)
 							{
-								//no-op-a-dope
+								failedDevices.Add(device);
 							}
 						}
 

@@ -68,11 +68,12 @@ namespace ZalviRen.Redbox.Application.Controllers
 
             Group group = Models.Groups.First(g => g.CloudId == groupKey);
 
-            // A group flagged with a radio mismatch is refused outright. Unlike the other early
-            // exits, this one does not free the access points.
+            // A group flagged with a radio mismatch is refused outright. Like the other early
+            // exits, this one frees the access points.
             if (group.Flags.HasFlag(GroupFlags.HasRadioMismatch))
             {
                 RespondWithError(Resources.AppResources.GroupNetworkChannelMigrationIncomplete);
+                RespondAccessPointsFree();
                 return;
             }
 

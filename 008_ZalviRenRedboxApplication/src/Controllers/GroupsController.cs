@@ -67,15 +67,12 @@ namespace ZalviRen.Redbox.Application.Controllers
                 AppAnalytics.TrackException(ex, "Group loading error", new Dictionary<string, string> { { "groupKey", groupKey } });
                 Log.Error(ex.ToString());
 
-                // The user sees a load error only with a debugger attached. Otherwise the failure
-                // is logged and tracked, and commissioningStarted is still sent.
-                if (Debugger.IsAttached)
-                {
-                    RespondWithError(Resources.AppResources.GroupLoadingFailed);
-                }
+                // The user sees a load error, and commissioningStarted is not sent.
+                RespondWithError(Resources.AppResources.GroupLoadingFailed);
+                return;
             }
 
-            // This is sent whether loading succeeded or failed.
+            // This is sent only when loading succeeded.
             Respond("group:commissioningStarted", groupKey);
         }
 

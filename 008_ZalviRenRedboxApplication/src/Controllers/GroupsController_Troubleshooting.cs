@@ -220,15 +220,21 @@ namespace ZalviRen.Redbox.Application.Controllers
 
                         if (andSilentDiscovery)
                         {
-                            Action<string, bool> useLegacy = async (string deviceKey, bool success) =>
+                            var pendingPings = new List<Task>();
+                            async Task PingDiscoveredDevice(Device discoveredDevice)
+                            {
+                                await DevicePing(discoveredDevice).ConfigureAwait(false);
+                                ++devicesCompleted;
+                            }
+                            Action<string, bool> useLegacy = (string deviceKey, bool success) =>
                             {
                                 var device = Models.Devices.ById(deviceKey);
-                                await DevicePing(device).ConfigureAwait(false);
-                                ++devicesCompleted;
+                                pendingPings.Add(PingDiscoveredDevice(device));
                             };
                             await DiscoverGroup(groupKey, true,
                                 (fClient, fDevice, fDeviceId) => DiscoverGroupDeviceConfigurationAsync(fClient, fDevice, fDeviceId),
                                 useLegacy, client: client).ConfigureAwait(false);
+                            await Task.WhenAll(pendingPings).ConfigureAwait(false);
                         }
                         else
                         {

@@ -27,7 +27,14 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
 
         public void StopScanning()
         {
-            _delayCTS.Cancel();
+            try
+            {
+                _delayCTS.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // the scanning loop has already ended
+            }
             Ble.DeactivateScans();
         }
 
@@ -60,8 +67,8 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                 }
             }
 
-            // Disposed only after the loop ends, so StopScanning must not be called again
-            // afterwards while this source is still referenced.
+            // Disposed only after the loop ends; a later StopScanning tolerates the disposed
+            // source while it is still referenced.
             _delayCTS.Dispose();
         }
 

@@ -274,14 +274,13 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                     SettingValue o = newSettings.FirstOrDefault(sv => sv.PoleNumber == pole + 1 && sv.Encoding == SettingEncoding.ButtonAction_HoldUp);
                     if (o != null)
                     {
-                        // The new values are assigned only to the local variables o and u and are
-                        // not stored back into newSettings.
-                        o = ReplicateWithNewValue(o, (hold_dim_ButtonAction == ButtonAction.Off ? (int)hold_dim_ButtonAction : 2));
+                        // The new values replace the matching entries in newSettings.
+                        newSettings[newSettings.IndexOf(o)] = ReplicateWithNewValue(o, (hold_dim_ButtonAction == ButtonAction.Off ? (int)hold_dim_ButtonAction : 2));
 
                         SettingValue u = newSettings.FirstOrDefault(sv => sv.PoleNumber == pole + 1 && sv.Encoding == SettingEncoding.ButtonAction_HoldDown);
                         if (u != null)
                         {
-                            u = ReplicateWithNewValue(u, (hold_dim_ButtonAction == ButtonAction.Off ? (int)hold_dim_ButtonAction : 2));
+                            newSettings[newSettings.IndexOf(u)] = ReplicateWithNewValue(u, (hold_dim_ButtonAction == ButtonAction.Off ? (int)hold_dim_ButtonAction : 2));
                         }
                     }
                 }

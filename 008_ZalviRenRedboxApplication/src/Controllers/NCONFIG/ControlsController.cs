@@ -213,6 +213,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
              action: async ( client, _ ) =>
              {
                  devicesInZone = await client.GetZoneDevicesAsync().ConfigureAwait( continueOnCapturedContext: false );
+                 deviceDimmingValue.Clear();
                  // Only devices with an output or dimming are read, and dimmable devices that have
                  // a photocell are left out.
                  foreach ( ZoneDevice device in devicesInZone.Where( p => ( p.HasOutput || p.IsDimmable ) && ( !p.IsDimmable || !p.HasPhotocell ) ) )
@@ -246,8 +247,8 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                              // Stored levels are rounded down to multiples of 5 with a floor of 1,
                              // so a level of 73 is kept as 70.
                              dimming = ( dimming >= 0 && dimming < 5 ) ? 1 : Math.Abs( dimming / 5 ) * 5;
-                             // Entries are appended on every read and never cleared, so a later
-                             // lookup by device and pole finds the first reading stored.
+                             // Entries are cleared at the start of every read, so a later
+                             // lookup by device and pole finds the latest reading stored.
                              deviceDimmingValue.Add( item: new DimmingDeviceInfo( deviceId: device.DeviceId, dimmingPole.PoleNumber, dimValue: dimming, state, dimmable ) );
                              device.DimmingValue.Add( dimmingPole.PoleNumber, dimming );
                          }
@@ -310,7 +311,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                pin: CurrentPinCode,
                action: async ( client, _ ) =>
                {
-                   var devicesList = await client.GetZoneDevicesAsync().ConfigureAwait( continueOnCapturedContext: false );
+                   var devicesList = devicesInZone ?? await client.GetZoneDevicesAsync().ConfigureAwait( continueOnCapturedContext: false );
                    foreach ( var group in devicePoles )
                    {
                        foreach ( var Zdevice in group.Devices )
@@ -328,20 +329,25 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                                    // test through the catch below.
                                    int dimmingLevel = device.DimmingValue[ Zdevice.PoleNumber ];
                                    if ( dimmingLevel < dimmingValue ) changeStatus = OnOffUpDown.Up;
+                                   else if ( dimmingLevel > dimmingValue ) changeStatus = OnOffUpDown.Down;
                                    // When the stored level is 1, treated as off or lowest, the
                                    // target is used as is; otherwise the step is the difference
                                    // from the current level.
                                    scaledLevel = (int)dimmingLevel == 1 ? dimmingValue : dimmingValue - dimmingLevel;
                                    // The device takes the change in steps of 5: going from 20 to
                                    // 60 sends 40 / 5 = 8 with Up. A target of 1 sends the current
-                                   // level / 5, with status NoChange, since Up is set only when
-                                   // the level rises.
+                                   // level / 5, with status Down when the current level is above
+                                   // it.
                                    scaledLevel = dimmingValue == 1 ? dimmingLevel / 5 : Math.Abs( scaledLevel / 5 );
                                }
                                Log.Error( "Device " + device.ModelName + "   Channel " + Zdevice.PoleNumber + "       DimValue " + scaledLevel + "  Status " + changeStatus );
                                // Non-dimmable devices are only sent plain On or Off commands.
                                if ( device.IsDimmable || changeStatus == OnOffUpDown.On || changeStatus == OnOffUpDown.Off )
+                               {
                                    await client.WriteVirtualWallpod( device.DeviceId, Zdevice.PoleNumber, (byte)scaledLevel, changeStatus );
+                                   if ( changeType == (int)DimmingState.Value )
+                                       device.DimmingValue[ Zdevice.PoleNumber ] = dimmingValue;
+                               }
                            }
                            catch ( Exception )
                            {
@@ -357,7 +363,12 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                    // was already cleared in the catch.
                    App.Respond( "controls:updateButtonStatus", new { showInProgress = false, accessPointId } );
                },
-               errorAction: async taskCancelled => { await TaskTools.NoOp(); } ).ConfigureAwait( continueOnCapturedContext: false );
+               errorAction: async taskCancelled =>
+               {
+                   App.Respond( "controls:updateButtonStatus", new { showInProgress = false, accessPointId } );
+                   App.RespondWithError( "Test failed" );
+                   await TaskTools.NoOp();
+               } ).ConfigureAwait( continueOnCapturedContext: false );
         }
     }
 }

@@ -161,7 +161,8 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                     }
                     // Forces a final report at 100 percent even if some loop steps reported
                     // nothing, so the interface always receives saveCompleted = true.
-                    NotifyProgress(accessPointId, totalProgress, totalProgress, failedDevices, successfulDevices, discoveryFailed);
+                    var finalProgress = Math.Max(totalProgress, 1);
+                    NotifyProgress(accessPointId, finalProgress, finalProgress, failedDevices, successfulDevices, discoveryFailed);
 
                     // Gives the final progress message half a second before the label update is
                     // sent.

@@ -124,11 +124,11 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                 {
                     var devices = await client.GetZoneDevicesAsync(true, false).ConfigureAwait(false);
 
-                    // On a retry pass, progress is counted against the devices from the earlier
-                    // pass rather than against the whole change list. This lets the percentage
+                    // On a retry pass, progress is counted against the entries still to be written
+                    // rather than against the whole change list. This lets the percentage
                     // reach 100 when only the remainder is written.
                     int totalPossibleProgress = previouslySuccessfulDevices.Count == 0 ?
-                        offsetChanges.Count : previouslySuccessfulDevices.Count;
+                        offsetChanges.Count : offsetChanges.Count(o => !previouslySuccessfulDevices.Contains(o.DeviceId));
                     int currentProgress = 0; List<DeviceId> successfulDevices = new List<DeviceId>(); List<DeviceId> failedDevices = new List<DeviceId>();
 
                     foreach (var offsetItem in offsetChanges)
@@ -148,12 +148,14 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                                 // Later entries for other poles of the same device then start from
                                 // it instead of the stale values.
                                 await client.WriteDefaultSettingAsync(device.DeviceId, device.DefaultSettingsPayload, true).ConfigureAwait(false);
-                                successfulDevices.Add(device.DeviceId);
+                                if (!failedDevices.Contains(device.DeviceId))
+                                    successfulDevices.Add(device.DeviceId);
                             }
                             catch (NoPacketResponseReceivedException)
                             {
                                 // Packects sometimes fail. A retry solves it most of the times but put it in a retry list to execute on a second pass if failures keep happening.
                                 failedDevices.Add(device.DeviceId);
+                                successfulDevices.RemoveAll(d => d == device.DeviceId);
                             }
 
                             // Progress counts every attempt, including failures, so wasSuccessful

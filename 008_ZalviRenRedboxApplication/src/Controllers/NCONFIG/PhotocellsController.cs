@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone.Comm;
@@ -525,7 +526,12 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                 else
                 {
                     int findIndex = options.ToList().FindIndex(o =>
-                    o.IsRangeValue && o.RangeValue == (int)((Convert.ToDecimal(originalValue) * 10)));
+                    o.IsRangeValue && o.RangeValue == (int)((Convert.ToDecimal(originalValue, CultureInfo.InvariantCulture) * 10)));
+                    if (findIndex < 0)
+                    {
+                        NotifyError(ErrorKey.FailedPhotocellAdjustment);
+                        return;
+                    }
                     optionValue = options[findIndex].RangeValue;
                 }
                 

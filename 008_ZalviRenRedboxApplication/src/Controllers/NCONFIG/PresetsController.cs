@@ -209,10 +209,9 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                 foreach (var poleItem in behaviorGroups[groupNumber].Poles)
                 {
                     var nLightDevice = zoneDevices.FirstOrDefault(dev => dev.DeviceId == poleItem.Key);
-                    // nLightDevice is null when a pole key has no matching zone device. Its
-                    // properties are read before the null check further down, so this throws
-                    // outside the try.
-                    if (nLightDevice.HasOutput && nLightDevice.IsDimmable && !nLightDevice.HasPhotocell)
+                    // nLightDevice is null when a pole key has no matching zone device, and that
+                    // pole is then skipped.
+                    if (nLightDevice != null && nLightDevice.HasOutput && nLightDevice.IsDimmable && !nLightDevice.HasPhotocell)
                     {
                         try
                         {
@@ -471,15 +470,14 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
         }
 
         /// <summary>
-        /// Saved entries have the form "model:id:scene", and only the part before the first colon
-        /// is compared. A device id would only be found there if it appeared inside the model name.
+        /// Saved entries have the form "model:id:scene", and only the id part between the first
+        /// and second colon is compared.
         /// </summary>
         private bool ListContainsDevice(List<string> deviceList, DeviceId deviceID)
         {
             char strColon = ':';
-            // A substring match is used, so one id contained in another would also count as a
-            // match.
-            return deviceList.Any(id => id.Split((strColon)).First().Contains(deviceID.ToString()));
+            // The id part must equal the device id exactly.
+            return deviceList.Any(id => id.Split((strColon)).Skip(1).FirstOrDefault() == deviceID.ToString());
         }
 
         private string FormattedDeviceString(string deviceModel, string deviceID, string sceneName)

@@ -185,7 +185,9 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                 for (int i = 0; i < settingValues.Count; i++)
                 {
                     var setting = settingValues[i];
-                    if (newValues.ContainsKey(setting.Type))
+                    if (newValues.ContainsKey(setting.Type) ||
+                        ((int)setting.Type == 158 && int.TryParse(phaseCutLoad, out _) &&
+                         (voltageType == "v1" || voltageType == "v2" || voltageType == "v3")))
                     {
                         // This comparison is case-sensitive, unlike the checks in ApplyTrimLevels.
                         // A "V1" entry would therefore pass the device match there, yet still be
@@ -201,8 +203,8 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                                 newValues[setting.Type] = lowendTrim;
                             }
                             // The phase-cut value is applied only when it parses as an integer.
-                            // Setting type 158 is not in the default plan, so it never reaches
-                            // this branch unless the plan gains that key.
+                            // Setting type 158 is not in the default plan. It reaches this branch
+                            // when the phase-cut value parses or the plan already holds that key.
                             if((int)setting.Type == 158)
                             {
                                 int phaseValue = 0;

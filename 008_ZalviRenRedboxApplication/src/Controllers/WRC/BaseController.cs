@@ -961,7 +961,7 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
                     device.Settings.TrackingAddresses[BroadcastType.Occupancy] = occSubscriptions;
                     // One subscription list is read and stored for both occupancy and photocell
                     // tracking.
-                    device.Settings.TrackingAddresses[BroadcastType.Photocell] = occSubscriptions;
+                    device.Settings.TrackingAddresses[BroadcastType.Photocell] = new HashSet<GroupAddress>(occSubscriptions);
                 }
                 var switchSubscriptions = await client.GetSwitchSubscriptions(smartphoneDeviceAddress, deviceAddress, elementTrackingSwitchAddress).ConfigureAwait(false);
                 if (switchSubscriptions.Count > 0)

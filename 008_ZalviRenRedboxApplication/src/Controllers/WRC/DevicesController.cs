@@ -96,8 +96,9 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
             }, _ =>
             {
                 // When the configurator cannot be reached, the result is reported as failed and
-                // failedDeviceCount stays 0.
+                // every device is counted as failed.
                 deleteSuccessful = false;
+                failedDeviceCount = devices.Count;
                 return TaskTools.NoOp();
             }).ConfigureAwait(continueOnCapturedContext: false);
 
@@ -112,7 +113,7 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
                     status = status,
                     completedIdsByProcess = new
                     {
-                        success = devices.Count(),
+                        success = devices.Count() - failedDeviceCount,
                         failed = failedDeviceCount
                     }
                 }

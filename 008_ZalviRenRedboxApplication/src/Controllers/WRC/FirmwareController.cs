@@ -422,13 +422,13 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
 
                                     // Rewinding resends from the reported offset and resets the
                                     // retry counter, so each rewind gets a fresh set of retries.
-                                    // Note that len is not recomputed here, so the offset advance
-                                    // after the loop still uses the length of the chunk that was
-                                    // in flight.
+                                    // len is recomputed here, so the offset advance after the
+                                    // loop uses the length of the chunk that is resent.
                                     if (returnedOffset != offset)
                                     {
                                         offset = returnedOffset;
-                                        fwBytes = fwFile.GetBytes(offset, Math.Min(bleFilePayloadSize, fileLen - offset));
+                                        len = Math.Min(bleFilePayloadSize, fileLen - offset);
+                                        fwBytes = fwFile.GetBytes(offset, len);
                                         retries = 0; // restart retry countdown (2 retries)
                                     }
 

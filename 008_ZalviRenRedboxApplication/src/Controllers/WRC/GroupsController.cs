@@ -657,12 +657,15 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
                                 Log.Error("No response during Update Name");
                                 // The device is looked up by group and address and can be null if
                                 // the local database lacks it. Both the status flag and the update
-                                // in finally rely on it being present.
-                                device.SetWrcDeviceStatusFlag(WrcDeviceStatus.FailedToRespond);
+                                // in finally are skipped when it is missing.
+                                device?.SetWrcDeviceStatusFlag(WrcDeviceStatus.FailedToRespond);
                             }
                             finally
                             {
-                                await Models.WrcDevices.UpdateAsync(device, false).ConfigureAwait(false);
+                                if (device != null)
+                                {
+                                    await Models.WrcDevices.UpdateAsync(device, false).ConfigureAwait(false);
+                                }
                             }
                         }
                         else

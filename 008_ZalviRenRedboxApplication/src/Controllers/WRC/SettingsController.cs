@@ -71,50 +71,63 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
 
                     async Task<bool> SetDeviceProperty(Address destination, DeviceProperty property, int q)
                     {
-                        return await client.SetDeviceProperty(smartphoneDeviceAddress, destination, property, q)
+                        bool accepted = await client.SetDeviceProperty(smartphoneDeviceAddress, destination, property, q)
                             .ConfigureAwait(false);
+                        if (!accepted)
+                        {
+                            failed = true;
+                        }
+                        return accepted;
                     }
                     try
                     {
                         WrcDeviceSettings deviceSettings = settings[device.CloudId];
                         int callValue;
                         // Only properties with a value are sent, and the local copy is updated
-                        // just after its write returns, so a value is stored only once its call
-                        // completed.
+                        // just after its write returns, so a value is stored only once the
+                        // device acknowledged it.
                         if (deviceSettings.HighEndTrim != null)
                         {
                             callValue = deviceSettings.HighEndTrim.Value;
-                            await SetDeviceProperty(device.PrimaryUnicastAddress,
+                            if (await SetDeviceProperty(device.PrimaryUnicastAddress,
                                 DeviceProperty.HighEndTrim,
-                                callValue).ConfigureAwait(false);
-                            device.Settings.SettingsValue[DeviceProperty.HighEndTrim] = callValue;
+                                callValue).ConfigureAwait(false))
+                            {
+                                device.Settings.SettingsValue[DeviceProperty.HighEndTrim] = callValue;
+                            }
                         }
 
                         if (deviceSettings.LowEndTrim != null)
                         {
                             callValue = deviceSettings.LowEndTrim.Value;
-                            await SetDeviceProperty(device.PrimaryUnicastAddress,
+                            if (await SetDeviceProperty(device.PrimaryUnicastAddress,
                                 DeviceProperty.LowEndTrim,
-                                callValue).ConfigureAwait(false);
-                            device.Settings.SettingsValue[DeviceProperty.LowEndTrim] = callValue;
+                                callValue).ConfigureAwait(false))
+                            {
+                                device.Settings.SettingsValue[DeviceProperty.LowEndTrim] = callValue;
+                            }
                         }
 
                         if (deviceSettings.PhotocellSetpoint != null)
                         {
                             callValue = deviceSettings.PhotocellSetpoint.Value;
-                            await SetDeviceProperty(device.PrimaryUnicastAddress,
+                            if (await SetDeviceProperty(device.PrimaryUnicastAddress,
                                 DeviceProperty.AmbientSetpoint,
-                                callValue).ConfigureAwait(false);
-                            device.Settings.SettingsValue[DeviceProperty.AmbientSetpoint] = callValue;
+                                callValue).ConfigureAwait(false))
+                            {
+                                device.Settings.SettingsValue[DeviceProperty.AmbientSetpoint] = callValue;
+                            }
                         }
 
                         if (deviceSettings.MicrophonicsSensitivity != null)
                         {
                             callValue = deviceSettings.MicrophonicsSensitivity.Value;
-                            await SetDeviceProperty(device.PrimaryUnicastAddress,
+                            if (await SetDeviceProperty(device.PrimaryUnicastAddress,
                                 DeviceProperty.MicrophonicsSensitivity,
-                                callValue).ConfigureAwait(false);
-                            device.Settings.SettingsValue[DeviceProperty.MicrophonicsSensitivity] = callValue;
+                                callValue).ConfigureAwait(false))
+                            {
+                                device.Settings.SettingsValue[DeviceProperty.MicrophonicsSensitivity] = callValue;
+                            }
                         }
 
                         // Persisted once per device after all its writes, so a device whose writes
@@ -139,8 +152,8 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
                 failed = true;
                 return TaskTools.NoOp();
             }).ConfigureAwait(false);
-            // A single flag for the batch: true only if neither the per-device handler nor the
-            // link failure handler ran.
+            // A single flag for the batch: true only if no write was refused and neither the
+            // per-device handler nor the link failure handler ran.
             NotifyUI(!failed);
         }
     }

@@ -11,17 +11,10 @@ namespace ZalviRen.Redbox.Application.Converters
 {
     /// <summary>
     /// Write-only JSON converter that flattens a ZoneDevice into an anonymous object for display.
-    /// The Type flags are instance fields, so one converter instance carries them from one device
-    /// to the next.
+    /// The Type flags are set per call, so each device starts from their default values.
     /// </summary>
     public class ZoneDeviceConverter : JsonConverter
     {
-        // Need to make sure the below are defaulted to their default settings
-        // and then they are overwritten by whatever
-        private bool TypeLowVoltage = false;
-        private bool TypePCD = false;
-        private bool TypeDigital = false;
-
         /// <summary>
         /// Matches ZoneDevice exactly; subclasses are not picked up by this converter.
         /// </summary>
@@ -43,6 +36,9 @@ namespace ZalviRen.Redbox.Application.Converters
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             var zd = (ZoneDevice)value;
+            var TypeLowVoltage = false;
+            var TypePCD = false;
+            var TypeDigital = false;
             var isDimmable = false;
             var advancedSettingsAvailable = false;
             var maxLevel = 0.0d;

@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 
 namespace ZalviRen.Redbox.Application.Helpers.CLS
@@ -27,13 +28,13 @@ namespace ZalviRen.Redbox.Application.Helpers.CLS
                 // Plain text match against the serialized form, so "rawFirmwareMajor": 3 with a
                 // space, or a match on another property name's suffix, counts differently than a
                 // parsed compare would.
-                if (!details.Contains($"\"rawFirmwareMajor\":{major}"))
+                if (!Regex.IsMatch(details, $"\"rawFirmwareMajor\":{major}(?![\\d.])"))
                 {
                     deviceFirmware.rawFirmwareMajor = major;
                     rUpdate = true;
                 }
 
-                if (!details.Contains($"\"rawFirmwareMinor\":{minor}"))
+                if (!Regex.IsMatch(details, $"\"rawFirmwareMinor\":{minor}(?![\\d.])"))
                 {
                     deviceFirmware.rawFirmwareMinor = minor;
                     rUpdate = true;

@@ -177,6 +177,7 @@ namespace ZalviRen.Redbox.Application.Helpers
 
                 // Each failed device gets at most two candidate repeaters; an attempt whose
                 // candidate throws still uses up one of the two.
+                var triedIds = new HashSet<string>();
                 for (var attempt = 0; attempt < 2; attempt++)
                 {
                     Log.Info($"Attempting to find a repeater for {failedDevice.NetworkAddress}... #{attempt + 1}");
@@ -184,7 +185,7 @@ namespace ZalviRen.Redbox.Application.Helpers
                     // Find repeater candidates in order of distance from the failed device, select the closest
                     // subset of the candidates, and then pick the one that comes last in the ordered IDs
                     var candidates =
-                        successfulDevices.Where(d => d.IsLinePowered && d.NetworkAddress != (ImmutableBinaryId)groupMonitorAddress && !repeaterIds.Contains(d.CloudId))
+                        successfulDevices.Where(d => d.IsLinePowered && d.NetworkAddress != (ImmutableBinaryId)groupMonitorAddress && !repeaterIds.Contains(d.CloudId) && !triedIds.Contains(d.CloudId))
                             .OrderBy(d => d.GroupCoordinates.SquareDistanceTo(failedCoordinates))
                             .ToList();
                     // No free candidate remains for this device, so move on to the next failed
@@ -203,6 +204,7 @@ namespace ZalviRen.Redbox.Application.Helpers
                         .OrderByDescending(d => orderedIds.IndexOf(d.CloudId))
                         .First();
                     var candidateId = candidate.NetworkAddress.ToDeviceId();
+                    triedIds.Add(candidate.CloudId);
                     try
                     {
                         // The ping afterwards confirms the change, because the set command alone

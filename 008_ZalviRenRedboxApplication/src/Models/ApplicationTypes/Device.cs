@@ -482,9 +482,8 @@ namespace ZalviRen.Redbox.Application.Models.ApplicationTypes
 
             this.LegacyDefaultSettingsPayload = this.DefaultSettingsPayload;
             this.LegacyMasterSettingsPayload = this.MasterSettingsPayload;
-            // The global settings, not the AIR local settings, are saved as the legacy AIR local
-            // settings.
-            this.LegacyAirLocalSettings = this.GlobalSettings;
+            // The AIR local settings are saved as the legacy AIR local settings.
+            this.LegacyAirLocalSettings = this.AirLocalSettings;
         }
 
         /// <summary>

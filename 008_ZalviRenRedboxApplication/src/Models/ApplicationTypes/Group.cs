@@ -128,7 +128,7 @@ namespace ZalviRen.Redbox.Application.Models.ApplicationTypes
 
         /// <summary>
         /// Setting the clone device or version makes FirmwareUpdateState leave Stable. The failure
-        /// flag is cleared but a timed-out flag is left, so a prior timeout still reports Timeout.
+        /// and timed-out flags are cleared, so the new update reports Pending.
         /// </summary>
         public void SetFirmwareUpdateStatusPending(
             NetworkAddress device, VersionValuePayload version, bool requiresExtendedOtaWatchdog)
@@ -137,6 +137,7 @@ namespace ZalviRen.Redbox.Application.Models.ApplicationTypes
             LastFirmwareCloneImageVersion = version;
 
             UnsetFlag(GroupFlags.HasFailedFirmwareUpdate);
+            UnsetFlag(GroupFlags.HasFirmwareUpdateTimedOut);
 
             if (requiresExtendedOtaWatchdog)
             {

@@ -131,7 +131,7 @@ namespace ZalviRen.Redbox.Application.Models.ApplicationTypes
             behavior.controllerZones.behaviorValues = OccupancyDefinition.Broadcaster.GetValuesFromSettings();
             // Occupancy alone brings lights up to 50 here; unlike auto-on, the switch forgets the
             // dim state.
-            behavior.outputZones.behaviorValues = OccupancyDefinition.Tracker.GetValuesFromSettings(OccupancyVacancyOnBy.Switch, 50);
+            behavior.outputZones.behaviorValues = OccupancyDefinition.Tracker.GetValuesFromSettings(OccupancyVacancyOnBy.Occupancy, 50);
 
             dynamic switchBehavior = CreateControllerOutputBehavior(BehaviorType.SwitchControl);
             switchBehavior.outputZones.behaviorValues = SwitchDefinition.Tracker.GetValuesFromSettings(SwitchDimmingAdjustments.ForgetDimState);

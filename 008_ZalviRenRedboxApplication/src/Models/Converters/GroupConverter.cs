@@ -61,7 +61,7 @@ namespace ZalviRen.Redbox.Application.Models.Converters
 
             // Groups without an address are still written when the product is the Air model,
             // because that model emits no address field; any other group with a null GroupId is
-            // reported and logged instead, so nothing at all is written for it.
+            // reported and logged instead, so only a null is written for it where a property value is due.
             if (g.GroupId != null || g.ProductType == (int) ProductModelNumber.RedboxAir)
             {
                 // Create expando object for dynamic writing to JSON
@@ -102,6 +102,10 @@ namespace ZalviRen.Redbox.Application.Models.Converters
             {
                 AppAnalytics.TrackError("Missing group ID", $"Group {g.CloudId}");
                 Log.Error($"Missing group ID for {g.CloudId} / {g.ProductType}");
+                if (writer.WriteState == WriteState.Property)
+                {
+                    writer.WriteNull();
+                }
             }
         }
     }

@@ -219,7 +219,7 @@ namespace ZalviRen.Redbox.Application.Models
             }
             // Passing force true discards pending local operations for this table along with its
             // rows.
-            await Table.PurgeAsync("purge", (string)null, true, CancellationToken.None).ConfigureAwait(false);
+            await Table.PurgeAsync(PrimaryQueryId ?? "purge", (string)null, true, CancellationToken.None).ConfigureAwait(false);
         }
 
         /// <summary>

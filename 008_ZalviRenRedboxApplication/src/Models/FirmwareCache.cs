@@ -108,7 +108,7 @@ namespace ZalviRen.Redbox.Application.Models
                 else
                 {
                     // expire outdated files
-                    if (cachedFileData.AppVersion != _appVersion)
+                    if (cachedFileData.AppVersion != _appVersion || cachedFileData.FailCount >= _maxAttempts)
                     {
                         expiredFiles.Add(cachedFileData.FileName);
                     }
@@ -118,12 +118,11 @@ namespace ZalviRen.Redbox.Application.Models
             // delete expired files
             if (expiredFiles.Count > 0)
             {
-                // The return value is ignored here. Expired entries are removed from the index
-                // below whether or not the deletion succeeded.
-                _deleteFiles((subdirectory, expiredFiles));
+                // Only entries whose files were actually deleted are removed from the index below.
+                List<string> deletedFiles = _deleteFiles((subdirectory, expiredFiles));
 
                 // remove failed downloads & expired firmware from the cache
-                _cache.RemoveAll(f => expiredFiles.Contains(f.FileName) || f.FailCount >= 3);
+                _cache.RemoveAll(f => deletedFiles.Contains(f.FileName));
             }
 
             // save new files to cache

@@ -52,7 +52,14 @@ namespace ZalviRen.Redbox.Application.Models
         {
             public UpdateItemEx(UpdateItem item) : base(item.Namespace, item.Channel, item.Product, item.Component, item.Version, item.File)
             {
-                _numericVersion = NumericVersion.Parse(item.Version);
+                try
+                {
+                    _numericVersion = NumericVersion.Parse(item.Version);
+                }
+                catch (Exception)
+                {
+                    _numericVersion = null;
+                }
             }
 
             private NumericVersion _numericVersion;
@@ -637,7 +644,7 @@ namespace ZalviRen.Redbox.Application.Models
             product = product.ToLower();
 
             var activeFirmwareData =
-                _activeFirmwareData.Where(fw => fw.FirmwareType == firmwareType && fw.Product == product).ToList();
+                _activeFirmwareData.Where(fw => fw.FirmwareType == firmwareType && fw.Product.ToLower() == product).ToList();
             if (activeFirmwareData.Count() == 0)
             {
                 firmwareData = null;

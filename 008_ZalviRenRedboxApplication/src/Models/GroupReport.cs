@@ -249,6 +249,7 @@ namespace ZalviRen.Redbox.Application.Models
 
             int uncommissionedDevicesCount = _uncommissionedDevices.Count();
 
+            _groupReport = new List<string>();
             // A null group name gives an empty first line.
             _groupReport.Add($"{_group.Name ?? ""}");
 

@@ -133,6 +133,8 @@ namespace ZalviRen.Redbox.Application.Models
                 throw new InvalidOperationException("LoadReportData() has to successfully run before GetCsvString() can be called");
             }
 
+            _siteReport = new List<string>();
+
             // Add site info
             _siteReport.Add($"Site Name:,{_site.Name}");
             _siteReport.Add($"Address:,{_site.Address}");

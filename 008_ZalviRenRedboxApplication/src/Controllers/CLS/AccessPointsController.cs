@@ -56,6 +56,7 @@ namespace ZalviRen.Redbox.Application.Controllers.CLS
                 }
                 
                 _delayCTS.Dispose();
+                _delayCTS = new CancellationTokenSource();
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading;
 using ZalviRen.Brarito.Application.Shared.Utils;
 
 namespace ZalviRen.Brarito.Application.Shared
@@ -14,6 +15,8 @@ namespace ZalviRen.Brarito.Application.Shared
     {
         private LogFile applicationLogFile { get; set; } = new LogFile();
 
+        private readonly SemaphoreSlim logFileLock = new SemaphoreSlim(1, 1);
+
         /// <summary>
         /// Async void: the append runs after this returns, so callers cannot observe or catch write
         /// failures.
@@ -25,7 +28,21 @@ namespace ZalviRen.Brarito.Application.Shared
             // Only messages starting with "Log:" reach the file; every occurrence of "Log:" is
             // stripped, not just the leading one.
             if (message.StartsWith("Log:"))
-                await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""));
+            {
+                await logFileLock.WaitAsync();
+                try
+                {
+                    await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex.Message);
+                }
+                finally
+                {
+                    logFileLock.Release();
+                }
+            }
         }
 
         /// <summary>

@@ -509,9 +509,10 @@ namespace ZalviRen.Redbox.Application.Android
                             file);
 
                         var shareIntent = new Intent(Intent.ActionSend);
-                        // Whatever the file extension, the share intent always declares the
-                        // spreadsheet MIME type.
-                        shareIntent.SetType("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
+                        // The MIME type follows the file extension, and falls back to the
+                        // spreadsheet MIME type when the extension is not known.
+                        var mimeType = MimeTypeMap.Singleton.GetMimeTypeFromExtension(Path.GetExtension(fileName).TrimStart('.').ToLowerInvariant());
+                        shareIntent.SetType(mimeType ?? "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
 
                         shareIntent.PutExtra(Intent.ExtraStream, contentUri);
                         StartActivity(Intent.CreateChooser(shareIntent, "Share Report"));

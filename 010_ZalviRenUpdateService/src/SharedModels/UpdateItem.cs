@@ -149,9 +149,10 @@ namespace ZalviRen.UpdateService.SharedModels {
             if (other == null) {
                 return false;
             }
-            // Comparing UpdatePath ignores fields below the scope, so two items that differ only
-            // after a null gap compare equal.
-            return Scope == other.Scope && UpdatePath == other.UpdatePath;
+            // Every field is compared, so two items that differ only after a null gap stay
+            // distinct.
+            return Namespace == other.Namespace && Channel == other.Channel && Product == other.Product &&
+                   Component == other.Component && Version == other.Version && File == other.File;
         }
 
         /// <summary>
@@ -159,7 +160,7 @@ namespace ZalviRen.UpdateService.SharedModels {
         /// </summary>
         public override int GetHashCode() {
             // XOR of the parts is order-free, so items with the same values in different fields
-            // hash alike; it also mixes in fields below a null gap that Equals ignores.
+            // hash alike; it also mixes in fields below a null gap, which Equals compares too.
             var hash = Namespace.GetHashCode();
             if (Channel != null) {
                 hash ^= Channel.GetHashCode();

@@ -54,9 +54,9 @@ namespace ZalviRen.WRC.Core.Base
             if (ReferenceEquals(id2, null)) return ReferenceEquals(id1, null);
             if (id1.GetType() != id2.GetType()) return false;
 
-            // Compares string hash codes rather than the strings themselves, and the type must
+            // Compares the hex strings ordinally, and the type must
             // match exactly.
-            return id1.GetHashCode() == id2.GetHashCode();
+            return string.Equals(id1.ContentString, id2.ContentString, StringComparison.Ordinal);
         }
 
         public static bool operator !=(ImmutableBinary id1, ImmutableBinary id2) => !(id1 == id2);

@@ -317,8 +317,8 @@ namespace ZalviRen.WRC.Core
                 }
                 else if (MessageType == NetworkPdu.ControlMessageType.ControlMessage)
                 {
-                    // The opcode is ORed with 1, which sets bit 0 of the single header byte.
-                    bin = _controlOpCode | UnsegmentHeaderLength;
+                    // The opcode occupies the low bits of the single header byte.
+                    bin |= _controlOpCode << ControlUnSegmentedOpCodeLocation;
                 }
             }
 

@@ -183,9 +183,9 @@ namespace ZalviRen.WRC.Core
                 arrayList.Add(2);
             }
 
-            // The second byte has its top bit set only for a segmented application message with an
-            // 8-byte MIC. Device-key nonces always use 0 here.
-            if (isApplicationKey && isSegmented && micSize == SecurityProtocolHelper.MacSize.SixtyFourBits)
+            // The second byte has its top bit set only for a segmented message with an
+            // 8-byte MIC, for both application and device keys.
+            if (isSegmented && micSize == SecurityProtocolHelper.MacSize.SixtyFourBits)
             {
                 arrayList.Add(MostSignificantBitValue);
             }

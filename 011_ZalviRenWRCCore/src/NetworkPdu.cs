@@ -319,6 +319,10 @@ namespace ZalviRen.WRC.Core
 
             (byte[] NetworkEncryptionKey, byte[] PrivacyKey, int NetworkId) networkKeys = SecurityProtocolHelper.Mesh_K2(networkKey, new byte[] { 0x0 });
 
+            this.EncryptionKey = networkKeys.NetworkEncryptionKey;
+            this.PrivacyKey = networkKeys.PrivacyKey;
+            this.IvIndex = iVIndex;
+
             // The PECB comes from the ciphertext that starts at byte 7, the same seven bytes the
             // sender used, so it can be computed before the header is decoded.
             byte[] pecb = GetPECB(networkKeys.PrivacyKey, iVIndex, encryptedPayload.Skip(PrivacyRandomLength).ToArray());

@@ -33,8 +33,8 @@ namespace ZalviRen.WRC.Core.Payloads.ConfigurationServer
         public UnicastAddress ElementAddress => new UnicastAddress(Data.Take(2).Reverse().ToArray());
         public Address PublishAddress => new Address(Data.Skip(2).Take(2).Reverse().ToArray());
         /// <summary>
-        /// Unlike the other payloads, this reverses the model id bytes before decoding them.
+        /// Decodes the model id bytes in the order they were written.
         /// </summary>
-        public ModelId ModelIdentifier => ModelIdFromBytes(Data.Skip(9).Reverse().ToArray());
+        public ModelId ModelIdentifier => ModelIdFromBytes(Data.Skip(9).ToArray());
     }
 }

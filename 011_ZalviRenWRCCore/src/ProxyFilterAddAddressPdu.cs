@@ -15,7 +15,7 @@ namespace ZalviRen.WRC.Core
         /// </summary>
         /// <param name="filterAddresses">The filter addresses.</param>
         public ProxyFilterAddAddressPdu(List<Address> filterAddresses) 
-            : base(ProxyConfigurationOpcode.AddAddressesToFilter, filterAddresses.SelectMany(i => i.ToBytes()).Reverse().ToArray())
+            : base(ProxyConfigurationOpcode.AddAddressesToFilter, filterAddresses.SelectMany(i => i.ToBytes()).ToArray())
         {
         }
     }

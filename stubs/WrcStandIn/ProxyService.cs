@@ -114,8 +114,8 @@ namespace WrcStandIn
         private void Configure(byte[] message)
         {
             var opcode = (ProxyConfigurationOpcode)message[0];
-            // The phone lists the addresses least significant byte first, in reverse order.
-            var addresses = message.Skip(1).Reverse().Chunk(2).Where(a => a.Length == 2).Select(a => a.BytesToUInt16());
+            // The phone lists the addresses in order, most significant byte first.
+            var addresses = message.Skip(1).Chunk(2).Where(a => a.Length == 2).Select(a => a.BytesToUInt16());
             switch (opcode)
             {
                 case ProxyConfigurationOpcode.SetFilterType:

@@ -68,7 +68,7 @@ namespace ZalviRen.WRC.Core
         /// <value>
         /// The sequence zero bytes.
         /// </value>
-        public byte[] SeqZeroBytes => BitConverter.GetBytes((int)BitHelper.BytesToUInt32(GetBytes(2, 2)) & ~SeqZeroClearBitsForBytes).Take(2).Reverse().ToArray();
+        public byte[] SeqZeroBytes => BitConverter.GetBytes((int)BitHelper.BytesToUInt32(GetBytes(1, 2)) & ~SeqZeroClearBitsForBytes).Take(2).Reverse().ToArray();
 
         /// <summary>
         /// Construction

@@ -145,6 +145,23 @@ namespace ZalviRen.Tests.OnRamp
         }
 
         [Fact]
+        public async Task BehaviorsSave_WithOneGroup_MarksEveryLaterLineOfTheGraphicPodUnused()
+        {
+            await OpenZone();
+
+            Send("Behaviors", "Save", new
+            {
+                accessPointId = AccessPoint.Id,
+                behaviorGroups = new[] { new { behaviors = new { }, poles = new JObject { [GraphicPod] = new JArray(0) }, deletedDevices = new { }, wallPodButtonModes = new int[0] } },
+                previouslySuccessfulDevices = new string[0]
+            });
+            await WaitFor("behaviors:progressSaving", v => (bool)v["saveComplete"], 60);
+
+            var file = GfxWallPodFile.FromBytes(_accessPoint.Devices.Single(d => d.Id.ToString() == GraphicPod).GetFile("virtdev.bin"), false);
+            Assert.Equal(new[] { GfxWallPodType.Relay, GfxWallPodType.Unused, GfxWallPodType.Unused, GfxWallPodType.Unused }, file.WallPods.Select(l => l.WallPodType));
+        }
+
+        [Fact]
         public async Task TrimLevelsSaveTrim_WritesTheFixturesHighAndLowEndTrims()
         {
             await OpenZone();

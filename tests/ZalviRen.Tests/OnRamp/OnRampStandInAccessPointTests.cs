@@ -113,6 +113,20 @@ namespace ZalviRen.Tests.OnRamp
         }
 
         [Fact]
+        public async Task DevicesUpdateLabelNames_WhenEveryLabelWasSavedBefore_ReportsCompletion()
+        {
+            await OpenZone();
+
+            Send("Devices", "UpdateLabelNames", new
+            {
+                accessPointId = AccessPoint.Id,
+                deviceLabelsList = new JObject { [Fixture] = "Desk light" },
+                previouslySuccessfulDevices = new[] { Fixture }
+            });
+            await WaitFor("changeDeviceLabels:progressSaving", v => (bool)v["completed"]);
+        }
+
+        [Fact]
         public async Task BehaviorsSave_WritesTheDimmingAdjustmentToTheFixtureOfTheGroup_WhichGetCurrentReadsBack()
         {
             await OpenZone();

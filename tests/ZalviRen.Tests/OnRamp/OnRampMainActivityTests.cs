@@ -48,5 +48,12 @@ namespace ZalviRen.Tests.OnRamp
             Assert.Contains("\"serialId\":\"12345678\"", accessPoints);
             Assert.Contains("\"deviceCount\":5", accessPoints);
         }
+
+        [Fact]
+        public void AnOpenInBrowserLink_IsTakenOver_AndThePageStaysLoaded()
+        {
+            Assert.True(_page.WebView.Navigate("https://example.com/help?openinbrowser"));
+            Assert.Equal("file:///android_asset/index.html", _page.WebView.Url);
+        }
     }
 }

@@ -109,5 +109,13 @@ namespace ZalviRen.Tests.OnRamp
             Assert.Equal(new[] { "x is undefined|at page.js:3" }, errors);
             Assert.Equal(1, mails);
         }
+
+        [Fact]
+        public async Task AnActionThatThrows_IsAnsweredWithAnErrorAlert()
+        {
+            await PageSends("[[\"Devices\",\"GetLabels\",{\"accessPointId\":\"" + Guid.NewGuid() + "\"}]]");
+
+            Assert.Equal("error", (string)Received("alert")["type"]);
+        }
     }
 }

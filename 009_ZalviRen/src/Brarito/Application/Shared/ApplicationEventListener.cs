@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 using ZalviRen.Brarito.Application.Shared.Utils;
 
 namespace ZalviRen.Brarito.Application.Shared
@@ -28,21 +29,7 @@ namespace ZalviRen.Brarito.Application.Shared
             // Only messages starting with "Log:" reach the file; every occurrence of "Log:" is
             // stripped, not just the leading one.
             if (message.StartsWith("Log:"))
-            {
-                await logFileLock.WaitAsync();
-                try
-                {
-                    await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""));
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine(ex.Message);
-                }
-                finally
-                {
-                    logFileLock.Release();
-                }
-            }
+                await AppendMessageAsync(message.Replace("Log:", ""));
         }
 
         /// <summary>
@@ -54,7 +41,7 @@ namespace ZalviRen.Brarito.Application.Shared
             Console.WriteLine(message);
 
             if (message.StartsWith("Log:"))
-                await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""), category);
+                await AppendMessageAsync(message.Replace("Log:", ""), category);
         }
 
         public override void Fail(string message)
@@ -93,7 +80,7 @@ namespace ZalviRen.Brarito.Application.Shared
             Console.Write(message);
 
             if (message.StartsWith("Log:"))
-                await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""), category);
+                await AppendMessageAsync(message.Replace("Log:", ""), category);
         }
 
         protected override void WriteIndent()
@@ -117,7 +104,28 @@ namespace ZalviRen.Brarito.Application.Shared
             Console.WriteLine(message);
 
             if (message.StartsWith("Log:"))
-                await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""));
+                await AppendMessageAsync(message.Replace("Log:", ""));
+        }
+
+        /// <summary>
+        /// Appends one at a time, and a failed append is written to the console instead of escaping
+        /// the async void callers.
+        /// </summary>
+        private async Task AppendMessageAsync(string message, string category = "")
+        {
+            await logFileLock.WaitAsync();
+            try
+            {
+                await applicationLogFile.AppendMessageAsync(message, category);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+            }
+            finally
+            {
+                logFileLock.Release();
+            }
         }
     }
 }

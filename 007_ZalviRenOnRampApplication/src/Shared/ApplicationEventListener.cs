@@ -1,6 +1,8 @@
 using ZalviRen.OnRamp.Application.Shared.Utils;
 using System;
 using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace ZalviRen.OnRamp.Application.Shared
 {
@@ -11,6 +13,7 @@ namespace ZalviRen.OnRamp.Application.Shared
     public class ApplicationEventListener : TraceListener
     {
         private LogFile applicationLogFile { get; set; } = new LogFile();
+        private readonly SemaphoreSlim logFileLock = new SemaphoreSlim(1, 1);
         /// <summary>
         /// Only messages carrying the "Log:" prefix reach the log file; the prefix is removed
         /// before writing, wherever it occurs in the message.
@@ -19,7 +22,7 @@ namespace ZalviRen.OnRamp.Application.Shared
         {
             Console.Write(message);
             if (message.StartsWith("Log:"))
-                await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""));
+                await AppendMessageAsync(message.Replace("Log:", ""));
         }
         /// <summary>
         /// Writes the category in front of the message on the console, and passes it on to the log
@@ -30,7 +33,7 @@ namespace ZalviRen.OnRamp.Application.Shared
             Console.Write(category + "| ");
             Console.WriteLine(message);
             if (message.StartsWith("Log:"))
-                await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""),category);
+                await AppendMessageAsync(message.Replace("Log:", ""),category);
         }
         public override void Fail(string message)
         {
@@ -59,7 +62,7 @@ namespace ZalviRen.OnRamp.Application.Shared
             Console.Write(category + "| ");
             Console.Write(message);
             if (message.StartsWith("Log:"))
-                await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""),category);
+                await AppendMessageAsync(message.Replace("Log:", ""),category);
         }
         protected override void WriteIndent()
         {
@@ -78,7 +81,27 @@ namespace ZalviRen.OnRamp.Application.Shared
         {
             Console.WriteLine(message);
             if (message.StartsWith("Log:"))
-                await applicationLogFile.AppendMessageAsync(message.Replace("Log:", ""));
+                await AppendMessageAsync(message.Replace("Log:", ""));
+        }
+        /// <summary>
+        /// Appends one at a time, and a failed append is written to the console instead of escaping
+        /// the async void callers.
+        /// </summary>
+        private async Task AppendMessageAsync(string message, string category = "")
+        {
+            await logFileLock.WaitAsync();
+            try
+            {
+                await applicationLogFile.AppendMessageAsync(message, category);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+            }
+            finally
+            {
+                logFileLock.Release();
+            }
         }
     }
 }

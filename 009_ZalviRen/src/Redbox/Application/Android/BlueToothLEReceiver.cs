@@ -22,7 +22,7 @@ namespace ZalviRen.Redbox.Application.Android
             // int.MinValue marks a missing extra, which matches no case below and is ignored.
             int state = intent.GetIntExtra(BluetoothAdapter.ExtraState, int.MinValue);
 
-            var adapter = MainActivity.GetInstance.App.GetAdapter() as AndroidBleAdapter;
+            var adapter = MainActivity.GetInstance?.App?.GetAdapter() as AndroidBleAdapter;
             // Without an AndroidBleAdapter there is nothing to notify, so the broadcast is
             // dropped.
             if (adapter == null)

@@ -210,8 +210,8 @@ namespace ZalviRen.OnRamp.Application.Controllers
                             {
                                 var device = kp.Value;
                                 // Find returns null when the payload has no HighEndTrim value, and
-                                // reading Encoding from null then throws.
-                                if (device.MasterSettingsPayload.GetValues().Find(v => v.Type == SettingType.HighEndTrim).Encoding.ToString().Equals("HighEndTrim_LowVoltage", StringComparison.OrdinalIgnoreCase))
+                                // the device is then left unchanged.
+                                if (device.MasterSettingsPayload.GetValues().Find(v => v.Type == SettingType.HighEndTrim)?.Encoding.ToString().Equals("HighEndTrim_LowVoltage", StringComparison.OrdinalIgnoreCase) == true)
                                 {
                                     device.MasterSettingsPayload = TrimSettings(device.MasterSettingsPayload, commonSettingsPlan, Convert.ToInt32(tDevice.maxValue), Convert.ToInt32(tDevice.minValue), tDevice.voltageType); ;
                                 }
@@ -219,7 +219,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                             else if (tDevice.voltageType.Equals("v2", StringComparison.OrdinalIgnoreCase))
                             {
                                 var device = kp.Value;
-                                if (device.MasterSettingsPayload.GetValues().Find(v => v.Type == SettingType.HighEndTrim).Encoding.ToString().Equals("HighEndTrim_Pcd", StringComparison.OrdinalIgnoreCase))
+                                if (device.MasterSettingsPayload.GetValues().Find(v => v.Type == SettingType.HighEndTrim)?.Encoding.ToString().Equals("HighEndTrim_Pcd", StringComparison.OrdinalIgnoreCase) == true)
                                 {
                                     device.MasterSettingsPayload = TrimSettings(device.MasterSettingsPayload, commonSettingsPlan, Convert.ToInt32(tDevice.maxValue), Convert.ToInt32(tDevice.minValue), tDevice.voltageType);
                                 }
@@ -227,7 +227,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                             else if (tDevice.voltageType.Equals("v3", StringComparison.OrdinalIgnoreCase))
                             {
                                 var device = kp.Value;
-                                if (device.MasterSettingsPayload.GetValues().Find(v => v.Type == SettingType.HighEndTrim).Encoding.ToString().Equals("HighEndTrim_Digital", StringComparison.OrdinalIgnoreCase))
+                                if (device.MasterSettingsPayload.GetValues().Find(v => v.Type == SettingType.HighEndTrim)?.Encoding.ToString().Equals("HighEndTrim_Digital", StringComparison.OrdinalIgnoreCase) == true)
                                 {
                                     device.MasterSettingsPayload = TrimSettings(device.MasterSettingsPayload, commonSettingsPlan, Convert.ToInt32(tDevice.maxValue), Convert.ToInt32(tDevice.minValue), tDevice.voltageType);
                                 }

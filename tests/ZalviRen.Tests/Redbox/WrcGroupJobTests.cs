@@ -92,6 +92,18 @@ namespace ZalviRen.Tests.Redbox
         }
 
         [Fact]
+        public async Task GroupsUpdateName_WithANodeMissingFromTheDeviceTable_StillSucceeds()
+        {
+            var groupId = await _page.CreateWrcGroup(_devices);
+            await _page.App.Models.WrcDevices.DeleteAsync(RecordOf(Node).CloudId, false);
+
+            await _page.Send("WRC.Groups", "UpdateName", new { groupId, name = "Hall" });
+
+            Assert.True((bool)(await _page.WaitFor("wrc.group:updateNameCompleted"))["updateSucceeded"]);
+            Assert.All(_devices, d => Assert.Equal("Hall", d.State.SiteLabel));
+        }
+
+        [Fact]
         public async Task GroupsStartCurtsy_CurtsiesTheDevice_UntilStopCurtsy()
         {
             var groupId = await _page.CreateWrcGroup(_devices);

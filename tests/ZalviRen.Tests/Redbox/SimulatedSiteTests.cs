@@ -180,6 +180,18 @@ namespace ZalviRen.Tests.Redbox
         }
 
         [Fact]
+        public async Task ClsAccessPointsStopScanning_AfterTheScanningRunEnded_IsNotRefused()
+        {
+            await App.ProcessAsync("hybrid:0");
+            var scanning = _page.Send("CLS.AccessPoints", "StartContinuousScanning", new { });
+            await RedboxPage.WaitUntil(() => App.Ble.Adapter.IsScanning);
+            await _page.Send("CLS.AccessPoints", "StopScanning", new { });
+            await scanning;
+
+            await _page.Send("CLS.AccessPoints", "StopScanning", new { });
+        }
+
+        [Fact]
         public async Task ClsDevicesUpdate_GivesTheLabelToTheOtherRecordsOfTheSameMac()
         {
             await _page.SignInAndStartCommissioning();

@@ -32,6 +32,18 @@ namespace ZalviRen.Tests.BluetoothLEZone
         }
 
         [Fact]
+        public async Task Refused_device_is_disconnected()
+        {
+            var device = DeviceWithout(NlightBleLink.StatusCharacteristicId);
+            var connection = new BleConnection(device, NlightBleLink.Services);
+
+            await Assert.ThrowsAsync<BleServiceInvalidGattException>(() => connection.Connect());
+
+            Assert.Equal(ConnectionState.Disconnected, device.State);
+            Assert.Equal(ConnectionState.Dead, connection.State);
+        }
+
+        [Fact]
         public async Task Device_without_an_optional_characteristic_connects()
         {
             var device = DeviceWithout(NlightBleLink.KeepAliveCharacteristicId);

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
+using ZalviRen.Utils.Collections.Async;
 using ZalviRen.Utils.Threading;
 
 namespace ZalviRen.Tests.Utils
@@ -116,6 +117,19 @@ namespace ZalviRen.Tests.Utils
             {
                 await TaskTools.DelayCancellable(System.Threading.Timeout.Infinite, cts.Token).WaitAsync(Timeout);
             }
+        }
+
+        [Fact]
+        public async Task AsyncQueue_ItemAfterACancelledWaitGoesToTheNextWait()
+        {
+            var queue = new AsyncQueue<int>();
+            var cts = new CancellationTokenSource();
+            var waiting = queue.DequeueAsync(cts.Token);
+            cts.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => waiting);
+
+            queue.Enqueue(1);
+            Assert.Equal(1, await queue.DequeueAsync().WaitAsync(Timeout));
         }
     }
 }

@@ -30,9 +30,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Adura {
 
 		public string Source {
 			get {
-				// Offsets count from the start of the backing array, not from the segment's own
-				// offset.
-				return this.Segment.Array.Skip(SourceOffset).Take(SourceLength).ToArray().BytesToHex();
+				return this.Segment.Array.Skip(this.Segment.Offset + SourceOffset).Take(SourceLength).ToArray().BytesToHex();
 			}
 		}
 
@@ -40,7 +38,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Adura {
 			get {
 				LittleEndianBitConverter lbc = new LittleEndianBitConverter();
 				// Read signed, so command ids at or above 0x8000 come back negative.
-				return lbc.ToInt16(this.Segment.Array, CommandOffset);
+				return lbc.ToInt16(this.Segment.Array, this.Segment.Offset + CommandOffset);
 			}
 		}
 	}

@@ -30,14 +30,14 @@ namespace ZalviRen.nLight.SensorNet.Packets.Adura {
 		public int Nvid {
 			get {
 				LittleEndianBitConverter lbc = new LittleEndianBitConverter();
-				return lbc.ToInt16(this.Segment.Array, NvidOffset);
+				return lbc.ToInt16(this.Segment.Array, this.Segment.Offset + NvidOffset);
 			}
 		}
 
 		public string Password {
 			get {
 				// The offset value 16 also serves as the byte count.
-				var passwordBytes = this.Segment.Array.Skip(PasswordOffset).Take(PasswordOffset).ToArray();
+				var passwordBytes = this.Segment.Array.Skip(this.Segment.Offset + PasswordOffset).Take(PasswordOffset).ToArray();
 				// Text stops at the first zero byte; with none, all 16 bytes are decoded as UTF-8.
 				var firstNull = Array.IndexOf(passwordBytes, (byte)0);
 				if (firstNull >= 0) {

@@ -30,7 +30,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Adura {
 
 		public int Channel {
 			get {
-				return this.Segment.Array.Skip(ChannelOffset).Take(ChannelLength).ToArray()[0];
+				return this.Segment.Array.Skip(this.Segment.Offset + ChannelOffset).Take(ChannelLength).ToArray()[0];
 			}
 		}
 
@@ -38,7 +38,7 @@ namespace ZalviRen.nLight.SensorNet.Packets.Adura {
 			get {
 				LittleEndianBitConverter lbc = new LittleEndianBitConverter();
 				// Read signed, so PANs above 0x7FFF come back negative.
-				return lbc.ToInt16(this.Segment.Array, PanOffset);
+				return lbc.ToInt16(this.Segment.Array, this.Segment.Offset + PanOffset);
 			}
 		}
 

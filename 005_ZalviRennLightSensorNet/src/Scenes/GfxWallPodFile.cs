@@ -1,6 +1,7 @@
 using ZalviRen.nLight.SensorNet.Packets;
 using ZalviRen.Utils.Bits;
 using ZalviRen.Utils.Collections;
+using ZalviRen.Utils.Text;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -216,11 +217,10 @@ namespace ZalviRen.nLight.SensorNet.Scenes {
 
 			var labelBytePos = formatVersion == 0 ? 3 : 4;
 
-			// The label is padded to 20 characters with NUL. Version 0 fills bytes 3 to 22 of a
-			// 23-byte line, and later versions fill bytes 4 to 23 of 24. A label whose UTF-8 bytes
-			// run past the buffer makes CopyTo throw. On longer GFX lines the remaining bytes stay
-			// zero.
-			System.Text.Encoding.UTF8.GetBytes(label.PadRight(20, '\0')).CopyTo(buf, labelBytePos);
+			// The label is cut to the whole characters whose UTF-8 bytes fit in the rest of the
+			// line, and the bytes after it stay NUL. Version 0 fills bytes 3 to 22 of a 23-byte
+			// line, and later versions fill bytes 4 to 23 of 24.
+			System.Text.Encoding.UTF8.GetBytes(label, 0, label.GetUtf8CharCount(buf.Length - labelBytePos), buf, labelBytePos);
 
 			// Built from a fresh buffer owned by the new line, with untrustedInputSource set to
 			// false.

@@ -7,6 +7,7 @@ using ZalviRen.nLight.SensorNet.Packets.AirEcy;
 using ZalviRen.nLight.SensorNet.Packets.Metadata;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
+using ZalviRen.nLight.SensorNet.Scenes;
 using ZalviRen.nLight.SensorNet.Settings;
 
 namespace ZalviRen.Tests.SensorNet
@@ -87,6 +88,16 @@ namespace ZalviRen.Tests.SensorNet
             Assert.True(Reply(SensorNetSubject.DiscoveryResponse).IsResponseTo(discovery, SensorNetRequestOptions.None));
             Assert.Equal(SensorNetSubject.Discovery, Reply(SensorNetSubject.DiscoveryResponse).RequestSubject);
             Assert.False(Reply(SensorNetSubject.Ack, (byte)SensorNetSubject.Discovery).IsResponseTo(discovery, SensorNetRequestOptions.None));
+        }
+
+        [Fact]
+        public void SceneFileHeader_CutsAnAccentedLabelToItsTwentyBytes()
+        {
+            // The first 20 characters take 23 UTF-8 bytes: cut to whole characters within 20 bytes.
+            var header = SceneFileHeader.FromValues(2, "Réception côté jardin", SceneType.GlobalScene, SceneExpirationTime.FiveMin);
+
+            Assert.Equal("Réception côté ja", header.GetSceneLabel());
+            Assert.Equal(SceneType.GlobalScene, header.SceneType);
         }
     }
 }

@@ -7,6 +7,7 @@ using ZalviRen.nLight.SensorNet.Packets.AirEcy;
 using ZalviRen.nLight.SensorNet.Packets.Metadata;
 using ZalviRen.nLight.SensorNet.Packets.Redbox;
 using ZalviRen.nLight.SensorNet.Packets.Settings;
+using ZalviRen.nLight.SensorNet.Redbox;
 using ZalviRen.nLight.SensorNet.Scenes;
 using ZalviRen.nLight.SensorNet.Settings;
 
@@ -98,6 +99,17 @@ namespace ZalviRen.Tests.SensorNet
 
             Assert.Equal("Réception côté ja", header.GetSceneLabel());
             Assert.Equal(SceneType.GlobalScene, header.SceneType);
+        }
+
+        [Fact]
+        public void EmptyLegacyGroupTable_ReadsBackWithoutDevices()
+        {
+            var table = new LegacyGroupTable(new GroupId("0005"), new NetworkAddress("0001"));
+
+            var read = LegacyGroupTable.FromPayloads(table.GetPayloads().ToList());
+
+            Assert.Equal(0, read.DeviceCount);
+            Assert.Equal(table.LastSaved, read.LastSaved);
         }
     }
 }

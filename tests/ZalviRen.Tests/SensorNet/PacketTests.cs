@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 using ZalviRen.nLight.Ids;
@@ -110,6 +111,17 @@ namespace ZalviRen.Tests.SensorNet
 
             Assert.Equal(0, read.DeviceCount);
             Assert.Equal(table.LastSaved, read.LastSaved);
+        }
+
+        [Fact]
+        public void GroupTable_HeaderCountsADeviceAddedLater()
+        {
+            var table = new GroupTable(new List<GroupTableDeviceRow> { GroupTableDeviceRow.FromValues(new NetworkAddress("0001"), false) });
+            table.AddDevice(new NetworkAddress("0002"), true);
+
+            var rows = table.GetPayloads().ToList();
+
+            Assert.Equal(rows.Count, new GroupTableHeader(rows[0].GetBytes()).RowCount);
         }
     }
 }

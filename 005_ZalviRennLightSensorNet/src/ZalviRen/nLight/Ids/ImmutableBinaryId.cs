@@ -85,9 +85,8 @@ namespace ZalviRen.nLight.Ids
 				return false;
 			}
 
-			// Equality compares string hash codes, so two distinct IDs whose hashes collide
-			// compare equal.
-			return id1.GetHashCode() == id2.GetHashCode();
+			// Equality compares the hex strings ordinally.
+			return string.Equals(id1.IdString, id2.IdString, StringComparison.Ordinal);
 		}
 
 		public static bool operator !=(ImmutableBinaryId id1, ImmutableBinaryId id2)

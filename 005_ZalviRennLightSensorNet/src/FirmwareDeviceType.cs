@@ -78,9 +78,8 @@ namespace ZalviRen.nLight.SensorNet
 
         public bool Equals(FirmwareDeviceType other)
         {
-            // Types are compared by the hash code of their text, so two different texts that
-            // produce the same hash are treated as equal.
-            return GetHashCode() == other.GetHashCode();
+            // Types are compared by their text.
+            return string.Equals(ToString(), other.ToString(), StringComparison.Ordinal);
         }
 
         public static bool operator ==(FirmwareDeviceType type1, FirmwareDeviceType type2)
@@ -95,7 +94,7 @@ namespace ZalviRen.nLight.SensorNet
                 return false;
             }
 
-            return type1.GetHashCode() == type2.GetHashCode();
+            return string.Equals(type1.ToString(), type2.ToString(), StringComparison.Ordinal);
         }
 
         public static bool operator !=(FirmwareDeviceType type1, FirmwareDeviceType type2)

@@ -268,7 +268,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
                                 Tests.Add(new TestData(
                                     (ClsTestType)data[testStartOffset],
                                     (ClsTestResult)data[testStartOffset + 1],
-                                    (int)BitHelper.BytesToUInt32(data.Skip(testStartOffset + 2).Take(4).Reverse().ToArray())
+                                    (int)Math.Min(BitHelper.BytesToUInt32(data.Skip(testStartOffset + 2).Take(4).Reverse().ToArray()), (uint)int.MaxValue)
                                 ));
                             }
 

@@ -120,10 +120,10 @@ namespace ZalviRen.BluetoothLE.Zone.Security
                 Log.Info("ECDH Exchange:");
                 Log.Info($@"  App DE-crypted Public Key: {BitHelper.BytesToHex(publicKey)}");
                 Log.Info($@"  App EN-crypted Public Key: {BitHelper.BytesToHex(encryptedPublicKey)}");
-                Log.Info($@"  hashed passcode: {BitHelper.BytesToHex(KEK)}");
+                Log.Info($@"  hashed passcode: {KEK.Length} bytes");
                 Log.Info($@"  device EN-crypted key: {BitHelper.BytesToHex(encryptedkeyData)}");
                 Log.Info($@"  device DE-crypted key: {BitHelper.BytesToHex(nonEncryptedKey)}");
-                Log.Info($@"  Shared Secret:  {BitHelper.BytesToHex(sharedSecret)}");
+                Log.Info($@"  Shared Secret:  {sharedSecret.Length} bytes");
             }
 
             Init(sharedSecret);
@@ -164,7 +164,7 @@ namespace ZalviRen.BluetoothLE.Zone.Security
                     Log.Info("ECDH Exchange:");
                     Log.Info($@"  App Public Key: {BitHelper.BytesToHex(publicKey)}");
                     Log.Info($@"  Dev Public Key: {BitHelper.BytesToHex(keyData)}");
-                    Log.Info($@"  Shared Secret:  {BitHelper.BytesToHex(sharedSecret)}");
+                    Log.Info($@"  Shared Secret:  {sharedSecret.Length} bytes");
                 }
 
                 // A field has been exposed to get the ECDH key on demand.
@@ -207,7 +207,7 @@ namespace ZalviRen.BluetoothLE.Zone.Security
             {
                 Log.Info($@"  decodeIv: {BitHelper.BytesToHex(decodeIv)}");
                 Log.Info($@"  encodeIv: {BitHelper.BytesToHex(encodeIv)}");
-                Log.Info($@"  secretKey:  {BitHelper.BytesToHex(secretKey)}");
+                Log.Info($@"  secretKey:  {secretKey.Length} bytes");
             }
 
             HandshakeMade = true;

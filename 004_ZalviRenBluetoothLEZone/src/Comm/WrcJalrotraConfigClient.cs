@@ -291,7 +291,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             {
                 // SecureConnected is raised before the handshake has run; Connected only follows
                 // in ConnectAsync once it succeeds.
-                ConnectionStateChanged(ConnectionState.SecureConnected);
+                ConnectionStateChanged?.Invoke(ConnectionState.SecureConnected);
 
                 bool success = await PostConnectAsync().ConfigureAwait(false);
 
@@ -305,7 +305,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
             else
             {
                 PostDisconnectAsync();
-                ConnectionStateChanged(ConnectionState.Disconnected);
+                ConnectionStateChanged?.Invoke(ConnectionState.Disconnected);
             }
         }
 
@@ -314,9 +314,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         /// </summary>
         public async Task ConnectAsync()
         {
-            // ConnectionStateChanged is invoked without a null check, so a handler must be
-            // attached before connecting or disconnecting.
-            ConnectionStateChanged(ConnectionState.Connecting);
+            ConnectionStateChanged?.Invoke(ConnectionState.Connecting);
             // The link is lazily created on first access, which also subscribes to its state
             // changes.
             BtLink.ResetDevice(_bleDevice);
@@ -333,7 +331,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
 
             if (success)
             {
-                ConnectionStateChanged(ConnectionState.Connected);
+                ConnectionStateChanged?.Invoke(ConnectionState.Connected);
                 Log.Info("Connected to WRC Jalrotra Config GATT");
 
                 // Asked only after the handshake succeeds; a result of 0 or less is just not
@@ -359,11 +357,11 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         /// <returns>The <see cref="T:System.Threading.Tasks.Task"/> object representing the asynchronous operation.</returns>
         public async Task DisconnectAsync()
         {
-            ConnectionStateChanged(ConnectionState.Disconnecting);
+            ConnectionStateChanged?.Invoke(ConnectionState.Disconnecting);
             await BtLink.Disconnect().ConfigureAwait(false);
             // A short pause after Disconnect before Disconnected is reported.
             await Task.Delay(100).ConfigureAwait(false);
-            ConnectionStateChanged(ConnectionState.Disconnected);
+            ConnectionStateChanged?.Invoke(ConnectionState.Disconnected);
         }
 
         private async Task<bool> PostConnectAsync()

@@ -103,20 +103,16 @@ namespace ZalviRen.BluetoothLE.Zone.Comm.ClientApis
             }
         }
 
-        /// <summary>
-        /// ConnectionStateChanged is raised without a null check, so a subscriber has to be
-        /// attached before the link reports a state change.
-        /// </summary>
         protected void OnCommunicationStateChanged(bool canCommunicate)
         {
             if (canCommunicate)
             {
-                ConnectionStateChanged(ConnectionState.Ready);
+                ConnectionStateChanged?.Invoke(ConnectionState.Ready);
 
             }
             else
             {
-                ConnectionStateChanged(ConnectionState.NotConnected);
+                ConnectionStateChanged?.Invoke(ConnectionState.NotConnected);
             }
         }
 
@@ -124,14 +120,14 @@ namespace ZalviRen.BluetoothLE.Zone.Comm.ClientApis
         {
             // Connecting is raised before the device is reset and the connection attempted, with
             // up to 3 as the connect argument.
-            ConnectionStateChanged(ConnectionState.Connecting);
+            ConnectionStateChanged?.Invoke(ConnectionState.Connecting);
             BtLink.ResetDevice(_bleDevice);
             await BtLink.Connect(3).ConfigureAwait(false);
 
             if (BtLink.IsCommunicating)
             {
                 Log.Info($"Connected to BLE Mesh device (PB-GATT)");
-                ConnectionStateChanged(ConnectionState.Connected);
+                ConnectionStateChanged?.Invoke(ConnectionState.Connected);
 
                 // The MTU is requested only after the link is communicating. A result of 0 or less
                 // is not logged.
@@ -149,9 +145,9 @@ namespace ZalviRen.BluetoothLE.Zone.Comm.ClientApis
 
         public async Task DisconnectAsync()
         {
-            ConnectionStateChanged(ConnectionState.Disconnecting);
+            ConnectionStateChanged?.Invoke(ConnectionState.Disconnecting);
             await BtLink.Disconnect().ConfigureAwait(false);
-            ConnectionStateChanged(ConnectionState.NotConnected);
+            ConnectionStateChanged?.Invoke(ConnectionState.NotConnected);
         }
     }
 }

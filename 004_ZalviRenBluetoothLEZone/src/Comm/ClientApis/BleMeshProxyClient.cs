@@ -521,19 +521,15 @@ namespace ZalviRen.BluetoothLE.Zone.Comm.ClientApis
                 Log.Info("Ble Mesh Proxy Client has an unexpected link");
             }
         }
-        /// <summary>
-        /// ConnectionStateChanged is invoked without a null check, so it throws if nothing has
-        /// subscribed.
-        /// </summary>
         protected virtual void OnCommunicationStateChanged(bool canCommunicate)
         {
             if (canCommunicate)
             {
-                ConnectionStateChanged.Invoke(ConnectionState.Communicating);
+                ConnectionStateChanged?.Invoke(ConnectionState.Communicating);
             }
             else
             {
-                ConnectionStateChanged.Invoke(ConnectionState.Disconnected);
+                ConnectionStateChanged?.Invoke(ConnectionState.Disconnected);
             }
         }
         protected BleDeviceBase BleDevice;
@@ -557,14 +553,14 @@ namespace ZalviRen.BluetoothLE.Zone.Comm.ClientApis
         /// </summary>
         public virtual async Task ConnectAsync()
         {
-            ConnectionStateChanged.Invoke(ConnectionState.Connecting);
+            ConnectionStateChanged?.Invoke(ConnectionState.Connecting);
 
             BtLink.ResetDevice(BleDevice);
             await BtLink.Connect(NumberOfRetries).ConfigureAwait(false);
             if (BtLink.IsCommunicating)
             {
                 Log.Info("Connected to BLE Mesh Proxy device");
-                ConnectionStateChanged.Invoke(ConnectionState.Connected);
+                ConnectionStateChanged?.Invoke(ConnectionState.Connected);
 
                 var mtu = await BleDevice.RequestMaxMtu().ConfigureAwait(false);
                 if (mtu > 0)
@@ -1054,9 +1050,9 @@ namespace ZalviRen.BluetoothLE.Zone.Comm.ClientApis
         #endregion
         public virtual async Task DisconnectAsync()
         {
-            ConnectionStateChanged.Invoke(ConnectionState.Disconnecting);
+            ConnectionStateChanged?.Invoke(ConnectionState.Disconnecting);
             await BtLink.Disconnect().ConfigureAwait(false);
-            ConnectionStateChanged.Invoke(ConnectionState.Disconnected);
+            ConnectionStateChanged?.Invoke(ConnectionState.Disconnected);
 
             // The wait signal is sent only after the Disconnected event, so a waiter resumes after
             // listeners have seen the new state.

@@ -57,8 +57,13 @@ namespace ZalviRen.Redbox.Application.Controllers
                                              .Cast<RedboxDevice>()
                                              .FirstOrDefault(sr => sr.Id == accessPointId);
 
-                    // Found in the scan responses without a null check, so the access point must
-                    // have been scanned.
+                    // An access point no longer in the scan responses cannot be updated.
+                    if (scanResponse == null)
+                    {
+                        RespondWithError(AppResources.CannotContinueFW);
+                        return;
+                    }
+
                     if (!scanResponse.IsLinePowered)
                     {
                         if (!await WaitForBatteryAccessPointWakeUp(scanResponse)

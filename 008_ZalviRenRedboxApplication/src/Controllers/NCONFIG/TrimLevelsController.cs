@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using ZalviRen.BluetoothLE.Zone;
@@ -107,8 +108,8 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                     // A "v1" device has its max and min values multiplied by 10 before they are
                     // written; "v2" and "v3" values are used as given. For example, a v1 maxValue
                     // of 9.5 becomes 95. The voltage type is compared without regard to case.
-                    decimal maxValue = (tDevice.voltageType.Equals("v1", StringComparison.OrdinalIgnoreCase) ? Convert.ToDecimal(tDevice.maxValue) * 10 : Convert.ToDecimal(tDevice.maxValue));
-                    decimal minValue = (tDevice.voltageType.Equals("v1", StringComparison.OrdinalIgnoreCase) ? Convert.ToDecimal(tDevice.minValue) * 10 : Convert.ToDecimal(tDevice.minValue));
+                    decimal maxValue = (tDevice.voltageType.Equals("v1", StringComparison.OrdinalIgnoreCase) ? Convert.ToDecimal(tDevice.maxValue, CultureInfo.InvariantCulture) * 10 : Convert.ToDecimal(tDevice.maxValue, CultureInfo.InvariantCulture));
+                    decimal minValue = (tDevice.voltageType.Equals("v1", StringComparison.OrdinalIgnoreCase) ? Convert.ToDecimal(tDevice.minValue, CultureInfo.InvariantCulture) * 10 : Convert.ToDecimal(tDevice.minValue, CultureInfo.InvariantCulture));
                     var phaseCut = tDevice.phaseCutValue;
                     {
                         if (!isMaster)

@@ -141,5 +141,23 @@ namespace ZalviRen.Tests.Redbox
             await _page.Send("NCONFIG.Controls", "TestScene", new { controlPoles = new { devices = new[] { new { deviceID = "00139999", poleNumber = 1 } } }, dimmingValue = 40, changeType = 1, accessPointId = AccessPoint.Id });
             Assert.Equal("Test failed for the device -00139999", (string)(await _page.WaitFor("alert", 40))["message"]);
         }
+
+        [Fact]
+        public async Task ControlsTestScene_StepsASecondLevelFromTheLevelSetByTheFirst()
+        {
+            await _page.App.ProcessAsync("hybrid:0");
+            await _page.Send("NCONFIG.Controls", "GetControls", new { accessPointId = AccessPoint.Id });
+            var channel = (await _page.WaitFor("controlsLoaded", 40))["control"]["devicePoles"].Single();
+
+            await _page.Send("NCONFIG.Controls", "TestScene", new { controlPoles = channel, dimmingValue = 40, changeType = 3, accessPointId = AccessPoint.Id });
+            await _page.Send("NCONFIG.Controls", "TestScene", new { controlPoles = channel, dimmingValue = 70, changeType = 3, accessPointId = AccessPoint.Id });
+            while (_page.Received.TryDequeue(out _))
+            {
+            }
+            await _page.Send("NCONFIG.Controls", "GetControls", new { accessPointId = AccessPoint.Id });
+
+            // The sensor's two relays do not dim and stay at 100, so the fixture at 70 gives (100 + 100 + 70) / 3.
+            Assert.Equal(90, (int)(await _page.WaitFor("controlsLoaded", 40))["control"]["devicePoles"].Single()["dimmingValue"]);
+        }
     }
 }

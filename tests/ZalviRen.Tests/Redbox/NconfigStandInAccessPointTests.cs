@@ -109,6 +109,17 @@ namespace ZalviRen.Tests.Redbox
         }
 
         [Fact]
+        public async Task DevicesUpdateLabelNames_RetriedWithEveryLabelSaved_CompletesAndSendsTheLabels()
+        {
+            await _page.App.ProcessAsync("hybrid:0");
+
+            await _page.Send("NCONFIG.Devices", "UpdateLabelNames", new { accessPointId = AccessPoint.Id, deviceLabelsList = new JObject { [Fixture] = "Hall" }, previouslySuccessfulDevices = new[] { Fixture } });
+
+            Assert.True((bool)(await _page.WaitFor("changeDeviceLabels:progressSaving", 40))["saveCompleted"]);
+            await _page.WaitFor("zone:updateDeviceLabelNames");
+        }
+
+        [Fact]
         public async Task PhotocellsAdjust_StepsTheSetPointOfThePhotocell()
         {
             await _page.App.ProcessAsync("hybrid:0");

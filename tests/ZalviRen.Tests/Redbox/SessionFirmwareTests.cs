@@ -55,6 +55,17 @@ namespace ZalviRen.Tests.Redbox
         }
 
         [Fact]
+        public async Task FirmwareCheckVersions_OfAnAccessPointNotScanned_ReportsTheFailure_AndFreesTheAccessPoints()
+        {
+            await _page.SignInAndStartCommissioning();
+
+            await _page.Send("Firmware", "CheckVersions", new { accessPointId = Guid.NewGuid() });
+
+            Assert.Equal(AppResources.FailedToReadDevice, (string)(await _page.WaitFor("alert", 10))["message"]);
+            await _page.WaitFor("accessPoints:free", 10);
+        }
+
+        [Fact]
         public async Task FirmwareRunSingleUpdate_TransfersBothImages_AndTheDeviceThenRunsTheServedVersions()
         {
             await _page.SignInAndStartCommissioning();

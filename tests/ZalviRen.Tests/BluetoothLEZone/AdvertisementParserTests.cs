@@ -232,5 +232,20 @@ namespace ZalviRen.Tests.BluetoothLEZone
             ClsDynamicData.TryParse(new List<BleAdvertisementValue> { Ad(AdvertisingDataType.ManufacturerSpecificData, bytes) }, out var corrupted);
             Assert.False(corrupted.TryDecryptData(staticData));
         }
+
+        [Fact]
+        public void Cls_dynamic_all_ones_hours_since_the_test_is_no_valid_test()
+        {
+            ClsStaticData.TryParse(new List<BleAdvertisementValue> { Ad(AdvertisingDataType.ManufacturerSpecificData, ClsStaticBytes()) }, out var staticData);
+
+            var plain = new byte[] { (byte)ClsTestType.Duration, (byte)ClsTestResult.Passed, 0x05, 0x00, 0xFF, 0xFF, 0xFF, 0xFF };
+            var air = ClsDynamicData.DecryptData(plain.Concat(Hex(ClsDynamicData.GetDataCRC(plain)).Reverse()).ToArray(), new byte[] { 0x88, 0x77, 0x66, 0x55, 0x44, 0x33, 0x22, 0x11 });
+            ClsDynamicData.TryParse(new List<BleAdvertisementValue> { Ad(AdvertisingDataType.ManufacturerSpecificData, new byte[] { 0xBE, 0xB1, (byte)ClsAdvertisementType.Dynamic }.Concat(air).ToArray()) }, out var data);
+
+            Assert.True(data.TryDecryptData(staticData));
+            var test = Assert.Single(data.Tests);
+            Assert.False(test.IsValid);
+            Assert.True(test.TestEpoch < DateTimeOffset.Now.ToUnixTimeSeconds());
+        }
     }
 }

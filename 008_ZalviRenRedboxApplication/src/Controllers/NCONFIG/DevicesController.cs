@@ -153,10 +153,9 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                         {
                             failedDevices.Add(device.Key);                            
                         }
-                        // Each pass advances progress until the total is reached, including passes
-                        // over previously successful devices, so progress can hit the total before
-                        // the loop finishes; later passes then send no report.
-                        if (currentProgress < totalProgress)
+                        // Only passes over devices still to be written advance progress, so the
+                        // total is reached with the last of them.
+                        if (!previouslySuccessfulDevices.Contains(device.Key) && currentProgress < totalProgress)
                             NotifyProgress(accessPointId, ++currentProgress, totalProgress, failedDevices, successfulDevices, discoveryFailed);
                     }
                     // Forces a final report at 100 percent even if some loop steps reported

@@ -196,6 +196,7 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
 
             for (var groupNumber = 0; groupNumber < behaviorGroups.Count; groupNumber++)
             {
+                totalCount = 0;
                 var channelInformation = new DevicePoles(groupNumber + 1);
 
                 // Find out if there is a preset for this group... if so make sure to select preset...
@@ -245,10 +246,8 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                                                     device.IsIdentitySupport = nLightDevice.HasOutput && (!nLightDevice.HasPhotocell || !nLightDevice.IsDimmable);
                                                 }
 
-                                                // totalCount is declared outside the group loop and
-                                                // is never reset. Each channel's PolesCount
-                                                // therefore includes the poles of all earlier groups
-                                                // too.
+                                                // totalCount is reset for each group, so each
+                                                // channel's PolesCount holds only its own poles.
                                                 totalCount += poleItem.Value.Count;
 
                                                 channelInformation.Devices.Add(device);

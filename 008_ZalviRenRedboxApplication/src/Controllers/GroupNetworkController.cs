@@ -1131,8 +1131,8 @@ namespace ZalviRen.Redbox.Application.Controllers
             }
             else
             {
-              // Only a false result from AddToNetwork counts as a failure. A missing response is
-              // logged and marks the device failed, but hasFailures is not set.
+              // A false result from AddToNetwork counts as a failure, and so does a missing
+              // response below.
               hasFailures = true;
             }
           }
@@ -1146,6 +1146,7 @@ namespace ZalviRen.Redbox.Application.Controllers
               }
             );
             Log.Error($"Failed to network: {na}");
+            hasFailures = true;
           }
 
           if (isDeviceNetworked)

@@ -326,12 +326,12 @@ namespace WrcStandIn
             }
             if (State.AdvertisesProvisioning)
             {
-                sets.Add(AdvertisingSet(new BleAdvertisementValue(AdvertisingDataType.IncompleteLocalService128BitIdList, ProvisioningServiceUuid),
+                sets.Add(AdvertisingSet(new BleAdvertisementValue(AdvertisingDataType.IncompleteLocalService16BitIdList, ProvisioningServiceUuid),
                     new BleAdvertisementValue(AdvertisingDataType.ServiceData, State.Uuid.Concat(new byte[2]).ToArray())));
             }
             if (State.AdvertisesProxy && !State.PbGattMode)
             {
-                sets.Add(AdvertisingSet(new BleAdvertisementValue(AdvertisingDataType.IncompleteLocalService128BitIdList, ProxyServiceUuid),
+                sets.Add(AdvertisingSet(new BleAdvertisementValue(AdvertisingDataType.IncompleteLocalService16BitIdList, ProxyServiceUuid),
                     new BleAdvertisementValue(AdvertisingDataType.ServiceData, new byte[1].Concat(SecurityProtocolHelper.Mesh_K3(State.NetworkKey)).ToArray())));
             }
 

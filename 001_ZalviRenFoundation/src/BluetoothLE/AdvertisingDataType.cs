@@ -10,7 +10,7 @@ namespace ZalviRen.Foundation.BluetoothLE
         /// Incomplete list of 16-bit service UUIDs (0x02); the mesh parsers compare it with
         /// their 2-byte service ids.
         /// </summary>
-        IncompleteLocalService128BitIdList = 0x02,
+        IncompleteLocalService16BitIdList = 0x02,
         CompleteLocalService16BitIdList = 0x03,
         PartialListOf128BitServiceClassUuids = 0x06,
         CompleteLocalName = 0x09,

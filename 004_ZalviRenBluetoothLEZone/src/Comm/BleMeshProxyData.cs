@@ -52,7 +52,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
         private static BleMeshProxyData ParseWrcProxy(List<BleAdvertisementValue> data)
         {
             // Identify either 16-bit or 128-bit service ID
-            var hasShortServiceId = data.Any(adv => adv != null && adv.Type == AdvertisingDataType.IncompleteLocalService128BitIdList &&
+            var hasShortServiceId = data.Any(adv => adv != null && adv.Type == AdvertisingDataType.IncompleteLocalService16BitIdList &&
                             adv.Data.SequenceEqual(ProxyServiceId));
 
             var hasCompleteServiceId = data.Any(adv => adv != null && adv.Type == AdvertisingDataType.CompleteLocalService16BitIdList &&

@@ -77,12 +77,12 @@ namespace ZalviRen.Redbox.Application.Controllers
             {
                 device.AirLocalSettings = new List<WideBitmaskChannelPayload>();
 
-                // Poles are numbered from 1 on the device, so aa + 1 is used. For example, a
+                // Poles are numbered from 1 on the device, so poleIndex + 1 is used. For example, a
                 // PoleCount of 2 reads channels 1 and 2.
-                for (int aa=0; aa < device.PoleCount; aa ++)
+                for (int poleIndex=0; poleIndex < device.PoleCount; poleIndex ++)
                 {
                     device.AirLocalSettings.Add(await client
-                                                    .ReadAirLocalSettingsAsync(deviceId, aa + 1)
+                                                    .ReadAirLocalSettingsAsync(deviceId, poleIndex + 1)
                                                     .ConfigureAwait(false));
                 }
             }

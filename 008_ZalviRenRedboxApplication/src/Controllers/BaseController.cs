@@ -366,8 +366,8 @@ namespace ZalviRen.Redbox.Application.Controllers
             // If we have line powered devices then discover them.
             var devicesInGroup = Models.Devices;
             var linePoweredDevices = devicesInGroup.Where(d => d.IsLinePowered).ToArray();
-            var switchesSelector = DeviceFilterFromType(BatteryDeviceType.Sensor);
-            var batteryPoweredSensors = devicesInGroup.Where(switchesSelector);
+            var sensorsSelector = DeviceFilterFromType(BatteryDeviceType.Sensor);
+            var batteryPoweredSensors = devicesInGroup.Where(sensorsSelector);
             var canceled = false;
             // set to 0 for default in case there is no RF channel defined
             int groupRfChannel = 0;

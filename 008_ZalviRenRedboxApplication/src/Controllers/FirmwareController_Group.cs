@@ -48,8 +48,8 @@ namespace ZalviRen.Redbox.Application.Controllers
                 Log.Info(@"RunUpdate: No GM found, assuming old group.");
                 // Without a group master, the first line-powered device decides the API version of
                 // the group.
-                var linemem = Models.Devices.FirstOrDefault(d => d.IsLinePowered);
-                if (linemem == null)
+                var linePoweredDevice = Models.Devices.FirstOrDefault(d => d.IsLinePowered);
+                if (linePoweredDevice == null)
                 {
                     Log.Error(@"RunUpdate: No GM and no Line device found");
                     SetUiCancellation();
@@ -58,7 +58,7 @@ namespace ZalviRen.Redbox.Application.Controllers
                 }
                 // Devices at or above the MVP API version take the 2.x path; older ones take the
                 // 1.x path.
-                gmIdKnown = linemem.nLaApiVersion >= ApiVersionType.LaApiMvpApiVersion;
+                gmIdKnown = linePoweredDevice.nLaApiVersion >= ApiVersionType.LaApiMvpApiVersion;
             }
             else
             {

@@ -93,11 +93,11 @@ namespace ZalviRen.Redbox.Application.Controllers
 								return;
 							}
 						}
-						Device[] lpDevices = this.Models.Devices.Where((Device d) => d.HasLiteralOutput).ToArray<Device>();
+						Device[] literalOutputDevices = this.Models.Devices.Where((Device d) => d.HasLiteralOutput).ToArray<Device>();
 						// A device without scene phase 2 support is checked only when every
 						// existing literal-output device supports it. It is refused only if the
 						// group already has a preset-scene behavior.
-						bool flag8 = lpDevices.Any<Device>() && lpDevices.All((Device d) => d.SupportsScenePhase2) && groupDevice.HasLiteralOutput && !groupDevice.SupportsScenePhase2;
+						bool flag8 = literalOutputDevices.Any<Device>() && literalOutputDevices.All((Device d) => d.SupportsScenePhase2) && groupDevice.HasLiteralOutput && !groupDevice.SupportsScenePhase2;
 						if (flag8)
 						{
 							List<Behavior> behaviors = new List<Behavior>();

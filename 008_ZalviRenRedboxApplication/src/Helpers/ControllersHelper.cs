@@ -231,14 +231,14 @@ namespace ZalviRen.Redbox.Application.Helpers
                         var successfulIds = new HashSet<string>();
                         // All remaining failed devices are retried, not only the current one,
                         // since one new repeater may reach several of them.
-                        foreach (var lkafd in failedDevices)
+                        foreach (var retriedDevice in failedDevices)
                         {
                             try
                             {
                                 // deviceTask is called again for devices it has already failed on,
                                 // which is why it is required to be reentrant.
-                                await deviceTask(client, lkafd, lkafd.NetworkAddress.ToDeviceId()).ConfigureAwait(false);
-                                successfulIds.Add(lkafd.CloudId);
+                                await deviceTask(client, retriedDevice, retriedDevice.NetworkAddress.ToDeviceId()).ConfigureAwait(false);
+                                successfulIds.Add(retriedDevice.CloudId);
                             }
                             catch (Exception)
                             {

@@ -634,7 +634,7 @@ namespace ZalviRen.Redbox.Application.Behaviors
         /// </summary>
         public static List<SimpleSettingValue> GetSettingValuesForOccupancyBroadcaster(this List<int> behaviorValues, int channelIndex)
         {
-            // LSIO-946 potential fix: added this check to prevent error "Index was outside the bounds of the array"
+            // This check prevents the error "Index was outside the bounds of the array"
             if (channelIndex >= 128)
             {
                 throw new IndexOutOfRangeException("Channel index exceeds channel pool size");
@@ -680,7 +680,7 @@ namespace ZalviRen.Redbox.Application.Behaviors
         /// </summary>
         public static List<SimpleSettingValue> GetSettingValuesForOccupancyTracker(this List<int> behaviorValues, int channelIndex)
         {
-            // LSIO-946 potential fix: added this check to prevent error "Index was outside the bounds of the array"
+            // This check prevents the error "Index was outside the bounds of the array"
             if (channelIndex >= 128)
             {
                 throw new IndexOutOfRangeException("Channel index exceeds channel pool size");
@@ -769,7 +769,7 @@ namespace ZalviRen.Redbox.Application.Behaviors
         /// </summary>
         public static List<SimpleSettingValue> GetSettingValuesForDaylightBroadcaster(this int channelIndex)
         {
-            // LSIO-946 potential fix: added this check to prevent error "Index was outside the bounds of the array"
+            // This check prevents the error "Index was outside the bounds of the array"
             if (channelIndex >= 128)
             {
                 throw new IndexOutOfRangeException("Channel index exceeds channel pool size");
@@ -798,7 +798,7 @@ namespace ZalviRen.Redbox.Application.Behaviors
         /// </summary>
         public static List<SimpleSettingValue> GetSettingValuesForDaylightTracker(this List<int> behaviorValues, int channelIndex)
         {
-            // LSIO-946 potential fix: added this check to prevent error "Index was outside the bounds of the array"
+            // This check prevents the error "Index was outside the bounds of the array"
             if (channelIndex >= 128)
             {
                 throw new IndexOutOfRangeException("Channel index exceeds channel pool size");

@@ -467,7 +467,7 @@ namespace ZalviRen.OnRamp.Application.Controllers
                         // on devices without a photocell; in every other case the mode is on/off.
                         if (newBehaviorValues[0] == 1 && device.HasPhotocell == false)
                         {
-                            //Fixture behavor will always be Standard when no Photocell is present (fix #9783)
+                            //Fixture behavor will always be Standard when no Photocell is present
                             behaviorSettingsPlan[SettingType.Mode] = 2; //2 = Standard (fixture determines on/off)
                         }
                         else

@@ -515,12 +515,12 @@ namespace ZalviRen.Redbox.Application.Controllers
 			List<SettingValue> defaultValues = defaultPayload.GetValues();
 			for (int i = 0; i < defaultValues.Count; i++)
 			{
-				bool flag = (int)defaultValues[i].Type == 151;
+				bool flag = defaultValues[i].Type == SettingType.Override;
 				if (flag)
 				{
 					defaultValues[i] = new SimpleSettingValue(defaultValues[i].Encoding, defaultValues[i].PoleNumber, 3);
 				}
-				bool flag2 = (int)defaultValues[i].Type == 145;
+				bool flag2 = defaultValues[i].Type == SettingType.OccupiedBrightLevel;
 				if (flag2)
 				{
 					defaultValues[i] = new SimpleSettingValue(defaultValues[i].Encoding, defaultValues[i].PoleNumber, 25);
@@ -531,12 +531,12 @@ namespace ZalviRen.Redbox.Application.Controllers
 			List<SettingValue> masterValues = masterPayload.GetValues();
 			for (int j = 0; j < masterValues.Count; j++)
 			{
-				bool flag3 = (int)masterValues[j].Type == 143;
+				bool flag3 = masterValues[j].Type == SettingType.OccupancyTracking;
 				if (flag3)
 				{
 					masterValues[j] = new SimpleSettingValue(masterValues[j].Encoding, masterValues[j].PoleNumber, 1);
 				}
-				bool flag4 = (int)masterValues[j].Type == 1004;
+				bool flag4 = masterValues[j].Type == SettingType.GlobalOccupancyTracking;
 				if (flag4)
 				{
 					masterValues[j] = new SimpleSettingValue(masterValues[j].Encoding, masterValues[j].PoleNumber, 0);

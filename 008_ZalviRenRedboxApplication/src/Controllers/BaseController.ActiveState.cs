@@ -443,7 +443,7 @@ namespace ZalviRen.Redbox.Application.Controllers
       {
          // 0xFF is returned when the results are empty, so callers must treat that value as "no
          // channel chosen" rather than as a real channel.
-         var rfChannel = (RfChannel)0xFF;
+         var rfChannel = RfChannel.Unknown;
          if (results.Count > 0)
          {
             var noises = results.Values.ToList();

@@ -66,7 +66,7 @@ namespace ZalviRen.Redbox.Application.Helpers
         {
             return new SettingsPlan()
             {
-                [(SettingType)145] = dimAdjustmentValue
+                [SettingType.DefaultDimmingLevel] = dimAdjustmentValue
             };
         }
 
@@ -74,7 +74,7 @@ namespace ZalviRen.Redbox.Application.Helpers
         {
             return new SettingsPlan()
             {
-                [(SettingType)49] = dimAdjustmentValue
+                [SettingType.DefaultInhibitDimLevel] = dimAdjustmentValue
             };
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in for the Android API (Android.Webkit.MimeTypeMap), not Android: the MIME types of the file extensions
-// that the programs share.
+// that the Redbox program shares (its reports are PDFs).
 using System.Collections.Generic;
 
 namespace Android.Webkit
@@ -10,8 +10,6 @@ namespace Android.Webkit
         {
             { "pdf", "application/pdf" },
             { "xlsx", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet" },
-            { "csv", "text/csv" },
-            { "txt", "text/plain" },
         };
 
         public static MimeTypeMap Singleton { get; } = new MimeTypeMap();

@@ -156,7 +156,7 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
                 do {
                     requestToken.ThrowIfCancellationRequested();
                     response = await this.AssembleResponsePacket().ConfigureAwait(false);
-                } while (response == null || (!response.IsResponseTo(request, options) && !_responseQueue.IsEmpty()));
+                } while (response == null || !response.IsResponseTo(request, options));
 
             }
             catch (OperationCanceledException)

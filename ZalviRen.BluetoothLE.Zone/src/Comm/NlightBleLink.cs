@@ -180,10 +180,9 @@ namespace ZalviRen.BluetoothLE.Zone.Comm
                 
                 // keep pulling responses until we find one that matches our request (timeouts will break out of the loop)
                 var cts = new CancellationTokenSource(timeout);
-                // Loop until a packet arrives, then keep reading only while the latest packet does
-                // not match and more queued data remains. A non-matching packet with an empty
-                // queue ends the loop and is judged below.
-                while(response == null || (!response.IsResponseTo(request, options) && !this._responseQueue.IsEmpty()))
+                // Keep reading until a packet is a final response (an accepted ACK or a matching
+                // reply); a packet for another request is skipped, and the timeout ends the wait.
+                while(response == null || !(((options & SensorNetRequestOptions.AcceptAckAsFinalResponse) > 0 && response.IsAck) || response.IsResponseTo(request, options)))
                 {
                     response = await this.AssembleResponsePacket(cts.Token)
                                          .ConfigureAwait(false);

@@ -645,67 +645,74 @@ namespace ZalviRen.Redbox.Application
             // Setup our disconnection future
             DisconnectionFuture = new AutoResettingFuture<bool>();
 
-            // Wait for all BLE clients to kill us
-            foreach (var bleClient in RedboxClients.Values)
+            try
             {
-                await bleClient.DisconnectAsync().ConfigureAwait(false);
-            }
-            lock (RedboxClients)
-            {
-                RedboxClients.Clear();
-            }
+                // Wait for all BLE clients to kill us
+                foreach (var bleClient in RedboxClients.Values)
+                {
+                    await bleClient.DisconnectAsync().ConfigureAwait(false);
+                }
+                lock (RedboxClients)
+                {
+                    RedboxClients.Clear();
+                }
 
-            foreach (var bleClient in WrcJalrotraConfigClients.Values)
-            {
-                await bleClient.DisconnectAsync().ConfigureAwait(false);
-            }
-            lock (WrcJalrotraConfigClients)
-            {
-                WrcJalrotraConfigClients.Clear();
-            }
+                foreach (var bleClient in WrcJalrotraConfigClients.Values)
+                {
+                    await bleClient.DisconnectAsync().ConfigureAwait(false);
+                }
+                lock (WrcJalrotraConfigClients)
+                {
+                    WrcJalrotraConfigClients.Clear();
+                }
 
-            foreach (var bleClient in NConfigClients.Values)
-            {
-                await bleClient.DisconnectAsync().ConfigureAwait(false);
-            }
-            lock (NConfigClients)
-            {
-                NConfigClients.Clear();
-            }
+                foreach (var bleClient in NConfigClients.Values)
+                {
+                    await bleClient.DisconnectAsync().ConfigureAwait(false);
+                }
+                lock (NConfigClients)
+                {
+                    NConfigClients.Clear();
+                }
 
 
-            foreach (var bleClient in WrcSmartphoneProvisioningClients.Values)
-            {
-                await bleClient.DisconnectAsync().ConfigureAwait(false);
-            }
-            lock (WrcSmartphoneProvisioningClients)
-            {
-                WrcSmartphoneProvisioningClients.Clear();
-            }
+                foreach (var bleClient in WrcSmartphoneProvisioningClients.Values)
+                {
+                    await bleClient.DisconnectAsync().ConfigureAwait(false);
+                }
+                lock (WrcSmartphoneProvisioningClients)
+                {
+                    WrcSmartphoneProvisioningClients.Clear();
+                }
 
-            foreach (var bleClient in BleMeshProvisioningClients.Values)
-            {
-                await bleClient.DisconnectAsync().ConfigureAwait(false);
-            }
-            lock (BleMeshProvisioningClients)
-            {
-                BleMeshProvisioningClients.Clear();
-            }
+                foreach (var bleClient in BleMeshProvisioningClients.Values)
+                {
+                    await bleClient.DisconnectAsync().ConfigureAwait(false);
+                }
+                lock (BleMeshProvisioningClients)
+                {
+                    BleMeshProvisioningClients.Clear();
+                }
 
-            foreach (var bleClient in BleMeshProxyClients.Values)
-            {
-                await bleClient.DisconnectAsync().ConfigureAwait(false);
+                foreach (var bleClient in BleMeshProxyClients.Values)
+                {
+                    await bleClient.DisconnectAsync().ConfigureAwait(false);
+                }
+                lock (BleMeshProxyClients)
+                {
+                    BleMeshProxyClients.Clear();
+                }
             }
-            lock (BleMeshProxyClients)
+            finally
             {
-                BleMeshProxyClients.Clear();
-            }
-            // The future is signalled before it is set to null, so waiters in
-            // WaitForAccessPointAvailability are released and then see no pending disconnect.
-            lock (DisconnectionFuture)
-            {
-                DisconnectionFuture.SignalEvent(true);
-                DisconnectionFuture = null;
+                // The future is signalled before it is set to null, even when a client's disconnect
+                // throws, so waiters in WaitForAccessPointAvailability are released and then see
+                // no pending disconnect.
+                lock (DisconnectionFuture)
+                {
+                    DisconnectionFuture.SignalEvent(true);
+                    DisconnectionFuture = null;
+                }
             }
         }
 

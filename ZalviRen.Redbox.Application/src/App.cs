@@ -400,11 +400,15 @@ namespace ZalviRen.Redbox.Application
 		
 		public async Task CancelTaskAndWait(Guid id)
 		{
-            // The indexer throws KeyNotFoundException for an unknown or already removed id.
+            // An id that is unknown, or whose task completed and was swept by an earlier cancel,
+            // has nothing left to cancel.
             Tuple<Task, CancellationTokenSource> taskAndCTSTuple;
             lock (_cancellableTasks)
             {
-                taskAndCTSTuple = _cancellableTasks[id];
+                if (!_cancellableTasks.TryGetValue(id, out taskAndCTSTuple))
+                {
+                    return;
+                }
             }
             var task = taskAndCTSTuple.Item1;
             var cts = taskAndCTSTuple.Item2;

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -44,6 +45,20 @@ namespace ZalviRen.Tests.Redbox
             var created = listed.FirstOrDefault(s => (string)s["name"] == "Created Site");
             Assert.NotNull(created);
             Assert.Equal("Town", (string)created["city"]);
+        }
+
+        [Fact]
+        public async Task AccessPointsCancelSearch_OfASearchThatEndedBeforeAnotherWasCancelled_IsReported()
+        {
+            var ended = _page.App.RegisterCancellableTask(Task.CompletedTask, new CancellationTokenSource());
+            var waitingSource = new CancellationTokenSource();
+            var waiting = _page.App.RegisterCancellableTask(Task.Delay(-1, waitingSource.Token), waitingSource);
+
+            await _page.Send("AccessPoints", "CancelSearch", new { cancellationId = waiting.ToString() });
+            await _page.Send("AccessPoints", "CancelSearch", new { cancellationId = ended.ToString() });
+
+            Assert.Equal(new[] { waiting.ToString(), ended.ToString() },
+                _page.ValuesOf("accessPoints:searchCanceledByUser").Select(v => (string)v["cancellationId"]));
         }
     }
 }

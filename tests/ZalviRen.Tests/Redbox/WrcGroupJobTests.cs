@@ -142,6 +142,27 @@ namespace ZalviRen.Tests.Redbox
         }
 
         [Fact]
+        public async Task BehaviorsSave_LeavesTheDevicesOfAnotherGroupAlone()
+        {
+            var groupId = await _page.CreateWrcGroup(_devices[0]);
+            await _page.Send("WRC.Groups", "Create", new { configurationPasscode = "123456", controlPasscode = "654321", name = "Hall", allowControlAccess = true, accessPointIds = new[] { _devices[1].State.Id } });
+            await RedboxPage.WaitUntil(() => _page.ValuesOf("wrc.group:added").Length == 2, 60);
+            await RedboxPage.WaitUntil(() => _page.App.Ble.ConnectedAccessPointId == Guid.Empty);
+            var poles = new System.Collections.Generic.Dictionary<string, int[]> { [RecordOf(_devices[0]).CloudId] = new[] { 0 } };
+
+            await _page.Send("WRC.Behaviors", "Save", new
+            {
+                groupId,
+                behaviors = new[] { new { channelIndex = 0, behaviorType = "switchControl", controllerZones = new[] { new { behaviorValues = new int[0], devicePoles = poles } }, outputZones = new object[0] } }
+            });
+
+            var result = _page.ValuesOf("wrc.saveBehaviors:progress").Last().Single();
+            Assert.Equal(WrcTaskStatus.Succeeded, result["status"].ToObject<WrcTaskStatus>());
+            Assert.Equal(1, (int)result["counts"]["deviceCount"]);
+            Assert.False(_devices[1].State.Publications.TryGetValue((_devices[1].State.UnicastAddress, ModelId.GenericOnOffClient), out var address) && address == 0xC000);
+        }
+
+        [Fact]
         public async Task SettingsSave_SetsTheDevicesTrims()
         {
             var groupId = await _page.CreateWrcGroup(_devices);

@@ -31,7 +31,7 @@ namespace ZalviRen.Redbox.Application.Controllers.WRC
             });
 
             var group = Models.WrcGroups.First(g => g.CloudId == groupId);
-            var groupDevices = Models.WrcDevices.ToList().ToDictionary(d => d.CloudId);
+            var groupDevices = Models.WrcDevices.Where(d => d.GroupCloudId == group.CloudId).ToList().ToDictionary(d => d.CloudId);
             if (!behaviors.Any())
             {
                 Log.Info("Received empty behavior list, writing default behaviors");

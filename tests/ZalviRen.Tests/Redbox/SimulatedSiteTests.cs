@@ -6,6 +6,8 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 using ZalviRen.nLight.SensorNet;
 using ZalviRen.nLight.SensorNet.Settings;
+using ZalviRen.nLight.SensorNet.TriggerEffect;
+using ZalviRen.Redbox.Application.Behaviors;
 using ZalviRen.Redbox.Application;
 using ZalviRen.Redbox.Application.Models.ApplicationTypes;
 using ZalviRen.Redbox.Application.Models.ViewModels;
@@ -250,6 +252,27 @@ namespace ZalviRen.Tests.Redbox
 
             var readBack = _page.ValuesOf("behaviors:updated")[1]["behaviors"];
             Assert.True(JToken.DeepEquals(behaviors, readBack), readBack.ToString());
+        }
+
+        [Fact]
+        public async Task BehaviorReconstruction_SkipsASceneLinkFromAButtonWithoutALevel_AndKeepsTheOthers()
+        {
+            await _page.SignInAndStartCommissioning();
+            var sceneSwitch = App.AppSimulatorManager.DeviceSimulators[new Guid(SimulatedDevice("Switch 1"))].ToDevice();
+            var fixture = App.AppSimulatorManager.DeviceSimulators[new Guid(SimulatedDevice("Fixture 1"))].ToDevice();
+            sceneSwitch.TriggerEffectAssociationCollection = new TriggerEffectCollection(sceneSwitch.MultipliedTriggerEffectCapacity);
+            var scene = EffectsPayload.FromValues(new[] { Effect.FromValues(EffectType.ScenePressed) });
+            fixture.TriggerEffectAssociationCollection = new TriggerEffectCollection(fixture.MultipliedTriggerEffectCapacity)
+            {
+                DeviceTriggerEffectAssociation.FromValues(sceneSwitch.NetworkAddress.ToDeviceId(), 4, 0, scene),
+                DeviceTriggerEffectAssociation.FromValues(sceneSwitch.NetworkAddress.ToDeviceId(), 1, 0, scene)
+            };
+
+            var behaviors = new System.Collections.Generic.List<Device> { sceneSwitch, fixture }.ReconstructBehaviors();
+
+            var preset = Assert.Single(behaviors.OfType<ControllerAndOutputBehavior>(), b => b.Type == BehaviorType.PresetScene);
+            Assert.Equal(new[] { 1 }, preset.ControllerZones.Single().DevicePoles[sceneSwitch.CloudId]);
+            Assert.Equal(new[] { 66, 0 }, preset.OutputZones.Single().BehaviorValues);
         }
 
         [Fact]

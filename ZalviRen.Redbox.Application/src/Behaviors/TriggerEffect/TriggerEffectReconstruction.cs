@@ -183,7 +183,8 @@ namespace ZalviRen.Redbox.Application.Behaviors.TriggerEffect
 		private static void ReconstructScenePressedEffect(this List<ControllerAndOutputBehavior> behaviors, string controlId, string outputDeviceId, int controlIndex, int outputIndex)
 		{
 			// Fixed levels by control index: 0 gives 100, 1 gives 66, 2 gives 33, 3 gives 0. The
-			// second value is always 0. Any other index has no entry in this map.
+			// second value is always 0. A link from any other index has no level and gives no
+			// behaviour, so the other links are still reconstructed.
 			Dictionary<int, List<int>> behaviorValues = new Dictionary<int, List<int>>
 			{
 				[0] = new List<int>{100, 0},
@@ -191,6 +192,10 @@ namespace ZalviRen.Redbox.Application.Behaviors.TriggerEffect
 				[2] = new List<int>{33, 0},
 				[3] = new List<int>{0, 0}
 			};
+			if(!behaviorValues.ContainsKey(controlIndex))
+			{
+				return;
+			}
 
 			// Matches any existing preset scene using the same control index on any controller.
 			// The match then gains this controller pole and this output pole.

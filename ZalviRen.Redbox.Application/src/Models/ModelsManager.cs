@@ -136,9 +136,8 @@ namespace ZalviRen.Redbox.Application.Models
             }
 
             FirmwareRepository = new FirmwareRepository();
-            // A null app is passed by the parameterless constructor, and reading app.Version would
-            // throw here.
-            FirmwareCache = new FirmwareCache(app.Version);
+            // A null app is passed by the parameterless constructor, which then has no app version.
+            FirmwareCache = new FirmwareCache(app?.Version);
         }
 
         public async Task PushAllAsync()

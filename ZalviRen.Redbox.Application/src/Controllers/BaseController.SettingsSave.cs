@@ -33,9 +33,7 @@ namespace ZalviRen.Redbox.Application.Controllers {
             } catch( ObjectDisposedException ) {
             }
 
-            // force cancel client connection attempt
-            await Ble.WaitForConnection().ConfigureAwait(false);
-            // Waits first so the cancel acts on a connection attempt that is actually in progress.
+            // force cancel client connection attempt, while it is still in progress
             await Ble.CancelCurrentConnectionAttempt().ConfigureAwait(false);
 
             if( IsClientInActiveState ) {

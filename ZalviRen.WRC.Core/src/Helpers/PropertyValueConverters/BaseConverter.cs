@@ -14,7 +14,7 @@ namespace ZalviRen.WRC.Core.Helpers.PropertyValueConverters
         public Characteristic Characteristic { get; private set; }
         public int BitSize { get; private set; }
 
-        private const double fcToLux = 1.0764;
+        private const double fcToLux = 10.764;
 
         public BaseConverter(Characteristic characteristic, int bitSize)
         {
@@ -99,7 +99,8 @@ namespace ZalviRen.WRC.Core.Helpers.PropertyValueConverters
         protected byte[] FootCandleToBytes(int value)
         {
             var handledValue = EnforceIntegerRange(value, 0, 2000);
-            // Clamped to 0 to 2000, then multiplied by 1.0764 and rounded; 100 gives 108.
+            // Clamped to 0 to 2000, then multiplied by 10.764 (lux per foot-candle) and rounded;
+            // 100 gives 1076.
             return BitHelper.UInt16ToBytes((UInt16)Math.Round((handledValue * fcToLux)));
         }
 

@@ -64,5 +64,21 @@ namespace ZalviRen.Tests.SensorNet
             var done = client.Sent.Single(p => p.Subject == SensorNetSubject.DownloadComplete).Payload.ToArray();
             Assert.Equal(BitHelper.BigEndian.GetBytes(crc).Concat(new byte[] { 0x00, 0x10 }), done);
         }
+
+        [Fact]
+        public async Task ImageChunks_FillTheGapBeforeASecondBlockWith0xFF_SoTheirAddressesStayTrue()
+        {
+            var text = "@FFE8\n01 02\n@FFF8\n03 04 05 06 07 08 09 0A\nq\n";
+            var client = new RecordingClient();
+
+            await client.SendFirmwareFile(new DeviceId("00A1B2C3"), new MemoryStream(Encoding.ASCII.GetBytes(text)),
+                AccessPointClientBase.FirmwareState.Application,
+                new FirmwareUpdateOptions { MaxPayloadSize = 10, EnterBootloaderWaitTime = 0, EraseFlashWaitTime = 0, RebootWaitTime = 0 });
+
+            var chunks = client.Sent.Where(p => p.Subject == SensorNetSubject.FastSendAppData).Select(p => p.Payload.ToArray()).ToList();
+            Assert.Equal(new[] { 0xFFE8, 0xFFF0, 0xFFF8 }, chunks.Select(c => (c[0] << 8) | c[1]));
+            Assert.Equal(new byte[] { 1, 2 }.Concat(Enumerable.Repeat((byte)0xFF, 14)).Concat(Enumerable.Range(3, 8).Select(i => (byte)i)),
+                chunks.SelectMany(c => c.Skip(2)));
+        }
     }
 }

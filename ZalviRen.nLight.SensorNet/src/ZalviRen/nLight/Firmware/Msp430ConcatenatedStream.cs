@@ -118,9 +118,10 @@ namespace ZalviRen.nLight.Firmware
                 if (_reader.Peek() == '@')
                 {
                     var nextAddress = ReadAddress();
-                    // The first '@' seen after construction jumps straight to that block; later
-                    // ones only set the padding target, so the gap is filled with 0xFF.
-                    if (_nextAddress == 0)
+                    // The constructor has read the first block's address, so a block that starts
+                    // before any byte is read is jumped to; every later one only sets the padding
+                    // target, so the gap before it is filled with 0xFF.
+                    if (_position == 0)
                     {
                         CurrentAddress = nextAddress;
                         _nextAddress = nextAddress;

@@ -18,12 +18,12 @@ namespace ZalviRen.Utils.Collections
         }
 
         /// <summary>
-        /// Throws NullReferenceException for a null key, although Equals treats two null keys as
-        /// equal.
+        /// A null key hashes to 0, as Equals treats two null keys as equal.
         /// </summary>
         public int GetHashCode(T obj)
         {
-            return _converter(obj).GetHashCode();
+            var key = _converter(obj);
+            return key == null ? 0 : key.GetHashCode();
         }
     }
 }

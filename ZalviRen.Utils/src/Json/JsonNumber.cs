@@ -102,31 +102,28 @@ namespace ZalviRen.Utils.Json
 
         public int CompareTo(JsonNumber other)
         {
-            // Comparison is on text, not numeric value: "10" sorts before "9", and "-1" compares
-            // by character.
-            return ToString().CompareTo(other.ToString());
+            // Comparison is on numeric value, so 9 sorts before 10 and -2 before -1.
+            return ((double)this).CompareTo((double)other);
         }
         public int CompareTo(short other)
         {
-            return ToString().CompareTo(other.ToString());
+            return ((double)this).CompareTo(other);
         }
         public int CompareTo(int other)
         {
-            return ToString().CompareTo(other.ToString());
+            return ((double)this).CompareTo(other);
         }
         public int CompareTo(long other)
         {
-            return ToString().CompareTo(other.ToString());
+            return ((double)this).CompareTo(other);
         }
         public int CompareTo(double other)
         {
-            // other is formatted with the invariant culture so it matches the stored text in
-            // every locale.
-            return ToString().CompareTo(other.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            return ((double)this).CompareTo(other);
         }
         public int CompareTo(float other)
         {
-            return ToString().CompareTo(other.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            return ((double)this).CompareTo(other);
         }
     }
 }

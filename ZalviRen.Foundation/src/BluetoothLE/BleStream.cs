@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using ZalviRen.Utils.Threading;
 
 namespace ZalviRen.Foundation.BluetoothLE
 {
@@ -83,10 +84,36 @@ namespace ZalviRen.Foundation.BluetoothLE
 			}
 
 			// The reset characteristic is written after each non-empty notification, before
-			// waiting readers are woken.
-			await _reset.WriteAsync(new byte[] { 1 }).ConfigureAwait(false);
+			// waiting readers are woken. A failed write (a device that is disconnecting, or no
+			// reset characteristic) must not escape this handler; the bytes are buffered, so
+			// the readers are woken all the same.
+			try
+			{
+				await _reset.WriteAsync(new byte[] { 1 }).ConfigureAwait(false);
+			}
+			catch (Exception)
+			{
+			}
 
 			dataReceived.Set();
+		}
+
+		/// <summary>
+		/// Detaches from the receive characteristic and stops its notifications, so a disposed
+		/// stream neither buffers data nor writes resets, and frees the wait event.
+		/// </summary>
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				if (_receive != null)
+				{
+					_receive.ValueReceived -= ValueReceivedHandler;
+					TaskTools.DontBlock(_receive.StopNotificationsAsync());
+				}
+				dataReceived.Dispose();
+			}
+			base.Dispose(disposing);
 		}
 
 		public override int Read(byte[] buffer, int offset, int count)

@@ -248,14 +248,17 @@ namespace ZalviRen.BluetoothLE.Zone
                 var service = result.FirstOrDefault();
 
                 // I hear iOS implementation will say nuhuh when you try to discover a brand new service that hasn't been present up to this point :( why.
+                // A missing service or characteristic is reported as such, which the clients
+                // handle, rather than as a null that fails the read or write.
                 if (service != null)
                 {
                     await service.DiscoverCharacteristicsAsync(ct).ConfigureAwait(false);
 
-                    return service.Characteristics.FirstOrDefault(c => c.Id == characteristicId);
+                    return service.Characteristics.FirstOrDefault(c => c.Id == characteristicId)
+                        ?? throw new BleCharacteristicNotFoundException("Characteristic " + characteristicId + " was not found in service " + serviceId);
                 }
 
-                return null;
+                throw new BleCharacteristicNotFoundException("Service " + serviceId + " was not found");
             }
             catch (TaskCanceledException)
             {

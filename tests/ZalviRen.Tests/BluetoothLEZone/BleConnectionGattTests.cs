@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
+using ZalviRen.BluetoothLE.Zone;
 using ZalviRen.BluetoothLE.Zone.Comm;
 using ZalviRen.Foundation.BluetoothLE;
 
@@ -20,6 +21,21 @@ namespace ZalviRen.Tests.BluetoothLEZone
             var service = NlightBleLink.Services.Single();
             var characteristics = service.Characteristics.Where(c => c.Id != characteristicId).ToList();
             return new MockBleDevice(new List<BleServiceDefinition> { new BleServiceDefinition(service.Id, characteristics) });
+        }
+
+        /// <summary>
+        /// A link over the connection manager that writes the keep-alive characteristic.
+        /// </summary>
+        private class KeepAliveWriter : BleConnectionManagerBase
+        {
+            public KeepAliveWriter(BleDeviceBase device) : base(device)
+            {
+            }
+
+            public Task WriteKeepAlive()
+            {
+                return WriteAsync(NlightBleLink.ServiceId, NlightBleLink.KeepAliveCharacteristicId, new byte[1]);
+            }
         }
 
         [Fact]
@@ -52,6 +68,15 @@ namespace ZalviRen.Tests.BluetoothLEZone
             await connection.Connect();
 
             Assert.Equal(ConnectionState.Connected, connection.State);
+        }
+
+        [Fact]
+        public async Task A_write_to_an_optional_characteristic_the_device_lacks_reports_it_not_found()
+        {
+            var writer = new KeepAliveWriter(DeviceWithout(NlightBleLink.KeepAliveCharacteristicId));
+            await writer.Connect(NlightBleLink.Services);
+
+            await Assert.ThrowsAsync<BleCharacteristicNotFoundException>(() => writer.WriteKeepAlive());
         }
     }
 }

@@ -270,7 +270,8 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
 
         private void ScanContinuously(Guid[] serviceUuids, CancellationToken cancellationToken)
         {
-            // Read once: BluetoothLeScanner is null while Bluetooth is off.
+            // Read once: BluetoothLeScanner is null while Bluetooth is off, and no scan is then
+            // started; the scan task ends, as canceled, when the scan is stopped.
             var scanner = Adapter.BluetoothLeScanner;
 
             //if cancelToken canceled while continuous scan, tell Android to stop
@@ -291,7 +292,7 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
             {
                 // The keep-alive timer is started only for unfiltered scans.
                 _continuousScanKeepAliveTimer.Start();
-                scanner.StartScan(null, BuildScanSettings(), _scanCallback);
+                scanner?.StartScan(null, BuildScanSettings(), _scanCallback);
                 return;
             }
 
@@ -308,7 +309,7 @@ namespace ZalviRen.Foundation.Android.BluetoothLE
                 }
             }
 
-            scanner.StartScan(filters, BuildScanSettings(), _scanCallback);
+            scanner?.StartScan(filters, BuildScanSettings(), _scanCallback);
         }
 
         /// <summary>

@@ -128,11 +128,12 @@ namespace ZalviRen.Tests.RedboxAndroid
                 System.Environment.SetEnvironmentVariable("HOME", Path.Combine(global::Android.App.Application.Context.DataDir.AbsolutePath, "home"));
                 var personal = Directory.CreateDirectory(Path.Combine(System.Environment.GetEnvironmentVariable("HOME"), "Documents")).FullName;
                 File.WriteAllText(Path.Combine(personal, "ApplicationEventLog" + marker + ".txt"), "event");
-                // The stand-in writes each activity it is asked to start on the error stream.
+                // The stand-in writes each activity it is asked to start on the error stream; the log
+                // goes as a content uri, which Android 7 and later let an app share.
                 Console.SetError(TextWriter.Synchronized(started));
                 requests.Enqueue("[[\"NCONFIG.Devices\",\"SendLog\",{}]]");
                 Assert.True(webView.Navigate("hybrid:3"));
-                while (!started.ToString().Split('\n').Any(line => line.Contains("StartActivityForResult 22") && line.Contains("ApplicationEventLog" + marker + ".txt")))
+                while (!started.ToString().Split('\n').Any(line => line.Contains("StartActivityForResult 22") && line.Contains("content://") && line.Contains("ApplicationEventLog" + marker + ".txt")))
                 {
                     Assert.True(clock.Elapsed < TimeSpan.FromSeconds(60), "the log was not mailed");
                     System.Threading.Thread.Sleep(100);

@@ -5,6 +5,7 @@ using System.Linq;
 using Android.App;
 using Android.Content;
 using Android.OS;
+using Android.Support.V4.Content;
 using Java.IO;
 
 namespace ZalviRen.Redbox.Application.Android.Helper
@@ -53,7 +54,8 @@ namespace ZalviRen.Redbox.Application.Android.Helper
             emailIntent.PutExtra(Intent.ExtraEmail, new string[] { emailToAddress });
 
             emailIntent.PutExtra(Intent.ExtraSubject, "Redbox Activity Log");
-            emailIntent.SetFlags(ActivityFlags.NewTask);
+            // The mail app is let read the attachments' content uris.
+            emailIntent.SetFlags(ActivityFlags.NewTask | ActivityFlags.GrantReadUriPermission);
 
             // The request code 22 lets the result be matched when the chooser returns.
             activity.StartActivityForResult(Intent.CreateChooser(emailIntent, "Send Logs As Attachments"), 22);
@@ -89,8 +91,10 @@ namespace ZalviRen.Redbox.Application.Android.Helper
             Java.IO.File file = new Java.IO.File(attachmentFileFullPath);
             file.SetReadable(true, false);
 
-            // Create a uri for the file to share.
-            return global::Android.Net.Uri.FromFile(file);
+            // Create a content uri for the file to share, through the app's FileProvider authority
+            // as MainActivity shares its files; a plain file uri is refused from Android 7 on.
+            var context = global::Android.App.Application.Context;
+            return FileProvider.GetUriForFile(context, context.PackageName + ".fileprovider", file);
         }
 
         /// <summary>

@@ -1982,6 +1982,7 @@ namespace ZalviRen.Redbox.Application
                 catch (TaskCanceledException)
                 {
                     ConnectionStateChange(ConnectionState.Disconnected);
+                    ConnectionFuture?.SignalEvent(false);
                     ConnectionFuture = null;
                     return null;
                 }
@@ -1995,6 +1996,7 @@ namespace ZalviRen.Redbox.Application
             // Return a connected client if we have it.
             if (client != null && client.BtLink.IsCommunicating)
             {
+                ConnectionFuture?.SignalEvent(true);
                 ConnectionFuture = null;
                 return client;
             }
@@ -2246,6 +2248,7 @@ namespace ZalviRen.Redbox.Application
                 catch (TaskCanceledException)
                 {
                     ConnectionStateChange(ConnectionState.Disconnected);
+                    ConnectionFuture?.SignalEvent(false);
                     ConnectionFuture = null;
                     return null;
                 }
@@ -2259,6 +2262,7 @@ namespace ZalviRen.Redbox.Application
             // Return a connected client if we have it.
             if (client != null && client.BtLink.IsCommunicating)
             {
+                ConnectionFuture?.SignalEvent(true);
                 ConnectionFuture = null;
                 return client;
             }
@@ -2643,6 +2647,7 @@ namespace ZalviRen.Redbox.Application
                 catch (TaskCanceledException)
                 {
                     ConnectionStateChange(ConnectionState.Disconnected);
+                    ConnectionFuture?.SignalEvent(false);
                     ConnectionFuture = null;
                     return null;
                 }
@@ -2656,6 +2661,7 @@ namespace ZalviRen.Redbox.Application
             // Return a connected client if we have it.
             if (client != null && client.BtLink.IsCommunicating)
             {
+                ConnectionFuture?.SignalEvent(true);
                 ConnectionFuture = null;
                 return client;
             }
@@ -2881,6 +2887,7 @@ namespace ZalviRen.Redbox.Application
                 catch (TaskCanceledException)
                 {
                     ConnectionStateChange(ConnectionState.Disconnected);
+                    ConnectionFuture?.SignalEvent(false);
                     ConnectionFuture = null;
                     return null;
                 }
@@ -2894,6 +2901,7 @@ namespace ZalviRen.Redbox.Application
             // Return a connected client if we have it.
             if (client != null && client.SmartphoneBtLink.IsCommunicating)
             {
+                ConnectionFuture?.SignalEvent(true);
                 ConnectionFuture = null;
                 return client;
             }

@@ -1648,7 +1648,7 @@ namespace ZalviRen.Redbox.Application
         {
             try
             {
-                await WaitForAccessPointAvailability(id).ConfigureAwait(false);
+                await WaitForAccessPointAvailability(id, new CancellationTokenSource(AllowedConnectionAttemptTimeout).Token).ConfigureAwait(false);
             }
             catch (TimeoutException ex)
             {
@@ -2037,7 +2037,7 @@ namespace ZalviRen.Redbox.Application
         {
             try
             {
-                await WaitForAccessPointAvailability(id).ConfigureAwait(false);
+                await WaitForAccessPointAvailability(id, new CancellationTokenSource(AllowedConnectionAttemptTimeout).Token).ConfigureAwait(false);
             }
             catch (TimeoutException ex)
             {
@@ -2306,7 +2306,7 @@ namespace ZalviRen.Redbox.Application
         {
             try
             {
-                await WaitForAccessPointAvailability(id).ConfigureAwait(false);
+                await WaitForAccessPointAvailability(id, new CancellationTokenSource(AllowedConnectionAttemptTimeout).Token).ConfigureAwait(false);
             }
             catch (TimeoutException ex)
             {
@@ -2699,7 +2699,7 @@ namespace ZalviRen.Redbox.Application
         {
             try
             {
-                await WaitForAccessPointAvailability(id).ConfigureAwait(false);
+                await WaitForAccessPointAvailability(id, new CancellationTokenSource(AllowedConnectionAttemptTimeout).Token).ConfigureAwait(false);
             }
             catch (TimeoutException ex)
             {
@@ -2939,7 +2939,7 @@ namespace ZalviRen.Redbox.Application
         {
             try
             {
-                await WaitForAccessPointAvailability(id).ConfigureAwait(false);
+                await WaitForAccessPointAvailability(id, new CancellationTokenSource(AllowedConnectionAttemptTimeout).Token).ConfigureAwait(false);
             }
             catch (TimeoutException ex)
             {

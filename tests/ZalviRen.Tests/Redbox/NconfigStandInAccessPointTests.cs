@@ -90,6 +90,24 @@ namespace ZalviRen.Tests.Redbox
         }
 
         [Fact]
+        public async Task PresetsGetPresets_AfterBehaviorsSaveMovedTheFixture_ShowsItOnItsNewChannel()
+        {
+            await _page.App.ProcessAsync("hybrid:0");
+            await _page.Send("NCONFIG.Presets", "GetPresets", new { accessPointId = AccessPoint.Id });
+            var behaviors = JArray.Parse(@"[{'channelIndex':2,'behaviorType':'switchControl','controllerZones':[{'behaviorValues':[],'devicePoles':{'00130013':[0]}}],'outputZones':[{'behaviorValues':[],'devicePoles':{'00130011':[0]}}]}]");
+            await _page.Send("NCONFIG.Behaviors", "Save", new { accessPointId = AccessPoint.Id, behaviors, previouslySuccessfulDevices = new string[0] });
+            await _page.WaitFor("nconfig.behaviors:updated", 60);
+            while (_page.Received.TryDequeue(out _))
+            {
+            }
+
+            await _page.Send("NCONFIG.Presets", "GetPresets", new { accessPointId = AccessPoint.Id });
+
+            var scene = (await _page.WaitFor("sceneControlsLoaded", 40))["sceneDeviceList"].First()["scenes"].First();
+            Assert.Equal(3, (int)scene["devicePoles"].Single()["channelNumber"]);
+        }
+
+        [Fact]
         public async Task TrimLevelsSaveTrim_WritesTheTrimsThatGetCurrentTrimDevicesReadsBack()
         {
             await _page.App.ProcessAsync("hybrid:0");

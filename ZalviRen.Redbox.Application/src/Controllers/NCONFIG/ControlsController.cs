@@ -96,10 +96,8 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
             // error and hidden the spinner.
             if ( devicesInZone == null )
                 return;
-            // Behaviors are built only once, from the first device read, and are reused by later
-            // calls.
-            if ( NConfigBehaviors.Behaviours == null )
-                NConfigBehaviors.GetBehaviors( devicesInZone );
+            // Behaviors are rebuilt from the devices just read, so each access point shows its own.
+            NConfigBehaviors.GetBehaviors( devicesInZone );
             var DeviceBehaviours = NConfigBehaviors.Behaviours;
             for ( int groupNumber = 0; groupNumber < DeviceBehaviours.Count; groupNumber++ )
             {

@@ -36,9 +36,8 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
                     var devicesList = await client.GetZoneDevicesAsync(true, false).ConfigureAwait(false);
                     List<PhotosensorOffset> dualZoneDevices = new List<PhotosensorOffset>();
 
-                    // The behavior cache is filled once and reused on later calls. Behaviors are
-                    // not rebuilt from this device list if they were already loaded.
-                    if (NConfigBehaviors.Behaviours == null) NConfigBehaviors.GetBehaviors(devicesList);
+                    // Behaviors are rebuilt from this device list, so each access point shows its own.
+                    NConfigBehaviors.GetBehaviors(devicesList);
 
                     // Find behaviors related to device selected
                     List<BehaviorGroup> photocellBehaviors = NConfigBehaviors.Behaviours.FindAll(p => p.Poles.ContainsKey(photocellId));

@@ -93,12 +93,8 @@ namespace ZalviRen.Redbox.Application.Controllers.NCONFIG
 
                 var zoneArray = await client.GetZoneDevicesAsync(alwaysFetchFromDevice: true)
                     .ConfigureAwait(false);
-                // Behaviours is built once, from the first zone read, and reused on later calls
-                // even when a different access point is selected.
-                if (NConfigBehaviors.Behaviours == null)
-                {
-                    NConfigBehaviors.GetBehaviors(zoneArray);
-                }
+                // Behaviours is rebuilt from this zone's read, so each access point shows its own.
+                NConfigBehaviors.GetBehaviors(zoneArray);
                 var behaviorGroups = NConfigBehaviors.Behaviours;
                 var sceneDeviceList = new List<SceneDevice>();
                 var presetDevices = client.ZoneDevices.Where(device => device.IsSupported && device.IsOnline && (device.IsSceneSelector || device.IsGraphicWallpod));

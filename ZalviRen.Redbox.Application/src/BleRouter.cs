@@ -1085,7 +1085,7 @@ namespace ZalviRen.Redbox.Application
                 connectionCancellationTokenSource = new CancellationTokenSource(NConfigScanDelayTimeout);
             }
 
-            if (CurrentConnectionState != ConnectionState.Connected)
+            if (CurrentConnectionState != ConnectionState.Connected || _currenDevice?.Id != accessPointId)
             {
                 try
                 {
@@ -1152,7 +1152,7 @@ namespace ZalviRen.Redbox.Application
                 connectionCancellationTokenSource = new CancellationTokenSource(NConfigScanDelayTimeout);
             }
 
-            if (requireUpdate || CurrentConnectionState != ConnectionState.Connected)
+            if (requireUpdate || CurrentConnectionState != ConnectionState.Connected || _currenDevice?.Id != accessPointId)
             {
                 try
                 {

@@ -1,6 +1,7 @@
 // Stand-in host: puts the stand-in access point in range of the project's simulated adapter (001's MockBleAdapter),
 // which advertises its manufacturer data and complete local name while a scan runs. The device a scan finds takes
 // the writes to its characteristics to the access point and notifies what the access point answers.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -14,8 +15,8 @@ namespace NConfigAccessPoint
         private readonly AccessPoint _accessPoint;
         private MockBleDevice _device;
 
-        private SimulatedPeripheral(AccessPoint accessPoint)
-            : base(NlightBleLink.Services, AccessPoint.Id)
+        private SimulatedPeripheral(AccessPoint accessPoint, Guid id)
+            : base(NlightBleLink.Services, id)
         {
             _accessPoint = accessPoint;
             ScanResponse = accessPoint.ManufacturerData;
@@ -26,11 +27,12 @@ namespace NConfigAccessPoint
         }
 
         /// <summary>
-        /// Puts the access point in range of <paramref name="adapter"/>.
+        /// Puts the access point in range of <paramref name="adapter"/>, under AccessPoint.Id unless another id
+        /// is given (for a second access point).
         /// </summary>
-        public static SimulatedPeripheral PutInRange(MockBleAdapter adapter, AccessPoint accessPoint)
+        public static SimulatedPeripheral PutInRange(MockBleAdapter adapter, AccessPoint accessPoint, Guid? id = null)
         {
-            var peripheral = new SimulatedPeripheral(accessPoint);
+            var peripheral = new SimulatedPeripheral(accessPoint, id ?? AccessPoint.Id);
             adapter.AddScanningDevice(peripheral);
             return peripheral;
         }

@@ -108,6 +108,25 @@ namespace ZalviRen.Tests.Redbox
         }
 
         [Fact]
+        public async Task ZonesGet_OfASecondAccessPoint_CountsItsOwnDevices()
+        {
+            var second = new Guid("00000000-0000-0000-0000-000000130002");
+            SimulatedPeripheral.PutInRange((MockBleAdapter)_page.App.GetAdapter(), new AccessPoint("00130002", "Second zone", _accessPoint.Devices.Take(2).ToArray()), second);
+            await _page.App.ProcessAsync("hybrid:0");
+            await _page.Send("NCONFIG.Zones", "Get", new { accessPointId = AccessPoint.Id });
+            await _page.WaitFor("nconfig.zone:discoveryComplete", 40);
+            while (_page.Received.TryDequeue(out _))
+            {
+            }
+
+            await _page.Send("NCONFIG.Zones", "Get", new { accessPointId = second });
+
+            await _page.WaitFor("nconfig.zone:discoveryComplete", 40);
+            var steps = _page.ValuesOf("nconfig.progress").Select(p => p["reports"]["readDeviceSettings"]).Where(r => (int)r["state"] == 1).Select(r => (int)r["progress"]);
+            Assert.Equal(new[] { 0, 50, 100 }, steps.Distinct());
+        }
+
+        [Fact]
         public async Task TrimLevelsSaveTrim_WritesTheTrimsThatGetCurrentTrimDevicesReadsBack()
         {
             await _page.App.ProcessAsync("hybrid:0");

@@ -1192,7 +1192,8 @@ namespace ZalviRen.Redbox.Application
         public async Task WithConnectionToNConfig(Models.ApplicationTypes.NConfig.Device scanResponse, string pinCode, Func<NioBtClient, NConfigDevice, Task> connectedTask, Func<bool, Task> onFailure)
         {
             var ncfgtask = new BleConnectedTaskNConfig(scanResponse.Id, pinCode, connectedTask, onFailure);
-            ncfgtask.CurrentDevice = _currenDevice;
+            NConfigAccessPointDevices.TryGetValue(scanResponse.Id, out var scannedDevice);
+            ncfgtask.CurrentDevice = scannedDevice;
             _routingQueue.Enqueue(ncfgtask);
 
             await ncfgtask.WaitToComplete().ConfigureAwait(false);

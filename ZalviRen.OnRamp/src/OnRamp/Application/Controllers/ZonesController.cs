@@ -121,8 +121,6 @@ namespace ZalviRen.OnRamp.Application.Controllers
         {
             client = await App.GetAccessPointClientAsync(accessPointId).ConfigureAwait(false);
             var devices = await client.GetZoneDevicesAsync(true).ConfigureAwait(false);
-            // An empty zone sends no progress at all; the check in NotifyProgress is never
-            // reached.
             int totalPossibleProgress = devices.Count();
             int currentProgress = 0;
             List<string> failedDevices = new List<string>();
@@ -146,6 +144,12 @@ namespace ZalviRen.OnRamp.Application.Controllers
 
                 currentProgress++;
                 NotifyProgress(accessPointId, currentProgress, totalPossibleProgress, failedDevices, successDevice);
+            }
+
+            // An empty zone has nothing to reset, and is reported complete at once.
+            if (totalPossibleProgress == 0)
+            {
+                NotifyProgress(accessPointId, 1, 1, failedDevices, successDevice);
             }
         }
 

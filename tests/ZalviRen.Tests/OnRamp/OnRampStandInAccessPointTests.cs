@@ -220,6 +220,21 @@ namespace ZalviRen.Tests.OnRamp
         }
 
         [Fact]
+        public async Task PresetsSave_WithNoSceneChanged_ReportsCompletion()
+        {
+            await OpenZone();
+
+            Send("Presets", "Save", new
+            {
+                accessPointId = AccessPoint.Id,
+                sceneDeviceList = new[] { new { deviceID = GraphicPod, deviceName = "pod", isChecked = true,
+                    scenes = new[] { new { sceneID = 0, sceneName = "Meeting", buttonID = 1, isConfigured = true, isSceneChanged = false, devicePoles = new object[0] } } } },
+                previouslySuccessfulDevices = new string[0]
+            });
+            await WaitFor("presets:progressSaving", v => (bool)v["completed"]);
+        }
+
+        [Fact]
         public async Task PhotoSensorOffsetsSaveOffsetDevices_WritesTheOffsetThatGetOffsetDevicesListsForTheFixtureFollowingThePhotocell()
         {
             await OpenZone();

@@ -410,8 +410,9 @@ namespace ZalviRen.OnRamp.Application.Controllers
 			}
 
 			// This final report always sends current equal to total, so the UI sees completed even
-			// after a caught failure or skipped scenes.
-			NotifyProgress(accessPointId, totalPossibleProgress, totalPossibleProgress, failedDevices, successfulDevices);
+			// after a caught failure or skipped scenes. With no scene to save it counts one step.
+			var finalProgress = Math.Max(totalPossibleProgress, 1);
+			NotifyProgress(accessPointId, finalProgress, finalProgress, failedDevices, successfulDevices);
 		}
 
 		/// <summary>

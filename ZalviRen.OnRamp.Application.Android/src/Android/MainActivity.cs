@@ -219,12 +219,13 @@ namespace ZalviRen.OnRamp.Application.Android
         }
         #endregion
 
-        protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
+        protected override void OnDestroy()
         {
-            // Request code 22 is used by LogHelper.SendLogFileAttachments; after that chooser
-            // returns, the copied attachments are deleted.
-            if (requestCode == 22)
-                LogHelper.DeleteAttachmentFiles();
+            // The attachments that LogHelper.SendLogFileAttachments copied are deleted when the
+            // activity ends, not when its chooser returns: the chooser returns as soon as it hands
+            // the mail to the app the user picked, before that app has read them.
+            LogHelper.DeleteAttachmentFiles();
+            base.OnDestroy();
         }
 
         #region WebView Related items

@@ -43,7 +43,7 @@ namespace ZalviRen.OnRamp.Application.Android.Helper
             sendIntent.PutExtra(Intent.ExtraEmail, new[] { emailToAddress });
             sendIntent.PutExtra(Intent.ExtraSubject, "OnRamp Activity Log");
             sendIntent.SetFlags(ActivityFlags.NewTask);
-            // Request code 22 makes OnActivityResult delete the copies when the chooser returns.
+            // The copies stay until MainActivity is destroyed, so the mail app can read them.
             activity.StartActivityForResult(Intent.CreateChooser(sendIntent, "Send Logs As Attachments"), 22); // 22 is last activity result
         }
 

@@ -43,6 +43,10 @@ namespace Android.App
         {
         }
 
+        protected virtual void OnDestroy()
+        {
+        }
+
         /// <summary>
         /// By default the back button finishes the activity.
         /// </summary>

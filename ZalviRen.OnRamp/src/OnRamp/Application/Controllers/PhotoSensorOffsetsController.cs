@@ -43,11 +43,8 @@ namespace ZalviRen.OnRamp.Application.Controllers
 
 			try {
 				var ZoneDevices = await accessPointClient.GetZoneDevicesAsync(forceRefresh: true, includeLightLevel50mSSamples: false).ConfigureAwait(false);
-				// The behaviour cache is filled only once from the first device list; later calls
-				// reuse it even though the device list is refreshed.
-				if (BehaviorProgramming.Behaviors.Behaviours == null) {
-					BehaviorProgramming.Behaviors.GetBehaviors(ZoneDevices);
-				}
+				// The behaviours are rebuilt from this device list, so each access point shows its own.
+				BehaviorProgramming.Behaviors.GetBehaviors(ZoneDevices);
 				foreach (var behavior in BehaviorProgramming.Behaviors.Behaviours.FindAll(p => p.Poles.ContainsKey(photocellId))) {
 					var deviceBehavior = behavior.Poles.FirstOrDefault(p => p.Key == photocellId);
 					// Only behaviours that list the requested sensor pole among that sensor's

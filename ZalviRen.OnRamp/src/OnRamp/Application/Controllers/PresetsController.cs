@@ -74,12 +74,8 @@ namespace ZalviRen.OnRamp.Application.Controllers
 				return;
 			}
 
-			// The behavior groups are built once from the zone devices and then reused on later
-			// loads.
-			if (Behaviors.Behaviours == null)
-			{
-				Behaviors.GetBehaviors(devicesInZone);
-			}
+			// The behavior groups are rebuilt from this zone's devices, so each access point shows its own.
+			Behaviors.GetBehaviors(devicesInZone);
 			var behaviorGroups = Behaviors.Behaviours;
 			var devicesList = new List<SceneDevice>();
 
